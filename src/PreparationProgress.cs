@@ -1,0 +1,3 @@
+namespace VideoWorkbench;
+
+internal sealed record PreparationProgress(string Title, string Detail, double? Fraction = null);
