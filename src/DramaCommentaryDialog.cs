@@ -189,7 +189,7 @@ sealed class DramaCommentaryDialog : UtilityDialog
         {
             // The account that must be set up depends on whether the chosen voice is marked
             // Official.
-            AiAccountSetup.Ensure(options.Voice.Voice.Official ? AiService.Alibaba : AiService.Anthropic, token);
+            AiAccountSetup.Ensure(options.Voice.Voice.Official ? AiService.Both : AiService.Tornerex, token);
             // Preferences are saved before the long run, so the choices persist even if generation
             // fails or is cancelled.
             await SavePreferencesAsync(options, token);

@@ -45,7 +45,7 @@ internal static class DubbingProduction
             if (sentence.Fingerprint == hash && sentence.State == "提交未确认")
                 throw new IOException("该句上次提交结果未确认。请在服务平台核对计费，再点击单句重新生成；软件不会自动重复提交。");
             if (sentence.Recording.Length == 0 && speech is DubbingSpeech)
-                AiAccountSetup.Ensure(options.Voice.Official ? AiService.Official : AiService.Gemini, token);
+                AiAccountSetup.Ensure(options.Voice.Official ? AiService.MiniMax : AiService.Tornerex, token);
             sentence.Fingerprint = hash;
             sentence.State = "提交未确认";
             sentence.RawFile = raw;

@@ -66,7 +66,7 @@ namespace VideoWorkbench
                 // no cached file for this fingerprint, and not a submission still awaiting
                 // confirmation.
                 if(sentence.Recording.Length==0 && !File.Exists(audio) && !(sentence.Fingerprint==fingerprint && sentence.State=="提交未确认"))
-                    AiAccountSetup.Ensure(DubbingProduction.OptionsFor(probe,sentence).Voice.Official?AiService.Alibaba:AiService.Doubao,token);
+                    AiAccountSetup.Ensure(DubbingProduction.OptionsFor(probe,sentence).Voice.Official?AiService.MiniMax:AiService.Tornerex,token);
             }
         }
         void SeparateChecked(object a,RoutedEventArgs b)=>task.SeparateSpeakers=true; void SeparateUnchecked(object a,RoutedEventArgs b)=>task.SeparateSpeakers=false;

@@ -375,7 +375,7 @@ static class SmartMixProduction
                     if (piece.State == "提交未确认") throw new IOException("上次声音生成结果未确认，请先在服务平台核对，再选择“继续未完成声音”；不会自动重复提交。");
                     if (speech is DubbingSpeech && !accountChecked)
                     {
-                        AiAccountSetup.Ensure(voice!.Official ? AiService.Aifeiguan : AiService.Aihubmix, token);
+                        AiAccountSetup.Ensure(voice!.Official ? AiService.MiniMax : AiService.Tornerex, token);
                         accountChecked = true;
                     }
                     piece.State = "提交未确认";

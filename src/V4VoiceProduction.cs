@@ -140,7 +140,7 @@ namespace VideoWorkbench
                 return session.VoiceResult.Clone();
             }
             if (speech is DubbingSpeech)
-                AiAccountSetup.Ensure(options.Voice.Official ? AiService.MiniMaxSg : AiService.MiniMax, token);
+                AiAccountSetup.Ensure(options.Voice.Official ? AiService.MiniMax : AiService.Tornerex, token);
             // The first 20 fingerprint characters name the task folder, so equal settings resume
             // the same task.
             string project_folder = Path.Combine(session.Folder, "配音", fingerprint[..20]);
