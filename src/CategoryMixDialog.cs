@@ -62,7 +62,7 @@ internal sealed class CategoryMixDialog : UtilityDialog
         options = LoadOptions(() => new CategoryMixOptions()); BuildDirectories(); BuildRecipe(); BuildInputs(); BuildVoices(); BuildCaptions(); BuildSound(); BuildPicture(); BuildColor(); BuildAnimation(); BuildOutput(); BuildResults();
         pages.Items.Add(new TabItem { Header="1  添加与设置", Content=setup }); pages.Items.Add(new TabItem { Header="2  检查与成品", Content=review }); Body.Children.Add(pages);
         wizardContext.Style=(Style)Resources["CategoryMixHelp"]; Body.Children.Insert(Body.Children.IndexOf(pages),wizardContext);
-        StudioWizard.Configure(this,pages,new WizardPage("分类与顺序",0,wizardSources,false),new WizardPage("分类独立规则",0,wizardRules,false),new WizardPage("内容与声音字幕",0,wizardContent,false),new WizardPage("画面与输出设置",0,wizardOutput,false),new WizardPage("分类检查与制作",1),validateAsync:ValidateWizardNavigationAsync);
+        StudioWizard.Configure(this,pages,[new WizardPage("分类与顺序",0,wizardSources,false),new WizardPage("分类独立规则",0,wizardRules,false),new WizardPage("内容与声音字幕",0,wizardContent,false),new WizardPage("画面与输出设置",0,wizardOutput,false),new WizardPage("分类检查与制作",1)],validateForward:ValidateWizardNavigationAsync);
         pages.SelectionChanged += (_, e) => { if (Equals(e.Source, pages) && pages.SelectedIndex != 1) StopPlayer(); }; Command("保存任务", SaveTaskAsync, false); Command("检查数量", CheckCapacityAsync, false); Command("准备方案", PrepareAsync, false); Command("开始制作", StartAsync, true); OutputCommand("加入轨道", JoinAsync);
         foreach (var reviewCommand in Commands.Children.OfType<Button>().Where(button => (button.Content as string) is "检查数量" or "准备方案" or "开始制作" or "加入轨道")) StudioWizard.CommandSteps(reviewCommand,4);
         BindDirectories();
