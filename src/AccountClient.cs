@@ -22,7 +22,6 @@ using System.Security.Cryptography.X509Certificates;
 using Media = System.Windows.Media;
 using WinForms = System.Windows.Forms;
 using VideoWorkbench;
-using VideoWorkbench.Safety;
 using ImageSource = System.Windows.Media.ImageSource;
 using OpenFileDialog = Microsoft.Win32.OpenFileDialog;
 using SaveFileDialog = Microsoft.Win32.SaveFileDialog;

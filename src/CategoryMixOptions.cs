@@ -76,7 +76,7 @@ internal sealed class CategoryMixOptions
                 string.IsNullOrWhiteSpace(category.Name) || category.Name.Length > 80 ||
                 category.Path is null || category.Sources is null || category.Sources.Count > 500 ||
                 (requireSources && category.Sources.Count == 0) || category.Rule is null ||
-                category.Sources.Any(source => source == null || source.Kind != VideoMedia.Kind.Video ||
+                category.Sources.Any(source => source == null || source.Kind != MediaKind.Video ||
                     source.Hdr || source.Duration is < 0.034 or > 7200) ||
                 category.Sources.Select(source => source.Path).Distinct(StringComparer.OrdinalIgnoreCase).Count() != category.Sources.Count) ||
             Categories.Select(category => category.Id).Distinct().Count() != Categories.Count ||

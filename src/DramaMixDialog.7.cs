@@ -14,8 +14,6 @@ namespace VideoWorkbench
 {
     internal sealed partial class DramaMixDialog : UtilityDialog
     {
-        private sealed record EvidenceRow(Guid SentenceId, string Event, string Description, string Episode, double Start, double End, string Quote);
-
         /// <summary>
         /// HasResponse records whether the interrupted stage already got a response before its
         /// error.

@@ -87,8 +87,6 @@ internal sealed partial class DramaMixDialog : UtilityDialog
         await RunOperationAsync(token => DramaMixProduction.UpdatePlanSelectionAsync(session, session.Plans.Single(plan => plan.Id == planId), ids, Folder, token));
     }
 
-    private sealed record PickRow(int Order, ContentExtractPick Pick, ContentExtractSentence? Sentence);
-
     private async Task SelectSourceSentencesAsync(CancellationToken _, bool selected)
     {
         var ids = editingEpisode?.Source.Sentences.Select(sentence => sentence.Id).ToArray() ?? throw new IOException("请选择来源视频。");

@@ -13,7 +13,7 @@ namespace VideoWorkbench;
 /// Every mutating entry point takes the folder lease, then checks the saved record against memory
 /// before writing, so two windows on one task cannot overwrite each other's results.
 /// </summary>
-internal static class DramaMixProduction
+internal static partial class DramaMixProduction
 {
     private static string Hash<T>(T value) => DubbingProject.Hash(JsonSerializer.Serialize(value, JsonStore.Options));
     internal static FileStream Lease(string folder)

@@ -73,7 +73,7 @@ internal sealed class FreezeReviewDialog : UtilityDialog
         // Cancelling the file picker ends the task quietly without changing the session.
         if (dialog.ShowDialog(DialogOwner) != true) return;
         var info = await new Transcoder().ProbeAsync(dialog.FileName, token);
-        if (info.Kind != SourceKind.Video || info.Hdr) throw new IOException("请选择SDR视频。");
+        if (info.Kind != MediaKind.Video || info.Hdr) throw new IOException("请选择SDR视频。");
         var project = new CompositionProject();
         // The clip starts at time 0 on the first track and spans the whole probed duration.
         project.Tracks[0].Clips.Add(new CompositionClip(Guid.NewGuid(), info.Path, info, 0, 0, info.Duration));

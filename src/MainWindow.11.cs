@@ -3,7 +3,6 @@ using System.Windows.Automation;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Media;
-using VideoWorkbench.EditWorkbench;
 using System.Collections.Concurrent;
 using Microsoft.Win32;
 using System.Windows.Ink;
@@ -163,10 +162,6 @@ public sealed partial class MainWindow : Window
     /// entries.
     /// </summary>
     internal static IEnumerable<WorkflowToolSpec> ProductHomeSpecs => WorkflowToolSpecs.Append(new WorkflowToolSpec("transcode","转码工具",["批量转码","画质调整","MP4 输出","原片保留"],"直接添加视频，一键调整或自定义分辨率、帧率与码率，逐条生成 MP4 成品。","打开工具  →")).Append(new WorkflowToolSpec("character","智能换人",["人物照片","形象替换","先看短段","保留原声"],"导入人物照片，先预览短段替换效果，确认后处理完整视频。","打开工具  →")).Append(new WorkflowToolSpec("soundpack","声音工坊",["配音解说","人声处理","背景音乐","14 项工具"],"整理人声、制作配音、搭配音乐，从一个功能包完成声音创作。","进入工坊  →")).Append(new WorkflowToolSpec("shotflow","镜头智组",["自适应分镜","候选复核","多版编排","成片检测"],"从实际画面划分镜头，确认素材后编排多个版本，成片附带重复度复核报告。","分镜编排  →")).Append(new WorkflowToolSpec("reuseavoid","复用避让",["参考视频","范围复核","避让选片","成片对照"],"确认与参考视频共同的来源片段，混剪时避开这些范围，成片再对照检查。","开始避让  →")).Append(new WorkflowToolSpec("broll","原声辅镜",["完整原声","时间对应","不同画面","逐段确认"],"保留当前编辑的声音与字幕，只在选定时间段换成不同的辅镜画面。","匹配辅镜  →")).Append(new WorkflowToolSpec("repaint","时段改绘",["云端改绘","仅选定段","保留原声","续查任务"],"在线改绘原工程的短段画面，检查并对齐后放回原时间轴，保留字幕与配音。","改绘短段  →")).Append(new WorkflowToolSpec("keyframe","定帧改绘",["关键帧引导","短段复核","保持时序","原声保留"],"用改好的关键帧引导云端编辑，逐段核对人物与画面后放回原工程。","进入流程  →")).Append(new WorkflowToolSpec("angle","视角重拍",["原视频引导","新机位","动作复核","原声保留"],"以原视频引导云端生成新的摄像机视角，检查动作和人物连续性后应用。","进入流程  →")).Append(new WorkflowToolSpec("bridge","首尾续镜",["首尾帧","中间动作","逐段检查","续查任务"],"从真实首尾画面生成中间镜头，核对人物、动作和时长后放回原时间轴。","进入流程  →")).Append(new WorkflowToolSpec("assetremake","资产重制",["设计参考","分镜核对","图生镜头","整条合成"],"核对分镜、统一人物场景与道具设计，再生成运动镜头并保留原声合成。","进入流程  →")).Append(new WorkflowToolSpec("diagram","图解叙事",["原文证据","关系图解","CPU绘图","云端解说"],"根据原文组织图解和解说，逐页记录资料对应，核对后生成新的叙事视频。","进入流程  →"));
-    private async Task OpenProductTranscodeAsync()
-    {
-        await GuidedAsync(catalog.FirstOrDefault(t=>t.Name=="视频转码"));
-    }
     private Task ShowProductAccountAsync()
     {
         // ExpiresAt is Unix seconds and is shown in local time.

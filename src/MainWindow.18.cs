@@ -1,4 +1,3 @@
-using VideoWorkbench.Core;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -23,6 +23,7 @@ using Drawing = System.Drawing.Drawing2D;
 using RegistryKey = Microsoft.Win32.RegistryKey;
 using SystemColors = System.Windows.SystemColors;
 using SystemIcons = System.Drawing.SystemIcons;
+using Path = System.IO.Path;
 
 namespace VideoWorkbench;
 

@@ -2,8 +2,6 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using FlashCut.Core;
-using FlashCut.Services;
 using Microsoft.Win32;
 
 namespace VideoWorkbench;

@@ -14,6 +14,7 @@ using System.Windows.Media;
 using System.Windows.Media.TextFormatting;
 using System.Windows.Shapes;
 using WinForms = System.Windows.Forms;
+using Path = System.Windows.Shapes.Path;
 
 namespace VideoWorkbench;
 

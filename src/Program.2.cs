@@ -97,7 +97,7 @@ internal sealed class TornerexV4PeopleService : IV4CloudPeopleService
         // before any paid request.
         if (AccountClient.User==null && !await AccountClient.RestoreAsync(token)) throw new IOException("请先登录软件，再进行云端人物识别。");
     }
-    public Task<(string Url,string Id)> UploadAsync(string path, CancellationToken token)=>AccountClient.RelayVideoAsync(path, token);
+    public Task<(string Id,string Url)> UploadAsync(string path, CancellationToken token)=>AccountClient.RelayVideoAsync(path, token);
     public Task<System.Text.Json.JsonElement> AnalyzeAsync(string url,double duration,CancellationToken token)=>
         (client??throw new InvalidOperationException("人物服务未准备。")).RequestAsync("chat/completions",V4CloudPeople.Payload(url,duration),token,false,
             new SpendingQuote("云端人物分析","tornerex:qwen3.5-plus:analysis",1,null,"典名按视频视觉输入和输出 Token 计费；仅作人物候选分析，费用以典名账单为准。"));

@@ -24,7 +24,7 @@ namespace VideoWorkbench
         {
             // Hash must be exactly 64 hex characters, the length of a SHA-256 hex digest. HDR
             // sources and durations outside 0.5 s to 7200 s are rejected.
-            if (source?.Info is null || source.Info.Kind != MaterialKinds.Video || source.Info.Hdr || source.Info.Duration is < .5 or > 7200 || string.IsNullOrWhiteSpace(source.Info.Path) || source.Sha256.Length != 64 || !source.Sha256.All(char.IsAsciiHexDigit)) throw new IOException("复用避让需要可读取的SDR视频，时长为0.5秒至2小时。");
+            if (source?.Info is null || source.Info.Kind != MediaKind.Video || source.Info.Hdr || source.Info.Duration is < .5 or > 7200 || string.IsNullOrWhiteSpace(source.Info.Path) || source.Sha256.Length != 64 || !source.Sha256.All(char.IsAsciiHexDigit)) throw new IOException("复用避让需要可读取的SDR视频，时长为0.5秒至2小时。");
         }
 
         internal static async Task<ReuseSource> ReadSourceAsync(string path, CancellationToken token)
@@ -137,7 +137,7 @@ namespace VideoWorkbench
                 var material = materials.FirstOrDefault(material => material.Path.Equals(range.Source, StringComparison.OrdinalIgnoreCase));
                 // The end may run up to 0.1 s past the probed duration to allow for small timing
                 // differences. Hashes and evidence ids must be 64 hex characters.
-                if (material is null || material.Kind != MaterialKinds.Video || range.SourceHash.Length != 64 || !range.SourceHash.All(char.IsAsciiHexDigit) || range.ReferenceHash.Length != 64 || !range.ReferenceHash.All(char.IsAsciiHexDigit) || range.Evidence.Length != 64 || !range.Evidence.All(char.IsAsciiHexDigit) || !double.IsFinite(range.Start) || !double.IsFinite(range.End) || range.Start < 0 || range.End <= range.Start || range.End > material.Duration + .1) throw new IOException("已确认避让范围与当前素材不一致，请返回复用避让检查。");
+                if (material is null || material.Kind != MediaKind.Video || range.SourceHash.Length != 64 || !range.SourceHash.All(char.IsAsciiHexDigit) || range.ReferenceHash.Length != 64 || !range.ReferenceHash.All(char.IsAsciiHexDigit) || range.Evidence.Length != 64 || !range.Evidence.All(char.IsAsciiHexDigit) || !double.IsFinite(range.Start) || !double.IsFinite(range.End) || range.Start < 0 || range.End <= range.Start || range.End > material.Duration + .1) throw new IOException("已确认避让范围与当前素材不一致，请返回复用避让检查。");
             }
         }
 

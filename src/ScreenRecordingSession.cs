@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.Globalization;
 using System.IO;
+using Screen = System.Windows.Forms.Screen;
 
 namespace VideoWorkbench;
 

@@ -41,7 +41,7 @@ internal static class ShotWorkflow
         foreach (string path in unique)
         {
             VideoInfo info = await new Transcoder().ProbeAsync(path, token);
-            if (info.Kind != MaterialKind.Video || info.Duration < .5) throw new IOException("请选择至少0.5秒的视频。");
+            if (info.Kind != MediaKind.Video || info.Duration < .5) throw new IOException("请选择至少0.5秒的视频。");
             // The running total is checked before each add, so an earlier file in the same batch
             // can stay imported when a later one goes over.
             if (session.Sources.Sum(item => item.Info.Duration) + info.Duration > 7200) throw new IOException("视频总时长不能超过2小时。");

@@ -1,4 +1,8 @@
 using System.Diagnostics;
+using System.Windows;
+using System.Windows.Automation;
+using System.Windows.Controls;
+using System.Windows.Media;
 
 namespace VideoWorkbench;
 sealed class TornerexSettingsDialog : Window

@@ -3,7 +3,6 @@ using System.IO;
 using System.Runtime.ExceptionServices;
 using System.Security.Cryptography;
 using System.Text.Json;
-using Audio;
 namespace VideoWorkbench;
 
 public sealed class Transcoder

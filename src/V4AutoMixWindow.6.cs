@@ -10,7 +10,6 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Shapes;
 using Microsoft.Win32;
-using VideoTool.Edit;
 
 namespace VideoWorkbench;
 

@@ -1,4 +1,8 @@
 using System.IO;
+using System.Text.RegularExpressions;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Media;
 
 namespace VideoWorkbench;
 

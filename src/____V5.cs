@@ -15,7 +15,6 @@ using System.Text.Json;
 using System.Linq.Expressions;
 using System.Threading.Channels;
 using NAudio.CoreAudioApi;
-using NAudio.Wasapi.CoreAudioApi;
 using System.Windows.Automation;
 using SDColor = System.Drawing.Color;
 using SDFont = System.Drawing.Font;
