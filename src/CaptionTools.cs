@@ -86,7 +86,7 @@ internal sealed class CaptionToolsDialog : UtilityDialog
 	protected override CompositionDocument? TaskDocument => StudioStorage.Document(working, Document.AspectRatio, Document.Cursor, Document.Library);
 	private CompositionProject working;
 	private readonly TextBox search = new(), find = new(), replacement = new(), dictionary = new() { AcceptsReturn = true, Height = 110, TextWrapping = TextWrapping.Wrap, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
-	private readonly DataGrid grid = StudioDialog.Grid(230);
+	private readonly DataGrid grid = StudioDialog.Table(230);
 	private CaptionSearchRow[] shown = [];
 	internal double? Jump { get; private set; }
 

@@ -25,7 +25,7 @@ internal sealed class CategoryMixDialog : UtilityDialog
     readonly ObservableCollection<SmartMixMaterialRow> materials = [];
     readonly ListBox categoryList = new() { Height = 140 };
     readonly ListBox inputList = new() { Height = 110 };
-    readonly DataGrid sourceGrid = StudioDialog.Grid(170), resultGrid = StudioDialog.Grid(200), capacityGrid = StudioDialog.Grid(140), issueGrid = StudioDialog.Grid(110), captionGrid = StudioDialog.Grid(160), pickGrid = StudioDialog.Grid(130);
+    readonly DataGrid sourceGrid = StudioDialog.Table(170), resultGrid = StudioDialog.Table(200), capacityGrid = StudioDialog.Table(140), issueGrid = StudioDialog.Table(110), captionGrid = StudioDialog.Table(160), pickGrid = StudioDialog.Table(130);
     readonly TabControl pages = new();
     readonly StackPanel wizardSources = new(), wizardRules = new(), wizardContent = new(), wizardOutput = new();
     readonly TextBlock wizardContext = new();

@@ -62,12 +62,12 @@ internal sealed class ContentExtractDialog : UtilityDialog
     /// source is not retried.
     /// </summary>
     readonly Dictionary<Guid, BitmapSource> thumbnails = [];
-    readonly DataGrid sourceGrid = StudioDialog.Grid(190);
-    readonly DataGrid sentenceGrid = StudioDialog.Grid(280);
-    readonly DataGrid planGrid = StudioDialog.Grid(160);
-    readonly DataGrid pickGrid = StudioDialog.Grid(180);
-    readonly DataGrid resultGrid = StudioDialog.Grid(180);
-    readonly DataGrid captionGrid = StudioDialog.Grid(170);
+    readonly DataGrid sourceGrid = StudioDialog.Table(190);
+    readonly DataGrid sentenceGrid = StudioDialog.Table(280);
+    readonly DataGrid planGrid = StudioDialog.Table(160);
+    readonly DataGrid pickGrid = StudioDialog.Table(180);
+    readonly DataGrid resultGrid = StudioDialog.Table(180);
+    readonly DataGrid captionGrid = StudioDialog.Table(170);
     readonly TabControl pages = new();
     readonly StackPanel sourcePage = new();
     readonly StackPanel sentencePage = new();
@@ -140,7 +140,7 @@ internal sealed class ContentExtractDialog : UtilityDialog
     {
         Width = 1180; Height = 900; MinWidth = 720; FontSize = 13;
         Resources.MergedDictionaries.Add(new() { Source = new("ContentExtractTheme.xaml", UriKind.Relative) });
-        options = LoadOptions(() => new());
+        options = LoadOptions(() => new ContentExtractOptions());
         progressUpdates = new(ApplyProgress);
         AutomationProperties.SetName(this, "内容提炼窗口");
         BuildSources(); BuildSentences(); BuildRecommendations(); BuildPlans(); BuildDefaults(); BuildResults();

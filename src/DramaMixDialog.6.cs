@@ -287,13 +287,13 @@ sealed partial class DramaMixDialog : UtilityDialog
         {
             selected = list.SelectedItem as PendingStage;
             recoverResponse = true;
-            return dialog.CloseAsync();
+            dialog.DialogResult = true; return Task.CompletedTask;
         }, false);
 
         dialog.Command("允许重试", () =>
         {
             selected = list.SelectedItem as PendingStage;
-            return dialog.CloseAsync();
+            dialog.DialogResult = true; return Task.CompletedTask;
         }, true);
 
         void ShowSelection()

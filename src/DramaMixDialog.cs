@@ -28,8 +28,8 @@ sealed partial class DramaMixDialog:UtilityDialog{
  readonly Dictionary<Guid,DramaMixSentenceRow>sentenceBuffers=new();
  Dictionary<Guid,string[]>usages=new();
  readonly Dictionary<Guid,BitmapSource>thumbnails=new();
- readonly DataGrid sourceGrid=Grid(190),sentenceGrid=Grid(280),planGrid=Grid(160),pickGrid=Grid(180),
-  resultGrid=Grid(180),captionGrid=Grid(170),evidenceGrid=Grid(170);
+ readonly DataGrid sourceGrid=Table(190),sentenceGrid=Table(280),planGrid=Table(160),pickGrid=Table(180),
+  resultGrid=Table(180),captionGrid=Table(170),evidenceGrid=Table(170);
  readonly TabControl pages=new();
  readonly StackPanel sourcePage=new(),sentencePage=new(),outputPage=new();
  readonly StackPanel defaults=new(),customRequirement=new(),captionSettings=new();

@@ -52,7 +52,7 @@ internal sealed class DuplicateDialog:UtilityDialog
 
     readonly TabControl pages=new();
     readonly StackPanel libraryPage = new(),comparePage = new(),timeSettings = new(),sampleSettings = new(),resultPanel = new(),playerPanel = new();
-    readonly DataGrid pairs=StudioDialog.Grid(190),samples=StudioDialog.Grid(145),commonRanges=StudioDialog.Grid(145);
+    readonly DataGrid pairs=StudioDialog.Table(190),samples=StudioDialog.Table(145),commonRanges=StudioDialog.Table(145);
     readonly Image libraryFirst=new(){Height=170,Stretch=Stretch.Uniform},librarySecond=new(){Height=170,Stretch=Stretch.Uniform};
     readonly Image firstPoster=new(){Height=160,Stretch=Stretch.Uniform},secondPoster=new(){Height=160,Stretch=Stretch.Uniform};
     readonly ComparisonResultPicture firstResult=new(){Height=190,Stretch=Stretch.Uniform},secondResult=new(){Height=190,Stretch=Stretch.Uniform};

@@ -24,7 +24,7 @@ internal sealed class GroupClipRow
 /// <summary>批量框选结果的审阅、转移与字幕联动。</summary>
 internal sealed class GroupToolsDialog : UtilityDialog
 {
-    private readonly DataGrid grid = StudioDialog.Grid(330);
+    private readonly DataGrid grid = StudioDialog.Table(330);
     private readonly TextBox move = new() { Text = "0" };
     private readonly GroupClipRow[] rows;
 

@@ -10,7 +10,7 @@ sealed class MediaSearchDialog : UtilityDialog {
  readonly TextBox query; readonly ComboBox detail; readonly DataGrid matches;
  readonly System.Windows.Controls.Image picture; readonly MediaElement preview;
  internal MediaSearchDialog(CompositionDocument document, string folder = null)
- : base("按内容找素材", "用一句话描述要找的画面，从已导入的视频和图片中选择候选。在线方式只分析代表帧，候选排序不是重复度；本机方式使用CPU匹配。请播放核对整段，再选择加入轨道。", "search", document, folder) { query=new TextBox(); detail=new ComboBox{ItemsSource=new[]{"细致查找","均衡查找","快速查找"},SelectedIndex=1}; matches=StudioDialog.Grid(220); picture=new System.Windows.Controls.Image{Height=180,Stretch=System.Windows.Media.Stretch.Uniform}; preview=new MediaElement{Height=180,LoadedBehavior=System.Windows.Controls.MediaState.Manual,UnloadedBehavior=System.Windows.Controls.MediaState.Close,Stretch=System.Windows.Media.Stretch.Uniform,Visibility=Visibility.Collapsed};
+ : base("按内容找素材", "用一句话描述要找的画面，从已导入的视频和图片中选择候选。在线方式只分析代表帧，候选排序不是重复度；本机方式使用CPU匹配。请播放核对整段，再选择加入轨道。", "search", document, folder) { query=new TextBox(); detail=new ComboBox{ItemsSource=new[]{"细致查找","均衡查找","快速查找"},SelectedIndex=1}; matches=StudioDialog.Table(220); picture=new System.Windows.Controls.Image{Height=180,Stretch=System.Windows.Media.Stretch.Uniform}; preview=new MediaElement{Height=180,LoadedBehavior=System.Windows.Controls.MediaState.Manual,UnloadedBehavior=System.Windows.Controls.MediaState.Close,Stretch=System.Windows.Media.Stretch.Uniform,Visibility=Visibility.Collapsed};
   // Interval maps to the combo box as 3 to index 0, 12 to index 2, and any other saved value,
   // including 6, to index 1.
   var saved=LoadOptions(MediaSearchOptions.NewTask); query.Text=saved.Query; detail.SelectedIndex=saved.Interval==3?0:saved.Interval==12?2:1;

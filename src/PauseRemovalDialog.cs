@@ -5,7 +5,7 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Data;
 using System.Windows.Media;
 namespace VideoWorkbench;
-internal sealed class PauseRemovalDialog : UtilityDialog { readonly ComboBox tracks = new(),mode=new(){ItemsSource=new[]{"自然节奏","紧凑节奏"},SelectedIndex=0}; readonly DataGrid windows=StudioDialog.Grid(250); readonly MediaElement preview=new(){Height=180,LoadedBehavior=MediaState.Manual,UnloadedBehavior=MediaState.Close,Stretch=Stretch.Uniform}; List<PauseWindow> prepared=new();
+internal sealed class PauseRemovalDialog : UtilityDialog { readonly ComboBox tracks = new(),mode=new(){ItemsSource=new[]{"自然节奏","紧凑节奏"},SelectedIndex=0}; readonly DataGrid windows=StudioDialog.Table(250); readonly MediaElement preview=new(){Height=180,LoadedBehavior=MediaState.Manual,UnloadedBehavior=MediaState.Close,Stretch=Stretch.Uniform}; List<PauseWindow> prepared=new();
 /// <summary>
 /// Saved options pick tight pacing when their retain value is under 0.25, and fall back to the
 /// first audible track when the saved track is gone.
@@ -20,7 +20,7 @@ Command("预览所选停顿",()=>{RequireIdle();var window=windows.SelectedItem 
 Command("停止预览",()=>{preview.Stop();return Task.CompletedTask;},false);
 // Pending checkbox edits are committed first so that ticks made just before clicking reach the
 // options that are read.
-Command("应用所选停顿",()=>{RequireIdle();windows.CommitEdit();windows.CommitEdit(DataGridEditingUnit.Row,true);var options=Read();Begin(options,token=>{token.ThrowIfCancellationRequested();var project=CreatorProduction.RemovePauses(Document.Project,options.Windows);Result=StudioStorage.Document(project,Document.AspectRatio,Math.Min(Document.Cursor,project.Duration),Document.Library);return Task.CompletedTask;});return Task.CompletedTask;},output:true);Closed+=(_,_)=>preview.Close();}
+Command("应用所选停顿",()=>{RequireIdle();windows.CommitEdit();windows.CommitEdit(DataGridEditingUnit.Row,true);var options=Read();Begin(options,token=>{token.ThrowIfCancellationRequested();var project=CreatorProduction.RemovePauses(Document.Project,options.Windows);Result=StudioStorage.Document(project,Document.AspectRatio,Math.Min(Document.Cursor,project.Duration),Document.Library);return Task.CompletedTask;});return Task.CompletedTask;},true);Closed+=(_,_)=>preview.Close();}
 /// <summary>
 /// Tight pacing keeps 0.18 s of breath and only cuts pauses of at least 0.5 s; natural keeps 0.3 s
 /// and needs 0.6 s. An unset track becomes Guid.Empty.

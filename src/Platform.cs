@@ -106,7 +106,7 @@ internal static class PreviewMedia
     Path.Combine(Root,CreatorProduction.Key(new{source,settings.ShortSide})+".mp4");
   internal static string Resolve(VideoInfo source)
   {
-    var settings=Settings();if(!settings.Enabled||source.Kind!=VideoKind.Video)return source.Path;
+    var settings=Settings();if(!settings.Enabled||source.Kind!=MediaKind.Video)return source.Path;
     var file=PathFor(source,settings);var info=file+".json";
     if(!File.Exists(file)||!File.Exists(info))return source.Path;
     try
@@ -132,7 +132,7 @@ internal static class PreviewMedia
     // Clips are skipped when they are already light enough for preview: a single clip at most 720
     // px on its long side and at most 60 s long. Passing force includes them anyway. Sources are
     // deduplicated by path, ignoring case.
-    var sources=project.Clips.Where(c=>c.Info.Kind==VideoKind.Video&&
+    var sources=project.Clips.Where(c=>c.Info.Kind==MediaKind.Video&&
       (force||project.Clips.Count()>1||Math.Max(c.Info.Width,c.Info.Height)>720||c.Info.Duration>60)).Select(c=>c.Info)
       .DistinctBy(i=>i.Path,StringComparer.OrdinalIgnoreCase).ToArray();
     await Gate.WaitAsync(token);
@@ -209,11 +209,11 @@ public static class ProcessRunner
     foreach(var folder in folders){var candidate=Path.Combine(folder.Trim('"'),name+".exe");if(File.Exists(candidate))return candidate;}
     throw new FileNotFoundException($"缺少 {name}.exe，请将 FFmpeg 和 FFprobe 放入程序 tools 目录。");
   }
-  public static async Task<string> RunAsync(string exe,IEnumerable<string>args,string cwd,CancellationToken token,Action<string>?onLine=null,
+  public static async Task<string> RunAsync(string exe,IEnumerable<string>args,string? workingDirectory=null,CancellationToken token=default,Action<string>?onLine=null,
     IReadOnlyDictionary<string,string>?environment=null)
   {
     token.ThrowIfCancellationRequested();
-    var startInfo=new ProcessStartInfo(exe){UseShellExecute=false,CreateNoWindow=true,RedirectStandardOutput=true,RedirectStandardError=true,StandardOutputEncoding=System.Text.Encoding.UTF8,StandardErrorEncoding=System.Text.Encoding.UTF8,WorkingDirectory=cwd??Environment.CurrentDirectory};
+    var startInfo=new ProcessStartInfo(exe){UseShellExecute=false,CreateNoWindow=true,RedirectStandardOutput=true,RedirectStandardError=true,StandardOutputEncoding=System.Text.Encoding.UTF8,StandardErrorEncoding=System.Text.Encoding.UTF8,WorkingDirectory=workingDirectory??Environment.CurrentDirectory};
     foreach(var a in args)startInfo.ArgumentList.Add(a);
     if(environment!=null)foreach(var item in environment)startInfo.Environment[item.Key]=item.Value;
     using var process=new Process{StartInfo=startInfo};if(!process.Start())throw new IOException("无法启动媒体处理程序。");

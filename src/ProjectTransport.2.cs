@@ -13,7 +13,7 @@ internal sealed class TransportDialog : UtilityDialog
  protected override CompositionDocument TaskDocument => working;
  private CompositionDocument working;
  private readonly List<RelinkRow>rows=new();
- private readonly System.Windows.Controls.DataGrid grid=StudioDialog.Grid(290);
+ private readonly System.Windows.Controls.DataGrid grid=StudioDialog.Table(290);
  internal TransportDialog(CompositionDocument document,string folder=null):base("项目打包与素材找回","把项目、素材、字幕和封面一起打包，复制到另一台电脑后打开。素材搬家后可选择新文件夹查找；有多个候选时需手动确认。找回前保留当前编辑，原文件不会被改动。",
   "transport",document,folder)
  {

@@ -169,7 +169,7 @@ static class PublishingSimilarity
 sealed class QualityDialog : StudioDialog
 {
     internal double? Jump { get; private set; }
-    private readonly CompositionDocument document; private readonly DataGrid grid = Grid(300); private readonly CancellationTokenSource lifetime = new(); internal new Task Completion { get; private set; } = Task.CompletedTask;
+    private readonly CompositionDocument document; private readonly DataGrid grid = Table(300); private readonly CancellationTokenSource lifetime = new(); internal new Task Completion { get; private set; } = Task.CompletedTask;
     private CancellationTokenSource operation = null!; private OperationProgressSession operationProgress = null!;
     internal QualityDialog(CompositionDocument current) : base("成品检查", "检查素材是否丢失、画面是否空缺、声音是否超出画面，以及字幕和封面是否完整。完整检查还会标出较长黑屏和静音；这些提醒需要你结合内容确认。选择问题可回到对应位置。")
     { document = current; Column(grid, "等级", nameof(QualityIssue.Level), true, 1); Column(grid, "问题", nameof(QualityIssue.Name), true, 1); Column(grid, "位置（秒）", nameof(QualityIssue.At), true, 1); Column(grid, "说明", nameof(QualityIssue.Reason), true, 4); Body.Children.Add(grid); Command("快速检查", () => { Begin(false); return Task.CompletedTask; }); Command("完整检查", () => { Begin(true); return Task.CompletedTask; }, true); Command("暂停", () => { operation?.Cancel(); return Task.CompletedTask; }); Command("定位所选问题", () => { Jump = ((QualityIssue?)grid.SelectedItem ?? throw new IOException("请选择问题。")).At; DialogResult = true; return Task.CompletedTask; }); Closing += (_, _) => lifetime.Cancel(); }

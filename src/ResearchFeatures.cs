@@ -1,9 +1,17 @@
+using System.ComponentModel;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
+using System.Windows.Data;
+using System.Windows.Input;
+using System.Windows.Media;
+
 namespace VideoWorkbench;
 
 internal sealed class StoryDialog:UtilityDialog {
  private readonly StoryOptions options;
  private Point dragOrigin;
- private readonly DataGrid cards=StudioDialog.Grid(310);private readonly ComboBox library=new();
+ private readonly DataGrid cards=StudioDialog.Table(310);private readonly ComboBox library=new();
  private readonly TextBox from=new(){Text="0"};private readonly TextBox end=new(){Text="3"};private readonly MediaElement preview=new(){Height=180,LoadedBehavior=MediaState.Manual,UnloadedBehavior=MediaState.Close};
  internal StoryDialog(CompositionDocument document,string? folder=null):base("按文字编排","把字幕中的内容变成卡片，拖动或上移、下移改变讲述顺序。可删掉不需要的内容，也可从素材库补充片段。先预览编排结果，确认后同步应用画面、声音和字幕。","story",document,folder){
   Height=830;options=LoadOptions(()=>new StoryOptions());StudioDialog.Column(cards,"内容","Text",true,5);StudioDialog.Column(cards,"来源","Origin",true,2);StudioDialog.Column(cards,"开始秒","Start",false);StudioDialog.Column(cards,"结束秒","End",false);cards.SelectionMode=DataGridSelectionMode.Extended;cards.AllowDrop=true;cards.ItemsSource=options.Cards;Body.Children.Add(cards);
@@ -131,15 +139,31 @@ internal class StudioDialog:Window {
  /// A cancelled action is reported as a pause, and any other exception becomes the status text.
  /// Actions therefore throw to show a message to the user.
  /// </summary>
- internal Button Command(string text,Func<Task> action,bool accent=false){var button=new Button{Content=text,Margin=new Thickness(8,8,0,0),Padding=new Thickness(14,10,14,10),MinHeight=40};if(accent){button.Background=DubbingDialog.Paint("#42D7CE");button.Foreground=DubbingDialog.Paint("#082B29");button.FontWeight=FontWeights.SemiBold;}button.Click+=async(_,_)=>{try{await action();}catch(OperationCanceledException){Message.Text="已暂停，完成的结果保留。";}catch(Exception error){Message.Text=StudioUserText.Reason(error);}};Commands.Children.Add(button);return button;}
- internal static DataGrid Grid(double height=280)=>new(){AutoGenerateColumns=false,CanUserAddRows=false,CanUserDeleteRows=false,RowHeaderWidth=0,Height=height,GridLinesVisibility=DataGridGridLinesVisibility.None,Margin=new Thickness(0,10,0,12)};
+ internal Button Command(string text,Func<Task> action,bool primary=false){var button=new Button{Content=text,Margin=new Thickness(8,8,0,0),Padding=new Thickness(14,10,14,10),MinHeight=40};if(primary){button.Background=DubbingDialog.Paint("#42D7CE");button.Foreground=DubbingDialog.Paint("#082B29");button.FontWeight=FontWeights.SemiBold;}button.Click+=async(_,_)=>{try{await action();}catch(OperationCanceledException){Message.Text="已暂停，完成的结果保留。";}catch(Exception error){Message.Text=StudioUserText.Reason(error);}};Commands.Children.Add(button);return button;}
+ internal static DataGrid Table(double height=280)=>new(){AutoGenerateColumns=false,CanUserAddRows=false,CanUserDeleteRows=false,RowHeaderWidth=0,Height=height,GridLinesVisibility=DataGridGridLinesVisibility.None,Margin=new Thickness(0,10,0,12)};
  internal static void Column(DataGrid grid,string title,string property,bool readOnly=true,double width=1)=>grid.Columns.Add(new DataGridTextColumn{Header=title,Binding=new System.Windows.Data.Binding(property){UpdateSourceTrigger=UpdateSourceTrigger.PropertyChanged},IsReadOnly=readOnly,Width=new DataGridLength(width,DataGridLengthUnitType.Star)});
  internal static TextBlock Text(string text)=>UiSpacing.Copy(text,12,DubbingDialog.Paint("#E3E3E3"),new Thickness(0,8,0,14));
  internal static void Field(Panel parent,string label,Control control)=>DubbingDialog.Field(parent,label,control);
+ /// <summary>
+ /// The labelled row as an element of its own, for layouts that place rows themselves.
+ /// </summary>
+ internal static FrameworkElement Field(string label,Control control){var row=new StackPanel();Field(row,label,control);return row;}
+ /// <summary>
+ /// A button for the dialog body rather than the footer. Failures are shown like Command shows them,
+ /// in the status line of the dialog that holds the button; outside one they open a message box.
+ /// </summary>
+ internal static Button Button(string text,Func<Task> action){var button=new Button{Content=text,Margin=new Thickness(0,4,8,4),Padding=new Thickness(14,8,14,8),MinHeight=36};button.Click+=async(_,_)=>{string reason;try{await action();return;}catch(OperationCanceledException){reason="已暂停，完成的结果保留。";}catch(Exception error){reason=StudioUserText.Reason(error);}var window=Window.GetWindow(button);if(window is StudioDialog dialog)dialog.Message.Text=reason;else if(window!=null)MessageBox.Show(window,reason);else MessageBox.Show(reason);};return button;}
+ internal static WrapPanel Buttons(params UIElement[] items){var row=new WrapPanel{Margin=new Thickness(0,4,0,10)};foreach(var item in items)row.Children.Add(item);return row;}
+ /// <summary>
+ /// A multi-line text box; the hint names it for screen readers and shows as its tooltip.
+ /// </summary>
+ internal static TextBox Multi(string hint,double height=120,bool wrap=true){var box=new TextBox{AcceptsReturn=true,Height=height,TextWrapping=wrap?TextWrapping.Wrap:TextWrapping.NoWrap,VerticalScrollBarVisibility=ScrollBarVisibility.Auto,HorizontalScrollBarVisibility=wrap?ScrollBarVisibility.Disabled:ScrollBarVisibility.Auto,ToolTip=hint};System.Windows.Automation.AutomationProperties.SetName(box,hint);return box;}
+ internal static TextBox Line(string hint,string text=""){var box=new TextBox{Text=text,ToolTip=hint};System.Windows.Automation.AutomationProperties.SetName(box,hint);return box;}
+ internal static ScrollViewer Scroll(UIElement content)=>new(){Content=content,VerticalScrollBarVisibility=ScrollBarVisibility.Auto,HorizontalScrollBarVisibility=ScrollBarVisibility.Disabled};
 }
 
 internal sealed class HistoryDialog:StudioDialog {
- private readonly DataGrid grid=StudioDialog.Grid(330);
+ private readonly DataGrid grid=StudioDialog.Table(330);
  internal string SelectedFile{get;private set;}=string.Empty;
  internal HistoryDialog():base("历史版本","编辑时自动保留版本，处理前也会留下记录。选择一个版本恢复；当前编辑会先保存，原素材保持不变。素材被移动后，需先找回素材才能恢复。"){
   Column(grid,"保存时间","Time");Column(grid,"版本","Name",true,2);Column(grid,"画面时长","Duration");Body.Children.Add(grid);Command("刷新",LoadAsync);Command("取消",()=>{Close();return Task.CompletedTask;});

@@ -90,7 +90,7 @@ internal sealed class ReviewNotesWindow : StudioDialog
     internal ReviewNotesWindow(Func<CompositionProject> current, Action<Action<CompositionProject>> edit, Action<double> jump, Func<double> cursor) : base("审片批注", "在当前画面位置添加意见，点击列表定位画面；修改后可以标记已处理。意见随项目保存，剪辑后会跟随原画面。原位置被删时保留意见并提醒核对，也可导出意见列表交给同事。批注不会出现在导出的视频中。")
     {
         this.current = current; this.edit = edit; this.jump = jump; this.cursor = cursor; Width = 780; Height = 800;
-        notes = StudioDialog.Grid(220); text = new() { AcceptsReturn = true, TextWrapping = System.Windows.TextWrapping.Wrap, MaxLength = 1000, MinHeight = 95 };
+        notes = StudioDialog.Table(220); text = new() { AcceptsReturn = true, TextWrapping = System.Windows.TextWrapping.Wrap, MaxLength = 1000, MinHeight = 95 };
         author = new() { MaxLength = 40, Text = AccountClient.User?.Username ?? "用户" }; unresolved = new() { Content = "只看待处理意见", Margin = new(0,10,0,12) };
         Body.Children.Add(unresolved);
         StudioDialog.Column(notes,"位置","Position",true,1.5) ; StudioDialog.Column(notes,"状态","State",true,2) ; StudioDialog.Column(notes,"意见","Text",true,4); StudioDialog.Column(notes,"署名","Author",true,1.5); Body.Children.Add(notes);

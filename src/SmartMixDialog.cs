@@ -48,10 +48,10 @@ internal sealed partial class SmartMixDialog : UtilityDialog
     private readonly TextBox opacity = new() { Width = 90 };
     private readonly TextBox output = new() { IsReadOnly = true };
     private readonly TextBox music = new() { IsReadOnly = true };
-    private readonly DataGrid materialGrid = Grid();
-    private readonly DataGrid resultGrid = Grid();
-    private readonly DataGrid clipGrid = Grid();
-    private readonly DataGrid captionGrid = Grid();
+    private readonly DataGrid materialGrid = Table();
+    private readonly DataGrid resultGrid = Table();
+    private readonly DataGrid clipGrid = Table();
+    private readonly DataGrid captionGrid = Table();
     private readonly MediaElement player = new() { Height = 220, LoadedBehavior = MediaState.Manual, Stretch = Stretch.Uniform, Margin = new(0, 0, 0, 10) };
     private readonly CancellationTokenSource uiLifetime = new();
     private readonly SemaphoreSlim previewGate = new(1, 1);

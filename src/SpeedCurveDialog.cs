@@ -13,7 +13,7 @@ internal sealed class SpeedCurveDialog:UtilityDialog
         var clips=CreatorControls.Clips(Document,c=>c.Info.Kind==MediaKind.Video&&c.Duration<=600,options.ClipId==Guid.Empty?selected:options.ClipId);
         StudioDialog.Field(Body,"片段",clips);
         var preset=new ComboBox{ItemsSource=SpeedCurve.Names,SelectedIndex=3};StudioDialog.Field(Body,"速度预设",preset);
-        var grid=StudioDialog.Grid(260);grid.CanUserAddRows=true;grid.CanUserDeleteRows=true;StudioDialog.Column(grid,"位置（0%至100%）","Position");StudioDialog.Column(grid,"速度（0.5至2倍）","Speed");grid.ItemsSource=new ObservableCollection<SpeedPoint>(options.Curve.Points);Body.Children.Add(grid);
+        var grid=StudioDialog.Table(260);grid.CanUserAddRows=true;grid.CanUserDeleteRows=true;StudioDialog.Column(grid,"位置（0%至100%）","Position");StudioDialog.Column(grid,"速度（0.5至2倍）","Speed");grid.ItemsSource=new ObservableCollection<SpeedPoint>(options.Curve.Points);Body.Children.Add(grid);
         // Choosing a preset replaces the whole point list, so any hand edits in the grid are lost.
         preset.SelectionChanged+=(_,_)=>grid.ItemsSource=new ObservableCollection<SpeedPoint>(SpeedCurve.Preset(preset.SelectedIndex).Points);
         var detail=StudioDialog.Text("");Body.Children.Add(detail);

@@ -21,7 +21,7 @@ sealed class SpendingDialog : StudioDialog
         enabled = new CheckBox { Content = "开启预算保护", IsChecked = true };
         taskLimit = new TextBox { Text = "30" };
         dailyLimit = new TextBox { Text = "100" };
-        records = Grid(230);
+        records = Table(230);
         Body.Children.Add(enabled);
         UniformGrid grid = new() { Columns = 2 };
         Field(grid, "单次预算（元）", taskLimit);
@@ -87,8 +87,8 @@ internal sealed class SpendingConfirmDialog : StudioDialog
 {
     readonly TextBox amount;
     readonly CheckBox remember;
-    internal SpendingDecision Decision { get; private set; }
-    internal SpendingConfirmDialog(decimal? estimate)
+    internal SpendingDecision Decision { get; private set; } = new(false, 0, false);
+    internal SpendingConfirmDialog(SpendingQuote quote, decimal? estimate, decimal available)
         : base("费用确认", estimate == null ? "这一步暂时无法可靠估算费用。输入预计费用后继续；留空或取消将停止提交。" : "这一步预计将使用你的额度。确认后才会提交；路线或内容变化后需要重新确认。")
     {
         // A known estimate is shown with up to four decimals. With no estimate the field starts
@@ -97,6 +97,7 @@ internal sealed class SpendingConfirmDialog : StudioDialog
         remember = new CheckBox { Content = "暂时记住到预算变化为止" };
         UniformGrid grid = new() { Columns = 1 };
         Field(grid, estimate == null ? "输入预计费用（元）" : "预计费用（元）", amount);
+        Body.Children.Add(Text($"{quote.Name}：{quote.Basis}\n当前剩余预算 {available:0.####} 元。"));
         Body.Children.Add(grid);
         if (estimate == null) Body.Children.Add(remember);
         Command("取消", () => { DialogResult = false; return Task.CompletedTask; });

@@ -107,7 +107,7 @@ sealed class ExtractCaptionsDialog : UtilityDialog
     readonly ComboBox clips;
     readonly ExtensionOptions options;
     readonly PictureSelection selection = new();
-    readonly DataGrid rows = StudioDialog.Grid(200);
+    readonly DataGrid rows = StudioDialog.Table(200);
 
     internal ExtractCaptionsDialog(CompositionDocument document, Guid selected, string? folder = null)
         : base("从画面提取字幕", "框选视频中已有的字幕区域，提取成可编辑文字。先校对文字和时间，再应用到字幕轨道；不会删除原画面中的字幕，可随后使用字幕清除。",

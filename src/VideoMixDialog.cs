@@ -21,7 +21,7 @@ static readonly DubbingVoice FollowVoice=new("__follow__","跟随目录声音",f
 VideoMixOptions options;VideoMixSession session=new();readonly System.Collections.ObjectModel.ObservableCollection<VideoMixDirectory>directories=[];
 readonly System.Collections.ObjectModel.ObservableCollection<SmartMixMaterialRow>materials=[];
 readonly ListBox directoryList=new(){Height=140},inputList=new(){Height=110};
-readonly DataGrid sourceGrid=StudioDialog.Grid(170),resultGrid=StudioDialog.Grid(200),capacityGrid=StudioDialog.Grid(140),issueGrid=StudioDialog.Grid(110),captionGrid=StudioDialog.Grid(160),pickGrid=StudioDialog.Grid(130);
+readonly DataGrid sourceGrid=StudioDialog.Table(170),resultGrid=StudioDialog.Table(200),capacityGrid=StudioDialog.Table(140),issueGrid=StudioDialog.Table(110),captionGrid=StudioDialog.Table(160),pickGrid=StudioDialog.Table(130);
 readonly TabControl pages=new();readonly StackPanel setup=new(),review=new();
 readonly StackPanel directoryEditor=new(),customEditor=new(),inputEditor=new(),textEditor=new(),audioEditor=new(),voiceEditor=new(),captionEditor=new(),effectsEditor=new();
 readonly StackPanel wizardSources=new(),wizardRules=new(),wizardContent=new(),wizardOutput=new();readonly TextBlock wizardContext=new();
@@ -48,7 +48,7 @@ internal VideoMixDialog(CompositionDocument document,string?folder=null):base("�
 Width=1180;Height=900;MinWidth=720;FontSize=13;Resources.MergedDictionaries.Add(new ResourceDictionary{Source=new("VideoMixTheme.xaml",UriKind.Relative)});
 taskProgress.Style=(Style)Resources["VideoMixProgress"];AutomationProperties.SetName(this,"视频混剪制作窗口");
 progressUpdates=new(ApplyProgress);
-options=LoadOptions(()=>new());
+options=LoadOptions(()=>new VideoMixOptions());
 BuildDirectories();BuildRecipe();BuildInputs();BuildVoices();BuildCaptions();BuildSound();BuildPicture();BuildColor();BuildAnimation();BuildOutput();BuildResults();
 pages.Items.Add(new TabItem{Header="1  添加与设置",Content=setup});pages.Items.Add(new TabItem{Header="2  检查与成品",Content=review});
 Body.Children.Add(pages);wizardContext.Style=(Style)Resources["VideoMixHelp"];Body.Children.Insert(Body.Children.IndexOf(pages),wizardContext);

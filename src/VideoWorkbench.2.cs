@@ -63,7 +63,7 @@ internal static class UsageGuide
 }
 internal sealed class GuideDialog:UtilityDialog
 {
- internal string Next{get;private set;}="";readonly DataGrid issues=Grid(230);
+ internal string Next{get;private set;}="";readonly DataGrid issues=Table(230);
  internal GuideDialog(CompositionDocument document,string? folder=null):base("使用引导与一键排查","按步骤完成第一条视频，遇到问题可检查素材、保存空间和所需功能是否准备好。结果会说明原因与下一步做法；原素材和已有结果保持不变。","guide",document,folder)
  {
   Body.Children.Add(Text("① 导入素材 → 点击加号加入轨道。\n② 点击播放查看轨道；拖动片段调整顺序，Ctrl多选，Shift拖动框选。\n③ 根据需要修改字幕、选择声音或克隆声音，一键替换配音。\n④ 制作封面并检查成品；编辑过程自动保留历史版本。\n⑤ 导出视频或生成发布素材包；换电脑前可打包整个项目。"));

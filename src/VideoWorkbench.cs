@@ -25,7 +25,7 @@ using System.Windows.Media;
 internal sealed class HighlightsDialog : UtilityDialog {
     private HighlightAnalysis? analysis; private bool playing;
     private readonly TextBox seconds = new() { Text = "30" }, count = new() { Text = "6" };
-    private readonly DataGrid grid = Grid(240); private readonly MediaElement player = new() { Height = 220, LoadedBehavior = System.Windows.Controls.MediaState.Manual, UnloadedBehavior = System.Windows.Controls.MediaState.Manual };
+    private readonly DataGrid grid = Table(240); private readonly MediaElement player = new() { Height = 220, LoadedBehavior = System.Windows.Controls.MediaState.Manual, UnloadedBehavior = System.Windows.Controls.MediaState.Manual };
     internal HighlightsDialog(CompositionDocument document, string? folder = null) : base("精彩片段提取", "按对白内容寻找短片候选，长视频会分段分析。候选显示起止时间和内容摘要，可修改时间、预览并勾选。确认后生成独立短片，或把勾选内容连成一个新项目；候选需要结合剧情自行确认。", "highlights", document, folder) {
         var options = LoadOptions<HighlightOptions>(() => new HighlightOptions());
         seconds.Text = options.Seconds.ToString(); count.Text = options.Count.ToString();

@@ -162,8 +162,17 @@ static class WatermarkProduction
         return StudioStorage.Document(project, document.AspectRatio, document.Cursor, document.Library);
     }
 }
-sealed class WatermarkDialog(CompositionDocument document) : UtilityDialog("添加或修改水印", document, true)
+sealed class WatermarkDialog : UtilityDialog
 {
+    internal WatermarkDialog(CompositionDocument document, string? folder = null) : base("添加或修改水印", "添加文字或图片水印，调整大小、不透明度、位置和显示时间。先看预览再应用；水印放在单独的轨道上，之后可修改或删除，原素材保持不变。", "watermark", document, folder)
+    {
+        Body.Children.Add(Form());
+        Command("应用水印", ApplyAsync, true);
+    }
+    static readonly Brush Muted = DubbingDialog.Paint("#A7A7A7");
+    static void Label(Panel panel, string text) => panel.Children.Add(UiSpacing.Copy(text, 12, Muted, new Thickness(0, 8, 0, 0)));
+    static void Add(Panel panel, UIElement input) => panel.Children.Add(input);
+    static void Add(Panel panel, string label, UIElement input) { Label(panel, label); panel.Children.Add(input); }
     static readonly string[] Colors = ["#FFFFFF", "#111827", "#A6B4FF", "#FFD166"];
     readonly ComboBox saved = new() { Width = 250 }, kind = new() { Width = 220 }, color = new() { Width = 160 };
     readonly TextBox text = new() { MinHeight = 80, AcceptsReturn = true }, image = new() { Width = 310, IsReadOnly = true };
@@ -230,7 +239,7 @@ sealed class WatermarkDialog(CompositionDocument document) : UtilityDialog("添�
         }
         catch (Exception error) { preview.Source = null; area.Text = "填写完整后显示预览。"; Message.Text = StudioUserText.Reason(error); }
     }
-    protected override FrameworkElement Content()
+    FrameworkElement Form()
     {
         var panel = new StackPanel();
         // The first entry is a placeholder whose Watermark is null. Selecting it sets selected to
@@ -315,7 +324,7 @@ sealed class WatermarkDialog(CompositionDocument document) : UtilityDialog("添�
         catch { Refresh(); }
         return panel;
     }
-    protected override Task RunAsync()
+    Task ApplyAsync()
     {
         var value = Read();
         // The value is read before Begin, so later edits in the dialog do not change the job that

@@ -104,7 +104,7 @@ internal sealed class SpeechTrimmingDialog : UtilityDialog
     internal SpeechTrimmingDialog(CompositionDocument document, string? folder = null) : base("口播精简", "检查口头禅与重复表达，先试听、勾选，再同步缩短画面、声音和字幕。建议不会自动删除；语气词也可能是正常表达，请逐项判断。需要先有字幕，没有词语位置时只提供整句建议。应用后可撤销，原素材保留。", "speechtrim", document, folder) {
         fillers = new() { MaxLength = 400, TextWrapping = TextWrapping.Wrap, AcceptsReturn = true, MinHeight = 60 };
         repetitions = new() { Content = "同时检查重复的词语和相邻表达", Margin = new(0, 10, 0, 14) };
-        candidates = StudioDialog.Grid(230);
+        candidates = StudioDialog.Table(230);
         preview = new() { Height = 180, LoadedBehavior = MediaState.Manual, UnloadedBehavior = MediaState.Close, Stretch = Stretch.Uniform };
         var saved = savedOptions = LoadOptions(() => new SpeechTrimOptions());
         fillers.Text = saved.Fillers; repetitions.IsChecked = saved.Repetitions;
