@@ -22,7 +22,6 @@ using System.Security.Cryptography.X509Certificates;
 using Media = System.Windows.Media;
 using WinForms = System.Windows.Forms;
 using VideoWorkbench;
-using VideoWorkbench.Safety;
 using ImageSource = System.Windows.Media.ImageSource;
 using OpenFileDialog = Microsoft.Win32.OpenFileDialog;
 using SaveFileDialog = Microsoft.Win32.SaveFileDialog;
@@ -44,7 +43,17 @@ namespace VideoWorkbench;
 
 public static class AccountClient
 {
-    public const string Server = "https://license.videoworkbench.example/";
+    /// <summary>
+    /// The licence server. VIDEOWORKBENCH_ACCOUNT_SERVER names another address for it (for example
+    /// a server on this machine); the trailing "/" is added when missing.
+    /// </summary>
+    public static readonly string Server = Environment.GetEnvironmentVariable("VIDEOWORKBENCH_ACCOUNT_SERVER") is { Length: > 0 } address
+        ? address.TrimEnd('/') + "/" : "https://license.videoworkbench.example/";
+    /// <summary>
+    /// How long the server keeps a relayed file, counted from the upload. The estimate is kept
+    /// short: a relay thought expired is only uploaded again.
+    /// </summary>
+    internal static readonly TimeSpan RelayRetention = TimeSpan.FromHours(1);
     private const string SessionTarget = "DramaCutAssistant/Account/Session";
     private static readonly HttpClient Client = new(new SocketsHttpHandler { AllowAutoRedirect = false, ConnectTimeout = TimeSpan.FromSeconds(10), PooledConnectionLifetime = TimeSpan.FromSeconds(30), PooledConnectionIdleTimeout = TimeSpan.FromSeconds(5) })
     {
@@ -63,12 +72,14 @@ public static class AccountClient
     };
 
     public static AccountUser? User { get; private set; }
+    /// <summary>The signed-in account's name, offered as the creator account id of a new creative project.</summary>
+    internal static string DefaultAccountId => User?.Username ?? "";
     public static event Action? Changed;
     public static async Task<JsonElement> AskSupportAsync(string message, Guid requestId, CancellationToken token)
     {
         if (sessionToken.Length == 0) throw new UnauthorizedAccessException("请先登录后使用智能助手。");
         if (string.IsNullOrWhiteSpace(message) || message.Length > 500) throw new ArgumentException("请输入500字以内的使用问题。", nameof(message));
-        using var request = new HttpRequestMessage(HttpMethod.Post, "https://license.videoworkbench.example/api/products/dramacut/support");
+        using var request = new HttpRequestMessage(HttpMethod.Post, Server + "api/products/dramacut/support");
         request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", sessionToken);
         request.Content = new StringContent(JsonSerializer.Serialize(new { message, request_id = requestId.ToString() }), Encoding.UTF8, "application/json");
         using var response = await SupportClient.SendAsync(request, token);
@@ -230,7 +241,7 @@ public static class AccountClient
         // send an empty body.
         input.Position = 0;
         using var uploadClient = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false }) { Timeout = TimeSpan.FromMinutes(5) };
-        using var request = new HttpRequestMessage(HttpMethod.Post, "https://license.videoworkbench.example/api/media-relay");
+        using var request = new HttpRequestMessage(HttpMethod.Post, Server + "api/media-relay");
         request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", sessionToken);
         request.Headers.Add("X-Content-Sha256", digest);
         request.Content = new StreamContent(input);
@@ -305,7 +316,7 @@ public static class AccountClient
         foreach (var item in events) if (!Guid.TryParseExact(item.EventId, "N", out _) || !ids.Add(item.EventId)) throw new V5DiagnosticsTransportException(422);
         var body = JsonSerializer.SerializeToUtf8Bytes(new { events });
         if (body.Length > 65_536) throw new V5DiagnosticsTransportException(413);
-        using var request = new HttpRequestMessage(HttpMethod.Post, "https://license.videoworkbench.example/api/diagnostics/events");
+        using var request = new HttpRequestMessage(HttpMethod.Post, Server + "api/diagnostics/events");
         request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", expectedSession);
         request.Content = new ByteArrayContent(body);
         request.Content.Headers.ContentType = new MediaTypeHeaderValue("application/json");

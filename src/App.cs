@@ -39,6 +39,9 @@ public static class App {
         EditorWindowChrome.Register();
         AiAccountSetup.Interactive = !diagnosticRun;
         app.DispatcherUnhandledException += (_, e) => {
+            // Each crash is appended to error.log as one timestamped line; a failure to write the
+            // log is ignored so that logging never raises a second error.
+            try { File.AppendAllText(Path.Combine(StudioStorage.Root, "error.log"), $"[{DateTime.Now:yyyy-MM-dd HH:mm:ss}] {e.Exception}{Environment.NewLine}"); } catch { }
             MessageBox.Show(StudioUserText.Reason(e.Exception), "操作未完成", MessageBoxButton.OK, MessageBoxImage.Error);
             e.Handled = true;
         };

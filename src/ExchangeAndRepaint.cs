@@ -249,7 +249,7 @@ internal sealed class TornerexTimelineRepaintService : ITimelineRepaintService
         // require logging in again.
         if (AccountClient.User == null && !await AccountClient.RestoreAsync(token)) throw new IOException("请先登录软件再传送短段视频。");
     }
-    public Task<(string Id, string ObjectUrl)> UploadAsync(string path, CancellationToken token) => AccountClient.RelayVideoAsync(path, token);
+    public Task<(string Id, string Url)> UploadAsync(string path, CancellationToken token) => AccountClient.RelayVideoAsync(path, token);
     public async Task<string> SubmitAsync(object payload, double seconds, CancellationToken token)
     {
         var quote = new SpendingQuote("时段改绘", "tornerex:doubao-seedance-2-5-260628:video", (decimal)seconds, null, "按实际输入段时长核对预算；服务账单为准。输出自适应时长，不按参数-1估算。");

@@ -16,7 +16,7 @@ sealed class RunwayTimelineService(string? suppliedKey=null,System.Net.Http.Http
   // Sign-in is only required when no key was passed in.
   if(suppliedKey==null&&AccountClient.User==null&&!await AccountClient.RestoreAsync(token))throw new IOException("请先登录软件再传送视频工作副本。");
  }
- public Task<(string Id,string Fingerprint)> UploadAsync(string path,CancellationToken token)=>AccountClient.RelayVideoAsync(path,token);
+ public Task<(string Id,string Url)> UploadAsync(string path,CancellationToken token)=>AccountClient.RelayVideoAsync(path,token);
  async Task<System.Text.Json.JsonElement> RequestAsync(string path,object? payload,CancellationToken token)
  {
   if(key.Length==0)throw new IOException("服务Key还未设置。");

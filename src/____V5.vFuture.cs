@@ -9,7 +9,7 @@ internal static class V5WindowLayout
 {
     internal static void Attach(Window window, FrameworkElement content, double minimumDesignWidth, double minimumDesignHeight, double minimumWidth = 440, double minimumHeight = 320, Func<double>? designHeight = null)
     {
-        AdaptiveWindow.Apply(window, content, minimumDesignWidth, minimumDesignHeight, width: window.Width, height: window.Height, minWidth: minimumWidth, minHeight: minimumHeight);
+        AdaptiveWindow.Apply(window, content, minimumDesignWidth, minimumDesignHeight, width: window.Width, height: window.Height, minimumWidth: minimumWidth, minimumHeight: minimumHeight);
         // Attach relies on Apply having wrapped the content in a Border that becomes the window's
         // Content and having given the content a ScaleTransform; both casts throw otherwise.
         var viewport = (Border)window.Content;
