@@ -19,7 +19,7 @@ internal sealed class TornerexAutoMixVisualService : IV4CloudCharacterService
             throw new IOException("请先登录软件，再进行云端画面重构。");
         client = new(AiAccountSetup.Key(AiService.Tornerex), null, null);
     }
-    public Task<(string InputId, string InputUrl)> UploadAsync(string path, CancellationToken token)
+    public Task<(string Id, string Url)> UploadAsync(string path, CancellationToken token)
         => AccountClient.RelayVideoAsync(path, token);
     public async Task<string> SubmitAsync(object payload, double seconds, CancellationToken token)
     {
@@ -192,9 +192,9 @@ internal static class V4AutoMixVisualCloud
         if (state.UploadId.Length == 0 || state.UploadUrl.Length == 0)
         {
             var relay = await service.UploadAsync(input, token).ConfigureAwait(false);
-            ValidateUpload(relay.InputId, relay.InputUrl);
-            state.UploadId = relay.InputId;
-            state.UploadUrl = relay.InputUrl;
+            ValidateUpload(relay.Id, relay.Url);
+            state.UploadId = relay.Id;
+            state.UploadUrl = relay.Url;
             // Expiry is estimated locally from the relay retention period, counted from the moment
             // the upload returns.
             state.UploadExpiresAt = DateTimeOffset.UtcNow.Add(AccountClient.RelayRetention);

@@ -200,7 +200,7 @@ internal static class V4AutoMix
         {
             token.ThrowIfCancellationRequested();
             var info = await engine.ProbeAsync(file, token);
-            if (info.Kind != VideoKind.Video || info.Hdr || info.Duration <= 0) throw new IOException("一键基础版需要 SDR 视频，请检查：" + Path.GetFileName(file));
+            if (info.Kind != MediaKind.Video || info.Hdr || info.Duration <= 0) throw new IOException("一键基础版需要 SDR 视频，请检查：" + Path.GetFileName(file));
             // Only recipes without the flexible duration policy have the 500-second limit on a
             // single recognised file.
             if (!V5DurationPolicy.Flexible(recipe) && options.RecognizeDialogue && info.Duration > 500)

@@ -426,8 +426,8 @@ internal static class V4AutoMixMusicConfiguration
         token.ThrowIfCancellationRequested();
         Directory.CreateDirectory(StudioStorage.Root);
         // The keys go to CredentialStore. The settings file only records the confirmation.
-        CredentialStore.Save(accessKeyId, "ObnoVioV4/VolcMusic/AccessKeyId");
-        CredentialStore.Save(secretAccessKey, "ObnoVioV4/VolcMusic/SecretAccessKey");
+        CredentialStore.Save(accessKeyId, VolcAutoMixAiMusicService.AccessKeyTarget);
+        CredentialStore.Save(secretAccessKey, VolcAutoMixAiMusicService.SecretKeyTarget);
         await JsonStore.SaveAsync(FileName, new Settings
         {
             ServiceConfirmed = true,

@@ -111,7 +111,7 @@ static class V4AutoMixCostEstimate {
             var path = Path.GetFullPath(file);
             var info = await engine.ProbeAsync(path, token);
             var hash = await ProjectTransport.HashAsync(path, token);
-            if (info.Kind != SourceKind.Video || !double.IsFinite(info.Duration) || info.Duration <= 0) {
+            if (info.Kind != MediaKind.Video || !double.IsFinite(info.Duration) || info.Duration <= 0) {
                 throw new IOException("费用预估素材不是有效视频。");
             }
             // Sources are numbered in input order, and with no reuse checks every source is
@@ -385,7 +385,7 @@ static class V4AutoMixCostEstimate {
             result.CanConfirm = false;
             result.Warnings.Add("多集尚未确认属于同一短剧并核对集序，不能确认执行费用。");
         }
-        if (input.Sources.Any(source => source.Info.Hdr || source.Info.Kind != SourceKind.Video)) {
+        if (input.Sources.Any(source => source.Info.Hdr || source.Info.Kind != MediaKind.Video)) {
             result.CanConfirm = false;
             result.Warnings.Add("当前执行器需要SDR视频，HDR或非视频素材不能作为可执行报价。");
         }

@@ -190,7 +190,7 @@ internal static class V4AutoMixVisualCards
         string basis=Basis(session);
         var engine=new Transcoder();
         var source=await engine.ProbeAsync(sourceVideo,token);
-        if(source.Kind!=VideoKind.Video||source.Width%2!=0||source.Height%2!=0||Math.Min(source.Width,source.Height)<320||Math.Max(source.Width,source.Height)>4096||source.Duration<5||source.Duration>600||source.Fps<1||source.Fps>120||source.AudioTracks!=1||(double)Math.Max(source.Width,source.Height)/Math.Min(source.Width,source.Height)>2.5) throw new IOException("故事画面需要 5 秒至 10 分钟、偶数尺寸、320 至 4096 像素且只有一条完整新混音的成片。");
+        if(source.Kind!=MediaKind.Video||source.Width%2!=0||source.Height%2!=0||Math.Min(source.Width,source.Height)<320||Math.Max(source.Width,source.Height)>4096||source.Duration<5||source.Duration>600||source.Fps<1||source.Fps>120||source.AudioTracks!=1||(double)Math.Max(source.Width,source.Height)/Math.Min(source.Width,source.Height)>2.5) throw new IOException("故事画面需要 5 秒至 10 分钟、偶数尺寸、320 至 4096 像素且只有一条完整新混音的成片。");
         string countJson=await ProcessRunner.RunAsync(ProcessRunner.Locate("ffprobe"),new[]{"-v","error","-select_streams","v:0","-count_frames","-show_entries","stream=avg_frame_rate,nb_read_frames","-of","json",source.Path},null,token);
         using var frameCounts=JsonDocument.Parse(countJson);
         var stream=frameCounts.RootElement.GetProperty("streams")[0];

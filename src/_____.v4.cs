@@ -162,10 +162,10 @@ internal sealed class V4Session
 	internal static async Task<V4Session> ImportAsync(string path,CancellationToken token)
 	{
 		var info=await new Transcoder().ProbeAsync(Path.GetFullPath(path),token);
-		if(info.Kind!=VideoKind.Video||!double.IsFinite(info.Duration)||info.Duration<=0)throw new IOException("请选择可以正常播放的视频。");
+		if(info.Kind!=MediaKind.Video||!double.IsFinite(info.Duration)||info.Duration<=0)throw new IOException("请选择可以正常播放的视频。");
 		var project=new CompositionProject{Engaged=true};
 		project.Tracks[0].Clips.Add(new CompositionClip(Guid.NewGuid(),info.Path,info,0,0,info.Duration));
-		var session=new V4Session{Name=Path.GetFileNameWithoutExtension(path),Original=StudioStorage.Document(project,"source",0,info)};
+		var session=new V4Session{Name=Path.GetFileNameWithoutExtension(path),Original=StudioStorage.Document(project,"source",0,[info])};
 		// OriginalHash is recorded at import and later checked against the people, role voice and
 		// caption records.
 		session.OriginalHash=await ProjectTransport.HashAsync(info.Path,token);

@@ -103,7 +103,7 @@ sealed class V4AutoMixRecipeSnapshot
     public V4AutoMixRecipe Recipe { get; set; } = new();
 }
 
-static class V4AutoMixRecipes
+static partial class V4AutoMixRecipes
 {
     internal const string Endpoint = "https://config.example/assets/workflow-v5.4.json";
     internal const string PreviousEndpoint = "https://config.example/assets/workflow-v5.json", LegacyEndpoint = "https://config.example/workflows/v4/automix.json";
