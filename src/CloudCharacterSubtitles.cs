@@ -15,7 +15,7 @@ internal sealed class TornerexV4CharacterService : IV4CloudCharacterService
         // is not abandoned halfway.
         client = new TornerexClient(AiAccountSetup.Key(AiService.Tornerex, CancellationToken.None), null, null);
     }
-    public Task<(string InputId, string InputUrl)> UploadAsync(string path, CancellationToken token) => AccountClient.RelayVideoAsync(path, token);
+    public Task<(string Id, string Url)> UploadAsync(string path, CancellationToken token) => AccountClient.RelayVideoAsync(path, token);
     public async Task<string> SubmitAsync(object payload, double seconds, CancellationToken token)
     {
         // 典名按输入与输出视频秒数分别计费。

@@ -38,7 +38,7 @@ internal interface IVolcAutoMixKeyframeImageService
 internal interface IV4CloudCharacterService
 {
  Task PrepareAsync(CancellationToken token);
- Task<(string InputId,string InputUrl)> UploadAsync(string path,CancellationToken token);
+ Task<(string Id,string Url)> UploadAsync(string path,CancellationToken token);
  Task<string> SubmitAsync(object payload,double seconds,CancellationToken token);
  Task DownloadAsync(string taskId,string output,Action<string> progress,CancellationToken token);
  /// <summary>
