@@ -155,7 +155,7 @@ sealed class ContentExtractSource
         // Sha256 must be exactly 64 characters here. Unlike MusicHash, an empty value is not
         // allowed.
         if (Id == Guid.Empty || string.IsNullOrWhiteSpace(Name) || Name.Length > 100 ||
-            Info == null || Info.Kind != VideoKind.Video || Info.Hdr ||
+            Info == null || Info.Kind != MediaKind.Video || Info.Hdr ||
             Info.Duration is < 0.034 or > 7200 || Sha256.Length != 64 ||
             State is not ("待识别" or "识别中" or "已识别" or "需提供字幕" or "未完成") ||
             Error == null || Error.Length > 2000 || CacheFolder == null ||

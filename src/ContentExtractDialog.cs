@@ -140,7 +140,7 @@ internal sealed class ContentExtractDialog : UtilityDialog
     {
         Width = 1180; Height = 900; MinWidth = 720; FontSize = 13;
         Resources.MergedDictionaries.Add(new() { Source = new("ContentExtractTheme.xaml", UriKind.Relative) });
-        options = LoadOptions(() => new());
+        options = LoadOptions(() => new ContentExtractOptions());
         progressUpdates = new(ApplyProgress);
         AutomationProperties.SetName(this, "内容提炼窗口");
         BuildSources(); BuildSentences(); BuildRecommendations(); BuildPlans(); BuildDefaults(); BuildResults();
@@ -255,8 +255,8 @@ internal sealed class ContentExtractDialog : UtilityDialog
             for (int index = 0; index < grid.Children.Count; index++)
             {
                 FrameworkElement element = (FrameworkElement)grid.Children[index];
-                Grid.SetRow(element, index / columns);
-                Grid.SetColumn(element, index % columns);
+                System.Windows.Controls.Grid.SetRow(element, index / columns);
+                System.Windows.Controls.Grid.SetColumn(element, index % columns);
                 // Gutter between the two columns: 10 on the inner side of each cell. In a single
                 // column there is no side margin, only the bottom spacing of 16.
                 element.Margin = new(index % columns == 1 ? 10 : 0, 0, columns == 2 && index % columns == 0 ? 10 : 0, 16);

@@ -120,7 +120,7 @@ sealed class DialogueWorkflowDialog : UtilityDialog
         var dialog = new OpenFileDialog { Filter = "视频|*.mp4;*.mov;*.mkv;*.avi" };
         if (dialog.ShowDialog(DialogOwner) != true) return;
         var info = await new Transcoder().ProbeAsync(dialog.FileName, token);
-        if (info.Kind != MediaKind.SDR || info.Hdr) throw new IOException("请选择SDR视频。");
+        if (info.Kind != MediaKind.Video || info.Hdr) throw new IOException("请选择SDR视频。");
         var project = new CompositionProject();
         project.Tracks[0].Clips.Add(new CompositionClip(Guid.NewGuid(), info.Path, info, 0, 0,
             info.Duration));

@@ -78,7 +78,7 @@ sealed class DramaCommentaryDialog : UtilityDialog
         settings.ColumnDefinitions.Add(new()); settings.ColumnDefinitions.Add(new());
         var voiceColumn = new StackPanel { Margin = new(0, 0, 12, 0) };
         var lengthColumn = new StackPanel { Margin = new(12, 0, 0, 0) };
-        Grid.SetColumn(lengthColumn, 1);
+        System.Windows.Controls.Grid.SetColumn(lengthColumn, 1);
         settings.Children.Add(voiceColumn); settings.Children.Add(lengthColumn);
         StudioDialog.Field(voiceColumn, "解说声音", voice);
         StudioDialog.Field(lengthColumn, "目标时长（秒）", length);
@@ -106,7 +106,7 @@ sealed class DramaCommentaryDialog : UtilityDialog
         var range = new Grid(); range.ColumnDefinitions.Add(new()); range.ColumnDefinitions.Add(new());
         var startColumn = new StackPanel { Margin = new(0, 0, 12, 0) };
         var endColumn = new StackPanel { Margin = new(12, 0, 0, 0) };
-        Grid.SetColumn(endColumn, 1);
+        System.Windows.Controls.Grid.SetColumn(endColumn, 1);
         range.Children.Add(startColumn); range.Children.Add(endColumn);
         StudioDialog.Field(startColumn, "从第几秒开始（片段内）", start);
         StudioDialog.Field(endColumn, "到第几秒结束（片段内）", end);
@@ -219,7 +219,7 @@ sealed class DramaCommentaryDialog : UtilityDialog
         var clip = CreatorControls.Clip(Document, clips);
         sourceText.Text = $"{Path.GetFileName(clip.Source)}\n已选择 · {clip.Duration:0.##} 秒\n目标时长为参考，成片会完整保留解说。";
         var selected = clip.Id;
-        var path = await CreatorControls.PosterAsync(clip.Source, Path.Combine(Folder, "素材预览"));
+        var path = await CreatorControls.PosterAsync(clip.Source, Path.Combine(Folder, "素材预览"), CancellationToken.None);
         // The user may have picked another clip while the poster was loading. Only apply the
         // poster if the same clip is still selected.
         if (clips.SelectedValue is Guid currentId && currentId == selected)

@@ -117,8 +117,8 @@ internal sealed partial class DramaMixDialog : UtilityDialog
         page.Children.Add(sentenceHint);
         var actions = new WrapPanel();
         actions.Children.Add(Action("回看句子", () => PreviewSentenceAsync(), true));
-        actions.Children.Add(Action("选中本源", () => SelectSourceAsync(true), true));
-        actions.Children.Add(Action("清除本源", () => SelectSourceAsync(false), true));
+        actions.Children.Add(Action("选中本源", () => SelectSourceSentencesAsync(CancellationToken.None, true), true));
+        actions.Children.Add(Action("清除本源", () => SelectSourceSentencesAsync(CancellationToken.None, false), true));
         // Saving sentences here leaves existing plans on the subtitles they already had. Plans
         // pick up edited text only through the separate 更新字幕 action.
         actions.Children.Add(Action("保存句子", async () =>
@@ -208,24 +208,24 @@ internal sealed partial class DramaMixDialog : UtilityDialog
         TimeColumn(planGrid, "实际（秒）", nameof(DramaMixPlan.Seconds));
         // The picks column binds to Picks.Count. It reflects the count at the moment of binding
         // and is only reread when the grid itself refreshes.
-        StudioDialog.Column(planGrid, "片段", $"{nameof(DramaMixPlan.Picks)}.{nameof(List<DramaMixPickItem>.Count)}", true, 1);
+        StudioDialog.Column(planGrid, "片段", $"{nameof(DramaMixPlan.Picks)}.{nameof(List<ContentExtractPick>.Count)}", true, 1);
         StudioDialog.Column(planGrid, "用途", nameof(DramaMixPlan.Purpose), true, 2);
         page.Children.Add(planGrid);
         planHint.Style = (Style)Resources["DramaMixHelp"];
         page.Children.Add(planHint);
         page.Children.Add(Fields(("当前方案名称", selectedPlanName)));
-        TimeColumn(pickGrid, "成片位置", nameof(DramaMixPickItem.At));
-        StudioDialog.Column(pickGrid, "来源视频", nameof(DramaMixPickItem.Source), true, 2);
-        TimeColumn(pickGrid, "原片开始", nameof(DramaMixPickItem.Start));
-        TimeColumn(pickGrid, "原片结束", nameof(DramaMixPickItem.End));
-        StudioDialog.Column(pickGrid, "所选字幕", nameof(DramaMixPickItem.Text), true, 4);
+        TimeColumn(pickGrid, "成片位置", nameof(PickRow.At));
+        StudioDialog.Column(pickGrid, "来源视频", nameof(PickRow.Source), true, 2);
+        TimeColumn(pickGrid, "原片开始", nameof(PickRow.Start));
+        TimeColumn(pickGrid, "原片结束", nameof(PickRow.End));
+        StudioDialog.Column(pickGrid, "所选字幕", nameof(PickRow.Text), true, 4);
         page.Children.Add(pickGrid);
         var actions = new WrapPanel();
         actions.Children.Add(Action("方案改名", () => RenamePlanAsync(), true));
         actions.Children.Add(Action("补入选句", () => AppendSelectionAsync(), true));
-        actions.Children.Add(Action("移除片段", () => RemovePickAsync(), true));
-        actions.Children.Add(Action("上移片段", () => MovePickAsync(-1), true));
-        actions.Children.Add(Action("下移片段", () => MovePickAsync(1), true));
+        actions.Children.Add(Action("移除片段", () => RemoveSentencePreviewSelectionAsync(), true));
+        actions.Children.Add(Action("上移片段", () => GoUpAsync(-1), true));
+        actions.Children.Add(Action("下移片段", () => GoUpAsync(1), true));
         actions.Children.Add(Action("回看片段", () => PreviewPickAsync(), true));
         actions.Children.Add(Action("更新字幕", () => ApplySentenceEditsAsync(), true));
         actions.Children.Add(Action("删除方案", () => RemovePlanAsync(), true));

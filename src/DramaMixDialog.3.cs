@@ -72,9 +72,9 @@ internal sealed partial class DramaMixDialog : UtilityDialog
         result.Children.Add(results);
         var review = new StackPanel();
         review.Children.Add(Help("对照显示的时间校对字幕文字。这里保留原句范围，保存修改后需重新制作，原成片会保留；更多时间调整可加入主轨道继续编辑。"));
-        StudioDialog.Column(captionGrid, "开始", nameof(DramaMixCaption.Start), true, 1);
-        StudioDialog.Column(captionGrid, "结束", nameof(DramaMixCaption.End), true, 1);
-        StudioDialog.Column(captionGrid, "字幕文字", nameof(DramaMixCaption.Text), false, 5);
+        StudioDialog.Column(captionGrid, "开始", nameof(SmartMixCaptionRow.Start), true, 1);
+        StudioDialog.Column(captionGrid, "结束", nameof(SmartMixCaptionRow.End), true, 1);
+        StudioDialog.Column(captionGrid, "字幕文字", nameof(SmartMixCaptionRow.Text), false, 5);
         review.Children.Add(captionGrid);
         review.Children.Add(Action("保存校对", SaveReviewAsync, true));
         result.Children.Add(new Expander { Header = "校对字幕", Content = review, Style = (Style)Resources["DramaMixExpander"] });

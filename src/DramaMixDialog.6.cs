@@ -167,7 +167,7 @@ sealed partial class DramaMixDialog : UtilityDialog
         string? folder = null;
         await RunOperationAsync(async token =>
         {
-            folder = await DramaMixProduction.ExportDraftAsync(session, session.Plans.First(plan => plan.Id == id), Folder, token);
+            folder = await DramaMixProduction.ExportDraftAsync(session, session.Plans.First(plan => plan.Id == id), Folder, progressUpdates.Report, token);
         }, false);
 
         if (folder != null) Message.Text = "草稿已保存，可以打开草稿位置，再到剪映继续编辑。无需先制作视频。";

@@ -119,7 +119,7 @@ internal static partial class DramaMixProduction
         // The legacy flow is taken only when a matching version-1 analysis exists and no matching
         // version-2 one does, and never on an explicit versioned start.
         if (!explicitVersioned && !session.Analyses.Any(analysis => analysis.FlowVersion == 2 && analysis.Fingerprint == fingerprint) && session.Analyses.Any(analysis => analysis.FlowVersion == 1 && analysis.Fingerprint == fingerprint)) return await AnalyzeLegacyAsync(session, folder, progress, token, planner);
-        return await AnalyzeVersionedAsync(session, folder, progress, token, planner);
+        return await AnalyzeAsync(folder, session, token, planner, progress);
     }, token);
 
     static Task<DramaMixAnalysis> AnalyzeLegacyAsync(DramaMixSession session, string folder, Action<DramaMixProgress> progress, CancellationToken token, IDramaMixPlanner? planner) => Task.Run(async () =>

@@ -54,7 +54,7 @@ internal static class DramaMixProduction
     /// </summary>
     internal static void Reconcile(DramaMixSession session)
     {
-        foreach (var source in session.Content.Sources.Where(source => !source.Removed && !session.RemovedEpisodeIds.Contains(source.Id)))
+        foreach (var source in session.Content.Sources.Where(source => !session.RemovedEpisodeIds.Contains(source.Id)))
         {
             var episode = session.Episodes.SingleOrDefault(item => item.Id == source.Id);
             if (episode is null)
@@ -74,7 +74,7 @@ internal static class DramaMixProduction
         }
         // A content plan with no matching plan here was left by an interrupted plan build. It is
         // recovered as unlinked instead of being analysed again.
-        foreach (var plan in session.Content.Plans.Where(item => !item.Removed && !session.RemovedPlanIds.Contains(item.Id)
+        foreach (var plan in session.Content.Plans.Where(item => !session.RemovedPlanIds.Contains(item.Id)
             && session.Plans.All(existing => existing.Id != item.Id)))
             session.Plans.Add(new DramaMixPlan
             {

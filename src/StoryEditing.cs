@@ -29,7 +29,7 @@ internal static class StoryEditing {
                 var track = project.Tracks.FirstOrDefault(t => !t.AudioOnly) ?? throw new IOException("请先添加视频轨道。");
                 // The clip starts at 0 on the first non-audio track; Join is expected to place the
                 // pieces one after another.
-                track.Clips.Add(new CompositionClip(Id: Guid.NewGuid(), Path: source.Path, Source: source, Start: 0, SourceStart: card.Start, SourceEnd: card.End, Cover: false, null, false, 1, 0, 0, 1, "none", null, default));
+                track.Clips.Add(new CompositionClip(Guid.NewGuid(), source.Path, source, 0, card.Start, card.End, false, null, false, 1, 0, 0, 1, "none", null, default));
                 project.Validate(false); pieces.Add(project);
             }
         return ProjectSlices.Join(pieces);
