@@ -255,8 +255,8 @@ internal sealed class ContentExtractDialog : UtilityDialog
             for (int index = 0; index < grid.Children.Count; index++)
             {
                 FrameworkElement element = (FrameworkElement)grid.Children[index];
-                System.Windows.Controls.Grid.SetRow(element, index / columns);
-                System.Windows.Controls.Grid.SetColumn(element, index % columns);
+                Grid.SetRow(element, index / columns);
+                Grid.SetColumn(element, index % columns);
                 // Gutter between the two columns: 10 on the inner side of each cell. In a single
                 // column there is no side margin, only the bottom spacing of 16.
                 element.Margin = new(index % columns == 1 ? 10 : 0, 0, columns == 2 && index % columns == 0 ? 10 : 0, 16);

@@ -79,7 +79,7 @@ sealed class DramaCommentaryDialog : UtilityDialog
         settings.ColumnDefinitions.Add(new()); settings.ColumnDefinitions.Add(new());
         var voiceColumn = new StackPanel { Margin = new(0, 0, 12, 0) };
         var lengthColumn = new StackPanel { Margin = new(12, 0, 0, 0) };
-        System.Windows.Controls.Grid.SetColumn(lengthColumn, 1);
+        Grid.SetColumn(lengthColumn, 1);
         settings.Children.Add(voiceColumn); settings.Children.Add(lengthColumn);
         StudioDialog.Field(voiceColumn, "解说声音", voice);
         StudioDialog.Field(lengthColumn, "目标时长（秒）", length);
@@ -107,7 +107,7 @@ sealed class DramaCommentaryDialog : UtilityDialog
         var range = new Grid(); range.ColumnDefinitions.Add(new()); range.ColumnDefinitions.Add(new());
         var startColumn = new StackPanel { Margin = new(0, 0, 12, 0) };
         var endColumn = new StackPanel { Margin = new(12, 0, 0, 0) };
-        System.Windows.Controls.Grid.SetColumn(endColumn, 1);
+        Grid.SetColumn(endColumn, 1);
         range.Children.Add(startColumn); range.Children.Add(endColumn);
         StudioDialog.Field(startColumn, "从第几秒开始（片段内）", start);
         StudioDialog.Field(endColumn, "到第几秒结束（片段内）", end);

@@ -324,7 +324,7 @@ internal sealed partial class DramaMixDialog : UtilityDialog
             if (confirmed.IsChecked != true) throw new IOException("请确认新组合可能计费后，再开始逐份分析。");
             dialog.DialogResult = true;
             return Task.CompletedTask;
-        }, accent: true);
+        }, primary: true);
         // Start stays disabled until the cost checkbox is ticked. The command also checks the box
         // again, in case it is invoked some other way.
         begin.IsEnabled = false;
@@ -383,7 +383,7 @@ internal sealed partial class DramaMixDialog : UtilityDialog
         Guid id = SelectedPlan().Id;
         StudioDialog confirmation = new("删除方案", "只从方案列表移除这份方案，原视频、原句、视频、草稿和成功分析文件都保留。再次主动推荐相同内容时，可以复用成功分析补回方案。") { Owner = DialogOwner, Width = 640, Height = 350 };
         confirmation.Command("保留方案", () => { confirmation.DialogResult = false; return Task.CompletedTask; });
-        confirmation.Command("确认删除", () => { confirmation.DialogResult = true; return Task.CompletedTask; }, accent: true);
+        confirmation.Command("确认删除", () => { confirmation.DialogResult = true; return Task.CompletedTask; }, primary: true);
         if (!confirmation.ShowDialog().GetValueOrDefault()) return;
         await RunOperationAsync(token => DramaMixProduction.DeletePlanAsync(session, session.Plans.Single(plan => plan.Id == id), Folder, token)).ConfigureAwait(true);
         Message.Text = "已从方案列表移除，原文件、成品和成功分析保留；再次推荐相同内容可以复用分析补回。";
