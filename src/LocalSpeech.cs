@@ -75,7 +75,7 @@ internal static class LocalSpeech
     internal static async Task<(string Exe,string Model)> PrepareAsync(LocalSpeechModel model,Action<string> progress,CancellationToken token)
     {
         if(!Models.Contains(model))throw new ArgumentException("请选择内置本机语音模型。");
-        await ComponentPreparation.EnsureAsync(new FeaturePreparation("本机字幕","",Array.Empty<string>(),Model:model),progress,token);
+        await ComponentPreparation.EnsureAsync(new FeaturePreparation("本机字幕","",Array.Empty<string>(),Speech:model),progress,token);
         return (Path.Combine(Root,Version,"whisper-cli.exe"),Path.Combine(Root,"ggml-"+model.Id+".bin"));
     }
     internal static async Task<bool> ReadyAsync(LocalSpeechModel model,CancellationToken token)

@@ -616,7 +616,7 @@ internal static class V4AutoMixNarration
         if (session.Editorial?.Options.LocalRevision == true || V5ContentLanguage.English(session))
         {
             var local = await V5SentenceSpeech.PrepareAsync(
-                receipt.Result.Script, options, folder, progress, token, localRevision: true);
+                receipt.Result.Script, options, folder, progress, token);
             receipt.Result.GeneratedVoicePath = local.Path;
             receipt.Result.GeneratedVoiceHash = local.Hash;
             receipt.Result.GeneratedVoiceInfo = local.Info;

@@ -554,8 +554,8 @@ static class V5MixEnhancements
             if (session.Editorial.Options.Picture != null)
             {
                 CompositionClip current = track.Clips[index];
-                FrameAdjustment frame = current.Frame ?? new(1, false, 0, 0, 0, 0, 0);
-                if (frame.Left + frame.Right + frame.Top + frame.Bottom > .001) continue;
+                FrameAdjustment given = current.Frame ?? new(1, false, 0, 0, 0, 0, 0);
+                if (given.Left + given.Right + given.Top + given.Bottom > .001) continue;
                 FrameAdjustment raw = session.Editorial.Options.Picture.ShotLanguage
                     ? V5Picture.Frame(advice, session.Editorial.PictureSamples?.FirstOrDefault(value => value.ShotId == id))
                     : new(1, false, 0, 0, 0, 0, 0);

@@ -80,9 +80,9 @@ internal static class V5PictureQuality
         // file that was analysed.
         if (await ProjectTransport.HashAsync(path, token) != hash) throw new IOException("质量检查前成片已变化。");
         var events = new List<string>(); var gate = new object();
-        var run = await ProcessRunner.RunAsync(transcoder.Ffmpeg, new(new[] { "-v", "info", "-nostdin", "-threads", "2", "-i", path, "-map", "0:v:0", "-an",
+        var run = await ProcessRunner.RunAsync(transcoder.Ffmpeg, new[] { "-v", "info", "-nostdin", "-threads", "2", "-i", path, "-map", "0:v:0", "-an",
             "-vf", "scale=160:-2,blackdetect=d=0.35:pix_th=0.05:pic_th=0.985,freezedetect=n=-55dB:d=1,fps=2,signalstats,metadata=mode=print:key=lavfi.signalstats.YAVG:file=-",
-            "-f", "null", "-" }), null, token, line =>
+            "-f", "null", "-" }, null, token, line =>
             { if (line.Contains("black_start:", StringComparison.Ordinal) || line.Contains("freeze_start:", StringComparison.Ordinal)) lock (gate) if (events.Count < 300) events.Add(line); });
         foreach (var line in events)
         {

@@ -21,7 +21,7 @@ internal sealed class V5SourceRecognitionFailureException : IOException
         Guid sourceId,
         int sourceNumber,
         VolcSpeechRecognitionFailure failure,
-        string technicalDetail,
+        string technicalDetail = "",
         Exception? inner = null)
         : base("v5 开头失败：第 " + sourceNumber + " 号原片音频仍未成功识别。", inner)
     {

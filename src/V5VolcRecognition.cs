@@ -116,7 +116,7 @@ internal static class V5VolcRecognition
                 audio.RelayPending = true;
                 await JsonStore.SaveAsync(stateFile, audio, token);
                 progress("传送原片音轨供火山识别，识别结束后清理临时传送文件");
-                var uploaded = upload is null
+                (string RelayId, string RelayUrl) uploaded = upload is null
                     ? await AccountClient.RelayAudioAsync(audio.Path, token)
                     : await upload(audio.Path, token);
                 if (string.IsNullOrWhiteSpace(uploaded.RelayId) || uploaded.RelayId.Length > 200) throw new IOException("原片音轨传送编号无效。");
@@ -369,7 +369,7 @@ internal static class V5VolcRecognition
                     {
                         if (audio.RelayPending) throw new IOException("分段音轨上传状态不明，不重复上传或创建识别任务。");
                         audio.RelayPending = true; await JsonStore.SaveAsync(stateFile, state, token);
-                        var uploaded = upload is null
+                        (string RelayId, string RelayUrl) uploaded = upload is null
                             ? await AccountClient.RelayAudioAsync(audio.Path, token)
                             : await upload(audio.Path, token);
                         VolcMediaKitClient.ValidatePublicUrl(uploaded.RelayUrl);

@@ -23,7 +23,7 @@ internal sealed class VolcSpeechClient : IVolcSpeechClient
     internal const string AsrResource = "volc.seedasr.auc";
     internal const string TtsDocumentation = "https://docs.volcengine.com/docs/DoubaoVoice/unidirectional-streaming-text-to-speech-http?lang=zh";
     internal const string AsrDocumentation = "https://docs.volcengine.com/docs/DoubaoVoice/task-submission-http-1?lang=zh";
-    private const string ApiRoot = "https://openspeech.bytedance.com/api/v3/";
+    private static readonly string ApiRoot = Environment.GetEnvironmentVariable("VIDEOWORKBENCH_VOLC_SPEECH_BASE") is { Length: > 0 } value ? value.TrimEnd('/') + "/" : "https://openspeech.bytedance.com/api/v3/";
     private const int Revision = 1;
     private const long MaximumTtsReplyBytes = 32_000_000;
     /// <summary>
