@@ -24,12 +24,36 @@ internal sealed class AudioProcessDialog:UtilityDialog
  /// restored samples use the same 600-second limit.
  /// </summary>
  static bool Eligible(CompositionClip c)=>c.Info.AudioTracks>0&&c.Duration<=600;
- async void Import(object a,RoutedEventArgs b){try{RequireIdle();var d=new OpenFileDialog{Filter="声音文件|*.wav;*.mp3;*.m4a;*.aac;*.flac;*.ogg"};if(d.ShowDialog(DialogOwner)==true){var m=await new Transcoder().ProbeAsync(d.FileName);if(m.Kind!=MediaKind.Audio||m.Duration>600)throw new IOException("请选择十分钟以内的声音文件。");imported=new CompositionClip(Guid.NewGuid(),m.Path,m,0,0,m.Duration);sample.Text="已选择声音样本："+Path.GetFileName(m.Path);}}catch(Exception x){Message.Text=StudioUserText.Reason(x);}}
+ internal AudioProcessDialog(CompositionDocument document,bool separate,Guid selectedClip,string folder)
+  :base(separate?"人声分离":"人声净化",separate?"把所选片段的人声和背景声音分开，试听后选择保留哪一种，分离结果放到新的音频轨道，原片段静音保留。支持十分钟以内、带声音的片段。":"减弱所选片段人声中的噪声和混响，试听后应用到新的音频轨道，原片段静音保留。也可以导入一段录音单独净化，放到当前位置。支持十分钟以内的声音。",separate?"separate":"cleanup",document,folder)
+ {
+  action=separate?"separate":"cleanup";
+  var saved=LoadOptions(()=>new ClipProcessOptions{ClipId=selectedClip});
+  clips=CreatorControls.Clips(Document,Eligible,saved.ClipId);
+  strength=new ComboBox{ItemsSource=new[]{"轻度","标准","强力"},SelectedIndex=saved.Strength==12?0:saved.Strength==100?2:1};
+  keepVoice=new CheckBox{Content="保留人声",IsChecked=saved.KeepVoice,Margin=new Thickness(0,4,24,10)};
+  keepBackground=new CheckBox{Content="保留背景声音",IsChecked=saved.KeepBackground,Margin=new Thickness(0,4,24,10)};
+  sample=new TextBlock{TextWrapping=TextWrapping.Wrap,Margin=new Thickness(0,4,0,10)};
+  Field(Body,"要处理的片段",clips);Field(Body,"处理强度",strength);
+  if(separate){var keep=new WrapPanel();keep.Children.Add(keepVoice);keep.Children.Add(keepBackground);Body.Children.Add(keep);}
+  else{var import=new Button{Content="导入声音样本",HorizontalAlignment=HorizontalAlignment.Left,Padding=new Thickness(14,8,14,8)};import.Click+=Import;Body.Children.Add(import);Body.Children.Add(sample);}
+  clips.SelectionChanged+=Selection;strength.SelectionChanged+=Options;
+  keepVoice.Click+=(_,_)=>prepared=null;keepBackground.Click+=(_,_)=>prepared=null;
+  Command("试听原声",()=>{PreviewOriginal(this,new RoutedEventArgs());return Task.CompletedTask;});
+  Command(separate?"试听人声":"试听净化结果",()=>{PreviewResult(this,new RoutedEventArgs());return Task.CompletedTask;});
+  if(separate)Command("试听背景",()=>{PreviewBackground(this,new RoutedEventArgs());return Task.CompletedTask;});
+  Command("停止试听",()=>{Stop(this,new RoutedEventArgs());return Task.CompletedTask;});
+  Command(separate?"分离并加入轨道":"净化并加入轨道",()=>{Execute(this,new RoutedEventArgs());return Task.CompletedTask;},true);
+  // Only cleanup takes an imported sample, so only its saved sample is restored.
+  if(!separate&&saved.File.Length>0)RestoreSample(saved);
+  Closed+=Close;
+ }
+ async void Import(object a,RoutedEventArgs b){try{RequireIdle();var d=new OpenFileDialog{Filter="声音文件|*.wav;*.mp3;*.m4a;*.aac;*.flac;*.ogg"};if(d.ShowDialog(DialogOwner)==true){var m=await new Transcoder().ProbeAsync(d.FileName,CancellationToken.None);if(m.Kind!=MediaKind.Audio||m.Duration>600)throw new IOException("请选择十分钟以内的声音文件。");imported=new CompositionClip(Guid.NewGuid(),m.Path,m,0,0,m.Duration);sample.Text="已选择声音样本："+Path.GetFileName(m.Path);}}catch(Exception x){Message.Text=StudioUserText.Reason(x);}}
  async void RestoreSample(ClipProcessOptions saved)
  {
   try
   {
-   var m=await new Transcoder().ProbeAsync(saved.File);
+   var m=await new Transcoder().ProbeAsync(saved.File,CancellationToken.None);
    if(m.Kind!=MediaKind.Audio||m.Duration>600)throw new IOException("保存的声音样本不符合要求，请重新导入。");
    // An empty saved id gets a fresh one so the restored sample still has a distinct identity.
    imported=new CompositionClip(saved.ClipId==Guid.Empty?Guid.NewGuid():saved.ClipId,m.Path,m,0,0,m.Duration);

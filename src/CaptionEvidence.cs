@@ -82,7 +82,7 @@ internal static class CaptionEvidence
         return start;
     }
 
-    internal static bool HasKeyword(CaptionCue cue, string keyword, int occurrence)
+    internal static bool HasKeyword(CaptionCue cue, string keyword, int occurrence = 1)
         => !string.IsNullOrEmpty(keyword) && Find(cue.Text, keyword, occurrence) >= 0;
 
     internal static double Keyword(CompositionProject project, CaptionCue cue, string keyword,

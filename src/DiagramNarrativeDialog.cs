@@ -8,8 +8,8 @@ using System.Windows.Media;
 namespace VideoWorkbench;
 
 /// <summary>
-/// Dialog for editing a diagram storyboard session; state lives in one DiagramSession saved as an
-/// .iprovdiagram file under the folder.
+/// Dialog for editing a diagram storyboard session; state lives in one DiagramSession saved as the
+/// task's options (制作任务.json) in the folder.
 /// </summary>
 internal sealed class DiagramNarrativeDialog : UtilityDialog
 {
@@ -22,22 +22,26 @@ internal sealed class DiagramNarrativeDialog : UtilityDialog
     private readonly SemaphoreSlim saveGate = new(1);
     private bool closingSaved;
     private bool starting;
+    private readonly TextBlock Tips = StudioDialog.Text("先准备完整原文，再交给 AI 拟定图解；逐页核对标题、节点与口播，勾选确认后才能生成视频。");
 
-    public DiagramNarrativeDialog(Window? owner, string folder, CompositionDocument document)
-        : base(owner, "图解口播", folder, "AI 拟定剧情和作者确认", 850, 730)
+    private Task Cancel()
     {
-        // Resumes the most recently written .iprovdiagram file, so reopening the dialog continues
-        // the last session instead of starting a new one.
-        var previous = Directory.Exists(folder) ? Directory.EnumerateFiles(folder, "*.iprovdiagram").OrderByDescending(File.GetLastWriteTimeUtc).FirstOrDefault() : null;
-        session = previous == null
-            ? new()
-            {
-                SourceText = string.Join("\n", CaptionTiming.Project(document.Project).OrderBy(cue => cue.Start).Select(cue => cue.Cue.Text)),
-            }
-            : JsonSerializer.Deserialize<DiagramSession>(File.ReadAllText(previous)) ?? new();
+        RequestPause();
+        return Task.CompletedTask;
+    }
+
+    public DiagramNarrativeDialog(CompositionDocument document, string? folder = null)
+        : base("图解口播", "把口播或文章交给 AI 拟定图解剧情，逐页核对图解标题、节点和口播，确认后生成图解口播视频或放入时间线。AI 只整理原文内容，请核对原文证据。", "diagram", document, folder)
+    {
+        // Resumes the session saved with this task (Save writes it as the task's options), so
+        // reopening the task continues it instead of starting a new one.
+        session = LoadOptions(() => new DiagramSession
+        {
+            SourceText = string.Join("\n", CaptionTiming.Project(document.Project).OrderBy(cue => cue.Start).Select(cue => cue.Cue.Text)),
+        });
         // A loaded file with no ProjectFile gets a new timestamped name, so every session has a
         // path to save to and derive the video name from.
-        session.ProjectFile = session.ProjectFile.Length == 0 ? Path.Combine(folder, "图解口播_" + DateTime.Now.ToString("yyyyMMdd-HHmmss") + ".iprovdiagram") : session.ProjectFile;
+        session.ProjectFile = session.ProjectFile.Length == 0 ? Path.Combine(Folder, "图解口播_" + DateTime.Now.ToString("yyyyMMdd-HHmmss") + ".iprovdiagram") : session.ProjectFile;
         source.Text = session.SourceText;
         focus.Text = session.Focus;
         ratio.SelectedItem = session.Ratio;
@@ -142,7 +146,7 @@ internal sealed class DiagramNarrativeDialog : UtilityDialog
         content.Children.Add(StudioDialog.Buttons(generate, apply, cancel, folderButton));
         content.Children.Add(panels);
         panel.Children.Add(StudioDialog.Scroll(content));
-        Body.Content = panel;
+        Body.Children.Add(panel);
         Refresh();
     }
 

@@ -77,10 +77,122 @@ internal sealed class DubbingDialog : Window
     private readonly IDubbingSpeech speech;
     private readonly IDubbingScript scriptProvider;
     private readonly Func<List<ClonedVoice>> voiceLoader;
-    internal Task? Completion { get; private set; }
+    internal Task? Completion { get; private set; } = Task.CompletedTask;
     internal CompositionProject? Result { get; private set; }
     internal static SolidColorBrush Paint(string color) => ProductPalette.Paint(color);
     private string? studioRestore;
+    /// <summary>
+    /// The columns a field grid of this width holds when each column needs at least minColumn; a
+    /// grid not yet measured gets one.
+    /// </summary>
+    internal static int StackFields(double width, double minColumn)
+        => double.IsFinite(width) && width > 0 && minColumn > 0 ? Math.Max(1, (int)(width / minColumn)) : 1;
+    /// <summary>
+    /// The task to continue is, in order: one chosen in the task center, the dubbing task recorded
+    /// in the project, or one saved in the folder; otherwise a new task for the project starts.
+    /// </summary>
+    internal DubbingDialog(CompositionProject original, IDubbingSpeech? speech, string folder, IDubbingScript? scriptProvider, Func<List<ClonedVoice>>? voiceLoader)
+    {
+        this.speech = speech ?? new DubbingSpeech();
+        this.scriptProvider = scriptProvider ?? new DubbingScript();
+        this.voiceLoader = voiceLoader ?? ClonedVoice.Load;
+        studioRestore = MainWindow.PendingStudioRestore;
+        sentences = [];
+        Title = "替换配音"; MinWidth = 720; MinHeight = 460; WindowStartupLocation = WindowStartupLocation.CenterOwner;
+        Background = Paint("#17191D"); Foreground = Paint("#E6E8EE"); FontFamily = new WpfFontFamily("Microsoft YaHei UI"); FontSize = 12;
+        Resources.MergedDictionaries.Add(new ResourceDictionary { Source = new Uri("EditorTheme.xaml", UriKind.Relative) });
+        var root = new DockPanel { Margin = new Thickness(22) };
+        Content = root;
+        var header = new FeatureHeader("替换配音", "识别原文或写入新文案，选择声音后逐句生成配音，替换视频原来的声音。原声轨道静音保留，配音、字幕和可选的音乐音效放到新的轨道。一键配音会自动识别、按需改写并生成。");
+        DockPanel.SetDock(header, Dock.Top); root.Children.Add(header);
+        var bottom = new StackPanel();
+        bottom.Children.Add(message);
+        var actions = new WrapPanel { HorizontalAlignment = HorizontalAlignment.Right };
+        replace = new Button { Content = "一键替换配音", Padding = new Thickness(16, 8, 16, 8), Background = Paint("#42D7CE"), Foreground = Paint("#082B29"), FontWeight = FontWeights.SemiBold };
+        replace.Click += (_, _) => Start(ReplaceAsync);
+        stop.Click += (_, _) => operation?.Cancel();
+        actions.Children.Add(stop); actions.Children.Add(replace);
+        bottom.Children.Add(actions);
+        DockPanel.SetDock(bottom, Dock.Bottom); root.Children.Add(bottom);
+        var body = new StackPanel();
+        root.Children.Add(new ScrollViewer { Content = body, VerticalScrollBarVisibility = WpfScrollBarVisibility.Auto, HorizontalScrollBarVisibility = WpfScrollBarVisibility.Disabled });
+
+        quickMode.GroupName = customMode.GroupName = "dubbing-mode";
+        var modes = new WrapPanel { Margin = new Thickness(0, 0, 0, 12) };
+        modes.Children.Add(quickMode); modes.Children.Add(customMode);
+        body.Children.Add(modes);
+        speed.ItemsSource = new[] { .85, 1, 1.15, 1.25, 1.4, 1.6 };
+        pause.ItemsSource = new[] { .3, .7 };
+        below.ItemsSource = new[] { 15.0, 17, 20 };
+        model.DisplayMemberPath = nameof(TornerexModel.Name);
+        var choices = new UniformGrid { Columns = 3 };
+        Field(choices, "声音", voice); Field(choices, "配音模型", model); Field(choices, "语速", speed);
+        body.Children.Add(choices);
+        editControls.AddRange([voice, model, speed, quickMode, customMode, requireRewrite]);
+        var voiceRow = new WrapPanel();
+        voiceRow.Children.Add(Action("克隆声音", CloneAsync));
+        body.Children.Add(voiceRow);
+        requireRewrite.Margin = new Thickness(0, 4, 0, 4);
+        body.Children.Add(requireRewrite);
+        body.Children.Add(rewriteHelp);
+
+        var scriptActions = new WrapPanel();
+        scriptActions.Children.Add(Action("识别原文", RecognizeAsync));
+        scriptActions.Children.Add(Action("AI改写", RewriteAsync));
+        scriptActions.Children.Add(Action("导入文案", _ => ImportScriptAsync()));
+        scriptActions.Children.Add(Action("生成所选", token => GenerateSelectedAsync(token, true)));
+        scriptActions.Children.Add(Action("导入录音", ImportRecordingAsync));
+        scriptActions.Children.Add(Action("保存任务", _ => SaveAsync()));
+        scriptActions.Children.Add(Action("恢复任务", _ => RestoreAsync()));
+        fullScript = new Expander { Header = ExpanderHeading("完整文案 · 每行或每句一段，可直接粘贴修改"), Content = script, Margin = new Thickness(0, 4, 0, 8) };
+        script.TextChanged += (_, _) => scriptEdited = true;
+        editControls.Add(script);
+        grid.ItemsSource = sentences;
+        grid.Columns.Add(new DataGridTextColumn { Header = "配音文字", Binding = new System.Windows.Data.Binding(nameof(DubbingSentence.Text)) { UpdateSourceTrigger = System.Windows.Data.UpdateSourceTrigger.PropertyChanged }, Width = new DataGridLength(5, DataGridLengthUnitType.Star) });
+        grid.Columns.Add(new DataGridTextColumn { Header = "时长（秒）", Binding = new System.Windows.Data.Binding(nameof(DubbingSentence.Duration)) { StringFormat = "0.##" }, IsReadOnly = true, Width = new DataGridLength(1, DataGridLengthUnitType.Star) });
+        grid.Columns.Add(new DataGridTextColumn { Header = "状态", Binding = new System.Windows.Data.Binding(nameof(DubbingSentence.Status)), IsReadOnly = true, Width = new DataGridLength(1, DataGridLengthUnitType.Star) });
+        editControls.Add(grid);
+        var advanced = Advanced();
+        foreach (var element in new UIElement[] { scriptActions, fullScript, grid, summary, advanced })
+        {
+            body.Children.Add(element);
+            customControls.Add(element);
+        }
+
+        voice.SelectionChanged += (_, _) => UpdateModelChoices();
+        model.SelectionChanged += (_, _) => UpdateSummary();
+        quickMode.Checked += (_, _) => UpdateMode();
+        customMode.Checked += (_, _) => UpdateMode();
+        project = new DubbingProject { Original = original.Clone(), Folder = folder };
+        Restore(project);
+
+        var resume = studioRestore
+            ?? (original.DubbingTask.Length > 0 && File.Exists(original.DubbingTask) ? original.DubbingTask : null)
+            ?? (File.Exists(project.FileName) ? project.FileName : null);
+        studioRestore = null;
+        Loaded += async (_, _) =>
+        {
+            if (resume == null) return;
+            try
+            {
+                Restore(await DubbingProject.LoadAsync(resume));
+                message.Text = "配音任务已恢复，可继续编辑。";
+            }
+            catch (Exception exception) { if (!closed) message.Text = StudioUserText.Reason(exception); }
+        };
+        SourceInitialized += (_, _) => EditorWindowChrome.Apply(this);
+        // Closing cancels a running action through lifetime; a run still finishing disposes
+        // lifetime itself.
+        Closing += (_, _) => { if (!finishingClose) operation?.Cancel(); };
+        Closed += (_, _) =>
+        {
+            closed = true;
+            player.Close();
+            summaryCalculation?.Cancel();
+            lifetime.Cancel();
+            if (operation == null) lifetime.Dispose();
+        };
+    }
     internal static TextBlock Text(string value, double size = 12) => UiSpacing.Copy(value, size, Paint(size < 12 ? "#A7A7A7" : "#E6E8EE"), new Thickness(0, 0, 0, 14));
     internal static void Field(Panel parent, string title, Control input) => UiSpacing.Field(parent, title, input, Paint("#C2C2C2"), double.NaN);
     private Button Action(string label, Func<CancellationToken, Task> action)

@@ -15,7 +15,57 @@ namespace VideoWorkbench
         readonly DataGrid roles, lines; readonly CheckBox separate; readonly ComboBox speed, model;
         readonly UiLatestProgress<string> updates; readonly MediaElement player;
         OperationProgressSession operationProgress; bool applyWhenCompleted;
-        internal CompositionProject Result { get; private set; } internal Task Completion { get; private set; }
+        internal CompositionProject Result { get; private set; } internal Task Completion { get; private set; } = Task.CompletedTask;
+
+        /// <summary>
+        /// A new task starts from a copy of the project in its own task folder, with lines and roles
+        /// taken from the captions; a loaded task resumes as saved.
+        /// </summary>
+        internal MultiRoleDialog(CompositionProject composition, string ratio, Func<Task> queued, MultiRoleTask? loaded)
+            : base("多角色配音", "识别每句台词的说话人，给每个角色选择声音，逐句试听后生成配音。原声静音保留，配音和字幕放到新的轨道，可逐句修改。需要先有字幕，或导入字幕文件。")
+        {
+            this.queued = queued;
+            updates = new(ShowStage);
+            player = new MediaElement { LoadedBehavior = MediaState.Manual, UnloadedBehavior = MediaState.Close, Height = 0 };
+            separate = new CheckBox { Content = "识别角色时区分不同说话人（本机处理）", Margin = new Thickness(0, 4, 0, 10) };
+            speed = new ComboBox { ItemsSource = new[] { .9, 1.0, 1.05, 1.1, 1.2, 1.3 } };
+            model = new ComboBox { ItemsSource = TornerexSettings.Load().Models.Where(IsSpeechModel).ToArray(), DisplayMemberPath = nameof(TornerexModel.Name) };
+            roles = Table(170); lines = Table(260);
+            roles.Columns.Add(new DataGridTextColumn { Header = "角色", Binding = new System.Windows.Data.Binding(nameof(RoleVoice.Name)), Width = new DataGridLength(1, DataGridLengthUnitType.Star) });
+            roles.Columns.Add(new DataGridComboBoxColumn { Header = "声音", ItemsSource = MultiRoleProduction.Voices(), SelectedItemBinding = new System.Windows.Data.Binding(nameof(RoleVoice.Voice)), Width = new DataGridLength(2, DataGridLengthUnitType.Star) });
+            Column(lines, "角色", nameof(RoleLine.Role), false, 1);
+            Column(lines, "台词", nameof(RoleLine.Text), false, 4);
+            Column(lines, "开始（秒）", nameof(RoleLine.Start), false, 1);
+            Column(lines, "结束（秒）", nameof(RoleLine.End), false, 1);
+            Column(lines, "配音时长", nameof(RoleLine.Duration), true, 1);
+            Column(lines, "状态", nameof(RoleLine.State), true, 1);
+            task = loaded ?? new MultiRoleTask { Original = composition.Clone(), Ratio = ratio, Folder = StudioQueue.New("多角色配音", "roles").Folder };
+            if (loaded == null) MultiRoleProduction.FromCaptions(task);
+            speed.SelectedItem = task.Options.Speed;
+            model.SelectedItem = model.ItemsSource.Cast<TornerexModel>().FirstOrDefault(IsCurrentModel);
+            Body.Children.Add(separate);
+            var roleTools = new WrapPanel();
+            AddTool(roleTools, "识别角色", RecognizeRoles); AddTool(roleTools, "导入字幕", ImportCaptions); AddTool(roleTools, "添加角色", AddRole); AddTool(roleTools, "克隆声音", CloneVoice);
+            Body.Children.Add(roleTools);
+            Body.Children.Add(Text("角色与声音"));
+            Body.Children.Add(roles);
+            var lineTools = new WrapPanel();
+            AddTool(lineTools, "添加台词", AddLine); AddTool(lineTools, "删除所选台词", RemoveLine); AddTool(lineTools, "试听所选台词", PlayLine, true);
+            Body.Children.Add(Text("台词"));
+            Body.Children.Add(lineTools);
+            Body.Children.Add(lines);
+            Field(Body, "语速", speed);
+            Field(Body, "配音模型", model);
+            Body.Children.Add(player);
+            Command("打开任务", OpenTaskAsync);
+            Command("保存任务", SaveTaskAsync);
+            Command("加入后台队列", QueueAsync);
+            Command("暂停", PauseAsync);
+            Command("生成多角色配音", GenerateAsync, true);
+            separate.Checked += SeparateChecked; separate.Unchecked += SeparateUnchecked;
+            Closing += DialogClosing; Closed += DialogClosed;
+            Bind();
+        }
 
         void Bind()
         {

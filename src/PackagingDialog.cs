@@ -35,7 +35,7 @@ internal sealed class PackagingDialog : UtilityDialog
         Body.Children.Add(features);
         foreach (var pair in new[]
         {
-            ("模板名称", (UIElement)name),
+            ("模板名称", (Control)name),
             ("视频标题", title),
             ("副标题", subtitle),
             ("片尾文字", ending),
@@ -137,7 +137,7 @@ internal sealed class PackagingDialog : UtilityDialog
             // Both previews size the picture from the project's aspect ratio at 720, so what is
             // drawn keeps the output proportions.
             var size = CreationPipeline.PreviewPlan(Document.Project, Document.AspectRatio, 720);
-            preview.Source = PackagingTemplates.Draw(Read(), size.Width, size.Height);
+            preview.Source = PackagingTemplates.Draw(Read(), size.Width, size.Height, false);
             return Task.CompletedTask;
         });
         Command("预览标题角标", () =>

@@ -70,7 +70,7 @@ internal static class PackagingTemplates {
         foreach (CompositionTrack track in project.Tracks) for (int i = 0; i < track.Clips.Count; i++) track.Clips[i] = track.Clips[i] with { At = Math.Max(0, track.Clips[i].At - state.IntroSeconds) };
         // Only free-standing cues (empty ClipId) move by time. Bound cues follow their clips
         // through Resolve.
-        foreach (CaptionCue cue in project.Captions.Cues.Where(c => c.ClipId == Guid.Empty)) CaptionEvidence.Shift(cue, -state.IntroSeconds); TimelineChapters.Shift(project, -state.IntroSeconds); CaptionBindings.Resolve(project); project.Packaging = null; project.Validate(false); return project;
+        foreach (CaptionCue cue in project.Captions.Cues.Where(c => c.ClipId == Guid.Empty)) CaptionEvidence.Shift(cue, -state.IntroSeconds); TimelineChapters.Shift(project, -state.IntroSeconds); ReviewNotes.Shift(project, -state.IntroSeconds); CaptionBindings.Resolve(project); project.Packaging = null; project.Validate(false); return project;
     }
     internal static async Task<CompositionDocument> ApplyAsync(CompositionDocument document, PackagingTemplate template, string folder, Action<string> progress, CancellationToken token) {
         // Any earlier packaging is stripped first, so applying twice never stacks offsets. More
@@ -80,7 +80,7 @@ internal static class PackagingTemplates {
         // the shifted content. For example, a 60 s edit with a 5 s intro puts the outro at 65 s.
         TranscodePlan plan = CreationPipeline.PreviewPlan(project, document.AspectRatio, 1080); double duration = project.Duration; double offset = template.Intro ? template.Seconds : 0; CompositionTrack introTrack = new() { Name = "包装片头片尾" }; CompositionTrack overlayTrack = new() { Name = "包装标题角标" };
         foreach (CompositionTrack track in project.Tracks) for (int i = 0; i < track.Clips.Count; i++) track.Clips[i] = track.Clips[i] with { At = track.Clips[i].At + offset };
-        foreach (CaptionCue cue in project.Captions.Cues.Where(c => c.ClipId == Guid.Empty)) CaptionEvidence.Shift(cue, offset); TimelineChapters.Shift(project, offset);
+        foreach (CaptionCue cue in project.Captions.Cues.Where(c => c.ClipId == Guid.Empty)) CaptionEvidence.Shift(cue, offset); TimelineChapters.Shift(project, offset); ReviewNotes.Shift(project, offset);
         // Each still gets a unique file name, so repeated applies never overwrite a frame an older
         // document may still reference.
         async Task<CompositionClip> Make(string name, bool overlay, bool ending, double at, double seconds) { token.ThrowIfCancellationRequested(); progress("准备" + name); string file = Path.Combine(folder, name + "_" + Guid.NewGuid().ToString("N") + ".png"); CoverProduction.SavePng(Draw(template, plan.Width, plan.Height, overlay, ending), file); VideoInfo info = await new Transcoder().ProbeAsync(file, token); return new CompositionClip(Guid.NewGuid(), file, info, at, 0, seconds); }

@@ -134,11 +134,23 @@ internal sealed class ScreenRecordingSession : IAsyncDisposable
         Task completed = await Task.WhenAny(startup, Task.Delay(TimeSpan.FromSeconds(6))).ConfigureAwait(false);
         if (completed == startup)
         {
-            return session;
+            try { session.StartSounds(options); return session; }
+            catch { await session.AbortAsync().ConfigureAwait(false); throw; }
         }
 
         await session.AbortAsync().ConfigureAwait(false);
         throw new IOException("屏幕录制没有启动，请重试。");
+    }
+
+    private void StartSounds(ScreenRecordingOptions options)
+    {
+        // Sound starts once frames arrive and the clock restarts with it, so each track's offset is
+        // its delay from the first video frame. System sound keeps real-time length because
+        // loopback capture delivers nothing while the computer is silent.
+        clock.Restart();
+        string folder = Path.Combine(options.OutputFolder, "录制声音");
+        if (options.Sound is "system" or "both") sounds.Add((new MicrophoneSession(new NAudio.Wave.WasapiLoopbackCapture(), folder, null, preserveRealtime: true), Seconds));
+        if (options.Sound is "microphone" or "both") sounds.Add((MicrophoneSession.Start(options.Microphone, folder), Seconds));
     }
 
     private async Task AbortAsync()

@@ -32,6 +32,58 @@ protected override string OperationCompletedMessage=>options.Job is {State:"succ
   ? "成品已核对保存，请播放检查后再使用。"
   : "本次检查或查询已结束，请在当前步骤核对状态。尚未确认费用的处理不会再次提交。";
 
+internal WatermarkRemovalDialog(CompositionDocument document,string folder,IWatermarkRemovalApi? api)
+ :base("去水印","把视频交给云端去除水印：先检查视频，选择处理方式和区域，查看报价并确认费用后才开始处理。完成后下载核对，原声音完整保留，原文件不修改。本功能按次计费，不提供试用。","watermarkremove",document,folder)
+{
+ this.api=api??new WatermarkRemovalApi();
+ // The flattened timeline is one MP4 clip; it seeds a new task, while a saved task keeps its own.
+ options=LoadOptions(()=>new WatermarkRemovalOptions{SourcePath=Document.Project.Clips.Count()==1?Document.Project.Clips.Single().Source:""});
+ source.Text=options.SourcePath;
+ model.ItemsSource=new[]{"标准模型","专业模型（细节更好，费用更高）"};model.SelectedIndex=options.Model=="video_removal_pro"?1:0;
+ method.ItemsSource=new[]{"整个画面自动识别水印","只处理框选区域"};method.SelectedIndex=options.Method=="sel_area"?1:0;
+ selection.Box=[..options.Box];selection.Height=300;
+ savedJobs.DisplayMemberPath=nameof(WatermarkJob.Id);
+ var choose=Page("选择视频");
+ StudioDialog.Field(choose,"要去水印的视频",source);choose.Children.Add(sourceHint);
+ choose.Children.Add(StudioDialog.Buttons(LocalButton("选择视频",()=>{
+  RequireIdle();EnsureNewTask();
+  var picker=new OpenFileDialog{Title="选择要去水印的视频",Filter="MP4 视频|*.mp4|视频|*.mp4;*.mov;*.mkv;*.webm"};
+  if(picker.ShowDialog(DialogOwner)!=true)return Task.CompletedTask;
+  InvalidateInput();options.SourcePath=picker.FileName;source.Text=picker.FileName;Render();
+  return PrepareSourceAsync();
+ }),LocalButton("检查视频",PrepareSourceAsync)));
+ var area=Page("处理方式与区域");
+ StudioDialog.Field(area,"处理模型",model);StudioDialog.Field(area,"处理范围",method);
+ area.Children.Add(new TextBlock{Text="框选区域时，在下图中拖出水印所在的范围。",Foreground=ProductVisuals.Muted,TextWrapping=TextWrapping.Wrap,Margin=new Thickness(0,4,0,6)});
+ area.Children.Add(selection);
+ var price=Page("余额与报价");
+ price.Children.Add(walletHint);price.Children.Add(quoteHint);
+ pay=LocalButton("确认费用并处理",ConfirmAndStartAsync);
+ price.Children.Add(StudioDialog.Buttons(LocalButton("刷新余额与报价",GetQuoteAsync),LocalButton("充值",RechargeAsync),pay));
+ var progress=Page("处理进度");
+ progress.Children.Add(jobHint);
+ cancelQueued=LocalButton("取消排队",CancelQueuedAsync);
+ progress.Children.Add(StudioDialog.Buttons(LocalButton("继续查询",ResumeAsync),cancelQueued));
+ StudioDialog.Field(progress,"账号中的去水印任务",savedJobs);
+ progress.Children.Add(StudioDialog.Buttons(LocalButton("刷新任务列表",RefreshJobsAsync),LocalButton("恢复所选任务",RestoreSelectedAsync)));
+ var finish=Page("下载与使用");
+ finish.Children.Add(resultHint);
+ player.Height=280;finish.Children.Add(player);
+ finish.Children.Add(StudioDialog.Buttons(
+  LocalButton("播放成品",()=>{Play(CheckedOutput());return Task.CompletedTask;}),
+  LocalButton("播放原视频",()=>{Play(options.SourcePath);return Task.CompletedTask;}),
+  LocalButton("停止播放",()=>{player.Stop();return Task.CompletedTask;}),
+  LocalButton("新建处理",()=>NewDraftAsync())));
+ Body.Children.Add(pages);
+ model.SelectionChanged+=(_,_)=>OptionsChanged();method.SelectionChanged+=(_,_)=>OptionsChanged();selection.SelectionChanged+=OptionsChanged;
+ StudioWizard.Configure(this,pages,[new("选择视频",0),new("处理方式与区域",1),new("余额与报价",2),new("处理进度",3),new("下载与使用",4)],null,BeforeNavigateAsync);
+ StudioWizard.CommandSteps(Command("应用到时间线",ApplyAsync,true),4);
+ // A restored task opens at the step its saved state reached.
+ StudioWizard.State(this)?.ShowBusinessStep(options.OutputHash.Length>0?4:options.Job!=null||options.IdempotencyKey.Length>0?3:options.Quote!=null?2:0);
+ if(options.SourceInfo!=null&&File.Exists(options.SourceInfo.Path))Loaded+=async(_,_)=>{try{selection.Show(await CreatorControls.PosterAsync(options.SourceInfo.Path,Path.Combine(Folder,"原画面"),CancellationToken.None));}catch(Exception exception){Message.Text=StudioUserText.Reason(exception);}};
+ Closed+=(_,_)=>player.Close();
+ Render();
+}
 StackPanel Page(string title){
  var panel=new StackPanel{Margin=new Thickness(0,8,0,8)};
  panel.Children.Add(new TextBlock{Text=title,FontSize=19,FontWeight=FontWeights.SemiBold,Foreground=ProductVisuals.Text,Margin=new Thickness(0,0,0,14)});

@@ -1,0 +1,240 @@
+using System.Text.Json;
+using Xunit;
+
+namespace VideoWorkbench.Tests;
+
+public sealed class MediaToolsTests : IDisposable
+{
+    private readonly string folder = Path.Combine(Path.GetTempPath(), "media-tools-" + Guid.NewGuid().ToString("N"));
+
+    public MediaToolsTests() => Directory.CreateDirectory(folder);
+
+    public void Dispose()
+    {
+        try { Directory.Delete(folder, true); } catch (IOException) { }
+    }
+
+    private async Task<VideoInfo> VideoAsync(string name, double seconds)
+    {
+        var path = Path.Combine(folder, name);
+        await ProcessRunner.RunAsync(new Transcoder().Ffmpeg, ["-v", "error", "-y", "-f", "lavfi", "-i", $"testsrc2=size=320x240:rate=30:duration={seconds}",
+            "-f", "lavfi", "-i", $"sine=frequency=440:duration={seconds}", "-c:v", "libx264", "-pix_fmt", "yuv420p", "-c:a", "aac", "-shortest", path]);
+        return await new Transcoder().ProbeAsync(path, CancellationToken.None);
+    }
+
+    private async Task<VideoInfo> SpeechAsync(string name, double seconds)
+    {
+        var path = Path.Combine(folder, name);
+        await ProcessRunner.RunAsync(new Transcoder().Ffmpeg, ["-v", "error", "-y", "-f", "lavfi", "-i", $"sine=frequency=300:duration={seconds}", "-c:a", "pcm_s16le", path]);
+        return await new Transcoder().ProbeAsync(path, CancellationToken.None);
+    }
+
+    /// <summary>Media facts for logic that never opens the file.</summary>
+    private VideoInfo Info(string name, double seconds, MediaKind kind = MediaKind.Video)
+        => new(Path.Combine(folder, name), 320, 240, 4 / 3.0, 30, 1_000_000, false, "h264", seconds, kind == MediaKind.Image ? 0 : 1, 1000, 0, false, false) { Kind = kind };
+
+    private static CompositionClip Clip(VideoInfo info, double at, double start, double end) => new(Guid.NewGuid(), info.Path, info, at, start, end);
+
+    [Fact]
+    public async Task JianyingDraftPlacesClipsAndCaptionsAndCopiesTheMedia()
+    {
+        var info = await VideoAsync("source.mp4", 4);
+        var project = new CompositionProject { Tracks = [new CompositionTrack { Clips = [Clip(info, 1, .5, 3.5)] }] };
+        project.Captions.Cues.Add(new CaptionCue { Text = "第一句台词", Start = 1, End = 2 });
+        var target = Path.Combine(folder, "草稿", "测试草稿");
+
+        var result = await JianyingDraft.ExportAsync(StudioStorage.Document(project, "4:3"), target, new JianyingDraftOptions { Name = "测试草稿" }, (_, _) => { }, CancellationToken.None);
+
+        using var content = JsonDocument.Parse(File.ReadAllText(result.ContentFile));
+        var tracks = content.RootElement.GetProperty("tracks").EnumerateArray().ToArray();
+        var segment = tracks.Single(t => t.GetProperty("type").GetString() == "video").GetProperty("segments")[0];
+        Assert.Equal(1_000_000, segment.GetProperty("target_timerange").GetProperty("start").GetInt64());
+        Assert.Equal(3_000_000, segment.GetProperty("target_timerange").GetProperty("duration").GetInt64());
+        Assert.Equal(500_000, segment.GetProperty("source_timerange").GetProperty("start").GetInt64());
+        var copied = content.RootElement.GetProperty("materials").GetProperty("videos")[0].GetProperty("path").GetString()!;
+        Assert.StartsWith(target.Replace('\\', '/'), copied);
+        Assert.True(File.Exists(copied));
+        var caption = tracks.Single(t => t.GetProperty("type").GetString() == "text").GetProperty("segments")[0];
+        Assert.Equal(1_000_000, caption.GetProperty("target_timerange").GetProperty("start").GetInt64());
+        Assert.True(File.Exists(result.MetaFile));
+        Assert.Contains("第一句台词", File.ReadAllText(result.SubtitleFile));
+    }
+
+    [Fact]
+    public async Task JianyingDraftRefusesAFolderThatAlreadyHoldsFiles()
+    {
+        var info = Info("a.mp4", 4);
+        var target = Path.Combine(folder, "已有草稿");
+        Directory.CreateDirectory(target);
+        File.WriteAllText(Path.Combine(target, "draft_content.json"), "{}");
+        var document = StudioStorage.Document(new CompositionProject { Tracks = [new CompositionTrack { Clips = [Clip(info, 0, 0, 4)] }] }, "source");
+
+        await Assert.ThrowsAsync<IOException>(() => JianyingDraft.ExportAsync(document, target, new JianyingDraftOptions { Name = "已有草稿" }, (_, _) => { }, CancellationToken.None));
+        Assert.Equal("{}", File.ReadAllText(Path.Combine(target, "draft_content.json")));
+    }
+
+    [Fact]
+    public void CuttingASelectedLineClosesTheGapAndMovesLaterCaptions()
+    {
+        var project = new CompositionProject { Tracks = [new CompositionTrack { Clips = [Clip(Info("a.mp4", 6), 0, 0, 6)] }] };
+        var cut = new CaptionCue { Text = "剪掉这句", Start = 2, End = 3 };
+        project.Captions.Cues.AddRange([new CaptionCue { Text = "第一句", Start = .5, End = 1 }, cut, new CaptionCue { Text = "最后一句", Start = 4, End = 5 }]);
+
+        var plan = CaptionCut.Create(project, [cut.Id]);
+
+        Assert.Equal(1, plan.RemovedSeconds, 3);
+        Assert.Equal(5, plan.Project.Duration, 3);
+        Assert.DoesNotContain(plan.Project.Captions.Cues, c => c.Text == "剪掉这句");
+        Assert.Equal(3, plan.Project.Captions.Cues.Single(c => c.Text == "最后一句").Start, 3);
+    }
+
+    [Fact]
+    public void CorrectionRulesReplaceWordsInEveryCaption()
+    {
+        var project = new CompositionProject { Tracks = [new CompositionTrack { Clips = [Clip(Info("a.mp4", 6), 0, 0, 6)] }] };
+        project.Captions.Cues.AddRange([new CaptionCue { Text = "你在那里", Start = 1, End = 2 }, new CaptionCue { Text = "以经到了", Start = 3, End = 4 }]);
+
+        var changed = CaptionTools.Replace(project, CaptionTools.ParseRules("在那=>在哪\r\n\r\n以经=>已经"));
+
+        Assert.Equal(2, changed);
+        Assert.Equal(["你在哪里", "已经到了"], project.Captions.Cues.Select(c => c.Text));
+    }
+
+    [Fact]
+    public void CorrectionRulesNeedAnArrowOnEachLine()
+        => Assert.Throws<IOException>(() => CaptionTools.ParseRules("在那 在哪"));
+
+    [Fact]
+    public void SubtitlesImportFromSrtAndExportBackToSrt()
+    {
+        var cues = CaptionRenderer.Import("1\n00:00:01,000 --> 00:00:02,500\n<b>你好</b>\n\n2\n00:00:03,000 --> 00:00:09,000\n再见\n", 5);
+
+        Assert.Equal(["你好", "再见"], cues.Select(c => c.Text));
+        Assert.Equal(5, cues[1].End);
+        var project = new CompositionProject { Tracks = [new CompositionTrack { Clips = [Clip(Info("a.mp4", 5), 0, 0, 5)] }] };
+        project.Captions.Cues = cues;
+        Assert.Contains("00:00:01,000 --> 00:00:02,500\r\n你好", CaptionRenderer.Srt(project));
+    }
+
+    [Fact]
+    public async Task WordTimingPackageCarriesClipCaptionsInTimelineTime()
+    {
+        var clip = Clip(Info("a.mp4", 6), 2, 1, 5);
+        var project = new CompositionProject { Tracks = [new CompositionTrack { Clips = [clip] }] };
+        project.Captions.Cues.Add(new CaptionCue { Text = "片段里的话", ClipId = clip.Id, Start = 1.5, End = 2.5 });
+        var file = Path.Combine(folder, "字幕.caption.json");
+
+        await CaptionEvidence.ExportAsync(project, file, CancellationToken.None);
+        var imported = await CaptionEvidence.ImportAsync(file, project, CancellationToken.None);
+
+        using var package = JsonDocument.Parse(File.ReadAllText(file));
+        var exported = package.RootElement.GetProperty("Captions")[0];
+        Assert.Equal(2.5, exported.GetProperty("Start").GetDouble(), 3);
+        Assert.Equal(Guid.Empty, exported.GetProperty("ClipId").GetGuid());
+        Assert.Equal("片段里的话", imported.Single().Text);
+    }
+
+    [Fact]
+    public async Task DubbingRecognitionAudioIsTheProjectSoundAt16Kilohertz()
+    {
+        var info = await VideoAsync("speech.mp4", 3);
+        var dubbing = new DubbingProject { Original = new CompositionProject { Tracks = [new CompositionTrack { Clips = [Clip(info, 0, 0, info.Duration)] }] }, Folder = Path.Combine(folder, "配音") };
+
+        var audio = await DubbingProduction.RecognitionAudioAsync(dubbing, CancellationToken.None);
+
+        var probed = await new Transcoder().ProbeAsync(audio, CancellationToken.None);
+        Assert.Equal(MediaKind.Audio, probed.Kind);
+        Assert.InRange(probed.Duration, info.Duration - .2, info.Duration + .2);
+        Assert.True(File.Exists(dubbing.OriginalAudio));
+    }
+
+    [Fact]
+    public async Task CloneSampleIsCutToTheChosenRange()
+    {
+        var info = await SpeechAsync("voice.wav", 12);
+
+        var sample = await DubbingProduction.CloneSampleAsync(info.Path, 1, 10, Path.Combine(folder, "样本"), CancellationToken.None);
+
+        var probed = await new Transcoder().ProbeAsync(sample, CancellationToken.None);
+        Assert.InRange(probed.Duration, 9.9, 10.1);
+    }
+
+    [Fact]
+    public async Task CloneSampleMustLieInsideTheSource()
+    {
+        var info = await SpeechAsync("short.wav", 12);
+
+        await Assert.ThrowsAsync<ArgumentException>(() => DubbingProduction.CloneSampleAsync(info.Path, 5, 10, Path.Combine(folder, "样本"), CancellationToken.None));
+    }
+
+    [Fact]
+    public void RemovingPackagingDropsItsTracksAndMovesTheContentBack()
+    {
+        var card = new CompositionTrack { Name = "包装片头片尾", Clips = [Clip(Info("片头.png", 5, MediaKind.Image), 0, 0, 2)] };
+        var project = new CompositionProject { Tracks = [card, new CompositionTrack { Clips = [Clip(Info("a.mp4", 6), 2, 0, 4)] }], Packaging = new PackagingState(2, [card.Id]) };
+        project.Captions.Cues.Add(new CaptionCue { Text = "正文", Start = 3, End = 4 });
+
+        var removed = PackagingTemplates.Remove(project);
+
+        Assert.Null(removed.Packaging);
+        Assert.Single(removed.Tracks);
+        Assert.Equal(0, removed.Clips.Single().At);
+        Assert.Equal(1, removed.Captions.Cues.Single().Start, 3);
+    }
+
+    [Fact]
+    public void PackagingTemplatesOnlyTakeTheListedThemes()
+    {
+        new PackagingTemplate().Validate();
+        Assert.Throws<ArgumentException>(() => new PackagingTemplate { Theme = "red" }.Validate());
+    }
+
+    [Fact]
+    public async Task VoiceListsUsableClonesFirstAndDiagnosticModeSkipsThem()
+    {
+        var root = V4Session.Root;
+        V4Session.Root = folder;
+        try
+        {
+            await ClonedVoice.SaveAsync([new ClonedVoice { Name = "我的声音", State = "可用" }, new ClonedVoice { Name = "未完成", State = "未上传" }]);
+
+            var voices = DubbingVoices.Available();
+
+            Assert.Equal("我的声音 · 克隆", voices[0].Name);
+            Assert.True(voices[0].Official);
+            Assert.Equal(TornerexCatalog.Voices.Length + 1, voices.Length);
+            Assert.Equal(TornerexCatalog.Voices.Length, DubbingVoices.Available(null, "diagnostic").Length);
+        }
+        finally { V4Session.Root = root; }
+    }
+
+    [Fact]
+    public void VoiceCatalogFiltersByKindAndKeepsSavedChoices()
+    {
+        var root = V4Session.Root;
+        V4Session.Root = folder;
+        try
+        {
+            var saved = new DubbingVoice("voice_saved_elsewhere", "旧任务的声音", true);
+
+            var entries = DubbingVoiceCatalog.Available([saved]).ToArray();
+
+            Assert.Contains(entries, e => e.Voice == saved);
+            Assert.All(entries.Where(e => DubbingVoiceCatalog.Matches(e, "", "全部", "女声")), e => Assert.Contains("女声", e.Voice.Name));
+            Assert.Single(entries, e => DubbingVoiceCatalog.Matches(e, "旧任务", "全部", "全部"));
+        }
+        finally { V4Session.Root = root; }
+    }
+
+    [Fact]
+    public void ScreenRecordingWithMicrophoneNeedsAMicrophone()
+        => Assert.Throws<ArgumentException>(() => new ScreenRecordingOptions { Sound = "both", Microphone = "" }.Validate());
+
+    [Fact]
+    public void PublishingCopyNeedsThreeToFiveDistinctTopics()
+        => Assert.Throws<IOException>(() => new PublishingCopy { Title = "新的标题", Description = "简介", FirstComment = "首评", Tags = ["短剧", "短剧", "解说"] }.Validate());
+
+    [Fact]
+    public void CoverTitleMustNotRepeatTheOriginalTitle()
+        => Assert.Throws<ArgumentException>(() => new CoverDesign { Title = "霸道总裁爱上我（完整版）", OriginalTitle = "霸道总裁爱上我" }.Validate());
+}
