@@ -1249,7 +1249,7 @@ internal sealed partial class V4ShortDramaWindow : Window
         {
             SyncDraft();
             await session!.SaveAsync(token);
-            new TornerexSettingsDialog(updatedService: AiService.None) { Owner = this }.ShowDialog();
+            new TornerexSettingsDialog(initialService: AiService.None) { Owner = this }.ShowDialog();
         }, "服务设置已关闭，原片与任务保留。", false);
     }
 
