@@ -23,6 +23,58 @@ internal sealed class AssetRemakeDialog : UtilityDialog
 
     protected override CompositionDocument TaskDocument => session.Original;
 
+    internal AssetRemakeDialog(CompositionDocument document, string? folder = null) : base(
+        "资产重制",
+        "保留人物与事件，用统一风格重制场景、服装和道具。先准备分镜并核对描述，再生成设计图、确认后生成运动镜头；全部预览确认后才放入时间轴，原工程保留。",
+        "assetremake", document, folder)
+    {
+        Height = 900;
+        session = LoadOptions(() => new AssetRemakeSession { Original = document.Clone() });
+        style = new TextBox { Text = session.Style, AcceptsReturn = true, TextWrapping = TextWrapping.Wrap, MinHeight = 70, MaxLength = 300 };
+        scenes = new StackPanel();
+        references = new StackPanel();
+        Field(Body, "统一重制风格", style);
+        Body.Children.Add(Text("统一设计参考图（最多4张）"));
+        Body.Children.Add(references);
+        WrapPanel tools = new();
+        Add(tools, "添加设计参考图", async () =>
+        {
+            if (session.References.Count >= 4) throw new IOException("最多添加4张设计参考图。");
+            var dialog = new Microsoft.Win32.OpenFileDialog { Filter = "设计参考|*.png;*.jpg;*.jpeg;*.webp" };
+            if (dialog.ShowDialog(DialogOwner) != true) return;
+            var info = await new Transcoder().ProbeAsync(dialog.FileName, CancellationToken.None);
+            if (info.Kind != MediaKind.Image) throw new IOException("请选择图片。");
+            RepaintFrame item = new(dialog.FileName, await ProjectTransport.HashAsync(dialog.FileName, CancellationToken.None), 0);
+            // An image that cannot be read fails here, before the list changes.
+            _ = await AssetRemake.ImageDataAsync(item.Path, item.Sha256, CancellationToken.None);
+            session.References.Add(item);
+            // New references change what every design must match.
+            foreach (AssetScene scene in session.Scenes) scene.ImageConfirmed = false;
+            await Save(); Refresh();
+        });
+        Add(tools, "1 准备分镜", () => Run(token => AssetRemake.PrepareAsync(session, Folder, token)));
+        Add(tools, "2 生成分镜描述", () => Run(token => AssetRemake.DescribeAsync(session, Folder, Progress, token)));
+        Add(tools, "3 生成设计图", () => Run(token => AssetRemake.DrawAsync(session, Folder, Progress, token)));
+        Add(tools, "4 生成运动镜头", () => Run(token => AssetRemake.AnimateAsync(session, Folder, Progress, token)));
+        Body.Children.Add(tools);
+        Body.Children.Add(scenes);
+        Command("放入时间轴", () => Run(async token =>
+        {
+            Result = await AssetRemake.BuildAsync(session, token);
+            Message.Text = "资产重制结果已准备好，关闭后应用到时间轴。";
+        }), true);
+        Closing += async (_, args) =>
+        {
+            if (closingSaved || Busy) return;
+            args.Cancel = true;
+            if (starting) { Message.Text = "正在保存选择，请稍候。"; return; }
+            Body.IsEnabled = false;
+            try { await Save(); closingSaved = true; Close(); }
+            catch (Exception ex) { Body.IsEnabled = true; Message.Text = StudioUserText.Reason(ex); }
+        };
+        Refresh();
+    }
+
     /// <summary>
     /// Every button clears to an error message instead of throwing, and refuses to act while busy
     /// or while a run is saving.

@@ -82,7 +82,7 @@ sealed class BrollDialog : UtilityDialog
             // Replaces the whole session with a fresh one built from the single clip, which spans
             // 0 to the probed duration.
             session = BrollWorkflow.Create(StudioStorage.Document(project, "source", 0,
-                new(info)));
+                [info]));
         }));
         AddButton(file, "添加不同画面素材", async () =>
         {

@@ -52,6 +52,84 @@ sealed class CreativeDialog : Window
     internal Task Completion { get; private set; } = Task.CompletedTask;
     internal string Result { get; private set; } = "";
     static SolidColorBrush Paint(string color) => ProductPalette.Paint(color);
+    /// <summary>
+    /// Starts a new task on the given sources, or, with prepareInput, prepares the sources from
+    /// the timeline when analysis starts (seconds is then the expected length for the estimate).
+    /// A pending task-center restore is loaded when the window opens.
+    /// </summary>
+    internal CreativeDialog(IEnumerable<TrackSegment>? sources = null, Func<Action<string>, CancellationToken, Task<List<TrackSegment>>>? prepareInput = null, double? seconds = null)
+    {
+        studioRestore = MainWindow.PendingStudioRestore;
+        this.prepareInput = prepareInput;
+        pendingInputSeconds = prepareInput is null ? null : seconds;
+        if (sources is not null) project.Sources = [.. sources];
+        pipeline = new CreativePipeline();
+        updates = new UiLatestProgress<string>(ApplyProgress);
+        Title = "画面改编"; Width = 1120; Height = 920; MinWidth = 780; MinHeight = 560; WindowStartupLocation = WindowStartupLocation.CenterOwner;
+        Background = Paint("#17191D"); Foreground = Paint("#E6E8EE"); FontFamily = new FontFamily("Microsoft YaHei UI"); FontSize = 12; UseLayoutRounding = true;
+        Resources.MergedDictionaries.Add(new ResourceDictionary { Source = new Uri("EditorTheme.xaml", UriKind.Relative) });
+        var options = project.Options;
+        ratio.ItemsSource = new[] { "8.5:16", "9.5:16", "9:16", "16:9", "1:1" }; ratio.SelectedItem = options.Ratio;
+        edge.ItemsSource = new[] { 30, 40, 50 }; edge.SelectedItem = options.EdgePixels;
+        bar.ItemsSource = new[] { 10, 15, 20 }; bar.SelectedItem = options.BarPixels;
+        // The order must match the speed table in ReadOptions.
+        speed.ItemsSource = new[] { "0.97 倍", "1.03 倍", "1.05 倍", "1.08 倍", "1.10 倍" }; speed.SelectedIndex = Array.IndexOf(new[] { .97, 1.03, 1.05, 1.08, 1.10 }, options.Speed);
+        target.ItemsSource = new[] { "原创画面至少30%", "原创画面至少70%" }; target.SelectedIndex = options.OriginalTarget == .7 ? 1 : 0;
+        intro.ItemsSource = new[] { 3, 7 }; intro.SelectedItem = options.IntroSeconds;
+        introStyle.ItemsSource = new[] { "自然引入", "动物开场", "特效开场" }; introStyle.SelectedItem = options.IntroStyle;
+        frame.ItemsSource = new[] { "不插入画面", "定时插入画面" }; frame.SelectedIndex = options.InsertFrame ? 1 : 0;
+        interval.ItemsSource = new[] { 20, 25, 30 }; interval.SelectedItem = options.FrameInterval;
+        highQuality.IsChecked = options.HighQuality;
+        account.Text = options.AccountId; viewpoint.Text = options.Viewpoint;
+        shots.Columns.Add(new DataGridTextColumn { Header = "段落", Binding = new System.Windows.Data.Binding(nameof(CreativeShot.Role)), IsReadOnly = true, Width = 80 });
+        shots.Columns.Add(new DataGridTextColumn { Header = "秒数", Binding = new System.Windows.Data.Binding(nameof(CreativeShot.Seconds)), IsReadOnly = true, Width = 60 });
+        shots.Columns.Add(new DataGridTextColumn { Header = "口播", Binding = new System.Windows.Data.Binding(nameof(CreativeShot.Narration)), Width = new DataGridLength(1, DataGridLengthUnitType.Star) });
+        shots.Columns.Add(new DataGridTextColumn { Header = "画面描述", Binding = new System.Windows.Data.Binding(nameof(CreativeShot.Visual)), Width = new DataGridLength(1.4, DataGridLengthUnitType.Star) });
+        shots.Columns.Add(new DataGridTextColumn { Header = "画面", Binding = new System.Windows.Data.Binding(nameof(CreativeShot.State)), IsReadOnly = true, Width = 80 });
+        shots.Columns.Add(new DataGridTextColumn { Header = "口播状态", Binding = new System.Windows.Data.Binding(nameof(CreativeShot.SpeechState)), IsReadOnly = true, Width = 80 });
+        // The task id stays editable, so a submission whose result was not confirmed can be
+        // continued with the id from the service console.
+        shots.Columns.Add(new DataGridTextColumn { Header = "典名任务编号", Binding = new System.Windows.Data.Binding(nameof(CreativeShot.TaskId)), Width = 150 });
+        shots.Height = 280;
+        analyze = new Button { Content = "分析素材并生成文案", Margin = new Thickness(0, 0, 8, 8) };
+        generate = new Button { Content = "生成画面与口播", Margin = new Thickness(0, 0, 8, 8) };
+        apply = new Button { Content = "加入主轨道", Margin = new Thickness(0, 0, 8, 8) };
+        cancel = new Button { Content = "暂停", Margin = new Thickness(0, 0, 8, 8) };
+        restore = new Button { Content = "恢复任务", Margin = new Thickness(0, 0, 8, 8) };
+        redo = new Button { Content = "重做所选分镜", Margin = new Thickness(0, 0, 8, 8) };
+        quickRun = new Button { Content = "一键制作", Margin = new Thickness(0, 0, 8, 8) };
+        quickMode = new RadioButton { Content = "快速：一键分析并制作", GroupName = "CreativeMode", IsChecked = options.QuickMode, Margin = new Thickness(0, 0, 16, 10) };
+        customMode = new RadioButton { Content = "自定义：检查文案后再生成", GroupName = "CreativeMode", IsChecked = !options.QuickMode, Margin = new Thickness(0, 0, 16, 10) };
+        var root = new DockPanel { Margin = new Thickness(24) }; Content = root;
+        var footer = new WrapPanel { HorizontalAlignment = HorizontalAlignment.Right, Margin = new Thickness(0, 12, 0, 0) }; DockPanel.SetDock(footer, Dock.Bottom); root.Children.Add(footer);
+        DockPanel.SetDock(message, Dock.Bottom); message.TextWrapping = TextWrapping.Wrap; root.Children.Add(message);
+        var body = new StackPanel(); root.Children.Add(new ScrollViewer { Content = body, VerticalScrollBarVisibility = ScrollBarVisibility.Auto });
+        body.Children.Add(Text("加入AI原创画面与口播，把原素材改编为新的成片。先分析素材生成分镜文案，检查修改后再生成；画面与口播按典名账户计费。", 12));
+        var modes = new WrapPanel(); modes.Children.Add(quickMode); modes.Children.Add(customMode); body.Children.Add(modes);
+        AddField(body, "顶部观点（最多100字）", viewpoint);
+        AddField(body, "账号 ID（最多40字）", account);
+        AddField(body, "成品画幅", ratio);
+        var custom = new WrapPanel();
+        foreach (var (title, input) in new (string, Control)[] { ("两侧裁边（像素）", edge), ("上下边条（像素）", bar), ("原片速度", speed), ("原创占比", target), ("开场秒数", intro), ("开场方式", introStyle), ("插入画面", frame), ("插入间隔（秒）", interval) })
+        {
+            var field = new StackPanel { Width = 200, Margin = new Thickness(0, 0, 12, 0) }; AddField(field, title, input); custom.Children.Add(field);
+        }
+        body.Children.Add(custom); customControls.Add(custom);
+        body.Children.Add(highQuality); customControls.Add(highQuality);
+        body.Children.Add(models); customControls.Add(models);
+        body.Children.Add(estimate);
+        body.Children.Add(shots);
+        AddField(body, "关键词（用 | 分隔）", keywords);
+        foreach (var button in new[] { restore, redo, analyze, generate, quickRun, cancel, apply }) footer.Children.Add(button);
+        quickMode.Checked += QuickModeChecked; customMode.Checked += CustomModeChecked;
+        foreach (var box in new[] { ratio, speed, target, intro }) box.SelectionChanged += OptionChanged;
+        analyze.Click += AnalyzeClick; generate.Click += GenerateClick; restore.Click += RestoreClick; cancel.Click += CancelClick;
+        apply.Click += ApplyClick; redo.Click += RedoClick; quickRun.Click += QuickRunClick;
+        shots.BeginningEdit += ShotsBeginningEdit;
+        Closed += WindowClosed; Loaded += WindowLoaded; SourceInitialized += WindowSourceInitialized;
+        UpdateMode(); UpdateEstimate(); SetBusy(false);
+    }
+
     static TextBlock Text(string value, double size) => UiSpacing.Copy(value, size, Paint(size < 12 ? "#A7A7A7" : "#E6E8EE"), new Thickness(0, 8, 0, 14));
     static void AddField(Panel body, string title, Control input) => UiSpacing.Field(body, title, input, Paint("#C2C2C2"));
     void UpdateMode()

@@ -31,6 +31,40 @@ internal sealed class EngineeringSnapshotDialog:StudioDialog
 	internal Task Completion{get;private set;}
 	internal string ExportedFolder{get;private set;}="";
 
+	internal EngineeringSnapshotDialog(CompositionDocument document):base("工程快照","从当前工程选出一张代表画面，生成带轨道说明的工程图，并另存一份可继续编辑的工程；可同时打包全部素材。原工程不变。")
+	{
+		source=document.Clone();
+		Completion=Task.CompletedTask;
+		Width=1100;Height=880;
+		Resources.MergedDictionaries.Add(new ResourceDictionary{Source=new Uri("EditorTheme.xaml",UriKind.Relative)});
+		sourceSummary=new TextBlock{TextWrapping=TextWrapping.Wrap,Foreground=ProductVisuals.Muted,Margin=new Thickness(0,0,0,12)};
+		projectTitle=new TextBox{Text=document.Project.Clips.FirstOrDefault(clip=>clip.Info.Kind!=MediaKind.Audio) is {} first?Path.GetFileNameWithoutExtension(first.Source):"工程快照",MaxLength=80};
+		output=new TextBox{Text=ProductPreferences.Load().OutputFolder};
+		pack=new CheckBox{Content="同时导出完整素材工程包（含全部素材，文件较大）",Margin=new Thickness(0,8,0,12)};
+		candidates=new UniformGrid{Columns=3};
+		preview=new Image{Height=320,Stretch=Stretch.Uniform,Margin=new Thickness(0,8,0,8)};
+		progress=new ProgressBar{IsIndeterminate=true,Height=6,Visibility=Visibility.Collapsed,Margin=new Thickness(0,0,0,10)};
+		Body.Children.Add(sourceSummary);
+		Field(Body,"项目标题",projectTitle);
+		Field(Body,"保存位置",output);
+		Body.Children.Add(pack);
+		Body.Children.Add(progress);
+		Body.Children.Add(Text("候选画面"));
+		Body.Children.Add(candidates);
+		Body.Children.Add(Text("工程图预览"));
+		Body.Children.Add(preview);
+		AddAction("选择视频",Source);
+		AddAction("选择保存位置",OutputFolder);
+		AddAction("打开导出位置",OpenFolder);
+		all=AddAction("导出全部候选",AllFrames);
+		single=AddAction("导出所选画面",SingleFrame,true);
+		// Pausing must stay usable while a run has disabled every action, so it is not one of them.
+		cancel=Command("暂停",Pause);cancel.IsEnabled=false;
+		AddAction("完成",Add);
+		single.IsEnabled=all.IsEnabled=false;
+		Loaded+=OnLoaded;Closed+=OnClosed;SizeChanged+=Resize;projectTitle.TextChanged+=SettingChanged;
+	}
+
 	private Button AddAction(string name,Func<Task> action,bool accent=false)
 	{
 		Button button=Command(name,()=>{Begin(action);return Task.CompletedTask;},accent);

@@ -15,6 +15,34 @@ internal sealed class FreezeReviewDialog : UtilityDialog
 
     protected override CompositionDocument TaskDocument => session.Original;
 
+    internal FreezeReviewDialog(CompositionDocument document, string? folder = null) : base(
+        "定格拆评",
+        "在选定位置定格画面，用配音讲解这一刻，原片其余内容整体顺延。填写位置与解读文字，确认后生成定格工程，可再导出审阅视频；原素材保留。",
+        "freezereview",
+        document,
+        folder)
+    {
+        session = LoadOptions(() => CreateSession(document));
+        // The saved choices are shown before the handler is attached, so loading them does not
+        // clear a saved confirmation.
+        at.Text = session.At.ToString("0.###", CultureInfo.CurrentCulture);
+        text.Text = session.Text;
+        text.AcceptsReturn = true;
+        text.TextWrapping = TextWrapping.Wrap;
+        text.MinHeight = 120;
+        text.MaxLength = 1000;
+        confirmed.IsChecked = session.Confirmed;
+        confirmed.Margin = new Thickness(0, 10, 0, 14);
+        StudioDialog.Field(Body, "定格位置（秒）", at);
+        StudioDialog.Field(Body, "解读文字（最多1000字）", text);
+        Body.Children.Add(confirmed);
+        text.TextChanged += ResetConfirmed;
+        Command("选择原视频", ChooseOriginalAsync);
+        Command("保存选择", PreviewAsync);
+        Command("导出审阅视频", ExportAsync);
+        Command("生成定格工程", ConfirmAsync, true);
+    }
+
     /// <summary>
     /// The session works on a clone, so edits made here never touch the caller's document until a
     /// result is produced; the position starts at the document cursor.

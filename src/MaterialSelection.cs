@@ -66,6 +66,46 @@ internal static class MaterialSelection
         }
     }
 
+    /// <summary>
+    /// Probes and hashes every item, then checks the checked, kept items against one another for
+    /// duplicates. An item that cannot be read becomes "未完成" and is not kept; an item that reads
+    /// again after failing is kept again. Other keep choices stay as the user set them.
+    /// </summary>
+    internal static async Task ScanAsync(MaterialSelectionSession session, string folder, Action<string> progress, CancellationToken token)
+    {
+        if (session.Items.Count == 0) throw new IOException("请先添加素材。");
+        session.Complete = false;
+        session.Confirmed = false;
+        session.Report = new();
+        foreach (var item in session.Items)
+        {
+            token.ThrowIfCancellationRequested();
+            progress("检查素材：" + Path.GetFileName(item.Info.Path));
+            try
+            {
+                var info = await new Transcoder().ProbeAsync(item.Info.Path, token);
+                if (info.Kind == MediaKind.Audio) throw new IOException("素材净选需要视频或图片。");
+                if (item.State == "未完成") item.Keep = true;
+                item.Info = info;
+                item.Hash = await ProjectTransport.HashAsync(info.Path, token);
+                item.State = "已检查";
+                item.Reason = "";
+            }
+            catch (Exception error) when (error is not OperationCanceledException)
+            {
+                item.State = "未完成";
+                item.Reason = StudioUserText.Reason(error);
+                item.Keep = false;
+            }
+        }
+        var library = session.Items.Where(item => item.Keep && item.State == "已检查").Select(item => item.Info).ToList();
+        session.Report = library.Count < 2 ? new DuplicateReport { Checked = library.Count }
+            : await ExtensionProduction.DuplicatesAsync(new CompositionDocument { Library = library }, Path.Combine(folder, "素材检查"), progress, token);
+        token.ThrowIfCancellationRequested();
+        session.Complete = true;
+        session.Confirmed = false;
+    }
+
     internal static async Task ValidateAsync(MaterialSelectionSession session, CancellationToken token)
     {
         if (!session.Complete || !session.Confirmed) throw new IOException("请先完成检查，并确认已核对候选及保留选择。");

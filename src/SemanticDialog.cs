@@ -28,6 +28,66 @@ internal sealed class SemanticDialog : Window
     private bool closed;
 
     private static SolidColorBrush Paint(string value) => ProductPalette.Paint(value);
+    /// <summary>
+    /// A pending task-center restore is read once here and loaded when the window opens; otherwise
+    /// a new task starts in its own queue folder.
+    /// </summary>
+    internal SemanticDialog(CompositionProject originalProject, string aspectRatio)
+    {
+        studioRestore = MainWindow.PendingStudioRestore;
+        recognizer = new DubbingScript();
+        analysis = new SemanticAnalysis();
+        speech = new DubbingSpeech();
+        var settings = TornerexSettings.Load();
+        project = new SemanticProject
+        {
+            Original = originalProject.Clone(), AspectRatio = CanvasRatios.Values.Contains(aspectRatio) ? aspectRatio : "source",
+            Folder = StudioQueue.New("语义改编", "semantic").Folder, AnalysisModel = settings.AnalysisModel
+        };
+        controls = [];
+        Title = "语义改编"; Width = 1080; Height = 900; MinWidth = 760; MinHeight = 560; WindowStartupLocation = WindowStartupLocation.CenterOwner;
+        Background = Paint("#17191D"); Foreground = Paint("#E6E8EE"); FontFamily = new FontFamily("Microsoft YaHei UI"); FontSize = 12; UseLayoutRounding = true;
+        Resources.MergedDictionaries.Add(new ResourceDictionary { Source = new Uri("EditorTheme.xaml", UriKind.Relative) });
+        voice = new ComboBox { MinHeight = 36, Width = 220 };
+        model = new ComboBox { MinHeight = 36, Width = 220, DisplayMemberPath = nameof(TornerexModel.Name) };
+        var analysisModels = settings.Models.Where(m => m.Purpose == "analysis").ToArray();
+        analysisModel = new ComboBox { MinHeight = 36, Width = 220, DisplayMemberPath = nameof(TornerexModel.Name), ItemsSource = analysisModels, SelectedItem = analysisModels.FirstOrDefault(m => m.Id == project.AnalysisModel) ?? analysisModels.FirstOrDefault() };
+        speed = new ComboBox { MinHeight = 36, Width = 120, ItemsSource = new[] { 1.15, 1.25, 1.4, 1.6 }, SelectedItem = 1.15 };
+        supplement = new TextBox { AcceptsReturn = true, TextWrapping = TextWrapping.Wrap, MinHeight = 80, MaxLength = 8000, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
+        original = new TextBox { AcceptsReturn = true, TextWrapping = TextWrapping.Wrap, MinHeight = 80, MaxLength = 24000, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
+        quick = new RadioButton { Content = "快速：一键分析并生成配音", IsChecked = true, Margin = new Thickness(0, 0, 16, 10) };
+        custom = new RadioButton { Content = "自定义：先生成方案，核对修改后再生成", Margin = new Thickness(0, 0, 16, 10) };
+        parts = new DataGrid { AutoGenerateColumns = false, CanUserAddRows = false, CanUserDeleteRows = false, RowHeaderWidth = 0, Height = 260, Margin = new Thickness(0, 8, 0, 12) };
+        foreach (var (header, property, readOnly, width) in new[] { ("段落", nameof(SemanticPart.RoleLabel), true, 90d), ("类型", nameof(SemanticPart.KindLabel), true, 80d), ("开始（秒）", nameof(SemanticPart.Start), false, 80d), ("结束（秒）", nameof(SemanticPart.End), false, 80d), ("补充秒数", nameof(SemanticPart.Seconds), false, 80d), ("标题", nameof(SemanticPart.Title), false, 150d), ("配音文字", nameof(SemanticPart.Narration), false, -1d), ("依据", nameof(SemanticPart.Evidence), false, 180d) })
+            parts.Columns.Add(new DataGridTextColumn { Header = header, IsReadOnly = readOnly, Binding = new System.Windows.Data.Binding(property) { UpdateSourceTrigger = System.Windows.Data.UpdateSourceTrigger.LostFocus }, Width = width < 0 ? new DataGridLength(1, DataGridLengthUnitType.Star) : new DataGridLength(width) });
+        status = Text("先生成叙事方案，核对事实与时间后再生成配音。", 12);
+        metrics = Text("", 11);
+        var root = new DockPanel { Margin = new Thickness(24) }; Content = root;
+        var footer = new WrapPanel { HorizontalAlignment = HorizontalAlignment.Right, Margin = new Thickness(0, 12, 0, 0) }; DockPanel.SetDock(footer, Dock.Bottom); root.Children.Add(footer);
+        DockPanel.SetDock(status, Dock.Bottom); status.TextWrapping = TextWrapping.Wrap; root.Children.Add(status);
+        var body = new StackPanel(); root.Children.Add(new ScrollViewer { Content = body, VerticalScrollBarVisibility = ScrollBarVisibility.Auto });
+        body.Children.Add(Text("重排原片叙事、删去冗余，加入有依据的独立观点，生成新配音并加入多轨道。补充观点只使用你提供的资料或明确标注的推理；生成后请核对事实。", 12));
+        var modes = new WrapPanel(); modes.Children.Add(quick); modes.Children.Add(custom); body.Children.Add(modes);
+        var row = new WrapPanel(); body.Children.Add(row);
+        Field(row, "配音声音", voice); Field(row, "配音模型", model); Field(row, "语速", speed); Field(row, "分析模型", analysisModel);
+        Field(body, "补充资料（可选，新增事实只能来自这里）", supplement);
+        Field(body, "原文（留空时自动识别）", original);
+        body.Children.Add(metrics);
+        body.Children.Add(parts);
+        controls.AddRange([voice, model, speed, analysisModel, supplement, original, quick, custom, parts]);
+        analyze = new Button { Content = "生成叙事方案", Margin = new Thickness(0, 0, 8, 10) }; controls.Add(analyze);
+        run = new Button { Content = "生成配音并加入轨道", Margin = new Thickness(0, 0, 8, 10) };
+        pause = new Button { Content = "暂停", IsEnabled = false, Margin = new Thickness(0, 0, 8, 10) };
+        footer.Children.Add(Action("恢复任务", RestoreAsync));
+        footer.Children.Add(Action("保存任务", Save));
+        footer.Children.Add(Action("克隆声音", CloneAsync));
+        footer.Children.Add(analyze); footer.Children.Add(pause); footer.Children.Add(run);
+        RefreshVoices(project.Voice.Voice.Id); RefreshModels();
+        analyze.Click += AnalyzeClick; run.Click += RunClick; pause.Click += PauseClick;
+        voice.SelectionChanged += VoiceChanged;
+        Loaded += Restore; Closed += OnClosing; SourceInitialized += FitScreen;
+    }
+
 
     private static TextBlock Text(string value, double size) => UiSpacing.Copy(value, size, Paint(size < 12 ? "#A7A7A7" : "#E6E8EE"), new Thickness(0, 0, 0, 14));
 
@@ -45,7 +105,7 @@ internal sealed class SemanticDialog : Window
 
     private void RefreshVoices(string? selected = null)
     {
-        var items = TornerexCatalog.Voices.Select(v => new DubbingVoice(v.Id, v.Label, false))
+        var items = TornerexCatalog.Voices.Select(v => new DubbingVoice(v.Id, v.Name, false))
             .Concat(ClonedVoice.Load().Where(v => v.State == "可用").Select(v => new DubbingVoice(v.Id, v.Name + " · 克隆", true))).ToArray();
         // At least one voice must exist, since items[0] is the fallback when the requested id is
         // not found.

@@ -185,7 +185,7 @@ internal static class SemanticProduction
             if (pieces == 0) throw new ArgumentException($"叙事段落“{part.Title}”没有可见画面，请调整素材引用范围。");
             at += part.Duration;
         }
-        visual.Validate(requireText:false); return visual;
+        visual.Validate(false); return visual;
     }
 
     internal static async Task<CompositionProject> GenerateAsync(SemanticProject project, IDubbingSpeech speech, Action<string> log, CancellationToken token, ISemanticAnalysis? analysis = null)
@@ -214,7 +214,7 @@ internal static class SemanticProduction
         // Voice clips are placed by part duration, not audio length, so each line starts with its
         // own part even when shorter than the picture.
         foreach(var part in project.Plan.Parts){var s=project.Sentences.Single(x=>x.Id==part.Id);var info=await new Transcoder().ProbeAsync(s.AudioFile!,token);s.At=offset;voice.Clips.Add(new CompositionClip(Guid.NewGuid(),info.Path,info,offset,0,info.Duration,Volume:.8,Muted:false));offset+=part.Duration;}
-        visual.Captions.Cues=WorkflowProduction.FromSentences(visual,project.Sentences);visual.Validate(requireText:false);project.Result=visual;await project.SaveAsync(token);
+        visual.Captions.Cues=WorkflowProduction.FromSentences(visual,project.Sentences);visual.Validate(false);project.Result=visual;await project.SaveAsync(token);
         // The library merges original and result media, de-duplicated by path ignoring case, so
         // each file is listed once.
         var outDoc=new CompositionDocument{Project=visual,Library=project.Original.Clips.Select(c=>c.Info).Concat(visual.Clips.Select(c=>c.Info)).DistinctBy(e=>e.Path,StringComparer.OrdinalIgnoreCase).ToList(),AspectRatio=project.AspectRatio};outDoc.Validate();

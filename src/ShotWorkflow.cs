@@ -159,11 +159,11 @@ internal static class ShotWorkflow
                     // Both renders go to temporary names and are moved in only after they succeed,
                     // so an interrupted render never leaves a half-written file under the cache
                     // key.
-                    await ProcessRunner.RunAsync(engine.Ffmpeg, new() { "-v", "error", "-nostdin", "-y", "-ss", N(shot.Start), "-i", shot.Source, "-t", N(shot.Seconds), "-vf", "scale=192:192:force_original_aspect_ratio=decrease,scale=trunc(iw/2)*2:trunc(ih/2)*2", "-an", "-c:v", "libx264", "-preset", "ultrafast", "-crf", "24", p }, work, token);
+                    await ProcessRunner.RunAsync(engine.Ffmpeg, new List<string> { "-v", "error", "-nostdin", "-y", "-ss", N(shot.Start), "-i", shot.Source, "-t", N(shot.Seconds), "-vf", "scale=192:192:force_original_aspect_ratio=decrease,scale=trunc(iw/2)*2:trunc(ih/2)*2", "-an", "-c:v", "libx264", "-preset", "ultrafast", "-crf", "24", p }, work, token);
                     // A preview more than 0.15 s off the shot length usually means the seek landed
                     // on the wrong frame, so the cache is not written.
                     if (Math.Abs((await engine.ProbeAsync(p, token)).Duration - shot.Seconds) > .15) throw new IOException("镜头预览时长不符，请重新分镜。");
-                    await ProcessRunner.RunAsync(engine.Ffmpeg, new() { "-v", "error", "-nostdin", "-y", "-ss", N((shot.Start + shot.End) / 2), "-i", shot.Source, "-frames:v", "1", "-vf", "scale=240:160:force_original_aspect_ratio=decrease", imageTemp }, work, token);
+                    await ProcessRunner.RunAsync(engine.Ffmpeg, new List<string> { "-v", "error", "-nostdin", "-y", "-ss", N((shot.Start + shot.End) / 2), "-i", shot.Source, "-frames:v", "1", "-vf", "scale=240:160:force_original_aspect_ratio=decrease", imageTemp }, work, token);
                     token.ThrowIfCancellationRequested();
                     File.Move(p, shot.Preview, true);
                     File.Move(imageTemp, shot.Image, true);
@@ -317,7 +317,7 @@ internal static class ShotWorkflow
         for (int index = 0; index < session.Recipes.Count; index++)
         {
             await ValidateSourcesAsync(session, token);
-            var shots = session.Recipes[index].Select(shot => new MontageShot { Id = shot.Id, ClipId = sourceProject.Clips.Single(clip => clip.Source.Equals(shot.Source, StringComparison.OrdinalIgnoreCase)).Id, Start = shot.Start, End = shot.End, Description = "已确认镜头" }).ToList();
+            var shots = session.Recipes[index].Select(shot => new MontageShot { Id = shot.Id.ToString("N"), ClipId = sourceProject.Clips.Single(clip => clip.Source.Equals(shot.Source, StringComparison.OrdinalIgnoreCase)).Id, Start = shot.Start, End = shot.End, Description = "已确认镜头" }).ToList();
             MontageResult result = await MontageProduction.ExportAsync(document, options, shots, "镜头智组 " + (index + 1).ToString("D2"), job, "镜头智组_" + (index + 1).ToString("D2"), progress, token, previewSide, original.ExportOptions);
             string reviewFolder = Path.Combine(job, "复核_" + (index + 1).ToString("D2"));
             Directory.CreateDirectory(reviewFolder);

@@ -32,7 +32,7 @@ internal static class TimelineRepaint {
   // changed copy stops the run rather than pairing a result with different input.
   if(state.InputHash.Length>0&&(!File.Exists(work)||await ProjectTransport.HashAsync(work,token)!=state.InputHash))
    throw new IOException("已提交的输入副本发生变化，请恢复原输入；不会重新付费。");
-  if(state.InputHash.Length==0){CreationProject source=session.Original.Project.Clone();source.Captions.Visible=false;TranscodePlan plan=CreationPipeline.PreviewPlan(source,session.Original.AspectRatio,720) with{Rate="30",BitrateMbps=3};
+  if(state.InputHash.Length==0){CompositionProject source=session.Original.Project.Clone();source.Captions.Visible=false;TranscodePlan plan=CreationPipeline.PreviewPlan(source,session.Original.AspectRatio,720) with{Rate="30",BitrateMbps=3};
    // The aspect must stay within 0.4 to 2.5, and the pixel count must stay inside fixed bounds
    // before any upload.
    double ratio=(double)plan.Width/plan.Height;if(ratio<.4||ratio>2.5||plan.Width*plan.Height<407_696||plan.Width*plan.Height>8_295_044)throw new IOException("原工程画幅不适合在线改绘，请先调整画幅。");
@@ -102,7 +102,7 @@ internal static class TimelineRepaint {
   // always yields the same Guid.
   BrollSession legacy=new(){Original=session.Original.Clone(),OriginalHashes=session.SourceHashes,Materials=new(){new BrollMaterial(info,session.GeneratedHash)},Windows=new(){new BrollWindow{Id=Guid.ParseExact(DubbingProject.Hash(session.GeneratedHash+"repaint")[..32],"N"),Start=session.Start,End=session.End,Text=session.Prompt,Selected=true,Confirmed=true}}};
   if(session.Mode=="reframe"){CheckAspect(info,session.TargetRatio);legacy.Original.AspectRatio=session.TargetRatio;}
-  BrollWindow window=legacy.Windows[0];window.Pieces=new(){new SmartMixPlannedPiece(window.Id.ToString("N"),info,0,Math.Min(info.Duration,expected),0,1)};
+  BrollWindow window=legacy.Windows[0];window.Pieces=new(){new SmartMixPlannedPiece(window.Id.ToString("N"),info,0,Math.Min(info.Duration,expected),0,1,null,false)};
   if(Math.Abs(info.Duration-expected)>.04)throw new IOException("改绘画面时长没有对齐，请继续原任务。");CompositionDocument document=BrollWorkflow.Build(legacy);document.Project.Tracks[0].Name=EditModeName(session.Mode);
   // The file name derives from the document's content, and an existing file is never overwritten.
   session.ProjectFile=Path.Combine(folder,"改绘工程_"+DubbingProject.Hash(JsonSerializer.Serialize(document,JsonStore.Options)).Substring(0,16)+".vwbproject");
@@ -114,7 +114,7 @@ internal static class TimelineRepaint {
  internal static async Task RecoverTaskAsync(TimelineRepaintSession session,string id,CancellationToken token){id=id.Trim();if(id.Length is <1 or >300||id.Any(c=>!char.IsAsciiLetterOrDigit(c)&&c is not('-' or '.' or '_')))throw new IOException("请填写本次云端编辑对应的任务编号。");
  // The recovered id is accepted only for a pending submission without an id, so a known task is
  // never replaced.
- string path=Path.Combine(session.StateFolder,"改绘记录.json");TimelineRepaintState state=await StudioStorage.ReadAsync(path,()=>throw new IOException("没有需要恢复的改绘提交。"));if(!state.SubmissionPending||state.TaskId.Length>0)throw new IOException("当前已有可续查的编号，或没有待核对提交；不覆盖已有任务。");state.TaskId=id;state.SubmissionPending=false;await JsonStore.SaveAsync(path,state,token);}
+ string path=Path.Combine(session.StateFolder,"改绘记录.json");TimelineRepaintState state=await StudioStorage.ReadAsync<TimelineRepaintState>(path,()=>throw new IOException("没有需要恢复的改绘提交。"));if(!state.SubmissionPending||state.TaskId.Length>0)throw new IOException("当前已有可续查的编号，或没有待核对提交；不覆盖已有任务。");state.TaskId=id;state.SubmissionPending=false;await JsonStore.SaveAsync(path,state,token);}
  internal static string EditModeName(string mode)=>mode is "keyframe"?"定帧改绘":mode is "angle"?"视角重拍":mode is "bridge"?"首尾续镜":mode is "reframe"?"扩景换幅":"时段改绘";
  /// <summary>
  /// The tolerance is 3%: a 16:9 target (about 1.778) accepts roughly 1.724 to 1.831. The ratio must

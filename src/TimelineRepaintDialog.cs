@@ -24,6 +24,103 @@ internal sealed class TimelineRepaintDialog : UtilityDialog
     private bool binding, closingSaved, starting;
     private readonly SemaphoreSlim saveGate = new(1, 1);
 
+    private static string Help(string mode) => mode switch
+    {
+        "keyframe" => "选择一段2–30秒的画面，按导入的关键帧改绘这一段。先抽取对照帧，修改后导入，再生成短段并回看；确认后替换该时段画面，原声与字幕保留。",
+        "angle" => "选择一段2–30秒的画面，按描述换一个视角重新拍摄这一段。生成后回看确认，再替换该时段画面；原声与字幕保留。",
+        "bridge" => "用所选范围的首尾帧生成一段过渡镜头，适合转场或插镜。先抽取首尾帧，生成后回看确认，再放入时间轴。",
+        "reframe" => "把一段2–30秒的画面扩展到新的画幅，补出画面外的内容。选择目标画幅，生成后回看确认，再替换该时段画面。",
+        _ => "选择一段4–30秒的画面，按描述重新绘制服装、道具或环境。可添加设计参考图；生成后回看确认，再替换该时段画面，原声与字幕保留。"
+    };
+
+    internal TimelineRepaintDialog(CompositionDocument document, string? folder, string mode) : base(TimelineRepaint.EditModeName(mode), Help(mode), mode, document, folder)
+    {
+        Height = 900;
+        session = LoadOptions(() => new TimelineRepaintSession { Original = document.Clone(), Mode = mode });
+        start = new TextBox { Width = 120 };
+        end = new TextBox { Width = 120 };
+        prompt = new TextBox { AcceptsReturn = true, TextWrapping = TextWrapping.Wrap, MinHeight = 90, MaxLength = 500 };
+        recoveredId = new TextBox { Width = 320 };
+        align = new CheckBox { Content = "生成结果与原时段时长对齐", Margin = new Thickness(0, 8, 0, 8) };
+        reviewed = new CheckBox { Content = "我已回看生成结果，人物与细节可以使用", Margin = new Thickness(0, 8, 0, 8) };
+        summary = new TextBlock { TextWrapping = TextWrapping.Wrap, Foreground = ProductVisuals.Muted, Margin = new Thickness(0, 0, 0, 12) };
+        Body.Children.Add(summary);
+        WrapPanel range = new();
+        OptionField(range, "开始（秒）", start);
+        OptionField(range, "结束（秒）", end);
+        if (mode == "reframe")
+        {
+            string[] ratios = ["9:16", "16:9", "1:1", "4:3", "3:4", "21:9", "9:21"];
+            ComboBox target = new() { ItemsSource = ratios, SelectedItem = ratios.Contains(session.TargetRatio) ? session.TargetRatio : ratios[0], Width = 120 };
+            target.SelectionChanged += async (_, _) =>
+            {
+                if (binding || target.SelectedItem is not string ratio) return;
+                session.TargetRatio = ratio; session.Generated = ""; session.GeneratedHash = ""; session.Reviewed = false;
+                Refresh();
+                try { await SaveAsync(); } catch (Exception failure) { Message.Text = StudioUserText.Reason(failure); }
+            };
+            OptionField(range, "目标画幅", target);
+        }
+        Body.Children.Add(range);
+        OptionField(Body, mode == "bridge" ? "过渡内容描述" : "改绘描述", prompt);
+        if (mode == "bridge") BuildBoundaryControls();
+        else if (mode == "keyframe") BuildKeyframes();
+        else if (mode == "repaint") BuildDesignPresets();
+        Body.Children.Add(align);
+        WrapPanel actions = new();
+        AddButton(actions, "生成并预览短段", () => RunAsync(async token =>
+        {
+            await TimelineRepaint.GenerateAsync(session, Folder, Progress, token);
+            Message.Text = "短段已生成，请回看人物、动作与细节，确认后再应用。";
+        }));
+        AddButton(actions, "播放生成结果", () =>
+        {
+            if (!File.Exists(session.Generated)) throw new IOException("请先生成改绘短段。");
+            Process.Start(new ProcessStartInfo(session.Generated) { UseShellExecute = true });
+            return Task.CompletedTask;
+        });
+        Body.Children.Add(actions);
+        Body.Children.Add(reviewed);
+        // Ticking the review is saved at once; only a generated file can be reviewed.
+        reviewed.Click += async (_, _) =>
+        {
+            if (binding) return;
+            session.Reviewed = reviewed.IsChecked == true;
+            try { await SaveAsync(); } catch (Exception failure) { Message.Text = StudioUserText.Reason(failure); }
+        };
+        WrapPanel recover = new();
+        OptionField(recover, "云端任务编号（仅在提交结果不明时填写）", recoveredId);
+        AddButton(recover, "按编号继续查询", () => RunAsync(async token =>
+        {
+            await TimelineRepaint.RecoverTaskAsync(session, recoveredId.Text, token);
+            Message.Text = "已记录任务编号，请点击生成继续查询结果；不会重新提交。";
+        }));
+        Body.Children.Add(recover);
+        Command("应用到时间轴", () => RunAsync(async token =>
+        {
+            Result = await TimelineRepaint.BuildAsync(session, Folder, token);
+            Message.Text = "改绘结果已准备好，关闭后应用到时间轴。";
+        }), true);
+        Closing += async (_, args) =>
+        {
+            if (closingSaved || Busy) return;
+            args.Cancel = true;
+            if (starting) { Message.Text = "正在保存，请稍候。"; return; }
+            Body.IsEnabled = false;
+            try
+            {
+                // Fields that do not read keep the last valid values, which are saved as they are.
+                var kept = (session.Start, session.End, session.Prompt, session.AlignDuration, session.Reviewed);
+                try { Read(false); } catch (IOException) { (session.Start, session.End, session.Prompt, session.AlignDuration, session.Reviewed) = kept; }
+                await SaveAsync();
+                closingSaved = true;
+                Close();
+            }
+            catch (Exception failure) { Body.IsEnabled = true; Message.Text = StudioUserText.Reason(failure); }
+        };
+        Refresh();
+    }
+
     private void BuildBoundaryControls()
     {
         StackPanel panel = new();

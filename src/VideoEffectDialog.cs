@@ -25,6 +25,21 @@ sealed class PictureSelection : Canvas
 
     internal event Action? SelectionChanged;
 
+    internal PictureSelection()
+    {
+        Height = 300;
+        Background = Brushes.Black;
+        ClipToBounds = true;
+        Margin = new Thickness(0, 0, 0, 12);
+        Children.Add(picture);
+        Children.Add(outline);
+        SizeChanged += Resized;
+        MouseLeftButtonDown += Start;
+        MouseMove += Drag;
+        MouseLeftButtonUp += Finish;
+        LostMouseCapture += Cancel;
+    }
+
     internal void Show(string path)
     {
         picture.Source = CreatorControls.Picture(path);
@@ -211,7 +226,7 @@ sealed class ExtractCaptionsDialog : UtilityDialog
             var clip = CreatorControls.Clip(Document, clips);
             // The work folder is keyed by the clip so posters for different clips are not mixed.
             var work = Path.Combine(Folder, "选区", CreatorProduction.Key(clip));
-            var source = await ExtensionProduction.PrepareAsync(clip, work, true, token: token);
+            var source = await ExtensionProduction.PrepareAsync(clip, work, true, 0, token);
             selection.Show(await CreatorControls.PosterAsync(source, work, token));
         });
         return Task.CompletedTask;
@@ -231,6 +246,122 @@ sealed class VideoEffectDialog : UtilityDialog
     readonly string action;
     readonly ExtensionOptions options;
     (string Original, string Processed)? prepared;
+
+    internal VideoEffectDialog(CompositionDocument document, string entry, Guid selected = default, string? folder = null)
+        : base(FeatureName(entry), Help(entry), entry, document, folder)
+    {
+        action = entry;
+        Height = 900;
+        options = LoadOptions(() => new ExtensionOptions());
+        clips = CreatorControls.Clips(Document, static clip => clip.Info.Kind == MediaKind.Video,
+            options.ClipId == Guid.Empty ? selected : options.ClipId);
+        // The mode list means something different per feature; Sync maps the index back.
+        (string Label, string[] Items, int Index) choice = action switch
+        {
+            "privacy" => ("遮挡方式", ["模糊", "马赛克", "突出显示"], options.Mode == "mosaic" ? 1 : options.Mode == "highlight" ? 2 : 0),
+            "cutout" => ("背景处理", ["虚化背景", "替换背景图片"], options.Mode == "cutout" ? 1 : 0),
+            "stabilize" => ("防抖强度", ["标准", "加强"], options.Strength == 30 ? 1 : 0),
+            "slow" => ("播放速度", ["半速", "四分之三速度"], options.Speed == .75 ? 1 : 0),
+            _ => ("", [], 0)
+        };
+        mode = new ComboBox { ItemsSource = choice.Items, SelectedIndex = choice.Items.Length == 0 ? -1 : choice.Index, MinHeight = 36 };
+        position = new TextBox { Text = options.PreviewAt.ToString("0.##") };
+        background = new TextBox { Text = options.Background, IsReadOnly = true };
+        audio = new TextBox { Text = options.Audio, IsReadOnly = true };
+        selection = new PictureSelection { Box = options.Box };
+        playback = new MediaElement { Height = 220, LoadedBehavior = MediaState.Manual, UnloadedBehavior = MediaState.Close, Stretch = Stretch.Uniform };
+        StudioDialog.Field(Body, "选择视频", clips);
+        if (choice.Items.Length > 0) StudioDialog.Field(Body, choice.Label, mode);
+        StudioDialog.Field(Body, "预览位置（片段内秒数）", position);
+        if (action == "cutout")
+        {
+            StudioDialog.Field(Body, "替换背景图片", background);
+            Body.Children.Add(StudioDialog.Buttons(StudioDialog.Button("选择图片", () => Pick(background, "图片|*.png;*.jpg;*.jpeg;*.bmp"))));
+        }
+        if (action == "lipsync")
+        {
+            StudioDialog.Field(Body, "新配音（与片段等长）", audio);
+            Body.Children.Add(StudioDialog.Buttons(StudioDialog.Button("选择配音", () => Pick(audio, "声音|*.wav;*.mp3;*.m4a;*.aac"))));
+        }
+        // Stabilizing and slowing work on the whole picture, so only the other features need a box.
+        if (action is "privacy" or "cutout" or "lipsync")
+        {
+            Body.Children.Add(StudioDialog.Text(action == "lipsync" ? "在下面画面中框选正面人物的脸部。" : "在下面画面中拖动框选目标。"));
+            Body.Children.Add(selection);
+        }
+        Body.Children.Add(playback);
+        // A preview belongs to one clip and one set of choices; changing them discards it.
+        clips.SelectionChanged += (_, _) => prepared = null;
+        mode.SelectionChanged += (_, _) => prepared = null;
+        selection.SelectionChanged += () => prepared = null;
+        Closed += (_, _) => playback.Close();
+        Command("刷新画面", Refresh, false);
+        Command("生成短段预览", () =>
+        {
+            RequireIdle();
+            Sync();
+            var clip = CreatorControls.Clip(Document, clips);
+            Begin(options, async token =>
+            {
+                var result = await ExtensionProduction.ProcessAsync(action, clip, options, true, Folder, Progress, token);
+                prepared = (result.Input, result.Output);
+                Message.Text = "短段预览已准备好，可以播放处理前后的效果。";
+            });
+            return Task.CompletedTask;
+        }, false);
+        Command("播放原片段", () => Play(false), false);
+        Command("播放处理后", () => Play(true), false);
+        Command("应用到完整片段", () =>
+        {
+            RequireIdle();
+            Sync();
+            var clip = CreatorControls.Clip(Document, clips);
+            Begin(options, async token =>
+            {
+                var result = await ExtensionProduction.ProcessAsync(action, clip, options, false, Folder, Progress, token);
+                var project = action == "slow"
+                    ? Slowed(Document.Project, clip, await new Transcoder().ProbeAsync(result.Output, token))
+                    : await AdvancedProduction.ReplaceVideoAsync(Document.Project, clip.Id, result.Output, false, token);
+                Result = StudioStorage.Document(project, Document.AspectRatio, Document.Cursor, Document.Library);
+            });
+            return Task.CompletedTask;
+        }, true);
+        Loaded += async (_, _) =>
+        {
+            try { await Refresh(); }
+            catch (Exception error) { Message.Text = StudioUserText.Reason(error); }
+        };
+    }
+
+    Task Pick(TextBox target, string filter)
+    {
+        var picker = new Microsoft.Win32.OpenFileDialog { Filter = filter };
+        if (picker.ShowDialog(DialogOwner) == true) { target.Text = picker.FileName; prepared = null; }
+        return Task.CompletedTask;
+    }
+
+    /// <summary>
+    /// The slowed file takes the clip's place and is longer, so everything after the clip moves
+    /// later by the difference. Captions of the clip stretch with it and lose their word times.
+    /// </summary>
+    static CompositionProject Slowed(CompositionProject project, CompositionClip clip, VideoInfo info)
+    {
+        var result = FreezeReview.Insert(project, clip.TimelineEnd, info.Duration - clip.Duration);
+        var track = result.Tracks.Single(t => t.Clips.Any(c => c.Id == clip.Id));
+        var index = track.Clips.FindIndex(c => c.Id == clip.Id);
+        track.Clips[index] = track.Clips[index] with { Source = info.Path, Info = info, Start = 0, End = info.Duration, Reversed = false };
+        double scale = info.Duration / clip.Duration;
+        foreach (var cue in result.Captions.Cues.Where(c => c.ClipId == clip.Id))
+        {
+            double start = clip.Reversed ? clip.End - cue.End : cue.Start - clip.Start, end = clip.Reversed ? clip.End - cue.Start : cue.End - clip.Start;
+            cue.Words = [];
+            cue.TimingSource = "estimated";
+            CaptionEvidence.Trim(cue, Math.Max(0, start * scale), Math.Min(info.Duration, end * scale));
+        }
+        result.Captions.Cues.RemoveAll(c => c.ClipId == clip.Id && c.End - c.Start < .034);
+        result.Validate(false);
+        return result;
+    }
 
     internal static string FeatureName(string entry) => entry switch
     {

@@ -13,6 +13,54 @@ internal sealed class VisualTreatmentDialog : UtilityDialog
     private readonly MediaElement preview = new() { Height = 190, LoadedBehavior = MediaState.Manual, UnloadedBehavior = MediaState.Close, Stretch = System.Windows.Media.Stretch.Uniform };
     private readonly bool animation;
 
+    internal VisualTreatmentDialog(CompositionDocument document, bool animation, Guid selected = default, string? folder = null) : base(
+        animation ? "动画转场" : "画面调色",
+        animation ? "为所选画面片段加入推拉、平移和淡入淡出。可选用预设，或自定义起止位置、画面大小与过渡时长；应用后可撤销，原素材保留。"
+            : "统一所选画面片段的亮度、对比、饱和度与冷暖。可选用预设，或自定义数值；应用后可撤销，原素材保留。",
+        animation ? "animation" : "color", document, folder)
+    {
+        this.animation = animation;
+        var saved = LoadOptions(() => new VisualOptions());
+        // Only picture clips on unlocked tracks are offered; several may be chosen at once.
+        var choices = Document.Project.Tracks.Where(t => !t.Locked).SelectMany(t => t.Clips).Where(c => c.Info.Kind != MediaKind.Audio)
+            .Select(c => new CreatorClipChoice(c.Id, $"{Path.GetFileName(c.Source)} · {c.Duration:0.##} 秒")).ToArray();
+        clips = new ListBox { ItemsSource = choices, SelectionMode = SelectionMode.Extended, MaxHeight = 180, Margin = new Thickness(0, 0, 0, 12) };
+        foreach (var choice in choices.Where(c => saved.Clips.Count > 0 ? saved.Clips.Contains(c.Id) : c.Id == selected)) clips.SelectedItems.Add(choice);
+        string[] names = animation ? ["淡入淡出", "轻推近", "轻拉远", "横向移动", "无动画"] : [.. VisualTreatments.Colors.Keys];
+        presets = new ComboBox { ItemsSource = names, SelectedItem = names.Contains(saved.Preset) ? saved.Preset : names[0], MinHeight = 36 };
+        custom = new CheckBox { Content = "自定义数值", IsChecked = saved.Custom, Margin = new Thickness(0, 10, 0, 10) };
+        controls = new StackPanel();
+        if (animation)
+        {
+            var a = saved.Animation;
+            Add("起点横向位置", -1, 1, a.StartX); Add("终点横向位置", -1, 1, a.EndX);
+            Add("起点纵向位置", -1, 1, a.StartY); Add("终点纵向位置", -1, 1, a.EndY);
+            Add("起点画面大小", 1, 1.5, a.StartScale); Add("终点画面大小", 1, 1.5, a.EndScale);
+            Add("淡入（秒）", 0, 3, a.FadeIn); Add("淡出（秒）", 0, 3, a.FadeOut);
+        }
+        else
+        {
+            var c = saved.Color;
+            Add("亮度", -.3, .3, c.Brightness); Add("对比", .5, 1.5, c.Contrast); Add("饱和度", 0, 2, c.Saturation); Add("冷暖", -1, 1, c.Warmth);
+        }
+        Field(Body, "选择片段（可多选）", clips);
+        Field(Body, animation ? "动画样式" : "调色预设", presets);
+        Body.Children.Add(custom); Body.Children.Add(controls);
+        controls.Visibility = custom.IsChecked == true ? Visibility.Visible : Visibility.Collapsed;
+        custom.Click += (_, _) => controls.Visibility = custom.IsChecked == true ? Visibility.Visible : Visibility.Collapsed;
+        Command("应用到所选片段", () =>
+        {
+            RequireIdle(); var options = Read();
+            Begin(options, token =>
+            {
+                token.ThrowIfCancellationRequested();
+                Result = StudioStorage.Document(Apply(options), Document.AspectRatio, Document.Cursor, Document.Library);
+                return Task.CompletedTask;
+            });
+            return Task.CompletedTask;
+        }, true);
+    }
+
     private void Add(string label, double minimum, double maximum, double value)
     {
         var slider = new Slider { Minimum = minimum, Maximum = maximum, Value = value, ToolTip = value.ToString("0.##") };
@@ -156,7 +204,7 @@ internal sealed class PictureRepairDialog : UtilityDialog
                 // The full repair starts at 0 and passes false, unlike the comparison, which
                 // starts at the preview position and passes true.
                 var result = await CreatorProduction.RepairAsync(clip, options.Scale, 0, false, Folder, Progress, token);
-                var project = await CreatorProduction.ApplyRepairAsync(Document.Project, clip.Id, result.After, token);
+                var project = await CreatorProduction.ApplyRepairAsync(Document.Project, clip.Id, result.Output, token);
                 Result = StudioStorage.Document(project, Document.AspectRatio, Document.Cursor, Document.Library);
             }); return Task.CompletedTask;
         });

@@ -207,7 +207,13 @@ internal static class CreatorControls
         image.UriSource = new Uri(Path.GetFullPath(path));
         image.EndInit(); image.Freeze(); return image;
     }
-    internal static async Task<string> PosterAsync(string path, string folder, CancellationToken token)
+    /// <summary>A frozen solid brush of the colour; alpha 255 is opaque.</summary>
+    internal static System.Windows.Media.SolidColorBrush Brush(byte red, byte green, byte blue, byte alpha = 255)
+    {
+        var brush = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromArgb(alpha, red, green, blue));
+        brush.Freeze(); return brush;
+    }
+    internal static async Task<string> PosterAsync(string path, string folder, CancellationToken token = default)
     {
         var info = await new Transcoder().ProbeAsync(path, token);
         // Images are their own poster and are returned unchanged.

@@ -1,0 +1,207 @@
+using System.Diagnostics;
+using System.Text.Json;
+using Xunit;
+
+namespace VideoWorkbench.Tests;
+
+public sealed class StudioToolsTests
+{
+    static VideoInfo Video(string path, double seconds) =>
+        new(path, 1280, 720, 16 / 9d, 30, 2_000_000, false, "h264", seconds, 1, 1000, 1, false, false) { Kind = MediaKind.Video };
+
+    static CompositionProject Project(double seconds, params (double Start, double End, string Text)[] captions)
+    {
+        var project = new CompositionProject();
+        project.Tracks.Clear();
+        project.Tracks.Add(new CompositionTrack());
+        project.Tracks[0].Clips.Add(new CompositionClip(Guid.NewGuid(), "/media/source.mp4", Video("/media/source.mp4", seconds), 0, 0, seconds));
+        foreach (var caption in captions) project.Captions.Cues.Add(new CaptionCue { Start = caption.Start, End = caption.End, Text = caption.Text });
+        return project;
+    }
+
+    static string Folder()
+    {
+        var folder = Path.Combine(Path.GetTempPath(), "studio-tools-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(folder);
+        return folder;
+    }
+
+    static async Task<string> MakeVideoAsync(string folder, string name)
+    {
+        var output = Path.Combine(folder, name);
+        await ProcessRunner.RunAsync(new Transcoder().Ffmpeg, ["-v", "error", "-nostdin", "-y", "-f", "lavfi", "-i", "testsrc=size=320x240:rate=25:duration=2",
+            "-f", "lavfi", "-i", "sine=frequency=440:duration=2", "-shortest", "-c:v", "libx264", "-pix_fmt", "yuv420p", "-c:a", "aac", output], folder, CancellationToken.None);
+        return output;
+    }
+
+    [Fact]
+    public void ShotPlansReachTheTargetFromKeptShotsAndDifferFromEachOther()
+    {
+        var dropped = new WorkflowShot { Source = "/media/a.mp4", Start = 12, End = 16, Keep = false };
+        var session = new ShotWorkflowSession
+        {
+            Detected = true, Confirmed = true, Target = 6, Count = 2, Seed = 7,
+            Shots = [new() { Source = "/media/a.mp4", Start = 0, End = 4, Keep = true }, new() { Source = "/media/a.mp4", Start = 4, End = 8, Keep = true },
+                new() { Source = "/media/a.mp4", Start = 8, End = 12, Keep = true }, dropped]
+        };
+        var plans = ShotWorkflow.Plan(session);
+        Assert.Equal(2, plans.Count);
+        Assert.All(plans, plan => Assert.Equal(6, plan.Sum(shot => shot.Seconds), 2));
+        Assert.DoesNotContain(plans.SelectMany(plan => plan), shot => shot.Id == dropped.Id);
+        Assert.NotEqual(string.Join(';', plans[0].Select(s => $"{s.Id}{s.End}")), string.Join(';', plans[1].Select(s => $"{s.Id}{s.End}")));
+    }
+
+    [Fact]
+    public void ShotPlanningNeedsAConfirmedDetection()
+    {
+        var session = new ShotWorkflowSession { Detected = true, Confirmed = false, Shots = [new() { Source = "/media/a.mp4", Start = 0, End = 40, Keep = true }] };
+        Assert.Throws<IOException>(() => ShotWorkflow.Plan(session));
+    }
+
+    static SemanticProject Semantic()
+    {
+        var project = new SemanticProject { Original = Project(60), Folder = Folder(), Supplement = "官方公告写明活动延期到五月。" };
+        project.Plan = new SemanticPlan
+        {
+            CoreViewpoint = "延期是为了更稳妥",
+            Parts =
+            [
+                new() { Role = "result", Kind = "source", Start = 30, End = 40, Title = "结果", Narration = "先看结果为什么会这样" },
+                new() { Role = "logic1", Kind = "source", Start = 5, End = 15, Title = "第一点", Narration = "第一层原因在这里" },
+                new() { Role = "logic2", Kind = "addition", Seconds = 6, Title = "补充", Narration = "我的理解是节奏放缓", EvidenceKind = "reasoning", Evidence = "根据前后两段的推理" },
+                new() { Role = "logic3", Kind = "source", Start = 45, End = 52, Title = "第三点", Narration = "第三层原因也很关键" },
+                new() { Role = "cause", Kind = "addition", Seconds = 6, Title = "起因", Narration = "公告写明活动延期", EvidenceKind = "provided", Evidence = "活动延期到五月" },
+                new() { Role = "conclusion", Kind = "addition", Seconds = 5, Title = "结论", Narration = "可以推测更稳妥", EvidenceKind = "reasoning", Evidence = "综合以上推理" }
+            ]
+        };
+        return project;
+    }
+
+    [Fact]
+    public void SemanticPlanPassesWhenItReordersCutsAndAddsEnough()
+    {
+        var project = Semantic();
+        project.Validate(true);
+        Assert.Equal(1 - 27 / 60d, project.RemovedRatio, 6);
+        Assert.Equal(17 / 44d, project.AddedRatio, 6);
+    }
+
+    [Fact]
+    public void SemanticPlanIsRefusedWhenQuotesKeepTheirOrder()
+    {
+        var project = Semantic();
+        (project.Plan!.Parts[0].Start, project.Plan.Parts[0].End) = (0, 4);
+        Assert.Throws<ArgumentException>(() => project.Validate(true));
+    }
+
+    [Fact]
+    public void ProvidedEvidenceMustComeFromTheSupplement()
+    {
+        var project = Semantic();
+        project.Plan!.Parts[4].Evidence = "活动取消";
+        Assert.Throws<ArgumentException>(() => project.Validate(true));
+    }
+
+    [Fact]
+    public void AuditMustSupportEveryAddedPart()
+    {
+        var project = Semantic();
+        var additions = project.Plan!.Parts.Where(p => p.Kind == "addition").ToList();
+        project.Audit = new SemanticAudit { CoreExpressionChanged = true, Additions = [.. additions.Select(p => new SemanticAssessment { PartId = p.Id, NewReasoning = true, Supported = true })] };
+        project.CheckAudit();
+        project.Audit.Additions[1].Supported = false;
+        Assert.Throws<IOException>(() => project.CheckAudit());
+    }
+
+    [Fact]
+    public void AuditFingerprintChangesWithThePlan()
+    {
+        var project = Semantic();
+        var before = project.AuditHash();
+        project.Plan!.Parts[2].Narration = "我的理解是节奏变慢了";
+        Assert.NotEqual(before, project.AuditHash());
+    }
+
+    [Fact]
+    public async Task SemanticTaskLoadsWithTheFolderItIsIn()
+    {
+        var project = Semantic();
+        await project.SaveAsync();
+        var moved = Folder();
+        File.Move(project.FileName, Path.Combine(moved, "语义改编任务.json"));
+        var loaded = await SemanticProject.LoadAsync(Path.Combine(moved, "语义改编任务.json"), CancellationToken.None);
+        Assert.Equal(moved, loaded.Folder);
+        Assert.Equal(project.Plan!.Parts.Select(p => p.Id), loaded.Plan!.Parts.Select(p => p.Id));
+    }
+
+    [Fact]
+    public void SemanticTrimSuggestionsLastWhileTheirSentenceIsUnchanged()
+    {
+        var project = Project(10, (1, 3, "这个方法很好用"), (4, 6, "这个方法真的很好用"));
+        var options = new SpeechTrimOptions { Semantic = [new() { Start = 4, End = 6, Text = "这个方法真的很好用", Reason = "重复第一句" }] };
+        var candidate = Assert.Single(SemanticTrimming.Candidates(project, options));
+        Assert.Equal((4d, 6d), (candidate.Start, candidate.End));
+        project.Captions.Cues[1].Text = "换一种方法试试";
+        Assert.Empty(SemanticTrimming.Candidates(project, options));
+    }
+
+    [Fact]
+    public async Task SemanticTrimAnalysisReusesSuggestionsForUnchangedCaptions()
+    {
+        var project = Project(10, (1, 3, "第一句"), (4, 6, "第二句"));
+        var options = new SpeechTrimOptions();
+        var folder = Folder();
+        // A pending call recorded for these captions must not be sent again without a retry.
+        var sentences = CaptionTiming.Project(project).OrderBy(c => c.Start).Select((c, i) => new { Id = i + 1, c.Start, c.End, Text = c.Cue.Text.Trim() }).ToArray();
+        await Assert.ThrowsAsync<IOException>(async () =>
+        {
+            var hash = DubbingProject.Hash(JsonSerializer.Serialize(sentences, JsonStore.Options));
+            var state = Path.Combine(folder, "语义重复", hash[..24] + "_0");
+            Directory.CreateDirectory(state);
+            await File.WriteAllTextAsync(Path.Combine(state, "状态.json"), "{\"Pending\":true,\"Hash\":\"\"}");
+            await SemanticTrimming.AnalyzeAsync(project, options, folder, CancellationToken.None);
+        });
+        Assert.Empty(options.Semantic);
+    }
+
+    [Fact]
+    public void AdvancedTaskRefusesABoxOutsideTheFrameAndAZoomOutOfRange()
+    {
+        var task = new AdvancedTask { Original = Project(5), Entry = AdvancedEntry.SubtitleRemoval, Folder = "/tmp/task", Box = [0, .65, 1, .35] };
+        task.Validate();
+        task.Box = [.5, .65, .6, .35];
+        Assert.Throws<ArgumentException>(() => task.Validate());
+        task.Box = null;
+        task.Zoom = 3.5;
+        Assert.Throws<ArgumentException>(() => task.Validate());
+    }
+
+    [Fact]
+    public void FreezeReviewHashesStayCaseInsensitiveAfterSaving()
+    {
+        var session = new FreezeReviewSession();
+        session.SourceHashes["C:/Media/Clip.MP4"] = "abc";
+        var loaded = JsonSerializer.Deserialize<FreezeReviewSession>(JsonSerializer.Serialize(session, JsonStore.Options), JsonStore.Options)!;
+        Assert.Equal("abc", loaded.SourceHashes["c:/media/clip.mp4"]);
+    }
+
+    [Fact]
+    public async Task MaterialScanChecksReadableFilesAndDropsUnreadableOnes()
+    {
+        var folder = Folder();
+        var video = await MakeVideoAsync(folder, "clip.mp4");
+        var broken = Path.Combine(folder, "broken.mp4");
+        await File.WriteAllTextAsync(broken, "not a video");
+        var session = new MaterialSelectionSession
+        {
+            Items = [new() { Info = await new Transcoder().ProbeAsync(video, CancellationToken.None) }, new() { Info = Video(broken, 2) }]
+        };
+        await MaterialSelection.ScanAsync(session, folder, _ => { }, CancellationToken.None);
+        Assert.True(session.Complete);
+        Assert.False(session.Confirmed);
+        Assert.Equal("已检查", session.Items[0].State);
+        Assert.Equal(await ProjectTransport.HashAsync(video, CancellationToken.None), session.Items[0].Hash);
+        Assert.Equal("未完成", session.Items[1].State);
+        Assert.False(session.Items[1].Keep);
+    }
+}
