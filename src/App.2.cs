@@ -53,6 +53,9 @@ public sealed class TranscodeOptions
     /// </summary>
     public TranscodeOptions Clone() => (TranscodeOptions)MemberwiseClone();
 
+    /// <summary>A new, empty work folder of its own under the studio storage.</summary>
+    public static string StudioWorkFolder() => StudioQueue.New("制作", "utility").Folder;
+
     public void Validate()
     {
         if (!CanvasRatios.Values.Contains(AspectRatio)) throw new ArgumentException("请选择支持的画幅比例。");
@@ -158,6 +161,9 @@ public sealed class TranscodeJob
     [System.Text.Json.Serialization.JsonIgnore] public string DurationLabel =>
         Info is null ? Status == "无法读取" ? "读取失败" : "读取中" : TimeSpan.FromSeconds(Info.Duration).ToString(@"hh\:mm\:ss");
     public string File => DisplayName ?? Path.GetFileName(Source);
+    [System.Text.Json.Serialization.JsonIgnore] public string Name => File;
+    /// <summary>Stops the job's own background work (probing, thumbnails) when it leaves the list.</summary>
+    [System.Text.Json.Serialization.JsonIgnore] public CancellationTokenSource Cancel { get; } = new();
     public string Original => Info is null ? "尚未读取" :
         $"{Info.SizeLabel} · {Info.RateLabel} · {Info.Codec.ToUpperInvariant()}";
     public string Target => Plan?.Label ?? Error;

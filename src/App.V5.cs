@@ -49,7 +49,11 @@ public sealed class CompositionProject
     public List<ReviewNote> Reviews { get; set; } = [];
     public string DubbingTask { get; set; } = "";
     public List<Guid> DubbingTracks { get; set; } = [];
-    public List<CompositionTrack> Tracks { get; set; } = [];
+    /// <summary>
+    /// A new project starts like the editor's empty timeline, a video track and an audio track;
+    /// builders fill Tracks[0] (and Tracks[1]) directly. Loading replaces the list.
+    /// </summary>
+    public List<CompositionTrack> Tracks { get; set; } = [new() { Name = "视频 1" }, new() { Name = "音频 1", AudioOnly = true }];
     [System.Text.Json.Serialization.JsonIgnore]
     public double Duration => Tracks.SelectMany(t => t.Clips).Select(c => c.TimelineEnd).DefaultIfEmpty(0).Max();
     [System.Text.Json.Serialization.JsonIgnore]

@@ -154,7 +154,7 @@ internal static class CompositionRenderer
                             // 滑动和动画位移都在滤镜表达式里按时间连续计算。
                             if (animation is not null)
                             {
-                                string position = animation.PositionExpression(clipClock, clip.Duration);
+                                string position = animation.PositionExpression(clipClock, clip.Duration, "t");
                                 xExpression += $"+{Number(plan.Width / 2.0)}*({Number(animation.StartX)}+{Number(animation.EndX - animation.StartX)}*({position}))";
                                 centeredYText += $"+{Number(plan.Height / 2.0)}*({Number(animation.StartY)}+{Number(animation.EndY - animation.StartY)}*({position}))";
                             }

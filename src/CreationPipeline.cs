@@ -34,7 +34,7 @@ internal static class CreationPipeline
             List<ClipRange> kept = BasicCropping.Apply(clip.Info, new List<ClipRange>
             {
                 new ClipRange(clip.Start, clip.End, clip.Muted, clip.Frame, clip.Reversed),
-            }, new BasicCropOptions(MaximumHeadTrimSeconds: 3, MaximumTailTrimSeconds: 3, ShortIslandSeconds: 1.5));
+            }, new BasicCropOptions(HeadSeconds: 3, TailSeconds: 3, GapSeconds: 1.5));
             // The cursor walks the clip's timeline span. Each gap between kept ranges that is at
             // least 0.034 s long becomes a cut.
             double cursor = clip.At;

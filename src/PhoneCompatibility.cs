@@ -34,26 +34,26 @@ internal static class PhoneCompatibility
             var target = PathFor(source);
             if (!force && File.Exists(target) && source.Codec is not ("hevc" or "av1" or "vp9") &&
                 source.Hdr is not true)
-                return await new Transcoder().InspectAsync(target, token);
+                return await new Transcoder().ProbeAsync(target, token);
             Directory.CreateDirectory(Path.GetDirectoryName(target)!);
             // FFmpeg writes to a side file that is moved into place only after success, so a
             // cancelled or failed run never leaves a partial target.
             var temporary = target + ".working.mp4";
             File.Delete(temporary);
-            await FfmpegRunner.RunAsync(["-y", "-hide_banner", "-v", "error",
+            await ProcessRunner.RunAsync(new Transcoder().Ffmpeg, ["-y", "-hide_banner", "-v", "error",
                 "-i", source.Path, "-map", "0:v:0", "-map", "0:a?",
                 "-c:v:0", "libx265", "-preset", "veryfast", "-crf", "20", "-tag:v", "hvc1",
                 "-pix_fmt", "yuv420p10le", "-color_primaries", "bt709", "-color_trc", "bt709",
                 "-colorspace", "bt709", "-color_range", "tv",
                 "-c:a", "aac", "-b:a", "192k", "-movflags", "+faststart", "-progress", "pipe:1",
-                temporary], token, true, line =>
+                temporary], null, token, line =>
             {
                 if (line.StartsWith("out_time_us=", StringComparison.Ordinal) &&
                     double.TryParse(line.AsSpan(12), NumberStyles.Float, CultureInfo.InvariantCulture, out var value))
                     progress($"准备手机素材 · {Math.Clamp(value / 1_000_000 / source.Duration * 100, 0, 99):0}%");
             });
             File.Move(temporary, target, true);
-            var prepared = await new Transcoder().InspectAsync(target, token);
+            var prepared = await new Transcoder().ProbeAsync(target, token);
             progress("手机素材已准备");
             return prepared;
         }

@@ -1,5 +1,20 @@
 namespace VideoWorkbench;
 
+/// <summary>One kind of content the program saves; only preview content may be cleaned.</summary>
+internal sealed record StorageLocation(string Name, string Folder, bool Cleanable);
+
+/// <summary>
+/// Measured size of a location. Skipped counts links and unreadable entries; Limited means the walk
+/// stopped at its entry limit, so the totals are a lower bound.
+/// </summary>
+internal sealed record StorageUsage(string Name, string Folder, long Bytes, int Files, int Skipped, bool Limited)
+{
+    public string Size => StorageManagement.Format(Bytes) + (Limited ? " 以上" : "");
+}
+
+/// <summary>What a preview cleanup removed and what it had to leave.</summary>
+internal sealed record StorageCleanup(long Bytes, int Deleted, int Skipped);
+
 // 保存管理只统计应用自己的几类保存位置，不扫描整台电脑。
 internal static class StorageManagement {
     internal static StorageLocation Preview => new("预览内容", PreviewMedia.Root, true);

@@ -9,6 +9,19 @@ internal sealed class StorageManagementDialog : StudioDialog {
     private readonly Func<DateTime, CancellationToken, Task<StorageCleanup>> cleanup;
     private string recordings = "";
     private bool busy, closed; internal Task Completion { get; private set; } = Task.CompletedTask;
+    internal StorageManagementDialog(Func<DateTime, CancellationToken, Task<StorageCleanup>> cleanup) : base("存储管理", "查看本软件保存的预览、制作记录、本机功能、更新和屏幕录制各占多少空间。清理只删除闲置的流畅预览，不会删除原素材、项目或成品。") {
+        this.cleanup = cleanup;
+        usage = Table(220);
+        Column(usage, "内容", nameof(StorageUsage.Name)); Column(usage, "大小", nameof(StorageUsage.Size)); Column(usage, "文件数", nameof(StorageUsage.Files)); Column(usage, "位置", nameof(StorageUsage.Folder), true, 3);
+        usage.SelectionMode = DataGridSelectionMode.Single; Body.Children.Add(usage);
+        updates = new CheckBox { Content = "启动时检查更新", Margin = new(0, 8, 0, 8) }; Body.Children.Add(updates);
+        days = new ComboBox { ItemsSource = new[] { "7 天", "14 天", "30 天", "永久" }, MinWidth = 160 }; Field(Body, "预览保留", days);
+        actions = [Command("刷新", RequestRefresh), Command("清理预览", RequestClean), Command("保存偏好", RequestSave), Command("打开位置", OpenAsync)];
+        // Closing stays possible while a count or cleanup runs; it stops the work.
+        Command("关闭", Cancel, true);
+        Loaded += OnLoaded; Closed += OnClosed;
+    }
+
     /// <summary>
     /// While busy, every action and preference control is disabled, so only one operation runs at a
     /// time.

@@ -256,6 +256,29 @@ internal sealed class DirectRecordingDialog : StudioDialog
     private OperationProgressSession? recordingProgress;
     private int reportedSecond = -1;
 
+    internal DirectRecordingDialog() : base("直接录音", "选择麦克风后开始录音，停止时自动保存到“我的录音”并检查完整性。可以试听、重录，满意后加入时间轴；每次录音都单独保存，不会覆盖之前的录音。")
+    {
+        var devices = MicrophoneSession.Devices();
+        microphones = new ComboBox { ItemsSource = devices, SelectedItem = devices.FirstOrDefault(), MinWidth = 320 };
+        Field(Body, "麦克风", microphones);
+        state = Text(devices.Length == 0 ? "没有找到可用的麦克风，请连接后重新打开，并检查Windows麦克风权限。" : "准备就绪");
+        Body.Children.Add(state);
+        level = new ProgressBar { Minimum = 0, Maximum = 1, Height = 10, Margin = new Thickness(0, 4, 0, 12) };
+        Body.Children.Add(level);
+        // Refreshes the elapsed time and input level while recording.
+        timer = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromMilliseconds(200) };
+        timer.Tick += Tick;
+        start = Command("开始录音", StartAsync, true);
+        stop = Command("停止并保存", StopAsync);
+        listen = Command("试听", PreviewAsync);
+        Command("停止试听", StopPreviewAsync);
+        apply = Command("加入时间轴", ApplyAsync);
+        microphones.SelectionChanged += (_, _) => Refresh();
+        Closing += Close;
+        Closed += OnClosedCleanup;
+        Refresh();
+    }
+
     internal void RequestPause() { if (session is not null) _ = StopAsync(); }
 
     private void Refresh()

@@ -93,6 +93,27 @@ internal static class StudioUserText
     }
 
     /// <summary>
+    /// Text from a service made safe to show and store: control characters become spaces, runs of
+    /// white space collapse to one, and the result is cut to max characters.
+    /// </summary>
+    internal static string VisibleText(string? text, int max = 1000)
+    {
+        var visible = Regex.Replace(new string((text ?? "").Select(c => char.IsControl(c) ? ' ' : c).ToArray()), @"\s+", " ").Trim();
+        // The cut never splits a surrogate pair.
+        if (visible.Length <= max) return visible;
+        var end = char.IsHighSurrogate(visible[max - 1]) ? max - 1 : max;
+        return visible[..end].TrimEnd();
+    }
+
+    /// <summary>Whether two paths name the same file, compared as full paths, ignoring case.</summary>
+    internal static bool Same(string a, string b)
+        => string.Equals(Path.GetFullPath(a), Path.GetFullPath(b), StringComparison.OrdinalIgnoreCase);
+
+    /// <summary>The status stored with an analysis that did not finish.</summary>
+    internal static string AnalysisStatusReason(Exception exception)
+        => exception is OperationCanceledException ? "分析已暂停，已完成的部分保留。" : "分析未完成：" + Reason(exception);
+
+    /// <summary>
     /// Rewrites progress text for display; anything mentioning internal tools collapses to a
     /// generic waiting line.
     /// </summary>

@@ -5,6 +5,21 @@ using System.Security.Cryptography;
 using System.Text.Json;
 namespace VideoWorkbench;
 
+/// <summary>
+/// The check record saved beside every output as "*.校验.json": what was read from the source and
+/// the output, the plan asked for, both MD5 digests and how many of size, frame rate and bitrate
+/// really changed. Resuming a batch or a creation task compares an existing output against it.
+/// </summary>
+public sealed record TranscodeReport(VideoInfo Source, VideoInfo Output, TranscodePlan Requested, string SourceMd5,
+    string OutputMd5, int VerifiedChanges, string Note)
+{
+    public List<ClipRange>? Clips { get; init; }
+    public List<TrackSegment>? Segments { get; init; }
+    public CompositionProject? Composition { get; init; }
+    /// <summary>MD5 of every source file by path, for outputs built from several sources.</summary>
+    public Dictionary<string, string>? SourceFiles { get; init; }
+}
+
 public sealed class Transcoder
 {
     public string Ffmpeg => ProcessRunner.Locate("ffmpeg");
@@ -27,7 +42,7 @@ public sealed class Transcoder
     }
     static string Text(JsonElement node, string name)
         => node.TryGetProperty(name, out var item) && item.ValueKind == JsonValueKind.String ? item.GetString() ?? "" : "";
-    public async Task<VideoInfo> ProbeAsync(string path, CancellationToken token)
+    public async Task<VideoInfo> ProbeAsync(string path, CancellationToken token = default)
     {
         path = Path.GetFullPath(path);
         var file = new FileInfo(path);

@@ -79,6 +79,56 @@ internal static class V4RoleVoices
         }
         finally{Gate.Release();}
     }
+    /// <summary>
+    /// Reads a MiniMax speech_to_text verbose_json reply (sentence timestamps with speaker numbers)
+    /// into roles and lines. Speakers become 角色1, 角色2… in order of first appearance, each with the
+    /// default voice until the user chooses one. Nothing is dropped, merged or cut: a reply that
+    /// cannot be stored as it is fails with the raw reply kept, so it is never requested again.
+    /// </summary>
+    internal static V4RoleVoiceState ParseRecognition(JsonElement root,string originalHash,double expectedDuration)
+    {
+        var raw=root.GetRawText();
+        V4RoleRecognitionException Fail(string message)=>new(message,raw);
+        static double Seconds(JsonElement item,string name)=>item.TryGetProperty(name,out var value)&&value.ValueKind==JsonValueKind.Number?value.GetDouble():double.NaN;
+        static string Speaker(JsonElement item)
+        {
+            foreach(var name in new[]{"speaker","speaker_id"})
+                if(item.TryGetProperty(name,out var value))
+                    return value.ValueKind switch{JsonValueKind.Number=>value.GetRawText(),JsonValueKind.String=>value.GetString()?.Trim()??"",_=>""};
+            return "";
+        }
+        JsonElement segments=default;
+        if(root.ValueKind!=JsonValueKind.Object || !(root.TryGetProperty("segments",out segments)||root.TryGetProperty("sentences",out segments)) || segments.ValueKind!=JsonValueKind.Array)
+            throw Fail("MiniMax 答复中没有带时间的台词，已保存答复，不会自动重新识别；可以手动填写角色与台词。");
+        var state=new V4RoleVoiceState{OriginalHash=originalHash,Duration=expectedDuration,
+            TraceId=root.TryGetProperty("trace_id",out var trace)&&trace.ValueKind==JsonValueKind.String?trace.GetString()??"":""};
+        var speakers=new List<string>();
+        foreach(var item in segments.EnumerateArray())
+        {
+            var text=item.TryGetProperty("text",out var value)&&value.ValueKind==JsonValueKind.String?(value.GetString()??"").Trim():"";
+            // Segments without words (silence, music) carry no line.
+            if(text.Length==0)continue;
+            double start=Seconds(item,"start"),end=Seconds(item,"end");
+            if(!double.IsFinite(start)||!double.IsFinite(end)||start<0||end-start<.034||end>expectedDuration+.25)
+                throw Fail("MiniMax 返回的台词时间无效，已保存答复，不会自动重新识别；请手动填写角色与台词。");
+            var speaker=Speaker(item);
+            if(speaker.Length==0)throw Fail("MiniMax 答复没有区分说话人，已保存答复，不会自动重新识别；可以手动填写角色与台词。");
+            if(!speakers.Contains(speaker))speakers.Add(speaker);
+            // Probe rounding may put the last end slightly past the clip; it is kept on the clip.
+            state.Lines.Add(new RoleLine{Text=text,Role="角色"+(speakers.IndexOf(speaker)+1),Start=start,End=Math.Min(end,expectedDuration)});
+        }
+        if(state.Lines.Count==0)throw Fail("没有识别到清晰的台词，已保存答复；可以手动填写角色与台词。");
+        if(speakers.Count>8||state.Lines.Count>150)throw Fail($"识别到 {speakers.Count} 个声音、{state.Lines.Count} 句台词，超过 8 个角色或 150 句的上限；已保存答复，请剪短视频后重新开始。");
+        state.Roles=speakers.Select((_,index)=>new RoleVoice{Name="角色"+(index+1)}).ToList();
+        state.Transcript=root.TryGetProperty("text",out var whole)&&whole.ValueKind==JsonValueKind.String?(whole.GetString()??"").Trim():"";
+        if(state.Transcript.Length==0)state.Transcript=string.Join("",state.Lines.Select(line=>line.Text));
+        var ordered=state.Lines.OrderBy(line=>line.Start).ThenBy(line=>line.End).ToArray();
+        var overlaps=ordered.Zip(ordered.Skip(1)).Count(pair=>pair.Second.Start<pair.First.End-.001);
+        if(overlaps>0)state.ReviewMessage=$"有 {overlaps} 处台词时间重叠，请试听后手动校对时间。";
+        try{state.ValidateForStorage(expectedDuration,originalHash);}
+        catch(Exception error) when (error is IOException or ArgumentException){throw Fail(error.Message);}
+        return state;
+    }
     private static ISpeakerRecognizer CreateRecognizer(CancellationToken token)
     {
         AiAccountSetup.Ensure(AiService.MiniMax,token);

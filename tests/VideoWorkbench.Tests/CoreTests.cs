@@ -1,0 +1,245 @@
+using System.Text.Json;
+using Xunit;
+
+namespace VideoWorkbench.Tests;
+
+/// <summary>A folder of its own for one test, removed afterwards.</summary>
+file sealed class TempFolder : IDisposable
+{
+    internal string Path { get; } = Directory.CreateDirectory(System.IO.Path.Combine(System.IO.Path.GetTempPath(), "vwb-core-" + Guid.NewGuid().ToString("N"))).FullName;
+    public void Dispose() { try { Directory.Delete(Path, true); } catch (IOException) { } }
+}
+
+file static class Media
+{
+    /// <summary>A 2 s 640×360 25 fps clip with a stereo tone, made by ffmpeg's test sources.</summary>
+    internal static async Task<string> ClipAsync(string folder, string name, params string[] video)
+    {
+        var path = Path.Combine(folder, name);
+        string[] codec = video.Length > 0 ? video : ["-c:v", "libx264", "-b:v", "2M", "-pix_fmt", "yuv420p"];
+        await ProcessRunner.RunAsync(new Transcoder().Ffmpeg, ["-v", "error", "-nostdin", "-y",
+            "-f", "lavfi", "-i", "testsrc2=size=640x360:rate=25:duration=2",
+            "-f", "lavfi", "-i", "sine=frequency=440:sample_rate=48000:duration=2",
+            "-map", "0:v", "-map", "1:a", .. codec, "-c:a", "aac", "-ac", "2", "-shortest", path]);
+        return path;
+    }
+}
+
+/// <summary>Tests that move StudioStorage.TestRoot run one at a time.</summary>
+[CollectionDefinition("StudioStorage", DisableParallelization = true)]
+public sealed class StudioStorageCollection;
+
+public sealed class TranscoderTests
+{
+    // The batch runner saves TranscodeJob, whose thumbnails are WPF types that cannot load on this
+    // machine, so these tests run each job's export as the runner does.
+    private static async Task<TranscodeJob> JobAsync(string folder)
+    {
+        var source = await Media.ClipAsync(folder, "原片.mp4");
+        var info = await new Transcoder().ProbeAsync(source);
+        return new TranscodeJob { Source = source, Info = info, Plan = TranscodePlan.Create(info, new TranscodeOptions { Output = folder }), Output = Path.Combine(folder, "成品.mp4") };
+    }
+
+    [Fact]
+    public async Task ExportWritesACheckedOutputWithItsReport()
+    {
+        using var temp = new TempFolder();
+        var job = await JobAsync(temp.Path);
+        var engine = new Transcoder();
+        var report = await engine.ExportAsync(job, (_, _) => { }, CancellationToken.None);
+
+        var output = await engine.ProbeAsync(job.Output);
+        // Auto settings move a 640×360 25 fps clip to a 1088 short side at 29.97 fps.
+        Assert.Equal(("h264", 1934, 1088, 1), (output.Codec, output.Width, output.Height, output.AudioTracks));
+        Assert.InRange(output.Fps, 29.96, 29.98);
+        Assert.True(report.VerifiedChanges >= 2);
+        Assert.Equal(await Transcoder.Md5Async(job.Output, default), report.OutputMd5);
+        Assert.NotEqual(report.SourceMd5, report.OutputMd5);
+        var saved = JsonSerializer.Deserialize<TranscodeReport>(File.ReadAllText(job.Output + ".校验.json"), JsonStore.Options)!;
+        Assert.Equal((report.Requested, report.OutputMd5), (saved.Requested, saved.OutputMd5));
+    }
+
+    [Fact]
+    public async Task ExportNeverOverwritesAnExistingFile()
+    {
+        using var temp = new TempFolder();
+        var job = await JobAsync(temp.Path);
+        File.WriteAllText(job.Output, "其他作品");
+        await Assert.ThrowsAsync<IOException>(() => new Transcoder().ExportAsync(job, (_, _) => { }, CancellationToken.None));
+        Assert.Equal("其他作品", File.ReadAllText(job.Output));
+    }
+
+    [Fact]
+    public void PlanRefusesHdrSources()
+    {
+        var hdr = new VideoInfo("a.mp4", 1920, 1080, 16 / 9.0, 25, 8_000_000, false, "hevc", 10, 1, 1000, 0, false, true);
+        Assert.Throws<ArgumentException>(() => TranscodePlan.Create(hdr, new TranscodeOptions()));
+    }
+}
+
+public sealed class ProjectTransportTests
+{
+    private static async Task<(CompositionDocument Document, string Source)> DocumentAsync(string folder)
+    {
+        var source = await Media.ClipAsync(folder, "素材.mp4");
+        var info = await new Transcoder().ProbeAsync(source);
+        var project = new CompositionProject();
+        project.Tracks[0].Clips.Add(new CompositionClip(Guid.NewGuid(), info.Path, info, 0, 0, info.Duration));
+        return (StudioStorage.Document(project, "source", 0, [info]), source);
+    }
+
+    [Fact]
+    public async Task PackedProjectOpensElsewhereWithItsMediaRelinked()
+    {
+        using var temp = new TempFolder();
+        var (document, source) = await DocumentAsync(temp.Path);
+        var pack = Path.Combine(temp.Path, "项目.vwbpack");
+        await ProjectTransport.PackAsync(document, pack, _ => { }, default);
+
+        var destination = Path.Combine(temp.Path, "另一台电脑");
+        var opened = await ProjectTransport.UnpackAsync(pack, destination, _ => { }, default);
+        var restored = JsonSerializer.Deserialize<CompositionDocument>(File.ReadAllText(opened), JsonStore.Options)!;
+        var asset = Assert.Single(restored.Library);
+        Assert.StartsWith(Path.Combine(destination, "素材") + Path.DirectorySeparatorChar, asset.Path);
+        Assert.Equal(await ProjectTransport.HashAsync(source, default), await ProjectTransport.HashAsync(asset.Path, default));
+        Assert.Equal(asset.Path, restored.Project.Clips.Single().Source);
+    }
+
+    [Fact]
+    public async Task UnpackRefusesAFolderHoldingOtherContent()
+    {
+        using var temp = new TempFolder();
+        var (document, _) = await DocumentAsync(temp.Path);
+        var pack = Path.Combine(temp.Path, "项目.vwbpack");
+        await ProjectTransport.PackAsync(document, pack, _ => { }, default);
+        var destination = Directory.CreateDirectory(Path.Combine(temp.Path, "已有内容")).FullName;
+        File.WriteAllText(Path.Combine(destination, "笔记.txt"), "保留");
+        await Assert.ThrowsAsync<IOException>(() => ProjectTransport.UnpackAsync(pack, destination, _ => { }, default));
+        Assert.Single(Directory.EnumerateFileSystemEntries(destination));
+    }
+}
+
+[Collection("StudioStorage")]
+public sealed class PhoneCompatibilityTests
+{
+    [Fact]
+    public async Task PhoneVideoIsPreparedBesideTheStudioAndKeepsItsLength()
+    {
+        using var temp = new TempFolder();
+        StudioStorage.TestRoot = Path.Combine(temp.Path, "studio");
+        try
+        {
+            var source = await Media.ClipAsync(temp.Path, "手机.mp4", "-c:v", "libx265", "-tag:v", "hvc1", "-pix_fmt", "yuv420p");
+            var info = await new Transcoder().ProbeAsync(source);
+            Assert.True(PhoneCompatibility.NeedsPreparation(info));
+
+            var prepared = await PhoneCompatibility.PrepareAsync(info, _ => { }, default);
+            Assert.Equal(PhoneCompatibility.PathFor(info), prepared.Path);
+            Assert.StartsWith(Path.Combine(StudioStorage.Root, "phone-media"), prepared.Path);
+            Assert.Equal((info.Width, info.Height, info.AudioTracks), (prepared.Width, prepared.Height, prepared.AudioTracks));
+            Assert.InRange(Math.Abs(prepared.Duration - info.Duration), 0, .1);
+            Assert.False(prepared.Hdr);
+            Assert.Equal(info, await new Transcoder().ProbeAsync(source));
+        }
+        finally { StudioStorage.TestRoot = null; }
+    }
+}
+
+[Collection("StudioStorage")]
+public sealed class StorageManagementTests
+{
+    [Fact]
+    public async Task UsageCountsEveryFileBelowTheFolder()
+    {
+        using var temp = new TempFolder();
+        File.WriteAllBytes(Path.Combine(temp.Path, "a.bin"), new byte[100]);
+        File.WriteAllBytes(Path.Combine(Directory.CreateDirectory(Path.Combine(temp.Path, "子目录")).FullName, "b.bin"), new byte[50]);
+        var usage = await StorageManagement.MeasureAsync(new StorageLocation("测试", temp.Path, false), default);
+        Assert.Equal((150L, 2, 0, false), (usage.Bytes, usage.Files, usage.Skipped, usage.Limited));
+    }
+
+    [Fact]
+    public async Task PreviewCleanupRemovesIdleFilesAndKeepsProtectedOnes()
+    {
+        using var temp = new TempFolder();
+        StudioStorage.TestRoot = Path.Combine(temp.Path, "studio");
+        try
+        {
+            var root = Directory.CreateDirectory(PreviewMedia.Root).FullName;
+            string Write(string name, int bytes, int daysOld)
+            {
+                var path = Path.Combine(root, name);
+                File.WriteAllBytes(path, new byte[bytes]);
+                File.SetLastWriteTimeUtc(path, DateTime.UtcNow.AddDays(-daysOld));
+                return path;
+            }
+            Write("旧.mp4", 300, 40); Write("旧.mp4.json", 20, 40);
+            var kept = Write("使用中.mp4", 500, 40); Write("使用中.mp4.json", 20, 40);
+            Write("新.mp4", 700, 0);
+
+            var result = await PreviewMedia.PruneAsync(DateTime.UtcNow.AddDays(-30), new HashSet<string>([kept], StringComparer.OrdinalIgnoreCase), default);
+            Assert.Equal((320L, 2, 0), (result.Bytes, result.Deleted, result.Skipped));
+            Assert.Equal(new[] { "使用中.mp4", "使用中.mp4.json", "新.mp4" }, Directory.GetFiles(root).Select(file => Path.GetFileName(file)).Order(StringComparer.Ordinal));
+        }
+        finally { StudioStorage.TestRoot = null; }
+    }
+}
+
+public sealed class RoleRecognitionTests
+{
+    private static readonly string Hash = new('a', 64);
+
+    [Fact]
+    public void SpeakersBecomeRolesInOrderOfFirstLine()
+    {
+        using var reply = JsonDocument.Parse("""
+            {"text":"你好。我来了。走吧。","trace_id":"t-1","segments":[
+             {"start":0.0,"end":1.2,"text":"你好。","speaker":0},
+             {"start":1.0,"end":2.5,"text":"我来了。","speaker":1},
+             {"start":2.6,"end":4.0,"text":"走吧。","speaker":0}]}
+            """);
+        var state = V4RoleVoices.ParseRecognition(reply.RootElement, Hash, 4.0);
+        Assert.Equal(new[] { "角色1", "角色2" }, state.Roles.Select(role => role.Name));
+        Assert.Equal(new[] { "角色1", "角色2", "角色1" }, state.Lines.Select(line => line.Role));
+        Assert.Equal("t-1", state.TraceId);
+        // Overlapping lines are kept for the user to correct, and flagged.
+        Assert.Contains("重叠", state.ReviewMessage);
+    }
+
+    [Fact]
+    public void AReplyWithoutSpeakersFailsAndKeepsTheReply()
+    {
+        using var reply = JsonDocument.Parse("""{"text":"你好。","segments":[{"start":0.0,"end":1.2,"text":"你好。"}]}""");
+        var error = Assert.Throws<V4RoleRecognitionException>(() => V4RoleVoices.ParseRecognition(reply.RootElement, Hash, 2.0));
+        Assert.Contains("你好", error.Response);
+    }
+}
+
+public sealed class NarrationDuckingTests
+{
+    [Fact]
+    public void WordsCloseTogetherDuckAsOneSpan()
+    {
+        var words = new List<V5NarrationWord> { new() { Text = "你", Start = 1, End = 1.2 }, new() { Text = "好", Start = 1.3, End = 1.5 }, new() { Text = "走", Start = 3, End = 3.4 } };
+        var spans = V5NarrationDucking.Activities(words);
+        Assert.Equal(new[] { (0.92, 1.58), (2.92, 3.48) }, spans.Select(span => (Math.Round(span.Start, 2), Math.Round(span.End, 2))));
+    }
+
+    [Fact]
+    public void FilterLowersOnlyTheSpansInsideTheSlice()
+    {
+        var filter = V5NarrationDucking.Filter([new(1, 2), new(5, 6)], 4, 3);
+        Assert.Equal("volume='if(gt(between(t,1,2),0),0.3,1)':eval=frame", filter);
+        Assert.Equal("anull", V5NarrationDucking.Filter([new(1, 2)], 10, 3));
+    }
+}
+
+public sealed class StudioUserTextTests
+{
+    [Fact]
+    public void VisibleTextDropsControlCharactersAndCutsToLength()
+    {
+        Assert.Equal("甲 乙", StudioUserText.VisibleText("甲\u0000\n\t乙  "));
+        Assert.Equal("一二三", StudioUserText.VisibleText("一二三四五", 3));
+    }
+}
