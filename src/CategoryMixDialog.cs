@@ -66,7 +66,7 @@ internal sealed class CategoryMixDialog : UtilityDialog
         pages.SelectionChanged += (_, e) => { if (Equals(e.Source, pages) && pages.SelectedIndex != 1) StopPlayer(); }; Command("保存任务", SaveTaskAsync, false); Command("检查数量", CheckCapacityAsync, false); Command("准备方案", PrepareAsync, false); Command("开始制作", StartAsync, true); OutputCommand("加入轨道", JoinAsync);
         foreach (var reviewCommand in Commands.Children.OfType<Button>().Where(button => (button.Content as string) is "检查数量" or "准备方案" or "开始制作" or "加入轨道")) StudioWizard.CommandSteps(reviewCommand,4);
         BindDirectories();
-        Loaded += async (_, _) => { try { await ReloadSessionAsync(); await LoadThumbnailsAsync(); } catch (Exception error) { Message.Text = StudioUserText.Reason(error); } };
+        Loaded += async (_, _) => { try { await ReloadSessionAsync(); await CategoryMixProduction.RescanAsync(options.Categories, progressUpdates.Report, uiLifetime.Token); BindDirectories(); await LoadThumbnailsAsync(); } catch (Exception error) { Message.Text = StudioUserText.Reason(error); } };
         // Closing is always cancelled first, because the save is asynchronous and the window
         // cannot wait for it. Once the save succeeds, closingSaved is set and Close() runs again,
         // and that second pass returns at once. If the window is busy, it closes without saving.
@@ -572,7 +572,7 @@ internal sealed class CategoryMixDialog : UtilityDialog
         progressUpdates.Clear();if(!attempted)return;
         // The options are taken from the reloaded session, so the form shows the options that were
         // actually prepared.
-        options=session.Options.Clone();BindDirectories();
+        options=session.Options.Clone();foreach(var category in options.Categories)category.Sources=snapshot.Categories.FirstOrDefault(value=>value.Id==category.Id)?.Sources.ToList()??[];BindDirectories();
         await SaveTaskCoreAsync();await LoadSelectedDocumentAsync();
         if(prepared){var jobs=CurrentJobs.ToArray();int ready=jobs.Count(job=>File.Exists(job.ProjectFile));Message.Text=ready==0?"还没有准备完成的方案，请选中未完成结果查看原因，处理后继续准备。已成功声音会保留。":ready<jobs.Length?$"已准备 {ready} 份方案，{jobs.Length-ready} 份尚未完成。可以先检查可用结果，也可查看原因后继续。":$"方案已准备，共 {ready} 份。可预览、校对、导出草稿或加入轨道，也可开始制作视频。";}
     }
@@ -600,7 +600,7 @@ internal sealed class CategoryMixDialog : UtilityDialog
         await Completion;
         if(uiLifetime.IsCancellationRequested)return;
         progressUpdates.Clear();if(!attempted)return;
-        options=session.Options.Clone();BindDirectories();
+        options=session.Options.Clone();foreach(var category in options.Categories)category.Sources=snapshot.Categories.FirstOrDefault(value=>value.Id==category.Id)?.Sources.ToList()??[];BindDirectories();
         await SaveTaskCoreAsync();await LoadSelectedDocumentAsync();
         if(!prepared) return;
         var jobs=CurrentJobs.ToArray();int success=jobs.Count(job=>job.State=="已完成"),failed=jobs.Count(job=>job.State=="未完成"),unfinished=jobs.Length-success-failed;

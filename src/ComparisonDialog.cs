@@ -17,6 +17,52 @@ internal sealed class ComparisonDialog : StudioDialog
 
     internal Task Completion { get; private set; } = Task.CompletedTask;
 
+    internal ComparisonDialog(CompositionDocument document)
+        : base("前后对比", "选择一个历史版本和起点，准备不超过30秒的两份预览，左右同步播放修改前和当前编辑，可切换听哪一边的声音。原工程不会改变。")
+    {
+        after = document.Clone();
+        Width = 1180; Height = 820; MinWidth = 720;
+        versions = new ComboBox { MinWidth = 320 };
+        start = new TextBox { Text = "0", Width = 90 };
+        left = new MediaElement { LoadedBehavior = MediaState.Manual, UnloadedBehavior = MediaState.Manual, Stretch = System.Windows.Media.Stretch.Uniform, Height = 320 };
+        right = new MediaElement { LoadedBehavior = MediaState.Manual, UnloadedBehavior = MediaState.Manual, Stretch = System.Windows.Media.Stretch.Uniform, Height = 320, Volume = 0 };
+        seek = new Slider { Minimum = 0, Maximum = 1, Margin = new Thickness(0, 12, 0, 8) };
+        timer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(100) };
+        Field(Body, "历史版本", versions);
+        Field(Body, "预览起点（秒）", start);
+        System.Windows.Controls.Grid pictures = new();
+        pictures.ColumnDefinitions.Add(new ColumnDefinition());
+        pictures.ColumnDefinitions.Add(new ColumnDefinition());
+        StackPanel Side(string title, MediaElement media, RoutedEventHandler audio)
+        {
+            StackPanel panel = new() { Margin = new Thickness(6, 8, 6, 0) };
+            panel.Children.Add(Text(title));
+            panel.Children.Add(new Border { Background = System.Windows.Media.Brushes.Black, Child = media });
+            Button listen = new() { Content = "听这一边", Margin = new Thickness(0, 8, 0, 0), Padding = new Thickness(12, 6, 12, 6), HorizontalAlignment = HorizontalAlignment.Left };
+            listen.Click += audio;
+            panel.Children.Add(listen);
+            return panel;
+        }
+        StackPanel before = Side("修改前", left, LeftAudio), current = Side("当前编辑", right, RightAudio);
+        System.Windows.Controls.Grid.SetColumn(current, 1);
+        pictures.Children.Add(before); pictures.Children.Add(current);
+        Body.Children.Add(pictures);
+        Body.Children.Add(seek);
+        left.MediaOpened += Opened; right.MediaOpened += MediaReady;
+        left.MediaFailed += LeftFailed; right.MediaFailed += RightFailed;
+        left.MediaEnded += Paused; right.MediaEnded += Pause;
+        seek.ValueChanged += Seek;
+        timer.Tick += Tick;
+        // The right side plays the current edit's sound first; the buttons switch sides.
+        left.Volume = 0; right.Volume = 1;
+        Command("准备", Prepare, true);
+        Command("播放/暂停", Play);
+        Command("取消", CancelPreparation);
+        Command("关闭", CloseDialog);
+        Loaded += WindowLoaded;
+        Closing += WindowClosing;
+    }
+
     private void Ready()
     {
         opened++; left.Pause(); right.Pause();

@@ -74,6 +74,89 @@ internal sealed partial class EffectBatchDialog : UtilityDialog
     private string lastProgressStage;
     private int lastProgressCompleted;
 
+    internal EffectBatchDialog(CompositionDocument document, string? folder = null)
+        : base("效果处理", "批量处理视频：按需切分，设置画面、声音、叠加与水印效果，先预览再输出新的视频文件；原素材不会改变。暂停后可从任务中心继续，已完成的结果会保留。",
+            "effects", document, folder)
+    {
+        Width = 1180; Height = 900; MinWidth = 720; FontSize = 13;
+        Resources.MergedDictionaries.Add(new ResourceDictionary { Source = new Uri("EffectBatchTheme.xaml", UriKind.Relative) });
+        AutomationProperties.SetName(this, "效果处理窗口");
+        pages = new TabControl();
+        sourceGrid = StudioDialog.Table(200); resultGrid = StudioDialog.Table(200); issueGrid = StudioDialog.Table(120);
+        setup = new StackPanel(); review = new StackPanel();
+        wizardSources = new StackPanel(); wizardRecipe = new StackPanel(); wizardEffects = new StackPanel();
+        sourceHint = new TextBlock(); resultHint = new TextBlock(); selectedHint = new TextBlock(); planHint = new TextBlock();
+        taskProgress = new ProgressBar { Minimum = 0, Maximum = 100, Height = 5, Margin = new Thickness(0, 10, 0, 8) };
+        player = new MediaElement { Height = 260, LoadedBehavior = MediaState.Manual, UnloadedBehavior = MediaState.Manual, Stretch = Stretch.Uniform };
+        coverImage = new Image { Height = 260, Stretch = Stretch.Uniform, Visibility = Visibility.Collapsed };
+        split = new ComboBox { ItemsSource = new[] { "不切分", "按镜头", "固定间隔" } };
+        copies = new ComboBox { ItemsSource = Enumerable.Range(1, 5).ToArray() };
+        ratio = new ComboBox { ItemsSource = CanvasRatios.Values.Select((value, index) => new Choice<string>(value, CanvasRatios.Labels[index])).ToArray(), SelectedValuePath = "Value" };
+        size = new ComboBox { ItemsSource = new[] { new Choice<int>(0, "跟随原片"), new Choice<int>(720, "720P"), new Choice<int>(1080, "1080P"), new Choice<int>(1440, "2K") }, SelectedValuePath = "Value" };
+        frameRate = new ComboBox { ItemsSource = new[] { "原帧率", "24", "25", "30", "50", "60" } };
+        container = new ComboBox { ItemsSource = new[] { "MP4", "MKV" } };
+        quality = new ComboBox { SelectedValuePath = "Value" };
+        motion = new ComboBox { ItemsSource = new[] { new Choice<string>("none", "无入场"), new Choice<string>("fade", "淡入"), new Choice<string>("slide", "滑入"), new Choice<string>("pan", "平移") }, SelectedValuePath = "Value" };
+        rotation = new ComboBox { ItemsSource = new[] { new Choice<int>(0, "不旋转"), new Choice<int>(90, "右转 90°"), new Choice<int>(180, "旋转 180°"), new Choice<int>(270, "左转 90°") }, SelectedValuePath = "Value" };
+        frameStep = new ComboBox { ItemsSource = Enumerable.Range(1, 5).Select(step => new Choice<int>(step, step == 1 ? "保留每一帧" : $"每 {step} 帧保留 1 帧")).ToArray(), SelectedValuePath = "Value" };
+        blend = new ComboBox { ItemsSource = new[] { "无", "相邻帧", "正片叠底", "滤色" } };
+        bySource = new CheckBox { Content = "按原视频分别建立保存目录", Margin = new Thickness(0, 4, 0, 10) };
+        variations = new CheckBox { Content = "多份结果使用不同的画面变化", Margin = new Thickness(0, 4, 0, 14) };
+        fill = new CheckBox { Content = "铺满画面" };
+        muted = new CheckBox { Content = "关闭原声", Margin = new Thickness(0, 4, 0, 8) };
+        normalize = new CheckBox { Content = "统一响度", Margin = new Thickness(0, 4, 0, 12) };
+        denoise = new CheckBox { Content = "画面降噪", Margin = new Thickness(0, 4, 0, 8) };
+        mirrored = new CheckBox { Content = "左右镜像", Margin = new Thickness(0, 4, 0, 12) };
+        exportCover = new CheckBox { Content = "另存发布封面", Margin = new Thickness(0, 4, 0, 12) };
+        overlayList = new ListBox { Height = 110 }; watermarkList = new ListBox { Height = 110 };
+        overlayKind = new ComboBox { ItemsSource = new[] { "画中画", "贴画", "视频水印" } };
+        watermarkKind = new ComboBox { ItemsSource = new[] { "文字", "图片" } };
+        watermarkColor = new ComboBox { ItemsSource = new[] { new Choice<string>("#FFFFFF", "白色"), new Choice<string>("#111827", "深色"), new Choice<string>("#A6B4FF", "淡紫"), new Choice<string>("#FFD166", "暖黄") }, SelectedValuePath = "Value" };
+        watermarkText = new TextBox { MaxLength = 80 };
+        loopOverlay = new CheckBox { Content = "视频较短时循环播放", Margin = new Thickness(0, 4, 0, 8) };
+        mixOverlayAudio = new CheckBox { Content = "混入叠加视频的声音", Margin = new Thickness(0, 4, 0, 12) };
+        overlayEditor = new StackPanel(); watermarkEditor = new StackPanel();
+        taskProgress.Style = (Style)Resources["EffectProgress"];
+        overlayList.ItemContainerStyle = watermarkList.ItemContainerStyle = (Style)Resources["EffectListItem"];
+        progressUpdates = new UiLatestProgress<EffectBatchProgress>(ApplyProgress);
+        options = LoadOptions(() => new EffectBatchOptions());
+        session = new EffectBatchSession();
+        BuildSources();
+        BuildBasic();
+        BuildAdvanced();
+        BuildResults();
+        pages.Items.Add(new TabItem { Header = "1  添加与设置", Content = setup });
+        pages.Items.Add(new TabItem { Header = "2  检查与成品", Content = review });
+        Body.Children.Add(pages);
+        StudioWizard.Configure(this, pages, [new WizardPage("添加视频", 0, wizardSources, false), new WizardPage("处理方案", 0, wizardRecipe, false),
+            new WizardPage("更多效果", 0, wizardEffects, false), new WizardPage("检查与成品", 1)], validateForward: ValidateWizardNavigationAsync);
+        Command("保存任务", SaveTaskAsync);
+        Command("检查方案", CheckPlanAsync);
+        Command("开始处理", StartProcessingAsync, true);
+        OutputCommand("加入轨道", JoinAsync);
+        foreach (Button command in Commands.Children.OfType<Button>().Where(button => (button.Content as string) is "检查方案" or "开始处理" or "加入轨道"))
+            StudioWizard.CommandSteps(command, 3);
+        BindOptions();
+        pages.SelectionChanged += (_, e) => { if (Equals(e.Source, pages) && pages.SelectedIndex != 1) StopPlayer(); };
+        player.MediaEnded += (_, _) => playing = false;
+        player.MediaFailed += (_, _) => Message.Text = "这个文件暂时无法在窗口内播放，可以点击打开成品检查。";
+        Loaded += async (_, _) =>
+        {
+            try { await ReloadResultsAsync(); await LoadThumbnailsAsync(); }
+            catch (Exception error) { Message.Text = StudioUserText.Reason(error); }
+        };
+        // The save is asynchronous, so closing is cancelled once and repeated after the save.
+        Closing += async (_, e) =>
+        {
+            if (closingSaved || Busy) return;
+            e.Cancel = true;
+            if (joining) { Message.Text = "正在加入轨道，请稍候再关闭。"; return; }
+            try { await SaveTaskAsync(); closingSaved = true; Close(); }
+            catch (Exception error) { Message.Text = "任务保存未完成，请检查填写内容和保存位置后重试。"; System.Diagnostics.Trace.TraceWarning("效果处理关闭保存：{0}", error); }
+        };
+        Closed += (_, _) => { uiLifetime.Cancel(); progressUpdates.Dispose(); StopPlayer(); };
+    }
+
     private TextBlock TitleText(string value) => new() { Text = value, Style = (Style)Resources["EffectSectionTitle"] };
 
     private TextBlock Help(string value) => new() { Text = value, Style = (Style)Resources["EffectHelpText"] };

@@ -380,7 +380,7 @@ internal static partial class EffectBatchProduction
                     if (!File.Exists(job.ProjectFile)) await JsonStore.SaveAsync(job.ProjectFile, document, token);
                     else
                     {
-                        CompositionDocument existingDocument = await StudioStorage.ReadAsync(job.ProjectFile,
+                        CompositionDocument existingDocument = await StudioStorage.ReadAsync<CompositionDocument>(job.ProjectFile,
                             () => throw new IOException("已有处理工程无法读取。"));
                         existingDocument.Validate();
                         if (!existingDocument.Project.Clips.Any(clip => clip.Info == job.OutputInfo))
@@ -490,7 +490,7 @@ internal static partial class EffectBatchProduction
             if (job.State != "已完成")
                 throw new IOException("请先完成这份视频处理，再加入轨道。");
             await ValidateResultAsync(job, token);
-            CompositionDocument document = await StudioStorage.ReadAsync(job.ProjectFile,
+            CompositionDocument document = await StudioStorage.ReadAsync<CompositionDocument>(job.ProjectFile,
                 () => throw new IOException("处理工程缺失，请从已有成片重新导入。"));
             document.Validate();
             return document;

@@ -379,7 +379,7 @@ internal static class MediaComparisonProduction
                 "-vf", "scale=640:640:force_original_aspect_ratio=decrease:force_divisible_by=2,setsar=1",
                 "-filter_threads", "2", "-c:v", "libx264", "-preset", "ultrafast", "-crf", "25", "-pix_fmt", "yuv420p", "-c:a", "aac", "-threads", "2",
                 "-movflags", "+faststart", temp
-            ], cancellationToken: token);
+            ], token: token);
             var info = await new Transcoder().ProbeAsync(temp, token);
             // The clip's duration may differ from the request by at most 0.3 second.
             if (info.Kind != MediaKind.Video || Math.Abs(info.Duration - duration) > .3)

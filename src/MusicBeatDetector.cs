@@ -57,7 +57,7 @@ internal static class MusicBeatDetector
         var file = Path.Combine(folder, "music_beats.wav"); progress("读取音乐节奏");
         var ffmpeg = new Transcoder().Ffmpeg;
         // 用ffmpeg把音乐转换成统一的wave格式，再用C#读取；不依赖Python或系统动态库
-        await ProcessRunner.RunAsync(ffmpeg, new() { "-v", "error", "-nostdin", "-y", "-i", music, "-t", MontageProduction.N(duration), "-ar", "22050", "-ac", "1", "-c:a", "pcm_s16le", file }, null, token);
+        await ProcessRunner.RunAsync(ffmpeg, new List<string> { "-v", "error", "-nostdin", "-y", "-i", music, "-t", MontageProduction.N(duration), "-ar", "22050", "-ac", "1", "-c:a", "pcm_s16le", file }, null, token);
         // The temporary wave file is deleted even if reading fails or is cancelled.
         try { return await Task.Run(() => ReadFile(file, token), token); } finally { if (File.Exists(file)) File.Delete(file); }
     }

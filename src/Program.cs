@@ -211,6 +211,7 @@ internal static class TornerexVisualSearch
             VisualSearchFrames prepared = await PrepareFramesAsync(snapshots, counts,
                 interval, fingerprint, cache, progress, token);
             IVisualSearchAnalysis analyzer = analysis ?? CreateAnalysis();
+            analyzer.Prepare(token);
             List<CloudFrameDescription> descriptions = [];
             int newlyIndexed = 0;
             foreach (VisualSearchFrame[] batch in prepared.Frames.Chunk(FramesPerCall))
@@ -477,17 +478,21 @@ internal static class TornerexVisualSearch
             if (record is null || record.Version != 1
                 || record.Fingerprint + ".call.json" != Path.GetFileName(path))
                 throw new IOException("在线候选排序记录不完整，未采用缓存。");
-            if (record.State == "ready")
+            if (record.State == "ready" && record.Result is not null)
             {
                 T cached = record.Result?.Deserialize<T>(JsonStore.Options)
                     ?? throw new IOException("缓存的候选排序为空。");
                 validate(cached);
                 return (cached, true);
             }
-            // Pending or rejected records fall through to a new attempt. Any other state throws
-            // instead of guessing.
-            if (record.State != "pending" && record.State != "rejected")
+            // Any state other than pending, rejected or a reviewed reset throws instead of
+            // guessing.
+            if (record.State != "pending" && record.State != "rejected" && record.State != "ready")
                 throw new IOException("在线候选排序记录状态无效，未采用缓存。");
+            // A pending or rejected call may already be charged; only a reviewed reset (ready
+            // without a result) submits it again.
+            if (record.State != "ready")
+                throw new IOException("上次在线候选排序没有确认完成，可能已经扣费。请核对服务记录后点击“核对后重新分析”，或使用本机CPU继续。");
         }
         record ??= new VisualSearchCall();
         record.Fingerprint = fingerprint;
@@ -502,8 +507,17 @@ internal static class TornerexVisualSearch
         record.CreatedAt = DateTimeOffset.UtcNow;
         record.Attempts++;
         await JsonStore.SaveAsync(path, record, token);
-        T value = await analysis.AnalyzeAsync<T>(fingerprint, model, prompt, images,
-            validate, token);
+        T value = await analysis.AnalyzeAsync<T>(model, prompt, images, token);
+        try { validate(value); }
+        catch (IOException exception)
+        {
+            // A reply that fails validation is kept as rejected, so it is not paid for again
+            // without review.
+            record.State = "rejected";
+            record.Reason = exception.Message;
+            await JsonStore.SaveAsync(path, record, CancellationToken.None);
+            throw;
+        }
         var wrapped = JsonSerializer.SerializeToElement(value, JsonStore.Options);
         record.State = "ready";
         record.Result = wrapped;

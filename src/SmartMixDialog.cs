@@ -89,12 +89,12 @@ internal sealed partial class SmartMixDialog : UtilityDialog
             + " 已保存任务使用原方式，设置默认用于新任务。";
     }
 
-    public SmartMixDialog(Window owner, SmartMixOptions? initial = null) : base(owner, Load(initial), initial is null ? "智能混剪" : "智能混剪 · 保存任务", "SmartMixDialog")
+    public SmartMixDialog(CompositionDocument document, string? folder = null) : base("智能混剪", HelpText, "smartmix", document, folder)
     {
-        options = (SmartMixOptions)Options.Clone();
+        options = LoadOptions(() => SmartMixOptions.NewTask());
         Build();
         BindOptions();
-        Progress(initial is null ? "准备素材并制作多份成片。" : $"已保存的任务，{initial.Inputs.Count} 个文案，{initial.Materials.Count} 份素材。");
+        Progress(options.Materials.Count == 0 ? "准备素材并制作多份成片。" : $"已保存的任务，{options.Inputs.Count} 个文案，{options.Materials.Count} 份素材。");
         Closing += async (_, e) =>
         {
             // Closing is cancelled once so the task can be saved asynchronously; closingSaved lets

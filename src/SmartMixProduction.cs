@@ -119,7 +119,7 @@ static class SmartMixProduction
         if (options.RandomVoices && !options.AudioMode) foreach (var input in options.Inputs.Where(a => a.RandomVoice is null))
         {
             var v = TornerexCatalog.Voices[Random.Shared.Next(TornerexCatalog.Voices.Length)];
-            input.RandomVoice = new DubbingVoice(v.Voice, v.Category, false);
+            input.RandomVoice = new DubbingVoice(v.Id, v.Name, false);
         }
         // Both fingerprints are saved before any synthesis, so an interrupted run can be matched
         // back to this batch.
@@ -285,7 +285,7 @@ static class SmartMixProduction
         if (options.RandomVoices && !options.AudioMode && input.RandomVoice is null)
         {
             var voice = TornerexCatalog.Voices[Random.Shared.Next(TornerexCatalog.Voices.Length)];
-            input.RandomVoice = new DubbingVoice(voice.Voice, voice.Category, false);
+            input.RandomVoice = new DubbingVoice(voice.Id, voice.Name, false);
         }
         options.Inputs = [input];
         session.Options = options;
@@ -550,7 +550,7 @@ static class SmartMixProduction
     internal static async Task<CompositionDocument> ReadDocumentAsync(SmartMixJob job, CancellationToken token = default)
     {
         token.ThrowIfCancellationRequested();
-        var document = await StudioStorage.ReadAsync(job.ProjectFile, () => throw new IOException("请先匹配画面。"));
+        var document = await StudioStorage.ReadAsync<CompositionDocument>(job.ProjectFile, () => throw new IOException("请先匹配画面。"));
         document.Validate(); return document;
     }
     internal static async Task CheckReplacementAsync(SmartMixSession session, SmartMixJob target, Guid clipId, VideoInfo info, double seconds, CancellationToken token)

@@ -9,8 +9,8 @@ internal sealed record SmartMixPlannedPiece(
     double End,
     double At,
     double Score,
-    string PreferredFolder,
-    bool Fallback)
+    string? PreferredFolder = null,
+    bool Fallback = false)
 {
     /// <summary>
     /// Source path comes from Info, so it always matches the video the piece was cut from.

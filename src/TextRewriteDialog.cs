@@ -42,6 +42,53 @@ internal sealed class TextRewriteDialog : UtilityDialog
 
     internal IReadOnlyList<SmartMixInput>? SmartMixInputs { get; private set; }
 
+    internal TextRewriteDialog(CompositionDocument document, string? folder = null)
+        : base("文案改写", "粘贴或导入原文，选择保守型或创作型，准备版本后开始改写。逐份对照原文核对数字、人名、商品与事实，可修改、复制或导出；已核对的当前版本可送入智能混剪。", "textrewrite", document, folder)
+    {
+        Width = 1180; Height = 900; MinWidth = 720; FontSize = 13;
+        Resources.MergedDictionaries.Add(new ResourceDictionary { Source = new Uri("TextRewriteTheme.xaml", UriKind.Relative) });
+        AutomationProperties.SetName(this, "文案改写窗口");
+        inputList = new ListBox { Height = 150 };
+        pages = new TabControl();
+        setup = new StackPanel();
+        review = new StackPanel();
+        results = StudioDialog.Table(220);
+        inputName = new TextBox { MaxLength = 80 };
+        original = LongBox(220, 6000);
+        protectedTerms = LongBox(110, 6000);
+        purpose = new TextBox { MaxLength = 300 };
+        requirements = LongBox(90, 2000);
+        maxCharacters = new TextBox { MaxLength = 4 };
+        mode = new ComboBox { ItemsSource = new[] { "保守型", "创作型" } };
+        versions = new ComboBox { ItemsSource = Enumerable.Range(1, 5).ToArray() };
+        model = new ComboBox { DisplayMemberPath = nameof(TornerexModel.Name), SelectedValuePath = nameof(TornerexModel.Id) };
+        sourceComparison = LongBox(260, 6000);
+        rewritten = LongBox(260, 6000);
+        sourceHint = new TextBlock(); totalHint = new TextBlock(); selectedHint = new TextBlock();
+        resultHint = new TextBlock(); factsHint = new TextBlock(); modeHint = new TextBlock();
+        history = new CheckBox { Content = "显示此前方案的版本", Margin = new(0, 4, 0, 10) };
+        progress = new ProgressBar { Minimum = 0, Maximum = 100, Height = 5, Margin = new(0, 10, 0, 8) };
+        progressUpdates = new UiLatestProgress<TextRewriteProgress>(ApplyProgress);
+        session = new TextRewriteSession();
+        options = LoadOptions(() => new TextRewriteOptions());
+        BuildInputs();
+        BuildRecipe();
+        BuildResults();
+        pages.Items.Add(new TabItem { Header = "1  原文与要求", Content = setup });
+        pages.Items.Add(new TabItem { Header = "2  版本与结果", Content = review });
+        Body.Children.Add(pages);
+        Command("保存任务", SaveTaskAsync);
+        Command("准备版本", PrepareAsync);
+        Command("开始改写", StartAsync, true);
+        send = Command("送入智能混剪", SendAsync);
+        BindInputs();
+        // Until the saved task is restored, every command refuses to run.
+        Body.IsEnabled = false;
+        Loaded += StudioDialogLoaded;
+        Closing += StudioDialogClosing;
+        Closed += StudioDialogClosed;
+    }
+
     private static TextBox LongBox(double height, int length) => new()
     {
         Height = height,

@@ -47,24 +47,24 @@ sealed class VideoMixSettings
     public bool AllowRepeat { get; set; }
     public int Copies { get; set; } = 1;
     public List<VideoMixInput> Inputs { get; set; } = [];
-    public List<VideoMixInput>? SavedScriptInputs { get; set; }
-    public List<VideoMixInput>? SavedAudioInputs { get; set; }
-    public DubbingOptions? Speech { get; set; }
+    public List<VideoMixInput>? SavedScriptInputs { get; set; } = [];
+    public List<VideoMixInput>? SavedAudioInputs { get; set; } = [];
+    public DubbingOptions? Speech { get; set; } = new();
     public bool RandomVoices { get; set; }
     public string SubtitleMode { get; set; } = "自动";
-    public List<CaptionCue>? ProvidedCues { get; set; }
-    public CaptionSettings? Captions { get; set; }
+    public List<CaptionCue>? ProvidedCues { get; set; } = [];
+    public CaptionSettings? Captions { get; set; } = new();
     public double OriginalVolume { get; set; } = 0.65;
     public double VoiceVolume { get; set; } = 1;
     public VideoInfo? Music { get; set; }
     public double MusicVolume { get; set; } = 0.18;
-    public string Ratio { get; set; } = "原片";
+    public string Ratio { get; set; } = "source";
     public bool Fill { get; set; } = true;
-    public string OutputFolder { get; set; } = "";
+    public string OutputFolder { get; set; } = System.IO.Path.Combine(ProductPreferences.Load().OutputFolder, "视频混剪");
     public bool ExportDraft { get; set; }
     public string OutputMode { get; set; } = "视频";
     public string DraftFolder { get; set; } = "";
-    public VideoMixVisualEffects? VisualEffects { get; set; }
+    public VideoMixVisualEffects? VisualEffects { get; set; } = new();
     /// <summary>
     /// This is a deep copy through JSON, so changes to the copy never reach the original.
     /// </summary>

@@ -138,7 +138,7 @@ internal static class VideoMixProduction
         Action<VideoMixProgress> progress,
         CancellationToken token) => Task.Run(async () =>
         {
-            options.Validate(inspection: true);
+            options.Validate(requireSources: true);
             await using var lease = Lease(folder);
             var session = await VideoMixSession.LoadAsync(folder);
             return await InspectCoreAsync(options, session, folder, progress, token);
@@ -825,12 +825,14 @@ internal static class VideoMixProduction
                 var frame = CanvasFit.Apply(original, clip.Info.DisplayAspect, aspect, settings.Fill) with { Scale = original.Scale };
                 // The animation is copied with an empty with-expression so the clamps below do not
                 // change the shared settings object.
-                var animation = visual.Animation with { };
-                // Fades are limited to a third of the clip so short clips keep both entry and exit.
-                animation.FadeIn = Math.Min(visual.Animation.FadeIn, clip.Duration / 3);
-                animation.FadeOut = Math.Min(visual.Animation.FadeOut, clip.Duration / 3);
-                animation.CurveDuration = 0;
-                animation.Offset = 0;
+                var animation = visual.Animation with
+                {
+                    // Fades are limited to a third of the clip so short clips keep both entry and exit.
+                    FadeIn = Math.Min(visual.Animation.FadeIn, clip.Duration / 3),
+                    FadeOut = Math.Min(visual.Animation.FadeOut, clip.Duration / 3),
+                    CurveDuration = 0,
+                    Offset = 0
+                };
                 return clip with { Frame = frame, Color = visual.Color, Animation = animation, Motion = visual.Motion };
             }).ToList();
         }
@@ -856,7 +858,7 @@ internal static class VideoMixProduction
     {
         // Unsaved pick edits are retained. Only the originally designated voice clips are
         // replaced; original voice may be intentionally muted but is never removed or trimmed.
-        var document = await StudioStorage.ReadAsync(job.ProjectFile, () => throw new IOException("已保存工程缺失。"));
+        var document = await StudioStorage.ReadAsync<CompositionDocument>(job.ProjectFile, () => throw new IOException("已保存工程缺失。"));
         document.Validate();
         var info = narration.Info;
         if (info.Kind != MediaKind.Audio)
@@ -941,7 +943,7 @@ internal static class VideoMixProduction
         // previewed or output.
         if (job.ProjectFile.Length == 0 || !File.Exists(job.ProjectFile))
             throw new IOException("这个结果尚未准备完整工程，请先继续准备；已成功声音保留。");
-        var document = await StudioStorage.ReadAsync(job.ProjectFile, () => throw new IOException("这个结果的工程文件缺失，请继续准备或恢复原文件。"));
+        var document = await StudioStorage.ReadAsync<CompositionDocument>(job.ProjectFile, () => throw new IOException("这个结果的工程文件缺失，请继续准备或恢复原文件。"));
         document.Validate();
         if (document.Project.Clips.Count() > 2000 || Math.Ceiling(document.Project.Duration * 30) / 30 > 7200)
             throw new IOException("这个工程超过本次制作范围，请拆分后继续。");
@@ -960,7 +962,7 @@ internal static class VideoMixProduction
     internal static Task<CompositionDocument> ReadResultAsync(VideoMixSession session, VideoMixJob job, CancellationToken token = default)
         => Task.Run(() => ReadDocumentCoreAsync(session, job, token), token);
 
-    private static TranscodePlan OutputPlan(CompositionDocument document, int previewSide)
+    internal static TranscodePlan OutputPlan(CompositionDocument document, int previewSide)
     {
         var source = document.Project.Tracks.First(track => !track.AudioOnly).Clips.First().Info;
         // Sizes are rounded to even numbers of at least 2. For example, with a 1080 short side at
@@ -973,7 +975,7 @@ internal static class VideoMixProduction
             aspect >= 1 ? side : Even(side / aspect), "30", 8, 2);
     }
 
-    private static string SafeName(string value)
+    internal static string SafeName(string value)
     {
         var text = new string(value.Select(character =>
             Path.GetInvalidFileNameChars().Contains(character) || char.IsControl(character) ? '_' : character).ToArray()).Trim(' ', '.');
@@ -982,7 +984,7 @@ internal static class VideoMixProduction
 
     // After explicit export, source metadata observes its own new edit. Preview/export drift
     // checks that confirmed content, while a new first export gets a fresh content identity.
-    private static CompositionDocument ContentDocument(CompositionDocument document)
+    internal static CompositionDocument ContentDocument(CompositionDocument document)
     {
         var clone = document.Clone();
         // Modified times are cleared so that saving or re-exporting the same content does not
@@ -992,7 +994,7 @@ internal static class VideoMixProduction
             track.Clips = track.Clips.Select(clip => clip with { Info = clip.Info with { ModifiedTicks = 0 } }).ToList();
         return clone;
     }
-    private static string OutputFingerprint(CompositionDocument document, TranscodePlan plan)
+    internal static string OutputFingerprint(CompositionDocument document, TranscodePlan plan)
         => Key(new { Document = ContentDocument(document), Plan = plan });
 
     internal static Task RunAsync(VideoMixSession session, string folder, Action<VideoMixProgress> progress,
@@ -1108,7 +1110,7 @@ internal static class VideoMixProduction
             job.DraftError = "";
             await session.SaveAsync(folder, token);
             var result = await JianyingDraft.ExportAsync(document, target, new JianyingDraftOptions { Name = SafeName(job.Name) },
-                (stage, fraction) => Report(session, job, StudioUserText.Stage(stage), fraction, progress), token);
+                (stage, fraction) => Report(session, job, StudioUserText.Stage(stage), fraction ?? 0, progress), token);
             // Warnings accumulate across exports without duplicates.
             job.Warnings = job.Warnings.Concat(result.Warnings).Distinct().ToList();
         }
@@ -1147,7 +1149,7 @@ internal static class VideoMixProduction
         }
     }, token);
 
-    private static async Task<string> PreviewCoreAsync(CompositionDocument document, string folder, double at, double seconds,
+    internal static async Task<string> PreviewCoreAsync(CompositionDocument document, string folder, double at, double seconds,
         Action<string, double> progress, CancellationToken token)
     {
         if (!double.IsFinite(at) || !double.IsFinite(seconds) || at < 0 || seconds < .034 || at >= document.Project.Duration)

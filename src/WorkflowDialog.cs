@@ -73,6 +73,173 @@ internal sealed class WorkflowDialog : Window
     internal string Ratio => ratio.SelectedItem as string ?? "source";
     internal Task Completion => active;
 
+    /// <summary>
+    /// Works on a copy of the project with the selected clip; studioRestore is a saved
+    /// 编排任务.json to reopen. Every entry has its own page and the one asked for is shown first.
+    /// </summary>
+    internal WorkflowDialog(CompositionProject project, Guid clip, TranscodeOptions options, IDubbingScript? recognizer = null,
+        string? studioRestore = null, WorkflowEntry entry = WorkflowEntry.Overview)
+    {
+        this.project = project.Clone();
+        clipId = clip;
+        this.options = options;
+        this.recognizer = recognizer ?? new DubbingScript();
+        this.studioRestore = studioRestore;
+        folder = studioRestore is not null ? Path.GetDirectoryName(Path.GetFullPath(studioRestore))!
+            : Path.Combine(StudioStorage.Root, "jobs", Guid.NewGuid().ToString("N"));
+        rows = [];
+        actions = [];
+        lifetime = new CancellationTokenSource();
+        sentenceUndo = new Stack<CompositionProject>();
+        pages = [];
+        active = Task.CompletedTask;
+        Title = WorkflowEntries.Name(entry);
+        Width = 1180; Height = 860; MinWidth = 720; MinHeight = 480;
+        WindowStartupLocation = WindowStartupLocation.CenterOwner; ShowInTaskbar = false;
+        Background = Paint("#17191D"); Foreground = Paint("#E6E8EE"); FontFamily = new FontFamily("Microsoft YaHei UI"); FontSize = 12;
+        Resources.MergedDictionaries.Add(new ResourceDictionary { Source = new Uri("EditorTheme.xaml", UriKind.Relative) });
+        message = new TextBlock { TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 8, 0, 4), Foreground = Paint("#62E5DA") };
+        summary = Label("", 11);
+        updates = new UiLatestProgress<string>(ShowUpdate);
+        grid = new DataGrid { AutoGenerateColumns = false, CanUserAddRows = false, Height = 300, ItemsSource = rows, SelectionMode = DataGridSelectionMode.Extended, Margin = new Thickness(0, 8, 0, 12) };
+        grid.Columns.Add(Column("开始（秒）", nameof(CaptionEditRow.Start), 90));
+        grid.Columns.Add(Column("结束（秒）", nameof(CaptionEditRow.End), 90));
+        grid.Columns.Add(Column("字幕", nameof(CaptionEditRow.Text), 420));
+        grid.Columns.Add(Column("说话人", nameof(CaptionEditRow.Speaker), 100));
+        grid.Columns.Add(Column("关键词", nameof(CaptionEditRow.Keywords), 140));
+        shots = new ListBox { Height = 150, Margin = new Thickness(0, 8, 0, 12) };
+        style = new ComboBox { ItemsSource = new[] { "简洁", "卡拉OK", "说话人", "横幅" } };
+        speechEngine = new ComboBox { ItemsSource = new[] { "在线识别", "本机识别（含词时间）" }, SelectedIndex = 0 };
+        localModel = new ComboBox { ItemsSource = LocalSpeech.Models, DisplayMemberPath = nameof(LocalSpeechModel.Name), SelectedIndex = 0 };
+        speechLanguage = new ComboBox { ItemsSource = new[] { "中文", "英语", "日语", "西班牙语", "法语", "德语", "自动判断" }, SelectedIndex = 0 };
+        annotationKeyword = new TextBox(); annotationText = new TextBox(); annotationSeconds = new TextBox { Text = "2" }; annotationOffset = new TextBox { Text = "0" };
+        annotationKind = new ComboBox { ItemsSource = new[] { "观点卡", "高亮条", "箭头" }, SelectedIndex = 0 };
+        annotationPosition = new ComboBox { ItemsSource = new[] { "上方", "左侧", "右侧", "下方" }, SelectedIndex = 0 };
+        annotations = new ListBox { Height = 120, DisplayMemberPath = nameof(CaptionEvent.Keyword), Margin = new Thickness(0, 8, 0, 12) };
+        annotationSentence = new ComboBox { ItemsSource = rows, DisplayMemberPath = nameof(CaptionEditRow.Text) };
+        motion = new ComboBox { ItemsSource = new[] { "无动效", "淡入淡出", "滑入", "平移" }, SelectedIndex = 0 };
+        font = new ComboBox { ItemsSource = CoverProduction.FontChoices };
+        ratio = new ComboBox { ItemsSource = CanvasRatios.Values, SelectedItem = CanvasRatios.Values.Contains(options.AspectRatio) ? options.AspectRatio : "source" };
+        TornerexSettings settings = TornerexSettings.Load();
+        TornerexModel[] analysis = settings.Models.Where(item => item.Purpose == "analysis").ToArray();
+        model = new ComboBox { ItemsSource = analysis, DisplayMemberPath = nameof(TornerexModel.Name) };
+        size = new TextBox(); margin = new TextBox();
+        sensitivity = new TextBox { Text = 0.35.ToString(CultureInfo.CurrentCulture) };
+        request = new TextBox { AcceptsReturn = true, Height = 80, TextWrapping = TextWrapping.Wrap };
+        hooks = new TextBox { AcceptsReturn = true, Height = 120, TextWrapping = TextWrapping.Wrap, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
+        notes = new TextBox { AcceptsReturn = true, Height = 160, TextWrapping = TextWrapping.Wrap, IsReadOnly = true, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
+        recognize = new CheckBox { Content = "没有字幕时先识别字幕", IsChecked = true, Margin = new Thickness(0, 4, 0, 10) };
+        visible = new CheckBox { Content = "显示字幕", IsChecked = true, Margin = new Thickness(0, 4, 0, 10) };
+        overlayAt = new TextBox { Text = "0" }; overlayDuration = new TextBox { Text = "3" }; overlayScale = new TextBox { Text = "0.35" };
+        eventKeyword = new TextBox();
+        translationLanguage = new ComboBox { ItemsSource = new[] { "英语", "日语", "韩语", "西班牙语", "法语", "德语", "中文" }, SelectedIndex = 0 };
+        translationModel = new ComboBox { ItemsSource = analysis, DisplayMemberPath = nameof(TornerexModel.Name) };
+        translationModel.SelectedItem = analysis.FirstOrDefault(item => item.Id == settings.AnalysisModel) ?? analysis.FirstOrDefault();
+        pause = new Button { Content = "暂停", IsEnabled = false, Margin = new Thickness(8, 0, 0, 0), Padding = new Thickness(14, 8, 14, 8) };
+        apply = new Button { Content = "应用到轨道", Margin = new Thickness(8, 0, 0, 0), Padding = new Thickness(14, 8, 14, 8) };
+        pause.Click += PauseClick;
+        apply.Click += ApplyClick;
+        actions.Add(apply);
+        sections = new TabControl();
+
+        StackPanel overview = Page(WorkflowEntry.Overview, "智能编排");
+        overview.Children.Add(Label(WorkflowEntries.Help(WorkflowEntry.Overview), 12));
+        overview.Children.Add(recognize);
+        Field(overview, "画面动效", motion, 220);
+        Field(overview, "画面比例", ratio, 220);
+        overview.Children.Add(Button("一键编排", QuickAsync));
+
+        StackPanel captions = Page(WorkflowEntry.Captions, "字幕编辑");
+        captions.Children.Add(Label(WorkflowEntries.Help(WorkflowEntry.Captions), 12));
+        Field(captions, "识别方式", speechEngine, 260); Field(captions, "本机模型", localModel, 260); Field(captions, "语音语言", speechLanguage, 260);
+        WrapPanel captionActions = new();
+        foreach ((string title, Func<CancellationToken, Task> run) in new (string, Func<CancellationToken, Task>)[]
+        {
+            ("识别字幕", RecognizeAsync), ("导入字幕", ImportAsync), ("采用配音句子", FromDubbingAsync), ("导出SRT", ExportSrtAsync),
+            ("新增字幕", AddCaptionAsync), ("删除所选", RemoveCaptionsAsync), ("校对词时间", EditWordTimesAsync),
+            ("导出词时间", ExportEvidenceAsync), ("导入词时间", ImportEvidenceAsync)
+        }) captionActions.Children.Add(Button(title, run));
+        captions.Children.Add(captionActions);
+        captions.Children.Add(grid);
+        WrapPanel cutActions = new();
+        cutActions.Children.Add(Button("预览剪掉所选台词", PreviewSentenceCutAsync));
+        cutActions.Children.Add(Button("剪掉所选台词", CutSentencesAsync));
+        cutActions.Children.Add(Button("撤销台词剪辑", UndoSentenceCutAsync));
+        captions.Children.Add(cutActions);
+        Field(captions, "字幕样式", style, 220); Field(captions, "字体", font, 220); Field(captions, "字号（24至100）", size, 120); Field(captions, "距底部（20至800）", margin, 120);
+        captions.Children.Add(visible);
+
+        StackPanel shotPage = Page(WorkflowEntry.Shots, "镜头分段");
+        shotPage.Children.Add(Label(WorkflowEntries.Help(WorkflowEntry.Shots), 12));
+        Field(shotPage, "镜头敏感度（0.1至0.8）", sensitivity, 120);
+        shotPage.Children.Add(Button("检测镜头", DetectAsync));
+        shotPage.Children.Add(shots);
+        shotPage.Children.Add(Button("按镜头分段", SplitAsync));
+        shotPage.Children.Add(Button("设置画面动效", MotionAsync));
+
+        StackPanel keyword = Page(WorkflowEntry.Keyword, "关键词批注");
+        keyword.Children.Add(Label(WorkflowEntries.Help(WorkflowEntry.Keyword), 12));
+        Field(keyword, "对应字幕", annotationSentence, 420); Field(keyword, "关键词", annotationKeyword, 220); Field(keyword, "批注文字", annotationText, 320);
+        Field(keyword, "样式", annotationKind, 160); Field(keyword, "位置", annotationPosition, 160);
+        Field(keyword, "显示秒数（0.1至10）", annotationSeconds, 120); Field(keyword, "提前或延后秒数（-10至10）", annotationOffset, 120);
+        keyword.Children.Add(Button("添加批注", AddAnnotationAsync));
+        keyword.Children.Add(annotations);
+        keyword.Children.Add(Button("删除所选批注", RemoveAnnotationAsync));
+        annotationSentence.SelectionChanged += AnnotationSentenceChanged;
+
+        StackPanel overlay = Page(WorkflowEntry.Overlay, "补充素材");
+        overlay.Children.Add(Label(WorkflowEntries.Help(WorkflowEntry.Overlay), 12));
+        Field(overlay, "跟随关键词（可选）", eventKeyword, 220); Field(overlay, "出现位置（秒）", overlayAt, 120);
+        Field(overlay, "时长（秒）", overlayDuration, 120); Field(overlay, "缩放（0.1至3）", overlayScale, 120);
+        overlay.Children.Add(Button("选择并添加补充素材", OverlayAsync));
+
+        StackPanel translation = Page(WorkflowEntry.Translation, "字幕翻译");
+        translation.Children.Add(Label(WorkflowEntries.Help(WorkflowEntry.Translation), 12));
+        Field(translation, "目标语言", translationLanguage, 220); Field(translation, "翻译模型", translationModel, 320);
+        translation.Children.Add(Button("翻译字幕", TranslateAsync));
+        translation.Children.Add(Button("用当前字幕替换配音", PrepareVoiceAsync));
+
+        StackPanel templates = Page(WorkflowEntry.Templates, "编排模板");
+        templates.Children.Add(Label(WorkflowEntries.Help(WorkflowEntry.Templates), 12));
+        WrapPanel templateActions = new();
+        templateActions.Children.Add(Button("保存模板", SaveTemplateAsync)); templateActions.Children.Add(Button("载入模板", LoadTemplateAsync));
+        templateActions.Children.Add(Button("保存任务", SaveAsync)); templateActions.Children.Add(Button("恢复任务", RestoreAsync));
+        templates.Children.Add(templateActions);
+
+        StackPanel batch = Page(WorkflowEntry.Batch, "批量版本");
+        batch.Children.Add(Label(WorkflowEntries.Help(WorkflowEntry.Batch), 12));
+        batch.Children.Add(Label("新开头，每行一条", 11));
+        batch.Children.Add(hooks);
+        WrapPanel batchActions = new();
+        batchActions.Children.Add(Button("预览10秒", PreviewAsync)); batchActions.Children.Add(Button("生成批量版本", BatchAsync)); batchActions.Children.Add(Button("恢复批量导出", ResumeBatchAsync));
+        batch.Children.Add(batchActions);
+
+        StackPanel story = Page(WorkflowEntry.Story, "AI编排建议");
+        story.Children.Add(Label(WorkflowEntries.Help(WorkflowEntry.Story), 12));
+        Field(story, "分析模型", model, 320);
+        story.Children.Add(Label("内容要点", 11)); story.Children.Add(request);
+        story.Children.Add(Button("分析编排建议", StoryAsync));
+        story.Children.Add(Label("建议", 11)); story.Children.Add(notes);
+
+        sections.SelectedItem = pages[entry];
+        DockPanel root = new() { Margin = new Thickness(20) };
+        StackPanel footer = new();
+        footer.Children.Add(message); footer.Children.Add(summary);
+        StackPanel buttons = new() { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right };
+        buttons.Children.Add(pause); buttons.Children.Add(apply);
+        footer.Children.Add(buttons);
+        DockPanel.SetDock(footer, Dock.Bottom);
+        root.Children.Add(footer);
+        root.Children.Add(sections);
+        Content = root;
+        Bind();
+        summary.Text = $"{this.project.Duration:0.##}秒 · {this.project.Clips.Count()}个片段 · {rows.Count}条字幕 · 工作文件：{folder}";
+        Loaded += OnLoaded;
+        Closing += OnClosing;
+        Closed += OnClosed;
+        SourceInitialized += FitWorkArea;
+    }
+
     private static System.Windows.Media.SolidColorBrush Paint(string hex) => ProductPalette.Paint(hex);
     private static TextBlock Label(string text, double size) => UiSpacing.Copy(text, size, Paint(size < 12 ? "#B2B2B2" : "#EBEBEB"), new Thickness(0, 0, 0, 14));
     private static DataGridTextColumn Column(string title, string property, double width) =>
@@ -179,7 +346,7 @@ internal sealed class WorkflowDialog : Window
             // dialog as busy from here on.
             operation = null;
             cancel.Dispose();
-            summary.Text = $"{project.Duration:0.##}秒 · {project.Clips.Count}个片段 · {rows.Count}条字幕 · 工作文件：{folder}";
+            summary.Text = $"{project.Duration:0.##}秒 · {project.Clips.Count()}个片段 · {rows.Count}条字幕 · 工作文件：{folder}";
         }
         // Closing is done after the finally block so every control is re-enabled and the token
         // source is released before DialogResult ends the dialog.
@@ -425,7 +592,7 @@ internal sealed class WorkflowDialog : Window
         // Binds to the first occurrence of the keyword in timeline order; First throws when no
         // caption contains it.
         CaptionBinding? binding = keyword.Length == 0 ? null : new CaptionBinding(CaptionTiming.Project(next)
-            .OrderBy(c => c.Start).First(c => CaptionEvidence.HasKeyword(c.Cue, keyword)).Cue.Id, keyword, 1, 0);
+            .OrderBy(c => c.Start).First(c => CaptionEvidence.HasKeyword(c.Cue, keyword, 1)).Cue.Id, keyword, 1, 0);
         track.Clips.Add(new CompositionClip(Guid.NewGuid(), info.Path, info, at, 0, length, false,
             info.Kind == MediaKind.Audio ? null : new FrameAdjustment(scale, false, 0, 0, 0, 0, 0), false, 1,
             info.Kind == MediaKind.Audio ? 0 : .55, info.Kind == MediaKind.Audio ? 0 : -.4, 1,

@@ -23,7 +23,7 @@ internal static class WorkflowEntries
     {
         // Establish has no shortcut row, so it is named here; any other entry without exactly one
         // row makes Single throw.
-        return entry == WorkflowEntry.Establish ? "智能编排" : Shortcuts.Single(s => s.Entry == entry).Name;
+        return entry == WorkflowEntry.Overview ? "智能编排" : Shortcuts.Single(s => s.Entry == entry).Name;
     }
 
     internal static string Help(WorkflowEntry entry)

@@ -44,6 +44,13 @@ internal sealed class VisualSearchCall
     public JsonElement? Result { get; set; }
     public DateTimeOffset? ReviewedAt { get; set; }
     public string Reason { get; set; } = "";
+    public string Model { get; set; } = "";
+    public string Prompt { get; set; } = "";
+    public List<string> Images { get; set; } = [];
+    public List<string> ImageHashes { get; set; } = [];
+    public DateTimeOffset? CreatedAt { get; set; }
+    public int Attempts { get; set; }
+    public DateTimeOffset? RepairedAt { get; set; }
 }
 
 /// <summary>
