@@ -214,4 +214,11 @@ internal static class ProductPalette
     /// </summary>
     internal static SolidColorBrush Paint(string value)
         => new((Color)ColorConverter.ConvertFromString(Colors.GetValueOrDefault(value, value)));
+
+    /// <summary>
+    /// Looks up a shared resource by key in the application resources; without an application or
+    /// a resource of that key and type the result is null, so the control keeps its default style.
+    /// </summary>
+    internal static T? ResolveStyle<T>(string key) where T : class
+        => System.Windows.Application.Current?.TryFindResource(key) as T;
 }

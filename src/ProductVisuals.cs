@@ -24,6 +24,8 @@ internal static class ProductVisuals
     internal static readonly System.Windows.Media.Brush Text = Brush("#343B54");
     internal static readonly System.Windows.Media.Brush Muted = Brush("#6C7690");
     internal static readonly System.Windows.Media.Brush Accent = Brush("#626AC4");
+    /// <summary>The white surface of input controls, as EditorSurface in EditorTheme.xaml.</summary>
+    internal static readonly System.Windows.Media.Brush Control = Brush("#FFFFFF");
     /// <summary>
     /// Parses a "#RRGGBB" string and freezes the brush so it can be shared across threads and
     /// shared by every control without change tracking; an unparsable string throws here, during

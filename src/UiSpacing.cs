@@ -10,6 +10,10 @@ namespace VideoWorkbench;
 
 internal static class UiSpacing
 {
+ /// <summary>Height of a table's column header row.</summary>
+ internal const double TableHeaderHeight=28;
+ /// <summary>Height of a single-line input, the minimum Field gives its input.</summary>
+ internal const double ControlHeight=38;
  /// <summary>
  /// Line height grows to 1.65× for small text and 1.45× from 18 up, rounded up. Size 12 gives 20,
  /// size 20 gives 29.

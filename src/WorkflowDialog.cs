@@ -179,7 +179,7 @@ internal sealed class WorkflowDialog : Window
             // dialog as busy from here on.
             operation = null;
             cancel.Dispose();
-            summary.Text = $"{project.Duration:0.##}秒 · {project.Clips.Count}个片段 · {rows.Count}条字幕 · 工作文件：{folder}";
+            summary.Text = $"{project.Duration:0.##}秒 · {project.Clips.Count()}个片段 · {rows.Count}条字幕 · 工作文件：{folder}";
         }
         // Closing is done after the finally block so every control is re-enabled and the token
         // source is released before DialogResult ends the dialog.

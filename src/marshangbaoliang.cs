@@ -154,6 +154,17 @@ public sealed class CreativeProject
         return result.ToArray();
     }
 
+    /// <summary>
+    /// A new task for the account with the saved model choice. Portrait work (9, as in 9:16)
+    /// starts on the offset 8.5:16 canvas, so a 9:16 source is still reshaped; 16 starts on 16:9.
+    /// This is the choice the creation pipeline makes for its own tasks.
+    /// </summary>
+    public static CreativeProject Create(string accountId, int ratioWidth) => new()
+    {
+        Options = new CreativeOptions { AccountId = accountId ?? "", Ratio = ratioWidth == 16 ? "16:9" : "8.5:16" },
+        Models = TornerexSettings.Load()
+    };
+
     public Task SaveAsync(string folder, CancellationToken token = default) =>
         JsonStore.SaveAsync(Path.Combine(folder, FileName), this, token);
     public static async Task<CreativeProject> LoadAsync(string path, CancellationToken token)
