@@ -18,37 +18,6 @@ sealed partial class BatchCreationDialog:StudioDialog
  readonly DataGrid grid=new();
  readonly Button start=new();
  readonly DispatcherTimer refresh=new(){Interval=TimeSpan.FromSeconds(.4)};
- readonly string? saved;
-
- /// <summary>
- /// A new batch, or with saved the batch record to resume (loaded once the window is shown).
- /// </summary>
- internal BatchCreationDialog(string? saved=null):base("批量制作","选择多个视频，按同一方案逐个制作字幕、配音、封面、包装与转码。每项可修改标题；暂停后已完成的步骤与成品保留，可继续或重试。")
- {
-  this.saved=saved;job=new BatchCreationJob();
-  var top=new WrapPanel{Margin=new Thickness(0,0,0,10)};top.Children.Add(history);
-  foreach(var (text,handler) in new (string,RoutedEventHandler)[]{("载入批次",Load),("新建批次",New),("选择视频",Choose),("移除所选",Remove)})
-  {var button=new Button{Content=text,Margin=new Thickness(0,0,8,0),Padding=new Thickness(14,8,14,8),MinHeight=36};button.Click+=handler;top.Children.Add(button);}
-  Body.Children.Add(top);
-  grid.AutoGenerateColumns=false;grid.CanUserAddRows=false;grid.CanUserDeleteRows=false;grid.RowHeaderWidth=0;grid.Height=260;grid.Margin=new Thickness(0,0,0,12);
-  Column(grid,"视频",nameof(BatchCreationItem.Name),true,2);Column(grid,"标题",nameof(BatchCreationItem.Title),false,2);Column(grid,"状态",nameof(BatchCreationItem.State));Column(grid,"步骤",nameof(BatchCreationItem.Stage),true,2);Column(grid,"提示",nameof(BatchCreationItem.Error),true,2);
-  Body.Children.Add(grid);
-  var steps=new WrapPanel{Margin=new Thickness(0,0,0,8)};
-  foreach(var box in new[]{captions,dubbing,rewrite,cover,transcode}){box.Margin=new Thickness(0,0,18,0);steps.Children.Add(box);}
-  Body.Children.Add(steps);
-  captions.IsChecked=job.Recipe.Captions;dubbing.IsChecked=job.Recipe.Dubbing;rewrite.IsChecked=job.Recipe.Rewrite;cover.IsChecked=job.Recipe.Cover;transcode.IsChecked=job.Recipe.Retranscode;
-  voice.ItemsSource=DubbingVoices.Available();voice.DisplayMemberPath=nameof(DubbingVoice.Name);voice.SelectedIndex=0;
-  ratio.ItemsSource=CanvasRatios.Values;ratio.SelectedItem=job.Recipe.Output.AspectRatio;
-  var choices=new WrapPanel();
-  foreach(var (label,control) in new (string,Control)[]{("配音声音",voice),("成品画幅",ratio),("包装模板",packaging)})
-  {var field=new StackPanel{Width=220,Margin=new Thickness(0,0,12,0)};Field(field,label,control);choices.Children.Add(field);}
-  Body.Children.Add(choices);
-  output.Text=ProductPreferences.Load().OutputFolder;Field(Body,"成品保存位置",output);
-  var pickOutput=new Button{Content="选择保存位置",HorizontalAlignment=HorizontalAlignment.Left,Padding=new Thickness(14,8,14,8),MinHeight=36};pickOutput.Click+=ChooseOutput;Body.Children.Add(pickOutput);
-  Command("暂停",Pause);Command("保存方案",Save);Command("重试所选",Retry);Command("打开成品",Play);start=Command("开始制作",Run,true);
-  refresh.Tick+=DataChanged;Loaded+=View;base.Closing+=Closing;base.Closed+=Closed;
-  Bind();
- }
 
  internal bool OperationRunning=>cancellation!=null;
  internal void RequestPause()=>cancellation?.Cancel();
