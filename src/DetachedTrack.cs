@@ -17,6 +17,8 @@ public sealed record TrackSegment(string Source, VideoInfo Info, double Start, d
 /// <summary>轨道的数据对象操作：合法性校验、总时长计算、按时间寻址。</summary>
 public static class TrackEditing
 {
+    /// <summary>分割、裁剪后每一侧至少保留的时长（秒）。</summary>
+    public const double MinimumDuration = .1;
     /// <summary>按帧栅格对齐后所有片段的总时长。</summary>
     public static double RenderDuration(IEnumerable<TrackSegment> segments, double fps) => segments.Sum(s => Math.Max(1, Math.Round(s.Duration * fps)) / fps);
 

@@ -16,7 +16,7 @@ public sealed partial class MainWindow : Window
     {
         var jobs = selected.ToArray();
         if (composition is not null ||
-            jobs.Any(j => j.Info?.Kind is MediaKind.Image or MediaKind.Text))
+            jobs.Any(j => j.Info?.Kind is MediaKind.Image))
         {
             await AddToCompositionAsync(jobs);
             return;
@@ -406,7 +406,7 @@ public sealed partial class MainWindow : Window
                 previousFile = update.File;
                 previousStage = update.Stage;
             }
-            if (work.Jobs.Any(j => j.Status is "合成中" or "运行中") &&
+            if (work.Jobs.Any(j => j.Status is not ("已就绪" or "已完成" or "未完成" or "已暂停")) &&
                 (refreshedAt < 0 || now - refreshedAt >= 500L))
             {
                 Refresh();
@@ -414,39 +414,27 @@ public sealed partial class MainWindow : Window
                 previousFile = update.File;
                 previousStage = update.Stage;
             }
-            var active = work.Jobs.FirstOrDefault(j => j.Status is "运行中" or "合成中");
-            var queued = work.Jobs.FirstOrDefault(j => j.Status == "待处理");
-            var stack = work.Options.Composition is { Stack.Count: > 1 } composition
-                ? $"多层薄片叠加 · {composition.Stack.Count} 层"
+            var active = work.Jobs.FirstOrDefault(j => j.Status is not ("已就绪" or "已完成" or "未完成" or "已暂停"));
+            var queued = work.Jobs.FirstOrDefault(j => j.Status == "已就绪");
+            var stack = work.Jobs.FirstOrDefault()?.Composition is { Tracks.Count: > 1 } composition
+                ? $"多层薄片叠加 · {composition.Tracks.Count} 层"
                 : null;
             status.Text = active is not null
-                ? $"{label} · 正在保存《{active.Name}》 · {update.FilePercent:0}% · {update.Stage}" +
+                ? $"{label} · 正在保存《{active.Name}》 · {update.Value * 100:0}% · {update.Stage}" +
                     (stack is null ? "" : $" · {stack}")
                 : queued is not null
                     ? $"{label} · 已完成 {work.Jobs.Count(j => j.Status == "已完成")}/{work.Jobs.Count}" +
                         $" · 下一项《{queued.Name}》 · {update.Stage}" +
                         (stack is null ? "" : $" · {stack}")
-                    : $"{label} · {update.TotalPercent:0}% · {update.Stage}" +
+                    : $"{label} · {100d * (update.Completed + (update.Stage == "已完成" ? 0 : update.Value)) / work.Jobs.Count:0}% · {update.Stage}" +
                         (stack is null ? "" : $" · {stack}");
         });
         try
         {
             await new Transcoder().RunBatchAsync(
                 work, path, (job, progress) =>
-                {
-                    var active = job.StartedTicks is not null;
-                    var seconds = job.Duration ??
-                        (active ? job.Info?.DurationSeconds : null) ?? 0;
-                    // A running job with unknown duration reports -1, meaning progress is
-                    // indeterminate, instead of a misleading percentage.
-                    var scaled = active && seconds <= 0 ? -1.0 : progress / 10.0;
-                    updates.Post(new TranscodeUiUpdate(
-                        job.File, job.Status, work.Jobs.Count,
-                        scaled < 0 ? -1 :
-                            (work.Jobs.Sum(j => j.FilePercent) + scaled) /
-                            work.Jobs.Count,
-                        scaled, job.Stage, job.Error));
-                }, token);
+                    updates.Report(new TranscodeUiUpdate(job.File, job.Status, progress,
+                        work.Jobs.Count(j => j.Status == "已完成"))), token);
             // Flush delivers the last queued update before the completion check reads the job
             // states.
             updates.Flush();

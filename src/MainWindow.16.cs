@@ -119,61 +119,10 @@ namespace VideoWorkbench
         }
 
         /// <summary>
-        /// Opens a feature in the shared menu workbench, creating it on first use; later calls ask
-        /// the workbench to switch to the new dialog.
+        /// Opens a feature in the shared menu workbench when the home is showing, else on its own.
         /// </summary>
-        private async Task OpenUtilityAsync(string entry, CompositionDocument? document = null, string? folder = null)
-        {
-            // An omitted folder falls back to the studio work folder.
-            folder ??= TranscodeOptions.StudioWorkFolder();
-            // The dialog is built lazily, so no dialog is created when the open is refused during
-            // logout or exit.
-            async Task<UtilityDialog> CreateDialog()
-            {
-                return CreateUtilityDialog(entry, document ?? TranscodeDialog.LibraryDocument(), Selected(), SelectedGroups(), folder);
-            }
-            if (menuWorkbench is null)
-            {
-                // Only a new workbench is refused while logging out or exiting; an existing one
-                // still receives the switch request below.
-                if (loggingOut || exiting)
-                {
-                    status.Text = "正在退出，暂时不能打开新功能。";
-                    return;
-                }
-
-                menuWorkbench = new MenuWorkbench(await CreateDialog(), folder)
-                { WorkspaceFinished = () => { menuWorkbench = null; activeStudioDialog = null; if (closingStudio) Close(); } };
-                // A local copy is kept so the continuation can tell whether menuWorkbench still
-                // refers to this workbench before clearing it.
-                MenuWorkbench opened = menuWorkbench;
-                opened.Show();
-                // 只暂存窗口关闭结果，等用户保存草稿或导出成功后再应用。
-                _ = opened.Completion.ContinueWith(task => Dispatcher.Invoke(() =>
-                {
-                    // A newer workbench may have replaced this one; only the same instance is
-                    // cleared.
-                    if (ReferenceEquals(menuWorkbench, opened))
-                        menuWorkbench = null;
-                    // A faulted completion is reported by its innermost exception so the status
-                    // shows the root reason.
-                    if (task.IsFaulted)
-                        status.Text = "工作区保存未完成：" + StudioUserText.Reason(task.Exception?.GetBaseException() ?? task.Exception);
-                    // When the studio is closing, the window close is retried once the workbench
-                    // has ended.
-                    if (closingStudio) Close();
-                }));
-                return;
-            }
-            // A false result means the current task was not saved, so the existing workspace stays
-            // as it is.
-            if (menuWorkbench.SwitchActiveDialog(await CreateDialog()))
-            {
-                status.Text = "已保存，可在功能键切换任务。";
-                return;
-            }
-            status.Text = "当前任务还未保存，工作区保持打开。";
-        }
+        private Task OpenUtilityAsync(string entry, CompositionDocument? document = null, string? folder = null)
+            => ShowStudioUtilityAsync(entry, document, folder);
 
         /// <summary>
         /// Maps an entry key to its dialog; an unknown key throws IOException, so every key used by

@@ -224,7 +224,7 @@ public sealed partial class MainWindow : Window
         var original = segments[cut.Index];
         // Snaps the playhead position inside the clip to the nearest frame boundary, e.g. 2.34 s
         // at 25 fps becomes round(58.5)/25 = 2.36 s.
-        var frame = System.Math.Round(cut.Relative * original.Info.Fps) / original.Info.Fps;
+        var frame = System.Math.Round(cut.Local * original.Info.Fps) / original.Info.Fps;
         // One frame's duration, e.g. 0.04 s at 25 fps; each half of the split must keep at least
         // this much, with a 0.001 s tolerance for rounding.
         var min = 1 / original.Info.Fps;

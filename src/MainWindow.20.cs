@@ -30,7 +30,7 @@ public sealed partial class MainWindow : Window
         {
             // Marked handled before the await so the event stops routing while the add runs.
             e.Handled = true;
-            await SafeAsync(() => AddToTrackAsync(new LibraryEntry<TranscodeJob>(job)));
+            await SafeAsync(() => AddToTrackAsync([job]));
         }
     }
 
@@ -42,7 +42,7 @@ public sealed partial class MainWindow : Window
             return;
         e.Handled = true;
         // The second argument is passed as true to RemoveLibraryAsync.
-        await SafeAsync(() => RemoveLibraryAsync(new LibraryEntry<TranscodeJob>(job), true));
+        await SafeAsync(() => RemoveLibraryAsync([job], true));
     }
 
     /// <summary>

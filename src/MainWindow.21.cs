@@ -14,6 +14,8 @@ public sealed partial class MainWindow : Window
 {
     private sealed partial class FadeHandleDrag
     {
+        public double delta; public bool entering; public Thumb thumb = null!; public (MainWindow owner, CompositionClip clip, CompositionTrack track) scope;
+
         internal void OnDragDelta(object sender, DragDeltaEventArgs e)
         {
             // Converts pixels to seconds through the zoom (pixels per second): at zoom 50, a 25 px

@@ -49,35 +49,28 @@ public sealed partial class MainWindow : Window
     {
         // The project is saved quietly first, so a failure during processing leaves a saved state
         // to return to.
-        await SaveStudioAsync("应用处理结果前", quiet: true);
+        await SaveStudioAsync("应用处理结果前", true);
         result.Validate(false);
         if (!EditUnlocked) throw new ArgumentException("当前项目不可编辑。");
         var loaded = new List<TranscodeJob>();
-        await WorkAsync(async token =>
+        await WorkAsync(token =>
         {
             foreach (var clip in result.Clips)
             {
                 // Audio clips get no transcode job. Only visual sources are loaded.
                 if (clip.Info.Kind == MediaKind.Audio) continue;
                 token.ThrowIfCancellationRequested();
-                // An existing asset is reused when its path matches case-insensitively. Otherwise
-                // it is registered, so each path gets only one library entry.
-                var source = db.Videos.FirstOrDefault(v => string.Equals(v.Path, clip.SourcePath,
-                    StringComparison.OrdinalIgnoreCase))
-                    ?? await db.EnsureAsync(clip.SourcePath, token);
-                SetAssetMetadata(source, clip.Info);
-                loaded.Add(new TranscodeJob
-                {
-                    Source = source.Path,
-                    OutputFormat = Path.GetExtension(source.Path).Trim('.').ToLowerInvariant(),
-                    Codec = source.VideoCodec == "hevc" ? "h265" : "h264",
-                    Preset = P("preset"), Crf = I("crf"), AudioBitrate = Number("bitrate")
-                });
+                // An existing library item is reused when its path matches case-insensitively and
+                // its media is unchanged. Otherwise a new one is made, so each path gets only one
+                // library entry.
+                if (loaded.Any(j => string.Equals(j.Source, clip.Source, StringComparison.OrdinalIgnoreCase))) continue;
+                loaded.Add(jobs.FirstOrDefault(j => string.Equals(j.Source, clip.Source, StringComparison.OrdinalIgnoreCase) && j.Info == clip.Info)
+                    ?? new TranscodeJob { Source = clip.Source, Info = clip.Info });
             }
-            await db.SaveAsync();
+            return Task.CompletedTask;
         }, "处理当前工程");
-        // The awaited work may outlast the session, so state is checked again. Jobs already saved
-        // to the database stay there and the project is left untouched.
+        // The awaited work may outlast the session, so state is checked again; the project is left
+        // untouched.
         if (!EditUnlocked || loggingOut || exiting)
             throw new OperationCanceledException("项目已退出或不可编辑，已生成工作文件保留。");
         // The undo snapshot is taken before the job library is replaced, so undo restores the
@@ -92,12 +85,13 @@ public sealed partial class MainWindow : Window
             var old = jobs.FirstOrDefault(j => string.Equals(j.Source, item.Source, StringComparison.OrdinalIgnoreCase));
             if (old is not null) jobs.Remove(old);
             jobs.Add(item);
+            if (item.Thumbnail is null) QueueImportThumbnail(item);
         }
         // The result is cloned so later changes to the caller's object cannot alter the live
         // composition.
         composition = result.Clone();
         compositionSelectedTrack = selectedTrack;
-        compositionSelectedClip = composition.Tracks.FirstOrDefault(t => t.Kind == TrackKind.Video)?.Clips.FirstOrDefault()?.Id;
+        compositionSelectedClip = composition.Tracks.FirstOrDefault(t => !t.AudioOnly)?.Clips.FirstOrDefault()?.Id;
         editCursor = 0;
         CompositionChanged();
         status.Text = success;

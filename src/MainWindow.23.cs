@@ -54,7 +54,7 @@ public sealed partial class MainWindow : Window
             // The source clip now refers to the prepared document, not the timeline selection.
             sourceClipId = selected.Project.Clips.First().Id;
             folder = StudioQueue.New("当前编辑视频", "utility").Folder;
-            await StandaloneTimelineInput.SeedAsync(entry, selected, folder);
+            await StandaloneTimelineInput.SeedAsync(entry, selected, folder, CancellationToken.None);
         }
         var dialog = CreateUtilityDialog(entry, selected, sourceClipId, SelectedGroupClips, folder);
         dialog.Owner = this;
@@ -65,7 +65,7 @@ public sealed partial class MainWindow : Window
             // for this entry is already open there. Otherwise it is shown on its own. Only a true
             // result counts as accepted.
             bool accepted = (menuWorkbench != null
-                && (productHome?.Visibility == Visibility.Visible || menuWorkbench.Dialogs.Any(item => item.EntryId == entry))
+                && (productHome?.Visibility == Visibility.Visible || menuWorkbench.Dialogs.Any(item => item.FeatureEntry == entry))
                 ? await menuWorkbench.HostAsync(dialog)
                 : ShowStudioTool(dialog)) == true;
             // Awaiting completion lets the tool finish its own work before any result is read.

@@ -57,37 +57,36 @@ namespace VideoWorkbench
                     // Audio-only tracks get no show/hide toggle.
                     if (track.AudioOnly && action == 2) continue;
                     var flag = new Button { Content = text, ToolTip = tip, Width = 24, Height = 21, Padding = new(0), FontSize = 9, Margin = new(0, 0, 3, 0), IsEnabled = EditUnlocked };
-                    flag.Click += (_, _) => TransformCompositionTrack(track, item => action switch { 0 => item with { Muted = !item.Muted }, 1 => item with { Locked = !item.Locked }, _ => item with { Visible = !item.Visible } }, false);
+                    flag.Click += TrackToggle(track, (text, tip, action));
                     flags.Children.Add(flag);
                 }
                 label.Children.Add(flags);
-                label.MouseLeftButtonDown += (_, _) => SelectCompositionTrack(track);
+                label.MouseLeftButtonDown += TrackSelect(track);
                 var trackMenu = new ContextMenu();
                 foreach (var direction in new[] { -1, 1 })
                 {
                     var item = new MenuItem { Header = direction < 0 ? "轨道上移" : "轨道下移" };
-                    item.Click += (_, _) => MoveCompositionTrack(track, direction);
+                    item.Click += (_, _) => moveTrack(track, direction);
                     trackMenu.Items.Add(item);
                 }
                 foreach (var volumePercent in new[] { 0, 50, 100, 150, 200 })
                 {
                     var item = new MenuItem { Header = "音量 " + volumePercent + "%" };
-                    item.Click += (_, _) => TransformCompositionTrack(track, item => item with { Volume = volumePercent / 100d }, true);
+                    item.Click += (_, _) => setTrackVolume(track, volumePercent);
                     trackMenu.Items.Add(item);
                 }
                 var deleteTrack = new MenuItem { Header = "删除轨道" };
-                deleteTrack.Click += (_, _) => DeleteCompositionTrack(track);
+                deleteTrack.Click += TrackRemove(track);
                 trackMenu.Items.Add(deleteTrack);
                 label.ContextMenu = trackMenu;
                 AddCompositionElement(label, 0, y);
                 var laneLine = new Border { Width = timeline.Width - CompositionAxis, Height = 1, Background = Line, IsHitTestVisible = false };
                 AddCompositionElement(laneLine, CompositionAxis, y + CompositionRow - 5);
                 // Only clips overlapping the widened visible range are built, in timeline order.
-                foreach (var clip in track.Clips.Where(c => c.At + c.TimelineDuration >= visibleStart && c.At <= visibleEnd).OrderBy(c => c.At))
+                foreach (var clip in track.Clips.Where(c => c.TimelineEnd >= visibleStart && c.At <= visibleEnd).OrderBy(c => c.At))
                 {
-                    // A thumbnail job matches by source, with start and end equal within a
-                    // millisecond.
-                    var job = jobs.FirstOrDefault(j => j.Source == clip.Source && Math.Abs(j.Start - clip.Start) < .001 && Math.Abs(j.LogicalDuration - clip.End) < .001);
+                    // A thumbnail job matches by source.
+                    var job = jobs.FirstOrDefault(j => j.Source == clip.Source);
                     var content = new Grid { ClipToBounds = true, Background = ColorBrush(track.AudioOnly ? "#294449" : "#3A3A3A") };
                     if (job is not null) content.Children.Add(new TimelinePictures(job.Thumbnail, job.Filmstrip, clip.Info, clip.Start, clip.End, clip.Reversed));
                     AddClipWaveform(content, clip, track);
@@ -100,59 +99,7 @@ namespace VideoWorkbench
                     ApplySelectionVisual(tile, IsCompositionSelected(clip));
                     var clipMenu = new ContextMenu();
                     var properties = new MenuItem { Header = "片段设置 · 位置 / 音量 / 透明度", IsEnabled = EditUnlocked && !track.Locked };
-                    properties.Click += (_, _) =>
-                    {
-                        // Local copies keep the lambda bound to this tile's clip and track,
-                        // because the project update below reuses the names clip and track for its
-                        // own parameters.
-                        var copy = clip;
-                        var source = track;
-                        // A grouped clip with at least two members opens the correspondence dialog
-                        // and copies both fades back. Any other case must pass
-                        // PrepareCompositionSplitRight, or the edit is abandoned.
-                        if (copy.GroupId.HasValue && composition!.Members(copy.GroupId.Value) is [var first, var second, ..]
-                            && ClipCorrespondenceDialog.Show(new(first, first.Track == source), new(second, second.Track == source), Resources["KMenu"] as Style) is { } correspondence)
-                        { correspondence.Source.Clip.Fade = correspondence.Source.Fade; correspondence.Target.Clip.Fade = correspondence.Target.Fade; }
-                        else if (!PrepareCompositionSplitRight(copy, source))
-                            return;
-                        if (!EditFades(copy, source)) return;
-                        var duration = new TextBox { MinWidth = 190 };
-                        // Accepts only a positive length that is a whole number of 30 fps frames:
-                        // 1.5 s gives 45 frames and passes, 1.01 s gives 30.3 and is rejected.
-                        // Images and reversed clips skip the check against the source's available
-                        // length.
-                        if (new PromptDialog("片段设置", "播放时长（秒）", duration, w =>
-                            double.TryParse(duration.Text.Trim(), out var seconds) && seconds > 0 && seconds * 30 == Math.Round(seconds * 30)
-                                && (copy.Info.Kind == MediaKind.Image || seconds <= copy.SourceAvailableDuration || copy.Reversed)
-                                ? "" : "请输入 1帧 步距的有效时长", height: 500, style: Resources["KMenu"] as Style).ShowDialog() != true) return;
-                        // The dialog has already validated the text, so Parse here cannot fail on
-                        // the accepted input.
-                        var playSeconds = double.Parse(duration.Text.Trim());
-                        var enabled = source.Enabled.ToDictionary(item => item.Key, item => item.Value);
-                        var attachedTransitions = projectTransitions.Where(transition =>
-                            transition.TrackId == source.Id && (transition.FromClipId == copy.Id || transition.ToClipId == copy.Id)).ToList();
-                        UpdateCompositionProject("调整片段属性", project => project with
-                        {
-                            Tracks = project.Tracks.Select(track => track.Id != source.Id ? track : track with { Clips = track.Clips.Select(clip => clip.Id != copy.Id ? clip : clip with
-                            {
-                                Start = copy.Start, End = Math.Min(copy.Info.Duration, copy.Start + playSeconds), Volume = copy.Volume,
-                                Opacity = copy.Opacity, Reversed = copy.Reversed, Muted = copy.Muted, Gain = copy.Gain, Fade = copy.Fade
-                            }).ToList() }).ToList(),
-                            Enabled = enabled
-                        });
-                        // Transitions touching this clip survive only if fade is enabled with both
-                        // fade-in and fade-out. Otherwise they are dropped and recorded as a
-                        // separate undo step after the project update.
-                        if (attachedTransitions.Count > 0 && !(copy.Fade.Enabled && copy.Fade.FadeIn && copy.Fade.FadeOut))
-                        {
-                            projectTransitions = projectTransitions.Except(attachedTransitions).ToList();
-                            // The undo entry reuses the previous entry's scroll value, or the
-                            // timeline width when the undo stack is empty.
-                            trackUndo.Push(new(trackUndo.Count == 0 ? timeline.Width : trackUndo.Peek().Scroll, projectTransitions));
-                            trackRedo.Clear();
-                            RecalculateProjectDuration();
-                        }
-                    };
+                    properties.Click += async (_, _) => { selectCompositionClip(track, clip); await SafeAsync(OpenCompositionClipPropertiesAsync); };
                     clipMenu.Items.Add(properties);
                     tile.ContextMenu = clipMenu;
                     // Right-clicks are swallowed while an edit is in progress, so no context menu
@@ -221,7 +168,7 @@ namespace VideoWorkbench
             Point? pressed = null;
             tile.MouseLeftButtonDown += (_, e) =>
             {
-                SelectCompositionClip(clip, track);
+                selectCompositionClip(track, clip);
                 foreach (var item in timeline.Children.OfType<Border>().Where(b => b.Tag is Guid))
                 {
                     item.BorderBrush = Line;

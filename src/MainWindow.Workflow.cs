@@ -123,7 +123,7 @@ public sealed partial class MainWindow
             { Grid.SetColumn(workspaceGuideActions, body.ActualWidth < 680 ? 0 : 1); Grid.SetRow(workspaceGuideActions, body.ActualWidth < 680 ? 1 : 0); workspaceGuideActions.Margin = new Thickness(0, body.ActualWidth < 680 ? 8 : 0, 0, 0); };
         content.Children.Add(body);
         workspaceGuide = new Border { Child = content, Background = ColorBrush("#162322"), BorderBrush = ColorBrush("#31534F"), BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(10), Padding = new Thickness(16, 11, 16, 11), Margin = new Thickness(8, 0, 8, 8), Visibility = WorkspaceGuidePreference.Load().Visible ? Visibility.Visible : Visibility.Collapsed };
-        SizeChanged += (_, _) => UpdateWorkspaceResponsiveLayout();
+        SizeChanged += new WorkspaceGuideLayout { owner = this, body = body, top = top, close = collapse }.OnWindowSizeChanged;
         RefreshWorkspaceGuide();
         return workspaceGuide;
     }
@@ -158,7 +158,7 @@ public sealed partial class MainWindow
             GuideAction(hasTrack ? "下一步" : hasLibrary ? "加入轨道" : "导入素材", async () =>
             {
                 if (hasTrack) workspaceGuideStep = 1;
-                else if (hasLibrary) await AddToTrackAsync();
+                else if (hasLibrary) await AddOnboardingSelectionAsync();
                 else await ImportForOnboardingAsync();
             }, true);
             GuideAction("打开项目", OpenCompositionProjectAsync);
@@ -174,7 +174,7 @@ public sealed partial class MainWindow
         if (workspaceGuideStep == 1)
         {
             workspaceGuideCopy.Text = "按需处理，播放检查。可跳过这步，更多功能在右侧搜索。";
-            GuideAction("加字幕", () => { SwitchToProcessing(); return Task.CompletedTask; });
+            GuideAction("加字幕", () => OpenOnboardingToolAsync("字幕编辑"));
             GuideAction("换声音", OpenDubbingAsync);
             GuideAction("短剧解说", OpenSemanticAsync);
             GuideAction("制作方案", OpenWorkspacePlanAsync);
@@ -182,7 +182,7 @@ public sealed partial class MainWindow
             return;
         }
         workspaceGuideCopy.Text = "检查画面、声音与字幕后导出。保存项目可下次接着编辑。";
-        GuideAction("成品检查", () => { SwitchToIntegrity(); return Task.CompletedTask; });
+        GuideAction("成品检查", () => OpenOnboardingToolAsync("成品检查"));
         GuideAction("保存项目", SaveCompositionProjectAsync);
         GuideAction("导出视频", ExportAsync, true);
     }
