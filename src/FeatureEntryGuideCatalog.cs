@@ -70,7 +70,7 @@ internal static class FeatureEntryGuideCatalog
                 "暂停会保留成功资料。分析提交状态不明时先“核对提交”或“核对答复”，再决定是否重试，避免重复付费。",
                 "重新安排内容有助于创作独立作品，不能据此保证原创认定或任何平台的重复检测结果。",
             ],
-            heroFileName: "dramamix.mp4"),
+            VideoFilename: "dramamix.mp4"),
         new EntryGuide(
             "smartmix",
             "智能混剪",
@@ -99,7 +99,7 @@ internal static class FeatureEntryGuideCatalog
                 "典名的画面分析、文字模型和 MiniMax 配音使用各自设置。已有音频不需要重新提交文字配音。",
                 "提交状态不明时先到对应服务核对，再使用窗口里的恢复或重试操作，避免重复生成和收费。",
             ],
-            heroFileName: "smartmix.mp4"),
+            VideoFilename: "smartmix.mp4"),
         new EntryGuide(
             "effects",
             "效果处理",
@@ -127,7 +127,7 @@ internal static class FeatureEntryGuideCatalog
                 "镜像、裁剪、叠加和抽帧可能影响字幕、动作和观感；以实际预览为准，建议先处理一份。",
                 "原视频保留。修改方案后按新设置重新处理，成功结果和旧成片仍可用于比较。",
             ],
-            heroFileName: "effects.mp4"),
+            VideoFilename: "effects.mp4"),
         new EntryGuide(
             "videomix",
             "视频混剪",
@@ -155,7 +155,7 @@ internal static class FeatureEntryGuideCatalog
                 "典名与 MiniMax 配音设置独立。首次使用所选 AI 服务时会提示配置 Token，已有音频不会重新配音。",
                 "修改素材或方案后要重新准备；旧成片保留。暂停后已成功的组合、声音和结果不会自动随机替换。",
             ],
-            heroFileName: "videomix.mp4"),
+            VideoFilename: "videomix.mp4"),
         new EntryGuide(
             "categorymix",
             "分类混剪",
@@ -184,7 +184,7 @@ internal static class FeatureEntryGuideCatalog
                 "只有主动“应用全部”才复制分类规则，名称、素材和顺序仍保留。暂停与恢复不会覆盖已成功的人工选择。",
                 "文字配音根据所选声音使用典名或 MiniMax。关闭字幕可跳过字幕识别，不会要求准备识别组件。",
             ],
-            heroFileName: "categorymix.mp4"),
+            VideoFilename: "categorymix.mp4"),
         new EntryGuide(
             "soundpack",
             "声音工坊",
@@ -212,7 +212,7 @@ internal static class FeatureEntryGuideCatalog
                 "云端 AI 为优先选择，本机处理或组件仅在对应工具需要时准备。不是所有声音功能都需要显卡。",
                 "配音超出画面时长时，应缩短文案、调整语速或延长画面；不应通过截掉最后一句解决。",
             ],
-            heroFileName: "soundpack.mp4"),
+            VideoFilename: "soundpack.mp4"),
         new EntryGuide(
             "character",
             "智能换人",
@@ -240,7 +240,7 @@ internal static class FeatureEntryGuideCatalog
                 "生成可能改变人物或画面细节。完整结果必须播放确认，软件不会凭短段效果自动替你应用。",
                 "参考照片与原素材需在你可使用的范围内；人物替换效果不代表任何平台的原创或审核结论。",
             ],
-            heroFileName: "character.mp4"),
+            VideoFilename: "character.mp4"),
         new EntryGuide(
             "angle",
             "视角重拍",
@@ -268,7 +268,7 @@ internal static class FeatureEntryGuideCatalog
                 "时长对齐使用轻微变速，不通过冻结补帧凑时长。范围或要求改变后需要重新核对生成结果。",
                 "本机 CPU 负责工作副本和合成，主要画面生成在云端进行；不提供平台去重通过率承诺。",
             ],
-            heroFileName: "angle.mp4"),
+            VideoFilename: "angle.mp4"),
         new EntryGuide(
             "drama",
             "短剧解说",
@@ -296,7 +296,7 @@ internal static class FeatureEntryGuideCatalog
                 "典名文字分析与 MiniMax 语音合成分别配置。选择 MiniMax 声音不会把剧情分析模型改成语音模型。",
                 "和短剧混剪的区别：本功能生成新的解说旁白；短剧混剪主要重组原片并保留对白。",
             ],
-            heroFileName: "drama.mp4"),
+            VideoFilename: "drama.mp4"),
         new EntryGuide(
             "editor",
             "自由编辑",
@@ -325,7 +325,7 @@ internal static class FeatureEntryGuideCatalog
                 "移动原素材前先打包或保存工程，避免工程引用找不到文件；遇到素材缺失可使用素材找回。",
                 "保存工程保留可编辑状态，导出视频生成播放文件，两者用途不同。发布前仍需完整观看成品和检查内容。",
             ],
-            heroFileName: "editor.mp4"),
+            VideoFilename: "editor.mp4"),
     ]);
 
     /// <summary>

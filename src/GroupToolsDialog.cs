@@ -86,8 +86,8 @@ internal sealed class GroupToolsDialog : UtilityDialog
             var project = Document.Project.Clone();
             switch (mode)
             {
-                case "group": SelectionGroups.Group(project, ids); break;
-                case "ungroup": SelectionGroups.Group(project, ids, ungroup: true); break;
+                case "group": SelectionGroups.Group(project, ids, false); break;
+                case "ungroup": SelectionGroups.Group(project, ids, true); break;
                 case "copy": SelectionGroups.Copy(project, ids); break;
                 case "delete": SelectionGroups.Delete(project, ids); break;
                 case "move": SelectionGroups.Move(project, ids, delta); break;
@@ -97,7 +97,7 @@ internal sealed class GroupToolsDialog : UtilityDialog
             // original is kept intact until here.
             CaptionTiming.Reconcile(Document.Project, project);
             // Rejects a result with no clips, for example after deleting everything.
-            project.Validate(requireClip: true);
+            project.Validate();
             Result = StudioStorage.Document(project, Document.AspectRatio, Document.Cursor, Document.Library);
             return Task.CompletedTask;
         });

@@ -93,7 +93,7 @@ public sealed partial class MainWindow : Window
                 var content=new StackPanel{Orientation=Orientation.Horizontal};content.Children.Add(new Image{Source=tool.Original.Tag as ImageSource??ProductVisuals.Icon("contentextract"),Width=48,Height=48,Margin=new Thickness(0,0,12,0)});
                 content.Children.Add(new TextBlock{Text=FeatureNames.Display(name),FontSize=13,VerticalAlignment=VerticalAlignment.Center,Foreground=ProductVisuals.Text});
                 var button=new Button{Content=content,HorizontalContentAlignment=HorizontalAlignment.Left,Height=72,Margin=new Thickness(0,0,10,4),Padding=new Thickness(8),Background=Brushes.Transparent,BorderBrush=Brushes.Transparent,ToolTip=ToolSearchText(name)};
-                AutomationProperties.SetName(button,"工具 · "+FeatureNames.Display(name));button.Click+=(_,_)=>tool.Original.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));toolGrid.Children.Add(button);
+                AutomationProperties.SetName(button,"工具 · "+FeatureNames.Display(name));button.Click+=(_,_)=>tool.Original.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));toolGrid.Children.Add(button);
                 items.Add((button,name));
             }
             groups.Add((section,toolGrid,items));
@@ -260,7 +260,7 @@ public sealed partial class MainWindow : Window
                     await TrackExporter.ExportAsync(new TranscodeJob{Source=segment.Source,Info=segment.Info,
                         Segments=[segment with { Frame=null, Muted=false }],
                         Plan=new TranscodePlan(width,height,"30",2,0),Output=path},
-                        (_,_)=>{},token,quiet:true);}
+                        (_,_)=>{},token,preview:true);}
             }
             token.ThrowIfCancellationRequested();
             if(version!=trackPreviewVersion||sourcePath!=previewPath||loggingOut||exiting)return;

@@ -79,7 +79,7 @@ public sealed partial class MainWindow : Window
     private static readonly Brush Muted = ColorBrush("#AAB0BB");
     private static readonly Brush Panel = ColorBrush("#17191D");
     private static readonly Brush Line = ColorBrush("#343434");
-    private sealed record GuidedTool(Button Original, Func<Task> Open);
+    private sealed record GuidedTool(Button Original, Func<Task> Open, bool? RequiresEdit = null);
     internal static IReadOnlyList<SoundToolSpec> SoundToolSpecs { get; } =
     [
         new("短剧解说", "短剧解说", "配音与解说", "整理剧情与解说稿，校对台词后制作旁白。"),

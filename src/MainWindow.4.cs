@@ -135,7 +135,7 @@ public sealed partial class MainWindow
         bar.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
         branding = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center };
         branding.Children.Add(Brand.CreateLogo(27));
-        back = Button("退出编辑", () => ExitEditorAsync());
+        back = Button("退出编辑", () => { ShowProductHome(); return Task.CompletedTask; });
         back.Content = LibraryActionContent("退出编辑", "M10,3 L4,9 L10,15 M4,9 L17,9"); back.ToolTip = "返回首页，保留当前素材、时间轴和正在处理的任务";
         back.Background = ProductVisuals.Brush("#DEE3F5"); back.Foreground = ProductVisuals.Accent; back.BorderBrush = ProductVisuals.Brush("#BAC3E5"); back.FontWeight = FontWeights.SemiBold; back.Padding = new Thickness(16, 9, 16, 9); back.Margin = new Thickness(12, 0, 12, 0); back.VerticalAlignment = VerticalAlignment.Center;
         System.Windows.Automation.AutomationProperties.SetName(back, "退出编辑，返回首页"); Grid.SetColumn(back, 1); bar.Children.Add(back);
@@ -180,15 +180,15 @@ public sealed partial class MainWindow
         SetToolGlyph(budgetButton, "预算", "M3,5 L15,5 L15,15 L3,15 Z M4,5 L4,2 L13,2 L13,5 M11,9 L16,9 L16,12 L11,12 Z");
         Button helpButton = new(); SetToolGlyph(helpButton, "帮助", "M2,6 A7,7 0 0 1 15,5 M15,1 L15,5 L11,5 M16,12 A7,7 0 0 1 3,13 M3,17 L3,13 L7,13"); helpButton.ToolTip = "使用帮助与常见问题"; helpButton.Click += (_, _) => helpPopup.IsOpen = !helpPopup.IsOpen;
         SetToolGlyph(updateButton, "更新", "M2,6 A7,7 0 0 1 15,5 M15,1 L15,5 L11,5 M16,12 A7,7 0 0 1 3,13 M3,17 L3,13 L7,13");
-        updateButton.Click += async (_, _) => await CheckUpdatesAsync(false).ConfigureAwait(false);
+        updateButton.Click += async (_, _) => await SafeAsync(CheckUpdateAsync);
         cancel.Margin = new Thickness(0, 0, 8, 0);
-        cancel.Click += async (_, _) =>
+        cancel.Click += (_, _) =>
         {
             // The user must confirm before stopping. Any failure while cancelling is shown as a
             // friendly status message instead of reaching the click handler.
-            if (!await ConfirmOperationAsync("任务已停止。已完成的镜头会保存；未完成镜头可稍后继续。", "停止任务？", false).ConfigureAwait(true)) return;
-            try { await CancelAsync().ConfigureAwait(true); }
-            catch (Exception e) { status.Text = UiText.Friendly(e.Message); }
+            if (MessageBox.Show(this, "任务已停止。已完成的镜头会保存；未完成镜头可稍后继续。", "停止任务？", MessageBoxButton.YesNo) != MessageBoxResult.Yes) return;
+            try { current?.Cancel(); }
+            catch (Exception e) { status.Text = StudioUserText.Reason(e); }
         };
         controls.Children.Add(cancel);
 
@@ -211,7 +211,7 @@ public sealed partial class MainWindow
             if (batch != null) { status.Text = "当前任务仍在处理。请等待完成，或使用“停止”。"; return; }
             // Only the batch-generation action is started here. Resuming or retrying individual
             // shots is handled in Task Center.
-            StartOrRegenerateAsync();
+            SafeAsync(() => RunExportCommandAsync());
         };
         controls.Children.Add(primary);
 

@@ -199,10 +199,10 @@ public sealed partial class MainWindow : Window
         toolbar.Children.Add(Button("适应时间轴", ShowWholeTimelineAsync));
         toolbar.Children.Add(Button("章节导航", OpenChapterNavigationAsync));
         toolbar.Children.Add(Button("审片批注", OpenReviewNotesAsync));
-        Button track = Button("＋ 视频轨", () => AddTrackAsync(false));
+        Button track = Button("＋ 视频轨", () => AddCompositionTrackAsync(false));
         track.Margin = new Thickness(12, 0, 4, 0);
         toolbar.Children.Add(track);
-        toolbar.Children.Add(Button("＋ 音频轨", () => AddTrackAsync(true)));
+        toolbar.Children.Add(Button("＋ 音频轨", () => AddCompositionTrackAsync(true)));
         toolbar.Children.Add(Button("保存项目", SaveCompositionProjectAsync));
         toolbar.Children.Add(Button("打开项目", OpenCompositionProjectAsync));
         AddSelectionCommands(toolbar);
@@ -322,7 +322,7 @@ public sealed partial class MainWindow : Window
         if (job?.Info == null) return;
 
         editCursor = Math.Clamp((x - 16) / timelineZoom.Value, 0, ClipEditing.Duration(job));
-        selectedClip = ClipEditing.At(job, editCursor).Index;
+        selectedClip = ClipEditing.At(job, editCursor).Segment;
         SeekEdited(editCursor);
         DrawTimeline();
     }
@@ -436,7 +436,7 @@ public sealed partial class MainWindow : Window
         }
         for (int n = 0; n < trackSegments.Count; n++)
         {
-            TrackClip segment = trackSegments[n];
+            TrackSegment segment = trackSegments[n];
             int index = n;
             // Segments link back to their queue job by source path, which supplies the thumbnails.
             // With no matching job the tile shows only its label.

@@ -18,7 +18,7 @@ public sealed partial class MainWindow : Window
         canvas.DrawGeometry(null, pen, Geometry.Parse("M41,28 L41,80 Q41,87 48,87 L101,87 M28,41 L80,41 Q87,41 87,48 L87,101"));
         canvas.DrawLine(new Pen(ColorBrush("#DCE4E4"), 4) { StartLineCap = PenLineCap.Round, EndLineCap = PenLineCap.Round }, new(54, 73), new(73, 54));
     });
-    private static Pen ToolIconPen() => new(ColorBrush("#F7FAFC"), 3.4) { StartLineCap = PenLineCap.Round, EndLineCap = PenLineCap.Round, LineJoin = PenLineJoin.Round };
+    private static Pen ToolIconPen(Brush? brush = null, double thickness = 3.4) => new(brush ?? ColorBrush("#F7FAFC"), thickness) { StartLineCap = PenLineCap.Round, EndLineCap = PenLineCap.Round, LineJoin = PenLineJoin.Round };
     private static ImageSource ColorToolIcon(DrawingGroup symbol, string feature)
     {
         // The first matching keyword group wins, so a feature name containing words from several

@@ -134,7 +134,7 @@ public sealed partial class MainWindow
             if (!previewReady) return;
             // With an edit active, timeline seconds are mapped to source seconds, because trims or
             // speed changes make the two differ.
-            TranscodeJob? edit = EditingJob; SetSourcePosition(edit is null ? seconds : ClipEditing.At(edit, seconds).SourceSeconds); UpdateTimecode(); UpdateFrameVisual();
+            TranscodeJob? edit = EditingJob; SetSourcePosition(edit is null ? seconds : ClipEditing.At(edit, seconds).Source); UpdateTimecode(); UpdateFrameVisual();
         }
     }
 
@@ -247,7 +247,7 @@ public sealed partial class MainWindow
         string sourcePath = previewPath; if (sourcePath.Length == 0) return;
         // Captures the source-time position before the media is closed, so it can be restored on
         // the new proxy.
-        double position = trackPreviewActive && trackSegments.Count > 0 ? TrackEditing.At(trackSegments, editCursor).SourceSeconds : trackSegments.Count == 0 && EditingJob is not null ? ClipEditing.At(EditingJob, editCursor).SourceSeconds : media.Position.TotalSeconds;
+        double position = trackPreviewActive && trackSegments.Count > 0 ? TrackEditing.At(trackSegments, editCursor).Local : trackSegments.Count == 0 && EditingJob is not null ? ClipEditing.At(EditingJob, editCursor).Source : media.Position.TotalSeconds;
         bool playing = previewPlaying;
         media.Pause(); previewPlaying = false; play.Content = "▶"; play.IsEnabled = false;
         previewMessage.Text = value == 0 ? "正在切换原画" : "正在准备预览画质，成品画质不受影响";

@@ -12,7 +12,7 @@ internal static class ProjectSlices
     internal static CompositionProject Slice(
         CompositionProject original, double from, double end)
     {
-        original.Validate(allowMissingFiles: false);
+        original.Validate();
         // The end may overshoot the duration by up to one millisecond to absorb rounding. The
         // selection must be at least 0.034 s, roughly one frame at 30 fps.
         if (!double.IsFinite(from) || !double.IsFinite(end) || from < 0 ||
@@ -96,7 +96,7 @@ internal static class ProjectSlices
                 item.Anchor.Time -= from;
                 return item;
             }).ToList();
-        result.Validate(allowMissingFiles: false);
+        result.Validate();
         return result;
     }
     /// <summary>
@@ -120,7 +120,7 @@ internal static class ProjectSlices
         double at = 0;
         foreach (var source in values)
         {
-            source.Validate(allowMissingFiles: false);
+            source.Validate();
             // Fresh ids for clips, groups and cues, so that joining the same project twice does
             // not produce duplicate ids. Each map is built per source, so references resolve only
             // within their own project.
@@ -176,7 +176,7 @@ internal static class ProjectSlices
             // The offset grows by each source's Duration, not by its last clip end.
             at += source.Duration;
         }
-        result.Validate(allowMissingFiles: false);
+        result.Validate();
         return result;
     }
 }
