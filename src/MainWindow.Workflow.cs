@@ -73,7 +73,7 @@ public sealed partial class MainWindow
         if (!EditUnlocked) throw new ArgumentException("请先继续编辑，再进行智能编排。");
         ActivateComposition();
         composition!.Validate(false);
-        WorkflowDialog dialog = new(composition, compositionSelectedClip, ReadOptions(), null, null, entry) { Owner = this };
+        WorkflowDialog dialog = new(composition, compositionSelectedClip ?? Guid.Empty, ReadOptions(), null, null, entry) { Owner = this };
         activeWorkflowDialog = dialog;
         // The license timer pauses while the modal tool is open. It restarts only if the app is
         // not in diagnostic mode, logging out or exiting.
