@@ -768,6 +768,16 @@ internal static class ContentExtractProduction
         context.Settings.Music = null; context.Settings.OriginalVolume = 1; context.Settings.VisualEffects.Enabled = false; context.Settings.Ratio = "source"; context.Settings.Fill = false;
         return await VideoMixProduction.PreviewSourceAsync(context, pair.Source.Info, Cache(folder, pair.Source.Id, "preview"), pair.Sentence.Start, pair.Sentence.Seconds, value => Report(session, value.Stage, value.Fraction, progress, pair.Source.Id), token);
     }, token);
+    /// <summary>
+    /// Previews a plan pick's own recorded range from its source, the same way as a sentence.
+    /// </summary>
+    internal static Task<string> PreviewPickAsync(ContentExtractSession session, ContentExtractPick pick, string folder, Action<ContentExtractProgress> progress, CancellationToken token) => Task.Run(async() =>
+    {
+        await using var lease = Lease(folder); await CheckSourceAsync(pick.Source, pick.Sha256, token);
+        var context = new VideoMixDirectory { Id = pick.SourceId, Name = pick.SourceName, Sources = [pick.Source], Settings = session.Options.Output.Settings() };
+        context.Settings.Music = null; context.Settings.OriginalVolume = 1; context.Settings.VisualEffects.Enabled = false; context.Settings.Ratio = "source"; context.Settings.Fill = false;
+        return await VideoMixProduction.PreviewSourceAsync(context, pick.Source, Cache(folder, pick.SourceId, "preview"), pick.Start, pick.Seconds, value => Report(session, value.Stage, value.Fraction, progress, pick.SourceId), token);
+    }, token);
     internal static Task<string> PreviewJobAsync(ContentExtractSession session, ContentExtractPlan plan, string folder, double at, double seconds, Action<ContentExtractProgress> progress, CancellationToken token) => Task.Run(async() =>
     {
         await using var lease = Lease(folder); RequirePlan(session, plan); await CheckPersistedAsync(session, folder, plan); await CheckPlanSourcesAsync(plan, token);

@@ -87,6 +87,26 @@ sealed class DialogueWorkflowDialog : UtilityDialog
     TextBox text;
     CheckBox confirmed;
     protected override CompositionDocument TaskDocument => session.Original;
+    internal DialogueWorkflowDialog(CompositionDocument document, string? folder = null)
+        : base("对白改编", "用 AI 按要求改编时间线字幕或导入视频的对白，逐句核对事实、角色和对白并确认后再配音。改编前的原工程保留。", "dialogue", document, folder)
+    {
+        // Reopening the task resumes its saved session, including the confirmed draft.
+        session = LoadOptions(() => CreateSession(document));
+        source = Multi("原对白，最多24000字", 140); source.Text = session.SourceText;
+        instructions = Multi("改编要求，最多500字", 70); instructions.Text = session.Instructions;
+        text = Multi("改编后的对白，一行一句", 220); text.Text = session.Text;
+        confirmed = new CheckBox { Content = "我已逐句核对事实、角色和对白", IsChecked = session.Confirmed, Margin = new Thickness(0, 8, 0, 8) };
+        text.TextChanged += ClearConfirmation;
+        Field(Body, "原对白", source);
+        Field(Body, "改编要求", instructions);
+        Field(Body, "改编对白", text);
+        Body.Children.Add(confirmed);
+        Command("导入视频", () => Run(ImportAsync));
+        Command("分析改编", () => Run(AnalyzeAsync));
+        Command("重新分析", Retry);
+        Command("保存", Apply);
+        Command("核对并配音", () => Run(DubAsync), true);
+    }
     /// <summary>
     /// Controls are copied into the session before each action, so the workflow always sees the
     /// current text and checkbox state.

@@ -163,6 +163,7 @@ internal sealed partial class DramaMixDialog : UtilityDialog
         if (StudioWizard.State(this) is { } wizard) wizard.ShowBusinessStep(step);
         else pages.SelectedIndex = originalTab;
     }
+    private void ShowCompletedStep(int step) => ShowCompletedStep(step, pages.SelectedIndex);
 
     private void BuildRecommendations()
     {

@@ -135,8 +135,10 @@ sealed partial class DramaMixDialog : UtilityDialog
         string? file = null;
         await RunOperationAsync(async token =>
         {
-            var document = await DramaMixProduction.ReadResultAsync(session, session.Plans.First(plan => plan.Id == id), token);
-            file = document.File;
+            var plan = session.Plans.First(item => item.Id == id);
+            await DramaMixProduction.PrepareAsync(session, [id], Folder, progressUpdates.Report, token);
+            // Preview covers at most the first 5 s of the plan.
+            file = await DramaMixProduction.PreviewJobAsync(session, plan, Folder, 0, Math.Min(5d, plan.Seconds), progressUpdates.Report, token);
         }, false);
 
         if (file != null && !uiLifetime.IsCancellationRequested)
@@ -167,6 +169,7 @@ sealed partial class DramaMixDialog : UtilityDialog
         string? folder = null;
         await RunOperationAsync(async token =>
         {
+            await DramaMixProduction.PrepareAsync(session, [id], Folder, progressUpdates.Report, token);
             folder = await DramaMixProduction.ExportDraftAsync(session, session.Plans.First(plan => plan.Id == id), Folder, progressUpdates.Report, token);
         }, false);
 
@@ -292,6 +295,7 @@ sealed partial class DramaMixDialog : UtilityDialog
 
         dialog.Command("允许重试", () =>
         {
+            if (confirmed.IsChecked != true) throw new IOException("先在服务平台核对，并勾选本次确认。");
             selected = list.SelectedItem as PendingStage;
             dialog.DialogResult = true; return Task.CompletedTask;
         }, true);
@@ -319,7 +323,7 @@ sealed partial class DramaMixDialog : UtilityDialog
         if (recoverResponse)
         {
             await RunOperationAsync(
-                token => DramaMixProduction.RecoverSavedResponseAsync(session, selected.RecommendationId, selected.StageId, Folder, token),
+                token => DramaMixProduction.RecoverCapturedResponseAsync(session, selected.RecommendationId, selected.StageId, Folder, token),
                 false);
 
             var stage = session.Analyses.Single(job => job.Id == selected.RecommendationId)

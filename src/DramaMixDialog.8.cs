@@ -34,37 +34,21 @@ internal sealed partial class DramaMixDialog : UtilityDialog
         pickGrid.SelectedItem = pickGrid.Items.Cast<PickRow>().First(row => row.Pick.SentenceId == id);
     }
 
-    private async Task PreparePlanAsync()
+    private async Task PrepareAsync()
     {
         var id = SelectedPlan().Id;
-        await RunOperationAsync(_ => DramaMixProduction.PreparePlanAsync(session, id, Folder));
+        await RunOperationAsync(token => DramaMixProduction.PrepareAsync(session, [id], Folder, progressUpdates.Report, token));
         ShowCompletedStep(5, 2);
         var plan = session.Plans.Single(item => item.Id == id);
         if (File.Exists(plan.ProjectFile) && selectedDocument is not null && loadedPlan?.Id == id) Message.Text = "方案已准备，可预览、校对字幕、独立导出草稿或加入轨道。";
         else if (plan.Error.Length > 0) Message.Text = "方案尚未准备完成：" + plan.Error;
     }
 
-    private async Task TrimSentencePreviewAsync()
+    private async Task PreviewSentenceAsync()
     {
         var id = (sentenceGrid.SelectedItem as DramaMixSentenceRow ?? throw new IOException("请选择要回看的句子。")).Id;
         string? previewFile = null;
-        await RunOperationAsync(async token =>
-        {
-            var exe = DependencyTools.ExternalToolPath("ffmpeg.exe");
-            if (exe is null) throw new FileNotFoundException("ffmpeg.exe 不存在。");
-            // The session is reloaded from the folder before rendering so that the sentence and
-            // source come from the saved state rather than the copy held in memory.
-            session = await ContentExtractionService.LoadSessionAsync(Folder, token);
-            var sentence = session.Sentences.Single(item => item.Id == id);
-            var source = session.Sources.Single(item => item.Id == sentence.SourceId);
-            if (source.Info is null) throw new IOException("此来源信息缺失，无法生成原画预览。");
-            // The file name is fixed for each sentence, so previewing the same sentence again
-            // writes to the same file.
-            var path = Path.Combine(Folder, "Preview", "sentence-source-" + id.ToString("N") + ".mp4");
-            Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-            await DramaMixProduction.RenderSentencePreviewAsync(exe, source.VideoFile, sentence, sentence, source.Info.Duration, path, token);
-            previewFile = path;
-        });
+        await RunOperationAsync(async token => previewFile = await DramaMixProduction.PreviewSentenceAsync(session, id, Folder, progressUpdates.Report, token));
         // Playback is skipped when the operation produced no file or the dialog's lifetime has
         // ended.
         if (previewFile is not null && !uiLifetime.IsCancellationRequested)

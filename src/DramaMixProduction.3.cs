@@ -24,9 +24,9 @@ internal static partial class DramaMixProduction
                 // across the whole answer, so the same dialogue cannot be split into several beats
                 // to pad the count. Every quote must point at one of the beat's own sentence ids.
                 if (beat == null || string.IsNullOrWhiteSpace(beat.Title) || beat.Title.Length > 80 || string.IsNullOrWhiteSpace(beat.Summary) || beat.Summary.Length > 800 || beat.SentenceIds == null || beat.SentenceIds.Count is < 1 or > 150 || beat.SentenceIds.Any(id => !allowed.Contains(id) || !used.Add(id)) || beat.Quotes == null || beat.Quotes.Count is < 1 or > 6 || beat.Quotes.Any(quote => quote == null || !beat.SentenceIds.Contains(quote.SentenceId))) throw new IOException("事件来源、次序或引用不完整，不能重复句子凑剧情，请先核对结果。");
-                // Speaker and text are passed through VisibleText before storage. Speakers are
-                // limited to 80 characters.
-                var quotes = beat.Quotes.Select(quote => quote with { Speaker = StudioUserText.VisibleText(quote.Speaker, 80), Text = StudioUserText.VisibleText(quote.Text) }).ToList();
+                // Each quote is aligned verbatim to its own sentence before storage; only whitespace
+                // may be realigned.
+                var quotes = beat.Quotes.Select(quote => Quote(quote, candidates)).ToList();
                 // Consecutive sentence ids must never go backwards in confirmed episode order, and
                 // within an episode a later id may start at most 0.02 s before the previous one,
                 // which absorbs rounding in stored start times without allowing real reordering.
@@ -70,7 +70,7 @@ internal static partial class DramaMixProduction
                 // each side must be quoted at least once, so a cause and its effect are both
                 // grounded in dialogue.
                 if (link.Quotes.Any(quote => !from.Contains(quote.SentenceId) && !to.Contains(quote.SentenceId)) || !link.Quotes.Any(quote => from.Contains(quote.SentenceId)) || !link.Quotes.Any(quote => to.Contains(quote.SentenceId))) throw new IOException("引用不对应前后事件，请回看核对；不会把其它片段的引用当成因果依据。");
-                links.Add(link with { Explanation = StudioUserText.VisibleText(link.Explanation, 500), Quotes = link.Quotes.Select(quote => quote with { Speaker = StudioUserText.VisibleText(quote.Speaker, 80), Text = StudioUserText.VisibleText(quote.Text) }).ToList() });
+                links.Add(link with { Explanation = StudioUserText.VisibleText(link.Explanation, 500), Quotes = link.Quotes.Select(quote => Quote(quote, candidates)).ToList() });
             }
             plans.Add(plan with { Name = StudioUserText.VisibleText(plan.Name, 100), Storyline = StudioUserText.VisibleText(plan.Storyline, 2000), Links = links });
         }
@@ -122,40 +122,12 @@ internal static partial class DramaMixProduction
         return await AnalyzeAsync(folder, session, token, planner, progress);
     }, token);
 
-    static Task<DramaMixAnalysis> AnalyzeLegacyAsync(DramaMixSession session, string folder, Action<DramaMixProgress> progress, CancellationToken token, IDramaMixPlanner? planner) => Task.Run(async () =>
-    {
-        if (!OrderConfirmed(session)) throw new InvalidOperationException("请先确认最终集序并锁定剧集，再分析剧情。");
-        // Transcripts are awaited and the session saved before fingerprinting, so the fingerprint
-        // reflects the dialogue actually sent.
-        await session.Neutralize(token); await session.Content.WaitForTranscriptsAsync(token); await session.Save(folder, token);
-        var snapshots = Snapshots(session); var candidates = Candidates(session); var pool = Pool(session.Current); var fingerprint = Fingerprint(session.Options, snapshots, candidates);
-        if (session.Analyses.Any(analysis => analysis.FlowVersion == 1 && analysis.Fingerprint == fingerprint)) throw new InvalidOperationException("条件、剧集范围和对白都未变，不会重复分析。请修改范围、时长、事件数量、版本数量、重点或文字分析服务后重试。");
-        user.StartAnalysis(snapshots.Count, candidates.Count, session.Options.Providers.Count > 1); await session.Save(folder, token);
-        try
-        {
-            var runs = new List<DramaMixRun>(); var failures = new Dictionary<string, Exception>();
-            for (var index = 0; index < session.Options.Providers.Count; index++)
-            {
-                var role = DramaMixRoles.Analysis(index); var provider = session.Options.Providers[index]; progress?.Invoke(new(user.StreamingWork(role, $"{role}正在理解{pool.Count}句对白"), true));
-                try { var extracted = planner == null ? await DramaMixPlanner.CreateAsync(provider, session.Options.OutputLanguage, snapshots, candidates, session.Options.Versions, session.Options.TargetSeconds, session.Options.FocusText, token) : await planner.CreateAsync(provider, session.Options, snapshots, candidates, token); runs.Add(new() { Provider = user.GenerationProvider(role, provider.Name, provider.Model), Beats = extracted.Beats, Plans = extracted.Plans }); progress?.Invoke(new(user.DoneWork(role), true)); }
-                catch (Exception exception) when (!token.IsCancellationRequested) { failures[role] = exception; progress?.Invoke(new(user.FailedWork(role, exception), true)); }
-            }
-            // When every provider failed, the preferred model's error is reported if it has one,
-            // otherwise the first recorded failure.
-            if (runs.Count == 0) { var preferred = session.Options.PreferredModel.Length > 0 ? DramaMixRoles.Analysis(Array.FindIndex(session.Options.Providers.ToArray(), provider => DramaMixOptions.ModelKey(provider) == session.Options.PreferredModel)) : ""; var failure = preferred.Length > 0 && failures.TryGetValue(preferred, out var preferredError) ? preferredError : failures.Values.FirstOrDefault(); throw new IOException(failure == null ? "所有剧情分析服务都没有返回可用结果，请到剧情与方案页的“更多设置”选择可用服务后点“提交分析”。" : "所有剧情分析服务都没有返回可用结果，请到剧情与方案页的“更多设置”选择可用服务后点“提交分析”。\n原因：" + Reason(failure), failure); }
-            progress?.Invoke(new(user.CheckingResults(), true));
-            var calculated = token.CanBeCanceled ? await Task.Run(() => DramaMixPlanner.Calculate(session.Options, snapshots, candidates, runs), token) : DramaMixPlanner.Calculate(session.Options, snapshots, candidates, runs);
-            progress?.Invoke(new(user.SavingResults(), true));
-            DramaMixPlan[] localPlans;
-            try { localPlans = await Task.Run(() => { progress?.Invoke(new(user.LocalPlaybackWork(), false)); return session.PrepareLocal(calculated.Plans); }, token); }
-            catch (Exception exception) when (!token.IsCancellationRequested) { session.KeepAnalysis(analysis => analysis.FlowVersion = 1, calculated.Plans, false); await session.Save(folder, CancellationToken.None); throw new IOException("剧情结果需要本机能直接播放的成片，请稍后重试；已选剧集、音乐、字幕和已成功的剧情分析都已保留，不会自动重试。具体原因：" + Reason(exception), exception); }
-            if (token.IsCancellationRequested) throw new OperationCanceledException(user.KeepCanceled(), token);
-            var status = user.AnalysisStatus(runs.Count, session.Options.Providers.Count, failures.Count, calculated.UniquePlans.Count); if (failures.Count > 0) status += " " + string.Join(" ", failures.Select(item => user.ProviderFailure(item.Key, item.Value))); var analysis = new DramaMixAnalysis { Snapshots = snapshots, Candidates = candidates, UniqueMoments = calculated.UniquePlans.Sum(plan => plan.Sentences.Count), OverlapMoments = calculated.OverlapMoments, ConflictCount = calculated.ConflictCount, Unavailable = runs.Sum(run => calculated.ProviderSentenceCounts.GetValueOrDefault(run.Provider)), Beats = calculated.Beats, PlanIds = localPlans.Select(plan => plan.Id).ToArray(), Status = status };
-            // Saving uses CancellationToken.None so results that were already computed are not
-            // lost to a late cancellation.
-            session.ReplaceAnalysis(analysis, localPlans); await session.Save(folder, CancellationToken.None); return session.Current; }
-        catch (Exception exception) { session.Analyses.Add(new() { Snapshots = snapshots, Candidates = candidates, Unavailable = snapshots.Sum(episode => episode.CandidateCount), Status = StudioUserText.AnalysisStatusReason(exception) }); session.Keep(); await session.Save(folder, CancellationToken.None); throw; }
-    }, token);
+    /// <summary>
+    /// Resumes a flow-1 analysis (one combination stage for all versions) without resubmitting
+    /// stages that already answered.
+    /// </summary>
+    static Task<DramaMixAnalysis> AnalyzeLegacyAsync(DramaMixSession session, string folder, Action<DramaMixProgress> progress, CancellationToken token, IDramaMixPlanner? planner)
+        => Task.Run(() => new AnalyzeWork { folder = folder, session = session, token = token, progress = progress, planner = planner ?? new TornerexDramaMixPlanner() }.AnalyzeAsync(), token);
     /// <summary>
     /// A stored evidence fingerprint takes precedence. It is computed only for records that lack
     /// one.

@@ -86,21 +86,12 @@ internal static partial class DramaMixProduction
             await CheckPersistedAsync(session, folder);
             var analysis = session.Analyses.FirstOrDefault(item => item.Id == analysisId) ?? throw new IOException("剧情分析记录已不存在，不能恢复");
             var stage = analysis.Stages.FirstOrDefault(item => item.Id == stageId) ?? throw new IOException("这份方案记录已不存在，不能恢复");
-            // Only "组合方案" stages carry a version plan that can be resumed; anything else returns
-            // with no change.
-            if (stage.Request.Stage != "组合方案") return;
-            stage.ResponseReceived = true;
-            // An answer that was already parsed is validated again; otherwise it is rebuilt from
-            // the saved unconfirmed answer.
-            if (stage.Parsed) ValidateVersionAnswer(session, analysis, stage, stage.Result!);
-            else RecoverUnconfirmed(session, folder, analysis, stage);
-            // The plan is saved into a freshly loaded core, then its plans are copied back into
-            // the in-memory session.
-            var current = await LoadCoreAsync(session, folder);
-            await SaveVersionPlanAsync(current, analysis, stage, folder, token);
-            CopyPlans(current, session);
+            // Only unconfirmed stages can be reset; finished results are kept.
+            if (stage.State is not "提交中" and not "待核对提交" and not "需核对结果") throw new IOException("这部分剧情分析不需要重新提交，已成功结果会保留。");
+            // Clearing the result and the saved reply allows a fresh, possibly billed, submission.
+            stage.State = "待处理"; stage.Result = null; stage.RawResponse = ""; stage.Error = "用户已核对并允许重新分析，再次提交可能计费。";
             UpdateAnalysisState(analysis);
-            await current.SaveCoreAsync(folder, token);
+            await session.SaveCoreAsync(folder, token);
         }, token);
     }
     internal static async Task RecoverCapturedResponseAsync(DramaMixSession session, Guid analysisId, Guid stageId, string folder, CancellationToken token)
@@ -111,75 +102,27 @@ internal static partial class DramaMixProduction
             await CheckPersistedAsync(session, folder);
             var analysis = session.Analyses.FirstOrDefault(item => item.Id == analysisId) ?? throw new IOException("剧情分析记录已不存在，不能接回已保存的答复");
             var stage = analysis.Stages.FirstOrDefault(item => item.Id == stageId) ?? throw new IOException("这份方案记录已不存在，不能接回已保存的答复");
-            // The checkpoint kind follows the stage: beat analysis, a numbered plan version, or
-            // the polish step.
-            var checkpoint = StageCheckpoints.Load(stage, stage.Request.Stage == "分集分析" ? "beat" : stage.VersionNumber > 0 ? "plan" : "polish");
-            if (string.IsNullOrWhiteSpace(checkpoint?.ValueJson)) throw new IOException("没有已保存的运行中答复可以接回");
-            var raw = checkpoint.ValueJson;
+            // Only the reply saved on this machine is parsed again; nothing is resubmitted.
+            if (string.IsNullOrWhiteSpace(stage.RawResponse)) throw new IOException("没有已保存的运行中答复可以接回");
+            var raw = stage.RawResponse;
             try
             {
-                // The checkpoint is marked accepted before parsing; the catch block removes that
-                // mark if parsing or saving fails.
-                lock (stage) NarrationCheckpointResume.MarkAccepted(stage);
-                if (stage.Request.Stage == "分集分析")
-                {
-                    var value = DramaMixOperations.ParseStageValue(session, analysis, stage, raw)[0];
-                    stage.Result = value;
-                    stage.ResponseJson = JsonSerializer.Serialize(value, DramaMixSchema.PlanContext);
-                    stage.ResponseReceived = value.Beats.Count > 0;
-                    stage.State = "已完成";
-                    var current = await LoadCoreAsync(session, folder);
-                    // If the analysis or stage vanished from disk while this was running, nothing
-                    // is saved.
-                    if (!current.Analyses.Any(item => item.Id == analysisId && item.Stages.Any(item => item.Id == stageId))) throw new IOException("记录保存期间发生变化，未接回答复；请重新操作。");
-                    await current.SaveCoreAsync(folder, token);
-                    CopyPlans(current, session);
-                    // The in-memory analysis is replaced by the copy loaded from disk so both stay
-                    // the same.
-                    session.Analyses[session.Analyses.FindIndex(item => item.Id == analysisId)] = current.Analyses.First(item => item.Id == analysisId);
-                }
-                else if (stage.VersionNumber > 0)
-                {
-                    // Results of earlier versions, skipping the first stage, are passed in so the
-                    // new plan is checked against them.
-                    var versions = analysis.Stages.Skip(1).Take(stage.VersionNumber - 1).Where(item => item.Result is { Plans.Count: > 0 }).Select(item => item.Result!.Plans[0]).ToList();
-                    var value = DramaMixOperations.ParseStageValue(session, analysis, stage, raw, versions, stage.VersionNumber)[0];
-                    stage.Result = value;
-                    stage.ResponseJson = JsonSerializer.Serialize(value, DramaMixSchema.PlanContext);
-                    stage.ResponseReceived = value.Plans.Count > 0;
-                    stage.State = "已完成";
-                    var current = await LoadCoreAsync(session, folder);
-                    var currentAnalysis = current.Analyses.FirstOrDefault(item => item.Id == analysisId) ?? throw new IOException("记录保存期间发生变化，未接回答复；请重新操作。");
-                    var currentStage = currentAnalysis.Stages.FirstOrDefault(item => item.Id == stageId) ?? throw new IOException("记录保存期间发生变化，未接回答复；请重新操作。");
-                    // A stage already completed on disk was saved before, so its plan is not
-                    // created twice.
-                    if (currentStage.State != "已完成")
-                    {
-                        await SaveVersionPlanAsync(current, currentAnalysis, currentStage, folder, token);
-                        await current.SaveCoreAsync(folder, token);
-                        CopyPlans(current, session);
-                        session.Analyses[session.Analyses.FindIndex(item => item.Id == analysisId)] = currentAnalysis;
-                    }
-                    UpdateAnalysisState(analysis);
-                }
-                else
-                {
-                    lock (stage)
-                    {
-                        stage.ResponseJson = StrictPolishArtifact(stage.Request, NarrationJson.ParsePolish(raw));
-                        stage.ResponseReceived = true; stage.Result = JsonSerializer.Deserialize<DramaMixRecommendation>(stage.ResponseJson); stage.State = "已完成"; stage.Error = "";
-                    }
-                    await session.SaveCoreAsync(folder, token);
-                }
+                stage.Result = ValidateVersionAnswer(session, analysis, stage, TornerexDramaMixPlanner.ParseResponse(stage.Request, raw));
+                stage.State = "已完成"; stage.Error = "";
+                // A version stage gets its plan now. Episode parts and a flow-1 combination keep
+                // their result for the next 分析剧情, which continues without resubmitting them.
+                if (stage.VersionNumber > 0) await SaveVersionPlanAsync(session, analysis, stage, folder, token);
+                UpdateAnalysisState(analysis);
+                await session.SaveCoreAsync(folder, token);
             }
             catch (Exception error)
             {
-                lock (stage) NarrationCheckpointResume.Remove(stage, "accepted");
                 // The raw answer is kept and the stage is set to "需核对结果" so the user can review
                 // it; the error is then rethrown with the validation message.
-                stage.Raw = raw; stage.State = "需核对结果"; stage.Error = $"已保存的运行中答复未通过现有验证：{AppBrand.Text(error.Message)}"; stage.ResponseReceived = true;
-                await session.SaveCoreAsync(folder, token);
-                throw new IOException($"已从这份方案保存的运行中答复恢复原文，但它仍未通过现有验证：{AppBrand.Text(error.Message)}", error);
+                stage.State = "需核对结果"; stage.Error = $"已保存的运行中答复未通过现有验证：{Reason(error)}";
+                UpdateAnalysisState(analysis);
+                await session.SaveCoreAsync(folder);
+                throw new IOException($"已从这份方案保存的运行中答复恢复原文，但它仍未通过现有验证：{Reason(error)}", error);
             }
         }, token);
     }
@@ -194,12 +137,12 @@ internal static partial class DramaMixProduction
     internal static Task ApplyOutputAsync(DramaMixSession session, DramaMixPlan plan, ContentExtractOutput output, string folder, CancellationToken token) => ChangeAsync(session, folder, token, () => ContentExtractProduction.ApplyOutputAsync(session.Content, Plan(session, plan).Content, output, DramaMixSession.ContentFolder(folder), token));
     internal static Task RenamePlanAsync(DramaMixSession session, DramaMixPlan plan, string name, string folder, CancellationToken token) => ChangeAsync(session, folder, token, () => ContentExtractProduction.RenamePlanAsync(session.Content, Plan(session, plan).Content, name, DramaMixSession.ContentFolder(folder), token));
     /// <summary>
-    /// Export records are marked retired and registered before the delete, and cleaned up only
-    /// after the core save, so an interruption leaves them registered rather than lost. PlanIds
-    /// slots that pointed at this plan are reset to empty.
+    /// The index drops the plan and records its removal before the content plan is deleted, so an
+    /// interruption is replayed on restore rather than lost. PlanIds slots that pointed at this plan
+    /// are reset to empty.
     /// </summary>
     internal static Task DeletePlanAsync(DramaMixSession session, DramaMixPlan plan, string folder, CancellationToken token)
-        => Task.Run(async () => { using var lease = Lease(folder); await CheckPersistedAsync(session, folder); var value = Plan(session, plan); var current = new NarrationCheckpointRuntime(NarrationCheckpointRuntime.ProjectKey(folder)); var exports = session.ExportRecords.Where(record => record.PlanId == value.Id).ToList(); foreach (var item in exports) current.MarkRetired(item.Id); NarrationCheckpointRuntime.SaveRetiredRegistration(current, value.Id); await ContentExtractProduction.DeletePlanAsync(session.Content, value.Content, DramaMixSession.ContentFolder(folder), token); session.Plans.Remove(value); session.Analyses = session.Analyses.Select(owner => owner with { PlanIds = owner.PlanIds.Select(id => id == value.Id ? Guid.Empty : id).ToList() }).ToList(); session.ExportRecords.RemoveAll(item => item.PlanId == value.Id); await session.SaveCoreAsync(folder, token); foreach (var item in exports) current.CleanupRetired(item.Id); NarrationCheckpointRuntime.CleanupRetiredRegistration(current, value.Id); }, token);
+        => Task.Run(async () => { using var lease = Lease(folder); await CheckPersistedAsync(session, folder); var value = Plan(session, plan); session.RemovedPlanIds.Add(value.Id); session.Plans.Remove(value); foreach (var owner in session.Analyses.Where(owner => owner.PlanIds.Contains(value.Id))) { owner.PlanIds = owner.PlanIds.Select(id => id == value.Id ? Guid.Empty : id).ToList(); UpdateAnalysisState(owner); } await session.SaveIndexAsync(folder, token); await ContentExtractProduction.DeletePlanAsync(session.Content, value.Content, DramaMixSession.ContentFolder(folder), token); await session.SaveCoreAsync(folder, token); }, token);
     /// <summary>
     /// The core is saved in finally, even after failure or cancellation, so partial progress is
     /// kept; that save does not take the token.
@@ -209,6 +152,7 @@ internal static partial class DramaMixProduction
     internal static Task<CompositionDocument> ReadResultAsync(DramaMixSession session, DramaMixPlan plan, CancellationToken token = default) => ContentExtractProduction.ReadResultAsync(session.Content, Plan(session, plan).Content, token);
     internal static Task SaveReviewAsync(DramaMixSession session, DramaMixPlan plan, CompositionDocument document, string folder, CancellationToken token) => ChangeAsync(session, folder, token, () => ContentExtractProduction.SaveReviewAsync(session.Content, Plan(session, plan).Content, document, DramaMixSession.ContentFolder(folder), token));
     internal static Task<string> PreviewSentenceAsync(DramaMixSession session, Guid sentenceId, string folder, Action<DramaMixProgress> progress, CancellationToken token) => Task.Run(async () => { await using var lease = Lease(folder); await CheckPersistedAsync(session, folder); return await ContentExtractProduction.PreviewSentenceAsync(session.Content, sentenceId, DramaMixSession.ContentFolder(folder), Progress(session, progress), token); }, token);
+    internal static Task<string> ExportPreviewAsync(DramaMixSession session, Guid planId, ContentExtractPick pick, string folder, CancellationToken token) => Task.Run(async () => { await using var lease = Lease(folder); await CheckPersistedAsync(session, folder); if (session.Plans.SingleOrDefault(plan => plan.Id == planId)?.Picks.Any(item => item.SentenceId == pick.SentenceId) != true) throw new IOException("此片段已经不在当前方案，请重新选择。"); return await ContentExtractProduction.PreviewPickAsync(session.Content, pick, DramaMixSession.ContentFolder(folder), _ => { }, token); }, token);
     internal static Task<string> PreviewJobAsync(DramaMixSession session, DramaMixPlan plan, string folder, double at, double seconds, Action<DramaMixProgress> progress, CancellationToken token) => Task.Run(async () => { await using var lease = Lease(folder); await CheckPersistedAsync(session, folder); return await ContentExtractProduction.PreviewJobAsync(session.Content, Plan(session, plan).Content, DramaMixSession.ContentFolder(folder), at, seconds, Progress(session, progress), token); }, token);
     /// <summary>
     /// As with prepare and run, the core is saved even when the export fails.

@@ -446,5 +446,64 @@ internal static partial class DramaMixProduction
             // fresh analysis is built.
             return item.FlowVersion == 1 && item.Fingerprint == fingerprint;
         }
+
+        /// <summary>
+        /// Runs one flow-1 stage under the same contract as the per-version flow: "提交中" and the
+        /// count are saved before the call, the raw reply is saved the moment it arrives, and a
+        /// stage that may have been billed is left for checking, never resubmitted here.
+        /// </summary>
+        internal async Task<bool> vgn(DramaMixStage stage, int index)
+        {
+            if (stage.State == "已完成") return true;
+            var (session, folder, token) = (vgk.session, vgk.folder, vgk.token);
+            ValidateRequest(stage.Request);
+            TornerexDramaMixPlanner.Payload(stage.Request, out _, out _);
+            if (stage.Submissions >= 100) throw new IOException("这部分剧情分析重试次数过多，请核对记录或另建任务。");
+            token.ThrowIfCancellationRequested();
+            var previousTime = stage.SubmittedAt;
+            stage.Submissions++; stage.SubmittedAt = DateTimeOffset.UtcNow; stage.State = "提交中"; stage.Error = "";
+            var started = false;
+            try
+            {
+                await session.SaveCoreAsync(folder, token);
+                token.ThrowIfCancellationRequested();
+                Report(session, stage.Request.Stage == "分集分析" ? $"整理真实剧情依据 · 第{index + 1}段" : "组合独立剧情方案", (double)index / Math.Max(1, analysis.Stages.Count), vgk.progress!);
+                started = true;
+                var request = ContentExtractSession.Copy(stage.Request);
+                var recommendation = vgk.planner is IDramaMixResponseCapturePlanner captured
+                    ? await captured.AnalyzeAsync(request, async raw => { stage.RawResponse = DramaMixResponse.Safe(raw); await session.SaveCoreAsync(folder, CancellationToken.None); }, token)
+                    : await vgk.planner.AnalyzeAsync(request, token);
+                if (recommendation is null || JsonSerializer.Serialize(recommendation, JsonStore.Options).Length > 1000000) throw new IOException("剧情分析返回为空或内容过多，请核对提交结果。");
+                // Stored before validation, so a rejected answer is classified for checking.
+                stage.Result = recommendation;
+                stage.Result = ValidateAnswer(analysis, stage, recommendation);
+                stage.State = "已完成";
+                await session.SaveCoreAsync(folder);
+                return true;
+            }
+            catch (BudgetNotSubmittedException error)
+            {
+                stage.State = "待处理"; stage.Submissions--; stage.SubmittedAt = previousTime; stage.Error = Reason(error);
+                await session.SaveCoreAsync(folder);
+                throw;
+            }
+            catch (Exception error)
+            {
+                // Not sent: pending again and the submission undone. Sent with no result and no
+                // reply: the submission is unconfirmed. Otherwise there is output to check.
+                stage.State = !started ? "待处理" : stage.Result is null && stage.RawResponse.Length == 0 ? "待核对提交" : "需核对结果";
+                if (!started) { stage.Submissions--; stage.SubmittedAt = previousTime; }
+                var canceled = error is OperationCanceledException;
+                stage.Error = !canceled ? Reason(error) : !started ? "已暂停，尚未提交分析。" : "剧情分析提交后已暂停，请核对结果再决定是否重新提交。";
+                analysis.State = stage.State;
+                analysis.Error = stage.Error;
+                await session.SaveCoreAsync(folder);
+                if (canceled) throw;
+                Report(session, "此部分需要核对 · " + stage.Error, 0, vgk.progress!);
+                return false;
+            }
+        }
+
+        internal DramaMixBeat vgo(Guid id) => beatById[id];
     }
 }
