@@ -50,7 +50,7 @@ internal static class AdvancedRuntime
             var local = Path.Combine(downloads, file.File);
             progress($"正在准备运行环境 {index + 1}/{missing.Count}");
             if (!await LocalSpeech.MatchesAsync(local, file.Sha256, file.Bytes, token))
-                await LocalSpeech.DownloadAsync(file.Url ?? $"https://downloads.example/downloads/v2/components/{file.Sha256}/{file.File}", local, file.Sha256, file.Bytes, progress, token);
+                await LocalSpeech.DownloadAsync(file.Url ?? $"{UpdateService.Downloads}components/{file.Sha256}/{file.File}", local, file.Sha256, file.Bytes, progress, token);
             token.ThrowIfCancellationRequested();
             if (Path.GetExtension(local).Equals(".zip", StringComparison.OrdinalIgnoreCase)) ZipFile.ExtractToDirectory(local, runtime, true);
             else File.Copy(local, Path.Combine(runtime, file.File), true);

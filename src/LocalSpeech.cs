@@ -19,7 +19,7 @@ internal static class LocalSpeech
     internal static string? TestRoot{get;set;}
     internal static string Root=>TestRoot??V2Migration.RuntimeRoot("local-speech");
     private static readonly SemaphoreSlim InstallGate=new(1);
-    private static string ComponentUrl(string hash,string filename)=>"https://downloads.example/downloads/v2/components/"+hash+"/"+filename;
+    private static string ComponentUrl(string hash,string filename)=>UpdateService.Downloads+"components/"+hash+"/"+filename;
     internal static async Task<bool> MatchesAsync(string path,string hash,long? bytes,CancellationToken token)
     {
         if(File.Exists(path)&&(!bytes.HasValue||new FileInfo(path).Length==bytes.Value))

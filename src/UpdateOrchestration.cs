@@ -8,7 +8,7 @@ using System.Text.RegularExpressions;
 namespace VideoWorkbench;
 internal sealed record UpdateChange(UpdateFile File, string Download);
 internal sealed record IncrementalPlan(string Directory, string Version, List<UpdateFile> Files, List<UpdateChange> Changes, long DownloadBytes);
-internal static class IncrementalUpdate { internal static bool ValidUrl(string value) => Uri.TryCreate(value, UriKind.Absolute, out var uri) && uri.Scheme == "https" && uri.Host == new Uri("https://downloads.example/").Host && uri.Port == 443 && uri.UserInfo.Length == 0 && uri.AbsolutePath.StartsWith("/downloads/v2/", StringComparison.Ordinal);
+internal static class IncrementalUpdate { internal static bool ValidUrl(string value) => Uri.TryCreate(value, UriKind.Absolute, out var uri) && uri.Scheme == "https" && uri.Host == new Uri(UpdateService.Downloads).Host && uri.Port == 443 && uri.UserInfo.Length == 0 && uri.AbsolutePath.StartsWith("/downloads/v2/", StringComparison.Ordinal);
     /// <summary>
     /// Windows silently drops trailing dots and spaces from names, so such parts could make two
     /// manifest paths point at one file. They are rejected together with rooted paths, ':' and

@@ -15,7 +15,13 @@ namespace VideoWorkbench;
 /// </summary>
 internal static class UpdateService
 {
-    internal const string Feed = "https://downloads.example/downloads/v2/latest.json";
+    /// <summary>
+    /// The download host of the feed, installers and components. VIDEOWORKBENCH_DOWNLOADS_BASE names
+    /// another address for it (for example a server on this machine); the trailing "/" is added when missing.
+    /// </summary>
+    internal static readonly string Downloads = Environment.GetEnvironmentVariable("VIDEOWORKBENCH_DOWNLOADS_BASE") is { Length: > 0 } address
+        ? address.TrimEnd('/') + "/" : "https://downloads.example/downloads/v2/";
+    internal static readonly string Feed = Downloads + "latest.json";
     // 公开验证密钥（私钥离线保存）：清单先签名校验
     private const string PublicKey = "MIIBojANBgkqhkiG9w0BAQEFAAOCAY8AMIIBigKCAYEAssVvFEz6JrR2ReVthmvumoYgAC+vUAAS/WdYLrYqhNjgQc8v+8wAk7kKY38+P6j0G0BknNoL4I+GTsqUTc12FPe/jvFM6bN6/wA6lwcTMS1HsD7/yHn5AWl426feo7BB695NvEu45QPSDQePavVhJ+gKGvVQkFIZFF9UeImUt7cefc7HW0edEKEocXdgRxOamoS+eylYm5trAqw98Y1ya7dz4OpBLW7RSggTcFNVdF0uUTVay/hpnVUwjlUBtVSgpp9QZdg4YFeTHVgvivSL2I3rg+kkpsTi1o25uAiBda7dR9Rc6MeT3LR79LPhWi1yWiMYlObjkYYR5lQAeP9QeeWkvZ8FckUyfO/X1O/wGdWy+Y2wTWpSyXiR1C5hzOwoLr1TI+/e+PaqQRNvx4o8qkpsqaWpU8UC3T1dZDALmR03rsWM/ZDZimojMVq7h3wTxe3tNmViKG6G6WkDF6yEZ/y/qpn4B+HlAo6q03oUwIyabwVVXhNjIV5mAFm+SunhAgMBAAE=";
     /// <summary>

@@ -105,8 +105,10 @@ sealed class V4AutoMixRecipeSnapshot
 
 static partial class V4AutoMixRecipes
 {
-    internal const string Endpoint = "https://config.example/assets/workflow-v5.4.json";
-    internal const string PreviousEndpoint = "https://config.example/assets/workflow-v5.json", LegacyEndpoint = "https://config.example/workflows/v4/automix.json";
+    /// <summary>The recipe host; VIDEOWORKBENCH_CONFIG_BASE names another (for example a server on this machine).</summary>
+    private static readonly string Base = Environment.GetEnvironmentVariable("VIDEOWORKBENCH_CONFIG_BASE") is { Length: > 0 } address ? address.TrimEnd('/') + "/" : "https://config.example/";
+    internal static readonly string Endpoint = Base + "assets/workflow-v5.4.json";
+    internal static readonly string PreviousEndpoint = Base + "assets/workflow-v5.json", LegacyEndpoint = Base + "workflows/v4/automix.json";
     /// <summary>
     /// Redirects are off, so a recipe comes only from the requested address. The connect timeout is
     /// 8 s and the whole request is capped at 15 s.
@@ -126,7 +128,7 @@ static partial class V4AutoMixRecipes
     {
         // A fetch time more than 15 minutes in the future is rejected, the same skew the recipe
         // allows for UpdatedAt.
-        if (snapshot.Recipe is null || snapshot.Url is not (Endpoint or PreviousEndpoint or LegacyEndpoint) || snapshot.FetchedAt == default || snapshot.FetchedAt > DateTimeOffset.UtcNow.AddMinutes(15))
+        if (snapshot.Recipe is null || (snapshot.Url != Endpoint && snapshot.Url != PreviousEndpoint && snapshot.Url != LegacyEndpoint) || snapshot.FetchedAt == default || snapshot.FetchedAt > DateTimeOffset.UtcNow.AddMinutes(15))
             throw new IOException("任务缺少可信制作方案快照。");
         snapshot.Recipe.Validate();
         // The snapshot must be structurally valid first; only then is it compared against the hash

@@ -1,0 +1,70 @@
+using System.Runtime.CompilerServices;
+using VideoWorkbench.Stubs;
+using Xunit;
+
+namespace VideoWorkbench.Tests;
+
+/// <summary>
+/// Login, the licence check and the relay as the program calls them, against the licence server stand-in, which
+/// refuses every call. Credentials go to a file of the test's own.
+/// </summary>
+public sealed class LicenceServerTests : IDisposable
+{
+    private const string SessionTarget = "DramaCutAssistant/Account/Session";
+    private static StandIn server = null!;
+    private readonly string credentials = Path.Combine(Path.GetTempPath(), "LicenceServerTests_" + Guid.NewGuid().ToString("N") + ".json");
+
+    /// <summary>
+    /// AccountClient reads its address once, so the stand-in starts when the test assembly loads, before any test
+    /// touches AccountClient, and every test of the run is behind it.
+    /// </summary>
+    [ModuleInitializer]
+    internal static void StartServer()
+    {
+        server = LicenceServer.StartAsync().GetAwaiter().GetResult();
+        Environment.SetEnvironmentVariable("VIDEOWORKBENCH_ACCOUNT_SERVER", server.Address.ToString());
+    }
+
+    public LicenceServerTests()
+    {
+        CredentialStore.TestFile = credentials;
+        AiAccountSetup.Interactive = false;
+        Assert.Equal(server.Address.ToString(), AccountClient.Server);
+    }
+
+    public void Dispose() { CredentialStore.TestFile = null; File.Delete(credentials); }
+
+    [Fact]
+    public async Task LoginIsRefusedWithTheServersMessageAndNothingIsStored()
+    {
+        var error = await Assert.ThrowsAsync<UnauthorizedAccessException>(() => AccountClient.LoginAsync("tester", "secret-1", true, CancellationToken.None));
+        Assert.Equal("该账号未获得授权，请联系管理员开通。", error.Message);
+        Assert.Null(AccountClient.User);
+        Assert.Equal("", CredentialStore.Load(SessionTarget));
+    }
+
+    [Fact]
+    public async Task TheLicenceCheckDiscardsAStoredSessionTheServerRefuses()
+    {
+        CredentialStore.Save("stored-session-token", SessionTarget);
+        Assert.False(await AccountClient.RestoreAsync(CancellationToken.None));
+        Assert.Null(AccountClient.User);
+        Assert.Equal("", CredentialStore.Load(SessionTarget));
+    }
+
+    [Fact]
+    public async Task TheRelayJobStopsAtTheRefusedSessionBeforeAnyUpload()
+    {
+        // The timeline repaint relays its working copy as TimelineRepaint drives it: prepare, then upload.
+        AiAccountSetup.Save(AiService.Tornerex, "sk-standin-licence-0123456789");
+        CredentialStore.Save("stored-session-token", SessionTarget);
+        var service = new TornerexTimelineRepaintService();
+        var error = await Assert.ThrowsAsync<IOException>(() => service.PrepareAsync(CancellationToken.None));
+        Assert.Equal("请先登录软件再传送短段视频。", error.Message);
+        Assert.Equal("", CredentialStore.Load(SessionTarget));
+        var clip = Path.Combine(Path.GetTempPath(), "LicenceServerTests_" + Guid.NewGuid().ToString("N") + ".mp4");
+        await ProcessRunner.RunAsync(new Transcoder().Ffmpeg, ["-v", "error", "-nostdin", "-y", "-f", "lavfi", "-i", "testsrc2=size=320x240:rate=25:duration=1", "-pix_fmt", "yuv420p", clip]);
+        try { await Assert.ThrowsAsync<UnauthorizedAccessException>(() => service.UploadAsync(clip, CancellationToken.None)); }
+        finally { File.Delete(clip); }
+    }
+}
