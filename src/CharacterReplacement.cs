@@ -19,7 +19,7 @@ internal sealed class CharacterOptions
     public V4CloudTarget? CloudTarget { get; set; }
 }
 
-internal static class CharacterReplacement
+internal static partial class CharacterReplacement
 {
     internal const string Model = "wan2.7-videoedit";
     internal const int ComposeRevision = 6;
@@ -151,7 +151,7 @@ internal static class CharacterReplacement
                 && merge.GetInt32() == MergeRevision) ? video : null;
     }
 
-    internal static async Task<(string? preview, string? full)> RestoreAsync(
+    internal static async Task<(string? Preview, string? Full)> RestoreAsync(
         CompositionClip clip, CharacterOptions options, string root, CancellationToken token)
     {
         // Without a readable photo there is nothing to restore, so both results are reported as

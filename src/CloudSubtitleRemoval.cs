@@ -83,12 +83,12 @@ internal static class CloudSubtitleRemoval
                 if (state.SubmissionPending)
                     throw new IOException("上次云端提交结果尚未确认。请先到典名查看任务，避免重复付费；本次不会自动再次提交。");
                 var uploaded = await AccountClient.RelayVideoAsync(input, token);
-                state.UploadId = uploaded.id;
+                state.UploadId = uploaded.Id;
                 // 平台若收到请求但响应中断，可能无任务编号；此时保留上传文件避免未知扣费输入被删除。
                 state.SubmissionPending = true;
                 await JsonStore.SaveAsync(stateFile, state);
                 JsonElement response;
-                try { response = await client.RequestAsync("video/generation", Payload(uploaded.url, box), token); }
+                try { response = await client.RequestAsync("video/generation", Payload(uploaded.Url, box), token); }
                 catch (BudgetNotSubmittedException) { state.SubmissionPending = false; await JsonStore.SaveAsync(stateFile, state); await RemoveUploadAsync(state.UploadId); throw; }
                 string? taskId = response.GetProperty("data").GetProperty("task_id").GetString();
                 if (string.IsNullOrWhiteSpace(taskId)) throw new IOException("云端暂未返回处理记录，请到典名查看本次任务；软件不会重复提交。");

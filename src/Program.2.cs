@@ -128,7 +128,7 @@ internal sealed class V4CloudPeopleState{public int Revision{get;set;}=V4CloudPe
  public string Rejected{get;set;}="";public string LocationAnswer{get;set;}="";public string LocationRequestId{get;set;}="";
  public bool SubmissionPending{get;set;} public bool LocationPending{get;set;}}
 
-internal static class V4CloudPeople
+internal static partial class V4CloudPeople
 {
     internal const int Revision=1;
     internal const string Model="qwen3.5-plus";

@@ -73,7 +73,7 @@ internal sealed class TornerexAutoMixKeyframeImageService : IV4AutoMixKeyframeIm
 
     public async Task DownloadAsync(string url, string path, CancellationToken token)
     {
-        V4AutoMixKeyframeImage.ValidateUrl(url);
+        VolcAutoMixKeyframeImage.ValidateUrl(url);
         using var response = await (_download ?? Downloads).GetAsync(url,
             HttpCompletionOption.ResponseHeadersRead, token);
         response.EnsureSuccessStatusCode();

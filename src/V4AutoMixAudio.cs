@@ -385,6 +385,47 @@ internal static class V4AutoMixMusic
         if (await ProjectTransport.HashAsync(path, token) != hash) throw new IOException("音乐校验期间文件变化。");
         return info;
     }
+
+    internal sealed record LocalMusicFile(string Path, string Hash, VideoInfo Info)
+    {
+        internal double Seconds => Info.Duration;
+    }
+
+    /// <summary>
+    /// Checks a picked music file on the spot, as SelectLocalAsync does: hash, probe and a full
+    /// decode, which quick skips. Runs off the UI thread and waits, since the music dialog is
+    /// synchronous.
+    /// </summary>
+    internal static LocalMusicFile ValidateFile(string path, bool quick) => Task.Run(async () =>
+    {
+        path = Path.GetFullPath(path);
+        var file = new FileInfo(path);
+        if (!file.Exists || file.Length <= 0 || file.Length > 500_000_000) throw new IOException("本地音乐需为有效音频文件，且不能超过500MB。");
+        string hash = await ProjectTransport.HashAsync(path, CancellationToken.None);
+        VideoInfo info = await new Transcoder().ProbeAsync(path, CancellationToken.None);
+        if (info.Kind != MediaKind.Audio || info.AudioTracks != 1 || !double.IsFinite(info.Duration) || info.Duration is < .5 or > 3600)
+            throw new IOException("请选择0.5秒至60分钟、含一条音轨的本地音乐文件；视频和无音轨文件不能当作配乐。");
+        if (!quick) await DecodeAsync(path, CancellationToken.None);
+        if (await ProjectTransport.HashAsync(path, CancellationToken.None) != hash) throw new IOException("选择音乐期间文件已变化，请重新选择。");
+        return new LocalMusicFile(path, hash, info);
+    }).GetAwaiter().GetResult();
+
+    /// <summary>
+    /// The selection the music dialog ends with: a local file bound by its hash and probe (an
+    /// empty path stays "not yet chosen"), or AI music from the prompt. The result is validated.
+    /// </summary>
+    internal static V4AutoMixMusicOptions FromChoice(bool local, string prompt, string localPath, bool quick)
+    {
+        var options = new V4AutoMixMusicOptions { Source = local ? "local" : "ai", Prompt = (prompt ?? "").Trim() };
+        if (options.Prompt.Length == 0) options.Prompt = new V4AutoMixMusicOptions().Prompt;
+        if (local && !string.IsNullOrWhiteSpace(localPath))
+        {
+            var file = ValidateFile(localPath, quick);
+            options.LocalPath = file.Path; options.LocalHash = file.Hash; options.LocalInfo = file.Info;
+        }
+        Validate(options);
+        return options;
+    }
 }
 
 internal static class V4AutoMixMusicConfiguration

@@ -43,7 +43,7 @@ internal sealed partial class V4AutoMixWindow:Window{
  /// <summary>
  /// This overload passes null for both extra arguments.
  /// </summary>
- internal Task ImportPaths(IEnumerable<string> files)=>ImportPaths(files,null,null);
+ internal Task ImportPaths(IEnumerable<string> files)=>ImportEpisodeFilesAsync(files,null,null!);
  /// <summary>
  /// In diagnostic mode no dialog can be shown, so consent must be passed explicitly. Without it
  /// this throws before any file is read or any task is created.

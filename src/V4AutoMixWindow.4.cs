@@ -71,7 +71,7 @@ internal sealed partial class V4AutoMixWindow:Window{
   try{var image=new BitmapImage();image.BeginInit();image.CacheOption=BitmapCacheOption.OnLoad;image.UriSource=new(Path.GetFullPath(path));image.EndInit();image.Freeze();return image;}
   catch(Exception exception)when(exception is IOException or NotSupportedException or FileFormatException or ArgumentException){return null;}}
  private Task SettingsAsync(){RequireIdle();new TornerexSettingsDialog{Owner=this}.ShowDialog();ScheduleCostEstimate();RefreshCommonWorkflow();return Task.CompletedTask;}
- private Task VolcSettingsAsync(){RequireIdle();new AiAccountSetupDialog(AiService.VolcArk){Owner=this}.ShowDialog();return Task.CompletedTask;}
+ private Task VolcSettingsAsync(){RequireIdle();new TornerexSettingsDialog(initialService:AiService.VolcArk){Owner=this}.ShowDialog();return Task.CompletedTask;}
  private Task AdvancedAsync(){RequireIdle();StopPlayer();new V4ShortDramaWindow(diagnostic){Owner=this}.ShowDialog();if(!diagnostic)V4App.ConfigureSpending();footerNotice.Text="已返回一键混剪。高级编排使用独立任务，本次素材和成片保留。";ScheduleCostEstimate();return Task.CompletedTask;}
  /// <summary>
  /// Completion is awaited before logging out, so that the dialog's own work finishes first. On
@@ -211,7 +211,7 @@ internal sealed partial class V4AutoMixWindow:Window{
   // AcceptMusic.
   var draft=V4AutoMixMusic.Clone(selectedMusic)??V4AutoMixMusic.NewSelection();
   var dialog=new Window{Title="背景音乐",Owner=this,Width=600,Height=V4AutoMixMusicConfiguration.Enabled?590:430,ResizeMode=ResizeMode.NoResize,WindowStartupLocation=WindowStartupLocation.CenterOwner,Background=Paint("#F3F5FC"),FontFamily=FontFamily,FontSize=13};
-  StyleMusicDialog(dialog);
+  V5StudioVisuals.Apply(dialog);
   var cancellation=new CancellationTokenSource();
   RadioButton local,ai;TextBlock file,status;TextBox prompt;
   try
@@ -224,7 +224,6 @@ internal sealed partial class V4AutoMixWindow:Window{
   file=Copy(draft.LocalPath.Length>0?Path.GetFileName(draft.LocalPath):"尚未选择文件",12,"#687794");
   file.MaxHeight=36;
   var pick=new Button{Content="选择音乐文件",MinHeight=34,HorizontalAlignment=System.Windows.HorizontalAlignment.Left,Padding=new(14,3,14,3)};
-  pick.Click+=PickFile;
   prompt=new TextBox{Text=draft.Prompt,MinHeight=55,MaxHeight=68,AcceptsReturn=true,TextWrapping=TextWrapping.Wrap,MaxLength=2000,Visibility=ai.Visibility};
   status=Copy(V4AutoMixMusicConfiguration.Enabled?"AI配乐按生成时长估算：30秒约0.06元、60秒约0.12元；以实际火山账单为准。":"AI配乐尚未配置，请先点击下方“AI音乐服务设置”，也可改用本地音乐；配置和费用确认前不会生成。",11,"#7B6B46");
   status.MinHeight=42;status.Margin=new(0,12,0,8);
@@ -232,7 +231,7 @@ internal sealed partial class V4AutoMixWindow:Window{
   var buttons=Row();buttons.HorizontalAlignment=System.Windows.HorizontalAlignment.Right;buttons.Margin=new(0,16,0,0);
   var cancel=new Button{Content="取消",MinWidth=78,MinHeight=36,Margin=new(0,0,8,0)};
   var accept=new Button{Content="确认",MinWidth=124,MinHeight=36};
-  settings.Click+=ConfigureMusic;cancel.Click+=(_,_)=>dialog.Close();accept.Click+=(_,_)=>AcceptMusic();
+  settings.Click+=ConfigureMusic;pick.Click+=PickFile;cancel.Click+=(_,_)=>dialog.Close();accept.Click+=(_,_)=>AcceptMusic();
   buttons.Children.Add(cancel);buttons.Children.Add(accept);
   foreach(FrameworkElement item in new FrameworkElement[]{local,pick,file,ai,prompt,status,settings,buttons})content.Children.Add(item);
   dialog.Content=content;
@@ -276,7 +275,7 @@ internal sealed partial class V4AutoMixWindow:Window{
     draft=V4AutoMixMusic.FromChoice(local.IsChecked==true,prompt.Text,draft.LocalPath,false);
     // AI music needs a Volcano Ark service. Any other configured service is rejected before the
     // selection is saved.
-    if(draft.Source=="ai"&&V4AutoMixMusicConfiguration.Service is not VolcArkConfiguration)throw new IOException("请先完成火山引擎类型的AI配乐服务设置。");
+    if(draft.Source=="ai"&&!V4AutoMixMusicConfiguration.Enabled)throw new IOException("请先完成火山引擎类型的AI配乐服务设置。");
     selectedMusic=V4AutoMixMusic.Clone(draft);
     dialog.DialogResult=true;
     dialog.Close();

@@ -282,12 +282,12 @@ internal sealed partial class V4AutoMixWindow : Window
         {
             Clipboard.SetText(title.Text);
             status.Text = "标题已复制。";
-        }, muted: false));
+        }));
         actions.Children.Add(Button("复制介绍与标签", async () =>
         {
             Clipboard.SetText(description.Text);
             status.Text = "介绍与标签已复制。";
-        }, muted: false));
+        }));
         actions.Children.Add(Button("保存文案 TXT", async () =>
         {
             var dialog = new Microsoft.Win32.SaveFileDialog
@@ -317,7 +317,7 @@ internal sealed partial class V4AutoMixWindow : Window
                 status.Text = "文案已保存：" + dialog.FileName;
             }
             finally { if (File.Exists(temporary)) File.Delete(temporary); }
-        }, muted: false));
+        }));
         panel.Children.Add(actions);
         panel.Children.Add(status);
         if (editorial.Titles.Count > 1)
@@ -330,7 +330,7 @@ internal sealed partial class V4AutoMixWindow : Window
                 {
                     title.Text = alternative;
                     status.Text = "备用标题已带入；可再修改。";
-                }, muted: false));
+                }));
         }
         reportTabs.Items.Add(new TabItem
         {
@@ -458,13 +458,13 @@ internal sealed partial class V4AutoMixWindow : Window
         // just this window.
         AccountItem("退出登录", "exit", async () =>
         {
-            await V5App.Current.ForceCloseAsync();
+            await LogoutAndCloseAsync();
             Application.Current.Shutdown();
         });
         button.ContextMenu = menu;
         void RefreshProfile()
         {
-            var profile = V5AccountProfile.Read(Directories.Root);
+            var profile = V5AccountProfile.Read();
             label.Text = profile.DisplayName;
             status.Text = profile.StatusText;
             // Any level not listed falls back to the same grey as the default status text.

@@ -17,6 +17,7 @@ internal sealed partial class V4AutoMixWindow
 {
     private sealed partial class dmv
     {
+        internal V4AutoMixWindow agzy = null!; internal Action agzz = null!; internal ContextMenu menu = null!; internal Button button = null!; internal TextBlock label = null!, status = null!, menuName = null!, menuStatus = null!;
         internal void OnAccountButtonClick(object sender, RoutedEventArgs e)
         {
             agzz();

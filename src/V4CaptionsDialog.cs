@@ -42,6 +42,80 @@ internal sealed class V4CaptionsDialog : Window
     internal V4CaptionState EditingState => draft;
     internal bool Busy => operation is not null;
 
+    /// <summary>
+    /// 字幕核对: three tabs (字幕内容, 清理原字幕, 字幕样式) over a copy of the session's captions;
+    /// recognize, when given, fills the copy from the current sound. Apply returns the checked copy
+    /// as Result; the session changes only through the caller.
+    /// </summary>
+    internal V4CaptionsDialog(V4Session session, bool diagnostic = false,
+        Func<V4CaptionState, Action<string>, CancellationToken, Task<V4CaptionState>>? recognize = null)
+    {
+        this.session = session;
+        this.diagnostic = diagnostic;
+        this.recognize = recognize;
+        draft = session.Captions?.Clone() ?? new V4CaptionState();
+        Title = "字幕核对";
+        Width = 1_080; Height = 760; MinWidth = 900; MinHeight = 620;
+        WindowStartupLocation = WindowStartupLocation.CenterOwner;
+        FontFamily = new FontFamily("Microsoft YaHei UI");
+        Background = Paint("#F3F5FC");
+        enabled = new CheckBox { Content = "添加新字幕", Margin = new Thickness(0, 4, 0, 4) };
+        removeOriginal = new CheckBox { Content = "清理原片烧录字幕", Margin = new Thickness(0, 4, 0, 4) };
+        removalConfirmed = new CheckBox { Content = "我已核对清理范围", Margin = new Thickness(0, 4, 0, 4) };
+        sourceReviewed = new CheckBox { Content = "我已按当前声音逐句核对这些字幕", Margin = new Thickness(0, 4, 0, 4) };
+        removalSelection = new PictureSelection { MinHeight = 320 };
+        cues = new DataGrid { AutoGenerateColumns = false, CanUserAddRows = false, CanUserDeleteRows = false, HeadersVisibility = DataGridHeadersVisibility.Column, SelectionMode = DataGridSelectionMode.Single, RowHeight = 36 };
+        completeText = new TextBox { AcceptsReturn = false, TextWrapping = TextWrapping.Wrap, MaxLength = 160, MinHeight = 54 };
+        pageLabel = Copy("", 12, "#687794");
+        notice = Copy("", 12, "#A44545");
+        recognitionHelp = Copy("", 11, "#8793AC");
+        previewHelp = Copy("", 11, "#8793AC");
+        timingHelp = Copy("逐字高亮没有词时间时按字数估算，请试听核对。", 11, "#8793AC");
+        preview = new Image { Stretch = Stretch.Uniform };
+        style = new ComboBox { MinHeight = 34 };
+        font = new ComboBox { MinHeight = 34, ItemsSource = CoverProduction.Fonts.Contains(draft.Settings.Font) ? CoverProduction.Fonts : [.. CoverProduction.Fonts, draft.Settings.Font] };
+        textColor = ColorChoice(); outlineColor = ColorChoice(); accent = ColorChoice();
+        size = new TextBox { MinHeight = 34 }; bottom = new TextBox { MinHeight = 34 }; outlineSize = new TextBox { MinHeight = 34 };
+        ConfigureCueColumns();
+        var content = BuildContentPage(out var recognition, out var previousPage, out var nextPage, out var audioPreviewButton, out var audioStopButton);
+        recognizeButton = recognition!; previous = previousPage; next = nextPage; audioPreview = audioPreviewButton; audioStop = audioStopButton;
+        tabs = new TabControl();
+        tabs.Items.Add(new TabItem { Header = "字幕内容", Content = content });
+        tabs.Items.Add(new TabItem { Header = "清理原字幕", Content = BuildRemovalPage() });
+        tabs.Items.Add(new TabItem { Header = "字幕样式", Content = BuildStylePage() });
+        apply = Command("确认字幕并继续", ApplyChanges, true);
+        var close = Command("关闭", Close);
+        var buttons = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal };
+        buttons.Children.Add(close); buttons.Children.Add(apply);
+        var footer = new DockPanel { Margin = new Thickness(0, 10, 0, 0) };
+        DockPanel.SetDock(buttons, Dock.Right);
+        footer.Children.Add(buttons);
+        footer.Children.Add(notice);
+        var root = new DockPanel { Margin = new Thickness(18) };
+        DockPanel.SetDock(footer, Dock.Bottom);
+        root.Children.Add(footer);
+        root.Children.Add(tabs);
+        Content = root;
+        enabled.Checked += EnabledChecked; enabled.Unchecked += EnabledUnchecked;
+        removeOriginal.Checked += RemoveOriginalChecked; removeOriginal.Unchecked += RemoveOriginalUnchecked;
+        removalConfirmed.Checked += RemovalConfirmedChecked; removalConfirmed.Unchecked += RemovalConfirmedUnchecked;
+        removalSelection.SelectionChanged += RemovalBoxChanged;
+        cues.SelectionChanged += CueSelectionChanged;
+        cues.CellEditEnding += CueCellEditEnding;
+        completeText.TextChanged += CompleteTextChanged;
+        sourceReviewed.Checked += SourceReviewedChecked; sourceReviewed.Unchecked += SourceReviewedUnchecked;
+        style.SelectionChanged += StyleSelectionChanged;
+        font.SelectionChanged += FontSelectionChanged;
+        size.TextChanged += StyleTextChanged; bottom.TextChanged += StyleTextChanged; outlineSize.TextChanged += StyleTextChanged;
+        foreach (var color in new[] { textColor, outlineColor, accent }) color.AddHandler(System.Windows.Controls.Primitives.TextBoxBase.TextChangedEvent, new TextChangedEventHandler(StyleColorTextChanged));
+        tabs.SelectionChanged += TabSelectionChanged;
+        Closing += DialogClosing;
+        Closed += DialogClosed;
+        SourceInitialized += DialogSourceInitialized;
+        Populate();
+        ShowPage(0);
+    }
+
     private FrameworkElement BuildContentPage(out Button? recognition, out Button previousPage, out Button nextPage,
         out Button audioPreviewButton, out Button audioStopButton)
     {

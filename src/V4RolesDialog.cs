@@ -54,6 +54,95 @@ internal sealed class V4RolesDialog : Window
     internal Task Completion { get; private set; } = Task.CompletedTask;
     internal string? LastPreviewPath { get; private set; }
 
+    /// <summary>
+    /// 角色声音: the recognised speakers on the left (voice, linked person, listen, clone), the
+    /// lines of the transcript on the right, six per page, and Apply, which confirms the edited
+    /// copy. The session's own state changes only through Result.
+    /// </summary>
+    internal V4RolesDialog(V4Session session, bool diagnostic = false)
+    {
+        this.session = session;
+        this.diagnostic = diagnostic;
+        draft = (session.RoleVoices ?? throw new IOException("请先识别角色与台词。")).Clone();
+        selectedRole = draft.Roles.FirstOrDefault()?.Name ?? throw new IOException("没有识别到说话人，请先识别角色与台词。");
+        Title = "角色声音";
+        Width = 1_080; Height = 720; MinWidth = 900; MinHeight = 600;
+        WindowStartupLocation = WindowStartupLocation.CenterOwner;
+        FontFamily = new FontFamily("Microsoft YaHei UI");
+        Background = Paint("#F3F5FC");
+        notice = Copy("", 12, "#A44545");
+        roleSummary = Copy("", 12, "#687794");
+        pageLabel = Copy("", 12, "#687794");
+        selectedLine = Copy("", 12, "#45516D", true);
+        rolePicker = new ComboBox { MinHeight = 32 };
+        voicePicker = new ComboBox { MinHeight = 32 };
+        personPicker = new ComboBox { MinHeight = 32 };
+        lines = new DataGrid { AutoGenerateColumns = false, CanUserAddRows = false, CanUserDeleteRows = false, HeadersVisibility = DataGridHeadersVisibility.Column, MinHeight = 220, SelectionMode = DataGridSelectionMode.Single };
+        lines.Columns.Add(new DataGridTextColumn { Header = "说话人", Binding = new Binding(nameof(RoleLine.Role)), Width = 90 });
+        lines.Columns.Add(new DataGridTextColumn { Header = "开始秒", Binding = new Binding(nameof(RoleLine.Start)) { StringFormat = "0.###" }, Width = 80 });
+        lines.Columns.Add(new DataGridTextColumn { Header = "结束秒", Binding = new Binding(nameof(RoleLine.End)) { StringFormat = "0.###" }, Width = 80 });
+        lines.Columns.Add(new DataGridTextColumn { Header = "台词", Binding = new Binding(nameof(RoleLine.Text)), Width = new DataGridLength(1, DataGridLengthUnitType.Star) });
+        fullText = new TextBox { AcceptsReturn = true, TextWrapping = TextWrapping.Wrap, MinHeight = 70, MaxLength = 4000, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
+        var left = new StackPanel();
+        left.Children.Add(Copy("说话人", 17, "#263452", true));
+        Field(left, "角色", rolePicker);
+        left.Children.Add(roleSummary);
+        Field(left, "目标音色", voicePicker);
+        Field(left, "关联人物", personPicker);
+        var sound = new WrapPanel { Margin = new Thickness(0, 8, 0, 0) };
+        sound.Children.Add(AsyncCommand("试听原声", PreviewSelectedAsync));
+        sound.Children.Add(Command("停止", StopPreview));
+        sound.Children.Add(AsyncCommand("克隆这个声音", CloneSelectedAsync));
+        left.Children.Add(sound);
+        var right = new DockPanel { Margin = new Thickness(16, 0, 0, 0) };
+        var pager = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 6, 0, 0) };
+        previous = Command("上一页", PreviousPage);
+        next = Command("下一页", NextPage);
+        pager.Children.Add(previous); pager.Children.Add(pageLabel); pager.Children.Add(next);
+        var detail = new StackPanel();
+        detail.Children.Add(pager);
+        detail.Children.Add(selectedLine);
+        detail.Children.Add(fullText);
+        DockPanel.SetDock(detail, Dock.Bottom);
+        right.Children.Add(detail);
+        var heading = Copy("台词与归属", 17, "#263452", true);
+        DockPanel.SetDock(heading, Dock.Top);
+        right.Children.Add(heading);
+        right.Children.Add(lines);
+        editor = new Grid();
+        editor.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(320) });
+        editor.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+        var leftCard = Card(left); editor.Children.Add(leftCard);
+        var rightCard = Card(right); Grid.SetColumn(rightCard, 1); editor.Children.Add(rightCard);
+        var footer = new DockPanel { Margin = new Thickness(0, 12, 0, 0) };
+        apply = Command("确认角色与音色", ApplyChanges, true);
+        var close = Command("关闭", Close);
+        var buttons = new StackPanel { Orientation = Orientation.Horizontal };
+        buttons.Children.Add(close); buttons.Children.Add(apply);
+        DockPanel.SetDock(buttons, Dock.Right);
+        footer.Children.Add(buttons);
+        footer.Children.Add(notice);
+        var root = new DockPanel { Margin = new Thickness(20) };
+        DockPanel.SetDock(footer, Dock.Bottom);
+        root.Children.Add(footer);
+        root.Children.Add(editor);
+        Content = root;
+        rolePicker.SelectionChanged += OnRoleChanged;
+        voicePicker.SelectionChanged += OnVoiceChanged;
+        personPicker.SelectionChanged += OnPersonChanged;
+        lines.SelectionChanged += OnLineSelected;
+        lines.CellEditEnding += OnLineEditEnding;
+        fullText.TextChanged += OnFullTextChanged;
+        player.MediaFailed += OnBindingError;
+        Closing += Window_Closing;
+        Closed += Window_Closed;
+        SourceInitialized += Window_SourceInitialized;
+        RefreshRoles();
+        RefreshVoiceChoices();
+        SelectRole(selectedRole);
+        ShowPage(0);
+    }
+
     internal void SelectRole(string name)
     {
         RequireIdle();

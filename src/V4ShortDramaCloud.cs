@@ -105,7 +105,7 @@ internal static class V4ShortDramaCloud
         V4ShortDramaSession session, Guid sourceId, Action<string> progress, CancellationToken token,
         ISpeakerRecognizer? recognizer = null)
     {
-        var source = V4ShortDramaProduction.Source(session, sourceId);
+        var source = session.Sources.SingleOrDefault(item => item.Id == sourceId) ?? throw new IOException("请先选择已添加的视频。");
         progress("正在核对原视频，尚未提交识别");
         await VerifySourceAsync(source, token);
         var sharedRoute = McpToolset.Shared();
@@ -133,7 +133,7 @@ internal static class V4ShortDramaCloud
         if (recognizer is null)
         {
             var transport = new McpHttpClient(sharedRoute);
-            recognizer = new MiniMaxRecognizer(new MiniMaxAudioClient(sharedRoute, transport));
+            recognizer = new MiniMaxRecognizer(new MiniMaxAudioClient(sharedRoute.Key, transport));
         }
         try
         {

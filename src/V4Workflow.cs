@@ -125,7 +125,7 @@ internal sealed class V4Workflow
             var expected = await SignatureAsync(session, step, token);
             if (session.MatchesWizardFingerprints(expected, step)) continue;
             // 某一步的结果、开关或媒体前提已变更时，后续结果也不再可信。
-            for (int cleared = step; cleared < session.WizardFingerprints.Count; cleared++) session.WizardFingerprints[cleared] = "";
+            for (int cleared = step; cleared < session.WizardFingerprints.Length; cleared++) session.WizardFingerprints[cleared] = "";
             await session.SaveAsync(token);
             return step;
         }

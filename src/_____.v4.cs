@@ -34,6 +34,8 @@ internal sealed class V4Session
 	public int WizardStep { get; set; }
 	public int WizardRevision { get; set; } = 1;
 	public string[] WizardFingerprints { get; set; } = { "", "", "", "" };
+	/// <summary>True when the step has a stored signature and it equals the expected one.</summary>
+	internal bool MatchesWizardFingerprints(string expected, int step) => step >= 0 && step < WizardFingerprints.Length && WizardFingerprints[step].Length > 0 && WizardFingerprints[step] == expected;
 	public string Script{get;set;}="";
 	public string VoiceId{get;set;}="male-qn-qingse";
 	public double VoiceSpeed{get;set;}=1;
