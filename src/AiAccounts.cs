@@ -36,7 +36,7 @@ internal sealed class MiniMaxApiException : IOException
 internal sealed class MiniMaxAudioClient
 {
     internal const string CredentialTarget = "DramaCutAssistant/MiniMax/ApiKey";
-    internal const string BaseUrl = "https://api.minimax.cn/v1/";
+    internal static readonly string BaseUrl = Environment.GetEnvironmentVariable("VIDEOWORKBENCH_MINIMAX_BASE") is { Length: > 0 } value ? value.TrimEnd('/') + "/" : "https://api.minimax.cn/v1/";
     private static readonly HttpClient Shared;
     private readonly HttpClient client;
     private readonly string key;

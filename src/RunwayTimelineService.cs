@@ -2,7 +2,7 @@ namespace VideoWorkbench;
 
 sealed class RunwayTimelineService(string? suppliedKey=null,System.Net.Http.HttpClient? suppliedHttp=null):ITimelineRepaintService
 {
- internal const string Api="https://api.dev.runwayml.com/v1/";
+ internal static readonly string Api=Environment.GetEnvironmentVariable("VIDEOWORKBENCH_RUNWAY_BASE") is {Length:>0} value?value.TrimEnd('/')+"/":"https://api.dev.runwayml.com/v1/";
  /// <summary>
  /// Redirects are not followed, so a 3xx reply fails the status checks instead of being fetched
  /// from an unchecked host.

@@ -79,7 +79,7 @@ internal sealed class VolcAutoMixKeyframeImageService:IVolcAutoMixKeyframeImageS
  public async Task<VolcKeyframeImageReply> SubmitAsync(System.Text.Json.JsonElement payload,CancellationToken token)
  {
   if(key.Length==0)throw new InvalidOperationException("关键帧图像服务尚未准备。");
-  using var request=new HttpRequestMessage(HttpMethod.Post,"https://ark.cn-beijing.volces.com/api/v3/images/generations");
+  using var request=new HttpRequestMessage(HttpMethod.Post,VolcAutoMixKeyframeImage.Endpoint);
   request.Headers.Authorization=new AuthenticationHeaderValue("Bearer",key);
   request.Content=new StringContent(payload.GetRawText(),System.Text.Encoding.UTF8,"application/json");
   using var response=await(client??Shared).SendAsync(request,HttpCompletionOption.ResponseHeadersRead,token);

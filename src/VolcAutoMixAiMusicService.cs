@@ -435,7 +435,7 @@ internal sealed class VolcAutoMixAiMusicService : IV4AutoMixAiMusicService
         string signature = Convert.ToHexString(Hmac(signingKey, toSign)).ToLowerInvariant();
         // The derived signing key is cleared as soon as the signature exists.
         CryptographicOperations.ZeroMemory(signingKey);
-        var message = new HttpRequestMessage(HttpMethod.Post, "https://open.volcengineapi.com/?" + query)
+        var message = new HttpRequestMessage(HttpMethod.Post, (Environment.GetEnvironmentVariable("VIDEOWORKBENCH_VOLC_MUSIC_BASE") is { Length: > 0 } value ? value.TrimEnd('/') + "/" : "https://open.volcengineapi.com/") + "?" + query)
         {
             Content = new ByteArrayContent(content)
         };

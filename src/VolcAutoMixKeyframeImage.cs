@@ -13,7 +13,7 @@ internal static class VolcAutoMixKeyframeImage
     internal const string AliasModel = "doubao-seedream-5-0-260128";
     internal const string ProModel = "doubao-seedream-5-0-pro-260628";
     internal const string Provider = "volcengine-ark";
-    internal const string Endpoint = "https://ark.cn-beijing.volces.com/api/v3/images/generations";
+    internal static readonly string Endpoint = (Environment.GetEnvironmentVariable("VIDEOWORKBENCH_VOLC_ARK_BASE") is { Length: > 0 } value ? value.TrimEnd('/') : "https://ark.cn-beijing.volces.com/api/v3") + "/images/generations";
     internal const int Revision = 1;
     private const string Size = "1600x2848";
     /// <summary>

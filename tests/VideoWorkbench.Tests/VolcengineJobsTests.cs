@@ -1,0 +1,119 @@
+using VideoWorkbench.Stubs;
+using Xunit;
+
+namespace VideoWorkbench.Tests;
+
+/// <summary>
+/// Starts the Volcengine stand-in once and points the program's Volcengine settings at it before
+/// any client reads them.
+/// </summary>
+public sealed class VolcengineStandIn : IAsyncLifetime
+{
+    internal VolcengineService Service { get; private set; } = null!;
+
+    public async Task InitializeAsync()
+    {
+        Service = await VolcengineService.StartAsync();
+        Environment.SetEnvironmentVariable("VIDEOWORKBENCH_VOLC_SPEECH_BASE", Service.ApiBase);
+        Environment.SetEnvironmentVariable("VIDEOWORKBENCH_VOLC_ARK_BASE", Service.ApiBase);
+        Environment.SetEnvironmentVariable("VIDEOWORKBENCH_VOLC_MUSIC_BASE", Service.Address.ToString());
+    }
+
+    public async Task DisposeAsync() => await Service.DisposeAsync();
+}
+
+/// <summary>
+/// The Volcengine jobs against the stand-in: dialogue recognition of a drama source, narration
+/// speech as transition narration asks for it, and AI music.
+/// </summary>
+[Collection("StudioStorage")]
+public sealed class VolcengineJobsTests : IClassFixture<VolcengineStandIn>, IDisposable
+{
+    private readonly VolcengineService service;
+    private readonly string folder = Path.Combine(Path.GetTempPath(), "volcengine-jobs-" + Guid.NewGuid().ToString("N"));
+
+    public VolcengineJobsTests(VolcengineStandIn standIn)
+    {
+        service = standIn.Service;
+        Directory.CreateDirectory(folder);
+        StudioStorage.TestRoot = Path.Combine(folder, "studio");
+    }
+
+    public void Dispose()
+    {
+        StudioStorage.TestRoot = null;
+        try { Directory.Delete(folder, true); } catch (IOException) { }
+    }
+
+    private static VolcSpeechClient Client() => new(_ => Task.FromResult(new VolcSpeechCredentials { AuthMode = "api-key", Secret = "volc-test-key-1" }))
+    { PollInterval = TimeSpan.FromMilliseconds(200) };
+
+    [Fact]
+    public async Task RecognitionGivesTheSourceOneLinePerStretchOfSpeech()
+    {
+        // Sound 0–1.2 s and 2.2–3.7 s, silence around it.
+        var video = Path.Combine(folder, "第1集.mp4");
+        await ProcessRunner.RunAsync(new Transcoder().Ffmpeg, ["-v", "error", "-y", "-f", "lavfi", "-i", "testsrc2=size=320x240:rate=25:duration=4.5",
+            "-f", "lavfi", "-i", "aevalsrc=0.5*sin(2*PI*330*t)*(between(t\\,0\\,1.2)+between(t\\,2.2\\,3.7)):s=48000:d=4.5",
+            "-c:v", "libx264", "-pix_fmt", "yuv420p", "-c:a", "aac", "-shortest", video]);
+        var session = await V4ShortDramaProduction.CreateAsync(Path.Combine(folder, "任务"));
+        await V4ShortDramaProduction.ImportAsync(session, [video], _ => { }, CancellationToken.None);
+        var source = session.Sources.Single();
+        // The relay (the licence server) refuses here: the audio goes to the stand-in under a
+        // relay address of the program's own form.
+        var relayed = new List<string>();
+        Task<(string, string)> Upload(string path, CancellationToken token)
+        {
+            var id = Convert.ToBase64String(System.Security.Cryptography.RandomNumberGenerator.GetBytes(32)).TrimEnd('=').Replace('+', '-').Replace('/', '_');
+            var url = AccountClient.Server + "api/media-relay/" + id + ".mp3";
+            service.Media.Publish(url, path); relayed.Add(id);
+            return Task.FromResult((id, url));
+        }
+
+        await V5VolcRecognition.RecognizeAsync(session, source, _ => { }, CancellationToken.None, Client(), Upload, (_, _) => Task.CompletedTask);
+
+        Assert.Single(relayed);
+        Assert.Equal(2, source.Cues.Count);
+        Assert.Equal(["片段1", "片段2"], source.Cues.Select(cue => cue.Text));
+        Assert.InRange(source.Cues[0].Start, 0, .15);
+        Assert.InRange(source.Cues[0].End, 1.1, 1.4);
+        Assert.InRange(source.Cues[1].Start, 2.1, 2.4);
+        Assert.InRange(source.Cues[1].End, 3.6, 3.9);
+        Assert.False(source.SpeechPending);
+    }
+
+    [Fact]
+    public async Task NarrationSpeechCarriesEveryWordAtItsPlaceInTheAudio()
+    {
+        // The request transition narration sends for one window.
+        var request = new VolcSpeechSynthesisRequest { Text = "他终于回来了，可是没人认出他。", VoiceId = "zh_male_m191_uranus_bigtts", Language = "zh", SpeechRate = 10, Instruction = "像自然讲故事一样讲述。", MaximumSeconds = 300 };
+
+        var result = await Client().SynthesizeAsync(request, Path.Combine(folder, "旁白"), _ => { }, CancellationToken.None);
+
+        Assert.Equal("他终于回来了可是没人认出他", string.Concat(result.Words.Select(word => word.Text)).Replace("，", "").Replace("。", ""));
+        Assert.Equal(13, result.Words.Count);
+        Assert.All(result.Words.Zip(result.Words.Skip(1)), pair => Assert.Equal(pair.First.End, pair.Second.Start, 3));
+        Assert.InRange(result.Words[^1].End, result.Info!.Duration - .3, result.Info.Duration + .15);
+        Assert.True(File.Exists(result.AudioPath));
+        var again = await Client().SynthesizeAsync(request, Path.Combine(folder, "旁白"), _ => { }, CancellationToken.None);
+        Assert.True(again.Reused);
+        Assert.Single(service.Requests, line => line.EndsWith("/tts/unidirectional/sse", StringComparison.Ordinal));
+    }
+
+    [Fact]
+    public async Task AiMusicIsTheFixedLengthPieceAsVerifiedWav()
+    {
+        // The music answer names its file on the service's file host; this client takes that host to
+        // the stand-in.
+        var music = new VolcAutoMixAiMusicService(_ => Task.FromResult(("AKLTstandin01", "standin-secret-01")), new HttpClient(new HostMap(service.Address)));
+
+        var generated = await music.GenerateAsync(24, "轻快温暖的钢琴纯音乐，适合家庭短剧转场", Path.Combine(folder, "配乐"), _ => { }, CancellationToken.None);
+
+        Assert.Equal(MediaKind.Audio, generated.Info.Kind);
+        Assert.Equal("pcm_s16le", generated.Info.Codec);
+        Assert.InRange(generated.Info.Duration, 29.5, 30.5);
+        Assert.Equal(64, generated.Hash.Length);
+        Assert.True(File.Exists(generated.Path));
+        Assert.False(string.IsNullOrEmpty(generated.TaskId));
+    }
+}
