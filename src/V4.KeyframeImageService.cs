@@ -49,7 +49,7 @@ internal sealed class TornerexAutoMixKeyframeImageService : IV4AutoMixKeyframeIm
             throw new InvalidOperationException("关键帧图像服务尚未准备。");
         }
         using var request = new HttpRequestMessage(HttpMethod.Post,
-            "https://api.aa.com.cn/api/v1/image/generation");
+            new Uri(TornerexClient.DefaultBase, "image/generation"));
         request.Headers.Authorization = new("Bearer", key);
         request.Content = new StringContent(payload.GetRawText(),
             System.Text.Encoding.UTF8, "application/json");

@@ -1,0 +1,137 @@
+using VideoWorkbench.Stubs;
+using Xunit;
+
+namespace VideoWorkbench.Tests;
+
+/// <summary>Starts the 典名 stand-in once and points TornerexClient's address setting at it.</summary>
+public sealed class TornerexStandInFixture : IAsyncLifetime
+{
+    private StandIn? server;
+
+    public async Task InitializeAsync()
+    {
+        server = await TornerexService.StartAsync();
+        Environment.SetEnvironmentVariable("VIDEOWORKBENCH_TORNEREX_BASE", new Uri(server.Address, TornerexService.ApiPath).ToString());
+    }
+
+    public async Task DisposeAsync()
+    {
+        if (server is not null) await server.DisposeAsync();
+    }
+}
+
+/// <summary>The jobs whose core asks 典名, run against the stand-in on input made here.</summary>
+public sealed class TornerexJobsTests : IClassFixture<TornerexStandInFixture>
+{
+    private const string Key = "sk-standin-jobs";
+    private const string Model = "qwen3.5-plus";
+
+    private static TornerexClient Client() => new(Key);
+
+    private static async Task<string> ClipAsync(string folder, string name, string colour, double seconds)
+    {
+        var path = Path.Combine(folder, name);
+        await ProcessRunner.RunAsync(new Transcoder().Ffmpeg, ["-v", "error", "-nostdin", "-y", "-f", "lavfi", "-i", $"color=c={colour}:s=640x360:r=25:d={seconds}",
+            "-f", "lavfi", "-i", $"sine=d={seconds}", "-c:v", "libx264", "-pix_fmt", "yuv420p", "-c:a", "aac", "-shortest", path], folder, CancellationToken.None);
+        return path;
+    }
+
+    [Fact]
+    public async Task TextRewriteIsANewVersionThatKeepsTheNumbersAndProtectedTerms()
+    {
+        var source = new TextRewriteInput { Name = "新品", Text = "新品上市第3天卖出1200件。顾客说穿着很舒服，价格只要99元。", ProtectedTerms = ["99元"] };
+        var recipe = new TextRewriteRecipe { Model = Model, Versions = 2, MaxCharacters = 200 };
+        const string earlier = "顾客说穿着很舒服，价格只要99元。新品上市第3天卖出1200件。";
+
+        var text = await new TornerexTextRewriteGenerator(Client()).GenerateAsync(new TextRewriteRequest(source, recipe, 1, [earlier]), CancellationToken.None);
+
+        Assert.NotEqual(source.Text, text);
+        Assert.NotEqual(earlier, text);
+        Assert.DoesNotContain(TextRewriteProduction.Check(new TextRewriteJob { Source = source, Recipe = recipe, Text = text }), warning => warning.Blocking);
+    }
+
+    [Fact]
+    public async Task ContentExtractPlansShareTheOfferedSentencesOut()
+    {
+        var sourceId = Guid.NewGuid();
+        var candidates = new[] { "今天我们聊聊做饭。", "先准备食材。", "然后大火快炒。", "最后装盘上桌。" }
+            .Select((text, index) => new ContentExtractCandidate(Guid.NewGuid(), sourceId, "做饭.mp4", index * 2, index * 2 + 2, text)).ToList();
+
+        var result = await new TornerexContentExtractPlanner(Client())
+            .RecommendAsync(new ContentExtractRequest("推荐", Model, 30, 2, "通用", "", candidates, []), CancellationToken.None);
+
+        Assert.Equal(2, result.Plans.Count);
+        Assert.Equal(candidates.Select(candidate => candidate.Id).Order(), result.Plans.SelectMany(plan => plan.SentenceIds).Order());
+        Assert.All(result.Plans, plan => Assert.False(string.IsNullOrWhiteSpace(plan.Name)));
+    }
+
+    [Fact]
+    public async Task DramaMixEpisodeAnalysisQuotesTheSentenceItCites()
+    {
+        var episode = new DramaMixEpisodeContext(Guid.NewGuid(), 1, 0, "第1集");
+        var candidates = new[] { "你为什么骗我？", "我没有骗你。", "那这封信是谁写的？" }
+            .Select((text, index) => new DramaMixCandidate(Guid.NewGuid(), episode.Id, index * 3, index * 3 + 2, text)).ToList();
+
+        var result = await new TornerexDramaMixPlanner(Client())
+            .AnalyzeAsync(new DramaMixRequest("分集分析", "剧情精剪", Model, 60, 1, "通用", "", [episode], candidates, []), CancellationToken.None);
+
+        var beat = Assert.Single(result.Beats);
+        Assert.Equal(candidates.Select(candidate => candidate.Id), beat.SentenceIds);
+        var quote = Assert.Single(beat.Quotes);
+        Assert.Equal(candidates.Single(candidate => candidate.Id == quote.SentenceId).Text, quote.Quote);
+    }
+
+    [Fact]
+    public async Task PublishingCopyIsMadeFromTheWorkAndLeavesTheOriginalTitle()
+    {
+        var store = Path.Combine(Path.GetTempPath(), "TornerexJobsTests_" + Guid.NewGuid().ToString("N") + ".json");
+        CredentialStore.TestFile = store;
+        AiAccountSetup.Interactive = false;
+        try
+        {
+            AiAccountSetup.Save(AiService.Tornerex, Key);
+            const string work = "周末去山里露营，搭帐篷花了一小时。晚上看到了满天星星，第二天早上煮了咖啡。";
+
+            var copy = await PublishingCopy.GenerateAsync(Model, work, "山里露营记", "户外博主", [], CancellationToken.None);
+
+            Assert.False(CoverDesign.RepeatsTitle(copy.Title, "山里露营记"));
+            Assert.InRange(copy.Tags.Count, 3, 5);
+            Assert.All(copy.Tags, tag => Assert.Contains(tag, work));
+        }
+        finally { CredentialStore.TestFile = null; File.Delete(store); }
+    }
+
+    [Fact]
+    public async Task MediaSearchFindsTheClipWhoseFramesMatchEachLine()
+    {
+        var folder = Directory.CreateTempSubdirectory().FullName;
+        var engine = new Transcoder();
+        var red = await engine.ProbeAsync(await ClipAsync(folder, "红.mp4", "red", 4), CancellationToken.None);
+        var blue = await engine.ProbeAsync(await ClipAsync(folder, "蓝.mp4", "blue", 4), CancellationToken.None);
+
+        var result = await TornerexVisualSearch.SearchAsync([red, blue], [new SmartMixQuery("sea", "蓝色的海"), new SmartMixQuery("lamp", "红色的灯")],
+            60, folder, new VisualSearchSelection(), _ => { }, CancellationToken.None, new TornerexVisualSearchAnalysis(Client()));
+
+        Assert.Equal(blue.Path, Assert.Single(result.Queries.Single(query => query.Id == "sea").Candidates).Source);
+        Assert.Equal(red.Path, Assert.Single(result.Queries.Single(query => query.Id == "lamp").Candidates).Source);
+    }
+
+    [Fact]
+    public async Task CreativeAnalysisWritesOneShotPerPlannedSegment()
+    {
+        var folder = Directory.CreateTempSubdirectory().FullName;
+        var clip = await ClipAsync(folder, "原片.mp4", "green", 20);
+        var info = await new Transcoder().ProbeAsync(clip, CancellationToken.None);
+        var project = new CreativeProject
+        {
+            Sources = [new TrackSegment(clip, info, 0, 20)],
+            Options = new CreativeOptions { Ratio = "9:16", AccountId = "test", Viewpoint = "坚持比天赋重要" }
+        };
+
+        await CreativeProduction.AnalyzeAsync(project, Path.Combine(folder, "改编"), Client(), _ => { }, CancellationToken.None);
+
+        Assert.Equal(CreativeProject.Durations(project.BodySeconds, project.Options.OriginalTarget, project.Options.IntroSeconds), project.Storyboard.Shots.Select(shot => shot.Seconds));
+        Assert.All(project.Storyboard.Shots, shot => Assert.Contains("坚持比天赋重要", shot.Narration));
+        Assert.True(project.Storyboard.Keywords.Count >= 2);
+    }
+}
