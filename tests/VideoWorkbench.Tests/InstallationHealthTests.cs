@@ -17,10 +17,10 @@ public sealed class InstallationHealthTests
             var checks = json.RootElement.GetProperty("checks").EnumerateArray().Select(item => item.GetString()).ToList();
             Assert.Contains("ffmpeg 实际启动正常", checks);
             Assert.Contains("ffprobe 实际启动正常", checks);
-            // The test output holds no Advanced payload, so the installation counts as incomplete.
+            // The Advanced payload beside the tests holds the data files but not the update script.
             Assert.Equal(1, code);
             Assert.False(json.RootElement.GetProperty("ok").GetBoolean());
-            Assert.Contains("models.json", json.RootElement.GetProperty("error").GetString());
+            Assert.Contains("apply-update.ps1", json.RootElement.GetProperty("error").GetString());
         }
         finally
         {
