@@ -30,7 +30,7 @@ internal static partial class DramaMixProduction
                 // Consecutive sentence ids must never go backwards in confirmed episode order, and
                 // within an episode a later id may start at most 0.02 s before the previous one,
                 // which absorbs rounding in stored start times without allowing real reordering.
-                if (beat.SentenceIds.Zip(beat.SentenceIds.Skip(1)).Any(pair => order[candidates[pair.First].EpisodeId] > order[candidates[pair.Second].EpisodeId] || candidates[pair.First].Start > candidates[pair.Second].Start + .02)) throw new IOException("事件倒置了已确认集序或原句时间，请核对剧情分析结果。");
+                if (beat.SentenceIds.Zip(beat.SentenceIds.Skip(1)).Any(pair => order[candidates[pair.First].EpisodeId] > order[candidates[pair.Second].EpisodeId] || candidates[pair.First].EpisodeId == candidates[pair.Second].EpisodeId && candidates[pair.First].Start > candidates[pair.Second].Start + .02)) throw new IOException("事件倒置了已确认集序或原句时间，请核对剧情分析结果。");
                 // Beat ids are derived from the stage id and the beat's position, so re-validating
                 // the same stage answer yields the same ids. The first 32 hex characters of the
                 // hash are parsed in "N" format as a Guid.
@@ -51,7 +51,7 @@ internal static partial class DramaMixProduction
             // sentence are rejected here even when their beat ids differ. Total spoken duration is
             // capped at 7200 seconds (2 hours) and 1500 sentences, and answers over either limit
             // are rejected instead of trimmed.
-            if (selectedIds.Count > 1500 || selectedIds.Distinct().Count() != selectedIds.Count || selectedIds.Sum(id => candidates[id].End - candidates[id].Start) > 7200 || selectedIds.Zip(selectedIds.Skip(1)).Any(pair => order[candidates[pair.First].EpisodeId] > order[candidates[pair.Second].EpisodeId] || candidates[pair.First].Start > candidates[pair.Second].Start + .02)) throw new IOException("方案超出1500句或2小时，或倒置了集序和对白，请核对，不会截掉句子或自动改排。");
+            if (selectedIds.Count > 1500 || selectedIds.Distinct().Count() != selectedIds.Count || selectedIds.Sum(id => candidates[id].End - candidates[id].Start) > 7200 || selectedIds.Zip(selectedIds.Skip(1)).Any(pair => order[candidates[pair.First].EpisodeId] > order[candidates[pair.Second].EpisodeId] || candidates[pair.First].EpisodeId == candidates[pair.Second].EpisodeId && candidates[pair.First].Start > candidates[pair.Second].Start + .02)) throw new IOException("方案超出1500句或2小时，或倒置了集序和对白，请核对，不会截掉句子或自动改排。");
             var byEpisode = analysis.Episodes.ToDictionary(episode => episode.Id);
             // The signature hashes episode content hash plus start and end for every picked
             // sentence, in order. Two plans that differ only in name or storyline collide here and
