@@ -160,25 +160,15 @@ internal static class ComponentPreparation
         try
         {
             if (await ReadyAsync(plan, token)) return;
-            var application = System.Windows.Application.Current;
+            var shown = Interactive ? Dialog(plan, progress, token) : null;
             // Without interactive mode or a WPF application, installation runs directly and
             // reports only through progress.
-            if (!Interactive || application is null)
+            if (shown is null)
             {
                 await InstallAsync(plan, progress, _ => { }, token);
                 return;
             }
-            var bytes = DownloadBytes(plan);
-            var completed = await application.Dispatcher.InvokeAsync(() =>
-            {
-                token.ThrowIfCancellationRequested();
-                var dialog = new ComponentPreparationDialog(plan.Title, bytes, (report, cancellation) => InstallAsync(plan, progress, report, cancellation), token);
-                // The active window is preferred as owner. An owner is set only if it is visible,
-                // because an owner that has not been shown cannot own a dialog.
-                var owner = application.Windows.OfType<Window>().FirstOrDefault(window => window.IsActive) ?? application.MainWindow;
-                if (owner?.IsVisible == true) dialog.Owner = owner;
-                return dialog.ShowDialog() == true;
-            }).Task;
+            var completed = await shown;
             // A dialog that is closed without success becomes a cancellation. Partly downloaded
             // files are left on disk so later sizes resume from them.
             if (!completed) throw new OperationCanceledException("已暂停功能准备，已下载内容保留。", token);
@@ -187,6 +177,27 @@ internal static class ComponentPreparation
         {
             Gate.Release();
         }
+    }
+
+    /// <summary>
+    /// Shows the preparation dialog on the UI thread; null without a WPF application. Kept apart
+    /// from EnsureAsync so code without WPF never loads it.
+    /// </summary>
+    private static Task<bool>? Dialog(FeaturePreparation plan, Action<string> progress, CancellationToken token)
+    {
+        var application = System.Windows.Application.Current;
+        if (application is null) return null;
+        var bytes = DownloadBytes(plan);
+        return application.Dispatcher.InvokeAsync(() =>
+        {
+            token.ThrowIfCancellationRequested();
+            var dialog = new ComponentPreparationDialog(plan.Title, bytes, (report, cancellation) => InstallAsync(plan, progress, report, cancellation), token);
+            // The active window is preferred as owner. An owner is set only if it is visible,
+            // because an owner that has not been shown cannot own a dialog.
+            var owner = application.Windows.OfType<Window>().FirstOrDefault(window => window.IsActive) ?? application.MainWindow;
+            if (owner?.IsVisible == true) dialog.Owner = owner;
+            return dialog.ShowDialog() == true;
+        }).Task;
     }
 
     private static async Task InstallAsync(FeaturePreparation plan, Action<string> progress, Action<PreparationProgress> report, CancellationToken cancellation)

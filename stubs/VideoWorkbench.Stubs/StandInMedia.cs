@@ -146,17 +146,21 @@ public static class StandInMedia
     public static async Task<(double Duration, List<SoundSegment> Segments)> SegmentsAsync(string path, CancellationToken token)
     {
         var duration = await DurationAsync(path, token);
-        var log = await RunAsync("ffmpeg", ["-nostdin", "-hide_banner", "-i", path, "-map", "0:a:0", "-af", "silencedetect=noise=-35dB:d=0.3", "-f", "null", "-"], token, stderr: true);
+        var log = await RunAsync("ffmpeg", ["-nostdin", "-hide_banner", "-progress", "pipe:2", "-i", path, "-map", "0:a:0", "-af", "silencedetect=noise=-35dB:d=0.3", "-f", "null", "-"], token, stderr: true);
+        // The sound ends where decoding ends: an MP3's container length also counts its encoder
+        // padding, and ffmpeg ends a silence that runs to the end of the file there.
+        var heard = Regex.Matches(log, @"out_time_us=([0-9]+)").LastOrDefault() is { } last ? long.Parse(last.Groups[1].Value, CultureInfo.InvariantCulture) / 1e6 : duration;
+        var end = heard > 0 ? Math.Min(duration, heard) : duration;
         var segments = new List<SoundSegment>();
         var at = 0d; var silent = false;
         foreach (Match match in Regex.Matches(log, @"silence_(start|end): (-?[0-9.]+)"))
         {
-            var time = Math.Clamp(double.Parse(match.Groups[2].Value, CultureInfo.InvariantCulture), 0, duration);
+            var time = Math.Clamp(double.Parse(match.Groups[2].Value, CultureInfo.InvariantCulture), 0, end);
             if (match.Groups[1].Value == "start") { if (!silent && time - at > 0.1) segments.Add(new SoundSegment(Math.Round(at, 3), Math.Round(time, 3))); silent = true; }
             else { at = time; silent = false; }
         }
-        // A silence that runs to the end of the file has a start and no end.
-        if (!silent && duration - at > 0.1) segments.Add(new SoundSegment(Math.Round(at, 3), Math.Round(duration, 3)));
+        // A silence that runs to the end of the file has a start and no end, or an end at the end.
+        if (!silent && end - at > 0.1) segments.Add(new SoundSegment(Math.Round(at, 3), Math.Round(end, 3)));
         return (duration, segments);
     }
 

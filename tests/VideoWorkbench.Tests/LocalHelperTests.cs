@@ -44,7 +44,7 @@ public sealed class LocalHelperTests : IDisposable
 
     private static CompositionProject Project(VideoInfo voice) => new()
     {
-        Tracks = [new CompositionTrack { Name = "人声", Clips = [new CompositionClip(Guid.NewGuid(), voice.Path, voice, 0, 0, voice.Duration, false)] }]
+        Tracks = [new CompositionTrack { Name = "人声", AudioOnly = true, Clips = [new CompositionClip(Guid.NewGuid(), voice.Path, voice, 0, 0, voice.Duration, false)] }]
     };
 
     [Fact]
@@ -57,7 +57,9 @@ public sealed class LocalHelperTests : IDisposable
         Assert.Equal(1.65, windows[0].Start, 2);
         Assert.Equal(2.35, windows[0].End, 2);
         var shorter = CreatorProduction.RemovePauses(project, windows);
-        Assert.Equal(project.Duration - windows.Sum(w => w.Seconds), shorter.Duration, 1);
+        // Each window shrinks inward to whole frames at 30 per second, so it cuts up to two frames less.
+        var cut = project.Duration - windows.Sum(w => w.Seconds);
+        Assert.InRange(shorter.Duration, cut, cut + windows.Count * 2d / 30);
     }
 
     [Fact]

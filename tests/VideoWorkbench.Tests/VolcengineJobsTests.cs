@@ -31,17 +31,21 @@ public sealed class VolcengineJobsTests : IClassFixture<VolcengineStandIn>, IDis
 {
     private readonly VolcengineService service;
     private readonly string folder = Path.Combine(Path.GetTempPath(), "volcengine-jobs-" + Guid.NewGuid().ToString("N"));
+    private readonly string root = V4ShortDramaProduction.Root;
 
     public VolcengineJobsTests(VolcengineStandIn standIn)
     {
         service = standIn.Service;
         Directory.CreateDirectory(folder);
         StudioStorage.TestRoot = Path.Combine(folder, "studio");
+        // The recognised dialogue is also kept per source under Root, where a later run would find it.
+        V4ShortDramaProduction.Root = Path.Combine(folder, "短剧");
     }
 
     public void Dispose()
     {
         StudioStorage.TestRoot = null;
+        V4ShortDramaProduction.Root = root;
         try { Directory.Delete(folder, true); } catch (IOException) { }
     }
 
