@@ -3,18 +3,22 @@ using Xunit;
 
 namespace VideoWorkbench.Tests;
 
-/// <summary>Starts the MiniMax stand-in once and points VIDEOWORKBENCH_MINIMAX_BASE at it.</summary>
-public sealed class MiniMaxStandIn : IAsyncLifetime
+/// <summary>
+/// Starts the MiniMax stand-in once and points VIDEOWORKBENCH_MINIMAX_BASE at it. MiniMaxAudioClient reads its
+/// address once, so the stand-in starts when the test assembly loads, before any test touches the client.
+/// </summary>
+public sealed class MiniMaxStandIn
 {
-    internal MiniMaxService Service { get; private set; } = null!;
+    private static MiniMaxService started = null!;
 
-    public async Task InitializeAsync()
+    internal MiniMaxService Service => started;
+
+    [System.Runtime.CompilerServices.ModuleInitializer]
+    internal static void Start()
     {
-        Service = await MiniMaxService.StartAsync();
-        Environment.SetEnvironmentVariable("VIDEOWORKBENCH_MINIMAX_BASE", Service.ApiBase);
+        started = MiniMaxService.StartAsync().GetAwaiter().GetResult();
+        Environment.SetEnvironmentVariable("VIDEOWORKBENCH_MINIMAX_BASE", started.ApiBase);
     }
-
-    public async Task DisposeAsync() => await Service.DisposeAsync();
 }
 
 /// <summary>
