@@ -281,7 +281,7 @@ static class SmartMixProduction
     {
         Directory.CreateDirectory(folder);
         var session = await SmartMixSession.LoadAsync(folder);
-        input.RandomVoice ??= session.Options.Inputs.FirstOrDefault(saved => saved.Id == input.Id)?.RandomVoice;
+        input.RandomVoice ??= session.Options.Inputs?.FirstOrDefault(saved => saved.Id == input.Id)?.RandomVoice;
         if (options.RandomVoices && !options.AudioMode && input.RandomVoice is null)
         {
             var voice = TornerexCatalog.Voices[Random.Shared.Next(TornerexCatalog.Voices.Length)];

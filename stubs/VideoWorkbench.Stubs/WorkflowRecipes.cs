@@ -7,8 +7,16 @@ namespace VideoWorkbench.Stubs;
 
 public static class WorkflowRecipes
 {
+    /// <summary>While set, every request loses its connection before an answer, as if the server could not be reached.</summary>
+    public static bool Unreachable { get; set; }
+
     public static Task<StandIn> StartAsync() => StandIn.StartAsync(app =>
     {
+        app.Use(async (context, next) =>
+        {
+            if (Unreachable) context.Abort();
+            else await next(context);
+        });
         app.MapGet("/assets/workflow-v5.4.json", () => Recipe(new Version(5, 4, 0), "segmented-v1"));
         app.MapGet("/assets/workflow-v5.json", () => Recipe(new Version(5, 0, 0), null));
         app.MapGet("/workflows/v4/automix.json", () => Recipe(new Version(4, 0, 7), null));

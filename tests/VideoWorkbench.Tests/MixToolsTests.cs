@@ -140,7 +140,8 @@ public sealed class MixToolsTests : IDisposable
     [Fact]
     public async Task VideoMixCustomModeMakesSeparateResultsWithoutRepeats()
     {
-        for (var index = 0; index < 4; index++) await VideoAsync("素材", $"片段{index}.mp4", 3, index % 2 == 0 ? "green" : "yellow");
+        // Sources count by content hash, so each of the four files has a picture of its own.
+        for (var index = 0; index < 4; index++) await VideoAsync("素材", $"片段{index}.mp4", 3, new[] { "green", "yellow", "red", "blue" }[index]);
         var imported = await VideoMixProduction.ImportDirectoriesAsync([Path.Combine(folder, "素材")], _ => { }, CancellationToken.None);
         var options = new VideoMixOptions { Directories = imported.Directories.ToList() };
         var settings = options.Directories[0].Settings;

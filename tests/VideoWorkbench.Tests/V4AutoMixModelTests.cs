@@ -1,3 +1,4 @@
+using VideoWorkbench.Stubs;
 using Xunit;
 
 namespace VideoWorkbench.Tests;
@@ -12,6 +13,7 @@ public sealed class V4AutoMixModelTests : IDisposable
     public void Dispose()
     {
         V4ShortDramaProduction.Root = root;
+        WorkflowRecipes.Unreachable = false;
         if (Directory.Exists(folder)) Directory.Delete(folder, true);
     }
 
@@ -32,7 +34,8 @@ public sealed class V4AutoMixModelTests : IDisposable
         await JsonStore.SaveAsync(cache, stored);
         var messages = new List<string>();
 
-        // The recipe addresses (config.example) never resolve, so the cache is the only source.
+        // The recipe stand-in drops every connection, so the cache is the only source.
+        WorkflowRecipes.Unreachable = true;
         var snapshot = await V4AutoMixRecipes.FetchAsync(messages.Add, CancellationToken.None);
         Assert.True(snapshot.FromCache);
         Assert.Equal(stored.Hash, snapshot.Hash);
