@@ -282,7 +282,7 @@ internal static class DubbingProduction
             return track;
         }
 
-        CompositionTrack voice = AddDubbingTrack("", true);
+        CompositionTrack voice = AddDubbingTrack("配音", true);
         foreach (DubbingSentence sentence in project.Sentences)
         {
             VideoInfo info = await new Transcoder().ProbeAsync(sentence.AudioFile, token);
@@ -291,8 +291,8 @@ internal static class DubbingProduction
         if (project.Quotes.Count > 0)
         {
             await ExtractOriginalAsync(project, token);
-            CompositionTrack quoteTrack = AddDubbingTrack("", true);
-            CompositionTrack labels = AddDubbingTrack("", false);
+            CompositionTrack quoteTrack = AddDubbingTrack("引用原声", true);
+            CompositionTrack labels = AddDubbingTrack("引用标注", false);
             var image = await new Transcoder().ProbeAsync(labelImage, token);
             foreach (DubbingQuote quote in project.Quotes)
             {
@@ -313,7 +313,7 @@ internal static class DubbingProduction
             string path = Path.Combine(project.Folder, "背景音乐_" + Guid.NewGuid().ToString("N") + ".wav");
             await FilterAsync(music, path, "loudnorm=I=-16:TP=-2:LRA=7,afade=t=in:d=0.3,afade=t=out:st=" + N(Math.Max(0, project.Original.Duration - .5)) + ":d=0.5", token, project.Original.Duration, true);
             var info = await new Transcoder().ProbeAsync(path, token);
-            AddDubbingTrack("", true).Clips.Add(new CompositionClip(Guid.NewGuid(), path, info, 0, 0, Math.Min(info.Duration, project.Original.Duration),
+            AddDubbingTrack("背景音乐", true).Clips.Add(new CompositionClip(Guid.NewGuid(), path, info, 0, 0, Math.Min(info.Duration, project.Original.Duration),
                 Volume: 0.8 * Math.Pow(10, -project.Options.BgmBelowDb / 20)));
         }
         string? effect = project.Options.Effect;
@@ -327,7 +327,7 @@ internal static class DubbingProduction
             string path = Path.Combine(project.Folder, "音效_" + Guid.NewGuid().ToString("N") + ".wav");
             await FilterAsync(effect, path, "loudnorm=I=-16:TP=-2:LRA=7", token);
             var info = await new Transcoder().ProbeAsync(path, token);
-            CompositionTrack track = AddDubbingTrack("", true);
+            CompositionTrack track = AddDubbingTrack("音效", true);
             double nextAt = 0;
             foreach (DubbingSentence sentence in project.Sentences.Where((_, index) => index % 3 == 0))
             {
