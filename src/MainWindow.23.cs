@@ -27,12 +27,6 @@ public sealed partial class MainWindow : Window
         // workspaces are being saved and shut down.
         if (UtilityWorkspacesStopping) throw new IOException("正在保存并结束当前工作，请稍后再打开功能。");
         CompositionDocument selected;
-        // The guide only shows help. It skips the idle check, validation and the save below.
-        if (entry == "guide")
-        {
-            await ShowProductHelpAsync();
-            return;
-        }
         if (!EditorOperationIdle) throw new IOException("请先等待当前操作结束，再打开功能。");
         selected = document ?? StudioDocument();
         // Entries in this list open without validating the project. Every other entry validates

@@ -181,6 +181,18 @@ public sealed partial class MainWindow
         Button helpButton = new(); SetToolGlyph(helpButton, "帮助", "M2,6 A7,7 0 0 1 15,5 M15,1 L15,5 L11,5 M16,12 A7,7 0 0 1 3,13 M3,17 L3,13 L7,13"); helpButton.ToolTip = "使用帮助与常见问题"; helpButton.Click += (_, _) => helpPopup.IsOpen = !helpPopup.IsOpen;
         SetToolGlyph(updateButton, "更新", "M2,6 A7,7 0 0 1 15,5 M15,1 L15,5 L11,5 M16,12 A7,7 0 0 1 3,13 M3,17 L3,13 L7,13");
         updateButton.Click += async (_, _) => await SafeAsync(CheckUpdateAsync);
+        // Each popup lists the dialogs its button stands for; choosing one closes the popup first.
+        void Menu(Popup popup, Button anchor, params (string Name, Func<Task> Open)[] items)
+        {
+            StackPanel list = new();
+            foreach (var item in items) { Button entry = Button(item.Name, () => { popup.IsOpen = false; return item.Open(); }); entry.HorizontalContentAlignment = HorizontalAlignment.Left; entry.Background = Brushes.Transparent; entry.BorderThickness = new Thickness(0); entry.Padding = new Thickness(10, 8, 10, 8); list.Children.Add(entry); }
+            popup.PlacementTarget = anchor; popup.VerticalOffset = 6;
+            popup.Child = new Border { MinWidth = 180, Background = ColorBrush("#292929"), BorderBrush = ColorBrush("#4C4C4C"), BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(12), Padding = new Thickness(8), Margin = new Thickness(6), Child = list };
+        }
+        Menu(queuePopup, queueButton, ("任务中心", OpenTasksAsync));
+        Menu(budgetPopup, budgetButton, ("费用与预算", OpenSpendingAsync));
+        Menu(helpPopup, helpButton, ("使用帮助", ShowProductHelpAsync), ("使用引导与一键排查", () => OpenUtilityAsync("guide")));
+        foreach (Button tool in new[] { queueButton, budgetButton, helpButton, settings, updateButton, history }) navigation.Children.Add(tool);
         cancel.Margin = new Thickness(0, 0, 8, 0);
         cancel.Click += (_, _) =>
         {

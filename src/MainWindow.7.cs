@@ -153,7 +153,7 @@ public sealed partial class MainWindow : Window
         AutomationProperties.SetName(workflowTool, "智能编排");
         RegisterEditorTool(workflowTool, OpenWorkflowAsync);
         group.Children.Add(workflowTool);
-        foreach (var entry in new[] { ("多角色配音", "M43,29 A12,12 0 1 0 43,30 M84,29 A12,12 0 1 0 84,30 M24,76 C24,47 61,47 61,76 M67,76 C67,47 104,47 104,76 M40,98 L47,88 L54,107 L63,82 L73,107 L81,91 L89,98", (Func<Task>)OpenCharacterVoicesAsync), ("前后对比", "M27,30 L101,30 L101,100 L27,100 Z M64,30 L64,100 M37,61 L53,72 L37,83 Z M76,61 L92,72 L76,83 Z", (Func<Task>)OpenComparisonAsync), ("成品检查", "M31,28 L90,28 L90,101 L31,101 Z M43,45 L75,45 M43,59 L65,59 M46,79 L57,90 L80,66", (Func<Task>)OpenQualityAsync) })
+        foreach (var entry in new[] { ("多角色配音", "M43,29 A12,12 0 1 0 43,30 M84,29 A12,12 0 1 0 84,30 M24,76 C24,47 61,47 61,76 M67,76 C67,47 104,47 104,76 M40,98 L47,88 L54,107 L63,82 L73,107 L81,91 L89,98", (Func<Task>)OpenCharacterVoicesAsync), ("前后对比", "M27,30 L101,30 L101,100 L27,100 Z M64,30 L64,100 M37,61 L53,72 L37,83 Z M76,61 L92,72 L76,83 Z", (Func<Task>)OpenComparisonAsync), ("成品检查", "M31,28 L90,28 L90,101 L31,101 Z M43,45 L75,45 M43,59 L65,59 M46,79 L57,90 L80,66", (Func<Task>)OpenQualityAsync), ("一键创作", "M28,100 L78,50 M72,44 L84,56 M88,22 L88,38 M80,30 L96,30 M102,56 L102,68 M96,62 L108,62 M42,28 L42,40 M36,34 L48,34", (Func<Task>)OpenPipelineAsync) })
         {
             var item = entry;
             var studioButton = new Button { Style = (Style)Resources["ToolThumbnailButton"], Content = item.Item1, Width = 60, Height = 68, Margin = new(0, 0, 6, 6), Tag = CreateIosToolIcon(c => c.DrawGeometry(null, ToolIconPen(), Geometry.Parse(item.Item2))) };
