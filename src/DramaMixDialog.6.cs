@@ -284,7 +284,7 @@ sealed partial class DramaMixDialog : UtilityDialog
         PendingStage? selected = null;
         var recoverResponse = false;
 
-        dialog.Command("取消", () => Task.CompletedTask);
+        dialog.Command("取消", () => { dialog.DialogResult = false; return Task.CompletedTask; });
 
         var recover = dialog.Command("核对答复", () =>
         {

@@ -269,19 +269,11 @@ internal static partial class DramaMixProduction
     internal static Task RemoveEpisodeAsync(DramaMixSession session, Guid episodeId, string folder, CancellationToken token)
         => Task.Run(async () =>
         {
-            await using var lease = Lease(folder);
-            await CheckPersistedAsync(session, folder);
-            var episode = Episode(session, episodeId);
             // Plans hold episode snapshots, so removing an episode they use would leave those
             // plans with a source that no longer exists.
             if (session.Plans.Any(plan => plan.Episodes.Any(item => item.Id == episodeId)))
                 throw new IOException("这部视频出现在已生成方案中，请先删除相关方案，再移除来源；不会删除源文件或改写混剪。");
-            await ContentExtractProduction.RemoveSourceAsync(session.Content, episodeId, DramaMixSession.ContentFolder(folder), token);
-            // The ID is recorded only when the episode was actually removed, so the removal can be
-            // replayed on restore.
-            if (session.Episodes.Remove(episode)) session.RemovedEpisodeIds.Add(episodeId);
-            session.ConfirmedOrderHash = "";
-            await session.SaveCoreAsync(folder, token);
+            await new RemoveEpisodeWork { session = session, episodeId = episodeId, folder = folder, token = token }.RemoveEpisodeAsync();
         }, token);
     internal static IReadOnlyList<string> Usage(DramaMixSession session, Guid sentenceId)
         => session.Plans.Where(plan => plan.Picks.Any(pick => pick.SentenceId == sentenceId)).Select(plan => plan.Name).ToArray();

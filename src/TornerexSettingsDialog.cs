@@ -94,18 +94,18 @@ sealed class TornerexSettingsDialog : Window
         services.Children.Add(Text("对白与配音统一使用火山豆包语音。请点击上方“火山服务设置”，配置语音识别 2.0 与语音合成 2.0 的凭据。",12));
         services.Children.Add(Text("Key 加密保存在这台电脑上，不会写入作品或分享的项目。在线调用按服务商规则计费。",11));
         var volc=BuildVolcServices();volc.Visibility=Visibility.Collapsed;
-        var body=new StackPanel();body.Children.Add(general);body.Children.Add(volc);
+        var body=new StackPanel();body.Children.Add(general);body.Children.Add(services);body.Children.Add(volc);
         body.Children.Add(message);
         var scroll=new ScrollViewer{Content=body,Style=(Style)Resources["EditorScrollViewer"],VerticalScrollBarVisibility=ScrollBarVisibility.Auto};
-        // Areas 1 and 2 both show the Volc page; the older services panel stays collapsed and is
-        // never added to the body. Only area 0 shows the general settings.
-        void ShowArea(int area){general.Visibility=area==0?Visibility.Visible:Visibility.Collapsed;services.Visibility=Visibility.Collapsed;volc.Visibility=area==0?Visibility.Collapsed:Visibility.Visible;scroll.ScrollToTop();}
+        // Areas 1 and 2 both show the Volc page; area 1 shows the 典名 services panel above it and
+        // its link leads to area 2, the Volc page alone. Only area 0 shows the general settings.
+        void ShowArea(int area){general.Visibility=area==0?Visibility.Visible:Visibility.Collapsed;services.Visibility=area==1?Visibility.Visible:Visibility.Collapsed;volc.Visibility=area==0?Visibility.Collapsed:Visibility.Visible;scroll.ScrollToTop();}
         toGeneral.Checked+=(_,_)=>ShowArea(0);toServices.Checked+=(_,_)=>ShowArea(1);toVolc.Checked+=(_,_)=>ShowArea(2);
         root.Children.Add(scroll);Border surface=new Border{Background=Background,Padding=new Thickness(28),Child=root};
         Content=surface;
-        // Ark and MediaKit entry points, and cloud-only mode, open straight on the Volc page.
-        // toServices leads to the same page as toVolc.
-        if(initialService is AiService.VolcArk or AiService.MediaKit)toServices.IsChecked=true;
+        // Ark and MediaKit entry points open straight on the Volc page alone (area 2) with the
+        // services switch checked; cloud-only mode opens area 1, the 典名 panel above that page.
+        if(initialService is AiService.VolcArk or AiService.MediaKit){toServices.IsChecked=true;ShowArea(2);}
         else if(cloudOnly)toServices.IsChecked=true;
         message.Text="混剪的分析、文案、对白识别、配音与字幕统一使用火山服务。不同功能的凭据需要分别配置。";
         refresh.Click+=async(_,_)=>await RefreshAsync();
@@ -196,10 +196,11 @@ sealed class TornerexSettingsDialog : Window
             // Everything is validated before anything is written, including the output folder,
             // MediaKit, Ark and speech drafts. Bad input then aborts without a partial save.
             preferences.OutputFolder=outputFolder.Text.Trim();preferences.Validate();ValidateMediaKitKey();
+            settings.TextModel=textModel.SelectedValue as string??settings.TextModel;settings.AnalysisModel=analysisModel.SelectedValue as string??settings.AnalysisModel;settings.VisualMatchProvider=visualMatchProvider.SelectedIndex==1?"local":"tornerex";settings.Validate();
             // Preferences are saved first. If a credential save then throws, the preferences stay
             // written and the dialog stays open with the error. DialogResult is set only while the
             // window is open, because setting it after close throws.
-            await preferences.SaveAsync(lifetime.Token);SaveMediaKitKey();if(!closed)DialogResult=true;
+            await preferences.SaveAsync(lifetime.Token);await settings.SaveAsync(lifetime.Token);SaveMediaKitKey();if(!closed)DialogResult=true;
         }
         catch(Exception error){if(!closed)message.Text="未保存："+error.Message;}
         finally{if(closed)lifetime.Dispose();else Busy(false);}
@@ -358,6 +359,8 @@ sealed class TornerexSettingsDialog : Window
         // An empty box means keep the stored key. Credentials are only ever replaced here, never
         // cleared.
         if(draft.Length>0)AiAccountSetup.Save(AiService.MediaKit,draft);
+        var tornerex=key.Password.Trim();
+        if(tornerex.Length>0)AiAccountSetup.Save(AiService.Tornerex,tornerex);
         var ark=volcArkKey.Password.Trim();
         if(ark.Length>0)AiAccountSetup.Save(AiService.VolcArk,ark);
         SaveSpeechSettings();

@@ -124,6 +124,20 @@ public sealed class DramaMixTests : IDisposable
     }
 
     [Fact]
+    public async Task EpisodeUsedByAnAnalysisIsNotRemoved()
+    {
+        var session = await EpisodesAsync();
+        var task = Path.Combine(folder, "任务");
+        await DramaMixProduction.AnalyzeAsync(session, task, _ => { }, CancellationToken.None, new EpisodePlanner());
+        await DramaMixProduction.DeletePlanAsync(session, session.Plans.Single(), task, CancellationToken.None);
+
+        var error = await Assert.ThrowsAsync<IOException>(() => DramaMixProduction.RemoveEpisodeAsync(session, session.Episodes[0].Id, task, CancellationToken.None));
+        Assert.Contains("分析引用", error.Message);
+
+        Assert.Equal(2, (await DramaMixSession.LoadAsync(task)).Episodes.Count);
+    }
+
+    [Fact]
     public async Task ContentExtractPlanKeepsTheChosenSentencesInTheChosenOrder()
     {
         var session = new ContentExtractSession();
