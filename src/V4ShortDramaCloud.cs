@@ -106,6 +106,8 @@ internal static class V4ShortDramaCloud
         ISpeakerRecognizer? recognizer = null)
     {
         var source = session.Sources.SingleOrDefault(item => item.Id == sourceId) ?? throw new IOException("请先选择已添加的视频。");
+        // A mix on the Volcengine speech service recognises through its own path, as recovery does.
+        if (session.SpeechProvider == "volcengine") { await V5VolcRecognition.RecognizeAsync(session, source, progress, token); return; }
         progress("正在核对原视频，尚未提交识别");
         await VerifySourceAsync(source, token);
         var sharedRoute = McpToolset.Shared();

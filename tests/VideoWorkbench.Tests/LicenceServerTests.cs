@@ -53,6 +53,15 @@ public sealed class LicenceServerTests : IDisposable
     }
 
     [Fact]
+    public async Task TheAccountCentresRefreshIsTheLicenceCheckAndGrantsNothingWithoutALogin()
+    {
+        // 刷新授权 in the account centre, as after a purchase on the website: no login passes here.
+        var error = await Assert.ThrowsAsync<UnauthorizedAccessException>(() => new V4AccountServices().RefreshAuthorizationAsync(CancellationToken.None));
+        Assert.Equal("请先登录账号。", error.Message);
+        Assert.Null(AccountClient.User);
+    }
+
+    [Fact]
     public async Task TheRelayJobStopsAtTheRefusedSessionBeforeAnyUpload()
     {
         // The timeline repaint relays its working copy as TimelineRepaint drives it: prepare, then upload.

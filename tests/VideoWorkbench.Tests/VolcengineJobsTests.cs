@@ -52,27 +52,39 @@ public sealed class VolcengineJobsTests : IClassFixture<VolcengineStandIn>, IDis
     private static VolcSpeechClient Client() => new(_ => Task.FromResult(new VolcSpeechCredentials { AuthMode = "api-key", Secret = "volc-test-key-1" }))
     { PollInterval = TimeSpan.FromMilliseconds(200) };
 
-    [Fact]
-    public async Task RecognitionGivesTheSourceOneLinePerStretchOfSpeech()
+    /// <summary>An episode with sound 0–1.2 s and 2.2–3.7 s, silence around it.</summary>
+    private async Task<string> EpisodeAsync()
     {
-        // Sound 0–1.2 s and 2.2–3.7 s, silence around it.
         var video = Path.Combine(folder, "第1集.mp4");
         await ProcessRunner.RunAsync(new Transcoder().Ffmpeg, ["-v", "error", "-y", "-f", "lavfi", "-i", "testsrc2=size=320x240:rate=25:duration=4.5",
             "-f", "lavfi", "-i", "aevalsrc=0.5*sin(2*PI*330*t)*(between(t\\,0\\,1.2)+between(t\\,2.2\\,3.7)):s=48000:d=4.5",
             "-c:v", "libx264", "-pix_fmt", "yuv420p", "-c:a", "aac", "-shortest", video]);
-        var session = await V4ShortDramaProduction.CreateAsync(Path.Combine(folder, "任务"));
+        return video;
+    }
+
+    private async Task<V4ShortDramaSession> TaskAsync(string name, string video)
+    {
+        var session = await V4ShortDramaProduction.CreateAsync(Path.Combine(folder, name));
         await V4ShortDramaProduction.ImportAsync(session, [video], _ => { }, CancellationToken.None);
+        return session;
+    }
+
+    // The relay (the licence server) refuses here: the audio goes to the stand-in under a relay
+    // address of the program's own form.
+    private readonly List<string> relayed = [];
+    private Task<(string, string)> Upload(string path, CancellationToken token)
+    {
+        var id = Convert.ToBase64String(System.Security.Cryptography.RandomNumberGenerator.GetBytes(32)).TrimEnd('=').Replace('+', '-').Replace('/', '_');
+        var url = AccountClient.Server + "api/media-relay/" + id + ".mp3";
+        service.Media.Publish(url, path); relayed.Add(id);
+        return Task.FromResult((id, url));
+    }
+
+    [Fact]
+    public async Task RecognitionGivesTheSourceOneLinePerStretchOfSpeech()
+    {
+        var session = await TaskAsync("任务", await EpisodeAsync());
         var source = session.Sources.Single();
-        // The relay (the licence server) refuses here: the audio goes to the stand-in under a
-        // relay address of the program's own form.
-        var relayed = new List<string>();
-        Task<(string, string)> Upload(string path, CancellationToken token)
-        {
-            var id = Convert.ToBase64String(System.Security.Cryptography.RandomNumberGenerator.GetBytes(32)).TrimEnd('=').Replace('+', '-').Replace('/', '_');
-            var url = AccountClient.Server + "api/media-relay/" + id + ".mp3";
-            service.Media.Publish(url, path); relayed.Add(id);
-            return Task.FromResult((id, url));
-        }
 
         await V5VolcRecognition.RecognizeAsync(session, source, _ => { }, CancellationToken.None, Client(), Upload, (_, _) => Task.CompletedTask);
 
@@ -84,6 +96,27 @@ public sealed class VolcengineJobsTests : IClassFixture<VolcengineStandIn>, IDis
         Assert.InRange(source.Cues[1].Start, 2.1, 2.4);
         Assert.InRange(source.Cues[1].End, 3.6, 3.9);
         Assert.False(source.SpeechPending);
+    }
+
+    [Fact]
+    public async Task AVolcengineMixRecognisesItsNewEpisodeThroughVolcengine()
+    {
+        // An earlier task had this episode recognised by Volcengine. Without a login the relay
+        // refuses a fresh upload, so the new task's episode takes that answer.
+        var video = await EpisodeAsync();
+        var earlier = await TaskAsync("前一任务", video);
+        await V5VolcRecognition.RecognizeAsync(earlier, earlier.Sources.Single(), _ => { }, CancellationToken.None, Client(), Upload, (_, _) => Task.CompletedTask);
+        var session = await TaskAsync("任务", video);
+        session.SpeechProvider = "volcengine";
+        var source = session.Sources.Single();
+
+        // The call the mix makes for each episode without a saved answer.
+        await V4ShortDramaCloud.RecognizeAsync(session, source.Id, _ => { }, CancellationToken.None);
+
+        Assert.Equal(["片段1", "片段2"], source.Cues.Select(cue => cue.Text));
+        Assert.True(V5VolcRecognition.IsSource(source));
+        Assert.Equal(V5VolcRecognition.Fingerprint(source), source.SpeechFingerprint);
+        Assert.Single(relayed);
     }
 
     [Fact]
