@@ -112,7 +112,7 @@ static class SmartMixProduction
         // options are replaced. A resumed batch then keeps the same voice.
         foreach (var input in options.Inputs)
             if (input.RandomVoice is null)
-                input.RandomVoice = session.Options.Inputs.FirstOrDefault(saved => saved.Id == input.Id)?.RandomVoice;
+                input.RandomVoice = session.Options.Inputs?.FirstOrDefault(saved => saved.Id == input.Id)?.RandomVoice;
         session.Options = options;
         // Only inputs still without a voice get a random pick, so each input is drawn at most once
         // across runs.

@@ -400,7 +400,9 @@ public static class TornerexService
                 foreach (var field in fields.Where(f => !result.ContainsKey(f.Value)))
                 {
                     var after = sentence[(field.Index + field.Length)..];
-                    result[field.Value] = Regex.IsMatch(after, @"^\S{0,3}?(\d+至\d+个|数组)") ? new JsonArray(JsonValue.Create(""))
+                    // The words up to the next field describe this one ("sentences，为完整句子的数组").
+                    var described = after[..(fields.FirstOrDefault(f => f.Index > field.Index) is { } next ? next.Index - field.Index - field.Length : after.Length)];
+                    result[field.Value] = Regex.IsMatch(after, @"^\S{0,3}?(\d+至\d+个|数组)") || described.Contains("数组", StringComparison.Ordinal) ? new JsonArray(JsonValue.Create(""))
                         : after.StartsWith("布尔", StringComparison.Ordinal) ? JsonValue.Create(true) : JsonValue.Create("");
                 }
                 return result;
@@ -632,7 +634,9 @@ public static class TornerexService
                 var facts = Regex.Matches(prompt, @"(?m)^\s*[^：\n]{1,8}：(.+)$").Select(m => m.Groups[1].Value.Trim()).FirstOrDefault() ?? "";
                 return listLines[Math.Min(context.Copy, listLines.Count - 1)] + "，" + facts;
             }
-            return strings.OrderByDescending(text => text.Length).FirstOrDefault() ?? prompt;
+            // Without JSON material, the words after the last "=" are the material ("原文=…"), else the whole prompt.
+            return strings.OrderByDescending(text => text.Length).FirstOrDefault()
+                ?? (prompt.LastIndexOf('=') is var at and >= 0 && prompt[(at + 1)..].Trim() is { Length: > 0 } plain ? plain : prompt);
         }
 
         private string Compose(string key, string example, Context context, int field)
