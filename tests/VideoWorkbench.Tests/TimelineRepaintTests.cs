@@ -1,0 +1,46 @@
+using System.Text.Json;
+using Xunit;
+
+namespace VideoWorkbench.Tests;
+
+/// <summary>
+/// The timeline repaint in a mode that goes to Runway, with the Runway service given its key (without one it asks
+/// for the key through the WPF application, which cannot load here): the working copy is rendered and frozen here,
+/// its upload goes through the account relay, which holds no session, so the run ends before Runway is asked.
+/// </summary>
+public sealed class TimelineRepaintTests : IDisposable
+{
+    private readonly string folder = TestMedia.Folder("timeline-repaint");
+
+    public TimelineRepaintTests()
+    {
+        CredentialStore.TestFile = Path.Combine(folder, "credentials.json");
+        AiAccountSetup.Interactive = false;
+    }
+
+    public void Dispose()
+    {
+        CredentialStore.TestFile = null;
+        try { Directory.Delete(folder, true); } catch (IOException) { }
+    }
+
+    [Fact]
+    public async Task TheWorkingCopyIsFrozenAndTheRunStopsAtTheRefusedSession()
+    {
+        var video = await TestMedia.VideoAsync(folder, "原片.mp4", 6);
+        var project = new CompositionProject { Engaged = true };
+        project.Tracks[0].Clips.Add(TestMedia.Clip(video, 0, 0, video.Duration));
+        var session = new TimelineRepaintSession { Original = StudioStorage.Document(project, "source", 0, [video]), Start = 1, End = 4, Prompt = "换到人物侧面的机位", Mode = "angle" };
+
+        var error = await Assert.ThrowsAsync<UnauthorizedAccessException>(() => TimelineRepaint.GenerateAsync(session, folder, _ => { }, CancellationToken.None, new RunwayTimelineService("rw-standin-key-0123456789")));
+
+        Assert.Equal("请先登录账号。", error.Message);
+        // The 1–4 s range became the 3 s working copy whose hash the state records; nothing was uploaded or submitted.
+        var state = JsonSerializer.Deserialize<TimelineRepaintState>(await File.ReadAllTextAsync(Path.Combine(session.StateFolder, "改绘记录.json")), JsonStore.Options)!;
+        var work = await new Transcoder().ProbeAsync(Path.Combine(session.StateFolder, "输入.mp4"), CancellationToken.None);
+        Assert.InRange(work.Duration, 2.95, 3.1);
+        Assert.Equal(await ProjectTransport.HashAsync(work.Path, CancellationToken.None), state.InputHash);
+        Assert.Equal(("", "", false), (state.UploadUrl, state.TaskId, state.SubmissionPending));
+        Assert.Equal(await ProjectTransport.HashAsync(video.Path, CancellationToken.None), session.SourceHashes[video.Path]);
+    }
+}
