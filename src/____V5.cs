@@ -41,21 +41,21 @@ internal sealed class SmartMixInput
 
 internal sealed class SmartMixOptions
 {
-    public List<SmartMixInput> Inputs { get; set; }
-    public List<SmartMixInput> SavedScriptInputs { get; set; }
-    public List<SmartMixInput> SavedAudioInputs { get; set; }
-    public List<VideoInfo> Materials { get; set; }
-    public List<ReuseExclusion> ExcludedRanges { get; set; }
-    public List<ReuseSource> ReuseReferences { get; set; }
+    public List<SmartMixInput> Inputs { get; set; } = [];
+    public List<SmartMixInput> SavedScriptInputs { get; set; } = [];
+    public List<SmartMixInput> SavedAudioInputs { get; set; } = [];
+    public List<VideoInfo> Materials { get; set; } = [];
+    public List<ReuseExclusion> ExcludedRanges { get; set; } = [];
+    public List<ReuseSource> ReuseReferences { get; set; } = [];
     public bool AudioMode { get; set; }
     public bool RandomVoices { get; set; }
     public bool AllowRepeat { get; set; }
-    public int Copies { get; set; }
-    public int Sampling { get; set; }
-    public string VisualMatchProvider { get; set; }
-    public string VisualMatchModel { get; set; }
-    public DubbingOptions Speech { get; set; }
-    public CaptionSettings Captions { get; set; }
+    public int Copies { get; set; } = 1;
+    public int Sampling { get; set; } = 6;
+    public string VisualMatchProvider { get; set; } = TornerexSettings.Load().VisualMatchProvider;
+    public string VisualMatchModel { get; set; } = TornerexSettings.Load().AnalysisModel;
+    public DubbingOptions Speech { get; set; } = new();
+    public CaptionSettings Captions { get; set; } = new();
     public string Ratio { get; set; }
     public bool Fill { get; set; }
     public double OriginalVolume { get; set; }
@@ -63,7 +63,7 @@ internal sealed class SmartMixOptions
     public double MusicVolume { get; set; }
     public string Music { get; set; }
     public VideoInfo MusicInfo { get; set; }
-    public string Output { get; set; }
+    public string Output { get; set; } = Path.Combine(ProductPreferences.Load().OutputFolder, "智能混剪");
 
     /// <summary>
     /// Uses the provider and analysis model from the given settings, or loads the saved settings

@@ -68,4 +68,30 @@ public sealed class SmartMixProductionTests : IClassFixture<TornerexStandInFixtu
         Assert.True(video.AudioTracks > 0);
         Assert.Equal(narration.Info.Duration, video.Duration, .15);
     }
+
+    [Fact]
+    public void ScriptsSentFromRewritingMakeATaskThatPassesBeforeAnyPictureIsAdded()
+    {
+        // As the rewrite window saves a smart mix task: only the scripts, the pictures already in
+        // the document, the canvas and the saved voice are set; everything else is a new task's.
+        var source = new CompositionDocument();
+        var settings = TornerexSettings.Load();
+        var voice = TornerexCatalog.Voices.FirstOrDefault(item => item.Item1 == settings.Voice);
+        var options = new SmartMixOptions
+        {
+            Inputs = [new SmartMixInput { Id = Guid.NewGuid(), Name = "改写 1", Text = "蓝色的海。红色的灯。" }],
+            Materials = source.Library.Where(item => item.Kind != MediaKind.Audio).ToList(),
+            Ratio = source.AspectRatio == "source" ? "9:16" : source.AspectRatio,
+            Speech = new DubbingOptions
+            {
+                Model = settings.SpeechModel,
+                Voice = new DubbingVoice(voice.Item1 ?? "male-qn-qingse", voice.Item2 ?? "清澈男声", false),
+                RequireRewrite = false, Denoise = false, Reverb = false, Speed = 1
+            }
+        };
+
+        options.Validate(false);
+
+        Assert.Throws<ArgumentException>(() => options.Validate(true));
+    }
 }
