@@ -1,5 +1,4 @@
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using System.Text.Json;
 using Xunit;
@@ -43,7 +42,7 @@ public sealed class CreativeTests : IDisposable
         byte[] picture = await File.ReadAllBytesAsync(shot);
         string speech = Convert.ToHexString(await File.ReadAllBytesAsync(voice));
         int submitted = 0, spoken = 0;
-        await using var service = new StandIn((request, body, address) =>
+        await using var service = new TestService((request, body, address) =>
         {
             if (request.Headers["Authorization"] is { } auth && auth != "Bearer " + Key) return (401, "{}"u8.ToArray());
             string path = request.Url!.AbsolutePath;
@@ -100,45 +99,5 @@ public sealed class CreativeTests : IDisposable
         Assert.InRange(result.Duration, 16.4, 16.9);
         var saved = await CreativeProject.LoadAsync(Path.Combine(work, "画面改编任务.json"), CancellationToken.None);
         Assert.Equal("雨夜里的选择", saved.Storyboard!.Title);
-    }
-
-    /// <summary>A service on this machine that answers each request from the request itself.</summary>
-    private sealed class StandIn : IAsyncDisposable
-    {
-        private readonly HttpListener listener = new();
-        private readonly Task loop;
-        internal Uri Base { get; }
-
-        internal StandIn(Func<HttpListenerRequest, string, Uri, (int Status, byte[] Body)> answer)
-        {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            listener.Prefixes.Add($"http://localhost:{port}/");
-            listener.Start();
-            Base = new($"http://localhost:{port}/api/v1/");
-            loop = Task.Run(async () =>
-            {
-                while (true)
-                {
-                    HttpListenerContext context;
-                    try { context = await listener.GetContextAsync(); } catch (Exception) { return; }
-                    string body;
-                    using (var reader = new StreamReader(context.Request.InputStream, Encoding.UTF8)) body = await reader.ReadToEndAsync();
-                    var (status, bytes) = answer(context.Request, body, Base);
-                    context.Response.StatusCode = status;
-                    context.Response.ContentType = context.Request.Url!.AbsolutePath.EndsWith(".mp4", StringComparison.Ordinal) ? "video/mp4" : "application/json";
-                    await context.Response.OutputStream.WriteAsync(bytes);
-                    context.Response.Close();
-                }
-            });
-        }
-
-        public async ValueTask DisposeAsync()
-        {
-            listener.Close();
-            await loop;
-        }
     }
 }

@@ -1,6 +1,5 @@
 using System.Net;
 using System.Net.Http;
-using System.Net.Sockets;
 using System.Text;
 using System.Text.Json;
 using Xunit;
@@ -18,7 +17,7 @@ public sealed class TornerexClientTests
         var images = new[] { Path.Combine(folder, "a.jpg"), Path.Combine(folder, "b.jpg") };
         foreach (var image in images) await File.WriteAllBytesAsync(image, [0xFF, 0xD8, 0xFF, 1, 2, 3]);
         // The stand-in counts the data-URL image parts it received and answers with them in a fence.
-        await using var service = new StandIn((request, body) =>
+        await using var service = new TestService((request, body) =>
         {
             if (request.Url!.AbsolutePath != "/api/v1/chat/completions" || request.Headers["Authorization"] != "Bearer " + Key) return (401, "{}");
             using var json = JsonDocument.Parse(body);
@@ -39,7 +38,7 @@ public sealed class TornerexClientTests
     [Fact]
     public async Task ARefusedRequestBecomesAnIOExceptionWithoutTheKey()
     {
-        await using var service = new StandIn((request, _) => (401, "{\"error\":{\"message\":\"invalid token " + request.Headers["Authorization"] + "\"}}"));
+        await using var service = new TestService((request, _) => (401, "{\"error\":{\"message\":\"invalid token " + request.Headers["Authorization"] + "\"}}"));
 
         var error = await Assert.ThrowsAsync<IOException>(() => new TornerexClient(Key, new HttpClient(), service.Base)
             .RequestAsync("chat/completions", new { model = "qwen-plus", messages = new[] { new { role = "user", content = "你好" } } }, CancellationToken.None));
@@ -51,7 +50,7 @@ public sealed class TornerexClientTests
     [Fact]
     public async Task AnUnknownModelSurfacesAsModelUnavailableWhenHttpErrorsAreAsked()
     {
-        await using var service = new StandIn((_, _) => (404, "{\"error\":{\"code\":\"model_not_found\"}}"));
+        await using var service = new TestService((_, _) => (404, "{\"error\":{\"code\":\"model_not_found\"}}"));
 
         var error = await Assert.ThrowsAsync<TornerexModelUnavailableException>(() => new TornerexClient(Key, new HttpClient(), service.Base)
             .AnalyzeAsync<Counted>("qwen3.6-plus", "解读剧情", [], CancellationToken.None, true));
@@ -62,7 +61,7 @@ public sealed class TornerexClientTests
     [Fact]
     public async Task ModelsAreFilteredThroughTheCatalogueAndAllAreCounted()
     {
-        await using var service = new StandIn((request, _) => request.HttpMethod == "GET" && request.Url!.AbsolutePath == "/api/v1/models"
+        await using var service = new TestService((request, _) => request.HttpMethod == "GET" && request.Url!.AbsolutePath == "/api/v1/models"
             ? (200, "{\"data\":[{\"id\":\"qwen-plus\"},{\"id\":\"other-model\"},{\"id\":\"haiwai/doubao-seedance-2-0-260128\"}]}") : (404, "{}"));
 
         var result = await new TornerexClient(Key, new HttpClient(), service.Base).GetModelsAsync(CancellationToken.None);
@@ -79,45 +78,4 @@ public sealed class TornerexClientTests
     }
 
     internal sealed class Counted { public int Images { get; set; } public string Model { get; set; } = ""; }
-
-    /// <summary>A service on this machine that computes each answer from the request it receives.</summary>
-    private sealed class StandIn : IAsyncDisposable
-    {
-        private readonly HttpListener listener = new();
-        private readonly Task loop;
-        internal Uri Base { get; }
-
-        internal StandIn(Func<HttpListenerRequest, string, (int Status, string Body)> answer)
-        {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            listener.Prefixes.Add($"http://localhost:{port}/");
-            listener.Start();
-            Base = new($"http://localhost:{port}/api/v1/");
-            loop = Task.Run(async () =>
-            {
-                while (true)
-                {
-                    HttpListenerContext context;
-                    try { context = await listener.GetContextAsync(); } catch (Exception) { return; }
-                    string body;
-                    using (var reader = new StreamReader(context.Request.InputStream, Encoding.UTF8)) body = await reader.ReadToEndAsync();
-                    var (status, text) = answer(context.Request, body);
-                    var bytes = Encoding.UTF8.GetBytes(text);
-                    context.Response.StatusCode = status;
-                    context.Response.ContentType = "application/json";
-                    await context.Response.OutputStream.WriteAsync(bytes);
-                    context.Response.Close();
-                }
-            });
-        }
-
-        public async ValueTask DisposeAsync()
-        {
-            listener.Close();
-            await loop;
-        }
-    }
 }

@@ -1,0 +1,48 @@
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+
+namespace VideoWorkbench.Tests;
+
+/// <summary>A service on this machine that answers each request from the request itself.</summary>
+internal sealed class TestService : IAsyncDisposable
+{
+    private readonly HttpListener listener = new();
+    private readonly Task loop;
+    internal Uri Base { get; }
+
+    internal TestService(Func<HttpListenerRequest, string, (int Status, string Body)> answer)
+        : this((request, body, _) => { var (status, text) = answer(request, body); return (status, Encoding.UTF8.GetBytes(text)); }) { }
+
+    internal TestService(Func<HttpListenerRequest, string, Uri, (int Status, byte[] Body)> answer)
+    {
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        listener.Prefixes.Add($"http://localhost:{port}/");
+        listener.Start();
+        Base = new($"http://localhost:{port}/api/v1/");
+        loop = Task.Run(async () =>
+        {
+            while (true)
+            {
+                HttpListenerContext context;
+                try { context = await listener.GetContextAsync(); } catch (Exception) { return; }
+                string body;
+                using (var reader = new StreamReader(context.Request.InputStream, Encoding.UTF8)) body = await reader.ReadToEndAsync();
+                var (status, bytes) = answer(context.Request, body, Base);
+                context.Response.StatusCode = status;
+                context.Response.ContentType = context.Request.Url!.AbsolutePath.EndsWith(".mp4", StringComparison.Ordinal) ? "video/mp4" : "application/json";
+                await context.Response.OutputStream.WriteAsync(bytes);
+                context.Response.Close();
+            }
+        });
+    }
+
+    public async ValueTask DisposeAsync()
+    {
+        listener.Close();
+        await loop;
+    }
+}
