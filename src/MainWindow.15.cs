@@ -338,7 +338,11 @@ public sealed partial class MainWindow : Window
         }
     }
 
-    private async Task PrimaryTrackAsync(bool toolEntry)
+    /// <summary>
+    /// Exports the main track, or with createJob the job it makes (the composition), as a one-job
+    /// batch; name heads the file, the progress and the outcome, folder the output folder.
+    /// </summary>
+    private async Task PrimaryTrackAsync(bool toolEntry, Func<TranscodeJob>? createJob = null, string folder = "轨道_", string name = "主轨道")
     {
         // A complete batch is already output, not a reason to re-export.
         if (!toolEntry && trackBatch is not null &&
@@ -354,14 +358,14 @@ public sealed partial class MainWindow : Window
         // interrupted export resumes instead of starting over.
         if (trackBatch is null)
         {
-            var job = CreateTrackJob();
+            var job = (createJob ?? CreateTrackJob)();
             var exportOptions = ReadOptions();
             // Timestamp alone can collide in a fast loop; break the tie.
             var output = Path.Combine(exportOptions.Output,
-                "轨道_" + DateTime.Now.ToString("yyyyMMdd_HHmmss") + "_" +
+                folder + DateTime.Now.ToString("yyyyMMdd_HHmmss") + "_" +
                 Guid.NewGuid().ToString("N")[..6]);
             Directory.CreateDirectory(output);
-            job.Output = Path.Combine(output, "主轨道成品.mp4");
+            job.Output = Path.Combine(output, name + "成品.mp4");
             trackBatch = new TranscodeBatch { Options = exportOptions, Jobs = [job] };
             queuePath = Path.Combine(output, "转码任务.json");
             await JsonStore.SaveAsync(queuePath, trackBatch);
@@ -378,10 +382,10 @@ public sealed partial class MainWindow : Window
         }
         await WorkAsync(async token =>
         {
-            await RunTranscodeWithUiAsync(trackBatch, queuePath!, "主轨道", token);
+            await RunTranscodeWithUiAsync(trackBatch, queuePath!, name, token);
             status.Text = trackBatch.Jobs[0].Status == "已完成"
-                ? "主轨道成品已完成，可播放或打开文件夹。"
-                : "主轨道未完成：" + trackBatch.Jobs[0].Error;
+                ? name + "成品已完成，可播放或打开文件夹。"
+                : name + "未完成：" + trackBatch.Jobs[0].Error;
         }, "处理当前工程");
     }
 
@@ -428,6 +432,11 @@ public sealed partial class MainWindow : Window
                         (stack is null ? "" : $" · {stack}")
                     : $"{label} · {100d * (update.Completed + (update.Stage == "已完成" ? 0 : update.Value)) / work.Jobs.Count:0}% · {update.Stage}" +
                         (stack is null ? "" : $" · {stack}");
+            // The bar and the progress window follow the finished jobs plus the running one's
+            // share: 1 of 3 done and the next at half shows 50%. An empty batch shows 0.
+            double? fraction = work.Jobs.Count == 0 ? null : Math.Min(work.Jobs.Count, update.Completed + (update.Stage == "已完成" ? 0 : update.Value)) / work.Jobs.Count;
+            progress.Value = 100 * (fraction ?? 0);
+            activeWorkProgress?.Report(status.Text, fraction, update.Completed, work.Jobs.Count);
         });
         try
         {

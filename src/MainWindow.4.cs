@@ -145,6 +145,11 @@ public sealed partial class MainWindow
         title.FontSize = 14;
         titleStack.Children.Add(title);
         titleStack.Children.Add(new Border { Background = ColorBrush("#303030"), CornerRadius = new CornerRadius(4), Padding = new Thickness(5, 2, 5, 2), Child = new TextBlock { Text = "3.0", Foreground = Accent, FontSize = 10, VerticalAlignment = VerticalAlignment.Center }, VerticalAlignment = VerticalAlignment.Center });
+        // The way into the beginner view, whose “大师模式” comes back here. Its saved session is
+        // read the first time, or again after the workspace plan held the pages.
+        Button beginner = Button("小白模式", async () => { SetCreationMode(true); if (!beginnerReady || workspacePlanSession) await InitializeCreationModesAsync(); });
+        beginner.ToolTip = "按步骤一键制作，可随时点击“大师模式”返回"; beginner.Margin = new Thickness(10, 0, 0, 0);
+        titleStack.Children.Add(beginner);
         // In diagnostic mode the account label and logout button are left out, and only the
         // branding is placed in the bar.
         if (!diagnostic)

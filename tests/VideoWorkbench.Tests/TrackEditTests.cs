@@ -41,4 +41,49 @@ public sealed class TrackEditTests : IDisposable
         Assert.True(File.Exists(job.Output + ".校验.json"));
         await Assert.ThrowsAsync<IOException>(() => TrackExporter.ExportAsync(job, (_, _) => { }, CancellationToken.None));
     }
+
+    private static readonly VideoInfo Source = new("a.mp4", 1280, 720, 16 / 9d, 25, 4_000_000, false, "h264", 20, 1, 1000, 0, false, false);
+
+    [Fact]
+    public async Task TrackExportRefusesAnOutputOverOneOfItsSourcesWhateverTheCase()
+    {
+        var info = await TestMedia.VideoAsync(folder, "a.mp4", 1);
+        var job = new TranscodeJob { Source = info.Path, Info = info, Segments = [new(info.Path, info, 0, .5)], Plan = new TranscodePlan(320, 240, "25", 2, 2), Output = Path.Combine(folder, "A.MP4") };
+
+        var error = await Assert.ThrowsAsync<IOException>(() => TrackExporter.ExportAsync(job, (_, _) => { }, CancellationToken.None));
+
+        Assert.Equal("成品不能覆盖轨道原素材。", error.Message);
+    }
+
+    [Fact]
+    public void OneSourceReadTwiceWithDifferentInfoIsRefused()
+    {
+        var job = new TranscodeJob { Source = Source.Path, Info = Source, Segments = [new(Source.Path, Source, 0, 1), new(Source.Path, Source with { Bytes = 2000 }, 1, 2)] };
+
+        Assert.Throws<IOException>(() => TrackEditing.Validate(job));
+    }
+
+    [Fact]
+    public void APlayheadOnABoundaryIsInTheNextSegmentAndAReversedOneCountsBackFromItsEnd()
+    {
+        List<TrackSegment> track = [new(Source.Path, Source, 1, 3), new(Source.Path, Source, 2, 5, Reversed: true)];
+
+        Assert.Equal((1, 5d), TrackEditing.At(track, 2));
+        Assert.Equal((1, 4d), TrackEditing.At(track, 3));
+    }
+
+    [Fact]
+    public void TheRenderedLengthGivesEachSegmentWholeFramesAndAtLeastOne()
+    {
+        // 1.01 s is 25 frames at 25 fps; 0.001 s still takes one frame.
+        Assert.Equal(1.04, TrackEditing.RenderDuration([new(Source.Path, Source, 0, 1.01), new(Source.Path, Source, 2, 2.001)], 25), 9);
+    }
+
+    [Fact]
+    public void RangesKeptFromOneSourceMustFollowItsOrder()
+    {
+        var job = new TranscodeJob { Source = Source.Path, Info = Source, Clips = [new(2, 3), new(0, 1)] };
+
+        Assert.Throws<IOException>(() => ClipEditing.Validate(job));
+    }
 }
