@@ -566,7 +566,7 @@ internal static class V4AutoMix
             // audio finish, then delivery.
             job.AudioFinish = await V5AudioFinish.PrepareAsync(job, job.VisualRebuild?.OutputPath ?? originalCandidate, progress, token);
             await SaveCoreAsync(job, token);
-            job.Delivery = await V5Delivery.PrepareAsync(job, job.AudioFinish?.OutputPath ?? job.VisualRebuild?.OutputPath ?? originalCandidate, progress, token);
+            job.Delivery = await V5Delivery.PrepareAsync(job, job.AudioFinish?.OutputPath ?? job.VisualRebuild?.OutputPath ?? originalCandidate, progress, token, new VolcMediaKitClient());
             job.CandidatePath = job.Delivery?.OutputPath ?? job.AudioFinish?.OutputPath ?? job.VisualRebuild?.OutputPath ?? originalCandidate;
             // The candidate hash follows the same precedence as the path. VerifyReadyAsync later
             // recomputes it in the same order.

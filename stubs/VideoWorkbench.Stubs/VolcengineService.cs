@@ -17,7 +17,7 @@ namespace VideoWorkbench.Stubs;
 /// real place in the audio; recognition splits the fetched audio at ffmpeg's silences (the words
 /// themselves can't be recognized here, so each segment's text is "片段N"); music is an ffmpeg tone
 /// piece of the requested length chosen from the prompt; images are the request's picture put
-/// through ffmpeg at the requested size. MediaKit is not here: the program has no client for it.
+/// through ffmpeg at the requested size. MediaKit has its own stand-in, MediaKitService.cs.
 /// </summary>
 public sealed class VolcengineService : IAsyncDisposable
 {
