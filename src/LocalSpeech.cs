@@ -60,6 +60,9 @@ internal static class LocalSpeech
                 // Progress is counted from the resumed offset, so a resumed download reports its
                 // true share of the total.
                 while(true){int size=await input.ReadAsync(buffer.AsMemory(0,buffer.Length),exit.Token);if(size==0)break;await output.WriteAsync(buffer.AsMemory(0,size),exit.Token);if(progress is not null)progress("下载本机组件 "+(done+=size)*100/bytes+"%");}
+                // The file is closed before its check: until then the last bytes may sit in the
+                // stream's buffer, and the open file refuses to be read.
+                await output.DisposeAsync();
                 if(!await MatchesAsync(path,hash,bytes,token))throw new IOException("本机组件校验未通过，请检查网络或围墙。");
                 return;
             }

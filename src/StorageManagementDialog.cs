@@ -79,9 +79,9 @@ internal sealed class StorageManagementDialog : StudioDialog {
 
     private async Task CleanAsync() {
         var days = new[] { 7, 14, 30, 0 }[this.days.SelectedIndex];
-        // Zero means keep forever: with the cutoff at MaxValue, every file counts as recent and
+        // Zero means keep forever: with the cutoff at MinValue, every file counts as recent and
         // none is deleted.
-        var cutoff = days == 0 ? DateTime.MaxValue : DateTime.UtcNow.AddDays(-days);
+        var cutoff = days == 0 ? DateTime.MinValue : DateTime.UtcNow.AddDays(-days);
         Message.Text = "正在清理闲置预览";
         var result = await cleanup(cutoff, lifetime.Token);
         // The totals are counted again so the grid shows usage after the cleanup.

@@ -1,4 +1,6 @@
+using System.IO.Compression;
 using System.Text.Json;
+using VideoWorkbench.Stubs;
 using Xunit;
 
 namespace VideoWorkbench.Tests;
@@ -182,6 +184,146 @@ public sealed class StorageManagementTests
             Assert.Equal(new[] { "使用中.mp4", "使用中.mp4.json", "新.mp4" }, Directory.GetFiles(root).Select(file => Path.GetFileName(file)).Order(StringComparer.Ordinal));
         }
         finally { StudioStorage.TestRoot = null; }
+    }
+}
+
+/// <summary>
+/// The task queue runs what the main window queues: a multi-role dubbing (voiced by the MiniMax
+/// stand-in) and a one-click creation. A creation ends with the quality review, which measures
+/// captions with WPF text and so cannot finish on this machine; its test pauses it while it runs.
+/// </summary>
+[Collection("StudioStorage")]
+public sealed class StudioQueueTests : IClassFixture<MiniMaxStandIn>
+{
+    [Fact]
+    public async Task QueuedRoleDubbingRunsToItsResultProject()
+    {
+        using var temp = new TempFolder();
+        StudioStorage.TestRoot = Path.Combine(temp.Path, "studio");
+        CredentialStore.TestFile = Path.Combine(temp.Path, "credentials.json");
+        try
+        {
+            AiAccountSetup.Interactive = false;
+            AiAccountSetup.Save(AiService.MiniMax, "sk-minimax-standin-key");
+            var info = await TestMedia.VideoAsync(temp.Path, "原片.mp4", 6);
+            var project = new CompositionProject();
+            project.Tracks[0].Clips.Add(TestMedia.Clip(info, 0, 0, info.Duration));
+            var roles = new MultiRoleTask
+            {
+                Original = project, Folder = Path.Combine(temp.Path, "多角色"),
+                Roles = [new RoleVoice { Name = "小明", Voice = new("voice_standin_ming", "小明 · 克隆", true) }],
+                Lines = [new RoleLine { Text = "你去哪儿了？", Role = "小明", Start = .5, End = 4.5 }]
+            };
+            var task = await StudioQueue.AddRolesAsync(roles);
+            var queue = new StudioQueue();
+            queue.Start();
+            await queue.Completion;
+
+            var saved = Assert.Single(await StudioTasks.ListAsync());
+            Assert.Equal((task.Id, "已完成", ""), (saved.Id, saved.State, saved.Error));
+            Assert.Equal(Path.Combine(roles.Folder, "配音结果.vwbproject"), saved.Result);
+            var result = JsonSerializer.Deserialize<CompositionDocument>(File.ReadAllText(saved.Result), JsonStore.Options)!;
+            var voice = Assert.Single(result.Project.Tracks, track => result.Project.DubbingTracks.Contains(track.Id));
+            Assert.Equal(.5, voice.Clips.Single().At, 3);
+        }
+        finally { StudioStorage.TestRoot = null; CredentialStore.TestFile = null; }
+    }
+
+    [Fact]
+    public async Task PauseAllLeavesTheRunningTaskPausedWithoutAResult()
+    {
+        using var temp = new TempFolder();
+        StudioStorage.TestRoot = Path.Combine(temp.Path, "studio");
+        var queue = new StudioQueue();
+        // The first save after the start marks the task running; pausing then cancels it.
+        Action pause = queue.PauseAll;
+        try
+        {
+            var info = await TestMedia.VideoAsync(temp.Path, "素材.mp4", 10);
+            var project = new CompositionProject();
+            project.Tracks[0].Clips.Add(TestMedia.Clip(info, 0, 0, info.Duration));
+            var recipe = new CreationRecipe { Name = "裁剪", Crop = true, Dubbing = false, Rewrite = false, Captions = false, Cover = false };
+            var task = await StudioQueue.AddCreationAsync(StudioStorage.Document(project, "source"), recipe);
+            StudioTasks.Changed += pause;
+            queue.Start();
+            await queue.Completion;
+
+            var saved = Assert.Single(await StudioTasks.ListAsync());
+            Assert.Equal((task.Id, "已暂停", ""), (saved.Id, saved.State, saved.Result));
+            Assert.True(queue.Paused);
+        }
+        finally { StudioTasks.Changed -= pause; StudioStorage.TestRoot = null; }
+    }
+}
+
+/// <summary>
+/// Component preparation as a local feature runs it, against the download host's stand-in. The runtime
+/// folder lies in the local application data folder (XDG_DATA_HOME) and the catalogs in the program's
+/// Advanced folder, so the test gives both a folder of its own; its catalogs name a runtime archive and
+/// a model that the stand-in serves.
+/// </summary>
+[Collection("StudioStorage")]
+public sealed class ComponentPreparationTests
+{
+    private static readonly FeaturePreparation Plan = ComponentPreparation.For(new() { ["action"] = "diarize" });
+
+    private static async Task WithProgramAsync(byte[] model, Func<string, Task> test)
+    {
+        using var temp = new TempFolder();
+        var data = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+        var program = AppContext.GetData("APP_CONTEXT_BASE_DIRECTORY");
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateDirectory(Path.Combine(temp.Path, "data")).FullName);
+        AppContext.SetData("APP_CONTEXT_BASE_DIRECTORY", Path.Combine(temp.Path, "program") + Path.DirectorySeparatorChar);
+        try
+        {
+            using var archive = new MemoryStream();
+            using (var zip = new ZipArchive(archive, ZipArchiveMode.Create, true))
+            await using (var entry = zip.CreateEntry("python.exe").Open()) entry.Write("运行环境"u8);
+            var runtime = archive.ToArray();
+            var payload = Directory.CreateDirectory(AdvancedRuntime.Payload).FullName;
+            await File.WriteAllTextAsync(Path.Combine(payload, "runtime-profiles.json"), JsonSerializer.Serialize(new Dictionary<string, RuntimeComponentManifest>
+                { [Plan.Profile] = new(1, "", [new("runtime.zip", runtime.Length, UpdateFeed.Offer(runtime), "runtime")]) }, AdvancedRuntime.Json));
+            await File.WriteAllTextAsync(Path.Combine(payload, "models.json"), JsonSerializer.Serialize(new Dictionary<string, List<RuntimeComponent>>
+                { ["speaker"] = [new("speaker.onnx", model.Length, UpdateFeed.Offer(model), "model")] }, AdvancedRuntime.Json));
+            await test(Path.Combine(AdvancedRuntime.Root, "models", "speaker", "speaker.onnx"));
+        }
+        finally
+        {
+            AppContext.SetData("APP_CONTEXT_BASE_DIRECTORY", program);
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", data);
+        }
+    }
+
+    [Fact]
+    public async Task PreparationDownloadsChecksAndInstallsTheRuntimeAndTheModels()
+    {
+        var model = System.Security.Cryptography.RandomNumberGenerator.GetBytes(4096);
+        await WithProgramAsync(model, async local =>
+        {
+            Assert.False(await ComponentPreparation.ReadyAsync(Plan, default));
+            var stages = new List<string>();
+            await ComponentPreparation.EnsureAsync(Plan, stages.Add, default);
+
+            Assert.Equal("运行环境", File.ReadAllText(AdvancedRuntime.Python));
+            Assert.Equal(model, File.ReadAllBytes(local));
+            Assert.Contains("运行环境已准备好", stages);
+            Assert.True(await ComponentPreparation.ReadyAsync(Plan, default));
+        });
+    }
+
+    [Fact]
+    public async Task AModelThatFailsItsHashIsNotTakenAsPrepared()
+    {
+        var model = System.Security.Cryptography.RandomNumberGenerator.GetBytes(4096);
+        await WithProgramAsync(model, async local =>
+        {
+            // The host's copy changes after the catalog named its hash: same size, other bytes.
+            model[0] ^= 0xff;
+            var error = await Assert.ThrowsAsync<IOException>(() => ComponentPreparation.EnsureAsync(Plan, _ => { }, default));
+            Assert.Equal("本机组件校验未通过，请检查网络或围墙。", error.Message);
+            Assert.False(await ComponentPreparation.ReadyAsync(Plan, default));
+            Assert.False(Directory.Exists(Path.Combine(AdvancedRuntime.Root, "profiles")));
+        });
     }
 }
 
