@@ -105,7 +105,9 @@ internal static class V4ShortDramaProduction
 
     internal static async Task<V4ShortDramaSession> CreateAsync(string? root = null)
     {
-        var session = new V4ShortDramaSession();
+        // A new task works on the Volcengine services (speech, Ark analysis); tasks saved before
+        // keep their own provider.
+        var session = new V4ShortDramaSession { SpeechProvider = "volcengine" };
         session.Folder = Path.Combine(Path.GetFullPath(root ?? Root), "tasks", session.Id.ToString("N"));
         await SaveAsync(session);
         return session;

@@ -120,7 +120,7 @@ namespace VideoWorkbench
             // gives a new result and folder, while the other options are fixed above.
             string fingerprint = DubbingProject.Hash(System.Text.Json.JsonSerializer.Serialize(new
             {
-                Version = 1,
+                v = 1,
                 document.Project,
                 Script = script_,
                 options.Model,

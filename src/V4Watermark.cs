@@ -249,27 +249,9 @@ internal static class V4Watermark
         }
         if (session.EnableCharacter)
         {
-            var photo = await ProjectTransport.HashAsync(session.Photo, token);
-            string fingerprint;
-            // With no selected person, the box and the photo identify the target; otherwise the
-            // person's id and embeddings do.
-            if (session.SelectedPersonId.Length == 0)
-            {
-                fingerprint = DubbingProject.Hash(JsonSerializer.Serialize(
-                    new { first = session.OriginalHash, photo, box = session.Box, face = session.FaceOnly }, JsonStore.Options));
-            }
-            else
-            {
-                var selected = V4People.Selected(session);
-                fingerprint = DubbingProject.Hash(JsonSerializer.Serialize(new
-                {
-                    first = session.OriginalHash,
-                    photo,
-                    person = selected.Id,
-                    embeddings = selected.Embeddings,
-                    face = session.FaceOnly
-                }, JsonStore.Options));
-            }
+            // The fingerprint is the one the workflow's character step records, so a finished
+            // swap (local or cloud target) is recognised as current.
+            string fingerprint = await V4Workflow.CharacterFingerprintAsync(session, token);
             if (fingerprint != session.CharacterFingerprint)
             {
                 throw new IOException("人物或参考照片设置已改变，请先完成当前换人任务，再去水印。");

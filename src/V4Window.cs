@@ -72,6 +72,9 @@ internal sealed class V4Window : Window
         var captions = Command("字幕核对", async () => { RequireIdle(); await ReviewCaptionsAsync(Current); });
         DockPanel.SetDock(captions, Dock.Right);
         photoRow.Children.Add(captions);
+        var watermark = Command("去水印", WatermarkAsync);
+        DockPanel.SetDock(watermark, Dock.Right);
+        photoRow.Children.Add(watermark);
         photoRow.Children.Add(photoName);
         DockPanel.SetDock(photoRow, Dock.Top);
         root.Children.Add(photoRow);
@@ -220,6 +223,32 @@ internal sealed class V4Window : Window
         catch { value.Captions = previous; throw; }
         status.Text = dialog.Result.Confirmed ? "字幕已确认。" : "字幕已保存，尚待确认。";
         return dialog.Result.Confirmed;
+    }
+
+    /// <summary>
+    /// Resumes one of this workflow's watermark tasks or prepares one for the current edit, works on
+    /// its input in the cloud dialog inside the task folder, and accepts a returned result; it
+    /// becomes the export's picture only while the edit is unchanged.
+    /// </summary>
+    private async Task WatermarkAsync()
+    {
+        RequireIdle();
+        var current = Current;
+        var username = AccountClient.User?.Username ?? "";
+        var picker = new V4WatermarkTasksDialog(current.WatermarkTasks, V4Watermark.BaseFingerprint(current)) { Owner = this };
+        if (picker.ShowDialog() != true) return;
+        var task = picker.SelectedTask;
+        CompositionDocument? input = null;
+        await RunAsync("准备去水印", async token =>
+        {
+            task ??= await V4Watermark.PrepareAsync(current, username, message => Dispatcher.Invoke(() => status.Text = message), token);
+            input = await V4Watermark.TaskInputAsync(current, task, username, token);
+        });
+        var dialog = new WatermarkRemovalDialog(input!, task!.Folder, null) { Owner = this };
+        if (dialog.ShowDialog() != true || dialog.Result is null) return;
+        status.Text = await V4Watermark.AcceptAsync(current, task, dialog.Result, username, CancellationToken.None)
+            ? "去水印结果已应用，导出将使用这份结果。"
+            : "去水印结果已保存在任务历史中；编辑已改变，导出仍使用当前编辑。";
     }
 
     private Task RunStepAsync(int step) => RunAsync(StepNames[step], async token =>

@@ -1,3 +1,4 @@
+using System.Text.Json;
 using Xunit;
 
 namespace VideoWorkbench.Tests;
@@ -52,5 +53,215 @@ public sealed class V4ShortDramaTests : IDisposable
         loaded.Notice = "另一窗口的修改";
         await loaded.SaveAsync();
         await Assert.ThrowsAsync<IOException>(() => session.SaveAsync());
+    }
+
+    /// <summary>An episode of 4 s whose picture changes at 2 s from testsrc2 to another test picture, with a tone throughout.</summary>
+    private async Task<string> EpisodeAsync(string name, string picture, int tone)
+    {
+        Directory.CreateDirectory(root);
+        string path = Path.Combine(root, name);
+        await ProcessRunner.RunAsync(new Transcoder().Ffmpeg, ["-v", "error", "-nostdin", "-y",
+            "-f", "lavfi", "-i", "testsrc2=size=320x240:rate=25:duration=2",
+            "-f", "lavfi", "-i", $"{picture}=size=320x240:rate=25:duration=2",
+            "-f", "lavfi", "-i", $"sine=frequency={tone}:sample_rate=48000:duration=4",
+            "-filter_complex", "[0:v][1:v]concat=n=2:v=1:a=0[v]", "-map", "[v]", "-map", "2:a",
+            "-c:v", "libx264", "-pix_fmt", "yuv420p", "-c:a", "aac", "-shortest", path]);
+        return path;
+    }
+
+    /// <summary>A task made as the short-drama window makes it, with the given episodes imported.</summary>
+    private async Task<V4ShortDramaSession> TaskAsync(params string[] episodes)
+    {
+        V4ShortDramaSession session = await V4ShortDramaProduction.CreateAsync(root);
+        session.OutputDirectory = Path.Combine(root, "成片");
+        await V4ShortDramaProduction.ImportAsync(session, episodes, _ => { }, CancellationToken.None);
+        return session;
+    }
+
+    [Fact]
+    public async Task EpisodesCutAtTheirScenesBecomeAReviewedExportThatTheCheckComparesWithThem()
+    {
+        V4ShortDramaSession session = await TaskAsync(await EpisodeAsync("第1集.mp4", "smptebars", 440), await EpisodeAsync("第2集.mp4", "rgbtestsrc", 330));
+        foreach (V4ShortDramaSource source in session.Sources)
+            await V4ShortDramaProduction.DetectScenesAsync(session, source.Id, _ => { }, CancellationToken.None);
+
+        Assert.Equal([1, 2], session.Sources.Select(source => source.Number));
+        V4ShortDramaShot[][] episodes = session.Sources.Select(source => session.Shots.Where(shot => shot.SourceId == source.Id).OrderBy(shot => shot.Start).ToArray()).ToArray();
+        Assert.All(episodes, shots =>
+        {
+            Assert.Equal(2, shots.Length);
+            Assert.InRange(shots[0].End, 1.9, 2.1);
+            Assert.All(shots, shot => Assert.Equal("scene", shot.Origin));
+        });
+        // Ticked in another order, the plan still follows the episodes and their time.
+        episodes[1][0].Selected = true;
+        episodes[0][1].Selected = true;
+        V4ShortDramaProduction.UseSelected(session);
+        Assert.Equal([episodes[0][1].Id, episodes[1][0].Id], session.Plan);
+        V4ShortDramaDedup.ApplyPreset(session.Dedup, "strong");
+        await session.SaveAsync();
+
+        string preview = await V4ShortDramaProduction.PreviewAsync(session, _ => { }, CancellationToken.None);
+        VideoInfo previewInfo = await new Transcoder().ProbeAsync(preview, CancellationToken.None);
+        Assert.Equal((480, 360, 1), (previewInfo.Width, previewInfo.Height, previewInfo.AudioTracks));
+        Assert.InRange(previewInfo.Duration, 3.8, 4.2);
+        await Assert.ThrowsAsync<IOException>(() => V4ShortDramaProduction.ExportAsync(session, _ => { }, CancellationToken.None));
+        V4ShortDramaProduction.ConfirmReview(session);
+        await session.SaveAsync();
+        string export = await V4ShortDramaProduction.ExportAsync(session, _ => { }, CancellationToken.None);
+
+        VideoInfo exported = await new Transcoder().ProbeAsync(export, CancellationToken.None);
+        Assert.Equal((320, 240, 30d, 1), (exported.Width, exported.Height, Math.Round(exported.Fps, 2), exported.AudioTracks));
+        Assert.InRange(exported.Duration, 3.8, 4.2);
+        Assert.Equal(Path.GetFullPath(session.OutputDirectory), Path.GetDirectoryName(export));
+        V4ShortDramaDedupReport report = await V4ShortDramaDedup.CheckAsync(session, export, _ => { }, CancellationToken.None);
+        Assert.Equal((session.ExportHash, false, 2), (report.CandidateHash, report.IsPreview, report.SourceHashes.Count));
+        Assert.Equal(4, report.FullPlanSeconds, 1);
+        Assert.Equal(report.FullPlanSeconds, report.ComparedSeconds, 1);
+        Assert.True(File.Exists(report.FilePath));
+        // The untreated render of the same plan is closer to the episodes than the treated export.
+        Assert.True(report.BeforeVideoScore > report.AfterVideoScore, report.Summary);
+    }
+
+    /// <summary>Answers like Volcengine Ark with the shots it was told to recommend, and keeps each request.</summary>
+    private sealed class RecordingAnalysis(params Guid[] answer) : IV4ShortDramaAnalysisService
+    {
+        internal List<(string Model, string Prompt, int Frames)> Calls { get; } = [];
+
+        public Task<string> AnalyzeAsync(string model, string prompt, IReadOnlyList<string> frames, CancellationToken token)
+        {
+            Calls.Add((model, prompt, frames.Count(File.Exists)));
+            string content = JsonSerializer.Serialize(new { summary = "按剧情顺序保留转折。", recommendedShotIds = answer.Select(id => id.ToString()), warnings = new[] { "请回看转折的结尾" } });
+            return Task.FromResult(JsonSerializer.Serialize(new { id = "chat-standin-1", choices = new[] { new { message = new { role = "assistant", content } } } }));
+        }
+    }
+
+    [Fact]
+    public async Task ANewTasksRecommendationGoesToVolcArkAndIsAdoptedAsThePlan()
+    {
+        V4ShortDramaSession session = await TaskAsync(await EpisodeAsync("第1集.mp4", "smptebars", 440));
+        Guid source = session.Sources.Single().Id;
+        V4ShortDramaShot opening = V4ShortDramaProduction.AddShot(session, source, 0, 1.5, "开场");
+        V4ShortDramaShot turn = V4ShortDramaProduction.AddShot(session, source, 2, 3.5, "转折");
+        opening.Selected = turn.Selected = true;
+        await session.SaveAsync();
+        var service = new RecordingAnalysis(turn.Id);
+
+        await V4ShortDramaCloud.AnalyzeAsync(session, _ => { }, CancellationToken.None, service);
+
+        var call = Assert.Single(service.Calls);
+        // Without dialogue each shot goes with its middle frame.
+        Assert.Equal(("doubao-seed-2-1-pro-260915", 2), (call.Model, call.Frames));
+        Assert.Contains(opening.Id.ToString(), call.Prompt);
+        Assert.Equal(("已完成", "chat-standin-1"), (session.Analysis.State, session.Analysis.RequestId));
+        Assert.Equal([turn.Id], session.Analysis.RecommendedShotIds);
+        Assert.Contains("请回看转折的结尾", session.Analysis.Warnings);
+        V4ShortDramaProduction.ApplyRecommendation(session);
+        Assert.Equal([turn.Id], session.Plan);
+        // The same shots and requirements reuse the saved answer instead of asking again.
+        await V4ShortDramaCloud.AnalyzeAsync(session, _ => { }, CancellationToken.None, service);
+        Assert.Single(service.Calls);
+    }
+
+    [Fact]
+    public async Task ATaskWithoutTheVolcengineProviderSubmitsNoAnalysis()
+    {
+        V4ShortDramaSession session = await TaskAsync(await EpisodeAsync("第1集.mp4", "smptebars", 440));
+        session.SpeechProvider = null;
+        V4ShortDramaProduction.AddShot(session, session.Sources.Single().Id, 0, 1.5, "开场").Selected = true;
+        await session.SaveAsync();
+
+        await Assert.ThrowsAnyAsync<IOException>(() => V4ShortDramaCloud.AnalyzeAsync(session, _ => { }, CancellationToken.None));
+
+        Assert.Equal("未提交", session.Analysis.State);
+        Assert.Empty(Directory.Exists(Path.Combine(session.Folder, "云端分析")) ? Directory.GetFiles(Path.Combine(session.Folder, "云端分析"), "请求_*.json") : []);
+    }
+
+    [Fact]
+    public async Task ImportRefusesAFileWithoutPicture()
+    {
+        Directory.CreateDirectory(root);
+        VideoInfo tone = await TestMedia.ToneAsync(root, "对白.wav", 2);
+        V4ShortDramaSession session = await V4ShortDramaProduction.CreateAsync(root);
+
+        await Assert.ThrowsAsync<IOException>(() => V4ShortDramaProduction.ImportAsync(session, [tone.Path], _ => { }, CancellationToken.None));
+
+        Assert.Empty(session.Sources);
+    }
+
+    [Fact]
+    public async Task DetectingAgainKeepsManualShotsAndThePlannedSceneShot()
+    {
+        V4ShortDramaSession session = await TaskAsync(await EpisodeAsync("第1集.mp4", "smptebars", 440));
+        Guid source = session.Sources.Single().Id;
+        await V4ShortDramaProduction.DetectScenesAsync(session, source, _ => { }, CancellationToken.None);
+        V4ShortDramaShot planned = session.Shots.OrderBy(shot => shot.Start).Last();
+        planned.Selected = true;
+        V4ShortDramaProduction.UseSelected(session);
+        V4ShortDramaShot manual = V4ShortDramaProduction.AddShot(session, source, .5, 1, "手动范围");
+        await session.SaveAsync();
+
+        await V4ShortDramaProduction.DetectScenesAsync(session, source, _ => { }, CancellationToken.None);
+
+        Assert.Equal(3, session.Shots.Count);
+        Assert.Contains(session.Shots, shot => shot.Id == manual.Id);
+        Assert.Single(session.Shots, shot => shot.Origin == "scene" && Math.Abs(shot.Start - planned.Start) < .001 && shot.Id == planned.Id);
+    }
+
+    [Fact]
+    public async Task AReplacedPreviewCannotBeConfirmed()
+    {
+        V4ShortDramaSession session = await TaskAsync(await EpisodeAsync("第1集.mp4", "smptebars", 440));
+        V4ShortDramaProduction.AddShot(session, session.Sources.Single().Id, 0, 1.5, "开场").Selected = true;
+        V4ShortDramaProduction.UseSelected(session);
+        await session.SaveAsync();
+        string preview = await V4ShortDramaProduction.PreviewAsync(session, _ => { }, CancellationToken.None);
+        File.Copy(session.Sources.Single().Info.Path, preview, true);
+
+        Assert.Throws<IOException>(() => V4ShortDramaProduction.ConfirmReview(session));
+        Assert.Equal("", session.ReviewFingerprint);
+    }
+
+    [Fact]
+    public async Task TheCheckRefusesAnEpisodeAsItsCandidate()
+    {
+        V4ShortDramaSession session = await TaskAsync(await EpisodeAsync("第1集.mp4", "smptebars", 440));
+        V4ShortDramaProduction.AddShot(session, session.Sources.Single().Id, 0, 1.5, "开场").Selected = true;
+        V4ShortDramaProduction.UseSelected(session);
+
+        await Assert.ThrowsAsync<IOException>(() => V4ShortDramaDedup.CheckAsync(session, session.Sources.Single().Info.Path, _ => { }, CancellationToken.None));
+        Assert.False(Directory.Exists(Path.Combine(session.Folder, "检测")));
+    }
+    [Fact]
+    public async Task AFinishedSingleVoiceDubIsTheSoundTheCaptionStepRecognises()
+    {
+        string v4Root = V4Session.Root;
+        Directory.CreateDirectory(root);
+        V4Session.Root = Path.Combine(root, "V4");
+        StudioStorage.TestRoot = Path.Combine(root, "studio");
+        CredentialStore.TestFile = Path.Combine(root, "credentials.json");
+        AiAccountSetup.Interactive = false;
+        try
+        {
+            AiAccountSetup.Save(AiService.MiniMax, "sk-minimax-standin-key");
+            VideoInfo video = await TestMedia.VideoAsync(root, "原片.mp4", 8);
+            V4Session session = await V4Session.ImportAsync(video.Path, CancellationToken.None);
+            session.EnableCharacter = false;
+            session.Script = "今天我们一起看看这部短剧。";
+            (session.VoiceId, session.VoiceName, session.VoiceOfficial, session.VoiceSpeed) = ("voice_standin_dub1", "我的声音 · 克隆", true, 1);
+
+            CompositionDocument dubbed = await V4VoiceProduction.RunAsync(session, _ => { }, CancellationToken.None);
+
+            // The picture stays the original's length and the new voice is part of the result.
+            Assert.Equal(video.Duration, dubbed.Project.Duration, 1);
+            Assert.Contains(dubbed.Library, info => info.Kind == MediaKind.Audio);
+            Assert.True(V4Captions.CanRecognize(session));
+        }
+        finally
+        {
+            V4Session.Root = v4Root;
+            StudioStorage.TestRoot = null;
+            CredentialStore.TestFile = null;
+        }
     }
 }
