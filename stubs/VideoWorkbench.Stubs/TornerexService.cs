@@ -47,7 +47,7 @@ public static class TornerexService
                 }
                 var descriptions = new List<Picture>();
                 foreach (var image in images) descriptions.Add(await DescribeAsync(image, files, context.RequestAborted));
-                var answer = Answer.Build(prompt.ToString().TrimEnd(), descriptions);
+                var answer = Narrative.Build(prompt.ToString().TrimEnd()) ?? Answer.Build(prompt.ToString().TrimEnd(), descriptions);
                 return Results.Json(new
                 {
                     id = "chatcmpl-" + Guid.NewGuid().ToString("N"), @object = "chat.completion", created = DateTimeOffset.UtcNow.ToUnixTimeSeconds(), model,
@@ -397,12 +397,21 @@ public static class TornerexService
                 var fields = Regex.Matches(sentence, @"(?<![A-Za-z0-9])([a-z][A-Za-z0-9]*)(?![A-Za-z0-9])").Select(m => m.Groups[1]).ToList();
                 if (fields.Count == 0) continue;
                 var result = new JsonObject();
-                foreach (var field in fields.Where(f => !result.ContainsKey(f.Value)))
+                var target = result;
+                foreach (var field in fields)
                 {
+                    if (target.ContainsKey(field.Value)) continue;
                     var after = sentence[(field.Index + field.Length)..];
                     // The words up to the next field describe this one ("sentences，为完整句子的数组").
                     var described = after[..(fields.FirstOrDefault(f => f.Index > field.Index) is { } next ? next.Index - field.Index - field.Length : after.Length)];
-                    result[field.Value] = Regex.IsMatch(after, @"^\S{0,3}?(\d+至\d+个|数组)") || described.Contains("数组", StringComparison.Ordinal) ? new JsonArray(JsonValue.Create(""))
+                    // "scenes数组，每项id和description": the fields after it are those of each item.
+                    if (described.Contains("数组", StringComparison.Ordinal) && described.Contains("每项", StringComparison.Ordinal))
+                    {
+                        target = new JsonObject();
+                        result[field.Value] = new JsonArray(target);
+                        continue;
+                    }
+                    target[field.Value] = Regex.IsMatch(after, @"^\S{0,3}?(\d+至\d+个|数组)") || described.Contains("数组", StringComparison.Ordinal) ? new JsonArray(JsonValue.Create(""))
                         : after.StartsWith("布尔", StringComparison.Ordinal) ? JsonValue.Create(true) : JsonValue.Create("");
                 }
                 return result;
@@ -716,6 +725,117 @@ public static class TornerexService
         }
 
         private static string Normal(string text) => Regex.Replace(text.Normalize(NormalizationForm.FormKC).ToLowerInvariant(), @"[^\p{L}\p{N}]", "");
+    }
+
+    /// <summary>
+    /// The re-narration plan ("role依次…" over the original text and the sampled frames' times) and its audit, which the
+    /// general builder cannot shape: the opening part quotes the footage's last frames and the part before the last its
+    /// first, so the quotes run in reverse; the other parts reason from the original's sentences in the prompt's own
+    /// hedging words, each long enough for its narration at the prompt's characters per second. The audit judges each
+    /// added part from the plan and the original: new when it is no copy of the original, supported when its evidence
+    /// stands word for word in the original or the supplement.
+    /// </summary>
+    private static class Narrative
+    {
+        internal static string? Build(string prompt)
+        {
+            var at = prompt.LastIndexOf("资料=", StringComparison.Ordinal);
+            if (at < 0) return null;
+            JsonElement material;
+            try { material = JsonDocument.Parse(prompt[(at + 3)..]).RootElement; }
+            catch (JsonException) { return null; }
+            if (material.ValueKind != JsonValueKind.Object) return null;
+            var original = material.TryGetProperty("original", out var text) && text.ValueKind == JsonValueKind.String ? text.GetString()! : "";
+            var roles = Regex.Match(prompt, @"role依次([a-z0-9]+(?:、[a-z0-9]+)+)");
+            if (roles.Success && material.TryGetProperty("frames", out var frames)) return Plan(prompt, original, roles.Groups[1].Value.Split('、'), material.GetProperty("duration").GetDouble(), [.. frames.EnumerateArray().Select(f => f.GetProperty("seconds").GetDouble()).Order()]);
+            if (prompt.Contains("coreExpressionChanged", StringComparison.Ordinal) && material.TryGetProperty("plan", out var plan)) return Audit(original, material.TryGetProperty("supplement", out var extra) ? extra.GetString() ?? "" : "", plan);
+            return null;
+        }
+
+        private static string Plan(string prompt, string original, string[] roles, double duration, List<double> times)
+        {
+            var perSecond = double.Parse(Regex.Match(prompt, @"秒数×([\d.]+)").Groups[1].Value, CultureInfo.InvariantCulture);
+            var hedge = Regex.Match(prompt, "使用“([^”]+)”").Groups[1].Value;
+            var sentences = Regex.Matches(original, @"[^。！？!?]+[。！？!?]?").Select(m => m.Value.Trim()).Where(t => t.Length > 0).ToList();
+            if (sentences.Count == 0 || times.Count < 2 || roles.Length < 3) return "{}";
+            // The frames' segments: edges halfway between neighbouring frames; each quote takes three eighths of them.
+            var edges = new List<double> { 0 };
+            edges.AddRange(times.Zip(times.Skip(1), (a, b) => Math.Round((a + b) / 2, 3)));
+            edges.Add(duration);
+            var span = Math.Max(1, times.Count * 3 / 8);
+            var quotes = new Dictionary<int, (double Start, double End, string Sentence)>
+            {
+                [0] = (edges[^(span + 1)], duration, sentences[^1]),
+                [roles.Length - 2] = (0, edges[span], sentences[0])
+            };
+            var middle = sentences.Count > 2 ? sentences.Skip(1).SkipLast(1).ToList() : sentences;
+            var parts = new JsonArray();
+            var added = 0;
+            for (var index = 0; index < roles.Length; index++)
+            {
+                if (quotes.TryGetValue(index, out var quote))
+                {
+                    var narration = Fit(Rotated(quote.Sentence), (int)Math.Ceiling((quote.End - quote.Start) * perSecond) - 1);
+                    parts.Add(new JsonObject { ["role"] = roles[index], ["kind"] = "source", ["title"] = Fit(narration, 8), ["narration"] = narration, ["start"] = quote.Start, ["end"] = quote.End });
+                    continue;
+                }
+                var basis = middle[added++ % middle.Count];
+                var reasoning = hedge + "，" + Rotated(basis);
+                parts.Add(new JsonObject
+                {
+                    ["role"] = roles[index], ["kind"] = "addition", ["title"] = Fit(Rotated(basis), 8), ["narration"] = reasoning,
+                    ["seconds"] = Math.Floor(reasoning.Count(char.IsLetterOrDigit) / perSecond) + 1, ["evidenceKind"] = "reasoning", ["evidence"] = basis
+                });
+            }
+            var removed = $"删去原片{edges[span]:0.##}至{edges[^(span + 1)]:0.##}秒的过程叙述";
+            return new JsonObject { ["coreViewpoint"] = hedge + "，" + Rotated(sentences[^1]), ["removedReason"] = removed, ["parts"] = parts }.ToJsonString();
+        }
+
+        private static string Audit(string original, string supplement, JsonElement plan)
+        {
+            var source = Normal(original);
+            bool Copied(string value) => Normal(value) is { Length: > 0 } own && source.Contains(own, StringComparison.Ordinal);
+            var additions = new JsonArray();
+            foreach (var part in Items(plan, "Parts").Where(p => Field(p, "Kind") == "addition"))
+            {
+                var evidence = Field(part, "Evidence").Trim();
+                var fresh = !Copied(Field(part, "Narration"));
+                var supported = evidence.Length > 0 && (original.Contains(evidence, StringComparison.Ordinal) || supplement.Contains(evidence, StringComparison.Ordinal));
+                additions.Add(new JsonObject
+                {
+                    ["partId"] = Field(part, "Id"), ["newReasoning"] = fresh, ["supported"] = supported,
+                    ["reason"] = !fresh ? "配音照搬原文句子，没有新的推理。" : supported ? "推理依据见资料原句：" + evidence : "依据不在原文或补充资料中。"
+                });
+            }
+            return new JsonObject { ["coreExpressionChanged"] = !Copied(Field(plan, "CoreViewpoint")), ["additions"] = additions }.ToJsonString();
+        }
+
+        /// <summary>The sentence's clauses from the second on, then the first: the same facts, not the same sentence.</summary>
+        private static string Rotated(string sentence)
+        {
+            var clauses = Regex.Matches(sentence.TrimEnd('。', '！', '？', '!', '?'), @"[^，,；;]+").Select(m => m.Value).ToList();
+            return clauses.Count < 2 ? sentence.TrimEnd('。', '！', '？', '!', '?') : string.Join("，", clauses.Skip(1).Append(clauses[0]));
+        }
+
+        /// <summary>The text cut to at most the given number of letters and digits.</summary>
+        private static string Fit(string text, int letters)
+        {
+            var kept = new StringBuilder();
+            foreach (var character in text)
+            {
+                if (char.IsLetterOrDigit(character) && letters-- <= 0) break;
+                kept.Append(character);
+            }
+            return kept.ToString().TrimEnd('，', ',');
+        }
+
+        private static IEnumerable<JsonElement> Items(JsonElement element, string name) =>
+            element.EnumerateObject().FirstOrDefault(p => p.Name.Equals(name, StringComparison.OrdinalIgnoreCase)).Value is { ValueKind: JsonValueKind.Array } items ? items.EnumerateArray() : [];
+
+        private static string Field(JsonElement element, string name) =>
+            element.EnumerateObject().FirstOrDefault(p => p.Name.Equals(name, StringComparison.OrdinalIgnoreCase)).Value is { ValueKind: JsonValueKind.String } value ? value.GetString() ?? "" : "";
+
+        private static string Normal(string text) => Regex.Replace(text, @"[^\p{L}\p{N}]", "");
     }
 
     /// <summary>Reads JSON and the looser schema form prompts also use: bare keys and type names such as string, number, boolean.</summary>

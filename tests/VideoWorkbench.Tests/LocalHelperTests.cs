@@ -75,6 +75,168 @@ public sealed class LocalHelperTests : IDisposable
         Assert.Equal(2, task.Roles.Count);
     }
 
+    /// <summary>Bytes ffmpeg decodes from the file with the given output options (raw pictures or samples).</summary>
+    private async Task<byte[]> DecodeAsync(string path, params string[] output)
+    {
+        var raw = Path.Combine(folder, Guid.NewGuid().ToString("N") + ".raw");
+        await ProcessRunner.RunAsync(new Transcoder().Ffmpeg, ["-v", "error", "-nostdin", "-y", "-i", path, .. output, raw]);
+        return await File.ReadAllBytesAsync(raw);
+    }
+
+    /// <summary>A 3 s video of a red figure standing in the middle of a blue picture, with a tone.</summary>
+    private async Task<VideoInfo> FigureAsync()
+    {
+        var path = Path.Combine(folder, "人物.mp4");
+        await ProcessRunner.RunAsync(new Transcoder().Ffmpeg, ["-v", "error", "-nostdin", "-y", "-f", "lavfi", "-i", "color=c=blue:s=320x240:r=25:d=3",
+            "-f", "lavfi", "-i", "sine=frequency=440:sample_rate=48000:d=3", "-vf", "drawbox=x=140:y=60:w=40:h=120:color=red:t=fill",
+            "-c:v", "libx264", "-pix_fmt", "yuv420p", "-c:a", "aac", "-shortest", path]);
+        return await new Transcoder().ProbeAsync(path, CancellationToken.None);
+    }
+
+    private static CompositionProject VideoProject(VideoInfo video)
+    {
+        var project = new CompositionProject();
+        project.Tracks[0].Clips.Add(TestMedia.Clip(video, 0, 0, video.Duration));
+        return project;
+    }
+
+    [Fact]
+    public async Task PreciseAlignmentFitsEachCaptionAndItsWordsToTheVoice()
+    {
+        var project = Project(await VoiceAsync());
+        project.Captions.Cues = [new CaptionCue { Text = "第一句话", Start = 0, End = 2.4 }, new CaptionCue { Text = "第二句", Start = 2.4, End = 4.9 }, new CaptionCue { Text = "OK 三", Start = 4.9, End = 7.4 }];
+        // The request as the dialog's alignment sends it.
+        var audio = await AdvancedProduction.AudioAsync(project, Path.Combine(folder, "精确对齐"), CancellationToken.None);
+        var result = await AdvancedRuntime.ExecuteAsync(new() { ["action"] = "align", ["audio"] = audio, ["language"] = "zh", ["speakers"] = 0,
+            ["cues"] = CaptionTiming.Project(project).Select(c => new { id = c.Cue.Id, text = c.Cue.Text, start = c.Start, end = c.End }).ToArray() }, Path.Combine(folder, "精确对齐"), _ => { }, CancellationToken.None);
+        var aligned = AdvancedProduction.ApplyAlignment(project, result);
+        // Each caption now spans its own tone; its words spell its text inside that span.
+        Assert.Equal(new[] { (0d, 1.5d), (2.5d, 4d), (5d, 6.5d) }, aligned.Captions.Cues.Select(cue => (Math.Round(cue.Start, 1), Math.Round(cue.End, 1))));
+        Assert.All(aligned.Captions.Cues, cue => Assert.Equal(("whisperx", cue.Text, cue.Start, cue.End), (cue.TimingSource, string.Concat(cue.Words.Select(w => w.Text)), cue.Words[0].Start, cue.Words[^1].End)));
+        Assert.Equal([4, 3, 2], aligned.Captions.Cues.Select(cue => cue.Words.Count));
+        Assert.Empty(project.Captions.Cues[1].Words);
+    }
+
+    [Fact]
+    public async Task PersonTrackingReframesTheClipAroundTheBoxAtTheChosenRatio()
+    {
+        var video = await FigureAsync();
+        var project = VideoProject(video);
+        var clip = project.Clips.Single();
+        var work = Path.Combine(folder, "人物跟踪");
+        // The working copy and the request as the dialog's tracking builds them, for 9:16 at zoom 1.25.
+        var copy = await AdvancedProduction.VideoAsync(clip, work, CancellationToken.None);
+        var result = await AdvancedRuntime.ExecuteAsync(new() { ["action"] = "track", ["video"] = copy, ["ffmpeg"] = new Transcoder().Ffmpeg, ["output"] = Path.Combine(work, "处理成品.mp4"),
+            ["box"] = new[] { .4, .2, .2, .6 }, ["ratio"] = 9 / 16d, ["zoom"] = 1.25, ["manual"] = false, ["reframe"] = true }, work, _ => { }, CancellationToken.None);
+        var tracked = await AdvancedProduction.ReplaceVideoAsync(project, clip.Id, result.GetProperty("output").GetString()!, true, CancellationToken.None);
+        var reframed = tracked.Clips.Single();
+        Assert.Equal((134, 240), (reframed.Info.Width, reframed.Info.Height));
+        Assert.Equal((clip.At, clip.Duration), (reframed.At, Math.Round(reframed.Duration, 1)));
+        // The window is centred on the figure: red in the middle, blue at both sides.
+        var frame = await DecodeAsync(reframed.Source, "-ss", "1", "-frames:v", "1", "-vf", "format=rgb24,scale=3:1:flags=area", "-f", "rawvideo");
+        Assert.True(frame[3] > 150 && frame[5] < 100 && frame[0] < 100 && frame[2] > 150, string.Join(",", frame));
+    }
+
+    [Fact]
+    public async Task DuplicateCheckFindsTheCopyAndTheReencodedClipAndRemovesTheCopy()
+    {
+        var original = await TestMedia.VideoAsync(folder, "原片.mp4", 3);
+        var copy = Path.Combine(folder, "原片副本.mp4");
+        File.Copy(original.Path, copy);
+        var smaller = Path.Combine(folder, "原片小.mp4");
+        await ProcessRunner.RunAsync(new Transcoder().Ffmpeg, ["-v", "error", "-nostdin", "-y", "-i", original.Path, "-vf", "scale=160:120", "-c:v", "libx264", "-crf", "30", smaller]);
+        var other = await FigureAsync();
+        var library = new[] { original, await new Transcoder().ProbeAsync(copy, CancellationToken.None), await new Transcoder().ProbeAsync(smaller, CancellationToken.None), other };
+        var document = StudioStorage.Document(VideoProject(original), "source", 0, library);
+
+        var report = await ExtensionProduction.DuplicatesAsync(document, Path.Combine(folder, "重复检查"), _ => { }, CancellationToken.None);
+
+        Assert.Equal(4, report.Checked);
+        // The copy is the same file; the smaller re-encode has the same pictures; the figure matches nothing.
+        Assert.Equal(3, report.Pairs.Count);
+        Assert.Equal((original.Path, copy, true, 1d), (report.Pairs[0].First, report.Pairs[0].Second, report.Pairs[0].Exact, report.Pairs[0].Similarity));
+        Assert.All(report.Pairs.Skip(1), pair => Assert.Equal((false, true), (pair.Exact, pair.Similarity >= .9)));
+        Assert.DoesNotContain(report.Pairs, pair => pair.First == other.Path || pair.Second == other.Path);
+        var kept = ExtensionProduction.RemoveDuplicate(document, copy);
+        Assert.Equal([original.Path, smaller, other.Path], kept.Library.Select(info => info.Path));
+    }
+
+    [Fact]
+    public async Task CaptionExtractionFindsWhenEachCaptionShowsAndTakesTheTypedText()
+    {
+        // Two caption lines in the lower quarter of a plain picture: 0.5–2 s, then straight after it a different one until 3.5 s.
+        var path = Path.Combine(folder, "硬字幕.mp4");
+        await ProcessRunner.RunAsync(new Transcoder().Ffmpeg, ["-v", "error", "-nostdin", "-y", "-f", "lavfi", "-i", "color=c=navy:s=320x240:r=25:d=5", "-vf",
+            "drawbox=x=60:y=200:w=12:h=20:color=white:t=fill:enable='between(t,0.5,2)',drawbox=x=80:y=200:w=12:h=20:color=white:t=fill:enable='between(t,0.5,2)'," +
+            "drawbox=x=100:y=205:w=40:h=14:color=white:t=fill:enable='gt(t,2)*lt(t,3.5)',drawbox=x=180:y=200:w=12:h=20:color=white:t=fill:enable='gt(t,2)*lt(t,3.5)'",
+            "-c:v", "libx264", "-pix_fmt", "yuv420p", path]);
+        var video = await new Transcoder().ProbeAsync(path, CancellationToken.None);
+        var project = VideoProject(video);
+        var clip = project.Clips.Single();
+        var options = new ExtensionOptions { ClipId = clip.Id, Box = [0, .75, 1, .25] };
+        var work = Path.Combine(folder, "画面字幕");
+        // The request ExtensionProduction.AnalyzeAsync sends for the clip's working copy (its own copy step needs a signed-in account).
+        var copy = await AdvancedProduction.VideoAsync(clip, work, CancellationToken.None);
+        var result = await AdvancedRuntime.ExecuteAsync(new() { ["action"] = "ocr", ["video"] = copy, ["box"] = options.Box, ["duration"] = clip.Duration }, work, _ => { }, CancellationToken.None);
+        options.Captions = JsonSerializer.Deserialize<List<ExtractedCaption>>(result.GetProperty("cues"), AdvancedRuntime.Json) ?? [];
+
+        Assert.Equal(new[] { (.5, 2d), (2d, 3.5) }, options.Captions.Select(c => (Math.Round(c.Start, 1), Math.Round(c.End, 1))));
+        // No text is read: the rows wait for the user's words, and applying them without any is refused.
+        Assert.All(options.Captions, caption => Assert.Equal("", caption.Text));
+        Assert.Throws<IOException>(() => ExtensionProduction.ApplyCaptions(project, clip.Id, options.Captions));
+        options.Captions[0].Text = "第一行字幕";
+        options.Captions[1].Text = "第二行字幕";
+        var captioned = ExtensionProduction.ApplyCaptions(project, clip.Id, options.Captions);
+        Assert.Equal(new[] { ("第一行字幕", .5, 2d), ("第二行字幕", 2d, 3.5) }, captioned.Captions.Cues.Select(c => (c.Text, Math.Round(c.Start, 1), Math.Round(c.End, 1))));
+    }
+
+    [Fact]
+    public async Task CutoutKeepsTheFigureInTheBoxAndReplacesTheBackgroundAroundIt()
+    {
+        var video = await FigureAsync();
+        var project = VideoProject(video);
+        var clip = project.Clips.Single();
+        var picture = Path.Combine(folder, "背景.png");
+        await ProcessRunner.RunAsync(new Transcoder().Ffmpeg, ["-v", "error", "-nostdin", "-y", "-f", "lavfi", "-i", "color=c=green:s=200x100", "-frames:v", "1", picture]);
+        var work = Path.Combine(folder, "人物抠像");
+        // The request ExtensionProduction.ProcessAsync sends for "cutout" with a background picture.
+        var copy = await AdvancedProduction.VideoAsync(clip, work, CancellationToken.None);
+        var output = Path.Combine(work, "结果.partial.mp4");
+        await AdvancedRuntime.ExecuteAsync(new() { ["action"] = "cutout", ["video"] = copy, ["output"] = output, ["ffmpeg"] = new Transcoder().Ffmpeg, ["box"] = new[] { .25, .1, .5, .8 },
+            ["mode"] = "cutout", ["background"] = picture, ["audio"] = "" }, work, _ => { }, CancellationToken.None);
+        var replaced = (await AdvancedProduction.ReplaceVideoAsync(project, clip.Id, output, false, CancellationToken.None)).Clips.Single();
+
+        Assert.Equal((320, 240, 1), (replaced.Info.Width, replaced.Info.Height, replaced.Info.AudioTracks));
+        // Across the middle row: the new green background outside the box and inside it, the red figure in the centre.
+        var row = await DecodeAsync(replaced.Source, "-ss", "1", "-frames:v", "1", "-vf", "crop=320:2:0:119,format=rgb24,scale=16:1:flags=area", "-f", "rawvideo");
+        Assert.All(new[] { 0, 5, 10, 15 }, cell => Assert.True(row[cell * 3 + 1] > 100 && row[cell * 3] < 60 && row[cell * 3 + 2] < 60, string.Join(",", row)));
+        Assert.True(row[8 * 3] > 200 && row[8 * 3 + 1] < 60, string.Join(",", row));
+    }
+
+    [Fact]
+    public async Task LipSyncPutsTheNewVoiceUnderTheUnchangedPicture()
+    {
+        var video = await FigureAsync();
+        var project = VideoProject(video);
+        var clip = project.Clips.Single();
+        var work = Path.Combine(folder, "口型");
+        // The new voice as ProcessAsync prepares it: 16 kHz mono PCM of the clip's length; here silence under the tone of the clip.
+        var voice = Path.Combine(folder, "新配音.wav");
+        await ProcessRunner.RunAsync(new Transcoder().Ffmpeg, ["-v", "error", "-nostdin", "-y", "-f", "lavfi", "-i", "anullsrc=r=16000:cl=mono:d=3", "-c:a", "pcm_s16le", voice]);
+        var copy = await AdvancedProduction.VideoAsync(clip, work, CancellationToken.None);
+        var output = Path.Combine(work, "结果.partial.mp4");
+        await AdvancedRuntime.ExecuteAsync(new() { ["action"] = "lipsync", ["video"] = copy, ["output"] = output, ["ffmpeg"] = new Transcoder().Ffmpeg, ["box"] = new[] { .4, .2, .2, .3 },
+            ["mode"] = "blur", ["background"] = "", ["audio"] = voice }, work, _ => { }, CancellationToken.None);
+        var replaced = (await AdvancedProduction.ReplaceVideoAsync(project, clip.Id, output, false, CancellationToken.None)).Clips.Single();
+
+        static double Loudest(byte[] samples) => Enumerable.Range(0, samples.Length / 2).Max(i => Math.Abs((int)BitConverter.ToInt16(samples, i * 2)));
+        var before = await DecodeAsync(copy, "-vn", "-ac", "1", "-f", "s16le");
+        var after = await DecodeAsync(replaced.Source, "-vn", "-ac", "1", "-f", "s16le");
+        Assert.True(Loudest(before) > 2000);
+        Assert.True(Loudest(after) < 100);
+        Assert.Equal((video.Width, video.Height, 1), (replaced.Info.Width, replaced.Info.Height, replaced.Info.AudioTracks));
+    }
+
     [Fact]
     public async Task LocalRecognitionGivesOneCaptionForEachStretchOfSpeech()
     {

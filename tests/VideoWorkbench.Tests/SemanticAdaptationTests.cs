@@ -3,11 +3,8 @@ using Xunit;
 namespace VideoWorkbench.Tests;
 
 /// <summary>
-/// Semantic adaptation as its dialog runs it, with the 典名 analysis it uses, against the stand-in. The stand-in
-/// answers from the prompt's material alone and cannot give the six-part plan in role order with reversed quotes
-/// (the prompt names its fields in words; its parts come back as no list), so the test shows the job's core sampling
-/// the frames, asking the service and refusing the answer before anything is kept; the plan rules are tested locally
-/// in StudioToolsTests.
+/// Semantic adaptation as its dialog runs it, with the 典名 analysis it uses, against the stand-in: the frames are
+/// sampled, the plan and its audit are asked for and checked, and the task is kept. Voicing and the cards need WPF.
 /// </summary>
 public sealed class SemanticAdaptationTests : IClassFixture<TornerexStandInFixture>, IDisposable
 {
@@ -26,7 +23,7 @@ public sealed class SemanticAdaptationTests : IClassFixture<TornerexStandInFixtu
     }
 
     [Fact]
-    public async Task AnAnswerOutsideThePlanFormatIsRefusedBeforeAnythingIsKept()
+    public async Task TheNarrativeIsReorderedAroundTheSampledFramesAndPassesItsAudit()
     {
         var video = await TestMedia.VideoAsync(folder, "原片.mp4", 8);
         var original = new CompositionProject { Engaged = true };
@@ -39,15 +36,20 @@ public sealed class SemanticAdaptationTests : IClassFixture<TornerexStandInFixtu
         AiAccountSetup.Save(AiService.Tornerex, "sk-standin-semantic-0123456789");
         var log = new List<string>();
 
-        var error = await Assert.ThrowsAsync<IOException>(() => SemanticProduction.AnalyzeAsync(project, new DubbingScript(), new SemanticAnalysis(), log.Add, CancellationToken.None));
+        await SemanticProduction.AnalyzeAsync(project, new DubbingScript(), new SemanticAnalysis(), log.Add, CancellationToken.None);
 
-        Assert.Equal("典名分析结果不是约定的格式，请核对服务记录后再决定是否重试。", error.Message);
-        // Eight frames at the segment midpoints were sampled for the request; no audit ran and nothing was saved.
+        // Eight frames at the 1 s segment midpoints were sent; the plan passed the checks and then its audit.
         Assert.Equal(8, Directory.EnumerateFiles(project.Folder, "语义样本_*.jpg").Count());
-        Assert.Equal(["典名正在重排叙事并核对补充观点"], log);
-        Assert.Null(project.Plan);
-        Assert.Null(project.Audit);
-        Assert.Empty(project.Sentences);
-        Assert.False(File.Exists(project.FileName));
+        Assert.Equal(["典名正在重排叙事并核对补充观点", "核对新增观点是否有独立内容及依据"], log);
+        var parts = project.Plan!.Parts;
+        Assert.Equal(project.Roles, parts.Select(p => p.Role));
+        // The opening quotes the last three segments and the look back the first three: the quotes run in reverse.
+        Assert.Equal(new[] { ("result", 5d, 8d), ("cause", 0d, 3d) }, parts.Where(p => p.Kind == "source").Select(p => (p.Role, p.Start, p.End)));
+        Assert.All(parts.Where(p => p.Kind == "addition"), p => Assert.True(p.Narration.StartsWith("我的理解", StringComparison.Ordinal) && project.OriginalText.Contains(p.Evidence, StringComparison.Ordinal)));
+        Assert.True(project.Audit!.CoreExpressionChanged);
+        Assert.Equal(parts.Where(p => p.Kind == "addition").Select(p => p.Id), project.Audit.Additions.Where(a => a.NewReasoning && a.Supported).Select(a => a.PartId));
+        Assert.Equal(parts.Select(p => (p.Id, p.Narration)), project.Sentences.Select(s => (s.Id, s.Text)));
+        var saved = await SemanticProject.LoadAsync(project.FileName, CancellationToken.None);
+        Assert.Equal(project.AuditHash(), saved.AuditFingerprint);
     }
 }

@@ -134,4 +134,41 @@ public sealed class TornerexJobsTests : IClassFixture<TornerexStandInFixture>
         Assert.All(project.Storyboard.Shots, shot => Assert.Contains("坚持比天赋重要", shot.Narration));
         Assert.True(project.Storyboard.Keywords.Count >= 2);
     }
+
+    [Fact]
+    public async Task AssetRemakeDescribesTheSceneFromItsFrameAndDrawsTheDesignFromIt()
+    {
+        var folder = Directory.CreateTempSubdirectory().FullName;
+        CredentialStore.TestFile = Path.Combine(folder, "credentials.json");
+        AiAccountSetup.Interactive = false;
+        try
+        {
+            AiAccountSetup.Save(AiService.Tornerex, Key);
+            var info = await new Transcoder().ProbeAsync(await ClipAsync(folder, "原片.mp4", "red", 8), CancellationToken.None);
+            var project = new CompositionProject { Engaged = true };
+            project.Tracks[0].Clips.Add(new CompositionClip(Guid.NewGuid(), info.Path, info, 0, 0, info.Duration));
+            var session = new AssetRemakeSession { Original = StudioStorage.Document(project, "source", 0, [info]) };
+            var work = Path.Combine(folder, "资产重制");
+
+            await AssetRemake.DescribeAsync(session, work, _ => { }, CancellationToken.None);
+            // One scene for the 8 s project, described from its red source frame.
+            var scene = Assert.Single(session.Scenes);
+            Assert.Equal((0d, 8d), (scene.Start, scene.End));
+            Assert.Contains("红色", scene.Description);
+            scene.ScriptConfirmed = true;
+            await AssetRemake.DrawAsync(session, work, _ => { }, CancellationToken.None);
+
+            // The design is the frame redrawn at 2K and kept at 1280 wide, in the frame's 16:9.
+            var design = await new Transcoder().ProbeAsync(scene.Image, CancellationToken.None);
+            Assert.Equal((MediaKind.Image, 1280, 720), (design.Kind, design.Width, design.Height));
+            Assert.Equal(await ProjectTransport.HashAsync(scene.Image, CancellationToken.None), scene.ImageHash);
+            Assert.Equal(AssetRemake.DesignFingerprint(session, scene), scene.DesignFingerprint);
+            Assert.False(scene.ImageConfirmed);
+            // The motion shots go through the account's relay, which no session reaches here.
+            scene.ImageConfirmed = true;
+            var error = await Assert.ThrowsAsync<IOException>(() => AssetRemake.AnimateAsync(session, work, _ => { }, CancellationToken.None));
+            Assert.Equal("请先登录软件再传送短段视频。", error.Message);
+        }
+        finally { CredentialStore.TestFile = null; }
+    }
 }
