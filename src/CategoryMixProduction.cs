@@ -563,130 +563,20 @@ internal static class CategoryMixProduction
         foreach (var job in session.Jobs.Where(job => job.Batch == session.Batch).ToArray())
         {
             token.ThrowIfCancellationRequested();
-            var result = job.Result;
-            try
-            {
-                var document = await ReadDocumentCoreAsync(session, job, token);
-                var settings = result.EffectiveSettings;
-                if (settings.OutputMode is "视频" or "同时两种")
-                {
-                    var plan = VideoMixProduction.OutputPlan(document, previewSide);
-                    var fingerprint = VideoMixProduction.OutputFingerprint(document, plan);
-                    var target = Path.Combine(settings.OutputFolder,
-                        $"{VideoMixProduction.SafeName(job.Name)}_{job.Id.ToString("N")[..10]}_{fingerprint[..12]}.mp4");
-                    Directory.CreateDirectory(settings.OutputFolder);
-                    if (!File.Exists(target))
-                    {
-                        result.VideoState = "正在生成";
-                        result.State = "正在生成";
-                        result.Error = "";
-                        await session.SaveAsync(folder, token);
-                        Report(session, job, "生成成片 · " + job.Name, 0, progress);
-                        await CompositionRenderer.RenderAsync(document.Project, plan, target,
-                            (stage, fraction) => Report(session, job, StudioUserText.Stage(stage), fraction, progress), token);
-                    }
-                    var info = await new Transcoder().ProbeAsync(target, token);
-                    if (info.Kind != MediaKind.Video || info.AudioTracks < 1 || info.Width != plan.Width || info.Height != plan.Height ||
-                        Math.Abs(info.Duration - Math.Ceiling(document.Project.Duration * plan.Fps) / plan.Fps) > .15)
-                        throw new IOException("已有成片不完整，请恢复原成片或选择新方案；原文件保留。");
-                    var hash = await Transcoder.Md5Async(target, token);
-                    if (result.Video.Equals(target, StringComparison.OrdinalIgnoreCase) && result.OutputHash.Length > 0 && result.OutputHash != hash)
-                        throw new IOException("已有成片被修改，请核对后重新导入；不会覆盖已有文件。");
-                    result.Video = target;
-                    result.OutputInfo = info;
-                    result.OutputHash = hash;
-                    result.VideoState = "已完成";
-                    await session.SaveAsync(folder, token);
-                }
-                if (settings.OutputMode is "草稿" or "同时两种")
-                    await ExportDraftCoreAsync(session, job, document, folder, progress, token);
-                result.State = "已完成";
-                result.Error = "";
-                await session.SaveAsync(folder, token);
-                Report(session, job, "结果已完成 · " + job.Name, 1, progress);
-            }
-            catch (OperationCanceledException)
-            {
-                if (result.VideoState == "正在生成") result.VideoState = "已暂停";
-                if (result.DraftState == "正在生成") result.DraftState = "已暂停";
-                var wantsVideo = result.EffectiveSettings.OutputMode != "草稿";
-                var wantsDraft = result.EffectiveSettings.OutputMode != "视频";
-                var videoDone = result.VideoState == "已完成" && File.Exists(result.Video);
-                var draftDone = result.DraftState == "已完成" && Directory.Exists(result.Draft);
-                result.State = (!wantsVideo || videoDone) && (!wantsDraft || draftDone) ? "已完成" : "已暂停";
-                await session.SaveAsync(folder, CancellationToken.None);
-                throw;
-            }
-            catch (Exception exception)
-            {
-                result.State = "未完成";
-                result.Error = StudioUserText.Reason(exception);
-                if (result.VideoState == "正在生成") result.VideoState = "未完成";
-                if (result.DraftState == "正在生成") { result.DraftState = "未完成"; result.DraftError = result.Error; }
-                await session.SaveAsync(folder, CancellationToken.None);
-                Report(session, job, "此项未完成 · " + job.Error, 0, progress);
-            }
+            await VideoMixProduction.RunJobAsync(job.Result, previewSide, cancel => ReadDocumentCoreAsync(session, job, cancel),
+                cancel => session.SaveAsync(folder, cancel), (stage, fraction) => Report(session, job, stage, fraction, progress), token);
         }
         await session.SaveAsync(folder, token);
         Report(session, null, "本轮处理结束，请查看各项结果", 1, progress);
     }, token);
-
-    private static async Task<string> ExportDraftCoreAsync(CategoryMixSession session, CategoryMixJob job, CompositionDocument document,
-        string folder, Action<CategoryMixProgress> progress, CancellationToken token)
-    {
-        var result = job.Result;
-        var fingerprint = Key(VideoMixProduction.ContentDocument(document));
-        var baseFolder = string.IsNullOrWhiteSpace(result.EffectiveSettings.DraftFolder)
-            ? Path.Combine(result.EffectiveSettings.OutputFolder, "剪映草稿")
-            : result.EffectiveSettings.DraftFolder;
-        var target = Path.Combine(baseFolder, $"{VideoMixProduction.SafeName(job.Name)}_{job.Id.ToString("N")[..10]}_{fingerprint[..12]}");
-        if (Directory.Exists(target))
-        {
-            if (!File.Exists(Path.Combine(target, "draft_content.json")) || !File.Exists(Path.Combine(target, "draft_meta_info.json")))
-                throw new IOException("已有草稿记录不完整，请选择新的草稿位置；原文件保留。");
-        }
-        else
-        {
-            result.DraftState = "正在生成";
-            result.DraftError = "";
-            await session.SaveAsync(folder, token);
-            var draft = await JianyingDraft.ExportAsync(document, target, new JianyingDraftOptions { Name = VideoMixProduction.SafeName(job.Name) },
-                (stage, fraction) => Report(session, job, StudioUserText.Stage(stage), fraction ?? 0, progress), token);
-            result.Warnings = result.Warnings.Concat(draft.Warnings).Distinct().ToList();
-        }
-        result.Draft = target;
-        result.DraftState = "已完成";
-        await session.SaveAsync(folder, token);
-        return target;
-    }
 
     internal static Task<string> ExportDraftAsync(CategoryMixSession session, CategoryMixJob job, string folder,
         Action<CategoryMixProgress> progress, CancellationToken token) => Task.Run(async () =>
     {
         await using var lease = Lease(folder);
         var document = await ReadDocumentCoreAsync(session, job, token);
-        var result = job.Result;
-        try
-        {
-            var draft = await ExportDraftCoreAsync(session, job, document, folder, progress, token);
-            if (result.EffectiveSettings.OutputMode == "草稿" || result.EffectiveSettings.OutputMode == "同时两种" && result.VideoState == "已完成")
-                result.State = "已完成";
-            await session.SaveAsync(folder, token);
-            return draft;
-        }
-        catch (OperationCanceledException)
-        {
-            if (result.DraftState == "正在生成") result.DraftState = "已暂停";
-            await session.SaveAsync(folder, CancellationToken.None);
-            throw;
-        }
-        catch (Exception exception)
-        {
-            result.DraftState = "未完成";
-            result.DraftError = StudioUserText.Reason(exception);
-            await session.SaveAsync(folder, CancellationToken.None);
-            throw;
-        }
+        return await VideoMixProduction.ExportDraftJobAsync(job.Result, document, cancel => session.SaveAsync(folder, cancel),
+            (stage, fraction) => Report(session, job, stage, fraction, progress), token);
     }, token);
 
     internal static Task<string> PreviewSourceAsync(CategoryMixOptions options, CategoryMixCategory category, VideoInfo source,
@@ -696,19 +586,7 @@ internal static class CategoryMixProduction
         options.Settings.Validate(false);
         await RescanAsync([category], progress, token);
         if (!category.Sources.Contains(source)) throw new IOException("请先从当前分类选择素材。");
-        await VideoMixProduction.CheckSourceAsync(source, token);
-        if (!double.IsFinite(at) || at < 0 || at >= source.Duration || !double.IsFinite(seconds) || seconds < .034)
-            throw new ArgumentException("请选择素材范围内的预览时长。");
-        var job = new VideoMixJob
-        {
-            DirectoryId = options.Id,
-            EffectiveSettings = options.Settings.Clone(),
-            Seconds = Math.Min(seconds, source.Duration - at),
-            Picks = [new VideoMixPick(source, "preview", at, Math.Min(source.Duration, at + seconds), 0)]
-        };
-        job.EffectiveSettings.SubtitleMode = "关闭";
-        var document = await VideoMixProduction.BuildAsync(job, Path.Combine(folder, "预览声音"), token);
-        return await VideoMixProduction.PreviewCoreAsync(document, folder, 0, job.Seconds,
+        return await VideoMixProduction.PreviewSourceCoreAsync(options.Id, options.Settings, source, folder, at, seconds,
             (stage, fraction) => progress(new CategoryMixProgress(category.Id, null, StudioUserText.Stage(stage), fraction, 0, 0, 0)), token);
     }, token);
 

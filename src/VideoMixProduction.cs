@@ -962,7 +962,7 @@ internal static class VideoMixProduction
     internal static Task<CompositionDocument> ReadResultAsync(VideoMixSession session, VideoMixJob job, CancellationToken token = default)
         => Task.Run(() => ReadDocumentCoreAsync(session, job, token), token);
 
-    internal static TranscodePlan OutputPlan(CompositionDocument document, int previewSide)
+    private static TranscodePlan OutputPlan(CompositionDocument document, int previewSide)
     {
         var source = document.Project.Tracks.First(track => !track.AudioOnly).Clips.First().Info;
         // Sizes are rounded to even numbers of at least 2. For example, with a 1080 short side at
@@ -994,7 +994,7 @@ internal static class VideoMixProduction
             track.Clips = track.Clips.Select(clip => clip with { Info = clip.Info with { ModifiedTicks = 0 } }).ToList();
         return clone;
     }
-    internal static string OutputFingerprint(CompositionDocument document, TranscodePlan plan)
+    private static string OutputFingerprint(CompositionDocument document, TranscodePlan plan)
         => Key(new { Document = ContentDocument(document), Plan = plan });
 
     internal static Task RunAsync(VideoMixSession session, string folder, Action<VideoMixProgress> progress,
@@ -1007,87 +1007,97 @@ internal static class VideoMixProduction
         {
             var job = jobs[index];
             token.ThrowIfCancellationRequested();
-            try
-            {
-                var document = await ReadDocumentCoreAsync(session, job, token);
-                var settings = job.EffectiveSettings;
-                if (settings.OutputMode is "视频" or "同时两种")
-                {
-                    var plan = OutputPlan(document, previewSide);
-                    var fingerprint = OutputFingerprint(document, plan);
-                    var target = Path.Combine(settings.OutputFolder,
-                        $"{SafeName(job.Name)}_{job.Id.ToString("N")[..10]}_{fingerprint[..12]}.mp4");
-                    Directory.CreateDirectory(settings.OutputFolder);
-                    if (!File.Exists(target))
-                    {
-                        job.VideoState = "正在生成";
-                        job.State = "正在生成";
-                        job.Error = "";
-                        await session.SaveAsync(folder, token);
-                        Report(session, job, "生成成片 · " + job.Name, 0, progress);
-                        await CompositionRenderer.RenderAsync(document.Project, plan, target,
-                            (stage, fraction) => Report(session, job, StudioUserText.Stage(stage), fraction, progress), token);
-                    }
-                    var info = await new Transcoder().ProbeAsync(target, token);
-                    // An existing or fresh render must be video with audio at the planned size,
-                    // and its duration must be within .15 seconds of the project length rounded up
-                    // to whole frames.
-                    if (info.Kind != MediaKind.Video || info.AudioTracks < 1 || info.Width != plan.Width || info.Height != plan.Height ||
-                        Math.Abs(info.Duration - Math.Ceiling(document.Project.Duration * plan.Fps) / plan.Fps) > .15)
-                        throw new IOException("已有成片不完整，请恢复原成片或选择新方案；原文件保留。");
-                    var hash = await Transcoder.Md5Async(target, token);
-                    // The hash recorded for this target is compared with the file now on disk, so
-                    // an edited file is reported instead of accepted.
-                    if (job.Video.Equals(target, StringComparison.OrdinalIgnoreCase) && job.OutputHash.Length > 0 && job.OutputHash != hash)
-                        throw new IOException("已有成片被修改，请核对后重新导入；不会覆盖已有文件。");
-                    job.Video = target;
-                    job.OutputInfo = info;
-                    job.OutputHash = hash;
-                    job.VideoState = "已完成";
-                    await session.SaveAsync(folder, token);
-                }
-                if (settings.OutputMode is "草稿" or "同时两种")
-                    await ExportDraftCoreAsync(session, job, document, folder, progress, token);
-                job.State = "已完成";
-                job.Error = "";
-                await session.SaveAsync(folder, token);
-                Report(session, job, "结果已完成 · " + job.Name, 1, progress);
-            }
-            catch (OperationCanceledException)
-            {
-                if (job.VideoState == "正在生成") job.VideoState = "已暂停";
-                if (job.DraftState == "正在生成") job.DraftState = "已暂停";
-                // Video is wanted in every mode except draft only, and a draft in every mode
-                // except video only; both covers both.
-                var wantsVideo = job.EffectiveSettings.OutputMode != "草稿";
-                var wantsDraft = job.EffectiveSettings.OutputMode != "视频";
-                // A previously ready selected output remains ready while another selected output is paused.
-                var videoDone = job.VideoState == "已完成" && File.Exists(job.Video);
-                var draftDone = job.DraftState == "已完成" && Directory.Exists(job.Draft);
-                job.State = (!wantsVideo || videoDone) && (!wantsDraft || draftDone) ? "已完成" : "已暂停";
-                await session.SaveAsync(folder, CancellationToken.None);
-                throw;
-            }
-            catch (Exception exception)
-            {
-                job.State = "未完成";
-                job.Error = StudioUserText.Reason(exception);
-                if (job.VideoState == "正在生成") job.VideoState = "未完成";
-                if (job.DraftState == "正在生成") { job.DraftState = "未完成"; job.DraftError = job.Error; }
-                await session.SaveAsync(folder, CancellationToken.None);
-                Report(session, job, "此项未完成 · " + job.Error, 0, progress);
-            }
+            await RunJobAsync(job, previewSide, cancel => ReadDocumentCoreAsync(session, job, cancel),
+                cancel => session.SaveAsync(folder, cancel), (stage, fraction) => Report(session, job, stage, fraction, progress), token);
         }
         await session.SaveAsync(folder, token);
         Report(session, null, "本轮处理结束，请查看各项结果", 1, progress);
     }, token);
 
+    /// <summary>
+    /// Writes one result of the current batch: its video and/or draft as its output mode asks, then
+    /// records the outcome on the job. Video mix and category mix both run their results this way.
+    /// </summary>
+    internal static async Task RunJobAsync(VideoMixJob job, int previewSide, Func<CancellationToken, Task<CompositionDocument>> read,
+        Func<CancellationToken, Task> save, Action<string, double> report, CancellationToken token)
+    {
+        try
+        {
+            var document = await read(token);
+            var settings = job.EffectiveSettings;
+            if (settings.OutputMode is "视频" or "同时两种")
+            {
+                var plan = OutputPlan(document, previewSide);
+                var fingerprint = OutputFingerprint(document, plan);
+                var target = Path.Combine(settings.OutputFolder,
+                    $"{SafeName(job.Name)}_{job.Id.ToString("N")[..10]}_{fingerprint[..12]}.mp4");
+                Directory.CreateDirectory(settings.OutputFolder);
+                if (!File.Exists(target))
+                {
+                    job.VideoState = "正在生成";
+                    job.State = "正在生成";
+                    job.Error = "";
+                    await save(token);
+                    report("生成成片 · " + job.Name, 0);
+                    await CompositionRenderer.RenderAsync(document.Project, plan, target,
+                        (stage, fraction) => report(StudioUserText.Stage(stage), fraction), token);
+                }
+                var info = await new Transcoder().ProbeAsync(target, token);
+                // An existing or fresh render must be video with audio at the planned size,
+                // and its duration must be within .15 seconds of the project length rounded up
+                // to whole frames.
+                if (info.Kind != MediaKind.Video || info.AudioTracks < 1 || info.Width != plan.Width || info.Height != plan.Height ||
+                    Math.Abs(info.Duration - Math.Ceiling(document.Project.Duration * plan.Fps) / plan.Fps) > .15)
+                    throw new IOException("已有成片不完整，请恢复原成片或选择新方案；原文件保留。");
+                var hash = await Transcoder.Md5Async(target, token);
+                // The hash recorded for this target is compared with the file now on disk, so
+                // an edited file is reported instead of accepted.
+                if (job.Video.Equals(target, StringComparison.OrdinalIgnoreCase) && job.OutputHash.Length > 0 && job.OutputHash != hash)
+                    throw new IOException("已有成片被修改，请核对后重新导入；不会覆盖已有文件。");
+                job.Video = target;
+                job.OutputInfo = info;
+                job.OutputHash = hash;
+                job.VideoState = "已完成";
+                await save(token);
+            }
+            if (settings.OutputMode is "草稿" or "同时两种")
+                await ExportDraftCoreAsync(job, document, save, report, token);
+            job.State = "已完成";
+            job.Error = "";
+            await save(token);
+            report("结果已完成 · " + job.Name, 1);
+        }
+        catch (OperationCanceledException)
+        {
+            if (job.VideoState == "正在生成") job.VideoState = "已暂停";
+            if (job.DraftState == "正在生成") job.DraftState = "已暂停";
+            // Video is wanted in every mode except draft only, and a draft in every mode
+            // except video only; both covers both.
+            var wantsVideo = job.EffectiveSettings.OutputMode != "草稿";
+            var wantsDraft = job.EffectiveSettings.OutputMode != "视频";
+            // A previously ready selected output remains ready while another selected output is paused.
+            var videoDone = job.VideoState == "已完成" && File.Exists(job.Video);
+            var draftDone = job.DraftState == "已完成" && Directory.Exists(job.Draft);
+            job.State = (!wantsVideo || videoDone) && (!wantsDraft || draftDone) ? "已完成" : "已暂停";
+            await save(CancellationToken.None);
+            throw;
+        }
+        catch (Exception exception)
+        {
+            job.State = "未完成";
+            job.Error = StudioUserText.Reason(exception);
+            if (job.VideoState == "正在生成") job.VideoState = "未完成";
+            if (job.DraftState == "正在生成") { job.DraftState = "未完成"; job.DraftError = job.Error; }
+            await save(CancellationToken.None);
+            report("此项未完成 · " + job.Error, 0);
+        }
+    }
+
     private static async Task<string> ExportDraftCoreAsync(
-        VideoMixSession session,
         VideoMixJob job,
         CompositionDocument document,
-        string folder,
-        Action<VideoMixProgress> progress,
+        Func<CancellationToken, Task> save,
+        Action<string, double> report,
         CancellationToken token)
     {
         var fingerprint = Key(ContentDocument(document));
@@ -1108,15 +1118,15 @@ internal static class VideoMixProduction
         {
             job.DraftState = "正在生成";
             job.DraftError = "";
-            await session.SaveAsync(folder, token);
+            await save(token);
             var result = await JianyingDraft.ExportAsync(document, target, new JianyingDraftOptions { Name = SafeName(job.Name) },
-                (stage, fraction) => Report(session, job, StudioUserText.Stage(stage), fraction ?? 0, progress), token);
+                (stage, fraction) => report(StudioUserText.Stage(stage), fraction ?? 0), token);
             // Warnings accumulate across exports without duplicates.
             job.Warnings = job.Warnings.Concat(result.Warnings).Distinct().ToList();
         }
         job.Draft = target;
         job.DraftState = "已完成";
-        await session.SaveAsync(folder, token);
+        await save(token);
         return target;
     }
 
@@ -1125,29 +1135,40 @@ internal static class VideoMixProduction
     {
         await using var lease = Lease(folder);
         var document = await ReadDocumentCoreAsync(session, job, token);
+        return await ExportDraftJobAsync(job, document, cancel => session.SaveAsync(folder, cancel),
+            (stage, fraction) => Report(session, job, stage, fraction, progress), token);
+    }, token);
+
+    /// <summary>
+    /// Exports the job's draft on its own and records the outcome on the job; video mix and
+    /// category mix both export drafts this way.
+    /// </summary>
+    internal static async Task<string> ExportDraftJobAsync(VideoMixJob job, CompositionDocument document,
+        Func<CancellationToken, Task> save, Action<string, double> report, CancellationToken token)
+    {
         try
         {
-            var result = await ExportDraftCoreAsync(session, job, document, folder, progress, token);
+            var result = await ExportDraftCoreAsync(job, document, save, report, token);
             // In both mode the job is complete only when the video is also done.
             if (job.EffectiveSettings.OutputMode == "草稿" || job.EffectiveSettings.OutputMode == "同时两种" && job.VideoState == "已完成")
                 job.State = "已完成";
-            await session.SaveAsync(folder, token);
+            await save(token);
             return result;
         }
         catch (OperationCanceledException)
         {
             if (job.DraftState == "正在生成") job.DraftState = "已暂停";
-            await session.SaveAsync(folder, CancellationToken.None);
+            await save(CancellationToken.None);
             throw;
         }
         catch (Exception exception)
         {
             job.DraftState = "未完成";
             job.DraftError = StudioUserText.Reason(exception);
-            await session.SaveAsync(folder, CancellationToken.None);
+            await save(CancellationToken.None);
             throw;
         }
-    }, token);
+    }
 
     internal static async Task<string> PreviewCoreAsync(CompositionDocument document, string folder, double at, double seconds,
         Action<string, double> progress, CancellationToken token)
@@ -1172,22 +1193,32 @@ internal static class VideoMixProduction
         // directory's current settings.
         directory.Settings.Validate(false);
         if (!directory.Sources.Contains(source)) throw new IOException("请先从当前目录选择素材。");
+        return await PreviewSourceCoreAsync(directory.Id, directory.Settings, source, folder, at, seconds,
+            (stage, fraction) => progress(new VideoMixProgress(directory.Id, null,
+                StudioUserText.Stage(stage), fraction, 0, 0, 0)), token);
+    }, token);
+
+    /// <summary>
+    /// Renders a stretch of one source as a one-pick job outside the session, with subtitles off;
+    /// video mix and category mix preview their sources this way.
+    /// </summary>
+    internal static async Task<string> PreviewSourceCoreAsync(Guid directoryId, VideoMixSettings settings, VideoInfo source,
+        string folder, double at, double seconds, Action<string, double> progress, CancellationToken token)
+    {
         await CheckSourceAsync(source, token);
         if (!double.IsFinite(at) || at < 0 || at >= source.Duration || !double.IsFinite(seconds) || seconds < .034)
             throw new ArgumentException("请选择素材范围内的预览时长。");
         var job = new VideoMixJob
         {
-            DirectoryId = directory.Id,
-            EffectiveSettings = directory.Settings.Clone(),
+            DirectoryId = directoryId,
+            EffectiveSettings = settings.Clone(),
             Seconds = Math.Min(seconds, source.Duration - at),
             Picks = [new VideoMixPick(source, "preview", at, Math.Min(source.Duration, at + seconds), 0)]
         };
         job.EffectiveSettings.SubtitleMode = "关闭";
         var document = await BuildAsync(job, Path.Combine(folder, "预览声音"), token);
-        return await PreviewCoreAsync(document, folder, 0, job.Seconds,
-            (stage, fraction) => progress(new VideoMixProgress(directory.Id, null,
-                StudioUserText.Stage(stage), fraction, 0, 0, 0)), token);
-    }, token);
+        return await PreviewCoreAsync(document, folder, 0, job.Seconds, progress, token);
+    }
     internal static Task<string> PreviewJobAsync(VideoMixSession session, VideoMixJob job, string folder,
         double at, double seconds, Action<VideoMixProgress> progress, CancellationToken token) => Task.Run(async () =>
     {

@@ -57,10 +57,10 @@ internal sealed class SmartMixOptions
     public DubbingOptions Speech { get; set; } = new();
     public CaptionSettings Captions { get; set; } = new();
     public string Ratio { get; set; }
-    public bool Fill { get; set; }
-    public double OriginalVolume { get; set; }
-    public double VoiceVolume { get; set; }
-    public double MusicVolume { get; set; }
+    public bool Fill { get; set; } = true;
+    public double OriginalVolume { get; set; } = 0.65;
+    public double VoiceVolume { get; set; } = 1;
+    public double MusicVolume { get; set; } = 0.18;
     public string Music { get; set; }
     public VideoInfo MusicInfo { get; set; }
     public string Output { get; set; } = Path.Combine(ProductPreferences.Load().OutputFolder, "智能混剪");

@@ -76,6 +76,32 @@ public sealed class LocalHelperTests : IDisposable
     }
 
     [Fact]
+    public async Task LocalMediaSearchRanksThePicturesOfTheNamedColourFirst()
+    {
+        // Two 4 s clips, red and blue, and a green picture, imported into the document.
+        var library = new List<VideoInfo>();
+        foreach (var (name, colour, image) in new[] { ("街道.mp4", "red", false), ("海边.mp4", "blue", false), ("草地.png", "green", true) })
+        {
+            var path = Path.Combine(folder, name);
+            await ProcessRunner.RunAsync(new Transcoder().Ffmpeg, image
+                ? ["-v", "error", "-y", "-f", "lavfi", "-i", $"color={colour}:s=160x120", "-frames:v", "1", path]
+                : ["-v", "error", "-y", "-f", "lavfi", "-i", $"color={colour}:s=160x120:d=4", "-c:v", "libx264", "-pix_fmt", "yuv420p", path]);
+            library.Add(await new Transcoder().ProbeAsync(path, CancellationToken.None));
+        }
+        var document = new CompositionDocument { Library = library };
+        // As the search window starts a new local task.
+        var options = new MediaSearchOptions { Query = "蓝色的海面", Interval = 3 };
+        var found = await CreatorProduction.SearchAsync(document, options.Query, options.Interval, Path.Combine(folder, "查找"), _ => { }, CancellationToken.None,
+            TornerexVisualSearch.SettingsFor(options.Provider, options.Model));
+        // Each clip is cut into two 2 s ranges, the picture is one 5 s range; the blue ones lead.
+        Assert.Equal(5, found.Count);
+        Assert.All(found.Take(2), match => Assert.Equal(library[1].Path, match.Source));
+        Assert.Equal(new[] { (0d, 2d), (2d, 4d) }, found.Take(2).Select(match => (match.Start, match.End)).Order());
+        Assert.True(found[1].Score > found[2].Score);
+        Assert.All(found, match => Assert.True(File.Exists(match.Picture)));
+    }
+
+    [Fact]
     public async Task LocalRecognitionGivesOneCaptionForEachStretchOfSpeech()
     {
         var voice = await VoiceAsync();

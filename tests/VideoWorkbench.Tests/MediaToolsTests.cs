@@ -29,6 +29,24 @@ public sealed class MediaToolsTests : IDisposable
         return await new Transcoder().ProbeAsync(path, CancellationToken.None);
     }
 
+    /// <summary>A silent black 320×240 clip, so only what the program draws on it lights a frame.</summary>
+    private async Task<VideoInfo> BlackAsync(string name, double seconds)
+    {
+        var path = Path.Combine(folder, name);
+        await ProcessRunner.RunAsync(new Transcoder().Ffmpeg, ["-v", "error", "-y", "-f", "lavfi", "-i", $"color=black:s=320x240:r=30:d={seconds}", "-c:v", "libx264", "-pix_fmt", "yuv420p", path]);
+        return await new Transcoder().ProbeAsync(path, CancellationToken.None);
+    }
+
+    /// <summary>Mean brightness (0–255) of a frame of the video, or of the part of it the crop names (w:h:x:y).</summary>
+    private async Task<double> BrightnessAsync(string video, double at, string crop = "iw:ih:0:0")
+    {
+        var raw = Path.Combine(folder, Guid.NewGuid().ToString("N") + ".gray");
+        await ProcessRunner.RunAsync(new Transcoder().Ffmpeg, ["-v", "error", "-y", "-ss", at.ToString(System.Globalization.CultureInfo.InvariantCulture), "-i", video,
+            "-frames:v", "1", "-vf", $"crop={crop},format=gray", "-f", "rawvideo", raw]);
+        var pixels = await File.ReadAllBytesAsync(raw);
+        return pixels.Average(value => (double)value);
+    }
+
     /// <summary>Media facts for logic that never opens the file.</summary>
     private VideoInfo Info(string name, double seconds, MediaKind kind = MediaKind.Video)
         => new(Path.Combine(folder, name), 320, 240, 4 / 3.0, 30, 1_000_000, false, "h264", seconds, kind == MediaKind.Image ? 0 : 1, 1000, 0, false, false) { Kind = kind };
@@ -237,4 +255,78 @@ public sealed class MediaToolsTests : IDisposable
     [Fact]
     public void CoverTitleMustNotRepeatTheOriginalTitle()
         => Assert.Throws<ArgumentException>(() => new CoverDesign { Title = "霸道总裁爱上我（完整版）", OriginalTitle = "霸道总裁爱上我" }.Validate());
+
+    [Fact]
+    public async Task CaptionMotionFadesTheSentenceInOverTheChosenTime()
+    {
+        var black = await BlackAsync("黑场.mp4", 5);
+        var project = new CompositionProject { Tracks = [new CompositionTrack { Name = "画面", Clips = [Clip(black, 0, 0, 5)] }] };
+        project.Captions.Cues.Add(new CaptionCue { Text = "MOTION TEST", Start = 1, End = 4 });
+        // As the motion window previews the first sentence: a clone with the chosen motion, from a
+        // quarter second before the sentence.
+        var preview = project.Clone();
+        preview.Captions.Motion = new CaptionMotion("fade", 1, .15);
+        preview.Captions.Visible = true;
+        var output = Path.Combine(folder, "字幕预览.mp4");
+        await CompositionRenderer.RenderAsync(preview, CreationPipeline.PreviewPlan(preview, "source", 480), output, (_, _) => { }, CancellationToken.None, true, .75, Math.Min(6, preview.Duration - .75));
+        // The sentence starts at .25 s of the preview and is fully shown one second later.
+        const string band = "iw:ih/4:0:ih*3/4";
+        double start = await BrightnessAsync(output, .3, band), half = await BrightnessAsync(output, .75, band), full = await BrightnessAsync(output, 2.5, band);
+        Assert.True(full > 1, $"字幕没有画出：{full}");
+        Assert.InRange(start / full, 0, .2);
+        Assert.InRange(half / full, .3, .75);
+    }
+
+    [Fact]
+    public async Task WatermarkTrackShowsItsPictureOnlyInItsTimeInTheExport()
+    {
+        var black = await BlackAsync("黑场.mp4", 4);
+        // The overlay as the watermark window leaves it: a frame-sized PNG, transparent but for the
+        // mark in the top right corner, on its own track at the top, from 1 s to 3 s.
+        var mark = Path.Combine(folder, "水印.png");
+        await ProcessRunner.RunAsync(new Transcoder().Ffmpeg, ["-v", "error", "-y", "-f", "lavfi", "-i", "color=white:s=70x30,format=rgba",
+            "-vf", "pad=320:240:240:10:color=black@0", "-frames:v", "1", mark]);
+        var markInfo = await new Transcoder().ProbeAsync(mark, CancellationToken.None);
+        var options = new WatermarkOptions { Kind = "图片", Image = mark, Start = 1, End = 3 };
+        var project = new CompositionProject
+        {
+            Tracks =
+            [
+                new CompositionTrack { Name = "水印 · 图片", Watermark = options, Clips = [Clip(markInfo, 1, 0, 2)] },
+                new CompositionTrack { Name = "画面", Clips = [Clip(black, 0, 0, 4)] }
+            ]
+        };
+        var document = StudioStorage.Document(project, "source");
+        var output = Path.Combine(folder, "成片.mp4");
+        await CompositionRenderer.RenderAsync(document.Project, CreationPipeline.PreviewPlan(document.Project, document.AspectRatio, 240), output, (_, _) => { }, CancellationToken.None);
+        const string corner = "60:24:245:13";
+        Assert.True(await BrightnessAsync(output, 2, corner) > 200);
+        Assert.True(await BrightnessAsync(output, .5, corner) < 20);
+        Assert.True(await BrightnessAsync(output, 3.5, corner) < 20);
+        // The rest of the frame stays as the picture under it.
+        Assert.True(await BrightnessAsync(output, 2, "160:120:0:120") < 20);
+        // Removing the watermark takes its track away and leaves the picture.
+        var removed = WatermarkProduction.Remove(document, document.Project.Tracks[0].Id);
+        Assert.Equal(["画面"], removed.Project.Tracks.Select(track => track.Name));
+    }
+
+    [Fact]
+    public async Task NewCoverIsSavedBesideTheExportedVideoAsMade()
+    {
+        // A cover picture of the 9:16 size, recorded as the cover window records what it drew.
+        var (width, height) = CoverProduction.Dimensions("9:16");
+        var picture = Path.Combine(folder, "新封面.png");
+        await ProcessRunner.RunAsync(new Transcoder().Ffmpeg, ["-v", "error", "-y", "-f", "lavfi", "-i", $"color=0x192440:s={width}x{height}", "-frames:v", "1", picture]);
+        var asset = new CoverAsset { Design = new CoverDesign { Title = "山里的第一场雪" }, File = picture, Md5 = await Transcoder.Md5Async(picture, CancellationToken.None), Width = width, Height = height };
+        var video = (await BlackAsync("成片.mp4", 1)).Path;
+        await CoverProduction.ExportAsync(asset, video, CancellationToken.None);
+        var exported = CoverProduction.ExportPath(video);
+        Assert.Equal(Path.Combine(folder, "成片.封面.png"), exported);
+        var info = await new Transcoder().ProbeAsync(exported, CancellationToken.None);
+        Assert.Equal((width, height), (info.Width, info.Height));
+        Assert.Equal(asset.Md5, await Transcoder.Md5Async(exported, CancellationToken.None));
+        // A cover changed after it was made is not exported.
+        await File.AppendAllTextAsync(picture, "x");
+        await Assert.ThrowsAsync<IOException>(() => CoverProduction.ExportAsync(asset, Path.Combine(folder, "另一个.mp4"), CancellationToken.None));
+    }
 }
