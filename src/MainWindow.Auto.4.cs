@@ -37,6 +37,7 @@ internal sealed partial class V4AutoMixWindow
         // "server" audio counts as narration only when the saved recipe's strategy is narration.
         var requestsNarration = visualLocked || effectiveAudio=="narration" || (effectiveAudio=="server" && job?.RecipeSnapshot.Recipe.AudioStrategy=="narration");
         aiNarration.IsEnabled = !Busy && !visualLocked;
+        enhancementChoices.IsEnabled = !Busy && !visualLocked;
         originalSound.IsEnabled = !Busy && requestsNarration;
         originalSound.Visibility = requestsNarration ? Visibility.Visible : Visibility.Collapsed;
         RefreshMusicSelection(requestsNarration);
@@ -157,6 +158,7 @@ internal sealed partial class V4AutoMixWindow
         try
         {
             selectedEnhancements = V5MixOptions.Clone(options.Enhancements);
+            foreach (var (id, box) in enhancementBoxes) box.IsChecked = selectedEnhancements is { } enhancements && typeof(V5MixOptions).GetProperty(id)!.GetValue(enhancements) is true;
 
             originalCloudChoice = options.UseCloudAnalysis; originalDialogueChoice = options.RecognizeDialogue;
             // Server defaults are shown as an empty box, which ReadOptions reads back as

@@ -74,6 +74,11 @@ internal sealed partial class V4AutoMixWindow:Window{
  private Task VolcSettingsAsync(){RequireIdle();new TornerexSettingsDialog(initialService:AiService.VolcArk){Owner=this}.ShowDialog();return Task.CompletedTask;}
  private Task AdvancedAsync(){RequireIdle();StopPlayer();new V4ShortDramaWindow(diagnostic){Owner=this}.ShowDialog();if(!diagnostic)V4App.ConfigureSpending();footerNotice.Text="已返回一键混剪。高级编排使用独立任务，本次素材和成片保留。";ScheduleCostEstimate();return Task.CompletedTask;}
  /// <summary>
+ /// The open task is saved only once an update is ready to start; the window then closes without
+ /// the save-on-close path, and the update runs after the program exits.
+ /// </summary>
+ private async Task UpdateAsync(){RequireIdle();StopPlayer();if(await V5Updates.ShowAsync(this,async()=>{if(job!=null)await SaveCurrentAsync();})){closingAfterSave=true;Close();}}
+ /// <summary>
  /// Completion is awaited before logging out, so that the dialog's own work finishes first. On
  /// logout the job is saved before the session ends, then the window closes without the
  /// save-on-close path.

@@ -122,6 +122,7 @@ internal sealed partial class V4AutoMixWindow : Window
         StackPanel tools = Row();
         tools.Children.Add(ToolbarButton("设置", "settings", SettingsAsync));
         tools.Children.Add(ToolbarButton("高级编排", "enhance", AdvancedAsync));
+        tools.Children.Add(ToolbarButton("检查更新", "update", UpdateAsync));
         // Shown only for illustrated tasks, which draw their pictures through Volcano Ark.
         volcSettings = ToolbarButton("火山方舟设置", "cloud", VolcSettingsAsync);
         volcSettings.Visibility = Visibility.Collapsed;

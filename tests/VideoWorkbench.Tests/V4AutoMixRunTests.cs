@@ -23,6 +23,7 @@ public sealed class V4AutoMixRunTests : IDisposable
     public void Dispose()
     {
         CredentialStore.TestFile = null;
+        Spending.Confirm = null;
         StudioStorage.TestRoot = null;
         V4ShortDramaProduction.Root = root;
         try { Directory.Delete(folder, true); } catch (IOException) { }
@@ -50,5 +51,118 @@ public sealed class V4AutoMixRunTests : IDisposable
         Assert.StartsWith("1份视频 → ", report.Summary);
         Assert.True(File.Exists(report.CandidatePoster));
         Assert.Equal("5/5 · 生成导出报告，未替用户确认效果或导出", messages[^1]);
+    }
+
+    /// <summary>A task on one episode, made and checked to its report as the primary button runs it.</summary>
+    private static async Task<V4AutoMixJob> FinishedAsync(VideoInfo video, V4AutoMixOptions options)
+    {
+        var job = await V4AutoMix.CreateAsync([video.Path], options, _ => { }, CancellationToken.None);
+        await V4AutoMix.RunAsync(job, _ => { }, CancellationToken.None);
+        return job;
+    }
+
+    [Fact]
+    public async Task TheExportIsTheCheckedCandidateWithItsReportAndAChangedCandidateIsNotExported()
+    {
+        var job = await FinishedAsync(await TestMedia.VideoAsync(folder, "第1集.mp4", 40), new V4AutoMixOptions { AudioMode = "original", MixStrategy = "random" });
+        var target = Path.Combine(folder, "导出");
+
+        // A candidate changed after its report is refused before anything is copied.
+        var bytes = await File.ReadAllBytesAsync(job.CandidatePath);
+        await File.AppendAllTextAsync(job.CandidatePath, "x");
+        await Assert.ThrowsAsync<IOException>(() => V4AutoMix.ExportAsync(job, target, _ => { }, CancellationToken.None));
+        Assert.False(Directory.Exists(target) && Directory.EnumerateFiles(target, "*.mp4").Any());
+        await File.WriteAllBytesAsync(job.CandidatePath, bytes);
+
+        var path = await V4AutoMix.ExportAsync(job, target, _ => { }, CancellationToken.None);
+
+        var stem = Path.Combine(target, "一键精选_" + job.Id.ToString("N")[..8] + "_" + job.CandidateHash[..12]);
+        Assert.Equal(stem + ".mp4", path);
+        Assert.Equal(job.CandidateHash, await ProjectTransport.HashAsync(path, CancellationToken.None));
+        Assert.Equal(job.ReportHash, await ProjectTransport.HashAsync(stem + "_导出报告.html", CancellationToken.None));
+        Assert.Equal(("已导出", path), (job.Stage, job.ExportPath));
+    }
+
+    [Fact]
+    public async Task ASavedTaskOpensAgainAndAStaleCopyCannotOverwriteIt()
+    {
+        var video = await TestMedia.VideoAsync(folder, "第1集.mp4", 20);
+        var job = await V4AutoMix.CreateAsync([video.Path], new V4AutoMixOptions { AudioMode = "original", MixStrategy = "random" }, _ => { }, CancellationToken.None);
+
+        var opened = await V4AutoMix.LoadAsync(job.FileName);
+        Assert.Equal((job.Id, job.Session.Id, job.OptionsFingerprint), (opened.Id, opened.Session.Id, opened.OptionsFingerprint));
+        Assert.Equal(System.Text.Json.JsonSerializer.Serialize(job.Options, JsonStore.Options), System.Text.Json.JsonSerializer.Serialize(opened.Options, JsonStore.Options));
+        Assert.Equal(video.Path, Assert.Single(opened.Session.Sources).Info.Path);
+
+        // The reopened task saves its own change; the copy opened before it no longer matches the file.
+        opened.Stage = "已检查";
+        await V4AutoMix.SaveAsync(opened);
+        Assert.Equal("已检查", (await V4AutoMix.LoadAsync(job.FileName)).Stage);
+        await Assert.ThrowsAsync<IOException>(() => V4AutoMix.SaveAsync(job));
+    }
+
+    [Fact]
+    public async Task TheConfirmedTotalCapStopsAPaidCallThatWouldPassIt()
+    {
+        var video = await TestMedia.VideoAsync(folder, "第1集.mp4", 40);
+        var job = await V4AutoMix.CreateAsync([video.Path], new V4AutoMixOptions { AudioMode = "original", MixStrategy = "highlight", UseCloudAnalysis = true, RecognizeDialogue = true }, _ => { }, CancellationToken.None);
+        var estimate = await V4AutoMixCostEstimate.EstimateAsync(job);
+        var recognition = estimate.Lines.Single(line => line.Id == "asr-1");
+        Assert.True(estimate.HasUnknownPrices);
+
+        // Unknown prices must be acknowledged with the cap; then the approval binds this task as estimated.
+        Assert.Throws<BudgetNotSubmittedException>(() => V4AutoMixCostEstimate.Confirm(job, estimate, 0.02m));
+        V4AutoMixCostEstimate.Confirm(job, estimate, 0.02m, acknowledgeUnknownPrices: true);
+        Assert.True(V4AutoMixCostEstimate.IsApprovalCurrent(job, estimate));
+        await V4AutoMix.SaveAsync(job);
+
+        // Inside the run's scopes, each paid call is checked against the whole-task cap before it is recorded.
+        Spending.Confirm = (_, price, _) => Task.FromResult(new SpendingDecision(true, price ?? 0, false));
+        using (Spending.Scope(job.Id))
+        using (V4AutoMixCostEstimate.Enforce(job))
+        {
+            var whole = new SpendingQuote(recognition.Name, recognition.PriceKey, recognition.UnitsMax, recognition.UnitPrice, recognition.Basis);
+            var refused = await Assert.ThrowsAsync<BudgetNotSubmittedException>(() => Spending.ReserveAsync(whole, CancellationToken.None));
+            Assert.Contains("超过用户确认的总上限", refused.Message);
+            var half = whole with { Units = recognition.UnitsMax / 2 };
+            Assert.NotNull(await Spending.ReserveAsync(half, CancellationToken.None));
+        }
+        Assert.Equal(job.Id, Assert.Single(await Spending.EntriesAsync()).TaskId);
+
+        // A changed task no longer holds the approval, so the window asks again.
+        job.Options.TargetSeconds = 20;
+        Assert.False(V4AutoMixCostEstimate.IsApprovalCurrent(job, estimate));
+    }
+
+    [Fact]
+    public async Task AReplacedShotMakesASeparateRevisionThatRunsToItsOwnReport()
+    {
+        // Eight 5 s scenes with hard cuts, so the scene shots left out of the random 30 s plan are real candidates.
+        var episode = Path.Combine(folder, "第1集.mp4");
+        string[] pictures = ["testsrc2", "smptebars", "mandelbrot", "rgbtestsrc", "color=c=red:", "testsrc", "color=c=blue:", "cellauto"];
+        await ProcessRunner.RunAsync(new Transcoder().Ffmpeg, ["-v", "error", "-nostdin", "-y",
+            .. pictures.SelectMany(picture => new[] { "-t", "5", "-f", "lavfi", "-i", (picture.EndsWith(':') ? picture : picture + "=") + "size=320x240:rate=25" }),
+            "-f", "lavfi", "-i", "sine=frequency=440:sample_rate=48000:duration=40",
+            "-filter_complex", string.Concat(pictures.Select((_, index) => $"[{index}:v]")) + "concat=n=8:v=1:a=0,format=yuv420p[v]",
+            "-map", "[v]", "-map", "8:a", "-c:v", "libx264", "-c:a", "aac", "-shortest", episode]);
+        var parent = await FinishedAsync(await new Transcoder().ProbeAsync(episode, CancellationToken.None), new V4AutoMixOptions { AudioMode = "original", MixStrategy = "random", Enhancements = new() { LocalRevision = true } });
+        var parentText = await File.ReadAllTextAsync(parent.FileName);
+        var session = parent.Session;
+        // A choice the replacement dialog offers: an unused shot of the same episode, 0.5 to 12 s, here overlapping no planned shot.
+        var planned = session.Plan.Select(id => session.Shots.Single(shot => shot.Id == id)).ToArray();
+        var replacement = session.Shots.First(shot => !session.Plan.Contains(shot.Id) && shot.Seconds is >= .5 and <= 12
+            && !planned.Any(other => other.Start < shot.End && other.End > shot.Start));
+        var old = planned[0];
+
+        var revision = await V4AutoMix.ReviseAsync(parent, old.Id, replacement.Id, null, null, CancellationToken.None);
+
+        Assert.NotEqual(parent.Id, revision.Id);
+        Assert.Equal(parent.FileName, revision.RevisionRequest!.ParentFile);
+        Assert.Equal(session.Name + "_修订", revision.Session.Name);
+        Assert.Equal(replacement.Id, revision.Session.Plan[session.Plan.IndexOf(old.Id)]);
+        Assert.Equal(parentText, await File.ReadAllTextAsync(parent.FileName));
+        var report = await V4AutoMix.RunAsync(revision, _ => { }, CancellationToken.None);
+        Assert.Equal("待查看报告", revision.Stage);
+        Assert.NotEqual(parent.CandidateHash, report.CandidateHash);
     }
 }

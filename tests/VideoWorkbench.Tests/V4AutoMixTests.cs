@@ -76,4 +76,21 @@ public sealed class V4AutoMixTests : IDisposable
         Assert.Equal("t-42", error.TraceId);
         await serve;
     }
+
+    [Fact]
+    public void TheV4SelfCheckFindsTheWorkflowPartsBesideTheProgram()
+    {
+        // The --v4-health mode as V4App.Main runs it, on this test output.
+        var report = Path.Combine(folder, "报告", "v4-health.json");
+        var code = V4Health.Run(report);
+        using var json = System.Text.Json.JsonDocument.Parse(File.ReadAllText(report));
+        var checks = json.RootElement.GetProperty("checks").EnumerateArray().Select(item => item.GetString()).ToList();
+        Assert.Contains("品牌与浅色界面资源完整", checks);
+        var ok = json.RootElement.GetProperty("ok").GetBoolean();
+        Assert.Equal(ok ? 0 : 1, code);
+        if (ok) Assert.Contains("原两套普通检测算法文件完整", checks);
+        // Without the WPF runtime the window types cannot load here, so the check stops at the first window,
+        // after the version, the resources and the update, delivery and guide parts were found.
+        else Assert.Contains("工作流组件缺失：V4AutoMixWindow", json.RootElement.GetProperty("error").GetString());
+    }
 }
