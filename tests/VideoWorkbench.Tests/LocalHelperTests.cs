@@ -213,6 +213,72 @@ public sealed class LocalHelperTests : IDisposable
         Assert.True(row[8 * 3] > 200 && row[8 * 3 + 1] < 60, string.Join(",", row));
     }
 
+    /// <summary>A silent 640×480 picture of one colour, the size the generation service answers with.</summary>
+    private async Task<string> ColourAsync(string path, string colour, double seconds)
+    {
+        await ProcessRunner.RunAsync(new Transcoder().Ffmpeg, ["-v", "error", "-nostdin", "-y", "-f", "lavfi", "-i", $"color=c={colour}:s=640x480:r=30:d={seconds}",
+            "-c:v", "libx264", "-pix_fmt", "yuv420p", path]);
+        return path;
+    }
+
+    [Fact]
+    public async Task CharacterCompositionPutsTheChangedPictureInsideTheBoxAndKeepsTheOriginalSound()
+    {
+        var original = await FigureAsync();
+        var changed = await ColourAsync(Path.Combine(folder, "云端结果.mp4"), "green", 3.1);
+        var output = Path.Combine(folder, "换人", "合成.mp4");
+        Directory.CreateDirectory(Path.GetDirectoryName(output)!);
+        // As ProcessAsync calls it for a face-only swap of the box.
+        await CharacterReplacement.ComposeAsync(original.Path, changed, [.25, .1, .5, .8], output, CancellationToken.None);
+
+        var composed = await new Transcoder().ProbeAsync(output, CancellationToken.None);
+        Assert.Equal((320, 240, 1), (composed.Width, composed.Height, composed.AudioTracks));
+        Assert.Equal(original.Duration, composed.Duration, 1);
+        // Across the middle row: green inside the box (x 80–240, figure included), the original blue outside it.
+        var row = await DecodeAsync(output, "-ss", "1", "-frames:v", "1", "-vf", "crop=320:2:0:119,format=rgb24,scale=16:1:flags=area", "-f", "rawvideo");
+        Assert.All(Enumerable.Range(4, 8), cell => Assert.True(row[cell * 3 + 1] > 100 && row[cell * 3] < 60 && row[cell * 3 + 2] < 60, string.Join(",", row)));
+        Assert.All(new[] { 0, 3, 12, 15 }, cell => Assert.True(row[cell * 3 + 2] > 200 && row[cell * 3 + 1] < 60, string.Join(",", row)));
+        Assert.False(File.Exists(output + ".partial.mp4"));
+    }
+
+    [Fact]
+    public async Task FullBodySwapOfAnIdentityReplacesOnlyTheBodyTheCheckFindsInTheBox()
+    {
+        var video = await FigureAsync();
+        var clip = TestMedia.Clip(video, 0, 0, video.Duration);
+        var photo = Path.Combine(folder, "参考照片.png");
+        await ProcessRunner.RunAsync(new Transcoder().Ffmpeg, ["-v", "error", "-nostdin", "-y", "-f", "lavfi", "-i", "testsrc=size=320x320", "-frames:v", "1", photo]);
+        var options = new CharacterOptions { Photo = photo, Box = [.25, .1, .5, .8], PreviewAt = 1, FaceOnly = false, TargetId = "p1", TargetEmbeddings = [Enumerable.Repeat(.1, 128).ToArray()] };
+        CredentialStore.TestFile = Path.Combine(folder, "credentials.json");
+        try
+        {
+            // The first run cuts the part's input and stops before the cloud step, with no 典名 key saved.
+            var stop = await Assert.ThrowsAsync<IOException>(() => CharacterReplacement.ProcessAsync(clip, options, true, folder, _ => { }, CancellationToken.None));
+            Assert.Contains("API Key", stop.Message);
+            // The part as a finished download leaves it: the cloud result (green, no sound) and its hash in the part's record.
+            var part = Directory.EnumerateDirectories(Path.Combine(folder, "人物替换"), "001", SearchOption.AllDirectories).Single();
+            var raw = await ColourAsync(Path.Combine(part, "云端结果.mp4"), "green", 3);
+            var recordFile = Path.Combine(part, "处理记录.json");
+            var record = System.Text.Json.Nodes.JsonNode.Parse(await File.ReadAllTextAsync(recordFile))!;
+            record["RawHash"] = await ProjectTransport.HashAsync(raw, CancellationToken.None);
+            await File.WriteAllTextAsync(recordFile, record.ToJsonString());
+
+            // The resumed run checks the chosen body, composes and finishes without signing in.
+            var result = await CharacterReplacement.ProcessAsync(clip, options, true, folder, _ => { }, CancellationToken.None);
+
+            var swapped = await new Transcoder().ProbeAsync(result, CancellationToken.None);
+            Assert.Equal((320, 240, 1), (swapped.Width, swapped.Height, swapped.AudioTracks));
+            // Across the middle row: the figure (x 140–180) is green, the blue around it stays, inside the box and outside it.
+            var row = await DecodeAsync(result, "-ss", "1", "-frames:v", "1", "-vf", "crop=320:2:0:119,format=rgb24,scale=16:1:flags=area", "-f", "rawvideo");
+            Assert.All(new[] { 7, 8 }, cell => Assert.True(row[cell * 3 + 1] > 100 && row[cell * 3] < 60 && row[cell * 3 + 2] < 60, string.Join(",", row)));
+            Assert.All(new[] { 0, 5, 10, 15 }, cell => Assert.True(row[cell * 3 + 2] > 200 && row[cell * 3] < 60 && row[cell * 3 + 1] < 60, string.Join(",", row)));
+        }
+        finally
+        {
+            CredentialStore.TestFile = null;
+        }
+    }
+
     [Fact]
     public async Task LipSyncPutsTheNewVoiceUnderTheUnchangedPicture()
     {
