@@ -349,4 +349,53 @@ public sealed class LocalHelperTests : IDisposable
         Assert.All(cues, cue => Assert.Equal("whisper", cue.TimingSource));
         Assert.NotEmpty(stages);
     }
+    /// <summary>Root mean square of the 16-bit samples between the two times, at the given sample rate.</summary>
+    private static double Rms(byte[] samples, int rate, double from, double to)
+        => Math.Sqrt(Enumerable.Range((int)(from * rate), (int)((to - from) * rate)).Average(i => Math.Pow(BitConverter.ToInt16(samples, i * 2), 2)));
+
+    [Fact]
+    public async Task VoiceSeparationPutsVoiceAndBackgroundOnTracksOfTheirOwnUnderTheMutedClip()
+    {
+        // 3 s: a voice in the middle of the stereo sound for 1.5 s, then a background that differs between left and right.
+        var path = Path.Combine(folder, "对白.mp4");
+        await ProcessRunner.RunAsync(new Transcoder().Ffmpeg, ["-v", "error", "-nostdin", "-y", "-f", "lavfi", "-i", "testsrc2=size=320x240:rate=25:duration=3", "-f", "lavfi", "-i",
+            "aevalsrc=if(lt(t\\,1.5)\\,0.5*sin(2*PI*440*t)\\,0.3*sin(2*PI*3000*t))|if(lt(t\\,1.5)\\,0.5*sin(2*PI*440*t)\\,-0.3*sin(2*PI*3000*t)):s=48000:d=3",
+            "-map", "0:v", "-map", "1:a", "-c:v", "libx264", "-pix_fmt", "yuv420p", "-c:a", "aac", "-shortest", path]);
+        var project = VideoProject(await new Transcoder().ProbeAsync(path, CancellationToken.None));
+        var clip = project.Clips.Single();
+        // As 分离并加入轨道 runs it: standard strength, both sounds kept.
+        var produced = await CreatorProduction.AudioProcessAsync("separate", clip, Path.Combine(folder, "人声分离"), _ => { }, CancellationToken.None, 24, false);
+        var separated = await CreatorProduction.ApplyAudioAsync(project, clip.Id, produced.GetProperty("voice").GetString()!, produced.GetProperty("background").GetString(), true, true, CancellationToken.None);
+
+        Assert.True(separated.Clips.Single(c => c.Id == clip.Id).Muted);
+        var added = separated.Tracks.Skip(project.Tracks.Count).ToArray();
+        Assert.Equal([("分离人声", "voice"), ("分离背景", "background")], added.Select(t => (t.Name, t.AudioRole)));
+        var voice = await DecodeAsync(added[0].Clips[0].Source, "-af", "pan=mono|c0=c0", "-ar", "8000", "-f", "s16le");
+        var background = await DecodeAsync(added[1].Clips[0].Source, "-af", "pan=mono|c0=c0", "-ar", "8000", "-f", "s16le");
+        Assert.True(Rms(voice, 8000, .2, 1.3) > 10 * Rms(voice, 8000, 1.7, 2.8), "人声里仍有背景");
+        Assert.True(Rms(background, 8000, 1.7, 2.8) > 10 * Rms(background, 8000, .2, 1.3), "背景里仍有人声");
+    }
+
+    [Fact]
+    public async Task VoiceCleanupLowersTheNoiseAndKeepsTheVoiceOnANewTrack()
+    {
+        // 3 s: a voice for the first 1.5 s over a faint hiss that runs throughout.
+        var path = Path.Combine(folder, "嘈杂对白.mp4");
+        await ProcessRunner.RunAsync(new Transcoder().Ffmpeg, ["-v", "error", "-nostdin", "-y", "-f", "lavfi", "-i", "testsrc2=size=320x240:rate=25:duration=3",
+            "-f", "lavfi", "-i", "aevalsrc=if(lt(t\\,1.5)\\,0.5*sin(2*PI*440*t)\\,0):s=48000:d=3", "-f", "lavfi", "-i", "anoisesrc=a=0.01:c=white:r=48000:d=3",
+            "-filter_complex", "[1:a][2:a]amix=inputs=2:normalize=0[a]", "-map", "0:v", "-map", "[a]", "-c:v", "libx264", "-pix_fmt", "yuv420p", "-c:a", "aac", "-shortest", path]);
+        var project = VideoProject(await new Transcoder().ProbeAsync(path, CancellationToken.None));
+        var clip = project.Clips.Single();
+        // As 净化并加入轨道 runs it on the selected clip at standard strength.
+        var produced = await CreatorProduction.AudioProcessAsync("cleanup", clip, Path.Combine(folder, "人声净化"), _ => { }, CancellationToken.None, 24, false);
+        var cleaned = await CreatorProduction.ApplyAudioAsync(project, clip.Id, produced.GetProperty("audio").GetString()!, null, true, false, CancellationToken.None);
+
+        Assert.True(cleaned.Clips.Single(c => c.Id == clip.Id).Muted);
+        var added = cleaned.Tracks.Skip(project.Tracks.Count).Single();
+        Assert.Equal(("净化人声", "voice"), (added.Name, added.AudioRole));
+        var before = await DecodeAsync(path, "-vn", "-ac", "1", "-ar", "48000", "-f", "s16le");
+        var after = await DecodeAsync(added.Clips[0].Source, "-ac", "1", "-ar", "48000", "-f", "s16le");
+        Assert.True(Rms(after, 48000, 1.7, 2.8) < Rms(before, 48000, 1.7, 2.8) / 4, "噪声没有减弱");
+        Assert.InRange(Rms(after, 48000, .2, 1.3) / Rms(before, 48000, .2, 1.3), .8, 1.2);
+    }
 }

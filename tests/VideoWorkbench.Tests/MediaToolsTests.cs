@@ -329,4 +329,58 @@ public sealed class MediaToolsTests : IDisposable
         await File.AppendAllTextAsync(picture, "x");
         await Assert.ThrowsAsync<IOException>(() => CoverProduction.ExportAsync(asset, Path.Combine(folder, "另一个.mp4"), CancellationToken.None));
     }
+    [Fact]
+    public async Task ProofreadWordTimesGoBackIntoTheClipAndFollowMovesAndCuts()
+    {
+        // Source seconds 1–5 of the clip show from 2 s on the timeline; the sentence's words were recognised in source time.
+        var clip = Clip(await VideoAsync("对白.mp4", 6), 2, 1, 5);
+        var project = new CompositionProject { Tracks = [new CompositionTrack { Clips = [clip] }] };
+        project.Captions.Cues.Add(new CaptionCue { ClipId = clip.Id, Text = "你好世界", Start = 1.5, End = 3, TimingSource = "whisper", Words = [new("你好", 1.5, 2), new("世界", 2.2, 2.9)] });
+        // As the proofreading command hands the sentence to the window: in timeline time.
+        var projected = CaptionTiming.Project(project).Single();
+        var shown = projected.Cue.Clone(); shown.ClipId = Guid.Empty;
+        CaptionEvidence.Shift(shown, projected.Start - shown.Start); shown.End = projected.End;
+        Assert.Equal((3.2, 3.9), (Math.Round(shown.Words[1].Start, 3), Math.Round(shown.Words[1].End, 3)));
+        // As the window saves its rows: overlapping words are refused, ordered ones kept as provided.
+        var proofread = shown.Clone(); proofread.TimingSource = "provided";
+        proofread.Words = [new("你好", 2.5, 3), new("世界", 2.9, 3.95)];
+        Assert.Throws<IOException>(() => CaptionEvidence.Validate(proofread));
+        proofread.Words = [new("你好", 2.5, 3), new("世界", 3.2, 3.95)];
+        CaptionEvidence.Validate(proofread);
+        project.Captions.Cues[0] = WorkflowProduction.Anchor(project, proofread);
+        project.Validate();
+        Assert.Equal((clip.Id, 2.2, 2.95), (project.Captions.Cues[0].ClipId, Math.Round(project.Captions.Cues[0].Words[1].Start, 3), Math.Round(project.Captions.Cues[0].Words[1].End, 3)));
+        // In the caption grid a moved row keeps its words; retyped text drops them.
+        Assert.Equal(3.7, CaptionEvidence.Edit(proofread, 3, 4.5, "你好世界").Words[1].Start, 3);
+        var retyped = CaptionEvidence.Edit(proofread, 2.5, 4, "你好，世界");
+        Assert.Equal(("estimated", 0), (retyped.TimingSource, retyped.Words.Count));
+        // Cutting the first word's time keeps the second word, and the sentence becomes its text.
+        var rest = CaptionCut.Remove(project, [new CaptionCut.Window(2.5, 3.1)]).Project.Captions.Cues.Single();
+        Assert.Equal(("世界", "provided", 1), (rest.Text, rest.TimingSource, rest.Words.Count));
+        CaptionEvidence.Validate(rest);
+    }
+
+    [Fact]
+    public async Task PhoneVideoIsMadeUprightForWatermarkRemovalAndTheResultGetsItsSoundBack()
+    {
+        // A phone recording: 320×240 pixels with a 90° rotation flag, so it shows upright as 240×320; with a tone.
+        var coded = await VideoAsync("横向像素.mp4", 2);
+        var phone = Path.Combine(folder, "手机视频.mp4");
+        await ProcessRunner.RunAsync(new Transcoder().Ffmpeg, ["-v", "error", "-y", "-i", coded.Path, "-c", "copy", "-metadata:s:v:0", "rotate=90", phone]);
+        var hash = await ProjectTransport.HashAsync(phone, CancellationToken.None);
+        // As the window's first step prepares the chosen video, with the limits the service's config gives.
+        var configuration = new WatermarkConfig { Ready = true, NoTrial = true, Multiplier = "1.5", MaxBytes = 100 << 20, MaxDurationMs = 600_000 };
+        var prepared = await WatermarkRemovalNormalization.PrepareAsync(phone, hash, folder, configuration, _ => { }, CancellationToken.None);
+        Assert.True(prepared.Normalized);
+        Assert.Equal((240, 320, 1), (prepared.Info.Width, prepared.Info.Height, prepared.Info.AudioTracks));
+        Assert.Equal(new WatermarkRemovalNormalization.Geometry(240, 320, 0), await WatermarkRemovalNormalization.GeometryAsync(prepared.Info.Path, CancellationToken.None));
+        Assert.Equal(hash, await ProjectTransport.HashAsync(phone, CancellationToken.None));
+        // The service's answer: the same size and length, black, without sound. The finished file has its picture and the prepared copy's sound.
+        var downloaded = Path.Combine(folder, "去水印下载.mp4");
+        await ProcessRunner.RunAsync(new Transcoder().Ffmpeg, ["-v", "error", "-y", "-f", "lavfi", "-i", "color=black:s=240x320:r=30:d=2", "-c:v", "libx264", "-pix_fmt", "yuv420p", downloaded]);
+        var result = await WatermarkRemovalProduction.RestoreAudioAsync(prepared.Info.Path, downloaded, Path.Combine(folder, "去水印成品.mp4"), CancellationToken.None);
+        var restored = await new Transcoder().ProbeAsync(result, CancellationToken.None);
+        Assert.Equal((240, 320, 1), (restored.Width, restored.Height, restored.AudioTracks));
+        Assert.True(await BrightnessAsync(result, 1) < 20);
+    }
 }
