@@ -182,6 +182,7 @@ public sealed partial class MainWindow : Window
         {
             ShowProductHome();
             await InitializeUpdatesAsync(true);
+            InitializeSupportAssistant();
         }
     }
     private async void OnLicenseTick(object? sender, EventArgs e) => await VerifyLicenseAsync();

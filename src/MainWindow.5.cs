@@ -246,6 +246,8 @@ public sealed partial class MainWindow : Window
         scroll.AllowDrop = true;
         scroll.DragOver += (_, e) =>
         {
+            if (composition != null) { CompositionDragOver(e, scroll); return; }
+            if (e.Data.GetDataPresent(TrackReorderFormat)) { UpdateTrackDrop(e, scroll); return; }
             e.Effects = EditUnlocked && (e.Data.GetDataPresent("VideoWorkbench.TrackAssets") || e.Data.GetDataPresent(DataFormats.FileDrop)) ? DragDropEffects.Copy : DragDropEffects.None;
             e.Handled = true;
         };
@@ -253,8 +255,10 @@ public sealed partial class MainWindow : Window
         scroll.Drop += async (_, e) =>
         {
             SetVideoDropTarget(false);
-            await HandleTrackDropAsync(e.Data);
             e.Handled = true;
+            if (composition != null) await SafeAsync(() => CompositionDropAsync(e));
+            else if (e.Data.GetDataPresent(TrackReorderFormat)) await SafeAsync(() => { CompleteTrackDrop(e.Data, e.GetPosition(timeline).X); return Task.CompletedTask; });
+            else await SafeAsync(() => HandleTrackDropAsync(e.Data));
         };
         timeline.MouseLeftButtonDown += (_, e) =>
         {
