@@ -86,6 +86,7 @@ sealed class TornerexSettingsDialog : Window
         getKey.Click+=(_,_)=>OpenAccountPage("https://www.aa.com.cn/?icode=YOUR_INVITE_CODE");
         keyActions.Children.Add(getKey);
         services.Children.Add(keyActions);
+        AddField(services,"MiniMax 官方 API Key",miniKey);AutomationProperties.SetName(miniKey,"MiniMax 官方 API Key");
         AddField(services,"文案改写模型（文字）",textModel);AddField(services,"画面内容分析模型（视觉）",analysisModel);
         // Any stored value other than "local" maps to the online option, index 0.
         visualMatchProvider.SelectedIndex=settings.VisualMatchProvider=="local"?1:0;AutomationProperties.SetName(visualMatchProvider,"素材匹配方式");
@@ -361,6 +362,8 @@ sealed class TornerexSettingsDialog : Window
         if(draft.Length>0)AiAccountSetup.Save(AiService.MediaKit,draft);
         var tornerex=key.Password.Trim();
         if(tornerex.Length>0)AiAccountSetup.Save(AiService.Tornerex,tornerex);
+        var mini=miniKey.Password.Trim();
+        if(mini.Length>0)AiAccountSetup.Save(AiService.MiniMax,mini);
         var ark=volcArkKey.Password.Trim();
         if(ark.Length>0)AiAccountSetup.Save(AiService.VolcArk,ark);
         SaveSpeechSettings();

@@ -3,9 +3,14 @@ using Xunit;
 namespace VideoWorkbench.Tests;
 
 /// <summary>
-/// The batch creation runner as the batch window starts it. The creation pipeline it hands each item to always ends
-/// in the quality review, which measures captions with WPF text and so cannot run on this machine; the test covers
-/// the runner's own source check, which comes before the pipeline.
+/// The batch creation runner as the batch window starts it. The creation pipeline it hands each item to
+/// (CreationPipeline.RunAsync, the same as one-click creation's) cannot finish on this machine, even with captions,
+/// dubbing, rewrite and cover off: with re-encoding on, its 重新转码 stage stops at CreationNormalization.RunAsync's
+/// JsonStore.SaveAsync of the TranscodeBatch, since TranscodeJob's Thumbnail and Filmstrip are WPF ImageSource
+/// properties and serialising the type loads PresentationCore although they are ignored; with re-encoding off, it
+/// stops at QualityReview.CheckAsync, whose body builds WPF FormattedText and so throws FileNotFoundException
+/// (PresentationCore) on its first call, before any check runs. The test covers the runner's own source check, which
+/// comes before the pipeline.
 /// </summary>
 [Collection("StudioStorage")]
 public sealed class BatchCreationTests : IDisposable

@@ -219,4 +219,55 @@ public sealed class MixToolsTests : IDisposable
         Assert.Equal(shots[1].Start, clips[1].At, 6);
         Assert.Equal(info.Duration, clips.Sum(item => item.Duration), 6);
     }
+
+    /// <summary>An online analysis whose every reply fails the check: an empty answer, as a paid call can come back.</summary>
+    private sealed class EmptyReplies : IVisualSearchAnalysis
+    {
+        public int Calls { get; private set; }
+        public void Prepare(CancellationToken token) { }
+        public Task<T> AnalyzeAsync<T>(string model, string prompt, IReadOnlyList<string> images, CancellationToken token) where T : class
+        {
+            Calls++;
+            return Task.FromResult(System.Text.Json.JsonSerializer.Deserialize<T>("{}", JsonStore.Options)!);
+        }
+    }
+
+    /// <summary>One picture, one line, searched online as smart mix searches its task's 素材匹配 folder.</summary>
+    private async Task<Func<TornerexSettings, Task>> OnlineSearchAsync(EmptyReplies analysis)
+    {
+        var picture = await new Transcoder().ProbeAsync(await VideoAsync("素材", "海.mp4", 2, "blue"), CancellationToken.None);
+        var matching = Path.Combine(folder, "任务", "素材匹配");
+        return settings => SmartMixMatching.SearchAsync([picture], [new SmartMixQuery("sea", "蓝色的海")], 6, matching, _ => { }, CancellationToken.None, settings, analysis);
+    }
+
+    [Fact]
+    public async Task VisualSearchSendsARejectedPaidCallAgainOnlyAfterItIsReviewed()
+    {
+        var analysis = new EmptyReplies();
+        var search = await OnlineSearchAsync(analysis);
+        var online = TornerexVisualSearch.SettingsFor("tornerex", "qwen3.5-plus");
+        await Assert.ThrowsAsync<IOException>(() => search(online));
+        // The rejected reply may have been charged: the next search stops before calling out.
+        var held = await Assert.ThrowsAsync<IOException>(() => search(online));
+        Assert.Contains("核对后重新分析", held.Message);
+        Assert.Equal(1, analysis.Calls);
+        Assert.Equal(1, await TornerexVisualSearch.AllowReviewedRetryAsync(Path.Combine(folder, "任务", "素材匹配"), CancellationToken.None));
+        await Assert.ThrowsAsync<IOException>(() => search(online));
+        Assert.Equal(2, analysis.Calls);
+    }
+
+    [Fact]
+    public async Task VisualSearchSwitchedToLocalCpuNeverGoesBackOnline()
+    {
+        var analysis = new EmptyReplies();
+        var search = await OnlineSearchAsync(analysis);
+        var online = TornerexVisualSearch.SettingsFor("tornerex", "qwen3.5-plus");
+        await Assert.ThrowsAsync<IOException>(() => search(online));
+        await TornerexVisualSearch.UseLocalAsync(Path.Combine(folder, "任务", "素材匹配"), CancellationToken.None);
+        // Online settings can no longer reach the service for this task, reviewed or not.
+        var fixedMethod = await Assert.ThrowsAsync<IOException>(() => search(online));
+        Assert.Contains("已固定素材匹配方式", fixedMethod.Message);
+        Assert.Equal(1, analysis.Calls);
+        Assert.Equal("local", TornerexVisualSearch.ReadSelection(Path.Combine(folder, "任务", "素材匹配")).Provider);
+    }
 }
