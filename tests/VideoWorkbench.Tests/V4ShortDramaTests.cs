@@ -7,7 +7,14 @@ public sealed class V4ShortDramaTests : IDisposable
 {
     private readonly string root = Path.Combine(Path.GetTempPath(), "V4ShortDramaTests_" + Guid.NewGuid().ToString("N"));
 
-    public void Dispose() { if (Directory.Exists(root)) Directory.Delete(root, true); }
+    private readonly string v4Root = V4Session.Root;
+
+    public void Dispose()
+    {
+        V4Session.Root = v4Root;
+        StudioStorage.TestRoot = null;
+        if (Directory.Exists(root)) Directory.Delete(root, true);
+    }
 
     [Fact]
     public void PresetsPassValidationAndLeaveFlipAndStickerAsChosen()
@@ -263,5 +270,76 @@ public sealed class V4ShortDramaTests : IDisposable
             StudioStorage.TestRoot = null;
             CredentialStore.TestFile = null;
         }
+    }
+
+    /// <summary>A people-workbench task imported from a 6 s clip, with the swap and voice steps off and its exports under root.</summary>
+    private async Task<V4Session> WorkbenchAsync()
+    {
+        Directory.CreateDirectory(root);
+        V4Session.Root = Path.Combine(root, "V4");
+        StudioStorage.TestRoot = Path.Combine(root, "studio");
+        VideoInfo video = await TestMedia.VideoAsync(root, "原片.mp4", 6);
+        V4Session session = await V4Session.ImportAsync(video.Path, CancellationToken.None);
+        (session.EnableCharacter, session.EnableVoice, session.ExportDirectory) = (false, false, Path.Combine(root, "成片"));
+        await session.SaveAsync();
+        return session;
+    }
+
+    [Fact]
+    public async Task TheWorkbenchsExportStepWithoutSwapOrVoiceRendersTheOriginalWithItsCheckRecord()
+    {
+        V4Session session = await WorkbenchAsync();
+        string source = session.Original.Project.Clips.Single().Source;
+
+        string? output = await new V4Workflow().RunStepAsync(session, 3, _ => { }, CancellationToken.None);
+
+        Assert.Equal("成片.mp4", Path.GetFileName(output));
+        VideoInfo exported = await new Transcoder().ProbeAsync(output!, CancellationToken.None);
+        Assert.Equal((320, 240, 1), (exported.Width, exported.Height, exported.AudioTracks));
+        Assert.InRange(exported.Duration, 5.9, 6.1);
+        TranscodeReport report = JsonSerializer.Deserialize<TranscodeReport>(await File.ReadAllTextAsync(output + ".校验.json"), JsonStore.Options)!;
+        Assert.Equal(await Transcoder.Md5Async(output!, CancellationToken.None), report.OutputMd5);
+        Assert.Equal(V4ExportProduction.Plan(session), report.Requested);
+        Assert.Equal(await Transcoder.Md5Async(source, CancellationToken.None), report.SourceFiles![source]);
+        Assert.Equal(("已完成", output, await ProjectTransport.HashAsync(output!, CancellationToken.None)), (session.State, session.ExportPath, session.ExportHash));
+        Assert.NotEqual("", session.WizardFingerprints[3]);
+    }
+
+    [Fact]
+    public async Task OnlyCaptionsConfirmedAgainstTheCurrentSoundAreAppliedAndExportedAsSrt()
+    {
+        V4Session session = await WorkbenchAsync();
+        session.Captions = new V4CaptionState
+        {
+            Enabled = true, OriginalHash = session.OriginalHash, Duration = session.Original.Project.Duration,
+            Settings = { Cues = [new CaptionCue { Start = .5, End = 2, Text = "你终于回来了" }, new CaptionCue { Start = 2.5, End = 4.25, Text = "这次我不会再走" }] }
+        };
+        string srt = Path.Combine(root, "字幕.srt");
+
+        // A draft that was never confirmed is neither applied nor written.
+        await Assert.ThrowsAsync<IOException>(() => V4Captions.ExportSrtAsync(session, srt, CancellationToken.None));
+        Assert.False(File.Exists(srt));
+
+        // Confirmed as the captions dialog confirms them: stamped with the current sound.
+        (session.Captions.Confirmed, session.Captions.SourceFingerprint) = (true, V4Captions.Fingerprint(session));
+        CompositionDocument applied = V4Captions.Apply(session);
+        await V4Captions.ExportSrtAsync(session, srt, CancellationToken.None);
+
+        Assert.True(applied.Project.Captions.Visible);
+        Assert.Equal(["你终于回来了", "这次我不会再走"], applied.Project.Captions.Cues.Select(cue => cue.Text));
+        Assert.Equal(new byte[] { 0xEF, 0xBB, 0xBF }, File.ReadAllBytes(srt)[..3]);
+        Assert.Equal([(.5, 2d, "你终于回来了"), (2.5, 4.25, "这次我不会再走")],
+            CaptionRenderer.Import(await File.ReadAllTextAsync(srt), double.MaxValue).Select(cue => (cue.Start, cue.End, cue.Text)));
+    }
+
+    [Fact]
+    public async Task AWatermarkTaskForAnAccountThatIsNotSignedInIsNotPrepared()
+    {
+        V4Session session = await WorkbenchAsync();
+
+        await Assert.ThrowsAsync<UnauthorizedAccessException>(() => V4Watermark.PrepareAsync(session, "user", _ => { }, CancellationToken.None));
+
+        Assert.Empty(session.WatermarkTasks);
+        Assert.False(Directory.Exists(Path.Combine(session.Folder, "去水印")));
     }
 }
