@@ -385,3 +385,160 @@ public sealed class StudioUserTextTests
         Assert.Equal("一二三", StudioUserText.VisibleText("一二三四五", 3));
     }
 }
+
+/// <summary>Paid calls reserve their estimate before the request and mark it after, as TornerexClient does.</summary>
+[Collection("StudioStorage")]
+public sealed class SpendingLedgerTests
+{
+    [Fact]
+    public async Task AReservationPastTheTaskLimitIsRefusedUntilAnEntryIsConfirmedNotCharged()
+    {
+        using var temp = new TempFolder();
+        StudioStorage.TestRoot = Path.Combine(temp.Path, "studio");
+        // The main window's confirmation, accepting the quoted price.
+        Spending.Confirm = (_, estimate, _) => Task.FromResult(new SpendingDecision(true, estimate ?? 0, false));
+        try
+        {
+            // 10,000 characters at 0.002 is 20 of the default 30 per task.
+            var quote = new SpendingQuote("配音生成", "minimax:speech-02-hd:speech", 10_000, 0.002m, "按官方公布价格估算");
+            using var scope = Spending.Scope(Guid.NewGuid());
+            var first = await Spending.ReserveAsync(quote, default);
+            await Spending.MarkAsync(first, "已提交");
+            var entry = Assert.Single(await Spending.EntriesAsync());
+            Assert.Equal((20m, "已提交"), (entry.Estimated, entry.State));
+
+            await Assert.ThrowsAsync<BudgetNotSubmittedException>(() => Spending.ReserveAsync(quote, default));
+            Assert.Single(await Spending.EntriesAsync());
+
+            await Spending.MarkAsync(first, "确认未扣费");
+            var second = await Spending.ReserveAsync(quote, default);
+            Assert.Equal(new[] { (first!.Id, "确认未扣费"), (second!.Id, "提交待确认") }, (await Spending.EntriesAsync()).Select(entry => (entry.Id, entry.State)));
+        }
+        finally { Spending.Confirm = null; StudioStorage.TestRoot = null; }
+    }
+}
+
+/// <summary>Autosave writes the editor's document into the session's history, as the main window's timer does.</summary>
+[Collection("StudioStorage")]
+public sealed class ProjectHistoryTests
+{
+    [Fact]
+    public async Task SavedVersionsAreListedAndOfferedBackUntilTheSessionClosesCleanly()
+    {
+        using var temp = new TempFolder();
+        StudioStorage.TestRoot = Path.Combine(temp.Path, "studio");
+        try
+        {
+            var info = await TestMedia.VideoAsync(temp.Path, "素材.mp4", 2);
+            var project = new CompositionProject();
+            project.Tracks[0].Clips.Add(TestMedia.Clip(info, 0, 0, 2));
+            var history = new ProjectHistory();
+            await history.SaveAsync(StudioStorage.Document(project, "source"), "开始编辑");
+            // Moving only the cursor makes no new version.
+            await history.SaveAsync(StudioStorage.Document(project, "source", 1.5), "自动保存");
+            project.Tracks[0].Clips[0] = project.Tracks[0].Clips[0] with { End = 1.5 };
+            await history.SaveAsync(StudioStorage.Document(project, "source"), "自动保存");
+
+            var versions = await ProjectHistory.AllAsync();
+            Assert.Equal(new[] { ("自动保存", 1.5), ("开始编辑", 2.0) }, versions.Select(version => (version.Name, version.Duration)));
+            var restored = JsonSerializer.Deserialize<CompositionDocument>(File.ReadAllText(versions[0].File), JsonStore.Options)!;
+            Assert.Equal(1.5, restored.Project.Duration, 3);
+            Assert.Equal(versions.Select(version => version.Id).Reverse(), (await ProjectHistory.InterruptedAsync())!.Versions.Select(version => version.Id));
+
+            await history.CloseAsync();
+            Assert.Null(await ProjectHistory.InterruptedAsync());
+            Assert.Equal(2, (await ProjectHistory.AllAsync()).Count);
+        }
+        finally { StudioStorage.TestRoot = null; }
+    }
+}
+
+[Collection("StudioStorage")]
+public sealed class HomeCardPreferencesTests
+{
+    [Fact]
+    public async Task SavedCardsComeBackOnceEachAndAnUnreadableFileGivesNone()
+    {
+        using var temp = new TempFolder();
+        StudioStorage.TestRoot = Path.Combine(temp.Path, "studio");
+        try
+        {
+            var preferences = HomeCardPreferences.Load();
+            preferences.Tools = ["highlights", "dubbing", "highlights"];
+            await preferences.SaveAsync();
+            Assert.Equal(new[] { "highlights", "dubbing" }, HomeCardPreferences.Load().Tools);
+
+            File.WriteAllText(HomeCardPreferences.FilePath, "{\"tools\":[");
+            Assert.Empty(HomeCardPreferences.Load().Tools);
+        }
+        finally { StudioStorage.TestRoot = null; }
+    }
+}
+
+public sealed class PlatformPresetsTests
+{
+    [Fact]
+    public void APlatformPresetSetsItsRatioAndQualityAndTheFreePresetKeepsThem()
+    {
+        var current = new TranscodeOptions { HighQuality = true, Output = "成品" };
+        var vertical = PlatformPresets.Apply(PlatformPresets.All.Single(preset => preset.Id == "vertical"), current, true);
+        vertical.Validate();
+        Assert.Equal(("9:16", 1080, "30", 8, true, "成品", "vertical", true), (vertical.AspectRatio, vertical.ShortSide, vertical.FrameRate, vertical.BitrateMbps, vertical.HighQuality, vertical.Output, vertical.Platform, vertical.SafeAreas));
+
+        var free = PlatformPresets.Apply(PlatformPresets.All[0], vertical, false);
+        free.Validate();
+        Assert.Equal(("9:16", 1080, "30", 8, "", false), (free.AspectRatio, free.ShortSide, free.FrameRate, free.BitrateMbps, free.Platform, free.SafeAreas));
+    }
+}
+
+[Collection("StudioStorage")]
+public sealed class UsageGuideTests
+{
+    [Fact]
+    public async Task CheckFindsChangedAndMissingMediaBesideReadyOnes()
+    {
+        using var temp = new TempFolder();
+        StudioStorage.TestRoot = Path.Combine(temp.Path, "studio");
+        CredentialStore.TestFile = Path.Combine(temp.Path, "credentials.json");
+        try
+        {
+            var kept = await TestMedia.VideoAsync(temp.Path, "保留.mp4", 1);
+            var changed = await TestMedia.VideoAsync(temp.Path, "改动.mp4", 1);
+            var moved = await TestMedia.VideoAsync(temp.Path, "移走.mp4", 1);
+            var project = new CompositionProject();
+            project.Tracks[0].Clips.AddRange([TestMedia.Clip(kept, 0, 0, 1), TestMedia.Clip(changed, 1, 0, 1), TestMedia.Clip(moved, 2, 0, 1)]);
+            var document = StudioStorage.Document(project, "source");
+            await TestMedia.VideoAsync(temp.Path, "改动.mp4", 2);
+            File.Delete(moved.Path);
+
+            var results = await UsageGuide.CheckAsync(document, _ => { }, default);
+            string State(string item) => results.Single(result => result.Item == item).State;
+            Assert.Equal(("可用", "可用", "可用", "需处理", "需找回", "未设置"),
+                (State("保存空间"), State("播放与制作"), State("保留.mp4"), State("改动.mp4"), State("移走.mp4"), State("典名账号")));
+            Assert.Empty(Directory.EnumerateFiles(StudioStorage.Root));
+        }
+        finally { StudioStorage.TestRoot = null; CredentialStore.TestFile = null; }
+    }
+}
+
+public sealed class TimelineChaptersTests
+{
+    [Fact]
+    public async Task GeneratedChaptersFollowCutsAndTheIntervalAndKeepManualMarks()
+    {
+        using var temp = new TempFolder();
+        var info = await TestMedia.VideoAsync(temp.Path, "长片.mp4", 20);
+        var project = new CompositionProject();
+        // The second clip starts 0.1 s after the 20 s grid point, too close for a chapter of its own.
+        project.Tracks[0].Clips.AddRange([TestMedia.Clip(info, 0, 0, 20), TestMedia.Clip(info, 20.1, 0, 19.9)]);
+        project.Chapters.Add(TimelineChapters.At(project, 12, " 打斗 ", "重点"));
+
+        TimelineChapters.Generate(project, 10);
+        Assert.Equal(new[] { 0.0, 10, 12, 20, 30 }, project.Chapters.Select(chapter => Math.Round(chapter.Time, 3)));
+        TimelineChapters.Generate(project, 30);
+        Assert.Equal(new[] { (0.0, "时间章节 1"), (12.0, "打斗"), (20.1, "时间章节 2"), (30.0, "时间章节 3") }, project.Chapters.Select(chapter => (Math.Round(chapter.Time, 3), chapter.Title)));
+        var last = project.Chapters[^1];
+        Assert.Equal(project.Tracks[0].Clips[1].Id, last.ClipId);
+        Assert.Equal(9.9, last.SourceTime, 3);
+    }
+}
