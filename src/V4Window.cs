@@ -72,6 +72,9 @@ internal sealed class V4Window : Window
         var captions = Command("字幕核对", async () => { RequireIdle(); await ReviewCaptionsAsync(Current); });
         DockPanel.SetDock(captions, Dock.Right);
         photoRow.Children.Add(captions);
+        var srt = Command("导出字幕", ExportCaptionsAsync);
+        DockPanel.SetDock(srt, Dock.Right);
+        photoRow.Children.Add(srt);
         var watermark = Command("去水印", WatermarkAsync);
         DockPanel.SetDock(watermark, Dock.Right);
         photoRow.Children.Add(watermark);
@@ -223,6 +226,17 @@ internal sealed class V4Window : Window
         catch { value.Captions = previous; throw; }
         status.Text = dialog.Result.Confirmed ? "字幕已确认。" : "字幕已保存，尚待确认。";
         return dialog.Result.Confirmed;
+    }
+
+    /// <summary>Exports the confirmed captions of the task as SRT.</summary>
+    private async Task ExportCaptionsAsync()
+    {
+        RequireIdle();
+        var current = Current;
+        var dialog = new Microsoft.Win32.SaveFileDialog { Title = "导出字幕", Filter = "SRT 字幕|*.srt", FileName = current.Name + ".srt" };
+        if (dialog.ShowDialog(this) != true) return;
+        await V4Captions.ExportSrtAsync(current, dialog.FileName, CancellationToken.None);
+        status.Text = "字幕已导出：" + dialog.FileName;
     }
 
     /// <summary>
