@@ -285,3 +285,227 @@ public sealed class V5DeliveryMediaKitTests : IClassFixture<MediaKitStandIn>, ID
         return average == "inf" ? double.PositiveInfinity : double.Parse(average, CultureInfo.InvariantCulture);
     }
 }
+
+/// <summary>
+/// The V5 steps that run on this machine, each on a task made as the short-drama window makes it
+/// (imported ffmpeg episode, two selected shots), with the advice a finished analysis leaves.
+/// </summary>
+[Collection("StudioStorage")]
+public sealed class V5LocalStepsTests : IDisposable
+{
+    private readonly string folder = TestMedia.Folder("v5-local-steps");
+    private readonly string root = V4ShortDramaProduction.Root;
+
+    public V5LocalStepsTests()
+    {
+        CredentialStore.TestFile = Path.Combine(folder, "credentials.json");
+        AiAccountSetup.Interactive = false;
+        StudioStorage.TestRoot = Path.Combine(folder, "studio");
+        V4ShortDramaProduction.Root = Path.Combine(folder, "短剧");
+    }
+
+    public void Dispose()
+    {
+        CredentialStore.TestFile = null;
+        StudioStorage.TestRoot = null;
+        V4ShortDramaProduction.Root = root;
+        try { Directory.Delete(folder, true); } catch (IOException) { }
+    }
+
+    /// <summary>An 8 s episode with two selected shots, 0–3 s and 4–7 s, in the plan.</summary>
+    private async Task<(V4ShortDramaSession Session, Dictionary<string, Guid> References)> TaskAsync(string name = "任务")
+    {
+        var video = await TestMedia.VideoAsync(folder, name + "第1集.mp4", 8);
+        var session = await V4ShortDramaProduction.CreateAsync(Path.Combine(folder, name));
+        await V4ShortDramaProduction.ImportAsync(session, [video.Path], _ => { }, CancellationToken.None);
+        var source = session.Sources.Single().Id;
+        var first = V4ShortDramaProduction.AddShot(session, source, 0, 3, "开场");
+        var second = V4ShortDramaProduction.AddShot(session, source, 4, 7, "转折");
+        first.Selected = second.Selected = true;
+        V4ShortDramaProduction.UseSelected(session);
+        return (session, new Dictionary<string, Guid> { ["S01"] = first.Id, ["S02"] = second.Id });
+    }
+
+    private static V5EditorialPlan Plan(V4ShortDramaSession session, Dictionary<string, Guid> references, V5MixOptions options, params V5ShotAdvice[] shots)
+    {
+        string hash = new('A', 64);
+        var reply = V5MixEnhancements.NormalizeEvidence(session, references, new V5EditorialReply { Order = ["S01", "S02"], Shots = [.. shots] }, []);
+        return V5MixEnhancements.Interpret(session, options, references, reply, hash, hash);
+    }
+
+    [Fact]
+    public async Task AudioFinishBringsTheCandidateToMinusSixteenLufsAndKeepsItsVideoStream()
+    {
+        var episode = await TestMedia.VideoAsync(folder, "第1集.mp4", 40);
+        var job = await V4AutoMix.CreateAsync([episode.Path], new V4AutoMixOptions { AudioMode = "original", MixStrategy = "random", AudioFinish = new() },
+            _ => { }, CancellationToken.None);
+        // A quiet candidate: the tone 20 dB down.
+        string candidate = Path.Combine(folder, "候选.mp4");
+        await ProcessRunner.RunAsync(new Transcoder().Ffmpeg, ["-v", "error", "-nostdin", "-f", "lavfi", "-i", "testsrc2=size=320x240:rate=25:duration=6",
+            "-f", "lavfi", "-i", "sine=frequency=440:sample_rate=48000:duration=6", "-af", "volume=-20dB", "-c:v", "libx264", "-pix_fmt", "yuv420p", "-c:a", "aac", "-shortest", candidate]);
+
+        var result = (await V5AudioFinish.PrepareAsync(job, candidate, _ => { }, CancellationToken.None))!;
+
+        // Measured apart from the program, by ffmpeg's EBU R128 meter.
+        var lines = new List<string>();
+        await ProcessRunner.RunAsync(new Transcoder().Ffmpeg, ["-nostdin", "-i", result.OutputPath, "-map", "0:a:0", "-af", "ebur128", "-f", "null", "-"], onLine: lines.Add);
+        double loudness = double.Parse(lines.Select(line => Regex.Match(line, @"^\s*I:\s*(-?[0-9.]+) LUFS")).Last(match => match.Success).Groups[1].Value, CultureInfo.InvariantCulture);
+        Assert.InRange(loudness, -16.8, -15.2);
+        Assert.True(result.TruePeakDbfs <= -1.5);
+        Assert.Equal(await VideoHashAsync(candidate), await VideoHashAsync(result.OutputPath));
+        Assert.Equal(await ProjectTransport.HashAsync(result.OutputPath, CancellationToken.None), result.OutputHash);
+    }
+
+    private static Task<string> VideoHashAsync(string path) => ProcessRunner.RunAsync(new Transcoder().Ffmpeg,
+        ["-v", "error", "-nostdin", "-i", path, "-map", "0:v:0", "-c:v", "copy", "-f", "hash", "-hash", "sha256", "-"]);
+
+    [Fact]
+    public async Task OpeningPreviewsFollowTheHookAdviceAndAnExportedWorkIsFoundInTheNextOnesHistory()
+    {
+        var options = new V5MixOptions { HookVariants = true, HistoryComparison = true };
+        async Task<(V4AutoMixJob Job, V4AutoMixReport Report)> JobAsync(string name)
+        {
+            var (session, references) = await TaskAsync(name);
+            session.Editorial = Plan(session, references, options,
+                new V5ShotAdvice { Shot = "S01", HookScore = 40, HookKind = "context", Summary = "交代" },
+                new V5ShotAdvice { Shot = "S02", HookScore = 90, HookKind = "conflict", Summary = "对峙" });
+            var report = new V4AutoMixReport();
+            var source = session.Sources.Single();
+            // Both tasks cut the same ranges from episodes of equal bytes.
+            foreach (var shot in session.Plan.Select(id => session.Shots.Single(value => value.Id == id)))
+                report.Mapping.Add(new() { Source = source.Name, SourceHash = source.Hash, SourceStart = shot.Start, SourceEnd = shot.End });
+            var job = new V4AutoMixJob { Session = session, Options = new() { Enhancements = options }, CandidateHash = Convert.ToHexString(Guid.NewGuid().ToByteArray()) + new string('0', 32), Report = report };
+            return (job, report);
+        }
+        var (first, firstReport) = await JobAsync("第一版");
+        await V5MixEnhancements.PrepareExtrasAsync(first, firstReport, _ => { }, CancellationToken.None);
+        string video = Path.Combine(folder, "导出", "第一版.mp4");
+        Directory.CreateDirectory(Path.GetDirectoryName(video)!);
+        await V5MixEnhancements.ExportExtrasAsync(first, video, CancellationToken.None);
+        var (second, secondReport) = await JobAsync("第二版");
+
+        await V5MixEnhancements.PrepareExtrasAsync(second, secondReport, _ => { }, CancellationToken.None);
+
+        // The conflict shot comes first, then the other; each preview is the shot's own 3 s.
+        var previews = first.Extras!.Artifacts.Where(value => value.ShotId.HasValue).ToArray();
+        Assert.Equal([first.Session.Editorial!.References["S02"], first.Session.Editorial.References["S01"]], previews.Select(value => value.ShotId!.Value));
+        Assert.InRange((await new Transcoder().ProbeAsync(previews[0].Path, CancellationToken.None)).Duration, 2.9, 3.1);
+        string exported = Path.Combine(folder, "导出", "第一版_发布素材", Path.GetFileName(previews[0].Path));
+        Assert.Equal(previews[0].Hash, await ProjectTransport.HashAsync(exported, CancellationToken.None));
+        Assert.Empty(first.Extras.HistoryMatches);
+        Assert.Equal($"第一版.mp4：本次来源时长重合{1d:P0}", Assert.Single(second.Extras!.HistoryMatches));
+        Assert.Contains(secondReport.Findings, finding => finding.Dimension == "自己的作品历史" && finding.Status == "有1份历史选段重合");
+    }
+
+    [Fact]
+    public async Task PictureAdviceCropsTheConfidentShotAndMatchesColourWithinTheScene()
+    {
+        var (session, references) = await TaskAsync();
+        V4ShortDramaDedup.ApplyPreset(session.Dedup, "off");
+        var options = new V5MixOptions { SafeFraming = true, Picture = new() { ShotLanguage = true, MatchColor = true, Look = "warm" } };
+        V5PictureAdvice Visual(string frame) => new() { Scene = "客厅", Role = "speaker", Frame = frame, Join = "direct", Motion = "none", FastMotion = false };
+        session.Editorial = Plan(session, references, options,
+            new V5ShotAdvice { Shot = "S01", Confidence = .95, ProtectedBox = [.3, .3, .7, .7], Visual = Visual("medium") },
+            new V5ShotAdvice { Shot = "S02", Confidence = .95, ProtectedBox = [.3, .3, .7, .7], Visual = Visual("full") });
+        session.Editorial.PictureSamples = [
+            new() { ShotId = references["S01"], Luma = .40, Warmth = 0, ExposureRange = .02, Motion = .05, Detail = .05, Image = "s01.jpg", Hash = new string('B', 64) },
+            new() { ShotId = references["S02"], Luma = .60, Warmth = .2, ExposureRange = .02, Motion = .05, Detail = .05, Image = "s02.jpg", Hash = new string('C', 64) }];
+
+        CompositionDocument document = V4ShortDramaProduction.BuildDocument(session);
+
+        var clips = document.Project.Tracks.Single(track => track.Name == "短剧片段与原声").Clips;
+        // The medium shot loses 6.5% a side, short of its protected box; the full shot keeps its frame.
+        Assert.Equal((.065, .065, .065, .065), (clips[0].Frame!.Left, clips[0].Frame!.Top, clips[0].Frame!.Right, clips[0].Frame!.Bottom));
+        Assert.Equal(0, clips[1].Frame!.Left + clips[1].Frame!.Top + clips[1].Frame!.Right + clips[1].Frame!.Bottom);
+        // Brightness moves at most 0.035 towards the scene's mean; half the warmth gap, plus the warm look.
+        Assert.Equal(.035, clips[0].Color!.Brightness, 6);
+        Assert.Equal(-.035, clips[1].Color!.Brightness, 6);
+        Assert.Equal(.17, clips[0].Color!.Warmth, 6);
+        Assert.Equal(.07, clips[1].Color!.Warmth, 6);
+    }
+
+    [Fact]
+    public void TheContentLanguageIsTakenOnlyWhenEveryEpisodeSpeaksIt()
+    {
+        V4ShortDramaSource Source(string text)
+        {
+            var source = new V4ShortDramaSource();
+            source.Cues.Add(new CaptionCue { Start = 0, End = 3, Text = text });
+            return source;
+        }
+        const string chinese = "你答应过我的事呢，那笔钱我早就还给你了，别再来找我";
+        const string english = "You promised me that money would be back by Friday, and now you say it is gone";
+
+        Assert.Equal("en", V5ContentLanguage.Detect(english));
+        Assert.Null(V5ContentLanguage.Detect("OK 好的"));
+        Assert.Equal("zh", V5ContentLanguage.Infer(new V4ShortDramaSession { Sources = [Source(chinese), Source(chinese)] }));
+        Assert.Null(V5ContentLanguage.Infer(new V4ShortDramaSession { Sources = [Source(chinese), Source(english)] }));
+    }
+
+    [Fact]
+    public async Task ARevisedNarrationScriptKeepsEachBridgesTimeAndRefusesTextTooLongForIt()
+    {
+        var (parent, references) = await TaskAsync();
+        parent.NarrationRequested = true;
+        parent.NarrationOptions = new();
+        parent.Editorial = Plan(parent, references, new V5MixOptions());
+        // 2.4 s of bridges in 6 s of shots: the 40% the options ask for.
+        parent.AudioRebuild = new V4AutoMixNarrationResult { Transition = new V5TransitionNarrationResult { Windows = [
+            new() { Id = "B01", Start = .5, End = 1.7, Text = "她在等", EvidenceShotIds = [references["S01"]] },
+            new() { Id = "B02", Start = 3.5, End = 4.7, Text = "钱没了", EvidenceShotIds = [references["S02"]] }] } };
+        var target = JsonSerializer.Deserialize<V4ShortDramaSession>(JsonSerializer.Serialize(parent, JsonStore.Options), JsonStore.Options)!;
+        target.Editorial = null;
+        target.AudioRebuild = null;
+
+        V4AutoMix.ApplyTransitionScriptRevision(parent, target, "[B01] 他开口\n\n[B02] 真相来了", "父任务.v4auto", null);
+
+        Assert.Equal(["他开口", "真相来了"], V5TransitionNarration.ParseManualScript(parent, target.Editorial!.ManualScript!, parent.AudioRebuild.Transition.Windows));
+        Assert.Equal([(.5, 1.7), (3.5, 4.7)], target.Editorial.TransitionNarrationWindows!.Select(window => (window.Start, window.End)));
+        Assert.Equal([(.5, 1.7), (3.5, 4.7)], V5TransitionNarration.PlanWindows(target).Select(window => (window.Start, window.End)));
+        // Five characters cannot be spoken in a 1.2 s bridge.
+        var error = Assert.Throws<IOException>(() => V5TransitionNarration.ParseManualScript(parent, "他终于开口\n真相来了", parent.AudioRebuild.Transition.Windows));
+        Assert.StartsWith("B01的文字过长", error.Message);
+    }
+
+    [Fact]
+    public async Task SavedCommonSettingsLoadBackWithoutTheEpisodeConfirmationAndAForeignOneIsRefused()
+    {
+        string file = Path.Combine(folder, "common-mix-preferences.json");
+        var chosen = V5CommonWorkflow.Create(V5CommonWorkflow.Presets[1]);
+        chosen.EpisodesConfirmed = true;
+        await JsonStore.SaveAsync(file, chosen, CancellationToken.None);
+
+        var loaded = V5CommonWorkflow.Load(file);
+
+        Assert.Equal((90, "narration", .40, "auto-female"), (loaded.TargetSeconds, loaded.AudioMode, loaded.NarrationOptions!.Ratio, loaded.NarrationOptions.VoiceId));
+        Assert.False(loaded.EpisodesConfirmed);
+        Assert.Equal(65, V5CommonWorkflow.Load(Path.Combine(folder, "none.json")).TargetSeconds);
+        chosen.VisualMode = "illustrated";
+        await JsonStore.SaveAsync(file, chosen, CancellationToken.None);
+        Assert.Throws<IOException>(() => V5CommonWorkflow.Load(file));
+    }
+
+    [Fact]
+    public void AFailureIsQueuedOnceAsAFixedSummaryWithoutItsOwnText()
+    {
+        string logs = Path.Combine(folder, "诊断");
+        var at = new DateTimeOffset(2026, 3, 1, 8, 30, 0, TimeSpan.FromHours(8));
+        var service = new V5DiagnosticService(logs, () => at, runWorker: false);
+        var failure = new HttpRequestException("token sk-secret refused", null, System.Net.HttpStatusCode.TooManyRequests);
+        var task = Guid.NewGuid();
+
+        string id = service.Record(failure, new V5DiagnosticContext("speech", "分析素材", task, 3));
+
+        Assert.Equal(id, service.Record(failure, new V5DiagnosticContext("speech", "分析素材")));
+        string queue = File.ReadAllText(Path.Combine(logs, "queue.json"));
+        Assert.DoesNotContain("sk-secret", queue);
+        var entry = Assert.Single(JsonDocument.Parse(queue).RootElement.EnumerateArray());
+        var saved = entry.GetProperty("Event");
+        Assert.Equal((id, "rate-limit", "analysis", 429, 3, task.ToString("N")), (saved.GetProperty("event_id").GetString(), saved.GetProperty("error_code").GetString(),
+            saved.GetProperty("stage").GetString(), saved.GetProperty("http_status").GetInt32(), saved.GetProperty("source_number").GetInt32(), saved.GetProperty("task_id").GetString()));
+        Assert.Equal(at.UtcDateTime, saved.GetProperty("occurred_at").GetDateTimeOffset().UtcDateTime);
+        // Signed out, it stays on this machine; a new start reads it back.
+        Assert.Equal("仅保存在本机", entry.GetProperty("Status").GetString());
+        Assert.Equal("服务请求受到限流，请稍后核对原任务状态。", new V5DiagnosticService(logs, runWorker: false).GetSnapshot(id)!.Summary);
+    }
+}
