@@ -18,13 +18,14 @@ internal static class JsonStore
     /// Property names are matched without case and written as declared (no naming policy); enums
     /// stay numbers and the default encoder is kept, so callers can copy these options with a
     /// relaxed encoder for prompts. The instance is read-only, so stored hashes of serialized
-    /// values stay the same for the life of the program.
+    /// values stay the same for the life of the program. Fields are included, so a tuple used as
+    /// a fingerprint (CreatorProduction.Key) is written with its values rather than as {}.
     /// </summary>
     internal static JsonSerializerOptions Options { get; } = CreateOptions();
 
     private static JsonSerializerOptions CreateOptions()
     {
-        var options = new JsonSerializerOptions { PropertyNameCaseInsensitive = true };
+        var options = new JsonSerializerOptions { PropertyNameCaseInsensitive = true, IncludeFields = true };
         options.MakeReadOnly(populateMissingResolver: true);
         return options;
     }

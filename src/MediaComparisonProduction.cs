@@ -340,7 +340,7 @@ internal static class MediaComparisonProduction
         // 20,000,000 bytes whose hash matches. One failure rejects the whole result.
         foreach (var image in result.Samples.SelectMany(sample => new[] { (sample.FirstImage, sample.FirstImageHash), (sample.SecondImage, sample.SecondImageHash), (sample.DifferenceImage, sample.DifferenceImageHash) }))
             if (!File.Exists(image.Item1) || new FileInfo(image.Item1).Length > 20_000_000 || !Path.GetExtension(image.Item1).Equals(".png", StringComparison.OrdinalIgnoreCase) ||
-                await ProjectTransport.HashAsync(image.Item1, token) != image.Item2)
+                !string.Equals(await ProjectTransport.HashAsync(image.Item1, token), image.Item2, StringComparison.OrdinalIgnoreCase))
                 throw new IOException("对照图片已移动或变化，请找回比较结果文件；原素材和其他历史结果保留。");
         return result;
     }, token);

@@ -349,4 +349,137 @@ public sealed class LocalHelperTests : IDisposable
         Assert.All(cues, cue => Assert.Equal("whisper", cue.TimingSource));
         Assert.NotEmpty(stages);
     }
+
+    [Fact]
+    public async Task LocalSubtitleRemovalFillsTheBoxFromTheBackgroundAndKeepsTheSound()
+    {
+        // A navy picture with a white caption bar low in the frame from 0.5 s to 2.5 s, and a tone.
+        var path = Path.Combine(folder, "带字幕.mp4");
+        await ProcessRunner.RunAsync(new Transcoder().Ffmpeg, ["-v", "error", "-nostdin", "-y", "-f", "lavfi", "-i", "color=c=navy:s=320x240:r=25:d=3",
+            "-f", "lavfi", "-i", "sine=frequency=440:sample_rate=48000:d=3", "-vf", "drawbox=x=80:y=200:w=160:h=16:color=white:t=fill:enable='between(t,0.5,2.5)'",
+            "-c:v", "libx264", "-pix_fmt", "yuv420p", "-c:a", "aac", "-shortest", path]);
+        var video = await new Transcoder().ProbeAsync(path, CancellationToken.None);
+        var project = VideoProject(video);
+        var clip = project.Clips.Single();
+        var task = new AdvancedTask { Original = project, ClipId = clip.Id, Entry = AdvancedEntry.SubtitleRemoval, Folder = Path.Combine(folder, "硬字幕清除"), Provider = "local", Ratio = "9:16", Box = [.2, .8, .6, .1] };
+        task.Validate();
+        // The working copy, the request and the replacement as the dialog's local "清除所选片段硬字幕" runs them.
+        var copy = await AdvancedProduction.VideoAsync(clip, Path.Combine(task.Folder, "工作副本"), CancellationToken.None);
+        var work = Path.Combine(task.Folder, "视频处理");
+        var result = await AdvancedRuntime.ExecuteAsync(new() { ["action"] = "clean", ["video"] = copy, ["ffmpeg"] = new Transcoder().Ffmpeg, ["output"] = Path.Combine(work, "处理成品.mp4"),
+            ["box"] = task.Box, ["ratio"] = 9 / 16d, ["zoom"] = task.Zoom, ["manual"] = task.Manual, ["reframe"] = task.Reframe }, work, _ => { }, CancellationToken.None);
+        task.Prepared = await AdvancedProduction.ReplaceVideoAsync(task.Original, task.ClipId, result.GetProperty("output").GetString()!, false, CancellationToken.None);
+
+        var cleaned = task.Prepared.Clips.Single();
+        Assert.Equal((clip.Id, 320, 240, 1), (cleaned.Id, cleaned.Info.Width, cleaned.Info.Height, cleaned.Info.AudioTracks));
+        Assert.Equal(clip.Duration, cleaned.Duration, 1);
+        // Across the caption's row at 1.5 s: white before, navy after.
+        var before = await DecodeAsync(copy, "-ss", "1.5", "-frames:v", "1", "-vf", "crop=320:2:0:207,format=rgb24,scale=16:1:flags=area", "-f", "rawvideo");
+        var after = await DecodeAsync(cleaned.Source, "-ss", "1.5", "-frames:v", "1", "-vf", "crop=320:2:0:207,format=rgb24,scale=16:1:flags=area", "-f", "rawvideo");
+        Assert.All(Enumerable.Range(5, 6), cell => Assert.True(before[cell * 3] > 200, string.Join(",", before)));
+        Assert.All(Enumerable.Range(0, 16), cell => Assert.True(after[cell * 3] < 60 && after[cell * 3 + 1] < 60 && after[cell * 3 + 2] > 80, string.Join(",", after)));
+    }
+
+    [Fact]
+    public async Task ShotGroupingCutsAtEachShotAndExportsEditsOfTheKeptShotsAtTheTarget()
+    {
+        // Three 2 s shots, red, blue and green, one after another, with a tone.
+        var path = Path.Combine(folder, "三个镜头.mp4");
+        await ProcessRunner.RunAsync(new Transcoder().Ffmpeg, ["-v", "error", "-nostdin", "-y", "-f", "lavfi", "-i", "color=c=red:s=320x240:r=25:d=2", "-f", "lavfi", "-i", "color=c=blue:s=320x240:r=25:d=2",
+            "-f", "lavfi", "-i", "color=c=green:s=320x240:r=25:d=2", "-f", "lavfi", "-i", "sine=frequency=440:sample_rate=48000:d=6",
+            "-filter_complex", "[0:v][1:v][2:v]concat=n=3:v=1:a=0[v]", "-map", "[v]", "-map", "3:a", "-c:v", "libx264", "-pix_fmt", "yuv420p", "-c:a", "aac", "-shortest", path]);
+        var session = new ShotWorkflowSession();
+        var work = Path.Combine(folder, "镜头智组");
+        // As the dialog runs "添加视频" and "自适应分镜".
+        await ShotWorkflow.ImportAsync(session, [path], CancellationToken.None);
+        await ShotWorkflow.DetectAsync(session, work, _ => { }, CancellationToken.None);
+        Assert.True(session.Detected);
+        Assert.Equal(new[] { (0d, 2d), (2d, 4d), (4d, 6d) }, session.Shots.Select(shot => (Math.Round(shot.Start, 1), Math.Round(shot.End, 1))));
+        // Each shot has a preview of its own, and all of them went through the likeness check.
+        Assert.Equal(3, session.Shots.Select(shot => shot.Preview).Where(File.Exists).Distinct().Count());
+        Assert.Equal(3, session.Candidates.Checked);
+
+        // The user drops the green shot, confirms, asks for two 4 s edits and runs "制作并复核".
+        session.Shots[2].Keep = false;
+        session.Confirmed = true;
+        (session.Target, session.Count, session.Seed) = (4, 2, 1);
+        var original = StudioStorage.Document(VideoProject(session.Sources[0].Info), "16:9");
+        var run = await ShotWorkflow.ExportAsync(session, original, work, _ => { }, CancellationToken.None);
+
+        Assert.Equal(2, run.Results.Count);
+        foreach (var (result, index) in run.Results.Select((result, index) => (result, index + 1)))
+        {
+            var edit = await new Transcoder().ProbeAsync(result.Video, CancellationToken.None);
+            Assert.Equal(4, edit.Duration, 1);
+            Assert.All(result.Document.Project.Clips, clip => Assert.True(clip.End <= 4.01, $"{clip.Start}-{clip.End}"));
+            var review = Path.Combine(run.Folder, $"复核_{index:D2}");
+            Assert.True(File.Exists(Path.Combine(review, "成品视频.mp4")) && File.Exists(Path.Combine(review, "发布封面.png")));
+        }
+        Assert.True(File.Exists(Path.Combine(run.Folder, "完整完成记录.json")));
+    }
+
+    [Fact]
+    public async Task BrollPutsTheMatchedPictureOverTheRangeAndKeepsTheOriginalSound()
+    {
+        var original = await TestMedia.VideoAsync(folder, "原片.mp4", 6);
+        var project = VideoProject(original);
+        project.Captions.Cues = [new CaptionCue { Start = 2, End = 4, Text = "蓝色的海面" }];
+        var materials = new List<string>();
+        foreach (var colour in new[] { "red", "blue" })
+        {
+            var path = Path.Combine(folder, colour + ".mp4");
+            await ProcessRunner.RunAsync(new Transcoder().Ffmpeg, ["-v", "error", "-nostdin", "-y", "-f", "lavfi", "-i", $"color=c={colour}:s=320x240:r=25:d=4", "-c:v", "libx264", "-pix_fmt", "yuv420p", path]);
+            materials.Add(path);
+        }
+        var work = Path.Combine(folder, "原声辅镜");
+        // As the dialog runs: the session from the document's captions, "添加不同画面素材", "使用本机CPU继续",
+        // the range ticked, "匹配辅镜画面", the range confirmed, "生成辅镜成片".
+        var session = BrollWorkflow.Create(StudioStorage.Document(project, "source"));
+        await BrollWorkflow.ImportAsync(session, materials, CancellationToken.None);
+        await TornerexVisualSearch.UseLocalAsync(Path.Combine(work, "辅镜匹配"), CancellationToken.None);
+        session.Provider = "local";
+        var window = Assert.Single(session.Windows);
+        window.Selected = true;
+        await BrollWorkflow.MatchAsync(session, work, _ => { }, CancellationToken.None);
+        Assert.All(window.Pieces, piece => Assert.Equal(materials[1], piece.Source));
+        window.Confirmed = true;
+        await BrollWorkflow.ExportAsync(session, work, _ => { }, CancellationToken.None);
+
+        var output = await new Transcoder().ProbeAsync(session.Video, CancellationToken.None);
+        Assert.Equal(6, output.Duration, 1);
+        // Blue over the range, the original picture before it; the original tone all through.
+        static bool Blue(byte[] pixel) => pixel[2] > 200 && pixel[0] < 60 && pixel[1] < 60;
+        Assert.True(Blue(await DecodeAsync(session.Video, "-ss", "3", "-frames:v", "1", "-vf", "format=rgb24,scale=1:1:flags=area", "-f", "rawvideo")));
+        Assert.False(Blue(await DecodeAsync(session.Video, "-ss", "1", "-frames:v", "1", "-vf", "format=rgb24,scale=1:1:flags=area", "-f", "rawvideo")));
+        var sound = await DecodeAsync(session.Video, "-ss", "2.5", "-t", "1", "-vn", "-ac", "1", "-f", "s16le");
+        Assert.True(Enumerable.Range(0, sound.Length / 2).Max(i => Math.Abs((int)BitConverter.ToInt16(sound, i * 2))) > 2000);
+    }
+
+    [Fact]
+    public async Task ReuseAvoidanceFindsTheStretchTheReferenceTookAndExcludesItOnceConfirmed()
+    {
+        // A picture whose colours turn and that slides sideways; the reference is its seconds 2 to 6, encoded again.
+        var material = Path.Combine(folder, "素材.mp4");
+        await ProcessRunner.RunAsync(new Transcoder().Ffmpeg, ["-v", "error", "-nostdin", "-y", "-f", "lavfi", "-i", "testsrc2=size=320x240:rate=25:duration=8",
+            "-vf", "scroll=h=0.01,hue=h=t*40", "-c:v", "libx264", "-pix_fmt", "yuv420p", material]);
+        var reference = Path.Combine(folder, "已发布.mp4");
+        await ProcessRunner.RunAsync(new Transcoder().Ffmpeg, ["-v", "error", "-nostdin", "-y", "-ss", "2", "-t", "4", "-i", material, "-c:v", "libx264", "-crf", "28", "-an", reference]);
+        var session = new ReuseAvoidSession();
+        var work = Path.Combine(folder, "复用避让");
+        // As the dialog adds the material and the reference and runs "检查共同片段".
+        await ReuseAvoid.ImportAsync(session, [material], false, CancellationToken.None);
+        await ReuseAvoid.ImportAsync(session, [reference], true, CancellationToken.None);
+        await ReuseAvoid.AnalyzeAsync(session, work, _ => { }, CancellationToken.None);
+
+        Assert.Single(session.CompletedPairs);
+        var taken = session.Candidates.MaxBy(candidate => candidate.Range!.MatchedSamples)!;
+        Assert.InRange(taken.Range!.FirstStart, 1.8, 2.5);
+        Assert.InRange(taken.Range.FirstEnd, 5.5, 6.2);
+        // Until every candidate is answered nothing is excluded; confirmed ones become the excluded ranges.
+        Assert.Throws<IOException>(() => ReuseAvoid.Exclusions(session));
+        foreach (var candidate in session.Candidates) candidate.Avoid = candidate == taken;
+        var excluded = Assert.Single(ReuseAvoid.Exclusions(session));
+        Assert.Equal((material, taken.Range.FirstStart, taken.Range.FirstEnd), (excluded.Source, excluded.Start, excluded.End));
+        await ReuseAvoid.ValidateEvidenceAsync(session, work, CancellationToken.None);
+    }
 }

@@ -204,4 +204,75 @@ public sealed class StudioToolsTests
         Assert.Equal("未完成", session.Items[1].State);
         Assert.False(session.Items[1].Keep);
     }
+
+    [Fact]
+    public async Task HighlightsPickTheWindowsWithHookWordsAndExtractThemWithTheirCaptions()
+    {
+        var folder = Folder();
+        var video = await TestMedia.VideoAsync(folder, "访谈.mp4", 40);
+        var project = new CompositionProject();
+        project.Tracks[0].Clips.Add(TestMedia.Clip(video, 0, 0, video.Duration));
+        project.Captions.Cues = [new CaptionCue { Start = 2, End = 4, Text = "今天天气不错" }, new CaptionCue { Start = 12, End = 14, Text = "没想到结果竟然是这样！" },
+            new CaptionCue { Start = 30, End = 32, Text = "真相到底是什么？" }];
+        var document = StudioStorage.Document(project, "16:9");
+        // As the dialog's "寻找候选片段" reads 10 s pieces and two candidates.
+        var options = new HighlightOptions { Seconds = 10, Count = 2 };
+        var analysis = await HighlightTools.AnalyzeAsync(document, options, Path.Combine(folder, "精彩片段"), _ => { }, CancellationToken.None);
+        // Each piece opens a second before its hook line; the plain line loses.
+        Assert.Equal(new[] { (11d, 21d), (29d, 39d) }, analysis.Candidates.Select(c => (c.Start, c.End)));
+        Assert.Equal("没想到结果竟然是这样！", analysis.Candidates[0].Summary);
+
+        var piece = HighlightTools.Extract(document.Project, analysis, analysis.Candidates[0]);
+        var clip = Assert.Single(piece.Clips);
+        Assert.Equal((10d, 11d, 21d), (piece.Duration, clip.Start, clip.End));
+        var cue = Assert.Single(CaptionTiming.Project(piece));
+        Assert.Equal(("没想到结果竟然是这样！", 1d, 3d), (cue.Cue.Text, cue.Start, cue.End));
+    }
+
+    [Fact]
+    public async Task MaterialRightsCoverEachSourceAndKeepAStoredCopyOfTheProof()
+    {
+        var folder = Folder();
+        var own = await TestMedia.VideoAsync(folder, "自拍.mp4", 2);
+        var licensed = await TestMedia.VideoAsync(folder, "授权.mp4", 2, 660);
+        var project = new CompositionProject();
+        project.Tracks[0].Clips.AddRange([TestMedia.Clip(own, 0, 0, 2), TestMedia.Clip(licensed, 2, 0, 2)]);
+        Assert.Equal(2, (await MaterialRights.MissingAsync(project, CancellationToken.None)).Count);
+        var proof = Path.Combine(folder, "授权书.txt");
+        await File.WriteAllTextAsync(proof, "授权某某在短视频平台使用本片，期限一年。");
+        var evidence = Path.Combine(folder, "授权证明");
+        // As the dialog's "保存并应用" registers each source, proofs into the task's 授权证明 folder.
+        await MaterialRights.RegisterAsync(project, own.Path, "自有拍摄", "本人", "短视频发布", "", evidence, CancellationToken.None);
+        await MaterialRights.RegisterAsync(project, licensed.Path, "已获授权", "某某影视", "短视频平台，一年", proof, evidence, CancellationToken.None);
+
+        Assert.Empty(await MaterialRights.MissingAsync(project, CancellationToken.None));
+        var right = project.Rights.Single(r => r.Source == licensed.Path);
+        Assert.Equal(Path.GetDirectoryName(right.Evidence), evidence);
+        Assert.Equal(await File.ReadAllTextAsync(proof), await File.ReadAllTextAsync(right.Evidence));
+        // A stored proof that no longer matches its hash leaves the licensed source unproven.
+        await File.AppendAllTextAsync(right.Evidence, "（已改）");
+        Assert.Equal(["授权.mp4：缺少有效的授权或公版证明"], await MaterialRights.MissingAsync(project, CancellationToken.None));
+    }
+
+    [Fact]
+    public async Task ReviewNotesFollowThePictureThroughACutAndListInTheReport()
+    {
+        var video = await TestMedia.VideoAsync(Folder(), "样片.mp4", 10);
+        var project = new CompositionProject();
+        project.Tracks[0].Clips.Add(TestMedia.Clip(video, 0, 0, 10));
+        // As "添加当前" adds notes at the cursor.
+        project.Reviews.Add(ReviewNotes.At(project, 7, "这里画面偏暗", "审片"));
+        project.Reviews.Add(ReviewNotes.At(project, 3, "<这句删掉>", " "));
+        // Cutting 2–4 s (CaptionCut.Remove calls ReviewNotes.Cut) moves the later note with its picture and flags the one cut away.
+        var cut = CaptionCut.Remove(project, [new CaptionCut.Window(2, 4)]).Project;
+
+        var kept = cut.Reviews.Single(n => n.Text == "这里画面偏暗");
+        Assert.Equal((5d, 7d, false), (kept.Anchor.Time, kept.Anchor.SourceTime, kept.OriginalRemoved));
+        var removed = cut.Reviews.Single(n => n.Author == "用户");
+        Assert.Equal((2d, true), (removed.Anchor.Time, removed.OriginalRemoved));
+        var report = ReviewNotes.Report(cut);
+        Assert.Contains($"<td>00:00:02.000</td><td>{System.Net.WebUtility.HtmlEncode("待处理 · 原位置已移除")}</td><td>&lt;这句删掉&gt;</td><td>用户</td>", report);
+        Assert.Contains("<td>00:00:05.000</td><td>待处理</td><td>这里画面偏暗</td><td>审片</td>", report);
+        Assert.True(report.IndexOf("00:00:02.000") < report.IndexOf("00:00:05.000"));
+    }
 }
