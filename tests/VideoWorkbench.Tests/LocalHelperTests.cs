@@ -531,4 +531,48 @@ public sealed class LocalHelperTests : IDisposable
         Assert.Equal((material, taken.Range.FirstStart, taken.Range.FirstEnd), (excluded.Source, excluded.Start, excluded.End));
         await ReuseAvoid.ValidateEvidenceAsync(session, work, CancellationToken.None);
     }
+
+    [Fact]
+    public async Task PictureRepairEnlargesTheClipsRangeAndTheRepairedCopyTakesItsPlace()
+    {
+        var video = await FigureAsync();
+        var project = new CompositionProject();
+        project.Tracks[0].Clips.Add(TestMedia.Clip(video, 1, .5, 2.5));
+        var clip = project.Clips.Single();
+        // As 修复完整片段并应用 runs it at 2× (the dialog's default): the whole clip from 0, then the result applied.
+        var result = await CreatorProduction.RepairAsync(clip, 2, 0, false, Path.Combine(folder, "画质修复"), _ => { }, CancellationToken.None);
+        var repaired = (await CreatorProduction.ApplyRepairAsync(project, clip.Id, result.Output, CancellationToken.None)).Clips.Single();
+
+        Assert.Equal((clip.Id, result.Output, 640, 480, 1), (repaired.Id, repaired.Source, repaired.Info.Width, repaired.Info.Height, repaired.Info.AudioTracks));
+        Assert.Equal((1d, 0d, 2d), (repaired.At, repaired.Start, Math.Round(repaired.Duration, 1)));
+        // Across the enlarged middle row the figure (x 140–180 before) stays red in the centre, blue at both sides.
+        var row = await DecodeAsync(repaired.Source, "-ss", "1", "-frames:v", "1", "-vf", "crop=640:2:0:239,format=rgb24,scale=16:1:flags=area", "-f", "rawvideo");
+        Assert.All(new[] { 7, 8 }, cell => Assert.True(row[cell * 3] > 200 && row[cell * 3 + 2] < 60, string.Join(",", row)));
+        Assert.All(new[] { 0, 15 }, cell => Assert.True(row[cell * 3 + 2] > 200 && row[cell * 3] < 60, string.Join(",", row)));
+    }
+
+    [Fact]
+    public async Task PublishingCheckScoresTheSameVideoHighAndADifferentOneLow()
+    {
+        var original = await TestMedia.VideoAsync(folder, "原片.mp4", 3);
+        var other = await FigureAsync();
+        var document = StudioStorage.Document(VideoProject(original), "source");
+        var pack = Path.Combine(folder, "发布素材");
+        Directory.CreateDirectory(pack);
+        // The finished video as PublishingPack.CreateAsync renders it, a still of it as the cover, and the check it runs last;
+        // the project's own clip is the same video, the chosen reference a different one.
+        await CompositionRenderer.RenderAsync(document.Project, CreationPipeline.PreviewPlan(document.Project, document.AspectRatio, 320) with { BitrateMbps = 8 }, Path.Combine(pack, "成品视频.mp4"), (_, _) => { }, CancellationToken.None);
+        await CompositionRenderer.RenderStillAsync(document.Project, CreationPipeline.PreviewPlan(document.Project, document.AspectRatio, 320), Path.Combine(pack, "发布封面.png"), 1, CancellationToken.None);
+        var summary = await PublishingSimilarity.CheckAsync(document, new PublishingOptions { ReferencePaths = [other.Path, original.Path] }, pack, _ => { }, CancellationToken.None);
+
+        using var report = JsonDocument.Parse(await File.ReadAllTextAsync(Path.Combine(pack, "重复度检测.json")));
+        var rows = report.RootElement.GetProperty("rows").EnumerateArray().ToArray();
+        // One row per distinct reference, the project's clip first.
+        Assert.Equal([original.Path, other.Path], rows.Select(row => row.GetProperty("path").GetString()));
+        var same = rows[0].GetProperty("video").GetProperty("overall_score").GetDouble();
+        var different = rows[1].GetProperty("video").GetProperty("overall_score").GetDouble();
+        Assert.True(same > 90 && different < 70 && rows[0].GetProperty("image").GetProperty("maximum").GetDouble() > rows[1].GetProperty("image").GetProperty("maximum").GetDouble(), $"{same} {different}");
+        Assert.StartsWith($"视频相似度参考分最高 {same.ToString("0.0", System.Globalization.CultureInfo.InvariantCulture)} / 100；", summary);
+        Assert.Contains(Path.GetFileName(other.Path), await File.ReadAllTextAsync(Path.Combine(pack, "重复度检测.html")));
+    }
 }
