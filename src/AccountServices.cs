@@ -15,6 +15,8 @@ internal sealed class V4AccountServices : IV4AccountService
     /// </summary>
     internal static readonly Uri LicenseCheckout = new("https://portal.example/assets/checkout.html");
     internal static readonly Uri WalletCheckout = new("https://portal.example/assets/checkout.html?purpose=watermark");
+    /// <summary>The billing catalogue; VIDEOWORKBENCH_PORTAL_BASE names another host for it (for example a server on this machine).</summary>
+    internal static readonly string PlansEndpoint = (Environment.GetEnvironmentVariable("VIDEOWORKBENCH_PORTAL_BASE") is { Length: > 0 } address ? address.TrimEnd('/') + "/" : "https://portal.example/") + "api/billing/plans";
     /// <summary>
     /// One pooled client shared by every instance that is given no client. Redirects are off, so a
     /// 3xx from the plans endpoint fails the success check instead of being followed. The
@@ -95,7 +97,7 @@ internal sealed class V4AccountServices : IV4AccountService
         // reachable directly.
         if (purpose is not ("license" or "watermark"))
             throw new ArgumentException("请选择授权套餐或去水印充值。", nameof(purpose));
-        using var request = new HttpRequestMessage(HttpMethod.Get, "https://portal.example/api/billing/plans?purpose=" + purpose);
+        using var request = new HttpRequestMessage(HttpMethod.Get, PlansEndpoint + "?purpose=" + purpose);
         HttpResponseMessage sent;
         try
         {

@@ -222,7 +222,8 @@ internal static class ComponentPreparation
             Directory.CreateDirectory(Path.GetDirectoryName(local)!);
             if (await LocalSpeech.MatchesAsync(local, file.Sha256, file.Bytes, cancellation)) continue;
             var url = $"{UpdateService.Downloads}models/{file.Sha256}/{file.File}";
-            if (plan.Models.Contains("face-identity") && file.Sha256 == "0ba9fbfa01b5270c96627c4ef784da859931e02f04419c829e83484087c34e79" && file.Url == "https://media.githubusercontent.com/media/opencv/opencv_zoo/47534e27c9851bb1128ccc0102f1145e27f23f98/models/face_recognition_sface/face_recognition_sface_2021dec.onnx")
+            // A download host named by VIDEOWORKBENCH_DOWNLOADS_BASE serves this model too.
+            if (plan.Models.Contains("face-identity") && Environment.GetEnvironmentVariable("VIDEOWORKBENCH_DOWNLOADS_BASE") is not { Length: > 0 } && file.Sha256 == "0ba9fbfa01b5270c96627c4ef784da859931e02f04419c829e83484087c34e79" && file.Url == "https://media.githubusercontent.com/media/opencv/opencv_zoo/47534e27c9851bb1128ccc0102f1145e27f23f98/models/face_recognition_sface/face_recognition_sface_2021dec.onnx")
                 url = "https://media.githubusercontent.com/media/opencv/opencv_zoo/47534e27c9851bb1128ccc0102f1145e27f23f98/models/face_recognition_sface/face_recognition_sface_2021dec.onnx";
             await LocalSpeech.DownloadAsync(url, local, file.Sha256, file.Bytes, ReportText, cancellation);
         }

@@ -659,7 +659,7 @@ internal static class V4AutoMixNarration
             var payload = MiniMaxAudioClient.DubbingPayload(options, receipt.Result.Script);
             var spending = await Spending.ReserveAsync(Spending.Speech(options, receipt.Result.Script), token);
             progress("MiniMax 官方合成新解说，清澈男声，一次提交；不克隆原片角色声音");
-            using var request = new HttpRequestMessage(HttpMethod.Post, "https://api.minimax.cn/v1/t2a_v2")
+            using var request = new HttpRequestMessage(HttpMethod.Post, MiniMaxAudioClient.BaseUrl + "t2a_v2")
             {
                 Content = new StringContent(JsonSerializer.Serialize(payload), Encoding.UTF8, "application/json")
             };

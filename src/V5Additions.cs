@@ -188,7 +188,7 @@ internal static class V5SentenceSpeech
 
     private static async Task<(int Status, string Text)> SubmitAsync(string key, string payload, CancellationToken token)
     {
-        using HttpRequestMessage request = new(HttpMethod.Post, "https://api.minimax.cn/v1/t2a_v2") { Content = new StringContent(payload, Encoding.UTF8, "application/json") };
+        using HttpRequestMessage request = new(HttpMethod.Post, MiniMaxAudioClient.BaseUrl + "t2a_v2") { Content = new StringContent(payload, Encoding.UTF8, "application/json") };
         request.Headers.Authorization = new("Bearer", key);
         using HttpResponseMessage response = await Client.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, token);
         // The reply is read with a 32,000,000 limit; stored receipts above 36,000,000 bytes are

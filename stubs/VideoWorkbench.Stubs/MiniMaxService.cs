@@ -15,8 +15,8 @@ namespace VideoWorkbench.Stubs;
 /// <summary>
 /// Speech is espeak-ng reading the text in the asked format, with a pitch of its own for each voice
 /// id; recognition splits the uploaded audio at ffmpeg's silences (the words can't be recognized
-/// here, so each segment's text is "片段N"); a clone is made only from an uploaded sample of 10 s to
-/// 5 min with sound in it, and is then listed and usable.
+/// here, so each segment's text is "片段N", its speaker told by pitch); a clone is made only from an
+/// uploaded sample of 10 s to 5 min with sound in it, and is then listed and usable.
 /// </summary>
 public sealed class MiniMaxService : IAsyncDisposable
 {
@@ -109,12 +109,24 @@ public sealed class MiniMaxService : IAsyncDisposable
         if (form["response_format"].ToString() != "verbose_json")
             return Results.Json(new { text, base_resp = Success }, Plain);
         var words = form["timestamp_level"].ToString() == "word";
+        // Speakers are told apart by pitch: a segment whose zero-crossing rate is within 20% of an earlier speaker's
+        // is that speaker's, any other is a new speaker, numbered from 0 in order of first sound.
+        var pitches = new List<double>(); var speakers = new List<int>();
+        foreach (var segment in segments)
+        {
+            var log = await StandInMedia.RunAsync("ffmpeg", ["-nostdin", "-hide_banner", "-ss", segment.Start.ToString(CultureInfo.InvariantCulture), "-t",
+                (segment.End - segment.Start).ToString(CultureInfo.InvariantCulture), "-i", path, "-map", "0:a:0", "-af", "astats", "-f", "null", "-"], token, stderr: true);
+            var rate = double.Parse(Regex.Match(log, @"Zero crossings rate: ([0-9.]+)").Groups[1].Value, CultureInfo.InvariantCulture);
+            var speaker = pitches.FindIndex(known => Math.Abs(rate - known) <= .2 * known);
+            if (speaker < 0) { speaker = pitches.Count; pitches.Add(rate); }
+            speakers.Add(speaker);
+        }
         return Results.Json(new
         {
             task = "transcribe", language = "chinese", duration = Math.Round(duration, 3), text,
             segments = segments.Select((segment, index) => new
             {
-                id = index, start = segment.Start, end = segment.End, text = $"片段{index + 1}",
+                id = index, start = segment.Start, end = segment.End, text = $"片段{index + 1}", speaker = speakers[index],
                 words = words ? new[] { new { word = $"片段{index + 1}", start = segment.Start, end = segment.End } } : null
             }),
             base_resp = Success

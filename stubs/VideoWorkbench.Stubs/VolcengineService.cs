@@ -15,8 +15,9 @@ namespace VideoWorkbench.Stubs;
 /// <summary>
 /// Answers are worked out from each request: speech is espeak-ng reading the text, with each word's
 /// real place in the audio; recognition splits the fetched audio at ffmpeg's silences (the words
-/// themselves can't be recognized here, so each segment's text is "片段N"); music is an ffmpeg tone
-/// piece of the requested length chosen from the prompt; images are the request's picture put
+/// themselves can't be recognized here, so each segment's text is "片段N"); transition narration
+/// recalls a line heard before each window; music is an ffmpeg tone piece of the requested length
+/// chosen from the prompt; images are the request's picture put
 /// through ffmpeg at the requested size. MediaKit has its own stand-in, MediaKitService.cs.
 /// </summary>
 public sealed class VolcengineService : IAsyncDisposable
@@ -88,7 +89,8 @@ public sealed class VolcengineService : IAsyncDisposable
                 else if ((string?)part?["type"] == "image_url") pictures++;
         }
         var lines = string.Join('\n', texts).Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
-        var answer = new JsonObject { ["images"] = pictures, ["lines"] = lines.Length, ["first_line"] = lines.FirstOrDefault() ?? "" }.ToJsonString();
+        var answer = lines.FirstOrDefault(line => line.StartsWith("资料=", StringComparison.Ordinal)) is { } material && Bridges(material[3..]) is { } bridges
+            ? bridges : new JsonObject { ["images"] = pictures, ["lines"] = lines.Length, ["first_line"] = lines.FirstOrDefault() ?? "" }.ToJsonString();
         var prompt = string.Join('\n', texts).Length;
         return Results.Json(new
         {
@@ -97,6 +99,33 @@ public sealed class VolcengineService : IAsyncDisposable
             choices = new[] { new { index = 0, finish_reason = "stop", message = new { role = "assistant", content = answer } } },
             usage = new { prompt_tokens = prompt, completion_tokens = answer.Length, total_tokens = prompt + answer.Length }
         }, Plain);
+    }
+
+    /// <summary>
+    /// Transition narration (资料 with windows and the plan): each window gets a bridge that recalls the last line of
+    /// the latest planned shot with dialogue that starts before it, as its CJK characters within 80% of the window's
+    /// unit limit, citing that shot. Null when the material holds no windows.
+    /// </summary>
+    private static string? Bridges(string material)
+    {
+        var data = JsonNode.Parse(material, new JsonNodeOptions { PropertyNameCaseInsensitive = true });
+        if (data?["windows"] is not JsonArray windows) return null;
+        var plan = data["plan"]?.AsArray() ?? [];
+        var items = new JsonArray();
+        foreach (var window in windows)
+        {
+            var start = (double?)window?["start"] ?? 0;
+            var shot = plan.LastOrDefault(entry => (double?)entry?["transitionStart"] < start && entry?["dialogue"]?.AsArray().Count > 0);
+            var heard = string.Concat(((string?)shot?["dialogue"]?.AsArray().Last()?["text"] ?? "").Where(character => character is >= '\u3400' and <= '\u9fff'));
+            var room = Math.Min((int)((int?)window?["maximumUnits"] * .8 ?? 0) - 2, ((int?)window?["maximumTotalCharacters"] ?? 0) - 3);
+            items.Add(new JsonObject
+            {
+                ["id"] = (string?)window?["id"] ?? "",
+                ["text"] = heard.Length > 0 && room > 0 ? "此前" + heard[..Math.Min(room, heard.Length)] + "。" : "",
+                ["evidenceShotIds"] = shot is null ? new JsonArray() : new JsonArray((string?)shot["id"]),
+            });
+        }
+        return new JsonObject { ["bridges"] = items }.ToJsonString();
     }
 
     // Ark image generation: the first input picture scaled to the requested size by ffmpeg.

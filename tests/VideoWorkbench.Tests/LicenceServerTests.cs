@@ -12,6 +12,7 @@ public sealed class LicenceServerTests : IDisposable
 {
     private const string SessionTarget = "DramaCutAssistant/Account/Session";
     private static StandIn server = null!;
+    private static StandIn portal = null!;
     private readonly string credentials = Path.Combine(Path.GetTempPath(), "LicenceServerTests_" + Guid.NewGuid().ToString("N") + ".json");
 
     /// <summary>
@@ -23,6 +24,8 @@ public sealed class LicenceServerTests : IDisposable
     {
         server = LicenceServer.StartAsync().GetAwaiter().GetResult();
         Environment.SetEnvironmentVariable("VIDEOWORKBENCH_ACCOUNT_SERVER", server.Address.ToString());
+        portal = BillingPortal.StartAsync().GetAwaiter().GetResult();
+        Environment.SetEnvironmentVariable("VIDEOWORKBENCH_PORTAL_BASE", portal.Address.ToString());
     }
 
     public LicenceServerTests()
@@ -62,6 +65,16 @@ public sealed class LicenceServerTests : IDisposable
     }
 
     [Fact]
+    public async Task TheAccountCentreShowsTheLicencePlansCheapestFirstWithPaymentNotOpen()
+    {
+        // 购买授权 in the account centre reads the website catalogue; while it says payment is not open, no checkout starts.
+        var catalog = await new V4AccountServices().PlansAsync("license", CancellationToken.None);
+
+        Assert.Equal(("license", false), (catalog.Purpose, catalog.Ready));
+        Assert.Equal([("月付授权", "¥30.00", 0), ("年付授权", "¥288.00", 20)], catalog.Plans.Select(plan => (plan.Title, plan.Price, plan.DiscountPercent)));
+    }
+
+    [Fact]
     public async Task TheRelayJobStopsAtTheRefusedSessionBeforeAnyUpload()
     {
         // The timeline repaint relays its working copy as TimelineRepaint drives it: prepare, then upload.
@@ -75,5 +88,26 @@ public sealed class LicenceServerTests : IDisposable
         await ProcessRunner.RunAsync(new Transcoder().Ffmpeg, ["-v", "error", "-nostdin", "-y", "-f", "lavfi", "-i", "testsrc2=size=320x240:rate=25:duration=1", "-pix_fmt", "yuv420p", clip]);
         try { await Assert.ThrowsAsync<UnauthorizedAccessException>(() => service.UploadAsync(clip, CancellationToken.None)); }
         finally { File.Delete(clip); }
+    }
+
+    [Fact]
+    public async Task CloudSubtitleRemovalStopsAtTheRefusedSessionBeforeAnyWork()
+    {
+        // 清除字幕 on a 4 s clip of the timeline with the cloud chosen: the licence check comes before the clip is cut or relayed.
+        AiAccountSetup.Save(AiService.Tornerex, "sk-standin-licence-0123456789");
+        CredentialStore.Save("stored-session-token", SessionTarget);
+        var folder = TestMedia.Folder("LicenceServerTests");
+        try
+        {
+            var info = await TestMedia.VideoAsync(folder, "原片.mp4", 4);
+            var root = Path.Combine(folder, "任务");
+
+            var error = await Assert.ThrowsAsync<IOException>(() => CloudSubtitleRemoval.CleanAsync(TestMedia.Clip(info, 0, 0, 4), [0, .8, 1, .15], root, _ => { }, CancellationToken.None));
+
+            Assert.Equal("请先登录软件，再使用云端处理。", error.Message);
+            Assert.Equal("", CredentialStore.Load(SessionTarget));
+            Assert.False(Directory.Exists(root));
+        }
+        finally { Directory.Delete(folder, true); }
     }
 }

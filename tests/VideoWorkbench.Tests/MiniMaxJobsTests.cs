@@ -23,7 +23,8 @@ public sealed class MiniMaxStandIn
 
 /// <summary>
 /// The jobs that speak through MiniMax, against the stand-in: a dubbing sentence in a MiniMax voice,
-/// a voice clone, and multi-role dubbing. The key is saved in a credential file of the test's own.
+/// a voice clone, multi-role dubbing, the one-click narration spoken sentence by sentence, and role
+/// and caption recognition. The key is saved in a credential file of the test's own.
 /// </summary>
 [Collection("StudioStorage")]
 public sealed class MiniMaxJobsTests : IClassFixture<MiniMaxStandIn>, IDisposable
@@ -124,5 +125,98 @@ public sealed class MiniMaxJobsTests : IClassFixture<MiniMaxStandIn>, IDisposabl
         Assert.All(task.Lines, line => Assert.InRange(line.Duration, .3, line.End - line.Start + .05));
         Assert.Equal(["小明", "小红"], result.Captions.Cues.Select(cue => cue.Speaker));
         Assert.All(result.Tracks.Where(track => !result.DubbingTracks.Contains(track.Id)), track => Assert.True(track.Muted));
+    }
+
+    [Fact]
+    public async Task AOneClickNarrationRevisedOnThisMachineIsSpokenSentenceBySentenceAndMixed()
+    {
+        // A task whose 8 s shot has a line of dialogue, revised with the user's own script: the
+        // narration step speaks it a sentence at a time through MiniMax and lays it over new music.
+        var root = V4ShortDramaProduction.Root;
+        V4ShortDramaProduction.Root = Path.Combine(folder, "短剧");
+        try
+        {
+            var info = await VideoAsync(8);
+            var session = await V4ShortDramaProduction.CreateAsync(Path.Combine(folder, "任务"));
+            await V4ShortDramaProduction.ImportAsync(session, [info.Path], _ => { }, CancellationToken.None);
+            var source = session.Sources.Single();
+            source.Cues.Add(new CaptionCue { Text = "你终于回来了。", Start = 1, End = 3, TimingSource = "speech" });
+            var shot = V4ShortDramaProduction.AddShot(session, source.Id, 0, 8, "重逢");
+            session.Plan = [shot.Id];
+            session.Editorial = new V5EditorialPlan
+            {
+                Options = new V5MixOptions { LocalRevision = true }, InputHash = new string('a', 64), RawHash = new string('b', 64),
+                AppliedOrder = [shot.Id], References = new() { ["S01"] = shot.Id }, ManualScript = "多年以后他回到家乡。母亲一眼就认出了他。"
+            };
+            await session.SaveAsync();
+            var recipe = new V4AutoMixRecipe { Revision = "4.0.7", UpdatedAt = DateTimeOffset.UtcNow };
+            var before = service.Requests.Count(path => path == "/v1/t2a_v2");
+
+            var result = await V4AutoMixNarration.PrepareAsync(session, recipe, _ => { }, CancellationToken.None);
+
+            Assert.Equal("已完成", result.State);
+            Assert.Equal(before + 2, service.Requests.Count(path => path == "/v1/t2a_v2"));
+            // The spoken script is fitted to the 8 s cut (sped up when longer), never cut short.
+            Assert.InRange(result.VoiceInfo.Duration, 8 * .6, 8.001);
+            Assert.InRange(result.MixedInfo!.Duration, 7.9, 8.1);
+        }
+        finally { V4ShortDramaProduction.Root = root; }
+    }
+
+    /// <summary>
+    /// A V4 task on an 8 s original where a low voice speaks 0.3–2 s and 5.5–7 s and a high one 3–4.5 s, silence
+    /// around them.
+    /// </summary>
+    private async Task<V4Session> TwoVoicesAsync()
+    {
+        var path = Path.Combine(folder, "两人对白.mp4");
+        await ProcessRunner.RunAsync(new Transcoder().Ffmpeg, ["-v", "error", "-y", "-f", "lavfi", "-i", "testsrc2=size=320x240:rate=25:duration=8",
+            "-f", "lavfi", "-i", "aevalsrc=0.5*sin(2*PI*(180+260*between(t\\,3\\,4.5))*t)*(between(t\\,0.3\\,2)+between(t\\,3\\,4.5)+between(t\\,5.5\\,7)):s=48000:d=8",
+            "-c:v", "libx264", "-pix_fmt", "yuv420p", "-c:a", "aac", "-shortest", path]);
+        var session = await V4Session.ImportAsync(path, CancellationToken.None);
+        session.EnableCharacter = false;
+        return session;
+    }
+
+    [Fact]
+    public async Task RoleRecognitionGivesEachVoiceItsRoleAndEachStretchOfSpeechItsLine()
+    {
+        var root = V4Session.Root;
+        V4Session.Root = Path.Combine(folder, "V4");
+        try
+        {
+            var session = await TwoVoicesAsync();
+
+            var roles = await V4RoleVoices.RecognizeAsync(session, _ => { }, CancellationToken.None);
+
+            Assert.Equal(["角色1", "角色2"], roles.Roles.Select(role => role.Name));
+            Assert.Equal(["角色1", "角色2", "角色1"], roles.Lines.Select(line => line.Role));
+            Assert.InRange(roles.Lines[1].Start, 2.9, 3.2);
+            Assert.InRange(roles.Lines[1].End, 4.4, 4.7);
+            // A fresh recognition waits for the user to listen and confirm.
+            Assert.False(roles.Enabled || roles.Confirmed || roles.RecognitionPending);
+        }
+        finally { V4Session.Root = root; }
+    }
+
+    [Fact]
+    public async Task CaptionRecognitionOfTheOriginalSoundTimesOneCuePerStretchOfSpeech()
+    {
+        var root = V4Session.Root;
+        V4Session.Root = Path.Combine(folder, "V4");
+        try
+        {
+            var session = await TwoVoicesAsync();
+            // Captions for the original sound, kept as it is.
+            session.EnableVoice = false;
+
+            var captions = await V4Captions.RecognizeAsync(session, _ => { }, CancellationToken.None);
+
+            Assert.Equal(["片段1", "片段2", "片段3"], captions.Settings.Cues.Select(cue => cue.Text));
+            Assert.InRange(captions.Settings.Cues[2].Start, 5.4, 5.7);
+            Assert.InRange(captions.Settings.Cues[2].End, 6.9, 7.2);
+            Assert.Equal(("original", false, false), (captions.RecognitionSource, captions.RecognitionPending, captions.Confirmed));
+        }
+        finally { V4Session.Root = root; }
     }
 }

@@ -24,7 +24,8 @@ public sealed class VolcengineStandIn : IAsyncLifetime
 
 /// <summary>
 /// The Volcengine jobs against the stand-in: dialogue recognition of a drama source, narration
-/// speech as transition narration asks for it, and AI music.
+/// speech as transition narration asks for it and transition narration itself, AI music and the
+/// run's music step, and the Ark keyframe image.
 /// </summary>
 [Collection("StudioStorage")]
 public sealed class VolcengineJobsTests : IClassFixture<VolcengineStandIn>, IDisposable
@@ -124,6 +125,7 @@ public sealed class VolcengineJobsTests : IClassFixture<VolcengineStandIn>, IDis
     {
         // The request transition narration sends for one window.
         var request = new VolcSpeechSynthesisRequest { Text = "他终于回来了，可是没人认出他。", VoiceId = "zh_male_m191_uranus_bigtts", Language = "zh", SpeechRate = 10, Instruction = "像自然讲故事一样讲述。", MaximumSeconds = 300 };
+        var spoken = service.Requests.Count(line => line.EndsWith("/tts/unidirectional/sse", StringComparison.Ordinal));
 
         var result = await Client().SynthesizeAsync(request, Path.Combine(folder, "旁白"), _ => { }, CancellationToken.None);
 
@@ -134,7 +136,7 @@ public sealed class VolcengineJobsTests : IClassFixture<VolcengineStandIn>, IDis
         Assert.True(File.Exists(result.AudioPath));
         var again = await Client().SynthesizeAsync(request, Path.Combine(folder, "旁白"), _ => { }, CancellationToken.None);
         Assert.True(again.Reused);
-        Assert.Single(service.Requests, line => line.EndsWith("/tts/unidirectional/sse", StringComparison.Ordinal));
+        Assert.Equal(spoken + 1, service.Requests.Count(line => line.EndsWith("/tts/unidirectional/sse", StringComparison.Ordinal)));
     }
 
     [Fact]
@@ -152,5 +154,75 @@ public sealed class VolcengineJobsTests : IClassFixture<VolcengineStandIn>, IDis
         Assert.Equal(64, generated.Hash.Length);
         Assert.True(File.Exists(generated.Path));
         Assert.False(string.IsNullOrEmpty(generated.TaskId));
+    }
+
+    [Fact]
+    public async Task AKeyframeEditIsOneArkImageAtTheFixedPortraitSizeReusedWithoutAskingAgain()
+    {
+        // A frame of the cut, as the illustrated mix takes it, redrawn by the Seedream Pro model.
+        var frame = Path.Combine(folder, "原帧.jpg");
+        await ProcessRunner.RunAsync(new Transcoder().Ffmpeg, ["-v", "error", "-y", "-f", "lavfi", "-i", "testsrc2=size=720x1280:rate=1", "-frames:v", "1", "-q:v", "2", frame]);
+        var images = new VolcAutoMixKeyframeImageService(_ => Task.FromResult("ark-standin-key-1"), null, new HttpClient(new HostMap(service.Address)));
+        const string prompt = "把这一帧重绘为短剧剧情漫画插画，保留人物数量和场景关系。";
+
+        var image = await VolcAutoMixKeyframeImage.GenerateForModelAsync(frame, prompt, Path.Combine(folder, "漫绘"), VolcAutoMixKeyframeImage.ProModel, _ => { }, CancellationToken.None, _ => Task.FromResult(""), images);
+
+        var info = await new Transcoder().ProbeAsync(image, CancellationToken.None);
+        Assert.Equal((1600, 2848), (info.Width, info.Height));
+        var again = await VolcAutoMixKeyframeImage.GenerateForModelAsync(frame, prompt, Path.Combine(folder, "漫绘"), VolcAutoMixKeyframeImage.ProModel, _ => { }, CancellationToken.None, _ => Task.FromResult(""), images);
+        Assert.Equal(image, again);
+        Assert.Single(service.Requests, line => line.EndsWith("/images/generations", StringComparison.Ordinal));
+    }
+
+    [Fact]
+    public async Task TheRunsAiMusicStepFitsTheGeneratedPieceToTheCutAndReusesItWithoutAskingAgain()
+    {
+        // The V4 run's music step with 火山AI配乐 chosen, for a 40 s cut.
+        var music = new VolcAutoMixAiMusicService(_ => Task.FromResult(("AKLTstandin01", "standin-secret-01")), new HttpClient(new HostMap(service.Address)));
+        var options = new V4AutoMixMusicOptions { Source = "ai" };
+        var musicFolder = Path.Combine(folder, "配乐");
+
+        var prepared = await V4AutoMixMusic.PrepareAsync(options, 40, musicFolder, _ => { }, CancellationToken.None, music);
+
+        Assert.Equal("ai", prepared.Source);
+        Assert.False(string.IsNullOrEmpty(prepared.TaskId));
+        Assert.InRange(prepared.Info.Duration, 39.95, 40.05);
+        var asked = service.Requests.Count;
+        var again = await V4AutoMixMusic.PrepareAsync(options, 40, musicFolder, _ => { }, CancellationToken.None, music);
+        Assert.Equal(prepared.Hash, again.Hash);
+        Assert.Equal(asked, service.Requests.Count);
+    }
+
+    [Fact]
+    public async Task TransitionNarrationSpeaksEachBridgeInsideItsWindowOverTheChosenMusic()
+    {
+        // Two 8 s shots, each with a line of dialogue; 30% of the cut narrated, written by Ark and spoken by
+        // Volcengine speech, over the user's own music.
+        CredentialStore.TestFile = Path.Combine(folder, "credentials.json");
+        AiAccountSetup.Interactive = false;
+        try
+        {
+            AiAccountSetup.Save(AiService.VolcArk, "ark-standin-key-0123456789");
+            var session = await TaskAsync("任务", (await TestMedia.VideoAsync(folder, "第1集.mp4", 16)).Path);
+            var source = session.Sources.Single();
+            source.Cues.AddRange([new CaptionCue { Text = "你终于回来了。", Start = 1, End = 3, TimingSource = "speech" }, new CaptionCue { Text = "我不会再走了。", Start = 9, End = 11, TimingSource = "speech" }]);
+            session.Plan = [V4ShortDramaProduction.AddShot(session, source.Id, 0, 8, "重逢").Id, V4ShortDramaProduction.AddShot(session, source.Id, 8, 16, "承诺").Id];
+            var music = await TestMedia.ToneAsync(folder, "配乐.wav", 20);
+            session.Music = new V4AutoMixMusicOptions { Source = "local", LocalPath = music.Path, LocalHash = await ProjectTransport.HashAsync(music.Path, CancellationToken.None), LocalInfo = music };
+            session.NarrationRequested = true;
+            session.NarrationOptions = new V5NarrationOptions { Ratio = .3 };
+            await session.SaveAsync();
+            var recipe = new V4AutoMixRecipe { Revision = "5.4.0", UpdatedAt = DateTimeOffset.UtcNow };
+
+            var result = await V5TransitionNarration.PrepareAsync(session, recipe, _ => { }, CancellationToken.None, Client());
+
+            Assert.Equal("已完成", result.State);
+            var window = Assert.Single(result.Transition!.Windows);
+            Assert.Equal("此前你终于回来了。", result.Script);
+            Assert.InRange(window.AudioInfo!.Duration, .3, window.Seconds - .04);
+            Assert.All(window.Words, word => Assert.InRange(word.Start, window.Start, window.End));
+            Assert.InRange(result.MixedInfo!.Duration, 15.9, 16.1);
+        }
+        finally { CredentialStore.TestFile = null; }
     }
 }
