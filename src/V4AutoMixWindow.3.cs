@@ -282,7 +282,7 @@ namespace VideoWorkbench
             var dialog = new OpenFileDialog
             {
                 Title = "打开一键混剪任务",
-                Filter = "一键混剪任务|*.v4auto;*.json|所有文件|*.*"
+                Filter = "一键混剪任务|*.v4auto|所有文件|*.*"
             };
             if (dialog.ShowDialog(this) == true)
                 await LoadJobAsync(dialog.FileName);

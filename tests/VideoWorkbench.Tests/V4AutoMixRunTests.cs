@@ -7,7 +7,7 @@ namespace VideoWorkbench.Tests;
 /// with the original sound needs no cloud service, so it runs here to its report.
 /// </summary>
 [Collection("StudioStorage")]
-public sealed class V4AutoMixRunTests : IDisposable
+public sealed class V4AutoMixRunTests : IClassFixture<VolcengineStandIn>, IDisposable
 {
     private readonly string folder = TestMedia.Folder("v4-automix-run");
     private readonly string root = V4ShortDramaProduction.Root;
@@ -164,5 +164,103 @@ public sealed class V4AutoMixRunTests : IDisposable
         var report = await V4AutoMix.RunAsync(revision, _ => { }, CancellationToken.None);
         Assert.Equal("待查看报告", revision.Stage);
         Assert.NotEqual(parent.CandidateHash, report.CandidateHash);
+    }
+
+    [Fact]
+    public async Task LocalMusicWithoutNarrationIsMixedUnderTheOriginalSoundAndReported()
+    {
+        var video = await TestMedia.VideoAsync(folder, "第1集.mp4", 40);
+        var music = Path.Combine(folder, "配乐.wav");
+        await ProcessRunner.RunAsync(new Transcoder().Ffmpeg, ["-v", "error", "-nostdin", "-y", "-f", "lavfi", "-i", "sine=frequency=330:sample_rate=48000:duration=6", music]);
+        var options = new V4AutoMixOptions { AudioMode = "original", MixStrategy = "random", AudioFinish = new(), Music = V4AutoMixMusic.FromChoice(true, "", music, false) };
+
+        var job = await FinishedAsync(video, options);
+
+        Assert.Equal("待查看报告", job.Stage);
+        var mixed = job.AudioFinish!.Music!;
+        Assert.Equal(Path.GetFullPath(music), mixed.OriginalPath);
+        Assert.Equal(options.Music.LocalHash, mixed.SourceHash);
+        Assert.Equal(await ProjectTransport.HashAsync(mixed.Path, CancellationToken.None), mixed.Hash);
+        Assert.Equal(job.AudioFinish.OutputHash, job.CandidateHash);
+        Assert.Equal("已加入独立新配乐", job.Report!.Findings.Single(finding => finding.Dimension == "无解说配乐").Status);
+    }
+
+    [Fact]
+    public async Task TheAiMusicKeysAreSavedOnlyWithConsentAndUnderTheNamesTheServiceReads()
+    {
+        // The 「设置火山 AI 配乐（AK / SK）」 dialog's save, as ConfigureMusicService calls it.
+        await Assert.ThrowsAsync<IOException>(() => V4AutoMixMusicConfiguration.SaveAsync("AKLTexample01", "secret-example-01", false, CancellationToken.None));
+        Assert.False(V4AutoMixMusicConfiguration.Enabled);
+
+        await V4AutoMixMusicConfiguration.SaveAsync("AKLTexample01", "secret-example-01", true, CancellationToken.None);
+
+        Assert.True(V4AutoMixMusicConfiguration.Enabled);
+        Assert.Equal(("AKLTexample01", "secret-example-01"), (CredentialStore.Load(VolcAutoMixAiMusicService.AccessKeyTarget), CredentialStore.Load(VolcAutoMixAiMusicService.SecretKeyTarget)));
+    }
+
+    [Fact]
+    public async Task TheQuickPublishCopyIsWrittenBesideTheExportAndNeverReplacedByOtherText()
+    {
+        var video = await TestMedia.VideoAsync(folder, "第1集.mp4", 10);
+        var job = await V4AutoMix.CreateAsync([video.Path], new V4AutoMixOptions { AudioMode = "original", MixStrategy = "random" }, _ => { }, CancellationToken.None);
+        job.Session.Editorial = new V5EditorialPlan { Options = new() { PublishKit = true }, Titles = ["她回来了", "备选"], Description = " 十年后重逢。 ", Tags = ["逆袭", "#甜宠", " "] };
+        var exported = Path.Combine(folder, "导出", "一键精选_1.mp4");
+        Directory.CreateDirectory(Path.GetDirectoryName(exported)!);
+
+        await V5PublishCopy.ExportAlongsideAsync(job, exported, CancellationToken.None);
+        await V5PublishCopy.ExportAlongsideAsync(job, exported, CancellationToken.None);
+
+        var copy = Path.Combine(folder, "导出", "一键精选_1_快手介绍.txt");
+        Assert.Equal("标题\n她回来了\n\n介绍与标签\n十年后重逢。\n\n#逆袭 #甜宠\n", await File.ReadAllTextAsync(copy));
+        job.Session.Editorial.Titles[0] = "另一个标题";
+        await Assert.ThrowsAsync<IOException>(() => V5PublishCopy.ExportAlongsideAsync(job, exported, CancellationToken.None));
+        Assert.StartsWith("标题\n她回来了", await File.ReadAllTextAsync(copy));
+    }
+
+    [Fact]
+    public async Task AFailedRecognitionIsPreparedForARetryOnlyBeforeThePlan()
+    {
+        var video = await TestMedia.VideoAsync(folder, "第1集.mp4", 10);
+        var job = await V4AutoMix.CreateAsync([video.Path], new V4AutoMixOptions { AudioMode = "original", MixStrategy = "random" }, _ => { }, CancellationToken.None);
+        V4AutoMixCostEstimate.Confirm(job, await V4AutoMixCostEstimate.EstimateAsync(job), 1m, acknowledgeUnknownPrices: true);
+        await V4AutoMix.SaveAsync(job);
+        var source = Assert.Single(job.Session.Sources);
+        // The recognition stand-in cannot fetch audio from an address nobody published, so it ends the task as failed.
+        var client = new VolcSpeechClient(_ => Task.FromResult(new VolcSpeechCredentials { AuthMode = "api-key", Secret = "volc-test-key-1" })) { PollInterval = TimeSpan.FromMilliseconds(200) };
+        var id = new string('g', 43);
+        await Assert.ThrowsAsync<V5SourceRecognitionFailureException>(() => V5VolcRecognition.RecognizeAsync(job.Session, source, _ => { }, CancellationToken.None, client,
+            (_, _) => Task.FromResult((id, AccountClient.Server + "api/media-relay/" + id + ".mp3")), (_, _) => Task.CompletedTask));
+        var failure = source.SpeechFailure!;
+
+        // A task that already has its plan keeps its failure; nothing is recorded.
+        job.PlanPrepared = true;
+        var refused = await Assert.ThrowsAsync<IOException>(() => V4AutoMix.PrepareFailedRecognitionRetryAsync(job, source.Id));
+        Assert.Contains("已有后续编排或成片", refused.Message);
+        Assert.False(Directory.Exists(Path.Combine(job.Session.Folder, "火山识别重试记录")));
+        job.PlanPrepared = false;
+
+        await V4AutoMix.PrepareFailedRecognitionRetryAsync(job, source.Id);
+
+        var record = Assert.Single(Directory.GetFiles(Path.Combine(job.Session.Folder, "火山识别重试记录")));
+        using var json = System.Text.Json.JsonDocument.Parse(await File.ReadAllTextAsync(record));
+        Assert.Equal(failure.RequestId, json.RootElement.GetProperty("PreviousFailure").GetProperty("RequestId").GetString());
+        Assert.Equal(Path.GetFileNameWithoutExtension(record), source.SpeechAttemptId);
+        Assert.True(job.CostApproval is null && job.CostEstimate is null && source.SpeechFailure is null);
+        Assert.Equal(("等待确认重新识别费用", "未提交"), (job.Stage, source.SpeechState));
+        Assert.Equal("等待确认重新识别费用", (await V4AutoMix.LoadAsync(job.FileName)).Stage);
+    }
+
+    [Fact]
+    public async Task ATaskTakesAtMostTenDifferentConfirmedEpisodes()
+    {
+        var options = new V4AutoMixOptions { AudioMode = "original", MixStrategy = "random", EpisodesConfirmed = true };
+        var eleven = Enumerable.Range(1, 11).Select(number => Path.Combine(folder, $"第{number}集.mp4")).ToArray();
+        var one = Path.Combine(folder, "第1集.mp4");
+        await Assert.ThrowsAsync<IOException>(() => V4AutoMix.CreateAsync(eleven, options, _ => { }, CancellationToken.None));
+        await Assert.ThrowsAsync<IOException>(() => V4AutoMix.CreateAsync([one, one.ToUpperInvariant()], options, _ => { }, CancellationToken.None));
+        options.EpisodesConfirmed = null;
+        var unconfirmed = await Assert.ThrowsAsync<IOException>(() => V4AutoMix.CreateAsync(eleven[..2], options, _ => { }, CancellationToken.None));
+        Assert.Contains("同一部短剧", unconfirmed.Message);
+        Assert.False(Directory.Exists(V4ShortDramaProduction.Root) && Directory.EnumerateFiles(V4ShortDramaProduction.Root, "一键任务.v4auto", SearchOption.AllDirectories).Any());
     }
 }

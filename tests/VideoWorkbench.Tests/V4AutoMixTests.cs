@@ -93,4 +93,11 @@ public sealed class V4AutoMixTests : IDisposable
         // after the version, the resources and the update, delivery and guide parts were found.
         else Assert.Contains("工作流组件缺失：V4AutoMixWindow", json.RootElement.GetProperty("error").GetString());
     }
+
+    [Fact]
+    public void EpisodesAreOrderedByTheirNumbersNotTheirText()
+    {
+        // The order ImportEpisodeFilesAsync gives the picked files before the task is made.
+        Assert.Equal(["第2集.mp4", "第10集.mp4"], V5CommonWorkflow.OrderedFiles(["第10集.mp4", "第2集.mp4"]));
+    }
 }

@@ -4,22 +4,25 @@ using Xunit;
 namespace VideoWorkbench.Tests;
 
 /// <summary>
-/// Starts the Volcengine stand-in once and points the program's Volcengine settings at it before
-/// any client reads them.
+/// Starts the Volcengine stand-in once for the whole test run and points the program's Volcengine
+/// settings at it before any client reads them (the clients keep the first address they read).
 /// </summary>
 public sealed class VolcengineStandIn : IAsyncLifetime
 {
+    private static readonly Lazy<Task<VolcengineService>> Shared = new(async () =>
+    {
+        var service = await VolcengineService.StartAsync();
+        Environment.SetEnvironmentVariable("VIDEOWORKBENCH_VOLC_SPEECH_BASE", service.ApiBase);
+        Environment.SetEnvironmentVariable("VIDEOWORKBENCH_VOLC_ARK_BASE", service.ApiBase);
+        Environment.SetEnvironmentVariable("VIDEOWORKBENCH_VOLC_MUSIC_BASE", service.Address.ToString());
+        return service;
+    });
+
     internal VolcengineService Service { get; private set; } = null!;
 
-    public async Task InitializeAsync()
-    {
-        Service = await VolcengineService.StartAsync();
-        Environment.SetEnvironmentVariable("VIDEOWORKBENCH_VOLC_SPEECH_BASE", Service.ApiBase);
-        Environment.SetEnvironmentVariable("VIDEOWORKBENCH_VOLC_ARK_BASE", Service.ApiBase);
-        Environment.SetEnvironmentVariable("VIDEOWORKBENCH_VOLC_MUSIC_BASE", Service.Address.ToString());
-    }
+    public async Task InitializeAsync() => Service = await Shared.Value;
 
-    public async Task DisposeAsync() => await Service.DisposeAsync();
+    public Task DisposeAsync() => Task.CompletedTask;
 }
 
 /// <summary>
