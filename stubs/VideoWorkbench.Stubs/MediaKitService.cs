@@ -35,11 +35,7 @@ public sealed class MediaKitService : IAsyncDisposable
             app.Use(async (context, next) => { service.Requests.Enqueue(context.Request.Method + " " + context.Request.Path); await next(); });
             app.MapPost("/api/v1/tasks", service.SubmitAsync);
             app.MapGet("/api/v1/tasks/{id}", service.QueryAsync);
-            app.MapGet("/api/v1/results/{name}", (string name) =>
-            {
-                var path = Path.Combine(service.folder, Path.GetFileName(name));
-                return File.Exists(path) ? Results.File(path, "video/mp4") : Results.NotFound();
-            });
+            StandIn.MapVideos(app, "/api/v1/results/{name}", service.folder);
         });
         return service;
     }

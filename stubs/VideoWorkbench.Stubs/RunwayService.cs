@@ -36,11 +36,7 @@ public sealed class RunwayService : IAsyncDisposable
         {
             app.MapPost("/v1/video_to_video", service.SubmitAsync);
             app.MapGet("/v1/tasks/{id}", service.Task);
-            app.MapGet("/outputs/{name}", (string name) =>
-            {
-                var path = Path.Combine(service.folder, Path.GetFileName(name));
-                return File.Exists(path) ? Results.File(path, "video/mp4") : Results.NotFound();
-            });
+            StandIn.MapVideos(app, "/outputs/{name}", service.folder);
         });
         return service;
     }

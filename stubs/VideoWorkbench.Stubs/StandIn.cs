@@ -2,6 +2,7 @@
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Hosting.Server.Features;
+using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 
@@ -28,6 +29,13 @@ public sealed class StandIn : IAsyncDisposable
             .Features.Get<IServerAddressesFeature>()!.Addresses.First();
         return new StandIn(app, new Uri(address.TrimEnd('/') + "/"));
     }
+
+    /// <summary>Serves the mp4 files of a stand-in's folder under the route's {name}.</summary>
+    public static void MapVideos(WebApplication app, string route, string folder) => app.MapGet(route, (string name) =>
+    {
+        var path = Path.Combine(folder, Path.GetFileName(name));
+        return File.Exists(path) ? Results.File(path, "video/mp4") : Results.NotFound();
+    });
 
     public ValueTask DisposeAsync() => app.DisposeAsync();
 }
