@@ -165,7 +165,7 @@ internal sealed class ComparisonDialog : StudioDialog
         try
         {
             string hash = await Task.Run(() => DubbingProject.Hash(JsonSerializer.Serialize(
-                new { project = after.Project, library = after.Library, shape = after.AspectRatio }, JsonStore.Options)), lifetime.Token);
+                new { after.Project, after.Library, after.AspectRatio }, JsonStore.Options)), lifetime.Token);
             List<HistoryVersion> items = (await ProjectHistory.AllAsync()).Where(v => v.Duration > 0).ToList();
             if (lifetime.IsCancellationRequested) return;
             versions.ItemsSource = items;

@@ -32,8 +32,7 @@ internal static class PhoneCompatibility
         try
         {
             var target = PathFor(source);
-            if (!force && File.Exists(target) && source.Codec is not ("hevc" or "av1" or "vp9") &&
-                source.Hdr is not true)
+            if (!force && File.Exists(target))
                 return await new Transcoder().ProbeAsync(target, token);
             Directory.CreateDirectory(Path.GetDirectoryName(target)!);
             // FFmpeg writes to a side file that is moved into place only after success, so a
@@ -42,8 +41,8 @@ internal static class PhoneCompatibility
             File.Delete(temporary);
             await ProcessRunner.RunAsync(new Transcoder().Ffmpeg, ["-y", "-hide_banner", "-v", "error",
                 "-i", source.Path, "-map", "0:v:0", "-map", "0:a?",
-                "-c:v:0", "libx265", "-preset", "veryfast", "-crf", "20", "-tag:v", "hvc1",
-                "-pix_fmt", "yuv420p10le", "-color_primaries", "bt709", "-color_trc", "bt709",
+                "-c:v:0", "libx264", "-preset", "veryfast", "-crf", "20",
+                "-pix_fmt", "yuv420p", "-color_primaries", "bt709", "-color_trc", "bt709",
                 "-colorspace", "bt709", "-color_range", "tv",
                 "-c:a", "aac", "-b:a", "192k", "-movflags", "+faststart", "-progress", "pipe:1",
                 temporary], null, token, line =>

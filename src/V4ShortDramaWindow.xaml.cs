@@ -743,10 +743,11 @@ internal sealed partial class V4ShortDramaWindow : Window
         {
             SyncDraft();
             List<CaptionCue> cues = await VideoMixDialog.ReadSubtitlesAsync(picker.FileName, token);
-            // A 0.05 s tolerance past the duration allows for rounding in subtitle end times. Any
-            // negative start is rejected.
+            // A 0.05 s tolerance past the duration allows for rounding in subtitle end times; such
+            // ends are clamped to the duration, which is all saving allows. Any negative start is rejected.
             if (cues.Any(cue => cue.Start < 0 || cue.End > source.Info.Duration + 0.05))
                 throw new IOException("字幕时间超出这集视频。请导入与原片时间对应的字幕。");
+            cues.ForEach(cue => cue.End = Math.Min(cue.End, source.Info.Duration));
             // Existing cues are written to a timestamped backup before they are replaced, so
             // earlier proofreading is not lost.
             if (source.Cues.Count > 0)

@@ -384,3 +384,30 @@ public sealed class MediaToolsTests : IDisposable
         Assert.True(await BrightnessAsync(result, 1) < 20);
     }
 }
+
+[Collection("StudioStorage")]
+public sealed class PhoneMediaToolsTests
+{
+    [Fact]
+    public async Task AnHevcClipPreparedTwiceGivesOneH264FileThatNeedsNoPreparation()
+    {
+        var folder = TestMedia.Folder("phone-media-tools");
+        StudioStorage.TestRoot = Path.Combine(folder, "studio");
+        try
+        {
+            var source = Path.Combine(folder, "手机.mp4");
+            await ProcessRunner.RunAsync(new Transcoder().Ffmpeg, ["-v", "error", "-y", "-f", "lavfi", "-i", "testsrc2=size=320x240:rate=30:duration=2",
+                "-c:v", "libx265", "-tag:v", "hvc1", "-pix_fmt", "yuv420p10le", source]);
+            var info = await new Transcoder().ProbeAsync(source, CancellationToken.None);
+            List<string> messages = [];
+            var prepared = await PhoneCompatibility.PrepareAsync(info, messages.Add, CancellationToken.None);
+            // The second call reuses the prepared file instead of encoding again.
+            Assert.Equal(prepared, await PhoneCompatibility.PrepareAsync(info, messages.Add, CancellationToken.None));
+            Assert.Single(messages, "手机素材已准备");
+            Assert.False(PhoneCompatibility.NeedsPreparation(prepared));
+            Assert.Equal("h264,avc1,yuv420p", (await ProcessRunner.RunAsync(ProcessRunner.Locate("ffprobe"), ["-v", "error", "-select_streams", "v:0",
+                "-show_entries", "stream=codec_name,codec_tag_string,pix_fmt", "-of", "csv=p=0", prepared.Path])).Trim());
+        }
+        finally { StudioStorage.TestRoot = null; Directory.Delete(folder, true); }
+    }
+}
