@@ -37,7 +37,7 @@ internal sealed partial class V4AutoMixWindow
         // "server" audio counts as narration only when the saved recipe's strategy is narration.
         var requestsNarration = visualLocked || effectiveAudio=="narration" || (effectiveAudio=="server" && job?.RecipeSnapshot.Recipe.AudioStrategy=="narration");
         aiNarration.IsEnabled = !Busy && !visualLocked;
-        enhancementChoices.IsEnabled = !Busy && !visualLocked;
+        enhancementChoices.IsEnabled = deliveryChoices.IsEnabled = !Busy && !visualLocked;
         originalSound.IsEnabled = !Busy && requestsNarration;
         originalSound.Visibility = requestsNarration ? Visibility.Visible : Visibility.Collapsed;
         RefreshMusicSelection(requestsNarration);
@@ -159,6 +159,8 @@ internal sealed partial class V4AutoMixWindow
         {
             selectedEnhancements = V5MixOptions.Clone(options.Enhancements);
             foreach (var (id, box) in enhancementBoxes) box.IsChecked = selectedEnhancements is { } enhancements && typeof(V5MixOptions).GetProperty(id)!.GetValue(enhancements) is true;
+            foreach (var (id, box) in pictureBoxes) box.IsChecked = selectedEnhancements?.Picture is { } picture && typeof(V5PictureOptions).GetProperty(id)!.GetValue(picture) is true;
+            pictureLook.SelectedIndex = Math.Max(0, Array.IndexOf(LookIds, selectedEnhancements?.Picture?.Look));
 
             originalCloudChoice = options.UseCloudAnalysis; originalDialogueChoice = options.RecognizeDialogue;
             // Server defaults are shown as an empty box, which ReadOptions reads back as
@@ -182,7 +184,10 @@ internal sealed partial class V4AutoMixWindow
             // Only Normalize is carried over into a new object, so the draft does not share the
             // stored instance.
             selectedAudioFinish=options.AudioFinish is null?null:new V5AudioFinishOptions{Normalize=options.AudioFinish.Normalize};
+            normalizeAudio.IsChecked = options.AudioFinish?.Normalize != false;
             selectedDelivery = V5Delivery.Clone(options.Delivery);
+            outputLanguage.SelectedIndex = Math.Max(0, Array.IndexOf(OutputLanguageIds, selectedDelivery?.OutputLanguage));
+            eraseSubtitles.IsChecked = selectedDelivery?.EraseOriginalSubtitles == true; narrationCaptions.IsChecked = selectedDelivery?.NarrationCaptions == true;
             originalSound.IsChecked = selectedOriginalSound != null;
             useCloud.IsChecked = options.UseCloudAnalysis;
             recognizeDialogue.IsChecked = options.RecognizeDialogue;

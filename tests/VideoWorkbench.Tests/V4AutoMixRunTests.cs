@@ -53,6 +53,28 @@ public sealed class V4AutoMixRunTests : IClassFixture<VolcengineStandIn>, IDispo
         Assert.Equal("5/5 · 生成导出报告，未替用户确认效果或导出", messages[^1]);
     }
 
+    [Fact]
+    public async Task TheChosenLanguageSubtitleEraseAndPictureLookReachTheRun()
+    {
+        AiAccountSetup.Save(AiService.MediaKit, "mediakit-standin-key-01");
+        var video = await TestMedia.VideoAsync(folder, "第1集.mp4", 40);
+        var options = new V4AutoMixOptions { AudioMode = "original", MixStrategy = "random",
+            Delivery = new() { OutputLanguage = "en", EraseOriginalSubtitles = true, NarrationCaptions = false }, Enhancements = new() { Picture = new() { Look = "warm" } } };
+        var messages = new List<string>();
+        var job = await V4AutoMix.CreateAsync([video.Path], options, messages.Add, CancellationToken.None);
+
+        var refused = await Assert.ThrowsAsync<UnauthorizedAccessException>(() => V4AutoMix.RunAsync(job, messages.Add, CancellationToken.None));
+
+        // The source has no dialogue to infer a language from: the chosen one is taken as it is.
+        Assert.Equal("en", job.Session.ContentLanguage);
+        // The erase step uploads the rendered candidate through the relay, which refuses.
+        Assert.Equal("请先登录账号。", refused.Message);
+        Assert.Contains(messages, message => message.StartsWith("原字幕云端精细擦除", StringComparison.Ordinal));
+        // The candidate's shots carry the warm look, counted as the report counts the picture step.
+        var clips = V4ShortDramaProduction.BuildDocument(job.Session).Project.Tracks.Single(track => track.Name == "短剧片段与原声").Clips;
+        Assert.All(clips, clip => Assert.Equal(.12, clip.Color!.Warmth, 6));
+    }
+
     /// <summary>A task on one episode, made and checked to its report as the primary button runs it.</summary>
     private static async Task<V4AutoMixJob> FinishedAsync(VideoInfo video, V4AutoMixOptions options)
     {
