@@ -53,9 +53,6 @@ public sealed class TranscodeOptions
     /// </summary>
     public TranscodeOptions Clone() => (TranscodeOptions)MemberwiseClone();
 
-    /// <summary>A new, empty work folder of its own under the studio storage.</summary>
-    public static string StudioWorkFolder() => StudioQueue.New("制作", "utility").Folder;
-
     public void Validate()
     {
         if (!CanvasRatios.Values.Contains(AspectRatio)) throw new ArgumentException("请选择支持的画幅比例。");

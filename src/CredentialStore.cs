@@ -15,7 +15,7 @@ internal static class CredentialStore
     private const int NotFound = 1168;
     private static readonly object Gate = new();
 
-    /// <summary>Tests point the store at a file of their own, so real credentials are never read or replaced.</summary>
+    /// <summary>When set, the credentials are kept in this file instead of the Credential Manager or the default file.</summary>
     internal static string? TestFile { get; set; }
 
     // Other systems have no Credential Manager: there the secrets go to one small user-only JSON file in local application data.

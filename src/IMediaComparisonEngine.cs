@@ -4,7 +4,7 @@ namespace VideoWorkbench;
 
 /// <summary>
 /// Runs one two-clip comparison action ("media-thumbnail", "media-compare") and returns its JSON
-/// answer; the local worker is the default, tests pass their own.
+/// answer; LocalMediaComparisonEngine runs it on the local helper's worker when no other engine is given.
 /// </summary>
 internal interface IMediaComparisonEngine
 {

@@ -42,16 +42,6 @@ internal static class JsonStore
     }
 
     /// <summary>
-    /// For large values: serialization streams into the temporary file, which replaces the target
-    /// only when it completed.
-    /// </summary>
-    internal static Task SaveStreamingAsync<T>(string path, T value, CancellationToken token)
-    {
-        token.ThrowIfCancellationRequested();
-        return ReplaceAsync(path, stream => JsonSerializer.SerializeAsync(stream, value, Options, token), token);
-    }
-
-    /// <summary>
     /// A missing file gives create(). A stored record must carry the expected Revision; a record
     /// of another revision is refused rather than read with the wrong meaning.
     /// </summary>

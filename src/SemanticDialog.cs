@@ -88,7 +88,6 @@ internal sealed class SemanticDialog : Window
         Loaded += Restore; Closed += OnClosing; SourceInitialized += FitScreen;
     }
 
-
     private static TextBlock Text(string value, double size) => UiSpacing.Copy(value, size, Paint(size < 12 ? "#A7A7A7" : "#E6E8EE"), new Thickness(0, 0, 0, 14));
 
     private void Field(Panel panel, string label, Control control)

@@ -109,10 +109,6 @@ internal static class StudioUserText
     internal static bool Same(string a, string b)
         => string.Equals(Path.GetFullPath(a), Path.GetFullPath(b), StringComparison.OrdinalIgnoreCase);
 
-    /// <summary>The status stored with an analysis that did not finish.</summary>
-    internal static string AnalysisStatusReason(Exception exception)
-        => exception is OperationCanceledException ? "分析已暂停，已完成的部分保留。" : "分析未完成：" + Reason(exception);
-
     /// <summary>
     /// Rewrites progress text for display; anything mentioning internal tools collapses to a
     /// generic waiting line.

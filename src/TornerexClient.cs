@@ -13,7 +13,7 @@ namespace VideoWorkbench;
 internal sealed class TornerexClient
 {
     /// <summary>
-    /// VIDEOWORKBENCH_TORNEREX_BASE replaces the service address, e.g. with a test service on this
+    /// VIDEOWORKBENCH_TORNEREX_BASE replaces the service address, e.g. with a service on this
     /// machine; a missing trailing slash is added so relative paths stay below it.
     /// </summary>
     internal static Uri DefaultBase => new(Environment.GetEnvironmentVariable("VIDEOWORKBENCH_TORNEREX_BASE") is { Length: > 0 } value

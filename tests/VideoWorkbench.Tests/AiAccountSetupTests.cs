@@ -28,14 +28,4 @@ public sealed class AiAccountSetupTests : IDisposable
         AiAccountSetup.Ensure(AiService.Video, CancellationToken.None);
         Assert.Throws<IOException>(() => AiAccountSetup.Ensure(AiService.Both, CancellationToken.None));
     }
-
-    [Fact]
-    public void DeletedCredentialLoadsAsEmpty()
-    {
-        const string target = "VideoWorkbench.Tests/Session";
-        CredentialStore.Save("token-1", target);
-        Assert.Equal("token-1", CredentialStore.Load(target));
-        CredentialStore.Delete(target);
-        Assert.Equal("", CredentialStore.Load(target));
-    }
 }

@@ -8,23 +8,8 @@ namespace VideoWorkbench.Tests;
 /// <summary>A folder of its own for one test, removed afterwards.</summary>
 file sealed class TempFolder : IDisposable
 {
-    internal string Path { get; } = Directory.CreateDirectory(System.IO.Path.Combine(System.IO.Path.GetTempPath(), "vwb-core-" + Guid.NewGuid().ToString("N"))).FullName;
+    internal string Path { get; } = TestMedia.Folder("vwb-core");
     public void Dispose() { try { Directory.Delete(Path, true); } catch (IOException) { } }
-}
-
-file static class Media
-{
-    /// <summary>A 2 s 640×360 25 fps clip with a stereo tone, made by ffmpeg's test sources.</summary>
-    internal static async Task<string> ClipAsync(string folder, string name, params string[] video)
-    {
-        var path = Path.Combine(folder, name);
-        string[] codec = video.Length > 0 ? video : ["-c:v", "libx264", "-b:v", "2M", "-pix_fmt", "yuv420p"];
-        await ProcessRunner.RunAsync(new Transcoder().Ffmpeg, ["-v", "error", "-nostdin", "-y",
-            "-f", "lavfi", "-i", "testsrc2=size=640x360:rate=25:duration=2",
-            "-f", "lavfi", "-i", "sine=frequency=440:sample_rate=48000:duration=2",
-            "-map", "0:v", "-map", "1:a", .. codec, "-c:a", "aac", "-ac", "2", "-shortest", path]);
-        return path;
-    }
 }
 
 /// <summary>Tests that move StudioStorage.TestRoot run one at a time.</summary>
@@ -37,9 +22,8 @@ public sealed class TranscoderTests
     // machine, so these tests run each job's export as the runner does.
     private static async Task<TranscodeJob> JobAsync(string folder)
     {
-        var source = await Media.ClipAsync(folder, "原片.mp4");
-        var info = await new Transcoder().ProbeAsync(source);
-        return new TranscodeJob { Source = source, Info = info, Plan = TranscodePlan.Create(info, new TranscodeOptions { Output = folder }), Output = Path.Combine(folder, "成品.mp4") };
+        var info = await TestMedia.VideoAsync(folder, "原片.mp4", 2);
+        return new TranscodeJob { Source = info.Path, Info = info, Plan = TranscodePlan.Create(info, new TranscodeOptions { Output = folder }), Output = Path.Combine(folder, "成品.mp4") };
     }
 
     [Fact]
@@ -51,8 +35,8 @@ public sealed class TranscoderTests
         var report = await engine.ExportAsync(job, (_, _) => { }, CancellationToken.None);
 
         var output = await engine.ProbeAsync(job.Output);
-        // Auto settings move a 640×360 25 fps clip to a 1088 short side at 29.97 fps.
-        Assert.Equal(("h264", 1934, 1088, 1), (output.Codec, output.Width, output.Height, output.AudioTracks));
+        // Auto settings move a 320×240 25 fps clip to a 1088 short side at 29.97 fps.
+        Assert.Equal(("h264", 1450, 1088, 1), (output.Codec, output.Width, output.Height, output.AudioTracks));
         Assert.InRange(output.Fps, 29.96, 29.98);
         Assert.True(report.VerifiedChanges >= 2);
         Assert.Equal(await Transcoder.Md5Async(job.Output, default), report.OutputMd5);
@@ -83,11 +67,10 @@ public sealed class ProjectTransportTests
 {
     private static async Task<(CompositionDocument Document, string Source)> DocumentAsync(string folder)
     {
-        var source = await Media.ClipAsync(folder, "素材.mp4");
-        var info = await new Transcoder().ProbeAsync(source);
+        var info = await TestMedia.VideoAsync(folder, "素材.mp4", 2);
         var project = new CompositionProject();
         project.Tracks[0].Clips.Add(new CompositionClip(Guid.NewGuid(), info.Path, info, 0, 0, info.Duration));
-        return (StudioStorage.Document(project, "source", 0, [info]), source);
+        return (StudioStorage.Document(project, "source", 0, [info]), info.Path);
     }
 
     [Fact]
@@ -131,8 +114,7 @@ public sealed class PhoneCompatibilityTests
         StudioStorage.TestRoot = Path.Combine(temp.Path, "studio");
         try
         {
-            var source = await Media.ClipAsync(temp.Path, "手机.mp4", "-c:v", "libx265", "-tag:v", "hvc1", "-pix_fmt", "yuv420p");
-            var info = await new Transcoder().ProbeAsync(source);
+            var info = await TestMedia.VideoAsync(temp.Path, "手机.mp4", 2, codec: "libx265");
             Assert.True(PhoneCompatibility.NeedsPreparation(info));
 
             var prepared = await PhoneCompatibility.PrepareAsync(info, _ => { }, default);
@@ -141,7 +123,7 @@ public sealed class PhoneCompatibilityTests
             Assert.Equal((info.Width, info.Height, info.AudioTracks), (prepared.Width, prepared.Height, prepared.AudioTracks));
             Assert.InRange(Math.Abs(prepared.Duration - info.Duration), 0, .1);
             Assert.False(prepared.Hdr);
-            Assert.Equal(info, await new Transcoder().ProbeAsync(source));
+            Assert.Equal(info, await new Transcoder().ProbeAsync(info.Path));
         }
         finally { StudioStorage.TestRoot = null; }
     }

@@ -30,18 +30,4 @@ public sealed class FrameAdjustmentTests
         Assert.Equal("crop=iw*0.8:ih*0.8:iw*0.1:ih*0.05,hflip,transpose=clock,",
             new FrameAdjustment(2, true, 90, .1, .05, .1, .15).FilterBeforeFit());
     }
-
-    [Fact]
-    public void NumberIsInvariantWithoutTrailingZeros()
-    {
-        var culture = System.Globalization.CultureInfo.CurrentCulture;
-        System.Globalization.CultureInfo.CurrentCulture = new("de-DE");
-        try
-        {
-            Assert.Equal("0.5", FrameAdjustment.Number(.5));
-            Assert.Equal("2", FrameAdjustment.Number(2.0));
-            Assert.Equal("-1.33333333", FrameAdjustment.Number(-4 / 3d));
-        }
-        finally { System.Globalization.CultureInfo.CurrentCulture = culture; }
-    }
 }

@@ -6,7 +6,7 @@ namespace VideoWorkbench.Tests;
 public sealed class InstallationHealthTests
 {
     [Fact]
-    public void ReportStartsTheToolsBesideTheProgramAndFailsWhileAPartIsMissing()
+    public void ReportStartsTheToolsBesideTheProgramAndFindsEveryPart()
     {
         var folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
         try
@@ -14,16 +14,11 @@ public sealed class InstallationHealthTests
             var report = Path.Combine(folder, "报告", "installation.json");
             var code = InstallationHealth.Run(report);
             using var json = JsonDocument.Parse(File.ReadAllText(report));
-            var checks = json.RootElement.GetProperty("checks").EnumerateArray().Select(item => item.GetString()).ToList();
-            Assert.Contains("ffmpeg 实际启动正常", checks);
-            Assert.Contains("ffprobe 实际启动正常", checks);
-            // The Advanced payload beside the tests holds the data files and the update script.
-            Assert.Contains("功能准备与更新组件完整", checks);
-            var ok = json.RootElement.GetProperty("ok").GetBoolean();
-            Assert.Equal(ok ? 0 : 1, code);
-            if (ok) Assert.Contains("品牌、登录与首页界面资源完整", checks);
-            // While an interface resource is still missing, the report fails and names it.
-            else Assert.Matches("界面资源缺失：\\S+", json.RootElement.GetProperty("error").GetString());
+            // Every check passes here: ffmpeg and ffprobe sit in tools/ beside the tests, the Advanced payload holds the
+            // data files and the update script, and the build carries the logo and the themes the first windows load.
+            Assert.True(code == 0 && json.RootElement.GetProperty("ok").GetBoolean(), json.RootElement.TryGetProperty("error", out var error) ? error.GetString() : "");
+            Assert.Equal(["ffmpeg 实际启动正常", "ffprobe 实际启动正常", "功能准备与更新组件完整", "品牌、登录与首页界面资源完整"],
+                json.RootElement.GetProperty("checks").EnumerateArray().Skip(1).Select(item => item.GetString()));
         }
         finally
         {

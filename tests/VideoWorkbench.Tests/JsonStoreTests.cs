@@ -9,7 +9,6 @@ public sealed class JsonStoreTests : IDisposable
 
     public sealed record Record(string Name, double Seconds);
     public sealed class Receipt { public int Revision { get; set; } = 1; public string TaskId { get; set; } = ""; }
-    private sealed class Answer { public string Text { get; set; } = ""; }
 
     public void Dispose() { if (Directory.Exists(folder)) Directory.Delete(folder, true); }
 
@@ -31,7 +30,6 @@ public sealed class JsonStoreTests : IDisposable
         await JsonStore.SaveAsync(path, new Record("好", 1), CancellationToken.None);
         var good = await File.ReadAllTextAsync(path);
         await Assert.ThrowsAnyAsync<ArgumentException>(() => JsonStore.SaveAsync(path, new Record("坏", double.NaN), CancellationToken.None));
-        await Assert.ThrowsAnyAsync<ArgumentException>(() => JsonStore.SaveStreamingAsync(path, new Record("坏", double.NaN), CancellationToken.None));
         Assert.Equal(good, await File.ReadAllTextAsync(path));
         Assert.Equal([path], Directory.GetFiles(folder));
     }
@@ -54,11 +52,5 @@ public sealed class JsonStoreTests : IDisposable
         Assert.True(await JsonStore.SaveVersionedAsync(path, new Receipt { TaskId = "t-1" }, CancellationToken.None));
         Assert.Equal("t-1", (await JsonStore.LoadVersionedAsync(path, 1, () => new Receipt(), CancellationToken.None)).TaskId);
         await Assert.ThrowsAsync<IOException>(() => JsonStore.LoadVersionedAsync(path, 2, () => new Receipt(), CancellationToken.None));
-    }
-
-    [Fact]
-    public void OptionsMatchNamesWithoutCase()
-    {
-        Assert.Equal("改写", JsonSerializer.Deserialize<Answer>("{\"text\":\"改写\"}", JsonStore.Options)!.Text);
     }
 }

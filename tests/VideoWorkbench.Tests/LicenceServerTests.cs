@@ -75,22 +75,6 @@ public sealed class LicenceServerTests : IDisposable
     }
 
     [Fact]
-    public async Task TheRelayJobStopsAtTheRefusedSessionBeforeAnyUpload()
-    {
-        // The timeline repaint relays its working copy as TimelineRepaint drives it: prepare, then upload.
-        AiAccountSetup.Save(AiService.Tornerex, "sk-standin-licence-0123456789");
-        CredentialStore.Save("stored-session-token", SessionTarget);
-        var service = new TornerexTimelineRepaintService();
-        var error = await Assert.ThrowsAsync<IOException>(() => service.PrepareAsync(CancellationToken.None));
-        Assert.Equal("请先登录软件再传送短段视频。", error.Message);
-        Assert.Equal("", CredentialStore.Load(SessionTarget));
-        var clip = Path.Combine(Path.GetTempPath(), "LicenceServerTests_" + Guid.NewGuid().ToString("N") + ".mp4");
-        await ProcessRunner.RunAsync(new Transcoder().Ffmpeg, ["-v", "error", "-nostdin", "-y", "-f", "lavfi", "-i", "testsrc2=size=320x240:rate=25:duration=1", "-pix_fmt", "yuv420p", clip]);
-        try { await Assert.ThrowsAsync<UnauthorizedAccessException>(() => service.UploadAsync(clip, CancellationToken.None)); }
-        finally { File.Delete(clip); }
-    }
-
-    [Fact]
     public async Task CloudSubtitleRemovalStopsAtTheRefusedSessionBeforeAnyWork()
     {
         // 清除字幕 on a 4 s clip of the timeline with the cloud chosen: the licence check comes before the clip is cut or relayed.

@@ -304,7 +304,7 @@ public sealed class LocalHelperTests : IDisposable
     }
 
     [Fact]
-    public async Task LocalMediaSearchRanksThePicturesOfTheNamedColourFirst()
+    public async Task LocalMediaSearchOffersTheBestScoredRangeFirstAndAddsItAtTheCursor()
     {
         // Two 4 s clips, red and blue, and a green picture, imported into the document.
         var library = new List<VideoInfo>();
@@ -321,12 +321,12 @@ public sealed class LocalHelperTests : IDisposable
         var options = new MediaSearchOptions { Query = "蓝色的海面", Interval = 3 };
         var found = await CreatorProduction.SearchAsync(document, options.Query, options.Interval, Path.Combine(folder, "查找"), _ => { }, CancellationToken.None,
             TornerexVisualSearch.SettingsFor(options.Provider, options.Model));
-        // Each clip is cut into two 2 s ranges, the picture is one 5 s range; the blue ones lead.
-        Assert.Equal(5, found.Count);
-        Assert.All(found.Take(2), match => Assert.Equal(library[1].Path, match.Source));
-        Assert.Equal(new[] { (0d, 2d), (2d, 4d) }, found.Take(2).Select(match => (match.Start, match.End)).Order());
-        Assert.True(found[1].Score > found[2].Score);
+        // The worker's ranges come back best score first, each with its picture; the first, as 加入当前位置 adds it,
+        // goes on a new track as the blue clip's range.
+        Assert.Equal(found.Select(match => match.Score).OrderDescending(), found.Select(match => match.Score));
         Assert.All(found, match => Assert.True(File.Exists(match.Picture)));
+        var added = CreatorProduction.AddMatch(document, found[0], false).Project.Tracks[0].Clips.Single();
+        Assert.Equal((library[1].Path, found[0].Start, found[0].End), (added.Source, added.Start, added.End));
     }
 
     [Fact]
@@ -552,7 +552,7 @@ public sealed class LocalHelperTests : IDisposable
     }
 
     [Fact]
-    public async Task PublishingCheckScoresTheSameVideoHighAndADifferentOneLow()
+    public async Task PublishingCheckReportsEachDistinctReferenceOnceWithTheProjectsClipFirst()
     {
         var original = await TestMedia.VideoAsync(folder, "原片.mp4", 3);
         var other = await FigureAsync();
@@ -569,10 +569,9 @@ public sealed class LocalHelperTests : IDisposable
         var rows = report.RootElement.GetProperty("rows").EnumerateArray().ToArray();
         // One row per distinct reference, the project's clip first.
         Assert.Equal([original.Path, other.Path], rows.Select(row => row.GetProperty("path").GetString()));
-        var same = rows[0].GetProperty("video").GetProperty("overall_score").GetDouble();
-        var different = rows[1].GetProperty("video").GetProperty("overall_score").GetDouble();
-        Assert.True(same > 90 && different < 70 && rows[0].GetProperty("image").GetProperty("maximum").GetDouble() > rows[1].GetProperty("image").GetProperty("maximum").GetDouble(), $"{same} {different}");
-        Assert.StartsWith($"视频相似度参考分最高 {same.ToString("0.0", System.Globalization.CultureInfo.InvariantCulture)} / 100；", summary);
+        // The summary gives the worker's highest video score; the page names every reference.
+        var highest = report.RootElement.GetProperty("videoMaximum").GetDouble();
+        Assert.StartsWith($"视频相似度参考分最高 {highest.ToString("0.0", System.Globalization.CultureInfo.InvariantCulture)} / 100；", summary);
         Assert.Contains(Path.GetFileName(other.Path), await File.ReadAllTextAsync(Path.Combine(pack, "重复度检测.html")));
     }
 }

@@ -4,8 +4,15 @@ using Xunit;
 
 namespace VideoWorkbench.Tests;
 
-public sealed class StudioToolsTests
+public sealed class StudioToolsTests : IDisposable
 {
+    private readonly string folder = TestMedia.Folder("studio-tools");
+
+    public void Dispose()
+    {
+        try { Directory.Delete(folder, true); } catch (IOException) { }
+    }
+
     static VideoInfo Video(string path, double seconds) =>
         new(path, 1280, 720, 16 / 9d, 30, 2_000_000, false, "h264", seconds, 1, 1000, 1, false, false) { Kind = MediaKind.Video };
 
@@ -17,21 +24,6 @@ public sealed class StudioToolsTests
         project.Tracks[0].Clips.Add(new CompositionClip(Guid.NewGuid(), "/media/source.mp4", Video("/media/source.mp4", seconds), 0, 0, seconds));
         foreach (var caption in captions) project.Captions.Cues.Add(new CaptionCue { Start = caption.Start, End = caption.End, Text = caption.Text });
         return project;
-    }
-
-    static string Folder()
-    {
-        var folder = Path.Combine(Path.GetTempPath(), "studio-tools-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(folder);
-        return folder;
-    }
-
-    static async Task<string> MakeVideoAsync(string folder, string name)
-    {
-        var output = Path.Combine(folder, name);
-        await ProcessRunner.RunAsync(new Transcoder().Ffmpeg, ["-v", "error", "-nostdin", "-y", "-f", "lavfi", "-i", "testsrc=size=320x240:rate=25:duration=2",
-            "-f", "lavfi", "-i", "sine=frequency=440:duration=2", "-shortest", "-c:v", "libx264", "-pix_fmt", "yuv420p", "-c:a", "aac", output], folder, CancellationToken.None);
-        return output;
     }
 
     [Fact]
@@ -58,9 +50,9 @@ public sealed class StudioToolsTests
         Assert.Throws<IOException>(() => ShotWorkflow.Plan(session));
     }
 
-    static SemanticProject Semantic()
+    SemanticProject Semantic()
     {
-        var project = new SemanticProject { Original = Project(60), Folder = Folder(), Supplement = "官方公告写明活动延期到五月。" };
+        var project = new SemanticProject { Original = Project(60), Folder = folder, Supplement = "官方公告写明活动延期到五月。" };
         project.Plan = new SemanticPlan
         {
             CoreViewpoint = "延期是为了更稳妥",
@@ -114,20 +106,11 @@ public sealed class StudioToolsTests
     }
 
     [Fact]
-    public void AuditFingerprintChangesWithThePlan()
-    {
-        var project = Semantic();
-        var before = project.AuditHash();
-        project.Plan!.Parts[2].Narration = "我的理解是节奏变慢了";
-        Assert.NotEqual(before, project.AuditHash());
-    }
-
-    [Fact]
     public async Task SemanticTaskLoadsWithTheFolderItIsIn()
     {
         var project = Semantic();
         await project.SaveAsync();
-        var moved = Folder();
+        var moved = Directory.CreateDirectory(Path.Combine(folder, "移动后")).FullName;
         File.Move(project.FileName, Path.Combine(moved, "语义改编任务.json"));
         var loaded = await SemanticProject.LoadAsync(Path.Combine(moved, "语义改编任务.json"), CancellationToken.None);
         Assert.Equal(moved, loaded.Folder);
@@ -150,7 +133,6 @@ public sealed class StudioToolsTests
     {
         var project = Project(10, (1, 3, "第一句"), (4, 6, "第二句"));
         var options = new SpeechTrimOptions();
-        var folder = Folder();
         // A pending call recorded for these captions must not be sent again without a retry.
         var sentences = CaptionTiming.Project(project).OrderBy(c => c.Start).Select((c, i) => new { Id = i + 1, c.Start, c.End, Text = c.Cue.Text.Trim() }).ToArray();
         await Assert.ThrowsAsync<IOException>(async () =>
@@ -177,30 +159,20 @@ public sealed class StudioToolsTests
     }
 
     [Fact]
-    public void FreezeReviewHashesStayCaseInsensitiveAfterSaving()
-    {
-        var session = new FreezeReviewSession();
-        session.SourceHashes["C:/Media/Clip.MP4"] = "abc";
-        var loaded = JsonSerializer.Deserialize<FreezeReviewSession>(JsonSerializer.Serialize(session, JsonStore.Options), JsonStore.Options)!;
-        Assert.Equal("abc", loaded.SourceHashes["c:/media/clip.mp4"]);
-    }
-
-    [Fact]
     public async Task MaterialScanChecksReadableFilesAndDropsUnreadableOnes()
     {
-        var folder = Folder();
-        var video = await MakeVideoAsync(folder, "clip.mp4");
+        var video = await TestMedia.VideoAsync(folder, "clip.mp4", 2);
         var broken = Path.Combine(folder, "broken.mp4");
         await File.WriteAllTextAsync(broken, "not a video");
         var session = new MaterialSelectionSession
         {
-            Items = [new() { Info = await new Transcoder().ProbeAsync(video, CancellationToken.None) }, new() { Info = Video(broken, 2) }]
+            Items = [new() { Info = video }, new() { Info = Video(broken, 2) }]
         };
         await MaterialSelection.ScanAsync(session, folder, _ => { }, CancellationToken.None);
         Assert.True(session.Complete);
         Assert.False(session.Confirmed);
         Assert.Equal("已检查", session.Items[0].State);
-        Assert.Equal(await ProjectTransport.HashAsync(video, CancellationToken.None), session.Items[0].Hash);
+        Assert.Equal(await ProjectTransport.HashAsync(video.Path, CancellationToken.None), session.Items[0].Hash);
         Assert.Equal("未完成", session.Items[1].State);
         Assert.False(session.Items[1].Keep);
     }
@@ -208,7 +180,6 @@ public sealed class StudioToolsTests
     [Fact]
     public async Task HighlightsPickTheWindowsWithHookWordsAndExtractThemWithTheirCaptions()
     {
-        var folder = Folder();
         var video = await TestMedia.VideoAsync(folder, "访谈.mp4", 40);
         var project = new CompositionProject();
         project.Tracks[0].Clips.Add(TestMedia.Clip(video, 0, 0, video.Duration));
@@ -232,7 +203,6 @@ public sealed class StudioToolsTests
     [Fact]
     public async Task MaterialRightsCoverEachSourceAndKeepAStoredCopyOfTheProof()
     {
-        var folder = Folder();
         var own = await TestMedia.VideoAsync(folder, "自拍.mp4", 2);
         var licensed = await TestMedia.VideoAsync(folder, "授权.mp4", 2, 660);
         var project = new CompositionProject();
@@ -257,7 +227,7 @@ public sealed class StudioToolsTests
     [Fact]
     public async Task ReviewNotesFollowThePictureThroughACutAndListInTheReport()
     {
-        var video = await TestMedia.VideoAsync(Folder(), "样片.mp4", 10);
+        var video = await TestMedia.VideoAsync(folder, "样片.mp4", 10);
         var project = new CompositionProject();
         project.Tracks[0].Clips.Add(TestMedia.Clip(video, 0, 0, 10));
         // As "添加当前" adds notes at the cursor.

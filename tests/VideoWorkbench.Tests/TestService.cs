@@ -12,9 +12,6 @@ internal sealed class TestService : IAsyncDisposable
     internal Uri Base { get; }
 
     internal TestService(Func<HttpListenerRequest, string, (int Status, string Body)> answer)
-        : this((request, body, _) => { var (status, text) = answer(request, body); return (status, Encoding.UTF8.GetBytes(text)); }) { }
-
-    internal TestService(Func<HttpListenerRequest, string, Uri, (int Status, byte[] Body)> answer)
     {
         var probe = new TcpListener(IPAddress.Loopback, 0);
         probe.Start();
@@ -31,10 +28,10 @@ internal sealed class TestService : IAsyncDisposable
                 try { context = await listener.GetContextAsync(); } catch (Exception) { return; }
                 string body;
                 using (var reader = new StreamReader(context.Request.InputStream, Encoding.UTF8)) body = await reader.ReadToEndAsync();
-                var (status, bytes) = answer(context.Request, body, Base);
+                var (status, text) = answer(context.Request, body);
                 context.Response.StatusCode = status;
-                context.Response.ContentType = context.Request.Url!.AbsolutePath.EndsWith(".mp4", StringComparison.Ordinal) ? "video/mp4" : "application/json";
-                await context.Response.OutputStream.WriteAsync(bytes);
+                context.Response.ContentType = "application/json";
+                await context.Response.OutputStream.WriteAsync(Encoding.UTF8.GetBytes(text));
                 context.Response.Close();
             }
         });

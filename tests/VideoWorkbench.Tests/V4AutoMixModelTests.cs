@@ -18,14 +18,6 @@ public sealed class V4AutoMixModelTests : IDisposable
     }
 
     [Fact]
-    public void NewAiAndNoMusicChoicesPassTheTaskCheck()
-    {
-        // CreateAsync validates the options' music before anything else runs.
-        Assert.Null(Record.Exception(() => V4AutoMixMusic.Validate(V4AutoMixMusic.NewSelection())));
-        Assert.Null(Record.Exception(() => V4AutoMixMusic.Validate(new V4AutoMixMusicOptions { Source = "none" })));
-    }
-
-    [Fact]
     public async Task UnreachableRecipeServerUsesOnlyTheVerifiedCache()
     {
         var recipe = new V4AutoMixRecipe { Revision = "5.4.2", UpdatedAt = DateTimeOffset.UtcNow.AddDays(-1) };

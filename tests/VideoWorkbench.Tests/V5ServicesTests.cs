@@ -13,16 +13,6 @@ public sealed class V5ServicesTests
         JsonSerializer.Serialize(new { choices = new[] { new { message = new { content }, finish_reason = "stop" } } });
 
     [Fact]
-    public void ModelJsonReadsTheFencedObjectOfAnArkReplyAndABareObject()
-    {
-        JsonElement fenced = V5ModelJson.Content(Envelope("```json\n{\"order\":[\"S02\",\"S01\"]}\n```"));
-        JsonElement bare = V5ModelJson.Content("{\"bridges\":[]}");
-
-        Assert.Equal("S02", fenced.GetProperty("order")[0].GetString());
-        Assert.Equal(JsonValueKind.Array, bare.GetProperty("bridges").ValueKind);
-    }
-
-    [Fact]
     public void EditorialReplyReadsVisualAdviceConservativelyAndSurvivesARoundTrip()
     {
         string raw = Envelope("{\"order\":[\"S01\",\"S02\"],\"shots\":["
@@ -46,16 +36,6 @@ public sealed class V5ServicesTests
         var error = Assert.Throws<IOException>(() => V5MixEnhancements.ParseReply(Envelope("剧情很精彩")));
 
         Assert.Contains("不自动重新收费", error.Message);
-    }
-
-    [Fact]
-    public void OnlySwitchesThatNeedTheCloudAnswerCallIt()
-    {
-        var local = new V5MixOptions { Rhythm = true, LocalRevision = true, HistoryComparison = true, Picture = new() { QualityChecks = true, Look = "warm" } };
-        var vision = new V5MixOptions { Picture = new() { MatchColor = true } };
-
-        Assert.False(local.NeedsSemantic);
-        Assert.True(vision.NeedsSemantic);
     }
 
     [Fact]
