@@ -290,7 +290,7 @@ public static class TornerexService
 
     /// <summary>
     /// Builds a chat answer from the prompt alone: the answer has the shape of the JSON example (or the field list) the
-    /// prompt gives, ids are picked among those its material ("资料=", "输入=" ...) offers, texts are taken from the
+    /// prompt gives, ids are picked among those its material ("资料=", "输入：" ...) offers, texts are taken from the
     /// material and re-ordered so they are not copies of it, and pictures are described by their colour.
     /// </summary>
     internal sealed class Answer
@@ -300,6 +300,7 @@ public static class TornerexService
         private readonly List<JsonElement> materials = [];
         private readonly List<Offer> offers = [];
         private readonly List<string> strings = [];
+        private readonly List<string> names = [];
         private readonly List<string> listLines = [];
 
         private sealed record Offer(string Value, string Name, JsonElement? Owner, string Collection, int Position);
@@ -324,14 +325,18 @@ public static class TornerexService
             return answer.Fill(example, "", new(null, null, 0, 1, [], new()), 0)!.ToJsonString(new JsonSerializerOptions { Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping });
         }
 
-        /// <summary>Every JSON value that follows "=" is material; the rest of the prompt is the instruction.</summary>
+        /// <summary>
+        /// Every JSON value that follows "=" or "：" ("资料：{…}", "输入：[…]") is material, except the example after
+        /// "JSON："; the rest of the prompt is the instruction.
+        /// </summary>
         private string ReadMaterials()
         {
             var instruction = new StringBuilder();
             var at = 0;
             for (var index = 0; index < prompt.Length; index++)
             {
-                if (prompt[index] != '=' || index + 1 >= prompt.Length || prompt[index + 1] is not ('{' or '[')) continue;
+                if (prompt[index] is not ('=' or '：') || index + 1 >= prompt.Length || prompt[index + 1] is not ('{' or '[')) continue;
+                if (prompt[index] == '：' && prompt[..index].EndsWith("JSON", StringComparison.OrdinalIgnoreCase)) continue;
                 var end = Balanced(prompt, index + 1);
                 if (end < 0) continue;
                 try
@@ -364,7 +369,7 @@ public static class TornerexService
                 foreach (var item in element.EnumerateArray()) Collect(item, collection, index++);
                 return;
             }
-            if (element.ValueKind == JsonValueKind.String) { strings.Add(element.GetString()!); return; }
+            if (element.ValueKind == JsonValueKind.String) { strings.Add(element.GetString()!); names.Add(collection); return; }
             if (element.ValueKind != JsonValueKind.Object) return;
             // The object names itself by "id", or else by its first id-like field (a row's ShotId).
             var own = element.EnumerateObject().Where(p => p.Value.ValueKind == JsonValueKind.String && IdName(p.Name))
@@ -393,30 +398,42 @@ public static class TornerexService
                     var end = Balanced(instruction, position);
                     if (end > 0 && Loose.Parse(instruction[position..end]) is { } node) return node;
                 }
-                var sentence = Regex.Match(rest, @"^[^。\n]*").Value;
-                var fields = Regex.Matches(sentence, @"(?<![A-Za-z0-9])([a-z][A-Za-z0-9]*)(?![A-Za-z0-9])").Select(m => m.Groups[1]).ToList();
-                if (fields.Count == 0) continue;
-                var result = new JsonObject();
-                var target = result;
-                foreach (var field in fields)
-                {
-                    if (target.ContainsKey(field.Value)) continue;
-                    var after = sentence[(field.Index + field.Length)..];
-                    // The words up to the next field describe this one ("sentences，为完整句子的数组").
-                    var described = after[..(fields.FirstOrDefault(f => f.Index > field.Index) is { } next ? next.Index - field.Index - field.Length : after.Length)];
-                    // "scenes数组，每项id和description": the fields after it are those of each item.
-                    if (described.Contains("数组", StringComparison.Ordinal) && described.Contains("每项", StringComparison.Ordinal))
-                    {
-                        target = new JsonObject();
-                        result[field.Value] = new JsonArray(target);
-                        continue;
-                    }
-                    target[field.Value] = Regex.IsMatch(after, @"^\S{0,3}?(\d+至\d+个|数组)") || described.Contains("数组", StringComparison.Ordinal) ? new JsonArray(JsonValue.Create(""))
-                        : after.StartsWith("布尔", StringComparison.Ordinal) ? JsonValue.Create(true) : JsonValue.Create("");
-                }
+                if (Fields(Regex.Match(rest, @"^[^。\n]*").Value) is not { } result) continue;
+                // "每页heading…，nodes…。只返回JSON对象panels数组": a list named without the fields of its items has those the
+                // sentence before names.
+                if (result.Count == 1 && result.Single().Value is JsonArray { Count: 1 } list && list[0] is JsonValue
+                    && Fields(Regex.Match(instruction[..match.Index], @"([^。\n]*)。[^。\n]*$").Groups[1].Value) is { } item)
+                    result[result.Single().Key] = new JsonArray(item);
                 return result;
             }
             return null;
+        }
+
+        /// <summary>The fields a sentence names in words, or null when it names none.</summary>
+        private static JsonObject? Fields(string sentence)
+        {
+            var fields = Regex.Matches(sentence, @"(?<![A-Za-z0-9])([a-z][A-Za-z0-9]*)(?![A-Za-z0-9])").Select(m => m.Groups[1]).ToList();
+            if (fields.Count == 0) return null;
+            var result = new JsonObject();
+            var target = result;
+            foreach (var field in fields)
+            {
+                if (target.ContainsKey(field.Value)) continue;
+                var after = sentence[(field.Index + field.Length)..];
+                // The words up to the next field describe this one ("sentences，为完整句子的数组").
+                var described = after[..(fields.FirstOrDefault(f => f.Index > field.Index) is { } next ? next.Index - field.Index - field.Length : after.Length)];
+                // "scenes数组，每项id和description": the fields after it are those of each item.
+                if (described.Contains("数组", StringComparison.Ordinal) && described.Contains("每项", StringComparison.Ordinal))
+                {
+                    target = new JsonObject();
+                    result[field.Value] = new JsonArray(target);
+                    continue;
+                }
+                // A list: "nodes是1至6个…", "…数组", or ids ("evidenceIds").
+                target[field.Value] = Regex.IsMatch(after, @"^\S{0,3}?(\d+至\d+个|数组)") || described.Contains("数组", StringComparison.Ordinal) || IdsName(field.Value) ? new JsonArray(JsonValue.Create(""))
+                    : after.StartsWith("布尔", StringComparison.Ordinal) ? JsonValue.Create(true) : JsonValue.Create("");
+            }
+            return result;
         }
 
         /// <summary>Index just past the bracket that closes the one at start, or -1.</summary>
@@ -445,8 +462,10 @@ public static class TornerexService
                     var local = context with { Picks = new(context.Picks.Select(pair => KeyValuePair.Create(pair.Key, pair.Value.ToList()))) };
                     var singles = new Dictionary<string, int>();
                     var filled = new Dictionary<string, JsonNode?>();
-                    // Ids first, so the texts of the same object can be made from what was picked.
-                    var order = shape.Select((pair, index) => (pair, index)).OrderBy(entry => IsId(entry.pair.Key, entry.pair.Value) ? 0 : entry.pair.Value is JsonArray ? 1 : 2);
+                    // Ids first, the item's own before the others (which then keep to it), so the texts of the same object can be
+                    // made from what was picked.
+                    var order = shape.Select((pair, index) => (pair, index))
+                        .OrderBy(entry => IsId(entry.pair.Key, entry.pair.Value) ? (entry.pair.Key.Equals("id", StringComparison.OrdinalIgnoreCase) ? 0 : 1) : entry.pair.Value is JsonArray ? 2 : 3);
                     foreach (var ((name, value), index) in order)
                         filled[name] = IsId(name, value) && value is JsonValue single ? Pick(name, single.ToString(), local, singles) : Fill(value, name, local, index);
                     foreach (var (name, _) in shape) result[name] = filled[name];
@@ -534,10 +553,11 @@ public static class TornerexService
 
         private JsonNode Pick(string key, string example, Context context, Dictionary<string, int> singles)
         {
-            if (context.Current is { } current && key.Equals("id", StringComparison.OrdinalIgnoreCase) && Property(current, key) is { ValueKind: JsonValueKind.String } own)
+            if (context.Current is { } current && key.Equals("id", StringComparison.OrdinalIgnoreCase) && Property(current, key) is { ValueKind: JsonValueKind.String or JsonValueKind.Number } own)
             {
-                context.Picks[key] = [own.GetString()!];
-                return JsonValue.Create(own.GetString())!;
+                // The item's own id, a number where the material numbers its items.
+                context.Picks[key] = [own.ToString()];
+                return JsonNode.Parse(own.GetRawText())!;
             }
             var pool = Pool(key, example, context);
             var poolKey = string.Join("\n", pool);
@@ -663,7 +683,9 @@ public static class TornerexService
                         : Cut(Ending(string.Concat(parts.Skip(shift).Concat(parts.Take(shift))), source), limit);
                     candidates.Add(text.Length <= limit ? text : text[..limit]);
                 }
-            return candidates.FirstOrDefault(text => Fresh(text, limit, source)) ?? candidates.FirstOrDefault() ?? "";
+            // Else one that at least neither holds nor sits in a text of the material named like the field (an earlier title).
+            return candidates.FirstOrDefault(text => Fresh(text, limit, source)) ?? candidates.FirstOrDefault(text => Fresh(text, limit, source, key))
+                ?? candidates.FirstOrDefault() ?? "";
         }
 
         /// <summary>A re-ordered text ends the way its source ends, not on the comma of a moved clause.</summary>
@@ -681,10 +703,12 @@ public static class TornerexService
             var count = range.Success ? int.Parse(range.Groups[1].Value) : 3;
             var limit = Math.Min(20, Limit(key, ""));
             var taken = strings.Select(Normal).ToHashSet();
-            var phrases = Regex.Split(Source(context, out _), @"[\s\p{P}#]+").Where(p => p.Length > 0)
-                .SelectMany(p => p.Length <= limit ? new[] { p } : p.Chunk(4).Select(c => new string(c)).ToArray()).Distinct()
-                .Where(p => !taken.Contains(Normal(p))).ToList();
-            if (phrases.Count < count) phrases = phrases.SelectMany(p => p.Length > 2 ? p.Chunk(2).Select(c => new string(c)).ToArray() : new[] { p }).Distinct().ToList();
+            var all = Regex.Split(Source(context, out _), @"[\s\p{P}#]+").Where(p => p.Length > 0)
+                .SelectMany(p => p.Length <= limit ? new[] { p } : p.Chunk(4).Select(c => new string(c)).ToArray()).Distinct().ToList();
+            var phrases = all.Where(p => !taken.Contains(Normal(p))).ToList();
+            // Too few: shorter pieces of every phrase, also of one the material holds whole (a text without punctuation).
+            if (phrases.Count < count)
+                phrases = all.SelectMany(p => p.Length > 2 ? p.Chunk(2).Select(c => new string(c)).ToArray() : new[] { p }).Distinct().Where(p => !taken.Contains(Normal(p))).ToList();
             return phrases.Take(count).ToList();
         }
 
@@ -709,16 +733,18 @@ public static class TornerexService
 
         /// <summary>
         /// Not a copy of any text of the material; a short text also neither holds nor sits in a short text of the
-        /// material other than the one it was made from (an original title, say).
+        /// material other than the one it was made from (an original title, say); with a key, only of a text named like it.
         /// </summary>
-        private bool Fresh(string text, int limit, string source)
+        private bool Fresh(string text, int limit, string source, string? key = null)
         {
             var own = Normal(text);
             var origin = Normal(source);
+            var field = key?.ToLowerInvariant();
             if (own.Length == 0) return false;
-            foreach (var other in strings.Select(Normal).Where(other => other.Length > 0))
+            foreach (var (other, name) in strings.Select(Normal).Zip(names.Select(n => n.ToLowerInvariant())).Where(pair => pair.First.Length > 0))
             {
                 if (other == own) return false;
+                if (field is not null && !(name.Length > 0 && (name.Contains(field) || field.Contains(name)))) continue;
                 if (limit <= 80 && other != origin && other.Length <= limit && (other.Length >= 4 && own.Contains(other) || own.Length >= 4 && other.Contains(own))) return false;
             }
             return true;
@@ -890,6 +916,13 @@ public static class TornerexService
                     return JsonValue.Create(Quoted(text, ref index));
                 default:
                 {
+                    // A type name with brackets ("string[]") is a list of that type.
+                    if (Regex.Match(text[index..], @"^([a-z]+)\[\]") is { Success: true } list)
+                    {
+                        index += list.Length;
+                        var inner = 0;
+                        return new JsonArray(Value(list.Groups[1].Value, ref inner));
+                    }
                     var start = index;
                     while (index < text.Length && text[index] is not (',' or '}' or ']')) index++;
                     var word = text[start..index].Trim();
