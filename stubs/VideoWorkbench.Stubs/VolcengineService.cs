@@ -16,9 +16,11 @@ namespace VideoWorkbench.Stubs;
 /// Answers are worked out from each request: speech is espeak-ng reading the text, with each word's
 /// real place in the audio; recognition splits the fetched audio at ffmpeg's silences (the words
 /// themselves can't be recognized here, so each segment's text is "片段N"); transition narration
-/// recalls a line heard before each window; music is an ffmpeg tone piece of the requested length
-/// chosen from the prompt; images are the request's picture put
-/// through ffmpeg at the requested size. MediaKit has its own stand-in, MediaKitService.cs.
+/// recalls a line heard before each window; the highlight plan takes the shot table's shots with
+/// evidence up to the target; the mix enhancement's editorial analysis orders, quotes, scores and
+/// titles the shots from their own lines and frames them by their pictures' content; music is an
+/// ffmpeg tone piece of the requested length chosen from the prompt; images are the request's
+/// picture put through ffmpeg at the requested size. MediaKit has its own stand-in, MediaKitService.cs.
 /// </summary>
 public sealed class VolcengineService : IAsyncDisposable
 {
@@ -48,7 +50,7 @@ public sealed class VolcengineService : IAsyncDisposable
         service.host = await StandIn.StartAsync(app =>
         {
             app.Use(async (context, next) => { service.Requests.Enqueue(context.Request.Method + " " + context.Request.Path + context.Request.QueryString); await next(); });
-            app.MapPost("/api/v3/chat/completions", (Func<HttpRequest, Task<IResult>>)ChatAsync);
+            app.MapPost("/api/v3/chat/completions", (Func<HttpRequest, Task<IResult>>)service.ChatAsync);
             app.MapPost("/api/v3/images/generations", service.ImageAsync);
             app.MapGet("/images/{name}", (string name) => service.File(name, "image/png"));
             app.MapPost("/api/v3/tts/unidirectional/sse", (RequestDelegate)SynthesizeAsync);
@@ -73,31 +75,35 @@ public sealed class VolcengineService : IAsyncDisposable
     }
 
     // Ark chat: the answer is a JSON object worked out from the request (the program asks for
-    // json_object replies): how many pictures came with it and the prompt's own lines.
-    private static async Task<IResult> ChatAsync(HttpRequest request)
+    // json_object replies), told by the fields the prompt asks for: transition narration's bridges,
+    // the mix enhancement's editorial analysis, the highlight plan; else how many pictures came with
+    // it and the prompt's own lines.
+    private async Task<IResult> ChatAsync(HttpRequest request)
     {
         if (!request.Headers.Authorization.ToString().StartsWith("Bearer ", StringComparison.Ordinal))
             return Results.Json(new { error = new { code = "AuthenticationError", message = "missing bearer key" } }, Plain, statusCode: 401);
         var body = await JsonNode.ParseAsync(request.Body) ?? new JsonObject();
-        var texts = new List<string>(); var pictures = 0;
+        var texts = new List<string>(); var pictures = new List<string>();
         foreach (var message in body["messages"]?.AsArray() ?? [])
         {
             var content = message?["content"];
             if (content is JsonValue value) texts.Add(value.GetValue<string>());
             else foreach (var part in content?.AsArray() ?? [])
                 if ((string?)part?["type"] == "text") texts.Add((string?)part?["text"] ?? "");
-                else if ((string?)part?["type"] == "image_url") pictures++;
+                else if ((string?)part?["type"] == "image_url") pictures.Add((string?)part?["image_url"]?["url"] ?? "");
         }
-        var lines = string.Join('\n', texts).Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
-        var answer = lines.FirstOrDefault(line => line.StartsWith("资料=", StringComparison.Ordinal)) is { } material && Bridges(material[3..]) is { } bridges
-            ? bridges : new JsonObject { ["images"] = pictures, ["lines"] = lines.Length, ["first_line"] = lines.FirstOrDefault() ?? "" }.ToJsonString();
-        var prompt = string.Join('\n', texts).Length;
+        var prompt = string.Join('\n', texts);
+        var lines = prompt.Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+        var material = lines.FirstOrDefault(line => line.StartsWith("资料=", StringComparison.Ordinal)) is { } found
+            ? JsonNode.Parse(found[3..], new JsonNodeOptions { PropertyNameCaseInsensitive = true }) : null;
+        var answer = Bridges(material) ?? await EditorialAsync(prompt, material, pictures) ?? Highlights(prompt)
+            ?? new JsonObject { ["images"] = pictures.Count, ["lines"] = lines.Length, ["first_line"] = lines.FirstOrDefault() ?? "" }.ToJsonString();
         return Results.Json(new
         {
             id = "chatcmpl-" + Guid.NewGuid().ToString("N"),
             model = (string?)body["model"] ?? "",
             choices = new[] { new { index = 0, finish_reason = "stop", message = new { role = "assistant", content = answer } } },
-            usage = new { prompt_tokens = prompt, completion_tokens = answer.Length, total_tokens = prompt + answer.Length }
+            usage = new { prompt_tokens = prompt.Length, completion_tokens = answer.Length, total_tokens = prompt.Length + answer.Length }
         }, Plain);
     }
 
@@ -106,9 +112,8 @@ public sealed class VolcengineService : IAsyncDisposable
     /// the latest planned shot with dialogue that starts before it, as its CJK characters within 80% of the window's
     /// unit limit, citing that shot. Null when the material holds no windows.
     /// </summary>
-    private static string? Bridges(string material)
+    private static string? Bridges(JsonNode? data)
     {
-        var data = JsonNode.Parse(material, new JsonNodeOptions { PropertyNameCaseInsensitive = true });
         if (data?["windows"] is not JsonArray windows) return null;
         var plan = data["plan"]?.AsArray() ?? [];
         var items = new JsonArray();
@@ -126,6 +131,113 @@ public sealed class VolcengineService : IAsyncDisposable
             });
         }
         return new JsonObject { ["bridges"] = items }.ToJsonString();
+    }
+
+    /// <summary>
+    /// Mix enhancement editorial analysis (资料 with the shots, order and titles asked for), within the prompt's
+    /// switches (开关): the order by episode and start; each shot's longest line as its quote, a hook score by its
+    /// share of the most dialogue any shot has (conflict for an exclamation, suspense for a question), and for a
+    /// sampled shot its framing from its two pictures; the longest lines that fit as titles, the lines in that order
+    /// as the description, the episodes as tags. Null for other material.
+    /// </summary>
+    private async Task<string?> EditorialAsync(string prompt, JsonNode? data, List<string> pictures)
+    {
+        if (data?["shots"] is not JsonArray shots || !prompt.Contains("titles", StringComparison.Ordinal)) return null;
+        var switches = JsonNode.Parse(Regex.Match(prompt, "开关=(.*)").Groups[1].Value, new JsonNodeOptions { PropertyNameCaseInsensitive = true });
+        bool On(string name) => (bool?)switches?[name] == true;
+        static string[] Heard(JsonNode? shot) => (shot?["dialogue"]?.AsArray() ?? []).Select(cue => ((string?)cue?["text"] ?? "").Trim()).Where(text => text.Length > 0).ToArray();
+        var most = shots.Max(shot => Heard(shot).Sum(text => text.Length));
+        var ordered = On("Coherence") ? shots.OrderBy(shot => (int?)shot?["source"]).ThenBy(shot => (double?)shot?["start"]).ToArray() : shots.ToArray();
+        // Two pictures for each sampled shot, in the order the prompt lists them (the two-frame framing form).
+        var sampled = Regex.Match(prompt, @"按(S\d+(?:,S\d+)*)顺序").Groups[1].Value.Split(',');
+        var advice = new JsonArray();
+        foreach (var shot in shots)
+        {
+            var id = (string?)shot?["shot"] ?? "";
+            var heard = Heard(shot); var said = string.Join("", heard);
+            var quote = heard.MaxBy(text => text.Length) ?? "";
+            var index = Array.IndexOf(sampled, id);
+            var framing = On("SafeFraming") && index >= 0 && pictures.Count >= 2 * index + 2 ? await FramingAsync(pictures[2 * index], pictures[2 * index + 1]) : null;
+            advice.Add(new JsonObject
+            {
+                ["shot"] = id,
+                ["summary"] = said.Length > 0 ? said : $"第{shot?["source"]}集 {shot?["start"]}–{shot?["end"]}秒",
+                ["hookScore"] = On("HookVariants") && most > 0 ? Math.Round(100d * said.Length / most) : 0,
+                ["hookKind"] = !On("HookVariants") ? "context" : said.IndexOfAny(['!', '！']) >= 0 ? "conflict" : said.IndexOfAny(['?', '？']) >= 0 ? "suspense" : "context",
+                ["quote"] = On("KeyDialogue") ? quote : "",
+                ["confidence"] = framing?.Confidence ?? 0,
+                ["protectedBox"] = framing is null ? null : new JsonArray(framing.Value.Box.Select(value => (JsonNode?)value).ToArray()),
+                ["captionZone"] = framing?.Zone ?? "bottom",
+            });
+        }
+        var lines = ordered.SelectMany(Heard).Distinct().ToArray();
+        var description = On("PublishKit") ? string.Concat(lines) : "";
+        static JsonArray Strings(IEnumerable<string> values) => new(values.Select(value => (JsonNode?)value).ToArray());
+        return new JsonObject
+        {
+            ["order"] = Strings(ordered.Select(shot => (string?)shot?["shot"] ?? "")),
+            ["shots"] = advice,
+            ["issues"] = new JsonArray(),
+            ["titles"] = Strings(On("PublishKit") ? lines.Where(line => line.Length <= 30).OrderByDescending(line => line.Length).Take(3) : []),
+            ["description"] = description[..Math.Min(180, description.Length)],
+            ["tags"] = Strings(On("PublishKit") ? ordered.Select(shot => $"第{shot?["source"]}集").Distinct().Take(5) : []),
+        }.ToJsonString();
+    }
+
+    /// <summary>
+    /// A shot's framing from its two pictures: the union of their content areas (ffmpeg's cropdetect, as parts of
+    /// the picture) as the protected box, the two areas' overlap over their union as the confidence, and the caption
+    /// on the side with more room. Null when a picture shows no content.
+    /// </summary>
+    private async Task<(double[] Box, double Confidence, string Zone)?> FramingAsync(string first, string second)
+    {
+        var boxes = new List<double[]>();
+        foreach (var picture in new[] { first, second })
+        {
+            var file = Path.Combine(folder, Guid.NewGuid().ToString("N") + ".jpg");
+            await System.IO.File.WriteAllBytesAsync(file, Convert.FromBase64String(picture[(picture.IndexOf(',') + 1)..]));
+            var log = await StandInMedia.RunAsync("ffmpeg", ["-hide_banner", "-nostdin", "-i", file, "-vf", "cropdetect=round=2:skip=0", "-f", "null", "-"], CancellationToken.None, true);
+            var size = Regex.Match(log, @"Video: .*?, (\d+)x(\d+)");
+            var crop = Regex.Match(log, @"crop=(\d+):(\d+):(\d+):(\d+)");
+            if (!size.Success || !crop.Success) return null;
+            double Part(Match match, int group) => double.Parse(match.Groups[group].Value, CultureInfo.InvariantCulture);
+            double width = Part(size, 1), height = Part(size, 2);
+            boxes.Add([Part(crop, 3) / width, Part(crop, 4) / height, (Part(crop, 3) + Part(crop, 1)) / width, (Part(crop, 4) + Part(crop, 2)) / height]);
+        }
+        static double Area(double left, double top, double right, double bottom) => Math.Max(0, right - left) * Math.Max(0, bottom - top);
+        var (a, b) = (boxes[0], boxes[1]);
+        var overlap = Area(Math.Max(a[0], b[0]), Math.Max(a[1], b[1]), Math.Min(a[2], b[2]), Math.Min(a[3], b[3]));
+        var union = Area(a[0], a[1], a[2], a[3]) + Area(b[0], b[1], b[2], b[3]) - overlap;
+        double[] box = [Math.Min(a[0], b[0]), Math.Min(a[1], b[1]), Math.Max(a[2], b[2]), Math.Max(a[3], b[3])];
+        return (box.Select(value => Math.Round(value, 4)).ToArray(), union > 0 ? Math.Round(overlap / union, 3) : 0, box[1] > 1 - box[3] ? "top" : "bottom");
+    }
+
+    /// <summary>
+    /// Highlight plan (片段表 with recommendedShotIds asked for): the table's shots with a picture or dialogue, in
+    /// table order (within the first one's episode when the prompt keeps to one), until their durations reach the
+    /// target; the summary counts them and names the first line heard, a warning tells a shortfall. Null when the
+    /// prompt holds no shot table.
+    /// </summary>
+    private static string? Highlights(string prompt)
+    {
+        var at = prompt.LastIndexOf("片段表=", StringComparison.Ordinal);
+        if (at < 0 || !prompt.Contains("recommendedShotIds", StringComparison.Ordinal)) return null;
+        var end = prompt.IndexOf('\n', at);
+        var rows = JsonNode.Parse(prompt[(at + 4)..(end < 0 ? prompt.Length : end)])?.AsArray() ?? [];
+        var target = double.Parse(Regex.Match(prompt, @"目标约=([\d.]+)秒").Groups[1].Value, CultureInfo.InvariantCulture);
+        var oneSource = prompt.Contains("只从同一Source编号", StringComparison.Ordinal);
+        var chosen = new List<JsonNode>(); var seconds = 0d;
+        foreach (var row in rows)
+            if (row is not null && seconds < target && chosen.Count < 24 && (row["FrameIndex"] is not null || row["Dialogue"]?.AsArray().Count > 0)
+                && (!oneSource || chosen.Count == 0 || (int?)row["SourceNumber"] == (int?)chosen[0]["SourceNumber"]))
+            { chosen.Add(row); seconds += (double?)row["Duration"] ?? 0; }
+        var heard = chosen.SelectMany(row => row["Dialogue"]?.AsArray() ?? []).Select(cue => (string?)cue?["Text"]).FirstOrDefault();
+        return new JsonObject
+        {
+            ["summary"] = $"按片段表顺序选取{chosen.Count}段，共{seconds:0.##}秒，" + (heard is null ? "没有对白，只依据抽样图片。" : $"从“{heard}”开始。"),
+            ["recommendedShotIds"] = new JsonArray(chosen.Select(row => (JsonNode?)(string?)row["ShotId"]).ToArray()),
+            ["warnings"] = seconds < target ? new JsonArray((JsonNode?)$"有依据的片段共{seconds:0.##}秒，不足目标{target:0.##}秒。") : new JsonArray(),
+        }.ToJsonString();
     }
 
     // Ark image generation: the first input picture scaled to the requested size by ffmpeg.

@@ -28,7 +28,8 @@ public sealed class VolcengineStandIn : IAsyncLifetime
 /// <summary>
 /// The Volcengine jobs against the stand-in: dialogue recognition of a drama source, narration
 /// speech as transition narration asks for it and transition narration itself, AI music and the
-/// run's music step, and the Ark keyframe image.
+/// run's music step, the Ark keyframe image, Ark's highlight plan (in the default preset's run and
+/// the short-drama AI recommendation) and the mix enhancement's editorial analysis.
 /// </summary>
 [Collection("StudioStorage")]
 public sealed class VolcengineJobsTests : IClassFixture<VolcengineStandIn>, IDisposable
@@ -56,12 +57,12 @@ public sealed class VolcengineJobsTests : IClassFixture<VolcengineStandIn>, IDis
     private static VolcSpeechClient Client() => new(_ => Task.FromResult(new VolcSpeechCredentials { AuthMode = "api-key", Secret = "volc-test-key-1" }))
     { PollInterval = TimeSpan.FromMilliseconds(200) };
 
-    /// <summary>An episode with sound 0–1.2 s and 2.2–3.7 s, silence around it.</summary>
-    private async Task<string> EpisodeAsync()
+    /// <summary>An episode with sound 0–1.2 s and 2.2–3.7 s, silence around it, or of the given length, sound and picture filters.</summary>
+    private async Task<string> EpisodeAsync(string seconds = "4.5", string sound = "between(t\\,0\\,1.2)+between(t\\,2.2\\,3.7)", string picture = "")
     {
         var video = Path.Combine(folder, "第1集.mp4");
-        await ProcessRunner.RunAsync(new Transcoder().Ffmpeg, ["-v", "error", "-y", "-f", "lavfi", "-i", "testsrc2=size=320x240:rate=25:duration=4.5",
-            "-f", "lavfi", "-i", "aevalsrc=0.5*sin(2*PI*330*t)*(between(t\\,0\\,1.2)+between(t\\,2.2\\,3.7)):s=48000:d=4.5",
+        await ProcessRunner.RunAsync(new Transcoder().Ffmpeg, ["-v", "error", "-y", "-f", "lavfi", "-i", $"testsrc2=size=320x240:rate=25:duration={seconds}{picture}",
+            "-f", "lavfi", "-i", $"aevalsrc=0.5*sin(2*PI*330*t)*({sound}):s=48000:d={seconds}",
             "-c:v", "libx264", "-pix_fmt", "yuv420p", "-c:a", "aac", "-shortest", video]);
         return video;
     }
@@ -225,6 +226,115 @@ public sealed class VolcengineJobsTests : IClassFixture<VolcengineStandIn>, IDis
             Assert.InRange(window.AudioInfo!.Duration, .3, window.Seconds - .04);
             Assert.All(window.Words, word => Assert.InRange(word.Start, window.Start, window.End));
             Assert.InRange(result.MixedInfo!.Duration, 15.9, 16.1);
+        }
+        finally { CredentialStore.TestFile = null; }
+    }
+
+    [Fact]
+    public async Task TheDefaultPresetsRunTakesArksHighlightPlanToItsReport()
+    {
+        // The first preset as the window offers it, with the user's own music (the AI music's file host is not
+        // reachable here). Without a login the relay refuses a fresh upload, so the episode takes the answer an
+        // earlier task had from Volcengine: eight lines, two of them 3.5 s, the rest 3 s.
+        CredentialStore.TestFile = Path.Combine(folder, "credentials.json");
+        AiAccountSetup.Interactive = false;
+        try
+        {
+            AiAccountSetup.Save(AiService.VolcArk, "ark-standin-key-0123456789");
+            CredentialStore.Save("volc-test-key-1", VolcSpeechSettings.ApiKeyTarget);
+            (double Start, double End)[] lines = [(0, 3), (4, 7.5), (8.5, 12), (13, 16), (17, 20), (21, 24), (25, 28), (29, 32)];
+            var video = await EpisodeAsync("33", string.Join('+', lines.Select(line => $"between(t\\,{line.Start}\\,{line.End})")));
+            var earlier = await TaskAsync("前一任务", video);
+            await V5VolcRecognition.RecognizeAsync(earlier, earlier.Sources.Single(), _ => { }, CancellationToken.None, Client(), Upload, (_, _) => Task.CompletedTask);
+            var options = V5CommonWorkflow.Create(V5CommonWorkflow.Presets[0]);
+            options.Music = V4AutoMixMusic.FromChoice(true, "", (await TestMedia.ToneAsync(folder, "配乐.wav", 20)).Path, false);
+            var job = await V4AutoMix.CreateAsync([video], options, _ => { }, CancellationToken.None);
+            V4AutoMixCostEstimate.Confirm(job, await V4AutoMixCostEstimate.EstimateAsync(job), 5m, acknowledgeUnknownPrices: true);
+            await V4AutoMix.SaveAsync(job);
+            Spending.Confirm = (_, price, _) => Task.FromResult(new SpendingDecision(true, price ?? .05m, false));
+
+            var report = await V4AutoMix.RunAsync(job, _ => { }, CancellationToken.None);
+
+            // Every line's shot, in the episode's order, as their 25 s fall short of the 65 s target; Ark says so.
+            var analysis = job.Session.Analysis;
+            Assert.Equal(job.Session.Shots.Where(shot => shot.Selected).OrderBy(shot => shot.Start).Select(shot => shot.Id), analysis.RecommendedShotIds);
+            Assert.Equal(8, analysis.RecommendedShotIds.Count);
+            Assert.StartsWith("按片段表顺序选取8段", analysis.Summary);
+            Assert.Contains(analysis.Warnings, warning => warning.StartsWith("有依据的片段共") && warning.EndsWith("不足目标65秒。"));
+            Assert.Equal(analysis.RecommendedShotIds, job.Session.Plan);
+            Assert.Equal(("待查看报告", report), (job.Stage, job.Report));
+        }
+        finally { CredentialStore.TestFile = null; Spending.Confirm = null; }
+    }
+
+    [Fact]
+    public async Task TheShortDramaAiRecommendationTakesTheTablesShotsWithEvidenceUpToTheTarget()
+    {
+        // Four 4 s shots, the second without dialogue; an 8 s target.
+        CredentialStore.TestFile = Path.Combine(folder, "credentials.json");
+        AiAccountSetup.Interactive = false;
+        try
+        {
+            AiAccountSetup.Save(AiService.VolcArk, "ark-standin-key-0123456789");
+            var session = await TaskAsync("任务", (await TestMedia.VideoAsync(folder, "第1集.mp4", 16)).Path);
+            var source = session.Sources.Single();
+            source.Cues.AddRange([new CaptionCue { Text = "你终于回来了。", Start = 1, End = 3, TimingSource = "speech" },
+                new CaptionCue { Text = "我不会再走了。", Start = 9, End = 11, TimingSource = "speech" }, new CaptionCue { Text = "那就留下吧。", Start = 13, End = 15, TimingSource = "speech" }]);
+            var shots = Enumerable.Range(0, 4).Select(index => V4ShortDramaProduction.AddShot(session, source.Id, index * 4, index * 4 + 4, "镜头" + index)).ToArray();
+            foreach (var shot in shots) shot.Selected = true;
+            session.TargetSeconds = 8;
+            await session.SaveAsync();
+
+            // What the window's AI 推荐 runs past its licence check.
+            await V4ShortDramaCloud.AnalyzeAsync(session, _ => { }, CancellationToken.None);
+
+            Assert.Equal("已完成", session.Analysis.State);
+            Assert.Equal([shots[0].Id, shots[2].Id], session.Analysis.RecommendedShotIds);
+            Assert.Equal("按片段表顺序选取2段，共8秒，从“你终于回来了。”开始。", session.Analysis.Summary);
+            Assert.Contains(session.Analysis.Warnings, warning => warning.StartsWith("部分已选片段没有抽样图片或字幕依据"));
+        }
+        finally { CredentialStore.TestFile = null; }
+    }
+
+    [Fact]
+    public async Task TheMixEnhancementTakesArksOrderQuotesHooksTitlesAndFraming()
+    {
+        // A letterboxed episode (picture from 60 to 300 of 320 lines) in two 8 s shots, planned in reverse, with
+        // every switch of the editorial analysis on.
+        var video = await EpisodeAsync("16", "1", ",pad=320:320:0:60");
+        var options = V5CommonWorkflow.Create(V5CommonWorkflow.Presets[0]);
+        options.Enhancements = new V5MixOptions { KeyDialogue = true, Coherence = true, HookVariants = true, SafeFraming = true, PublishKit = true };
+        var job = await V4AutoMix.CreateAsync([video], options, _ => { }, CancellationToken.None);
+        var session = job.Session;
+        var source = session.Sources.Single();
+        source.Cues.AddRange([new CaptionCue { Text = "你终于回来了。", Start = 1, End = 3, TimingSource = "speech" },
+            new CaptionCue { Text = "你还走吗？", Start = 4, End = 6, TimingSource = "speech" }, new CaptionCue { Text = "我不会再走了！", Start = 9, End = 11, TimingSource = "speech" }]);
+        var (reunion, promise) = (V4ShortDramaProduction.AddShot(session, source.Id, 0, 8, "重逢"), V4ShortDramaProduction.AddShot(session, source.Id, 8, 16, "承诺"));
+        session.Plan = [promise.Id, reunion.Id];
+        CredentialStore.TestFile = Path.Combine(folder, "credentials.json");
+        AiAccountSetup.Interactive = false;
+        try
+        {
+            AiAccountSetup.Save(AiService.VolcArk, "ark-standin-key-0123456789");
+
+            // The run's step after its plan.
+            await V5MixEnhancements.PrepareAsync(job, _ => { }, CancellationToken.None);
+
+            var plan = session.Editorial!;
+            Assert.Equal([reunion.Id, promise.Id], plan.AppliedOrder);
+            Assert.Equal(plan.AppliedOrder, session.Plan);
+            var advice = plan.Shots.ToDictionary(item => plan.References[item.Shot]);
+            Assert.Equal(("你终于回来了。", "suspense", 100d), (advice[reunion.Id].Quote, advice[reunion.Id].HookKind, advice[reunion.Id].HookScore));
+            Assert.Equal(("我不会再走了！", "conflict", 58d), (advice[promise.Id].Quote, advice[promise.Id].HookKind, advice[promise.Id].HookScore));
+            Assert.All(advice.Values, item =>
+            {
+                Assert.Equal(("top", 1d), (item.CaptionZone, item.Confidence));
+                Assert.Equal([0, .1875, 1, .9375], item.ProtectedBox!);
+            });
+            Assert.Equal(["你终于回来了。", "我不会再走了！", "你还走吗？"], plan.Titles);
+            Assert.Equal("你终于回来了。你还走吗？我不会再走了！", plan.Description);
+            Assert.Equal(["第1集"], plan.Tags);
+            Assert.DoesNotContain(plan.Notes, note => note.StartsWith("增强建议不完整", StringComparison.Ordinal));
         }
         finally { CredentialStore.TestFile = null; }
     }
