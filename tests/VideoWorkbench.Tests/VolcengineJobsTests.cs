@@ -45,11 +45,16 @@ public sealed class VolcengineJobsTests : IClassFixture<VolcengineStandIn>, IDis
         StudioStorage.TestRoot = Path.Combine(folder, "studio");
         // The recognised dialogue is also kept per source under Root, where a later run would find it.
         V4ShortDramaProduction.Root = Path.Combine(folder, "短剧");
+        // The Ark jobs read the user's Ark key from the credential store.
+        CredentialStore.TestFile = Path.Combine(folder, "credentials.json");
+        AiAccountSetup.Interactive = false;
+        AiAccountSetup.Save(AiService.VolcArk, "ark-standin-key-0123456789");
     }
 
     public void Dispose()
     {
         StudioStorage.TestRoot = null;
+        CredentialStore.TestFile = null;
         V4ShortDramaProduction.Root = root;
         try { Directory.Delete(folder, true); } catch (IOException) { }
     }
@@ -202,32 +207,25 @@ public sealed class VolcengineJobsTests : IClassFixture<VolcengineStandIn>, IDis
     {
         // Two 8 s shots, each with a line of dialogue; 30% of the cut narrated, written by Ark and spoken by
         // Volcengine speech, over the user's own music.
-        CredentialStore.TestFile = Path.Combine(folder, "credentials.json");
-        AiAccountSetup.Interactive = false;
-        try
-        {
-            AiAccountSetup.Save(AiService.VolcArk, "ark-standin-key-0123456789");
-            var session = await TaskAsync("任务", (await TestMedia.VideoAsync(folder, "第1集.mp4", 16)).Path);
-            var source = session.Sources.Single();
-            source.Cues.AddRange([new CaptionCue { Text = "你终于回来了。", Start = 1, End = 3, TimingSource = "speech" }, new CaptionCue { Text = "我不会再走了。", Start = 9, End = 11, TimingSource = "speech" }]);
-            session.Plan = [V4ShortDramaProduction.AddShot(session, source.Id, 0, 8, "重逢").Id, V4ShortDramaProduction.AddShot(session, source.Id, 8, 16, "承诺").Id];
-            var music = await TestMedia.ToneAsync(folder, "配乐.wav", 20);
-            session.Music = new V4AutoMixMusicOptions { Source = "local", LocalPath = music.Path, LocalHash = await ProjectTransport.HashAsync(music.Path, CancellationToken.None), LocalInfo = music };
-            session.NarrationRequested = true;
-            session.NarrationOptions = new V5NarrationOptions { Ratio = .3 };
-            await session.SaveAsync();
-            var recipe = new V4AutoMixRecipe { Revision = "5.4.0", UpdatedAt = DateTimeOffset.UtcNow };
+        var session = await TaskAsync("任务", (await TestMedia.VideoAsync(folder, "第1集.mp4", 16)).Path);
+        var source = session.Sources.Single();
+        source.Cues.AddRange([new CaptionCue { Text = "你终于回来了。", Start = 1, End = 3, TimingSource = "speech" }, new CaptionCue { Text = "我不会再走了。", Start = 9, End = 11, TimingSource = "speech" }]);
+        session.Plan = [V4ShortDramaProduction.AddShot(session, source.Id, 0, 8, "重逢").Id, V4ShortDramaProduction.AddShot(session, source.Id, 8, 16, "承诺").Id];
+        var music = await TestMedia.ToneAsync(folder, "配乐.wav", 20);
+        session.Music = new V4AutoMixMusicOptions { Source = "local", LocalPath = music.Path, LocalHash = await ProjectTransport.HashAsync(music.Path, CancellationToken.None), LocalInfo = music };
+        session.NarrationRequested = true;
+        session.NarrationOptions = new V5NarrationOptions { Ratio = .3 };
+        await session.SaveAsync();
+        var recipe = new V4AutoMixRecipe { Revision = "5.4.0", UpdatedAt = DateTimeOffset.UtcNow };
 
-            var result = await V5TransitionNarration.PrepareAsync(session, recipe, _ => { }, CancellationToken.None, Client());
+        var result = await V5TransitionNarration.PrepareAsync(session, recipe, _ => { }, CancellationToken.None, Client());
 
-            Assert.Equal("已完成", result.State);
-            var window = Assert.Single(result.Transition!.Windows);
-            Assert.Equal("此前你终于回来了。", result.Script);
-            Assert.InRange(window.AudioInfo!.Duration, .3, window.Seconds - .04);
-            Assert.All(window.Words, word => Assert.InRange(word.Start, window.Start, window.End));
-            Assert.InRange(result.MixedInfo!.Duration, 15.9, 16.1);
-        }
-        finally { CredentialStore.TestFile = null; }
+        Assert.Equal("已完成", result.State);
+        var window = Assert.Single(result.Transition!.Windows);
+        Assert.Equal("此前你终于回来了。", result.Script);
+        Assert.InRange(window.AudioInfo!.Duration, .3, window.Seconds - .04);
+        Assert.All(window.Words, word => Assert.InRange(word.Start, window.Start, window.End));
+        Assert.InRange(result.MixedInfo!.Duration, 15.9, 16.1);
     }
 
     [Fact]
@@ -236,11 +234,8 @@ public sealed class VolcengineJobsTests : IClassFixture<VolcengineStandIn>, IDis
         // The first preset as the window offers it, with the user's own music (the AI music's file host is not
         // reachable here). Without a login the relay refuses a fresh upload, so the episode takes the answer an
         // earlier task had from Volcengine: eight lines, two of them 3.5 s, the rest 3 s.
-        CredentialStore.TestFile = Path.Combine(folder, "credentials.json");
-        AiAccountSetup.Interactive = false;
         try
         {
-            AiAccountSetup.Save(AiService.VolcArk, "ark-standin-key-0123456789");
             CredentialStore.Save("volc-test-key-1", VolcSpeechSettings.ApiKeyTarget);
             (double Start, double End)[] lines = [(0, 3), (4, 7.5), (8.5, 12), (13, 16), (17, 20), (21, 24), (25, 28), (29, 32)];
             var video = await EpisodeAsync("33", string.Join('+', lines.Select(line => $"between(t\\,{line.Start}\\,{line.End})")));
@@ -264,36 +259,29 @@ public sealed class VolcengineJobsTests : IClassFixture<VolcengineStandIn>, IDis
             Assert.Equal(analysis.RecommendedShotIds, job.Session.Plan);
             Assert.Equal(("待查看报告", report), (job.Stage, job.Report));
         }
-        finally { CredentialStore.TestFile = null; Spending.Confirm = null; }
+        finally { Spending.Confirm = null; }
     }
 
     [Fact]
     public async Task TheShortDramaAiRecommendationTakesTheTablesShotsWithEvidenceUpToTheTarget()
     {
         // Four 4 s shots, the second without dialogue; an 8 s target.
-        CredentialStore.TestFile = Path.Combine(folder, "credentials.json");
-        AiAccountSetup.Interactive = false;
-        try
-        {
-            AiAccountSetup.Save(AiService.VolcArk, "ark-standin-key-0123456789");
-            var session = await TaskAsync("任务", (await TestMedia.VideoAsync(folder, "第1集.mp4", 16)).Path);
-            var source = session.Sources.Single();
-            source.Cues.AddRange([new CaptionCue { Text = "你终于回来了。", Start = 1, End = 3, TimingSource = "speech" },
-                new CaptionCue { Text = "我不会再走了。", Start = 9, End = 11, TimingSource = "speech" }, new CaptionCue { Text = "那就留下吧。", Start = 13, End = 15, TimingSource = "speech" }]);
-            var shots = Enumerable.Range(0, 4).Select(index => V4ShortDramaProduction.AddShot(session, source.Id, index * 4, index * 4 + 4, "镜头" + index)).ToArray();
-            foreach (var shot in shots) shot.Selected = true;
-            session.TargetSeconds = 8;
-            await session.SaveAsync();
+        var session = await TaskAsync("任务", (await TestMedia.VideoAsync(folder, "第1集.mp4", 16)).Path);
+        var source = session.Sources.Single();
+        source.Cues.AddRange([new CaptionCue { Text = "你终于回来了。", Start = 1, End = 3, TimingSource = "speech" },
+            new CaptionCue { Text = "我不会再走了。", Start = 9, End = 11, TimingSource = "speech" }, new CaptionCue { Text = "那就留下吧。", Start = 13, End = 15, TimingSource = "speech" }]);
+        var shots = Enumerable.Range(0, 4).Select(index => V4ShortDramaProduction.AddShot(session, source.Id, index * 4, index * 4 + 4, "镜头" + index)).ToArray();
+        foreach (var shot in shots) shot.Selected = true;
+        session.TargetSeconds = 8;
+        await session.SaveAsync();
 
-            // What the window's AI 推荐 runs past its licence check.
-            await V4ShortDramaCloud.AnalyzeAsync(session, _ => { }, CancellationToken.None);
+        // What the window's AI 推荐 runs past its licence check.
+        await V4ShortDramaCloud.AnalyzeAsync(session, _ => { }, CancellationToken.None);
 
-            Assert.Equal("已完成", session.Analysis.State);
-            Assert.Equal([shots[0].Id, shots[2].Id], session.Analysis.RecommendedShotIds);
-            Assert.Equal("按片段表顺序选取2段，共8秒，从“你终于回来了。”开始。", session.Analysis.Summary);
-            Assert.Contains(session.Analysis.Warnings, warning => warning.StartsWith("部分已选片段没有抽样图片或字幕依据"));
-        }
-        finally { CredentialStore.TestFile = null; }
+        Assert.Equal("已完成", session.Analysis.State);
+        Assert.Equal([shots[0].Id, shots[2].Id], session.Analysis.RecommendedShotIds);
+        Assert.Equal("按片段表顺序选取2段，共8秒，从“你终于回来了。”开始。", session.Analysis.Summary);
+        Assert.Contains(session.Analysis.Warnings, warning => warning.StartsWith("部分已选片段没有抽样图片或字幕依据"));
     }
 
     [Fact]
@@ -311,31 +299,24 @@ public sealed class VolcengineJobsTests : IClassFixture<VolcengineStandIn>, IDis
             new CaptionCue { Text = "你还走吗？", Start = 4, End = 6, TimingSource = "speech" }, new CaptionCue { Text = "我不会再走了！", Start = 9, End = 11, TimingSource = "speech" }]);
         var (reunion, promise) = (V4ShortDramaProduction.AddShot(session, source.Id, 0, 8, "重逢"), V4ShortDramaProduction.AddShot(session, source.Id, 8, 16, "承诺"));
         session.Plan = [promise.Id, reunion.Id];
-        CredentialStore.TestFile = Path.Combine(folder, "credentials.json");
-        AiAccountSetup.Interactive = false;
-        try
+
+        // The run's step after its plan.
+        await V5MixEnhancements.PrepareAsync(job, _ => { }, CancellationToken.None);
+
+        var plan = session.Editorial!;
+        Assert.Equal([reunion.Id, promise.Id], plan.AppliedOrder);
+        Assert.Equal(plan.AppliedOrder, session.Plan);
+        var advice = plan.Shots.ToDictionary(item => plan.References[item.Shot]);
+        Assert.Equal(("你终于回来了。", "suspense", 100d), (advice[reunion.Id].Quote, advice[reunion.Id].HookKind, advice[reunion.Id].HookScore));
+        Assert.Equal(("我不会再走了！", "conflict", 58d), (advice[promise.Id].Quote, advice[promise.Id].HookKind, advice[promise.Id].HookScore));
+        Assert.All(advice.Values, item =>
         {
-            AiAccountSetup.Save(AiService.VolcArk, "ark-standin-key-0123456789");
-
-            // The run's step after its plan.
-            await V5MixEnhancements.PrepareAsync(job, _ => { }, CancellationToken.None);
-
-            var plan = session.Editorial!;
-            Assert.Equal([reunion.Id, promise.Id], plan.AppliedOrder);
-            Assert.Equal(plan.AppliedOrder, session.Plan);
-            var advice = plan.Shots.ToDictionary(item => plan.References[item.Shot]);
-            Assert.Equal(("你终于回来了。", "suspense", 100d), (advice[reunion.Id].Quote, advice[reunion.Id].HookKind, advice[reunion.Id].HookScore));
-            Assert.Equal(("我不会再走了！", "conflict", 58d), (advice[promise.Id].Quote, advice[promise.Id].HookKind, advice[promise.Id].HookScore));
-            Assert.All(advice.Values, item =>
-            {
-                Assert.Equal(("top", 1d), (item.CaptionZone, item.Confidence));
-                Assert.Equal([0, .1875, 1, .9375], item.ProtectedBox!);
-            });
-            Assert.Equal(["你终于回来了。", "我不会再走了！", "你还走吗？"], plan.Titles);
-            Assert.Equal("你终于回来了。你还走吗？我不会再走了！", plan.Description);
-            Assert.Equal(["第1集"], plan.Tags);
-            Assert.DoesNotContain(plan.Notes, note => note.StartsWith("增强建议不完整", StringComparison.Ordinal));
-        }
-        finally { CredentialStore.TestFile = null; }
+            Assert.Equal(("top", 1d), (item.CaptionZone, item.Confidence));
+            Assert.Equal([0, .1875, 1, .9375], item.ProtectedBox!);
+        });
+        Assert.Equal(["你终于回来了。", "我不会再走了！", "你还走吗？"], plan.Titles);
+        Assert.Equal("你终于回来了。你还走吗？我不会再走了！", plan.Description);
+        Assert.Equal(["第1集"], plan.Tags);
+        Assert.DoesNotContain(plan.Notes, note => note.StartsWith("增强建议不完整", StringComparison.Ordinal));
     }
 }
