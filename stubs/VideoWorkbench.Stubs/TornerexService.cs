@@ -482,8 +482,24 @@ public static class TornerexService
                         if (collection is not null)
                         {
                             var owners = collection.Value.EnumerateArray().ToList();
+                            // "只列出后面的重复句": only an item whose letters are mostly (over half) in an earlier item is listed, its
+                            // texts naming the most alike earlier item's id and the letters the two share.
+                            var repeats = prompt.Contains("只列出后面的重复", StringComparison.Ordinal);
                             for (var index = 0; index < owners.Count; index++)
-                                result.Add(Fill(element, key, new(owners[index], owners.Count == pictures.Count ? pictures[index] : null, index, owners.Count, [.. context.Collections, name], context.Picks), field));
+                            {
+                                var filled = Fill(element, key, new(owners[index], owners.Count == pictures.Count ? pictures[index] : null, index, owners.Count, [.. context.Collections, name], context.Picks), field);
+                                if (repeats)
+                                {
+                                    var text = ItemText(owners[index]);
+                                    var earlier = owners.Take(index).Select(other => (Item: other, Score: Similarity(text, ItemText(other))))
+                                        .Where(entry => entry.Score > .5).OrderByDescending(entry => entry.Score).Select(entry => (JsonElement?)entry.Item).FirstOrDefault();
+                                    if (earlier is not { } repeated || filled is not JsonObject listed) continue;
+                                    var reason = $"与编号{Property(repeated, "id")}重复：" + string.Concat(text.Where(c => char.IsLetterOrDigit(c) && ItemText(repeated).Contains(c)));
+                                    foreach (var (textKey, sample) in item.Where(pair => pair.Value is JsonValue single && single.GetValueKind() == JsonValueKind.String && !IsId(pair.Key, pair.Value)))
+                                        listed[textKey] = reason[..Math.Min(reason.Length, Limit(textKey, sample!.ToString()))];
+                                }
+                                result.Add(filled);
+                            }
                             return result;
                         }
                         foreach (var owner in Ranked(context))

@@ -60,17 +60,24 @@ public sealed class TornerexJobsTests : IClassFixture<TornerexStandInFixture>
     }
 
     [Fact]
-    public async Task SemanticTrimSuggestionsPointAtTheNumberedCaptions()
+    public async Task SemanticTrimListsOnlyTheCaptionThatRepeatsAnEarlierOne()
     {
         await WithKeyAsync(async folder =>
         {
-            var project = await CaptionedAsync(folder, "这个方法很好用。", "这个方法真的很好用。", "下次再试试别的。");
+            var project = await CaptionedAsync(folder, "这个方法很好用。", "今天我们去山里露营。", "这个方法真的很好用。", "下次再试试别的。");
             var options = new SpeechTrimOptions();
+            var other = Directory.CreateDirectory(Path.Combine(folder, "无重复")).FullName;
+            var unlike = await CaptionedAsync(other, "今天天气很好。", "我们去公园散步。", "晚上吃火锅。");
+            var none = new SpeechTrimOptions();
 
             await SemanticTrimming.AnalyzeAsync(project, options, folder, CancellationToken.None);
+            await SemanticTrimming.AnalyzeAsync(unlike, none, other, CancellationToken.None);
 
-            Assert.NotEmpty(options.Semantic);
+            var repeat = Assert.Single(options.Semantic);
+            Assert.Equal("这个方法真的很好用。", repeat.Text);
+            Assert.Contains("这个方法很好用", repeat.Reason);
             Assert.Equal(options.Semantic.Select(s => s.Text), SemanticTrimming.Candidates(project, options).Select(c => c.Text));
+            Assert.Empty(none.Semantic);
         });
     }
 
