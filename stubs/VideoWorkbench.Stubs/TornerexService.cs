@@ -699,6 +699,7 @@ public static class TornerexService
         /// <summary>Free texts for a list: phrases of the source, as many as the prompt's "A至B个" asks for at least, else three.</summary>
         private List<string> Phrases(string key, Context context)
         {
+            if (Rewrite(context) is { } rewrite) return rewrite;
             var range = Regex.Match(prompt, Regex.Escape(key) + @"\S{0,3}?(\d+)至(\d+)个");
             var count = range.Success ? int.Parse(range.Groups[1].Value) : 3;
             var limit = Math.Min(20, Limit(key, ""));
@@ -710,6 +711,28 @@ public static class TornerexService
             if (phrases.Count < count)
                 phrases = all.SelectMany(p => p.Length > 2 ? p.Chunk(2).Select(c => new string(c)).ToArray() : new[] { p }).Distinct().Where(p => !taken.Contains(Normal(p))).ToList();
             return phrases.Take(count).ToList();
+        }
+
+        /// <summary>
+        /// A rewrite asked to change at least N% ("编辑比例至少30%"): the source's clauses, each once and the last first, those
+        /// that fit within (100 − N)% of the source's letters and the prompt's "总字数…不超过M字" (when none fits, the last clause
+        /// cut to that), as sentences. So many fewer letters alone are an edit of N% as letters' edit distance counts it.
+        /// </summary>
+        private List<string>? Rewrite(Context context)
+        {
+            var share = Regex.Match(prompt, @"比例至少(\d+)%");
+            if (!share.Success) return null;
+            var source = Source(context, out _);
+            static int Letters(string text) => text.Count(char.IsLetterOrDigit);
+            var budget = Regex.Match(prompt, @"总字数\D*?不超过(\d+)字");
+            var fit = Math.Max(1, Math.Min(Letters(source) * (100 - int.Parse(share.Groups[1].Value)) / 100, budget.Success ? int.Parse(budget.Groups[1].Value) : int.MaxValue));
+            var clauses = Clauses(source).Where(c => Letters(c) > 0).DistinctBy(Normal).Reverse().ToList();
+            var kept = new StringBuilder();
+            foreach (var clause in clauses)
+                // A clause that ended at a line break (no mark) keeps its own line.
+                if (Letters(kept.ToString()) + Letters(clause) <= fit) kept.Append(Regex.IsMatch(clause, @"\p{P}\s*$") ? clause : clause.Trim() + "\n");
+            if (kept.Length == 0 && clauses.Count > 0) kept.Append(Regex.Match(clauses[0], @"^(?:[^\p{L}\p{Nd}]*[\p{L}\p{Nd}]){1," + fit + "}").Value);
+            return Sentences(Ending(kept.ToString(), source)).Select(s => s.Trim().TrimEnd('，', ',', '；', ';')).Where(s => s.Length > 0).ToList();
         }
 
         private static List<string> Sentences(string text) =>
