@@ -18,7 +18,8 @@ namespace VideoWorkbench.Stubs;
 /// themselves can't be recognized here, so each segment's text is "片段N"); transition narration
 /// recalls a line heard before each window; the highlight plan takes the shot table's shots with
 /// evidence up to the target; the mix enhancement's editorial analysis orders, quotes, scores and
-/// titles the shots from their own lines and frames them by their pictures' content; music is an
+/// titles the shots from their own lines and frames them by their pictures' content (asked for English, the
+/// bridges and publish texts take the lines' English words or the episode numbers); music is an
 /// ffmpeg tone piece of the requested length chosen from the prompt; images are the request's
 /// picture put through ffmpeg at the requested size. MediaKit has its own stand-in, MediaKitService.cs.
 /// </summary>
@@ -96,7 +97,9 @@ public sealed class VolcengineService : IAsyncDisposable
         var lines = prompt.Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
         var material = lines.FirstOrDefault(line => line.StartsWith("资料=", StringComparison.Ordinal)) is { } found
             ? JsonNode.Parse(found[3..], new JsonNodeOptions { PropertyNameCaseInsensitive = true }) : null;
-        var answer = Bridges(material) ?? await EditorialAsync(prompt, material, pictures) ?? Highlights(prompt)
+        // English is asked for by 输出语言=en (narration) or the instruction 成片输出语言必须为English.
+        var english = prompt.Contains("输出语言=en", StringComparison.Ordinal) || prompt.Contains("输出语言必须为English", StringComparison.Ordinal);
+        var answer = Bridges(material, english) ?? await EditorialAsync(prompt, material, pictures, english) ?? Highlights(prompt)
             ?? new JsonObject { ["images"] = pictures.Count, ["lines"] = lines.Length, ["first_line"] = lines.FirstOrDefault() ?? "" }.ToJsonString();
         return Results.Json(new
         {
@@ -110,9 +113,11 @@ public sealed class VolcengineService : IAsyncDisposable
     /// <summary>
     /// Transition narration (资料 with windows and the plan): each window gets a bridge that recalls the last line of
     /// the latest planned shot with dialogue that starts before it, as its CJK characters within 80% of the window's
-    /// unit limit, citing that shot. Null when the material holds no windows.
+    /// unit limit, citing that shot. In English it is "Earlier," and that line's words (or, for a line without
+    /// English, "in episode N"), as many as fit 80% of the word limit and the character limit. Null when the
+    /// material holds no windows.
     /// </summary>
-    private static string? Bridges(JsonNode? data)
+    private static string? Bridges(JsonNode? data, bool english)
     {
         if (data?["windows"] is not JsonArray windows) return null;
         var plan = data["plan"]?.AsArray() ?? [];
@@ -121,26 +126,36 @@ public sealed class VolcengineService : IAsyncDisposable
         {
             var start = (double?)window?["start"] ?? 0;
             var shot = plan.LastOrDefault(entry => (double?)entry?["transitionStart"] < start && entry?["dialogue"]?.AsArray().Count > 0);
-            var heard = string.Concat(((string?)shot?["dialogue"]?.AsArray().Last()?["text"] ?? "").Where(character => character is >= '\u3400' and <= '\u9fff'));
-            var room = Math.Min((int)((int?)window?["maximumUnits"] * .8 ?? 0) - 2, ((int?)window?["maximumTotalCharacters"] ?? 0) - 3);
+            var line = (string?)shot?["dialogue"]?.AsArray().Last()?["text"] ?? "";
+            var heard = string.Concat(line.Where(Han));
+            var (units, characters) = ((int)((int?)window?["maximumUnits"] * .8 ?? 0), (int?)window?["maximumTotalCharacters"] ?? 0);
+            var room = Math.Min(units - 2, characters - 3);
+            var words = line.Any(char.IsAsciiLetter) ? Regex.Matches(line, @"[A-Za-z0-9]+(?:'[A-Za-z]+)*").Select(match => match.Value) : ["in", "episode", $"{shot?["source"]}"];
+            var told = "Earlier,";
+            foreach (var word in words.Take(units - 1)) if (told.Length + word.Length + 2 <= characters) told += " " + word; else break;
             items.Add(new JsonObject
             {
                 ["id"] = (string?)window?["id"] ?? "",
-                ["text"] = heard.Length > 0 && room > 0 ? "此前" + heard[..Math.Min(room, heard.Length)] + "。" : "",
+                ["text"] = english ? (shot is null || units < 2 || told.Length + 1 > characters ? "" : told + ".")
+                    : heard.Length > 0 && room > 0 ? "此前" + heard[..Math.Min(room, heard.Length)] + "。" : "",
                 ["evidenceShotIds"] = shot is null ? new JsonArray() : new JsonArray((string?)shot["id"]),
             });
         }
         return new JsonObject { ["bridges"] = items }.ToJsonString();
     }
 
+    private static bool Han(char character) => character is >= '\u3400' and <= '\u9fff';
+
     /// <summary>
     /// Mix enhancement editorial analysis (资料 with the shots, order and titles asked for), within the prompt's
     /// switches (开关): the order by episode and start; each shot's longest line as its quote, a hook score by its
     /// share of the most dialogue any shot has (conflict for an exclamation, suspense for a question), and for a
-    /// sampled shot its framing from its two pictures; the longest lines that fit as titles, the lines in that order
-    /// as the description, the episodes as tags. Null for other material.
+    /// sampled shot its framing from its two pictures; the longest lines that fit the prompt's limit as titles, the
+    /// lines in that order as the description (cut to its limit), the episodes as tags. In English only lines without
+    /// Han characters are used (a shot without one stands as "Episode N at S s"), joined by spaces, and the tags are
+    /// "Episode N"; quotes stay verbatim. Null for other material.
     /// </summary>
-    private async Task<string?> EditorialAsync(string prompt, JsonNode? data, List<string> pictures)
+    private async Task<string?> EditorialAsync(string prompt, JsonNode? data, List<string> pictures, bool english)
     {
         if (data?["shots"] is not JsonArray shots || !prompt.Contains("titles", StringComparison.Ordinal)) return null;
         var switches = JsonNode.Parse(Regex.Match(prompt, "开关=(.*)").Groups[1].Value, new JsonNodeOptions { PropertyNameCaseInsensitive = true });
@@ -170,17 +185,19 @@ public sealed class VolcengineService : IAsyncDisposable
                 ["captionZone"] = framing?.Zone ?? "bottom",
             });
         }
-        var lines = ordered.SelectMany(Heard).Distinct().ToArray();
-        var description = On("PublishKit") ? string.Concat(lines) : "";
+        var lines = ordered.SelectMany(shot => !english ? Heard(shot)
+            : Heard(shot).Where(text => !text.Any(Han)).DefaultIfEmpty($"Episode {shot?["source"]} at {shot?["start"]} s")).Distinct().ToArray();
+        int Limit(string pattern) => int.Parse(Regex.Match(prompt, pattern + @"(\d+)").Groups[1].Value, CultureInfo.InvariantCulture);
+        var description = On("PublishKit") ? string.Join(english ? " " : "", lines) : "";
         static JsonArray Strings(IEnumerable<string> values) => new(values.Select(value => (JsonNode?)value).ToArray());
         return new JsonObject
         {
             ["order"] = Strings(ordered.Select(shot => (string?)shot?["shot"] ?? "")),
             ["shots"] = advice,
             ["issues"] = new JsonArray(),
-            ["titles"] = Strings(On("PublishKit") ? lines.Where(line => line.Length <= 30).OrderByDescending(line => line.Length).Take(3) : []),
-            ["description"] = description[..Math.Min(180, description.Length)],
-            ["tags"] = Strings(On("PublishKit") ? ordered.Select(shot => $"第{shot?["source"]}集").Distinct().Take(5) : []),
+            ["titles"] = Strings(On("PublishKit") ? lines.Where(line => line.Length <= Limit("每个不超过")).OrderByDescending(line => line.Length).Take(3) : []),
+            ["description"] = description[..Math.Min(Limit("description（不超过"), description.Length)],
+            ["tags"] = Strings(On("PublishKit") ? ordered.Select(shot => english ? $"Episode {shot?["source"]}" : $"第{shot?["source"]}集").Distinct().Take(5) : []),
         }.ToJsonString();
     }
 

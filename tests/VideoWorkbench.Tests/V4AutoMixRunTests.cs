@@ -75,6 +75,38 @@ public sealed class V4AutoMixRunTests : IClassFixture<VolcengineStandIn>, IDispo
         Assert.All(clips, clip => Assert.Equal(.12, clip.Color!.Warmth, 6));
     }
 
+    [Fact]
+    public async Task AnEnglishNarrationPresetRunsToItsReportWithEnglishNarrationCaptionsAndTheLook()
+    {
+        AiAccountSetup.Save(AiService.VolcArk, "ark-standin-key-0123456789");
+        CredentialStore.Save("volc-test-key-1", VolcSpeechSettings.ApiKeyTarget);
+        var video = await TestMedia.VideoAsync(folder, "第1集.mp4", 40);
+        var options = V5CommonWorkflow.Create(V5CommonWorkflow.Presets[0]);
+        options.Music = V4AutoMixMusic.FromChoice(true, "", (await TestMedia.ToneAsync(folder, "配乐.wav", 20)).Path, false);
+        options.Delivery!.OutputLanguage = "en";
+        options.Enhancements!.Picture!.Look = "warm";
+        var job = await V4AutoMix.CreateAsync([video.Path], options, _ => { }, CancellationToken.None);
+        // The episode's lines as an earlier recognition left them (the relay refuses a fresh upload without a login).
+        (double Start, double End)[] lines = [(0, 3), (4, 7.5), (8.5, 12), (13, 16), (17, 20), (21, 24), (25, 28), (29, 32)];
+        job.Session.Sources.Single().Cues.AddRange(lines.Select((line, index) => new CaptionCue
+            { Text = $"Line {index + 1}, you came back to us.", Start = line.Start, End = line.End, TimingSource = "speech" }));
+        await job.Session.SaveAsync();
+        V4AutoMixCostEstimate.Confirm(job, await V4AutoMixCostEstimate.EstimateAsync(job), 5m, acknowledgeUnknownPrices: true);
+        await V4AutoMix.SaveAsync(job);
+        Spending.Confirm = (_, price, _) => Task.FromResult(new SpendingDecision(true, price ?? .05m, false));
+
+        var report = await V4AutoMix.RunAsync(job, _ => { }, CancellationToken.None);
+
+        Assert.Equal(("待查看报告", report), (job.Stage, job.Report));
+        // The narration is English, and the burnt-in captions are its words at their spoken times.
+        var windows = job.Session.AudioRebuild!.Transition!.Windows;
+        Assert.NotEmpty(windows);
+        Assert.All(windows, window => V5ContentLanguage.ValidateText(window.Text, "en"));
+        Assert.Equal(string.Join(' ', windows.Select(window => window.Text)), string.Join(' ', job.Delivery!.Captions.Select(line => line.Text)));
+        var clips = V4ShortDramaProduction.BuildDocument(job.Session).Project.Tracks.Single(track => track.Name == "短剧片段与原声").Clips;
+        Assert.All(clips, clip => Assert.Equal(.12, clip.Color!.Warmth, 6));
+    }
+
     /// <summary>A task on one episode, made and checked to its report as the primary button runs it.</summary>
     private static async Task<V4AutoMixJob> FinishedAsync(VideoInfo video, V4AutoMixOptions options)
     {
