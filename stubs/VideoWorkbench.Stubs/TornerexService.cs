@@ -679,14 +679,19 @@ public static class TornerexService
                 for (var turn = 0; turn < parts.Count; turn++)
                 {
                     var shift = (turn + context.Copy + field + 1) % parts.Count;
-                    var text = limit <= 40 ? parts[shift].TrimEnd('。', '！', '？', '；', '，', ',', '.', '!', '?', ';', '\n', ' ')
+                    var text = limit <= 40 ? Bare(parts[shift])
                         : Cut(Ending(string.Concat(parts.Skip(shift).Concat(parts.Take(shift))), source), limit);
                     candidates.Add(text.Length <= limit ? text : text[..limit]);
                 }
-            // Else one that at least neither holds nor sits in a text of the material named like the field (an earlier title).
-            return candidates.FirstOrDefault(text => Fresh(text, limit, source)) ?? candidates.FirstOrDefault(text => Fresh(text, limit, source, key))
+            // Else one that at least neither is, holds nor sits in a text of the material named like the field (an earlier
+            // title); a short field then also tries two different clauses joined, in the material's order of the first.
+            var clauses = Clauses(source).Select(Bare).Where(clause => clause.Length > 0).Distinct().ToList();
+            var pairs = limit <= 40 ? clauses.SelectMany(first => clauses.Where(second => second != first).Select(second => first + "，" + second)).Where(text => text.Length <= limit) : [];
+            return candidates.FirstOrDefault(text => Fresh(text, limit, source)) ?? candidates.Concat(pairs).FirstOrDefault(text => Fresh(text, limit, source, key))
                 ?? candidates.FirstOrDefault() ?? "";
         }
+
+        private static string Bare(string part) => part.TrimEnd('。', '！', '？', '；', '，', ',', '.', '!', '?', ';', '\n', ' ');
 
         /// <summary>A re-ordered text ends the way its source ends, not on the comma of a moved clause.</summary>
         private static string Ending(string text, string source)
@@ -733,7 +738,8 @@ public static class TornerexService
 
         /// <summary>
         /// Not a copy of any text of the material; a short text also neither holds nor sits in a short text of the
-        /// material other than the one it was made from (an original title, say); with a key, only of a text named like it.
+        /// material other than the one it was made from (an original title, say); with a key, only a text named like it
+        /// counts, and for a copy the one it was made from too.
         /// </summary>
         private bool Fresh(string text, int limit, string source, string? key = null)
         {
@@ -743,8 +749,9 @@ public static class TornerexService
             if (own.Length == 0) return false;
             foreach (var (other, name) in strings.Select(Normal).Zip(names.Select(n => n.ToLowerInvariant())).Where(pair => pair.First.Length > 0))
             {
-                if (other == own) return false;
-                if (field is not null && !(name.Length > 0 && (name.Contains(field) || field.Contains(name)))) continue;
+                var named = field is null || name.Length > 0 && (name.Contains(field) || field.Contains(name));
+                if (other == own && (named || other == origin)) return false;
+                if (!named) continue;
                 if (limit <= 80 && other != origin && other.Length <= limit && (other.Length >= 4 && own.Contains(other) || own.Length >= 4 && other.Contains(own))) return false;
             }
             return true;

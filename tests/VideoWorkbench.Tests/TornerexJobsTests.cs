@@ -101,16 +101,19 @@ public sealed class TornerexJobsTests : IClassFixture<TornerexStandInFixture>
     }
 
     [Fact]
-    public async Task PublishingCopyForASecondVersionDiffersFromTheFirst()
+    public async Task PublishingCopiesForASecondAndThirdVersionOfTwoCaptionsDifferFromTheEarlierOnes()
     {
         await WithKeyAsync(async _ =>
         {
-            const string work = "周末去山里露营，搭帐篷花了一小时。晚上看到了满天星星，第二天早上煮了咖啡。";
-            var first = await PublishingCopy.GenerateAsync(Model, work, "山里露营记", "户外博主", [], CancellationToken.None);
+            // The captions joined by lines, as the publishing dialog sends them.
+            const string work = "周末去山里露营，搭帐篷花了一小时。\n晚上看到了满天星星，第二天早上煮了咖啡。";
+            var copies = new List<PublishingCopy>();
 
-            var second = await PublishingCopy.GenerateAsync(Model, work, "山里露营记", "户外博主", [first], CancellationToken.None);
+            for (var version = 0; version < 3; version++)
+                copies.Add(await PublishingCopy.GenerateAsync(Model, work, "山里露营记", "户外博主", [.. copies], CancellationToken.None));
 
-            Assert.NotEqual(first.Description, second.Description);
+            Assert.Equal(3, copies.Select(copy => copy.Title).Distinct().Count());
+            Assert.Equal(3, copies.Select(copy => string.Join(" ", copy.Tags.Order())).Distinct().Count());
         });
     }
 
