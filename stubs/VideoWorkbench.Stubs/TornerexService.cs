@@ -700,9 +700,12 @@ public static class TornerexService
                     candidates.Add(text.Length <= limit ? text : text[..limit]);
                 }
             // Else one that at least neither is, holds nor sits in a text of the material named like the field (an earlier
-            // title); a short field then also tries two different clauses joined, in the material's order of the first.
+            // title); then two different clauses joined, in the material's order of the first, whole and then the first half
+            // of one with the last half of the other (which holds neither whole).
             var clauses = Clauses(source).Select(Bare).Where(clause => clause.Length > 0).Distinct().ToList();
-            var pairs = limit <= 40 ? clauses.SelectMany(first => clauses.Where(second => second != first).Select(second => first + "，" + second)).Where(text => text.Length <= limit) : [];
+            var joins = clauses.SelectMany(first => clauses.Where(second => second != first).Select(second => (First: first, Second: second))).ToList();
+            var pairs = joins.Select(join => join.First + "，" + join.Second)
+                .Concat(joins.Select(join => join.First[..((join.First.Length + 1) / 2)] + "，" + join.Second[(join.Second.Length / 2)..])).Where(text => text.Length <= limit);
             return candidates.FirstOrDefault(text => Fresh(text, limit, source)) ?? candidates.Concat(pairs).FirstOrDefault(text => Fresh(text, limit, source, key))
                 ?? candidates.FirstOrDefault() ?? "";
         }
@@ -728,9 +731,13 @@ public static class TornerexService
             var all = Regex.Split(Source(context, out _), @"[\s\p{P}#]+").Where(p => p.Length > 0)
                 .SelectMany(p => p.Length <= limit ? new[] { p } : p.Chunk(4).Select(c => new string(c)).ToArray()).Distinct().ToList();
             var phrases = all.Where(p => !taken.Contains(Normal(p))).ToList();
-            // Too few: shorter pieces of every phrase, also of one the material holds whole (a text without punctuation).
+            // Too few: shorter pieces of every phrase, also of one the material holds whole (a text without punctuation), the
+            // unused ones first and then used ones, so a set with an unused piece is still one not given before.
             if (phrases.Count < count)
-                phrases = all.SelectMany(p => p.Length > 2 ? p.Chunk(2).Select(c => new string(c)).ToArray() : new[] { p }).Distinct().Where(p => !taken.Contains(Normal(p))).ToList();
+            {
+                var pieces = all.SelectMany(p => p.Length > 2 ? p.Chunk(2).Select(c => new string(c)).ToArray() : new[] { p }).Distinct().ToList();
+                phrases = [.. pieces.Where(p => !taken.Contains(Normal(p))), .. pieces.Where(p => taken.Contains(Normal(p)))];
+            }
             return phrases.Take(count).ToList();
         }
 

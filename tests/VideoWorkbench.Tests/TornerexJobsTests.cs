@@ -109,13 +109,14 @@ public sealed class TornerexJobsTests : IClassFixture<TornerexStandInFixture>
         Assert.All(session.Board.Panels, panel => Assert.Contains(panel.Heading.TrimEnd('。'), session.SourceText));
     }
 
-    [Fact]
-    public async Task PublishingCopiesForASecondAndThirdVersionOfTwoCaptionsDifferFromTheEarlierOnes()
+    [Theory]
+    [InlineData("周末去山里露营，搭帐篷花了一小时。\n晚上看到了满天星星，第二天早上煮了咖啡。")]
+    [InlineData("这个方法很好用。\n下次再试试别的。")]
+    public async Task PublishingCopiesForASecondAndThirdVersionOfTwoCaptionsDifferFromTheEarlierOnes(string work)
     {
         await WithKeyAsync(async _ =>
         {
             // The captions joined by lines, as the publishing dialog sends them.
-            const string work = "周末去山里露营，搭帐篷花了一小时。\n晚上看到了满天星星，第二天早上煮了咖啡。";
             var copies = new List<PublishingCopy>();
 
             for (var version = 0; version < 3; version++)
