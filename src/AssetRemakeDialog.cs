@@ -162,7 +162,7 @@ internal sealed class AssetRemakeDialog : UtilityDialog
             TextBox description = new() { Text = scene.Description, AcceptsReturn = true, TextWrapping = TextWrapping.Wrap, Height = 80, MaxLength = 300 };
             panel.Children.Add(description);
             CheckBox scriptConfirmed = new() { Content = "已核对分镜中的角色、场景、道具和动作", IsChecked = scene.ScriptConfirmed, Margin = new(0, 8, 0, 8) };
-            scriptConfirmed.Click += async (_, _) => { scene.ScriptConfirmed = scriptConfirmed.IsChecked == true; await Save(); };
+            scriptConfirmed.Click += async (_, _) => { scene.ScriptConfirmed = scriptConfirmed.IsChecked == true; try { await Save(); } catch (Exception ex) { Message.Text = StudioUserText.Reason(ex); } };
             panel.Children.Add(scriptConfirmed);
             WrapPanel actions = new();
             Add(actions, "查看来源帧", () => { if (!File.Exists(scene.SourceFrame)) throw new IOException("请先准备分镜。"); System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(scene.SourceFrame) { UseShellExecute = true }); return Task.CompletedTask; });
@@ -174,12 +174,12 @@ internal sealed class AssetRemakeDialog : UtilityDialog
             panel.Children.Add(actions);
             // Confirming a design is only possible once the design image exists on disk.
             CheckBox imageConfirmed = new() { Content = "设计图符合统一角色、场景和道具要求", IsChecked = scene.ImageConfirmed, IsEnabled = File.Exists(scene.Image), Margin = new(0, 8, 0, 8) };
-            imageConfirmed.Click += async (_, _) => { scene.ImageConfirmed = imageConfirmed.IsChecked == true; await Save(); };
+            imageConfirmed.Click += async (_, _) => { scene.ImageConfirmed = imageConfirmed.IsChecked == true; try { await Save(); } catch (Exception ex) { Message.Text = StudioUserText.Reason(ex); } };
             panel.Children.Add(imageConfirmed);
             // File.Exists returns false for a null path, so the box stays disabled while no motion
             // task exists.
             CheckBox videoConfirmed = new() { Content = "已预览运动结果，确认人物与动作连续性", IsChecked = scene.VideoTask?.Reviewed == true, IsEnabled = File.Exists(scene.VideoTask?.Generated), Margin = new(0, 8, 0, 8) };
-            videoConfirmed.Click += async (_, _) => { if (scene.VideoTask != null) scene.VideoTask.Reviewed = videoConfirmed.IsChecked == true; await Save(); };
+            videoConfirmed.Click += async (_, _) => { if (scene.VideoTask != null) scene.VideoTask.Reviewed = videoConfirmed.IsChecked == true; try { await Save(); } catch (Exception ex) { Message.Text = StudioUserText.Reason(ex); } };
             panel.Children.Add(videoConfirmed);
             designFlags.Add(imageConfirmed); designFlags.Add(videoConfirmed);
             // Editing a description invalidates every confirmation for that shot, including the
