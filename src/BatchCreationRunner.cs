@@ -93,10 +93,10 @@ sealed class BatchCreationRunner
                 }
                 catch (OperationCanceledException)
                 {
-                    // Cancellation marks the item paused, saves and rethrows, ending the whole
-                    // batch; other failures mark only this item and continue.
+                    // Cancellation marks the item paused and saves; a cancelled batch token rethrows,
+                    // ending the whole batch; other failures mark only this item and continue.
                     item.State = "已暂停"; item.Stage = "已完成步骤保留，可继续";
-                    await job.SaveAsync(); throw;
+                    await job.SaveAsync(); if (token.IsCancellationRequested) throw;
                 }
                 catch (Exception exception)
                 {
