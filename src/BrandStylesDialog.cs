@@ -10,6 +10,7 @@ internal sealed class BrandStylesDialog : UtilityDialog
     private readonly ComboBox styles = new(), font = new(), palette = new(), voice = new();
     private readonly TextBox name = new(), logo = new() { IsReadOnly = true }, accent = new(), opening = new(), ending = new(), intro = new() { IsReadOnly = true }, outro = new() { IsReadOnly = true }, first = new(), last = new();
     private List<BrandStyle> saved = [];
+    private bool loaded;
     /// <summary>
     /// A fresh Id means an unsaved form is stored as a new style; ShowStyle replaces it with the
     /// shown style's Id so saving overwrites that entry.
@@ -47,9 +48,9 @@ internal sealed class BrandStylesDialog : UtilityDialog
         // The entry with the same Id is dropped and the edited style appended, so it moves to the
         // end of the list. The in-memory list changes only after SaveAsync succeeds, so a failed
         // write leaves it as it was.
-        Command("保存账号风格", async () => { RequireIdle(); var style = Read(); var next = saved.Where(s => s.Id != style.Id).Append(style).ToList(); await BrandStyles.SaveAsync(next); saved = next; styles.ItemsSource = saved; styles.SelectedItem = style; Message.Text = "账号风格已保存。"; });
+        Command("保存账号风格", async () => { RequireIdle(); var style = Read(); await EnsureLoadedAsync(); var next = saved.Where(s => s.Id != style.Id).Append(style).ToList(); await BrandStyles.SaveAsync(next); saved = next; styles.ItemsSource = saved; styles.SelectedItem = style; Message.Text = "账号风格已保存。"; });
         // Only the library entry is removed; projects that already used the style keep it.
-        Command("删除所选风格", async () => { RequireIdle(); if (styles.SelectedItem is not BrandStyle current) throw new IOException("请选择已保存风格。"); var next = saved.Where(s => s.Id != current.Id).ToList(); await BrandStyles.SaveAsync(next); saved = next; styles.ItemsSource = saved; ShowStyle(new()); Message.Text = "已删除风格，现有项目保留。"; });
+        Command("删除所选风格", async () => { RequireIdle(); if (styles.SelectedItem is not BrandStyle current) throw new IOException("请选择已保存风格。"); await EnsureLoadedAsync(); var next = saved.Where(s => s.Id != current.Id).ToList(); await BrandStyles.SaveAsync(next); saved = next; styles.ItemsSource = saved; ShowStyle(new()); Message.Text = "已删除风格，现有项目保留。"; });
         // This writes the style as the active one without adding it to the saved library, so an
         // unsaved form can become the default.
         Command("设为账号默认", async () => { RequireIdle(); var style = Read(); Directory.CreateDirectory(StudioStorage.Root); await JsonStore.SaveAsync(BrandStyles.ActivePath, style); Message.Text = "已保存默认账号声音，下一次打开配音时优先选择。"; });
@@ -59,7 +60,15 @@ internal sealed class BrandStylesDialog : UtilityDialog
         // When no stored options are found, the form starts from a new default style.
         ShowStyle(this.LoadOptions(() => (BrandStyle?)new())!);
         // A load failure is shown in the message line and the saved list stays empty.
-        Loaded += async (_, _) => { try { saved = await BrandStyles.LoadAsync(); styles.ItemsSource = saved; } catch (Exception ex) { Message.Text = StudioUserText.Reason(ex); } };
+        Loaded += async (_, _) => { try { saved = await BrandStyles.LoadAsync(); styles.ItemsSource = saved; loaded = true; } catch (Exception ex) { Message.Text = StudioUserText.Reason(ex); } };
+    }
+
+    private async Task EnsureLoadedAsync()
+    {
+        if (loaded) return;
+        saved = await BrandStyles.LoadAsync();
+        styles.ItemsSource = saved;
+        loaded = true;
     }
 
     private void ShowStyle(BrandStyle style)
