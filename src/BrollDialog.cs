@@ -118,7 +118,13 @@ sealed class BrollDialog : UtilityDialog
         repeat.Click += async (_, _) =>
         {
             session.AllowRepeat = repeat.IsChecked == true;
-            await SaveAsync();
+            try { await SaveAsync(); }
+            catch (Exception ex)
+            {
+                session.AllowRepeat = !session.AllowRepeat;
+                repeat.IsChecked = session.AllowRepeat;
+                Message.Text = StudioUserText.Reason(ex);
+            }
         };
         Body.Children.Add(repeat);
         var form = new WrapPanel { Margin = new(0, 8, 0, 12) };
@@ -390,7 +396,13 @@ sealed class BrollDialog : UtilityDialog
             confirm.Click += async (_, _) =>
             {
                 window.Confirmed = confirm.IsChecked == true;
-                await SaveAsync();
+                try { await SaveAsync(); }
+                catch (Exception ex)
+                {
+                    window.Confirmed = !window.Confirmed;
+                    confirm.IsChecked = window.Confirmed;
+                    Message.Text = StudioUserText.Reason(ex);
+                }
             };
             stack.Children.Add(confirm);
             var row2 = new WrapPanel();
