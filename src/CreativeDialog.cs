@@ -344,6 +344,7 @@ sealed class CreativeDialog : Window
         // A speech request whose result was not confirmed but whose wav is already on disk is
         // marked downloaded, so resuming does not submit it again.
         foreach (var (shot, index) in (loaded.Storyboard?.Shots ?? []).Select((shot, index) => (shot, index))) if (shot.SpeechState == "提交未确认" && File.Exists(Path.Combine(folder, $"speech-{index:D3}.wav"))) shot.SpeechState = "已下载";
+        result = "";
         if (loaded.Finished && File.Exists(Path.Combine(folder, "画面改编成品.mp4")))
         {
             result = Path.Combine(folder, "画面改编成品.mp4");
@@ -354,7 +355,7 @@ sealed class CreativeDialog : Window
     bool AppIsDiagnostic() => (Owner as MainWindow)?.IsCreativeDiagnostic == true;
     async Task RedoShotAsync(CancellationToken token)
     {
-        if (shots.SelectedItem is not CreativeShot shot) throw new ArgumentException("请先选择要重做的分镜。");
+        if ((shots.SelectedCells.Count > 0 ? shots.SelectedCells[0].Item : shots.SelectedItem) is not CreativeShot shot) throw new ArgumentException("请先选择要重做的分镜。");
         if (MessageBox.Show(this, "重做会保留旧任务记录，并重新调用典名生成所选段落。下一次生成会产生新的计费请求；结果未确认的旧任务请先在典名控制台核对。继续重做？", "重做分镜", MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes) return;
         int index = project.Storyboard!.Shots.IndexOf(shot);
         // A snapshot of the shot is kept under a unique name before the reset, so earlier task
