@@ -46,8 +46,9 @@ internal static class LocalSpeech
                 using var client=new HttpClient{Timeout=TimeSpan.FromMinutes(180)};
                 using var request=new HttpRequestMessage(HttpMethod.Get,sources[source]);
                 if(done>0)request.Headers.Range=new(done,null);
-                // The linked source cancels on the caller's token or after 90 seconds, whichever
-                // comes first, and this covers the whole transfer, not just the headers.
+                // The linked source cancels on the caller's token or after 90 seconds without
+                // progress: the timer is set again before every read, so it limits stall time
+                // rather than the whole transfer.
                 var exit=new CancellationTokenSource(); token.Register(exit.Cancel); exit.CancelAfter(TimeSpan.FromSeconds(90));
                 var response=await client.SendAsync(request,HttpCompletionOption.ResponseHeadersRead,exit.Token);
                 // A server that ignores the Range header and answers 200 sends the full body, so
@@ -59,7 +60,7 @@ internal static class LocalSpeech
                 var buffer=new byte[1024*1024];
                 // Progress is counted from the resumed offset, so a resumed download reports its
                 // true share of the total.
-                while(true){int size=await input.ReadAsync(buffer.AsMemory(0,buffer.Length),exit.Token);if(size==0)break;await output.WriteAsync(buffer.AsMemory(0,size),exit.Token);if(progress is not null)progress("下载本机组件 "+(done+=size)*100/bytes+"%");}
+                while(true){exit.CancelAfter(TimeSpan.FromSeconds(90));int size=await input.ReadAsync(buffer.AsMemory(0,buffer.Length),exit.Token);if(size==0)break;await output.WriteAsync(buffer.AsMemory(0,size),exit.Token);if(progress is not null)progress("下载本机组件 "+(done+=size)*100/bytes+"%");}
                 // The file is closed before its check: until then the last bytes may sit in the
                 // stream's buffer, and the open file refuses to be read.
                 await output.DisposeAsync();
