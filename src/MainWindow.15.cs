@@ -131,16 +131,17 @@ public sealed partial class MainWindow : Window
         else ApplyTrackEdit(segments =>
         {
             var segment = segments[selectedClip];
-            // editCursor is used here as an offset inside the selected segment. Each part must be
+            // The track cursor is converted to an offset inside the selected segment. Each part must be
             // longer than MinimumDuration. Example: a 5 s segment accepts cursors strictly between
             // the minimum and 5 s minus the minimum.
-            if (editCursor <= TrackEditing.MinimumDuration ||
-                editCursor >= segment.Duration - TrackEditing.MinimumDuration)
+            var local = editCursor - segments.Take(selectedClip).Sum(s => s.Duration);
+            if (local <= TrackEditing.MinimumDuration ||
+                local >= segment.Duration - TrackEditing.MinimumDuration)
                 throw new ArgumentException("分割点必须在片段内部，且前后至少 0.1 秒。");
             // End is set to Start plus the cursor offset, and the second half begins at that same
             // point, so no source time is lost or duplicated.
-            segments[selectedClip] = segment with { End = segment.Start + editCursor };
-            segments.Insert(selectedClip + 1, segment with { Start = segment.Start + editCursor });
+            segments[selectedClip] = segment with { End = segment.Start + local };
+            segments.Insert(selectedClip + 1, segment with { Start = segment.Start + local });
             // Selection moves to the right half, which now sits at the next index.
             selectedClip++;
             return segments;
@@ -154,12 +155,13 @@ public sealed partial class MainWindow : Window
         else ApplyTrackEdit(segments =>
         {
             var segment = segments[selectedClip];
-            if (editCursor <= TrackEditing.MinimumDuration ||
-                editCursor >= segment.Duration - TrackEditing.MinimumDuration)
+            var local = editCursor - segments.Take(selectedClip).Sum(s => s.Duration);
+            if (local <= TrackEditing.MinimumDuration ||
+                local >= segment.Duration - TrackEditing.MinimumDuration)
                 throw new ArgumentException("分割点必须在片段内部，且前后至少 0.1 秒。");
             segments[selectedClip] = keepRight
-                ? segment with { Start = segment.Start + editCursor }
-                : segment with { End = segment.Start + editCursor };
+                ? segment with { Start = segment.Start + local }
+                : segment with { End = segment.Start + local };
             return segments;
         });
     }
