@@ -42,10 +42,10 @@ public sealed partial class MainWindow : Window
         await SaveBeginnerDraftSafelyAsync();
     }
     /// <summary>
-    /// RequireBeginnerIdle runs outside BeginnerActionAsync here, so whatever it does when work is
-    /// in progress is not routed through that wrapper.
+    /// RequireBeginnerIdle runs inside BeginnerActionAsync here, so whatever it does when work is
+    /// in progress is routed through that wrapper.
     /// </summary>
-    private async void beginnerRun_Click(object sender, RoutedEventArgs e) { RequireBeginnerIdle(); await RunExportCommandAsync(false); }
+    private async void beginnerRun_Click(object sender, RoutedEventArgs e) => await BeginnerActionAsync(async () => { RequireBeginnerIdle(); await RunExportCommandAsync(false); });
     private async void beginnerAddMedia_Click(object sender, RoutedEventArgs e) => await BeginnerActionAsync(async () =>
     {
         var dialog = new OpenFileDialog
