@@ -273,9 +273,9 @@ public sealed partial class MainWindow : Window
         {
             bool typing = e.OriginalSource is System.Windows.Controls.Primitives.TextBoxBase || e.OriginalSource is PasswordBox;
             if (!typing && e.Key == Key.Space && previewLayer.Visibility == Visibility.Visible) { TogglePlay(); e.Handled = true; }
-            // "+" splits even while typing in a text box, unlike the "-", Space and Delete
-            // shortcuts, which check for typing.
-            if (e.Key == Key.Add || e.Key == Key.OemPlus) { SplitClip(); e.Handled = true; }
+            // "+" splits only when not typing in a text box, like the "-", Space and Delete
+            // shortcuts, which also check for typing.
+            if (!typing && (e.Key == Key.Add || e.Key == Key.OemPlus)) { SplitClip(); e.Handled = true; }
             // "-" deletes only when no modifier is held, so Ctrl+minus and similar chords pass
             // through.
             if (!typing && (Keyboard.Modifiers & (ModifierKeys.Control | ModifierKeys.Shift | ModifierKeys.Alt)) == 0 && (e.Key == Key.Subtract || e.Key == Key.OemMinus)) { DeleteClip(); e.Handled = true; }
