@@ -138,6 +138,7 @@ public sealed partial class MainWindow : Window
             var index = (int)item.Tag!; Canvas.SetLeft(item, (index % 2 == 0 ? left : right) - 11); Canvas.SetTop(item, (index < 2 ? top : bottom) - 11);
         }
     }
+    private Point resizeStartPoint;
     private void BeginResizeFrame(int corner, double width, double height)
     {
         if (!EditUnlocked || resizingFrame) return;
@@ -145,6 +146,7 @@ public sealed partial class MainWindow : Window
         // drag cannot redirect the saved scale.
         resizeOnTrack = trackPreviewActive && trackSegments.Count > 0; resizeTarget = resizeOnTrack ? trackPlayingIndex : EditingJob is null ? 0 : ClipEditing.At(EditingJob, editCursor).Item1;
         resizeCorner = corner; resizeWidth = width; resizeHeight = height; resizeBefore = CurrentFrame.Scale; resizeLive = resizeBefore; resizeX = 0; resizeY = 0; resizingFrame = true;
+        resizeStartPoint = Mouse.GetPosition(resizeOverlay);
         media.Pause(); previewPlaying = false; play.Content = "▶";
     }
     private void ResizeFrameDelta(double x, double y)
@@ -152,7 +154,8 @@ public sealed partial class MainWindow : Window
         if (!resizingFrame) return;
         // Corners are indexed 0 top-left, 1 top-right, 2 bottom-left, 3 bottom-right. Left and top
         // corners flip the sign so that dragging away from the centre always grows the frame.
-        resizeX += x; resizeY += y; var signedX = resizeX * (resizeCorner % 2 == 0 ? -1 : 1); var signedY = resizeY * (resizeCorner < 2 ? -1 : 1);
+        var pointer = Mouse.GetPosition(resizeOverlay); resizeX = pointer.X - resizeStartPoint.X; resizeY = pointer.Y - resizeStartPoint.Y;
+        var signedX = resizeX * (resizeCorner % 2 == 0 ? -1 : 1); var signedY = resizeY * (resizeCorner < 2 ? -1 : 1);
         // Projects the accumulated drag onto the corner's diagonal, so the picture always scales
         // uniformly. Dragging straight outward along the diagonal by the full width and height,
         // e.g. (320, 180) on a 320×180 frame, gives a projection of 2. The factor 2 is there
