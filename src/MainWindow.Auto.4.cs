@@ -361,7 +361,7 @@ internal sealed partial class V4AutoMixWindow
     {
         if(binding||Busy)return;
         binding=true;
-        try{if(VisualRequiresNarration()){audioMode.SelectedIndex=1;useCloud.IsChecked=true;recognizeDialogue.IsChecked=true;}}
+        try{if(VisualRequiresNarration()){audioMode.SelectedIndex=1;useCloud.IsChecked=true;recognizeDialogue.IsChecked=true;aiNarration.IsChecked=true;}}
         finally{binding=false;}
         DraftEdited();RefreshAudioHint();RefreshVisualHint();
     }
