@@ -205,6 +205,7 @@ public sealed partial class MainWindow
             ReadBeginnerPlan());
         beginnerNotice.Text = "正在检查视频和制作条件，请稍候。";
         await SaveStudioAsync("小白模式制作前", true);
+        bool queued = false;
         await WorkAsync(async token =>
         {
             await BeginnerProduction.CheckAsync(document, recipe, token, true);
@@ -223,7 +224,9 @@ public sealed partial class MainWindow
                 Plan = ReadBeginnerPlan()
             };
             await beginnerSession.SaveAsync();
+            queued = true;
         }, "处理当前工程");
+        if (!queued) throw new IOException("制作未开始，请在当前操作结束后重新点击开始制作。");
         studioQueue.Start();
         beginnerNotice.Text = "已开始制作。可以留在这里查看进度，也能切换到大师模式。";
     }
