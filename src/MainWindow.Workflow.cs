@@ -107,7 +107,7 @@ public sealed partial class MainWindow
             int step = index;
             Button button = new() { Content = $"{index + 1}  {titles[index]}", FontSize = 12, Padding = new Thickness(12, 5, 12, 5), Margin = new Thickness(0, 0, 8, 0) };
             System.Windows.Automation.AutomationProperties.SetName(button, "入门引导 · " + titles[index]);
-            button.Click += async (_, _) => await (step == 0 ? ImportForOnboardingAsync : step == 1 ? OpenWorkspacePlanAsync : (Func<Task>)ExportAsync)();
+            button.Click += async (_, _) => await SafeAsync(step == 0 ? ImportForOnboardingAsync : step == 1 ? OpenWorkspacePlanAsync : (Func<Task>)ExportAsync);
             workspaceGuideSteps.Add(button); steps.Children.Add(button);
         }
         top.Children.Add(steps); DockPanel.SetDock(top, Dock.Top); content.Children.Add(top);
