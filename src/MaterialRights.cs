@@ -38,9 +38,9 @@ internal static class MaterialRights {
    // example two clips with the same licence document.
    Directory.CreateDirectory(folder);right.EvidenceHash=await ProjectTransport.HashAsync(proof,token);right.Evidence=Path.Combine(folder,right.EvidenceHash+info.Extension.ToLowerInvariant());
    // An existing file with that hash name is reused instead of being copied again.
-   if(!File.Exists(right.Evidence)){await using var input=File.OpenRead(proof);await using var output=File.Create(right.Evidence);await input.CopyToAsync(output,token);}
+   if(!File.Exists(right.Evidence)){var temp=right.Evidence+"."+Guid.NewGuid().ToString("N")+".tmp";try{await using(var input=File.OpenRead(proof))await using(var output=File.Create(temp))await input.CopyToAsync(output,token);File.Move(temp,right.Evidence,true);}finally{if(File.Exists(temp))File.Delete(temp);}}
    // Rehashing the stored copy catches a partial write or a stale file under the same name.
-   if(await ProjectTransport.HashAsync(right.Evidence,token)!=right.EvidenceHash)throw new IOException("证明文件保存不完整，请重新选择。");
+   if(await ProjectTransport.HashAsync(right.Evidence,token)!=right.EvidenceHash){File.Delete(right.Evidence);throw new IOException("证明文件保存不完整，请重新选择。");}
   }
   // Replaces any earlier record for the same source, compared case-insensitively, so each source
   // keeps at most one right.
