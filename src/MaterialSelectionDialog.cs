@@ -85,8 +85,9 @@ internal sealed class MaterialSelectionDialog : UtilityDialog
         Body.Children.Add(confirmed);
         // Refresh sets IsChecked, which raises Checked/Unchecked. The binding guard keeps that
         // rebuild from being treated as a user choice and saved.
-        confirmed.Checked += async (_, _) => { if (!binding) { session.Confirmed = true; await SaveAsync(); } };
-        confirmed.Unchecked += async (_, _) => { if (!binding) { session.Confirmed = false; await SaveAsync(); } };
+        // SaveAsync has already shown the failure message, so the handlers only stop it here.
+        confirmed.Checked += async (_, _) => { if (!binding) { session.Confirmed = true; try { await SaveAsync(); } catch (Exception) { } } };
+        confirmed.Unchecked += async (_, _) => { if (!binding) { session.Confirmed = false; try { await SaveAsync(); } catch (Exception) { } } };
         Command("保存任务", () => { RequireIdle(); return SaveAsync(); }, false);
         Command("检查素材", () => RunSessionAsync(async token =>
         {
@@ -266,14 +267,14 @@ internal sealed class MaterialSelectionDialog : UtilityDialog
                     // Removing material invalidates the finished scan and the user's confirmation.
                     session.Complete = session.Confirmed = false;
                     Refresh();
-                    await SaveAsync();
+                    try { await SaveAsync(); } catch (Exception) { }
                 };
                 // Items still marked "未完成" cannot be kept or dropped until they have been checked.
                 var box = new CheckBox { IsChecked = item.Keep, IsEnabled = item.State != "未完成", Content = Path.GetFileName(item.Info.Path) + "  ·  " + item.State, ToolTip = item.Info.Path + (item.Reason.Length == 0 ? "" : "\n" + item.Reason), VerticalContentAlignment = VerticalAlignment.Center };
                 AutomationProperties.SetName(box, "保留 " + item.Info.Path);
                 // Any change to the keep choice clears the confirmation. Refresh runs after the
                 // save so the summary counts match the saved state.
-                box.Click += async (_, _) => { item.Keep = box.IsChecked == true; session.Confirmed = false; confirmed.IsChecked = false; await SaveAsync(); Refresh(); };
+                box.Click += async (_, _) => { item.Keep = box.IsChecked == true; session.Confirmed = false; confirmed.IsChecked = false; try { await SaveAsync(); Refresh(); } catch (Exception) { } };
                 row.Children.Add(box);
                 files.Children.Add(row);
             }
@@ -304,7 +305,7 @@ internal sealed class MaterialSelectionDialog : UtilityDialog
                     // again.
                     session.Confirmed = false;
                     confirmed.IsChecked = false;
-                    await SaveAsync();
+                    try { await SaveAsync(); } catch (Exception) { }
                 };
                 row.Children.Add(reject);
                 candidates.Children.Add(row);
