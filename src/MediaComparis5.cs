@@ -39,8 +39,8 @@ internal sealed class MediaComparisonResult
    throw new IOException("比较结果不完整或超过范围，请恢复原任务，不会把无效结果解释为素材不同。");
   // Regions are checked with a tolerance of 1e-06 so small rounding from saved fractions does not
   // reject a region.
-  foreach(var item in Differences) { item.Region.Validate(1e-06); if(!scoreValue(item.Difference)||item.Note.Length>1000) throw new IOException("局部差异记录不完整。"); }
-  foreach(var item in LocalRegions){ item.First.Validate(1e-06);item.Second.Validate(1e-06);if(!scoreValue(item.Similarity)||item.Note.Length>1000) throw new IOException("共同区域记录不完整。");}
+  foreach(var item in Differences) { try { item.Region.Validate(1e-06); } catch(ArgumentException error) { throw new IOException("局部差异记录不完整。", error); } if(!scoreValue(item.Difference)||item.Note.Length>1000) throw new IOException("局部差异记录不完整。"); }
+  foreach(var item in LocalRegions){ try { item.First.Validate(1e-06);item.Second.Validate(1e-06); } catch(ArgumentException error) { throw new IOException("共同区域记录不完整。", error); } if(!scoreValue(item.Similarity)||item.Note.Length>1000) throw new IOException("共同区域记录不完整。");}
   // A shared segment needs positive length on both sides, at least two matched samples and a speed
   // ratio between 0.2 and 5, for example 10 s of the first against 20 s of the second gives 0.5.
   foreach(var item in CommonRanges) if(new[]{item.FirstStart,item.FirstEnd,item.SecondStart,item.SecondEnd,item.SpeedRatio}.Any(value=>!double.IsFinite(value))||item.FirstStart<0||item.SecondStart<0||item.FirstEnd<=item.FirstStart||item.SecondEnd<=item.SecondStart||item.SpeedRatio is<.2 or>5||!scoreValue(item.Similarity)||item.MatchedSamples<2||item.Note.Length>1000)throw new IOException("共同片段记录不完整，不能据此判断未比较的范围。");
