@@ -396,7 +396,7 @@ internal static class MediaComparisonProduction
     {
         var result = await ReadResultAsync(session, job, token);
         outputHtml = Path.GetFullPath(outputHtml);
-        var protectedPaths = session.Jobs.SelectMany(item => new[] { item.First.Info.Path, item.Second.Info.Path, item.ResultFile, item.First.Thumbnail, item.Second.Thumbnail });
+        var protectedPaths = session.Jobs.SelectMany(item => new[] { item.First.Info.Path, item.Second.Info.Path, item.ResultFile, item.First.Thumbnail, item.Second.Thumbnail }).Where(path => !string.IsNullOrWhiteSpace(path));
         // The report must be a new .html file and may not replace any source, result file or
         // thumbnail recorded in any job of this session.
         if (!Path.GetExtension(outputHtml).Equals(".html", StringComparison.OrdinalIgnoreCase) || File.Exists(outputHtml) || protectedPaths.Any(path => Path.GetFullPath(path).Equals(outputHtml, StringComparison.OrdinalIgnoreCase)))
