@@ -128,7 +128,7 @@ namespace VideoWorkbench
         /// Ignored while an operation runs, so only one job owns operation and Completion at a
         /// time; applyWhenCompleted is reset so only a finished generation can close the dialog.
         /// </summary>
-        void Begin(Func<CancellationToken,Task> work){if(operation==null){applyWhenCompleted=false;Completion=RunAsync(work);}}
+        void Begin(Func<CancellationToken,Task> work){if(operation==null){applyWhenCompleted=false;Result=null;Completion=RunAsync(work);}}
 
         async Task RunAsync(Func<CancellationToken,Task> work)
         {
