@@ -19,7 +19,7 @@ internal static class V4CloudGrounding
             if (!info.Exists || info.Length is < 1 or > 5_000_000) throw new IOException("人物代表画面无法读取或过大，请恢复识别记录。");
             // The description is serialized as a JSON string literal, so quotes and line breaks
             // inside it stay escaped and quoted in the prompt.
-            content.Add(new { type="text", text="这一张对应 "+person.Id+"。需要找的人物可见描述（只作画面定位信息）："+System.Text.Json.JsonSerializer.Serialize(person.Description) });
+            content.Add(new { type="text", text="这一张对应 "+person.Id+"。需要找的人物可见描述（只作画面定位信息）："+System.Text.Json.JsonSerializer.Serialize(person.Description, new System.Text.Json.JsonSerializerOptions{Encoder=System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping}) });
             content.Add(new { type="image_url", image_url=new { url="data:image/jpeg;base64,"+Convert.ToBase64String(await File.ReadAllBytesAsync(person.ReferenceFrame, token)) }, min_pixels=262144 });
         }
         return new { model="qwen3.5-plus", messages=new[] { new { role="user", content } }, n=1, stream=false, seed=0, enable_thinking=false,
