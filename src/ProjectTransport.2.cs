@@ -22,7 +22,7 @@ internal sealed class TransportDialog : UtilityDialog
   Body.Children.Add(grid);Bind();
   // The file is validated before Bind replaces the rows, so a project that fails validation leaves
   // the current list in place.
-  Command("选择项目文件",async()=>{RequireIdle();var f=new Microsoft.Win32.OpenFileDialog{Filter="视频项目|*.vwbproject"};if(f.ShowDialog(DialogOwner)==true){working=await StudioStorage.ReadAsync<CompositionDocument>(f.FileName,()=>throw new IOException("项目缺失。"));working.Validate();Bind();}});
+  Command("选择项目文件",async()=>{RequireIdle();var f=new Microsoft.Win32.OpenFileDialog{Filter="视频项目|*.vwbproject"};if(f.ShowDialog(DialogOwner)==true){var opened=await StudioStorage.ReadAsync<CompositionDocument>(f.FileName,()=>throw new IOException("项目缺失。"));opened.Validate();working=opened;Bind();}});
   Command("选择新素材文件夹",()=>{RequireIdle();var picker=new Microsoft.Win32.OpenFolderDialog{Title="选择素材搬家后的文件夹"};
    // The anonymous object's member names match TransportOptions (Mode, Root), so the same names
    // are available to the resume command.
