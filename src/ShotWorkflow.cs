@@ -98,7 +98,7 @@ internal static class ShotWorkflow
             // windows for changed or removed sources are skipped, not reported.
             MaterialSelectionItem? source = session.Sources.SingleOrDefault(item => item.Info.Path.Equals(window.Source, StringComparison.OrdinalIgnoreCase) && item.Hash == window.Hash);
             if (source == null) continue;
-            if (window.Start < 0 || window.End > source.Info.Duration || window.End - window.Start < 34.0 / 1000) throw new IOException("保存的手工合并范围无效。");
+            if (window.Start < 0 || window.End > source.Info.Duration + .01 || window.End - window.Start < 34.0 / 1000) throw new IOException("保存的手工合并范围无效。");
             foreach (double edge in new[] { window.Start, window.End })
             {
                 // Each merge edge falling strictly inside a detected shot splits that shot, so
