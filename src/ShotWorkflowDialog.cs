@@ -109,7 +109,8 @@ internal sealed class ShotWorkflowDialog : UtilityDialog
         {
             if (binding) return;
             session.Confirmed = confirmed.IsChecked == true;
-            await SaveAsync();
+            try { await SaveAsync(); }
+            catch (Exception failure) { Message.Text = StudioUserText.Reason(failure); }
         };
         sensitivity.SelectionChanged += (_, _) =>
         {
@@ -340,7 +341,8 @@ internal sealed class ShotWorkflowDialog : UtilityDialog
                     session.Recipes.Clear();
                     session.Results = null;
                     Refresh();
-                    await SaveAsync();
+                    try { await SaveAsync(); }
+                    catch (Exception failure) { Message.Text = StudioUserText.Reason(failure); }
                 };
                 sources.Children.Add(row);
             }
@@ -359,7 +361,8 @@ internal sealed class ShotWorkflowDialog : UtilityDialog
                     // The view is rebuilt before saving so the summary's usable-seconds total
                     // reflects the new choice immediately.
                     Refresh();
-                    await SaveAsync();
+                    try { await SaveAsync(); }
+                    catch (Exception failure) { Message.Text = StudioUserText.Reason(failure); }
                 };
                 panel.Children.Add(keep);
                 var image = new Image { Height = 90, Stretch = Stretch.Uniform, Margin = new Thickness(0, 8, 0, 6) };
