@@ -91,7 +91,7 @@ internal static class TimelineRepaint {
     if(Math.Abs((await new Transcoder().ProbeAsync(tmp,token)).Duration-expected)>.04)throw new IOException("轻微变速结果没有完整对齐原时间轴；未冻结或复制尾帧补长。");
     // The move happens only after the probe passes, so the final path never holds a partial
     // encode. The hash is saved afterwards to freeze it.
-    File.Move(tmp,final);state.AlignmentFactor=factor;state.OutputHash=await ProjectTransport.HashAsync(final,token);await JsonStore.SaveAsync(statePath,state,token);
+    File.Move(tmp,final,true);state.AlignmentFactor=factor;state.OutputHash=await ProjectTransport.HashAsync(final,token);await JsonStore.SaveAsync(statePath,state,token);
    }finally{if(File.Exists(tmp))File.Delete(tmp);}}
   // A changed source version invalidates the old QC, regardless of whether it matches the current file.
   if(session.GeneratedHash!=state.OutputHash)session.Reviewed=false;
