@@ -186,6 +186,7 @@ internal sealed class TimelineRepaintDialog : UtilityDialog
             // Any change to the frame list invalidates the generated result and its review. The
             // result was produced from the previous inputs.
             session.Generated = ""; session.GeneratedHash = ""; session.Reviewed = false;
+            reviewed.IsChecked = false; reviewed.IsEnabled = false;
             Refresh();
             await SaveAsync();
         });
@@ -201,7 +202,7 @@ internal sealed class TimelineRepaintDialog : UtilityDialog
                 line.Children.Add(new TextBlock { Text = $"{item.Seconds:0.###} 秒 · {Path.GetFileName(item.Path)}", VerticalAlignment = VerticalAlignment.Center });
                 // The lambda captures this item, so removal targets the exact entry. It also
                 // clears the generated result and review.
-                AddButton(line, "移除关键帧", async () => { session.Frames.Remove(item); session.Generated = ""; session.GeneratedHash = ""; session.Reviewed = false; Refresh(); await SaveAsync(); });
+                AddButton(line, "移除关键帧", async () => { session.Frames.Remove(item); session.Generated = ""; session.GeneratedHash = ""; session.Reviewed = false; reviewed.IsChecked = false; reviewed.IsEnabled = false; Refresh(); await SaveAsync(); });
                 list.Children.Add(line);
             }
         }
@@ -241,6 +242,7 @@ internal sealed class TimelineRepaintDialog : UtilityDialog
             _ = await AssetRemake.ImageDataAsync(item.Path, item.Sha256, CancellationToken.None);
             session.Frames.Add(item);
             session.Generated = ""; session.GeneratedHash = ""; session.Reviewed = false;
+            reviewed.IsChecked = false; reviewed.IsEnabled = false;
             Refresh();
             await SaveAsync();
         });
@@ -256,7 +258,7 @@ internal sealed class TimelineRepaintDialog : UtilityDialog
                 line.Children.Add(new TextBlock { Text = Path.GetFileName(item.Path), VerticalAlignment = VerticalAlignment.Center });
                 // Removing a reference clears the generated result and review, the same way adding
                 // one does.
-                AddButton(line, "移除设计参考", async () => { session.Frames.Remove(item); session.Generated = ""; session.GeneratedHash = ""; session.Reviewed = false; Refresh(); await SaveAsync(); });
+                AddButton(line, "移除设计参考", async () => { session.Frames.Remove(item); session.Generated = ""; session.GeneratedHash = ""; session.Reviewed = false; reviewed.IsChecked = false; reviewed.IsEnabled = false; Refresh(); await SaveAsync(); });
                 references.Children.Add(line);
             }
         }
