@@ -369,6 +369,11 @@ internal static class V4AutoMixVisualCloud
     private static async Task<string> ValidateRawAsync(Transcoder engine, string directory, Receipt state, string stateFile, CancellationToken token)
     {
         string raw = LocalFile(directory, state.RawFile);
+        if (state.RawHash.Length == 0 && File.Exists(raw))
+        {
+            state.RawHash = await ProjectTransport.HashAsync(raw, token).ConfigureAwait(false);
+            await SaveAsync(stateFile, state).ConfigureAwait(false);
+        }
         await VerifyFileAsync(raw, state.RawHash, MaximumRawBytes, token).ConfigureAwait(false);
         if (state.TechnicalFailure.Length > 0) throw new IOException(state.TechnicalFailure);
         await using var lease = new FileStream(raw, FileMode.Open, FileAccess.Read, FileShare.Read);
