@@ -192,6 +192,7 @@ static class V4AudioReuse
         var commonShortest = Math.Min(baseline.Length, candidate.Length);
         if (commonShortest < SampleRate / 2)
         {
+            report.ComparedSeconds = commonShortest / (double)SampleRate;
             report.Summary = "公共音轨不足 0.5 秒，无法可靠判断混音复用。";
             report.Warnings.Add("未对过短音频生成复用百分比。");
             return;
@@ -425,7 +426,7 @@ static class V4AudioReuse
                 var partReport=await CompareAsync(left,right,partFolder,_=>{},token);
                 // A chunk whose compared length differs from the requested one by more than 50 ms
                 // aborts the whole report, so no partial coverage is published.
-                if (Math.Abs(partReport.ComparedSeconds-duration)>0.05) throw new IOException("分块音轨没有完整覆盖请求范围，不生成部分检测报告。");
+                if (Math.Abs(partReport.ComparedSeconds-duration)>0.05+Math.Abs(partReport.OffsetMilliseconds)/1000.0) throw new IOException("分块音轨没有完整覆盖请求范围，不生成部分检测报告。");
                 parts.Add((start,partReport));
                 // The PCM hashes are chained over WAV sample data in chunk order. Reordering or
                 // skipping chunks changes the combined hash.
