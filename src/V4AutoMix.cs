@@ -424,8 +424,8 @@ internal static class V4AutoMix
             job.PreparationWarnings.Add($"{singleCueGroups.Length}个重叠对白段整体超过成片容量，没有截断句子，也未送入本轮建议。请在高级编排中人工处理。");
         var eligibleCandidates = candidates.Except(singleCueGroups).ToList();
         if (eligibleCandidates.Count == 0) throw new IOException("完整对白段超出当前方案时长容量，请人工分组，不会截断句子提交分析。");
-        var needsVisualBudget = session.Mode == "剧情精剪" && session.Sources.Any(source => V4ShortDramaCloud.Dialogue(source).Count == 0);
-        var maxCandidates = Math.Min(recipe.MaxCandidateShots, needsVisualBudget ? recipe.MaxCandidateShots : recipe.MaxVisualImages);
+        var needsVisualBudget = session.Mode != "剧情精剪" || session.Sources.Any(source => V4ShortDramaCloud.Dialogue(source).Count == 0);
+        var maxCandidates = Math.Min(recipe.MaxCandidateShots, needsVisualBudget ? recipe.MaxVisualImages : recipe.MaxCandidateShots);
         // Ids come from the job, source, exact start and end, origin and recipe hash. A resumed
         // run therefore yields the same Ids, and existing shots are matched rather than
         // duplicated.
