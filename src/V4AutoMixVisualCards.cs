@@ -247,7 +247,7 @@ internal static class V4AutoMixVisualCards
             }
             else
             {
-                receipt=new Receipt{Fingerprint=input.Fingerprint,Strategy=strategy,SourceVideo=input.Source.Path,SourceHash=input.SourceHash,Script=input.Script,Rate=input.Rate,Frames=input.TotalFrames,Plan=[.. input.Pages],OutputPath=expectedOutput};
+                receipt=new Receipt{RendererVersion=RendererVersion,Fingerprint=input.Fingerprint,Strategy=strategy,SourceVideo=input.Source.Path,SourceHash=input.SourceHash,Script=input.Script,Rate=input.Rate,Frames=input.TotalFrames,Plan=[.. input.Pages],Pages=[],OutputPath=expectedOutput};
                 // Without a receipt, an existing output file can't be tied to these inputs, so it
                 // is never overwritten.
                 if(File.Exists(receipt.OutputPath)) throw new IOException("目标同名文件没有可信凭据，不会覆盖。");
