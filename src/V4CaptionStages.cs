@@ -57,7 +57,10 @@ internal static class V4CaptionStages
         // When removal is off, the picture is the plain merge and no cleaning result is needed.
         if (session.Captions?.RemoveOriginal != true) return PictureBase(session);
         RequireReady(session);
-        return Merge(session.CaptionPictureResult ?? session.CleanPictureResult ?? throw new IOException("请先在第 3 步完成原字幕清理。"), session.Current);
+        string fingerprint = CleaningFingerprint(session);
+        var picture = session.CaptionPictureResult != null && session.CaptionPictureFingerprint == fingerprint
+            ? session.CaptionPictureResult : session.CleanPictureResult;
+        return Merge(picture ?? throw new IOException("请先在第 3 步完成原字幕清理。"), session.Current);
     }
 
     internal static void RequireReady(V4Session session)
