@@ -114,9 +114,9 @@ internal static class V4ShortDramaCloud
         if (recognizer is null && !string.IsNullOrWhiteSpace(sharedRoute.ToolPackageId))
             sharedRoute = await McpToolset.ForCapabilityAsync(AudioProviderProfile.Audio, false, token);
         McpToolset.RequireService(sharedRoute.Tools, "minimax-audio");
-        // A pending submission that already has a trace id may have been billed, so it is marked
+        // A pending submission may already have been billed, so it is marked
         // for review instead of being submitted again.
-        if (source.SpeechPending && !string.IsNullOrWhiteSpace(source.SpeechTraceId))
+        if (source.SpeechPending)
         {
             source.SpeechPending = false; source.SpeechState = "待核对";
             source.Review = "本视频不会重新提交，请在有交付结果后输入交付编号核对";
