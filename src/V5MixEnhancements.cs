@@ -511,6 +511,7 @@ static class V5MixEnhancements
     {
         V4ShortDramaShot[] previous = session.Plan.Select(id => session.Shots.Single(value => value.Id == id)).ToArray();
         int changed = 0;
+        double total = previous.Sum(value => value.Seconds);
         foreach (V4ShortDramaShot shot in previous)
         {
             V4ShortDramaSource source = session.Sources.Single(value => value.Id == shot.SourceId);
@@ -524,7 +525,7 @@ static class V5MixEnhancements
             // or would push the total length past the maximum.
             if (start == shot.Start && end == shot.End || start < 0 || end > source.Info.Duration || end - start > 12
                 || previous.Any(value => value.Id != shot.Id && value.SourceId == shot.SourceId && value.Start < end - .001 && value.End > start + .001)
-                || previous.Sum(value => value.Seconds) + shot.Start - start + end - shot.End > maximum)
+                || total + shot.Start - start + end - shot.End > maximum)
                 continue;
             var replacement = new V4ShortDramaShot
             {
@@ -535,6 +536,7 @@ static class V5MixEnhancements
             if (session.Shots.All(value => value.Id != replacement.Id)) session.Shots.Add(replacement);
             session.Plan[session.Plan.IndexOf(shot.Id)] = replacement.Id;
             changed++;
+            total += shot.Start - start + end - shot.End;
         }
         notes.Add($"镜头节奏：按真实对白边界检查{previous.Length}段，修齐{changed}段；未按静音机械删除表情、反应或情绪停顿。");
     }
