@@ -279,6 +279,7 @@ internal sealed class VolcSpeechClient : IVolcSpeechClient
                 progress("原答复尚不能证明识别任务已终止，只查询原请求编号，不创建新收费任务");
             }
             await ApiSlots.WaitAsync(token);
+            var holdsSlot = true;
             try
             {
                 HttpRequestMessage? message;
@@ -365,7 +366,12 @@ internal sealed class VolcSpeechClient : IVolcSpeechClient
                 for (var attempt = 0; attempt < MaximumQueries; attempt++)
                 {
                     token.ThrowIfCancellationRequested();
-                    if (attempt > 0) await Task.Delay(PollInterval, token);
+                    if (attempt > 0)
+                    {
+                        ApiSlots.Release(); holdsSlot = false;
+                        await Task.Delay(PollInterval, token);
+                        await ApiSlots.WaitAsync(token); holdsSlot = true;
+                    }
                     using (message = Message("auc/bigmodel/query", AsrResource, QueryTaskId(state), account, true, "{}"))
                     {
                         var reply = await SendReplyAsync(message, account, token);
@@ -407,7 +413,7 @@ internal sealed class VolcSpeechClient : IVolcSpeechClient
                 }
                 throw new IOException("火山录音识别仍在处理中，已保留任务；稍后继续查询，不会重新提交收费。");
             }
-            finally { ApiSlots.Release(); }
+            finally { if (holdsSlot) ApiSlots.Release(); }
         }
         finally { gate.Release(); }
     }
