@@ -188,7 +188,7 @@ async Task GetQuoteAsync(){
    Progress("传送原视频，尚未提交收费处理");
    options.Input=await api.UploadAsync(info.Path,configuration.MaxBytes,token);
    if(options.Input.Width!=info.Width||options.Input.Height!=info.Height||Math.Abs(options.Input.DurationMs/1000.0-info.Duration)>.35)
-    throw new IOException("传送的视频时长或尺寸核对失败，尚未提交付费处理。");
+   {options.Input=null;throw new IOException("传送的视频时长或尺寸核对失败，尚未提交付费处理。");}
    await PersistOptionsAsync(options,token);
   }
   Progress("获取服务报价，不会开始处理");
