@@ -141,12 +141,12 @@ internal sealed class ChapterNavigationWindow : StudioDialog {
     /// <summary>
     /// An empty name falls back to the kind's name.
     /// </summary>
-    private void Add() => edit(p => { if (p.Chapters.Count >= 500) throw new ArgumentException("最多保留500个章节与标记。"); p.Chapters.Add(TimelineChapters.At(p, cursor(), title.Text.Length == 0 ? (string)kind.SelectedItem : title.Text, (string)kind.SelectedItem)); });
+    private void Add() => edit(p => { if (p.Chapters.Count >= 500) throw new ArgumentException("最多保留500个章节与标记。"); p.Chapters.Add(TimelineChapters.At(p, cursor(), title.Text.Trim().Length == 0 ? (string)kind.SelectedItem : title.Text, (string)kind.SelectedItem)); });
     /// <summary>
     /// Editing by Id inside edit acts on the live project, not the snapshot row; an edited mark
     /// becomes manual so regeneration keeps it.
     /// </summary>
-    private void Update() { var id = Selected.Id; edit(p => { var mark = p.Chapters.Single(c => c.Id == id); mark.Title = title.Text.Trim(); mark.Kind = (string)kind.SelectedItem; mark.Automatic = false; }); }
+    private void Update() { var id = Selected.Id; edit(p => { var mark = p.Chapters.Single(c => c.Id == id); var text = title.Text.Trim(); mark.Title = text.Length == 0 ? (string)kind.SelectedItem : text; mark.Kind = (string)kind.SelectedItem; mark.Automatic = false; }); }
     private void Delete() { var id = Selected.Id; edit(p => p.Chapters.RemoveAll(c => c.Id == id)); }
     internal void Refresh() {
         if (!IsLoaded) return;
