@@ -931,11 +931,10 @@ internal sealed class WorkflowDialog : Window
     private void FitWorkArea(object? sender, EventArgs e)
     {
         Rect area = SystemParameters.WorkArea;
-        DpiScale dpi = VisualTreeHelper.GetDpi(this);
-        // Work-area pixels are converted to device-independent units, leaving a 24-unit margin,
-        // and are never made smaller than the minimum size.
-        MaxWidth = Math.Max(MinWidth, area.Width / dpi.DpiScaleX - 24);
-        MaxHeight = Math.Max(MinHeight, area.Height / dpi.DpiScaleY - 24);
+        // The work area is already in device-independent units; a 24-unit margin is left, and the
+        // limits are never made smaller than the minimum size.
+        MaxWidth = Math.Max(MinWidth, area.Width - 24);
+        MaxHeight = Math.Max(MinHeight, area.Height - 24);
         Width = Math.Min(Width, MaxWidth);
         Height = Math.Min(Height, MaxHeight);
     }
