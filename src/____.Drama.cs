@@ -200,6 +200,10 @@ internal sealed class DramaMixSession
         // The file must lie strictly inside the task folder. The separator is appended so that a
         // sibling folder whose name merely begins with the same prefix does not pass, and the
         // comparison ignores case to match Windows paths.
+        // A moved or copied task keeps its old absolute paths; those are looked up by their
+        // kind/id/name tail under the current folder.
+        if (!string.IsNullOrEmpty(file) && !Path.GetFullPath(file).StartsWith(Path.GetFullPath(folder) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
+            file = Path.Combine(Path.GetFullPath(folder), Path.GetFileName(Path.GetDirectoryName(Path.GetDirectoryName(file))) ?? "", Path.GetFileName(Path.GetDirectoryName(file)) ?? "", Path.GetFileName(file));
         if (string.IsNullOrEmpty(file) || !Path.GetFullPath(file).StartsWith(Path.GetFullPath(folder) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase) || !File.Exists(file))
             throw new IOException("剧情依据或提交记录缺失，请找回完整任务；不会自动重新分析。");
         if (new FileInfo(file).Length > 20_000_000L) throw new IOException("剧情保存记录过大，请分组处理。");
