@@ -74,8 +74,9 @@ internal sealed class CategoryMixSession
         session.Options.Validate(false);
         foreach (var job in session.Jobs)
         {
+            // Read where SaveJobAsync writes under this folder, so a moved or copied task reads its own copy.
             var detail = await StudioStorage.ReadAsync<CategoryMixDetails>(
-                job.DetailsFile,
+                Path.Combine(folder, "结果", job.Id.ToString("N"), "分类方案.json"),
                 () => throw new IOException("分类结果的选取记录缺失，请找回任务文件；不会自动重新抽取或配音。"));
             // The detail must belong to this job and batch, with 1 to 20 categories and at most
             // 2000 picks, before it replaces the job's in-memory data.

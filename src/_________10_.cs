@@ -209,6 +209,10 @@ internal sealed class ContentExtractSession
     private static async Task<T> ReadDetailAsync<T>(string folder, string file)
     {
         var root = Path.GetFullPath(folder) + Path.DirectorySeparatorChar;
+        // A moved or copied task keeps its old absolute paths; those are looked up by their
+        // kind/id/name tail under the current folder.
+        if (!string.IsNullOrEmpty(file) && !Path.GetFullPath(file).StartsWith(root, StringComparison.OrdinalIgnoreCase))
+            file = Path.Combine(root, Path.GetFileName(Path.GetDirectoryName(Path.GetDirectoryName(file))) ?? "", Path.GetFileName(Path.GetDirectoryName(file)) ?? "", Path.GetFileName(file));
         // The root ends with a separator, so a sibling folder whose name starts the same way does
         // not pass. Detail paths outside the task folder are refused before any read.
         if (string.IsNullOrEmpty(file) || !Path.GetFullPath(file).StartsWith(root, StringComparison.OrdinalIgnoreCase)) throw new IOException("任务详情路径不完整，请找回原任务记录。");
