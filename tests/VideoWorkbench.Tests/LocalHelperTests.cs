@@ -468,6 +468,28 @@ public sealed class LocalHelperTests : IDisposable
     }
 
     [Fact]
+    public async Task ShotGroupingDetectsAgainAfterTheLastShotWasMerged()
+    {
+        // Two shots at 29.97 fps, 119 frames: 3.970633 s, whose last shot the detection ends at 3.971.
+        var path = Path.Combine(folder, "两个镜头.mp4");
+        await ProcessRunner.RunAsync(new Transcoder().Ffmpeg, ["-v", "error", "-nostdin", "-y", "-f", "lavfi", "-i", "color=c=red:s=320x240:r=30000/1001:d=2", "-f", "lavfi", "-i", "color=c=blue:s=320x240:r=30000/1001:d=1.95",
+            "-filter_complex", "[0:v][1:v]concat=n=2:v=1:a=0[v]", "-map", "[v]", "-c:v", "libx264", "-pix_fmt", "yuv420p", path]);
+        var session = new ShotWorkflowSession();
+        var work = Path.Combine(folder, "镜头智组");
+        await ShotWorkflow.ImportAsync(session, [path], CancellationToken.None);
+        await ShotWorkflow.DetectAsync(session, work, _ => { }, CancellationToken.None);
+        Assert.Equal(2, session.Shots.Count);
+        // As the dialog merges the first shot with the next, the last one.
+        ShotWorkflow.Merge(session, session.Shots[0]);
+
+        await ShotWorkflow.DetectAsync(session, work, _ => { }, CancellationToken.None);
+
+        Assert.True(session.Detected);
+        var shot = Assert.Single(session.Shots);
+        Assert.Equal((0d, 3.97), (shot.Start, Math.Round(shot.End, 2)));
+    }
+
+    [Fact]
     public async Task BrollPutsTheMatchedPictureOverTheRangeAndKeepsTheOriginalSound()
     {
         var original = await TestMedia.VideoAsync(folder, "原片.mp4", 6);

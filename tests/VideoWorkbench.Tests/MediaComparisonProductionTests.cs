@@ -46,4 +46,24 @@ public sealed class MediaComparisonProductionTests : IDisposable
         Assert.False(job.Result.Exact);
         Assert.Equal(job.ResultFile, (await MediaComparisonSession.LoadAsync(task)).Jobs.Single().ResultFile);
     }
+
+    [Fact]
+    public async Task AReportExportsWhileAnotherJobOfTheSessionHasNoResultYet()
+    {
+        var original = Path.Combine(folder, "原片.mp4");
+        await ProcessRunner.RunAsync(new Transcoder().Ffmpeg, ["-v", "error", "-nostdin", "-y", "-f", "lavfi", "-i", "testsrc2=size=320x240:rate=25:duration=4",
+            "-c:v", "libx264", "-pix_fmt", "yuv420p", original]);
+        var copy = Path.Combine(folder, "副本.mp4");
+        await ProcessRunner.RunAsync(new Transcoder().Ffmpeg, ["-v", "error", "-nostdin", "-y", "-i", original, "-c:v", "libx264", "-crf", "28", "-an", copy]);
+        var task = Path.Combine(folder, "任务");
+        var session = new MediaComparisonSession();
+        await MediaComparisonProduction.ImportAsync(session, original, copy, task, _ => { }, CancellationToken.None);
+        var job = await MediaComparisonProduction.CompareAsync(session, task, _ => { }, CancellationToken.None);
+        // A second check of the same pair, paused before it saved a result.
+        session.Jobs.Add(new MediaComparisonJob { First = job.First, Second = job.Second, State = "已暂停" });
+
+        var report = await MediaComparisonProduction.ExportReportAsync(session, job, Path.Combine(folder, "报告.html"), CancellationToken.None);
+
+        Assert.Contains("两片对比报告", await File.ReadAllTextAsync(report));
+    }
 }

@@ -225,6 +225,27 @@ public sealed class StudioToolsTests : IDisposable
     }
 
     [Fact]
+    public async Task AProofCopyCutShortIsReplacedWhenTheSourceIsRegisteredAgain()
+    {
+        var licensed = await TestMedia.VideoAsync(folder, "授权.mp4", 2);
+        var project = new CompositionProject();
+        project.Tracks[0].Clips.Add(TestMedia.Clip(licensed, 0, 0, 2));
+        var proof = Path.Combine(folder, "授权书.txt");
+        await File.WriteAllTextAsync(proof, "授权某某在短视频平台使用本片，期限一年。");
+        var evidence = Path.Combine(folder, "授权证明");
+        await MaterialRights.RegisterAsync(project, licensed.Path, "已获授权", "某某影视", "短视频平台，一年", proof, evidence, CancellationToken.None);
+        var stored = project.Rights.Single().Evidence;
+        // What a copy stopped halfway leaves under the proof's hash name.
+        await File.WriteAllTextAsync(stored, "授权某某");
+
+        await Assert.ThrowsAsync<IOException>(() => MaterialRights.RegisterAsync(project, licensed.Path, "已获授权", "某某影视", "短视频平台，一年", proof, evidence, CancellationToken.None));
+        await MaterialRights.RegisterAsync(project, licensed.Path, "已获授权", "某某影视", "短视频平台，一年", proof, evidence, CancellationToken.None);
+
+        Assert.Empty(await MaterialRights.MissingAsync(project, CancellationToken.None));
+        Assert.Equal(await File.ReadAllTextAsync(proof), await File.ReadAllTextAsync(stored));
+    }
+
+    [Fact]
     public async Task ReviewNotesFollowThePictureThroughACutAndListInTheReport()
     {
         var video = await TestMedia.VideoAsync(folder, "样片.mp4", 10);
