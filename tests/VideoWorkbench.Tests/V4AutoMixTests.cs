@@ -100,4 +100,49 @@ public sealed class V4AutoMixTests : IDisposable
         // The order ImportEpisodeFilesAsync gives the picked files before the task is made.
         Assert.Equal(["第2集.mp4", "第10集.mp4"], V5CommonWorkflow.OrderedFiles(["第10集.mp4", "第2集.mp4"]));
     }
+
+    [Fact]
+    public async Task ATenMinuteMixHeardEightyMillisecondsLateIsComparedInFullAcrossItsBlocks()
+    {
+        // 600.3 s of noise and the same noise 80 ms later: blocks of 300, 300 and 0.3 s, each aligned by the lag search.
+        var baseline = await MakeAsync("基线.wav", "-f", "lavfi", "-i", "anoisesrc=color=pink:seed=7:sample_rate=8000:duration=600.3", "-c:a", "pcm_s16le");
+        var candidate = await MakeAsync("成片.wav", "-i", baseline, "-af", "adelay=80:all=1", "-t", "600.3", "-c:a", "pcm_s16le");
+
+        var report = await V4AudioReuse.CompareAsync(baseline, candidate, Path.Combine(folder, "音频检测"), _ => { }, CancellationToken.None);
+
+        Assert.InRange(report.ComparedSeconds, 599.9, 600.31);
+        Assert.True(report.SimilarityPercent > 85, report.Summary);
+        Assert.True(File.Exists(report.FilePath));
+    }
+
+    /// <summary>A cloud picture service that returns the given file for its one task, counting the downloads.</summary>
+    private sealed class VisualStandIn(string result) : IV4CloudCharacterService
+    {
+        public int Downloads;
+        public Task PrepareAsync(CancellationToken token) => Task.CompletedTask;
+        public Task<(string Id, string Url)> UploadAsync(string path, CancellationToken token) => Task.FromResult((new string('r', 43), "https://relay.example.com/input.mp4"));
+        public Task<string> SubmitAsync(object payload, double seconds, CancellationToken token) => Task.FromResult("task-1");
+        public Task DownloadAsync(string taskId, string output, Action<string> progress, CancellationToken token)
+        {
+            Downloads++;
+            File.Copy(result, output, true);
+            return Task.CompletedTask;
+        }
+        public Task RemoveAsync(string id) => Task.CompletedTask;
+    }
+
+    [Fact]
+    public async Task ADownloadedCloudPictureIsAcceptedAndTheNextRunReusesItWithoutDownloadingAgain()
+    {
+        var clip = await MakeAsync("短段.mp4", "-f", "lavfi", "-i", "testsrc2=size=320x240:rate=25:duration=4", "-f", "lavfi", "-i", "sine=duration=4", "-c:v", "libx264", "-pix_fmt", "yuv420p", "-c:a", "aac", "-shortest");
+        var result = await MakeAsync("云端返回.mp4", "-f", "lavfi", "-i", "testsrc2=size=320x240:rate=25:duration=4", "-vf", "hue=s=0", "-c:v", "libx264", "-pix_fmt", "yuv420p");
+        var service = new VisualStandIn(result);
+        var work = Path.Combine(folder, "云端画面");
+
+        var raw = await V4AutoMixVisualCloud.GenerateAsync(clip, "改成水彩画风格", work, null, CancellationToken.None, service);
+
+        Assert.Equal(await ProjectTransport.HashAsync(result, CancellationToken.None), await ProjectTransport.HashAsync(raw, CancellationToken.None));
+        Assert.Equal(raw, await V4AutoMixVisualCloud.GenerateAsync(clip, "改成水彩画风格", work, null, CancellationToken.None, service));
+        Assert.Equal(1, service.Downloads);
+    }
 }

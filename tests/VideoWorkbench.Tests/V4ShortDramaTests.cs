@@ -342,4 +342,64 @@ public sealed class V4ShortDramaTests : IDisposable
         Assert.Empty(session.WatermarkTasks);
         Assert.False(Directory.Exists(Path.Combine(session.Folder, "去水印")));
     }
+
+    /// <summary>Counts the recognition calls that would each be charged, and fails them.</summary>
+    private sealed class CountingRecognizer : ISpeakerRecognizer
+    {
+        public int Calls;
+        public string AccountHash => new('a', 64);
+        public Task<V4RoleVoiceState> RecognizeAsync(string audio, string originalHash, double duration, CancellationToken token)
+        {
+            Calls++;
+            throw new IOException("识别服务不可用");
+        }
+    }
+
+    [Fact]
+    public async Task ARecognitionLeftPendingByAStoppedRunIsMarkedForReviewAndNotSubmittedAgain()
+    {
+        CredentialStore.TestFile = Path.Combine(root, "credentials.json");
+        AiAccountSetup.Interactive = false;
+        try
+        {
+            AiAccountSetup.Save(AiService.MiniMax, "sk-minimax-standin-key");
+            V4ShortDramaSession session = await TaskAsync(await EpisodeAsync("第1集.mp4", "smptebars", 440));
+            session.SpeechProvider = null;
+            V4ShortDramaSource source = session.Sources.Single();
+            // As a run killed during the paid call leaves it: pending was saved before the call, no trace id came back.
+            (source.SpeechPending, source.SpeechTraceId, source.SpeechState) = (true, "", "提交中");
+            await session.SaveAsync();
+            var recognizer = new CountingRecognizer();
+
+            await V4ShortDramaCloud.RecognizeAsync(session, source.Id, _ => { }, CancellationToken.None, recognizer);
+
+            Assert.Equal(0, recognizer.Calls);
+            Assert.Equal(("待核对", false), (source.SpeechState, source.SpeechPending));
+        }
+        finally { CredentialStore.TestFile = null; }
+    }
+
+    [Fact]
+    public async Task ACleanedPictureFromAnEarlierRemovalBoxIsNotApplied()
+    {
+        V4Session session = await WorkbenchAsync();
+        session.Captions = new V4CaptionState { RemoveOriginal = true, RemovalConfirmed = true };
+        CompositionDocument Picture(VideoInfo info)
+        {
+            CompositionDocument document = session.Original.Clone();
+            var track = document.Project.Tracks.Single(track => track.Clips.Any(clip => clip.Info.Kind == MediaKind.Video));
+            var clip = track.Clips.Single(clip => clip.Info.Kind == MediaKind.Video);
+            track.Clips[track.Clips.IndexOf(clip)] = clip with { Source = info.Path, Info = info };
+            document.Library = [.. document.Project.Clips.Select(value => value.Info).Distinct()];
+            return document;
+        }
+        VideoInfo stale = await TestMedia.VideoAsync(root, "旧范围清理.mp4", 6), cleaned = await TestMedia.VideoAsync(root, "当前范围清理.mp4", 6);
+        // The caption step's result is from another removal box; the clean result matches the current one.
+        (session.CaptionPictureResult, session.CaptionPictureFingerprint, session.CaptionPictureSourceHashes) = (Picture(stale), new string('0', 64), new() { [stale.Path] = new string('0', 64) });
+        (session.CleanPictureResult, session.CleanPictureFingerprint, session.CleanPictureSourceHashes) = (Picture(cleaned), V4CaptionStages.CleaningFingerprint(session), new() { [cleaned.Path] = new string('1', 64) });
+
+        CompositionDocument applied = V4CaptionStages.ApplyPicture(session);
+
+        Assert.Equal(cleaned.Path, applied.Project.Clips.Single(clip => clip.Info.Kind == MediaKind.Video).Source);
+    }
 }

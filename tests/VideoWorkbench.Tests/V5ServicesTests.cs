@@ -405,6 +405,20 @@ public sealed class V5LocalStepsTests : IDisposable
     }
 
     [Fact]
+    public async Task WideningShotsToTheirLinesKeepsTheWholePlanWithinTheCapacity()
+    {
+        var (session, _) = await TaskAsync();
+        // Each of the two 3 s shots has a line running 0.5 s past its end; 6.6 s leaves room for one widening only.
+        session.Sources.Single().Cues.AddRange([new CaptionCue { Start = 2.5, End = 3.5, Text = "你终于回来了" }, new CaptionCue { Start = 6.5, End = 7.5, Text = "这次我不会再走" }]);
+        var notes = new List<string>();
+
+        V5MixEnhancements.ImproveBoundaries(session, 6.6, notes);
+
+        Assert.InRange(session.Plan.Sum(id => session.Shots.Single(shot => shot.Id == id).Seconds), 6, 6.6);
+        Assert.Contains("修齐1段", Assert.Single(notes));
+    }
+
+    [Fact]
     public void TheContentLanguageIsTakenOnlyWhenEveryEpisodeSpeaksIt()
     {
         V4ShortDramaSource Source(string text)
