@@ -124,6 +124,39 @@ public sealed class DramaMixTests : IDisposable
     }
 
     [Fact]
+    public async Task AMovedTaskFolderOpensWithItsPlansAndAnalyses()
+    {
+        var session = await EpisodesAsync();
+        var task = Path.Combine(folder, "任务");
+        await DramaMixProduction.AnalyzeAsync(session, task, _ => { }, CancellationToken.None, new EpisodePlanner());
+        var moved = Path.Combine(folder, "搬走的任务");
+        Directory.Move(task, moved);
+
+        var restored = await DramaMixProduction.RestoreAsync(moved);
+
+        Assert.Equal(new[] { "你终于来了。", "我等了很久。", "为什么不早说？", "现在说还不晚。" }, restored.Plans.Single().Picks.Select(pick => pick.Text));
+        Assert.Equal("已完成", restored.Analyses.Single().Stages.First().State);
+    }
+
+    [Fact]
+    public async Task AMovedContentExtractTaskOpensWithItsSentencesAndPlan()
+    {
+        var session = new ContentExtractSession();
+        var task = Path.Combine(folder, "内容提炼");
+        await ContentExtractProduction.ImportAsync(session, [await ClipAsync("讲座.mp4")], task, _ => { }, CancellationToken.None);
+        var source = Assert.Single(session.Sources);
+        await ContentExtractProduction.ImportSubtitlesAsync(session, source.Id, Cues("先说结论。", "再讲原因。"), task, CancellationToken.None);
+        await ContentExtractProduction.CreateManualPlanAsync(session, "结论在后", [source.Sentences[1].Id, source.Sentences[0].Id], task, CancellationToken.None);
+        var moved = Path.Combine(folder, "搬走的内容提炼");
+        Directory.Move(task, moved);
+
+        var restored = await ContentExtractProduction.RestoreAsync(moved);
+
+        Assert.Equal(new[] { "先说结论。", "再讲原因。" }, restored.Sources.Single().Sentences.Select(sentence => sentence.EditedText));
+        Assert.Equal(new[] { "再讲原因。", "先说结论。" }, restored.Plans.Single().Picks.Select(pick => pick.Text));
+    }
+
+    [Fact]
     public async Task EpisodeUsedByAnAnalysisIsNotRemoved()
     {
         var session = await EpisodesAsync();
