@@ -108,6 +108,41 @@ public sealed class VolcengineJobsTests : IClassFixture<VolcengineStandIn>, IDis
         Assert.False(source.SpeechPending);
     }
 
+    /// <summary>A speech service that accepts every submit at once and keeps each task processing.</summary>
+    private sealed class StillProcessing : HttpMessageHandler
+    {
+        internal readonly System.Collections.Concurrent.ConcurrentQueue<(string Path, DateTime At)> Calls = new();
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken token)
+        {
+            var path = request.RequestUri!.AbsolutePath;
+            Calls.Enqueue((path, DateTime.UtcNow));
+            var response = new HttpResponseMessage(System.Net.HttpStatusCode.OK) { RequestMessage = request, Content = new StringContent("{}") };
+            response.Headers.TryAddWithoutValidation("X-Api-Status-Code", path.EndsWith("submit", StringComparison.Ordinal) ? "20000000" : "20000001");
+            return Task.FromResult(response);
+        }
+    }
+
+    [Fact]
+    public async Task TwoRecognitionsWaitingBetweenQueriesLeaveRoomForAThird()
+    {
+        var handler = new StillProcessing();
+        using var http = new HttpClient(handler);
+        var client = new VolcSpeechClient(_ => Task.FromResult(new VolcSpeechCredentials { AuthMode = "api-key", Secret = "volc-test-key-1" }), http, (_, _) => Task.CompletedTask)
+        { PollInterval = TimeSpan.FromSeconds(6), MaximumQueries = 2 };
+        Task Recognize(char hash) => client.RecognizeAsync(new VolcSpeechRecognitionRequest { PublicAudioUrl = AccountClient.Server + "api/media-relay/" + new string(hash, 43) + ".mp3",
+            SourceHash = new string(hash, 64), DurationSeconds = 3 }, folder, _ => { }, CancellationToken.None);
+
+        var polling = new[] { Recognize('a'), Recognize('b') };
+        while (handler.Calls.Count(call => call.Path.EndsWith("query", StringComparison.Ordinal)) < 2) await Task.Delay(20);
+        var started = DateTime.UtcNow;
+        var third = Recognize('c');
+        while (handler.Calls.Count(call => call.Path.EndsWith("submit", StringComparison.Ordinal)) < 3) await Task.Delay(20);
+
+        // The third submit goes out while the first two wait for their next query.
+        Assert.InRange(handler.Calls.Last(call => call.Path.EndsWith("submit", StringComparison.Ordinal)).At - started, TimeSpan.Zero, TimeSpan.FromSeconds(3));
+        foreach (var running in polling.Append(third)) await Assert.ThrowsAsync<IOException>(() => running);
+    }
+
     [Fact]
     public async Task AVolcengineMixRecognisesItsNewEpisodeThroughVolcengine()
     {
