@@ -41,4 +41,17 @@ public sealed class PeopleScanTests : IDisposable
         Assert.False(File.Exists(Path.Combine(V4People.CloudFolder(session), "识别记录.json")));
         Assert.Null(session.People);
     }
+
+    [Fact]
+    public async Task TheFaceLocationPromptCarriesTheDescriptionAsWritten()
+    {
+        var frame = Path.Combine(folder, "代表画面.jpg");
+        await File.WriteAllBytesAsync(frame, [0xFF, 0xD8, 0xFF, 0xD9]);
+        var person = new V4Person { Id = "p1", ReferenceFrame = frame, Description = "穿红色外套的\"短发\"女生" };
+
+        var payload = System.Text.Json.JsonSerializer.SerializeToNode(await V4CloudGrounding.PayloadAsync([person], CancellationToken.None))!;
+
+        // Quotes inside the description stay escaped; the Chinese text reaches the model as written.
+        Assert.EndsWith("：\"穿红色外套的\\\"短发\\\"女生\"", (string)payload["messages"]![0]!["content"]![1]!["text"]!);
+    }
 }
