@@ -21,7 +21,7 @@ namespace VideoWorkbench;
 
 internal static partial class DramaMixProduction
 {
-    private sealed partial class bjd
+    private sealed partial class AnalysisChecks
     {
         internal bool IsEpisodeStage(DramaMixStage stage)
         {
@@ -243,8 +243,8 @@ internal static partial class DramaMixProduction
         public IDramaMixPlanner planner = null!;
         internal async Task<DramaMixAnalysis> AnalyzeAsync()
         {
-            bko scope = new bko();
-            scope.vgk = this;
+            AnalyzeScope scope = new AnalyzeScope();
+            scope.work = this;
             await using FileStream lease = Lease(folder);
             session.Options.Validate();
             await CheckPersistedAsync(session, folder);
@@ -333,7 +333,7 @@ internal static partial class DramaMixProduction
             {
                 // Stages run in order. The first one that does not finish ends this pass, and
                 // earlier results stay saved.
-                if (!await scope.vgn(scope.analysis.Stages[index], index))
+                if (!await scope.RunStageAsync(scope.analysis.Stages[index], index))
                 {
                     return scope.analysis;
                 }
@@ -361,17 +361,17 @@ internal static partial class DramaMixProduction
                                                     ContextBefore = "",
                                                     ContextAfter = ""
                                                 }).ToList();
-                DramaMixRequest request2 = new DramaMixRequest("剧情组合", scope.analysis.Options.Purpose, scope.analysis.Options.Model, scope.analysis.Options.TargetSeconds, scope.analysis.Options.Versions, scope.analysis.Options.RequirementMode, scope.analysis.Options.Requirements, Contexts(scope.analysis.Episodes), just, globalBeats);
-                ValidateRequest(request2);
-                TornerexDramaMixPlanner.Payload(request2, out Dictionary<string, Guid> _, out Dictionary<string, Guid> _);
+                DramaMixRequest request = new DramaMixRequest("剧情组合", scope.analysis.Options.Purpose, scope.analysis.Options.Model, scope.analysis.Options.TargetSeconds, scope.analysis.Options.Versions, scope.analysis.Options.RequirementMode, scope.analysis.Options.Requirements, Contexts(scope.analysis.Episodes), just, globalBeats);
+                ValidateRequest(request);
+                TornerexDramaMixPlanner.Payload(request, out Dictionary<string, Guid> _, out Dictionary<string, Guid> _);
                 scope.analysis.Stages.Add(new DramaMixStage
                 {
-                    Request = request2
+                    Request = request
                 });
                 // The new stage is saved before it runs, for the same resume reason as the episode
                 // stages.
                 await session.SaveCoreAsync(folder, token);
-                if (!await scope.vgn(scope.analysis.Stages[^1], scope.analysis.Stages.Count - 1))
+                if (!await scope.RunStageAsync(scope.analysis.Stages[^1], scope.analysis.Stages.Count - 1))
                 {
                     return scope.analysis;
                 }
@@ -387,8 +387,8 @@ internal static partial class DramaMixProduction
                 if (scope.analysis.PlanIds.Count <= index || !(scope.analysis.PlanIds[index] != Guid.Empty))
                 {
                     DramaMixSuggestedPlan proposed = result.Plans[index];
-                    List<DramaMixBeat> beats2 = proposed.BeatIds.Select(scope.vgo).ToList();
-                    List<Guid> ids = beats2.SelectMany((DramaMixBeat beat) => beat.SentenceIds).ToList();
+                    List<DramaMixBeat> beats = proposed.BeatIds.Select(scope.BeatOf).ToList();
+                    List<Guid> ids = beats.SelectMany((DramaMixBeat beat) => beat.SentenceIds).ToList();
                     // A recovered plan with the same name and the same pick sequence is relinked
                     // rather than duplicated as new content.
                     DramaMixPlan? recovered = session.Plans.FirstOrDefault((DramaMixPlan plan) => plan.RecoveredUnlinked && plan.Content.Name == proposed.Name && plan.Picks.Select((ContentExtractPick pick) => pick.SentenceId).SequenceEqual(ids));
@@ -402,7 +402,7 @@ internal static partial class DramaMixProduction
                     item.Purpose = scope.analysis.Options.Purpose;
                     item.Storyline = proposed.Storyline;
                     item.Episodes = scope.analysis.Episodes.ToList();
-                    item.Beats = beats2;
+                    item.Beats = beats;
                     item.Links = proposed.Links;
                     item.RecoveredUnlinked = false;
                     if (recovered == null)
@@ -433,12 +433,12 @@ internal static partial class DramaMixProduction
         }
     }
 
-    private sealed partial class bko
+    private sealed partial class AnalyzeScope
     {
         public string fingerprint = null!;
         public DramaMixAnalysis analysis = null!;
         public Dictionary<Guid, DramaMixBeat> beatById = null!;
-        public AnalyzeWork vgk = null!;
+        public AnalyzeWork work = null!;
 
         internal bool MatchesFingerprint(DramaMixAnalysis item)
         {
@@ -452,10 +452,10 @@ internal static partial class DramaMixProduction
         /// count are saved before the call, the raw reply is saved the moment it arrives, and a
         /// stage that may have been billed is left for checking, never resubmitted here.
         /// </summary>
-        internal async Task<bool> vgn(DramaMixStage stage, int index)
+        internal async Task<bool> RunStageAsync(DramaMixStage stage, int index)
         {
             if (stage.State == "已完成") return true;
-            var (session, folder, token) = (vgk.session, vgk.folder, vgk.token);
+            var (session, folder, token) = (work.session, work.folder, work.token);
             ValidateRequest(stage.Request);
             TornerexDramaMixPlanner.Payload(stage.Request, out _, out _);
             if (stage.Submissions >= 100) throw new IOException("这部分剧情分析重试次数过多，请核对记录或另建任务。");
@@ -467,12 +467,12 @@ internal static partial class DramaMixProduction
             {
                 await session.SaveCoreAsync(folder, token);
                 token.ThrowIfCancellationRequested();
-                Report(session, stage.Request.Stage == "分集分析" ? $"整理真实剧情依据 · 第{index + 1}段" : "组合独立剧情方案", (double)index / Math.Max(1, analysis.Stages.Count), vgk.progress!);
+                Report(session, stage.Request.Stage == "分集分析" ? $"整理真实剧情依据 · 第{index + 1}段" : "组合独立剧情方案", (double)index / Math.Max(1, analysis.Stages.Count), work.progress!);
                 started = true;
                 var request = ContentExtractSession.Copy(stage.Request);
-                var recommendation = vgk.planner is IDramaMixResponseCapturePlanner captured
+                var recommendation = work.planner is IDramaMixResponseCapturePlanner captured
                     ? await captured.AnalyzeAsync(request, async raw => { stage.RawResponse = DramaMixResponse.Safe(raw); await session.SaveCoreAsync(folder, CancellationToken.None); }, token)
-                    : await vgk.planner.AnalyzeAsync(request, token);
+                    : await work.planner.AnalyzeAsync(request, token);
                 if (recommendation is null || JsonSerializer.Serialize(recommendation, JsonStore.Options).Length > 1000000) throw new IOException("剧情分析返回为空或内容过多，请核对提交结果。");
                 // Stored before validation, so a rejected answer is classified for checking.
                 stage.Result = recommendation;
@@ -499,11 +499,11 @@ internal static partial class DramaMixProduction
                 analysis.Error = stage.Error;
                 await session.SaveCoreAsync(folder);
                 if (canceled) throw;
-                Report(session, "此部分需要核对 · " + stage.Error, 0, vgk.progress!);
+                Report(session, "此部分需要核对 · " + stage.Error, 0, work.progress!);
                 return false;
             }
         }
 
-        internal DramaMixBeat vgo(Guid id) => beatById[id];
+        internal DramaMixBeat BeatOf(Guid id) => beatById[id];
     }
 }
