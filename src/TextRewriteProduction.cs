@@ -71,12 +71,12 @@ internal static class TextRewriteProduction
     /// Removes whitespace and format characters such as zero-width marks, so two versions that
     /// differ only in layout compare equal.
     /// </summary>
-    internal static string kml(string text) => string.Concat(text.Where(character => !char.IsWhiteSpace(character) && char.GetUnicodeCategory(character) != UnicodeCategory.Format));
+    internal static string StripInvisible(string text) => string.Concat(text.Where(character => !char.IsWhiteSpace(character) && char.GetUnicodeCategory(character) != UnicodeCategory.Format));
     private static void Evaluate(TextRewriteJob job, IEnumerable<TextRewriteJob> others)
     {
         job.Warnings = Check(job);
-        var visible = kml(job.Text);
-        if (others.Any(other => other.Id != job.Id && other.Batch == job.Batch && other.InputId == job.InputId && other.HasResult && string.Equals(kml(other.Text), visible, StringComparison.Ordinal)))
+        var visible = StripInvisible(job.Text);
+        if (others.Any(other => other.Id != job.Id && other.Batch == job.Batch && other.InputId == job.InputId && other.HasResult && string.Equals(StripInvisible(other.Text), visible, StringComparison.Ordinal)))
             job.Warnings.Add(new("版本相同", "这版与同一原文的另一版正文相同，仅空格、换行等不同；各版已分别请求生成，如需不同表达请手动调整。", false));
         job.State = job.Warnings.Any(warning => warning.Blocking) ? "需修改" : "已生成";
         // Any re-check clears an earlier confirmation; an edited or regenerated text must be
