@@ -15,12 +15,12 @@ namespace VideoWorkbench;
 
 internal sealed partial class V4AutoMixWindow
 {
-    private sealed partial class dmv
+    private sealed partial class AccountMenuScope
     {
-        internal V4AutoMixWindow agzy = null!; internal Action agzz = null!; internal ContextMenu menu = null!; internal Button button = null!; internal TextBlock label = null!, status = null!, menuName = null!, menuStatus = null!;
+        internal V4AutoMixWindow window = null!; internal Action refreshProfile = null!; internal ContextMenu menu = null!; internal Button button = null!; internal TextBlock label = null!, status = null!, menuName = null!, menuStatus = null!;
         internal void OnAccountButtonClick(object sender, RoutedEventArgs e)
         {
-            agzz();
+            refreshProfile();
             menu.PlacementTarget = button;
             menu.Placement = PlacementMode.Bottom;
             menu.IsOpen = true;
@@ -28,7 +28,7 @@ internal sealed partial class V4AutoMixWindow
 
         internal void OnMenuOpened(object sender, RoutedEventArgs e)
         {
-            agzz();
+            refreshProfile();
             menuName.Text = label.Text;
             menuName.ToolTip = label.Text;
             menuStatus.Text = status.Text;
@@ -38,9 +38,9 @@ internal sealed partial class V4AutoMixWindow
         {
             // Account changes may arrive off the UI thread, so the refresh is posted to the
             // dispatcher, and skipped once shutdown has begun.
-            if (!agzy.Dispatcher.HasShutdownStarted)
+            if (!window.Dispatcher.HasShutdownStarted)
             {
-                agzy.Dispatcher.BeginInvoke(new Action(agzz));
+                window.Dispatcher.BeginInvoke(refreshProfile);
             }
         }
 
@@ -53,40 +53,40 @@ internal sealed partial class V4AutoMixWindow
 
         internal void OnRefreshRequested(object sender, RoutedEventArgs e)
         {
-            agzz();
+            refreshProfile();
         }
 
         internal async Task LogoutAndCloseAsync()
         {
-            agzy.RequireIdle();
-            if (agzy.diagnostic)
+            window.RequireIdle();
+            if (window.diagnostic)
             {
                 return;
             }
-            if (MessageBox.Show(agzy, "保存当前任务并退出登录？", "退出登录", MessageBoxButton.OKCancel, MessageBoxImage.Question, MessageBoxResult.Cancel) != MessageBoxResult.OK)
+            if (MessageBox.Show(window, "保存当前任务并退出登录？", "退出登录", MessageBoxButton.OKCancel, MessageBoxImage.Question, MessageBoxResult.Cancel) != MessageBoxResult.OK)
             {
                 return;
             }
-            if (agzy.job != null)
+            if (window.job != null)
             {
-                await agzy.SaveCurrentAsync();
+                await window.SaveCurrentAsync();
             }
             // Saving happens before logout so the current task is kept; closingAfterSave is set
             // before Close.
             await AccountClient.LogoutAsync();
-            agzy.closingAfterSave = true;
-            agzy.Close();
+            window.closingAfterSave = true;
+            window.Close();
         }
     }
 
     private sealed class GuardedMenuAction
     {
         public Func<Task> action;
-        public dmv owner;
+        public AccountMenuScope owner;
 
         internal async void OnClick(object sender, RoutedEventArgs e)
         {
-            await owner.agzy.GuardAsync(action);
+            await owner.window.GuardAsync(action);
         }
     }
 
