@@ -6,9 +6,9 @@ namespace VideoWorkbench;
 
 public sealed partial class MainWindow : Window
 {
-    private sealed partial class un
+    private sealed partial class TimelineScope
     {
-        internal partial struct fbt : System.Runtime.CompilerServices.IAsyncStateMachine
+        internal partial struct DropMachine : System.Runtime.CompilerServices.IAsyncStateMachine
         {
             /// <summary>
             /// Resumes or starts the drop handler. States 0 to 2 mean a resume after a pending
@@ -16,8 +16,8 @@ public sealed partial class MainWindow : Window
             /// </summary>
             void System.Runtime.CompilerServices.IAsyncStateMachine.MoveNext()
             {
-                int state = this.apms;
-                MainWindow.un scope = this.apmu;
+                int state = this.state;
+                MainWindow.TimelineScope scope = this.owner;
                 try
                 {
                     System.Runtime.CompilerServices.TaskAwaiter awaiter;
@@ -36,7 +36,7 @@ public sealed partial class MainWindow : Window
                         // The order of these checks decides the target. An open composition takes
                         // every drop. Otherwise, a payload in the reorder format is a clip move.
                         // Anything else is treated as new assets for the track.
-                        if (scope.myl.composition != null)
+                        if (scope.owner.composition != null)
                         {
                             step = drop.DropOnComposition;
                             state = 0;
@@ -52,24 +52,24 @@ public sealed partial class MainWindow : Window
                             state = 2;
                         }
 
-                        awaiter = scope.myl.SafeAsync(step).GetAwaiter();
+                        awaiter = scope.owner.SafeAsync(step).GetAwaiter();
                         if (!awaiter.IsCompleted)
                         {
                             // The state and awaiter are saved so the continuation resumes in the
                             // branch below rather than picking a new step.
-                            this.apms = state;
-                            this.apmv = awaiter;
-                            this.apmt.AwaitUnsafeOnCompleted(ref awaiter, ref this);
+                            this.state = state;
+                            this.awaiter = awaiter;
+                            this.builder.AwaitUnsafeOnCompleted(ref awaiter, ref this);
                             return;
                         }
                     }
                     else
                     {
-                        awaiter = this.apmv;
+                        awaiter = this.awaiter;
                         // The stored awaiter is cleared so the finished task is not kept alive by
                         // this struct.
-                        this.apmv = default(System.Runtime.CompilerServices.TaskAwaiter);
-                        this.apms = -1;
+                        this.awaiter = default(System.Runtime.CompilerServices.TaskAwaiter);
+                        this.state = -1;
                     }
 
                     // This rethrows any failure from the step so the catch below can fault the
@@ -80,20 +80,20 @@ public sealed partial class MainWindow : Window
                 {
                     // -2 marks the machine as done, so a stray later MoveNext cannot run the body
                     // again.
-                    this.apms = -2;
-                    this.apmt.SetException(exception);
+                    this.state = -2;
+                    this.builder.SetException(exception);
                     return;
                 }
 
-                this.apms = -2;
-                this.apmt.SetResult();
+                this.state = -2;
+                this.builder.SetResult();
             }
 
             [System.Diagnostics.DebuggerHidden]
             void System.Runtime.CompilerServices.IAsyncStateMachine.SetStateMachine(
                 System.Runtime.CompilerServices.IAsyncStateMachine stateMachine)
             {
-                this.apmt.SetStateMachine(stateMachine);
+                this.builder.SetStateMachine(stateMachine);
             }
         }
     }
@@ -102,11 +102,11 @@ public sealed partial class MainWindow : Window
     {
         public System.Action action;
 
-        public MainWindow.un scope;
+        public MainWindow.TimelineScope scope;
 
         internal async void OnClick(object sender, System.Windows.RoutedEventArgs e)
         {
-            await scope.myl.SafeAsync(RunAction);
+            await scope.owner.SafeAsync(RunAction);
         }
 
         internal System.Threading.Tasks.Task RunAction()
@@ -120,11 +120,11 @@ public sealed partial class MainWindow : Window
     {
         public System.Func<System.Threading.Tasks.Task> action;
 
-        public MainWindow.un scope;
+        public MainWindow.TimelineScope scope;
 
         internal async void OnClick(object sender, System.Windows.RoutedEventArgs e)
         {
-            await scope.myl.SafeAsync(action);
+            await scope.owner.SafeAsync(action);
         }
     }
 
@@ -132,23 +132,23 @@ public sealed partial class MainWindow : Window
     {
         public System.Windows.DragEventArgs e;
 
-        public MainWindow.un scope;
+        public MainWindow.TimelineScope scope;
 
         internal System.Threading.Tasks.Task DropOnComposition()
         {
-            return scope.myl.CompositionDropAsync(this.e);
+            return scope.owner.CompositionDropAsync(this.e);
         }
 
         internal System.Threading.Tasks.Task CompleteReorder()
         {
-            scope.myl.CompleteTrackDrop(this.e.Data, this.e.GetPosition(scope.myl.timeline).X);
+            scope.owner.CompleteTrackDrop(this.e.Data, this.e.GetPosition(scope.owner.timeline).X);
 
             return System.Threading.Tasks.Task.CompletedTask;
         }
 
         internal System.Threading.Tasks.Task HandleTrackDrop()
         {
-            return scope.myl.HandleTrackDropAsync(this.e.Data);
+            return scope.owner.HandleTrackDropAsync(this.e.Data);
         }
     }
 
