@@ -403,7 +403,7 @@ public sealed partial class MainWindow : Window
         }
     }
 
-    private sealed partial class vu
+    private sealed partial class MediaCardsScope
     {
         public System.Windows.Controls.TextBlock placeholder;
 
@@ -446,8 +446,8 @@ public sealed partial class MainWindow : Window
 
         internal async void OnDetailsClick(object sender, System.Windows.RoutedEventArgs e)
         {
-            MainWindow.vv details = new MainWindow.vv();
-            details.ndl = this;
+            MainWindow.MediaDetailsScope details = new MainWindow.MediaDetailsScope();
+            details.cardsScope = this;
             if (sender is System.Windows.Controls.Button button)
             {
                 details.job = button.DataContext as TranscodeJob;
@@ -456,15 +456,15 @@ public sealed partial class MainWindow : Window
                 if (details.job != null)
                 {
                     e.Handled = true;
-                    await owner.SafeAsync(details.ndm);
+                    await owner.SafeAsync(details.ShowDetails);
                 }
             }
         }
 
         internal async void OnRemoveClick(object sender, System.Windows.RoutedEventArgs e)
         {
-            MainWindow.vw removal = new MainWindow.vw();
-            removal.ndn = this;
+            MainWindow.MediaRemovalScope removal = new MainWindow.MediaRemovalScope();
+            removal.cardsScope = this;
             if (sender is System.Windows.Controls.Button button)
             {
                 removal.job = button.DataContext as TranscodeJob;
@@ -473,7 +473,7 @@ public sealed partial class MainWindow : Window
                 if (removal.job != null)
                 {
                     e.Handled = true;
-                    await owner.SafeAsync(removal.ndo);
+                    await owner.SafeAsync(removal.Remove);
                 }
             }
         }
@@ -521,22 +521,22 @@ public sealed partial class MainWindow : Window
 
         internal void OnLibraryDoubleClick(object sender, System.Windows.Input.MouseButtonEventArgs e)
         {
-            MainWindow.vu.fcc fcc = default;
-            fcc.apoo = System.Runtime.CompilerServices.AsyncVoidMethodBuilder.Create();
-            fcc.apop = this;
-            fcc.e = e;
+            MainWindow.MediaCardsScope.DoubleClickMachine machine = default;
+            machine.builder = System.Runtime.CompilerServices.AsyncVoidMethodBuilder.Create();
+            machine.owner = this;
+            machine.e = e;
             // -1 is the starting state, the same convention the drop handler uses.
-            fcc.apon = -1;
-            fcc.apoo.Start(ref fcc);
+            machine.state = -1;
+            machine.builder.Start(ref machine);
         }
 
         internal void OnAddToTrackClick(object sender, System.Windows.RoutedEventArgs e)
         {
-            MainWindow.vu.fcd fcd = default;
-            fcd.apos = System.Runtime.CompilerServices.AsyncVoidMethodBuilder.Create();
-            fcd.apot = this;
-            fcd.apor = -1;
-            fcd.apos.Start(ref fcd);
+            MainWindow.MediaCardsScope.AddToTrackMachine machine = default;
+            machine.builder = System.Runtime.CompilerServices.AsyncVoidMethodBuilder.Create();
+            machine.owner = this;
+            machine.state = -1;
+            machine.builder.Start(ref machine);
         }
 
         internal System.Threading.Tasks.Task AddSelectionToTrack()
@@ -547,11 +547,11 @@ public sealed partial class MainWindow : Window
 
         internal void OnRemoveSelectionClick(object sender, System.Windows.RoutedEventArgs e)
         {
-            MainWindow.vu.fce fce = default;
-            fce.apow = System.Runtime.CompilerServices.AsyncVoidMethodBuilder.Create();
-            fce.apox = this;
-            fce.apov = -1;
-            fce.apow.Start(ref fce);
+            MainWindow.MediaCardsScope.RemoveSelectionMachine machine = default;
+            machine.builder = System.Runtime.CompilerServices.AsyncVoidMethodBuilder.Create();
+            machine.owner = this;
+            machine.state = -1;
+            machine.builder.Start(ref machine);
         }
 
         internal System.Threading.Tasks.Task RemoveSelection()
@@ -584,17 +584,17 @@ public sealed partial class MainWindow : Window
         }
 
         [System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Auto)]
-        internal partial struct fcc : System.Runtime.CompilerServices.IAsyncStateMachine
+        internal partial struct DoubleClickMachine : System.Runtime.CompilerServices.IAsyncStateMachine
         {
-            public int apon;
+            public int state;
 
-            public System.Runtime.CompilerServices.AsyncVoidMethodBuilder apoo;
+            public System.Runtime.CompilerServices.AsyncVoidMethodBuilder builder;
 
-            public MainWindow.vu apop;
+            public MainWindow.MediaCardsScope owner;
 
             public System.Windows.Input.MouseButtonEventArgs e;
 
-            private System.Runtime.CompilerServices.TaskAwaiter apoq;
+            private System.Runtime.CompilerServices.TaskAwaiter awaiter;
         }
     }
 }
