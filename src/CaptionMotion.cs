@@ -14,7 +14,7 @@ public sealed record CaptionMotion(string Style = "fade", double Seconds = .08, 
             throw new IOException("字幕动效设置无效，请重新选择效果与速度。");
     }
 
-    internal string Tags(ProjectedCaption cue, double start, double end, int height, double bottom)
+    internal string Tags(ProjectedCaption cue, double start, double end, int height, double bottom, double opacity)
     {
         Validate();
         // Offset is how far into the cue this segment begins; later segments resume the animation
@@ -60,15 +60,15 @@ public sealed record CaptionMotion(string Style = "fade", double Seconds = .08, 
         var fade = Math.Min(.08, (cue.End - cue.Start) / 2);
         var fadeOut = cue.End - fade;
         // Alpha 255 is fully transparent: fading in during the entrance, fading out during the
-        // final up to 80 ms, otherwise opaque.
+        // final up to 80 ms, otherwise at the caption's opacity (0.8 gives alpha 33).
         var alpha = offset < span ? 255 * (1 - offset / span)
             : start > fadeOut ? 255 * ((start - fadeOut) / fade) : 0d;
-        result.Append("\\alpha&H").Append(((int)Math.Round(Math.Clamp(alpha, 0, 255)))
+        result.Append("\\alpha&H").Append(((int)Math.Round(Math.Clamp(255 - (255 - alpha) * opacity, 0, 255)))
             .ToString("X2", CultureInfo.InvariantCulture)).Append('&');
-        if (tStart > .01) result.Append("\\t(0,").Append(N(tStart)).Append(",\\alpha&H00&)");
+        if (tStart > .01) result.Append("\\t(0,").Append(N(tStart)).Append(",\\alpha&H").Append(((int)Math.Round((1 - opacity) * 255)).ToString("X2", CultureInfo.InvariantCulture)).Append("&)");
         if (end > fadeOut)
         {
-            var value = (int)Math.Round(255 * Math.Clamp((end - fadeOut) / fade, 0, 1));
+            var value = (int)Math.Round(255 - 255 * (1 - Math.Clamp((end - fadeOut) / fade, 0, 1)) * opacity);
             result.Append("\\t(").Append(N(Math.Max(0, fadeOut - start) * 1000)).Append(',').Append(N((end - start) * 1000))
                 .Append(",\\alpha&H").Append(value.ToString("X2", CultureInfo.InvariantCulture)).Append("&)");
         }

@@ -135,6 +135,20 @@ public sealed class MediaToolsTests : IDisposable
     }
 
     [Fact]
+    public async Task CaptionFadeKeepsTheChosenOpacity()
+    {
+        var project = new CompositionProject { Tracks = [new CompositionTrack { Clips = [Clip(Info("a.mp4", 5), 0, 0, 5)] }] };
+        project.Captions.Cues.Add(new CaptionCue { Text = "你好", Start = 1, End = 4 });
+        project.Captions.Visible = true;
+        project.Captions.Opacity = .8;
+        var file = await CaptionRenderer.WriteAssAsync(project, folder, 0, 0, 5, 1080, 1920, CancellationToken.None);
+        // At 0.8 opacity the sentence fades in to alpha 33, not to fully opaque 00.
+        var line = File.ReadAllLines(Path.Combine(folder, file!)).Single(l => l.StartsWith("Dialogue: 0,"));
+        Assert.Contains("\\t(0,80,\\alpha&H33&)", line);
+        Assert.DoesNotContain("\\alpha&H00&", line);
+    }
+
+    [Fact]
     public async Task WordTimingPackageCarriesClipCaptionsInTimelineTime()
     {
         var clip = Clip(Info("a.mp4", 6), 2, 1, 5);
