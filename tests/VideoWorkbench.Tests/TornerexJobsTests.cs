@@ -109,6 +109,32 @@ public sealed class TornerexJobsTests : IClassFixture<TornerexStandInFixture>
         Assert.All(session.Board.Panels, panel => Assert.Contains(panel.Heading.TrimEnd('。'), session.SourceText));
     }
 
+    /// <summary>Speaks every sentence as a 1 s tone.</summary>
+    private sealed class ToneSpeech : IDubbingSpeech
+    {
+        public Task SpeakAsync(DubbingOptions options, string text, string output, CancellationToken token)
+            => ProcessRunner.RunAsync(new Transcoder().Ffmpeg, ["-v", "error", "-nostdin", "-y", "-f", "lavfi", "-i", "sine=frequency=500:sample_rate=48000:duration=1", "-c:a", "pcm_s16le", output], token: token);
+    }
+
+    [Fact]
+    public async Task DiagramBuildKeepsTheSessionsOwnFileForTheVideoName()
+    {
+        var folder = Directory.CreateTempSubdirectory().FullName;
+        var session = new DiagramSession { SourceText = "小明早上七点出门。", Confirmed = true, ProjectFile = Path.Combine(folder, "图解口播_1.iprovdiagram") };
+        session.Sources = DiagramNarrative.Sources(session.SourceText);
+        var panel = new NarrativePanel { Heading = "出门", Narration = "小明早上七点出门。", Nodes = ["七点出门"], EvidenceIds = [session.Sources[0].Id] };
+        session.Board = new NarrativeBoard { Panels = [panel] };
+        // The page image is already drawn, as a second build finds it.
+        var key = DubbingProject.Hash(System.Text.Json.JsonSerializer.Serialize(new { panel.Heading, panel.Nodes, ratio = session.Ratio }, JsonStore.Options));
+        var image = Directory.CreateDirectory(Path.Combine(folder, "图解页面", key)).FullName;
+        await ProcessRunner.RunAsync(new Transcoder().Ffmpeg, ["-v", "error", "-nostdin", "-y", "-f", "lavfi", "-i", "color=c=white:s=720x1280", "-frames:v", "1", Path.Combine(image, "图解.png")]);
+
+        await DiagramNarrative.BuildAsync(session, folder, _ => { }, CancellationToken.None, new ToneSpeech());
+
+        Assert.Equal(Path.Combine(folder, "图解口播_1.iprovdiagram"), session.ProjectFile);
+        Assert.True(File.Exists(Path.Combine(folder, "图解工程.vwbproject")));
+    }
+
     [Theory]
     [InlineData("周末去山里露营，搭帐篷花了一小时。\n晚上看到了满天星星，第二天早上煮了咖啡。")]
     [InlineData("这个方法很好用。\n下次再试试别的。")]
