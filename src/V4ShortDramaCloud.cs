@@ -144,6 +144,7 @@ internal static class V4ShortDramaCloud
             source.Cues = SpeechCues(result);
             source.DialogueSegments = AnalysisSegments(result);
             source.SpeechTraceId = result.TraceId;
+            source.SpeechRaw = result.RawRecognitionJson;
             source.SpeechPending = false;
             source.SpeechState = "已识别";
             await session.SaveAsync(token);

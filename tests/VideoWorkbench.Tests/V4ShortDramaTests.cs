@@ -379,6 +379,53 @@ public sealed class V4ShortDramaTests : IDisposable
         finally { CredentialStore.TestFile = null; }
     }
 
+    /// <summary>Answers like MiniMax with two spoken lines, keeping the raw reply on the result, and counts the calls.</summary>
+    private sealed class AnsweringRecognizer : ISpeakerRecognizer
+    {
+        public int Calls;
+        public string AccountHash => new('a', 64);
+        public Task<V4RoleVoiceState> RecognizeAsync(string audio, string originalHash, double duration, CancellationToken token)
+        {
+            Calls++;
+            string raw = JsonSerializer.Serialize(new { trace_id = "asr-standin-1", segments = new object[] {
+                new { text = "你终于回来了", start = .5, end = 1.5, speaker = 0 }, new { text = "这次我不会再走", start = 2, end = 3.5, speaker = 1 } } });
+            using JsonDocument document = JsonDocument.Parse(raw);
+            V4RoleVoiceState state = V4RoleVoices.ParseRecognition(document.RootElement, originalHash, duration);
+            state.RawRecognitionJson = raw;
+            return Task.FromResult(state);
+        }
+    }
+
+    [Fact]
+    public async Task AFreshRecognitionIsReusedByAnotherTaskOfTheSameOriginalWithoutAnotherCall()
+    {
+        string shared = V4ShortDramaProduction.Root;
+        V4ShortDramaProduction.Root = Path.Combine(root, "共享");
+        CredentialStore.TestFile = Path.Combine(root, "credentials.json");
+        AiAccountSetup.Interactive = false;
+        try
+        {
+            AiAccountSetup.Save(AiService.MiniMax, "sk-minimax-standin-key");
+            string episode = await EpisodeAsync("第1集.mp4", "smptebars", 440);
+            V4ShortDramaSession first = await TaskAsync(episode), second = await TaskAsync(episode);
+            first.SpeechProvider = second.SpeechProvider = null;
+            var recognizer = new AnsweringRecognizer();
+
+            await V4ShortDramaCloud.RecognizeAsync(first, first.Sources.Single().Id, _ => { }, CancellationToken.None, recognizer);
+            await V4ShortDramaCloud.RecognizeAsync(second, second.Sources.Single().Id, _ => { }, CancellationToken.None, recognizer);
+
+            Assert.Equal(1, recognizer.Calls);
+            V4ShortDramaSource reused = second.Sources.Single();
+            Assert.Equal(("已识别", "asr-standin-1"), (reused.SpeechState, reused.SpeechTraceId));
+            Assert.Equal(["你终于回来了", "这次我不会再走"], reused.DialogueSegments.Select(segment => segment.Text));
+        }
+        finally
+        {
+            V4ShortDramaProduction.Root = shared;
+            CredentialStore.TestFile = null;
+        }
+    }
+
     [Fact]
     public async Task ACleanedPictureFromAnEarlierRemovalBoxIsNotApplied()
     {
