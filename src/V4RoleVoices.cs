@@ -100,7 +100,7 @@ internal static class V4RoleVoices
         JsonElement segments=default;
         if(root.ValueKind!=JsonValueKind.Object || !(root.TryGetProperty("segments",out segments)||root.TryGetProperty("sentences",out segments)) || segments.ValueKind!=JsonValueKind.Array)
             throw Fail("MiniMax 答复中没有带时间的台词，已保存答复，不会自动重新识别；可以手动填写角色与台词。");
-        var state=new V4RoleVoiceState{OriginalHash=originalHash,Duration=expectedDuration,
+        var state=new V4RoleVoiceState{OriginalHash=originalHash,Duration=expectedDuration,RawRecognitionJson=raw,
             TraceId=root.TryGetProperty("trace_id",out var trace)&&trace.ValueKind==JsonValueKind.String?trace.GetString()??"":""};
         var speakers=new List<string>();
         foreach(var item in segments.EnumerateArray())

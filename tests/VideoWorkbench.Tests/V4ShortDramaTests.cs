@@ -379,7 +379,7 @@ public sealed class V4ShortDramaTests : IDisposable
         finally { CredentialStore.TestFile = null; }
     }
 
-    /// <summary>Answers like MiniMax with two spoken lines, keeping the raw reply on the result, and counts the calls.</summary>
+    /// <summary>Answers like MiniMax with two spoken lines, read by the program's own parser, and counts the calls.</summary>
     private sealed class AnsweringRecognizer : ISpeakerRecognizer
     {
         public int Calls;
@@ -390,9 +390,7 @@ public sealed class V4ShortDramaTests : IDisposable
             string raw = JsonSerializer.Serialize(new { trace_id = "asr-standin-1", segments = new object[] {
                 new { text = "你终于回来了", start = .5, end = 1.5, speaker = 0 }, new { text = "这次我不会再走", start = 2, end = 3.5, speaker = 1 } } });
             using JsonDocument document = JsonDocument.Parse(raw);
-            V4RoleVoiceState state = V4RoleVoices.ParseRecognition(document.RootElement, originalHash, duration);
-            state.RawRecognitionJson = raw;
-            return Task.FromResult(state);
+            return Task.FromResult(V4RoleVoices.ParseRecognition(document.RootElement, originalHash, duration));
         }
     }
 
