@@ -16,7 +16,7 @@ public sealed class FreezeReviewTests : IDisposable
     }
 
     /// <summary>Speaks every sentence as a 1 s tone.</summary>
-    private sealed class ToneSpeech : IDubbingSpeech
+    internal sealed class ToneSpeech : IDubbingSpeech
     {
         public Task SpeakAsync(DubbingOptions options, string text, string output, CancellationToken token)
             => ProcessRunner.RunAsync(new Transcoder().Ffmpeg, ["-v", "error", "-nostdin", "-y", "-f", "lavfi", "-i", "sine=frequency=500:sample_rate=48000:duration=1", "-c:a", "pcm_s16le", output], token: token);

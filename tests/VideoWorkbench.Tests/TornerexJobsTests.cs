@@ -109,13 +109,6 @@ public sealed class TornerexJobsTests : IClassFixture<TornerexStandInFixture>
         Assert.All(session.Board.Panels, panel => Assert.Contains(panel.Heading.TrimEnd('。'), session.SourceText));
     }
 
-    /// <summary>Speaks every sentence as a 1 s tone.</summary>
-    private sealed class ToneSpeech : IDubbingSpeech
-    {
-        public Task SpeakAsync(DubbingOptions options, string text, string output, CancellationToken token)
-            => ProcessRunner.RunAsync(new Transcoder().Ffmpeg, ["-v", "error", "-nostdin", "-y", "-f", "lavfi", "-i", "sine=frequency=500:sample_rate=48000:duration=1", "-c:a", "pcm_s16le", output], token: token);
-    }
-
     [Fact]
     public async Task DiagramBuildKeepsTheSessionsOwnFileForTheVideoName()
     {
@@ -129,7 +122,7 @@ public sealed class TornerexJobsTests : IClassFixture<TornerexStandInFixture>
         var image = Directory.CreateDirectory(Path.Combine(folder, "图解页面", key)).FullName;
         await ProcessRunner.RunAsync(new Transcoder().Ffmpeg, ["-v", "error", "-nostdin", "-y", "-f", "lavfi", "-i", "color=c=white:s=720x1280", "-frames:v", "1", Path.Combine(image, "图解.png")]);
 
-        await DiagramNarrative.BuildAsync(session, folder, _ => { }, CancellationToken.None, new ToneSpeech());
+        await DiagramNarrative.BuildAsync(session, folder, _ => { }, CancellationToken.None, new FreezeReviewTests.ToneSpeech());
 
         Assert.Equal(Path.Combine(folder, "图解口播_1.iprovdiagram"), session.ProjectFile);
         Assert.True(File.Exists(Path.Combine(folder, "图解工程.vwbproject")));
